@@ -1,0 +1,54 @@
+using System;
+
+namespace Modes.BusinessLogic
+{
+    public class ModesEnumCollection : ModesCollection<IModesEnumValue>, IModesEnumCollection
+    {
+        public IModesEnumValue this[int id]
+        {
+            get
+            {
+                try
+                {
+                    return base[id];
+                }
+                catch
+                {
+                    throw new Exception($"Объект с внутренним идентификатором id = {id} не найден в коллекции");
+                }
+            }
+        }
+
+        public IModesEnumValue this[string name]
+        {
+            get
+            {
+                try
+                {
+                    return base[name];
+                }
+                catch
+                {
+                    throw new Exception($"Объект с внутренним идентификатором name = '{name}' не найден в коллекции");
+                }
+            }
+        }
+
+        internal void AddEnumValue(IModesEnumValue enumValue)
+        {
+            AddItem(enumValue);
+        }
+
+        public bool TryGetValue(int id, out IModesEnumValue enumValue)
+        {
+            var result = itemIds.TryGetValue(id, out enumValue);
+            return result;
+        }
+
+        public bool TryGetValue(string name, out IModesEnumValue enumValue)
+        {
+            var result = itemNames.TryGetValue(name, out enumValue);
+            return result;
+        }
+    }
+}
