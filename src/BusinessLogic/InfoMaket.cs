@@ -238,8 +238,11 @@ namespace Modes.BusinessLogic
                     if (ValSource == ValueSource.Current) {
                         return 1;
                     }
-                    else {
+                    else if (other.ValSource == ValueSource.Current) {
                         return -1;
+                    }
+                    else {
+                        return ((int)ValSource).CompareTo((int)other.ValSource);
                     }
                 }
                 else {

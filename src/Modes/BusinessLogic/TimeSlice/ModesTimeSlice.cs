@@ -316,7 +316,7 @@ namespace Modes.BusinessLogic
             foreach (IGenObject obj in flatList)
             {
                 GenObject gen = (GenObject)obj;
-                GenObject copy = gen.CloneWithData();
+                GenObject copy = (GenObject)gen.CloneWithData();
 
                 tempDic.Add(copy.IdInner, copy);
             }
