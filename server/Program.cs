@@ -4,6 +4,9 @@ using System.Data.Common;
 using System.Threading;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Microsoft.Practices.EnterpriseLibrary.Data.Sql;
+using Modes.BusinessLogic;
+using Modes.DataAccess;
+using Modes.NetAccess;
 
 namespace Modes.Server
 {
@@ -32,6 +35,16 @@ namespace Modes.Server
                 return 1;
             }
 
+            ModelType modelType = (ModelType)Enum.Parse(typeof(ModelType), ConfigurationManager.AppSettings["ModelType"] ?? "So");
+            ManagerMaketList maketList = new ManagerMaketList(db, modelType);
+            ManagerMaketList maketListOffLine = new ManagerMaketList(db, ModelType.OffLine);
+            ManagerModel model = new ManagerModel(new ManagerMetadataSql(db), new ManagerEquipmentSql(db, modelType), new ManagerDataSql(db),
+                maketList, new ManagerOptionsSql(db), new ServiceClient(maketList, maketListOffLine), db, modelType);
+
+            DateTime today = TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(DateTime.UtcNow).Date);
+            IModesTimeSlice slice = model.GetModesTimeSlice(today, 0);
+            Logger.LogWrite(ELevel.Info, ETaskType.SYSTEM, string.Format("Модель на {0:dd.MM.yyyy}: объектов {1}",
+                TimeConverter.SystemToLocalHqEx(slice.Date), slice.GetGenObjectFlatList().Count));
             Logger.LogWrite(ELevel.Info, ETaskType.SYSTEM, "Сервер Modes запущен");
             WaitForStop();
             Logger.LogWrite(ELevel.Info, ETaskType.SYSTEM, "Сервер Modes остановлен");

@@ -47,7 +47,7 @@ namespace Modes.Tests
             ((VarParamCollection)type.VarParams).AddVarParam(VarDef(1, "P", ModesValueType.Double));
             var p = (VarParam)NewObject(type).GetVarParam("P");
 
-            ValueSource[] sources = { ValueSource.Modes, ValueSource.Station, ValueSource.Telemetry, ValueSource.ImportFile, ValueSource.Current };
+            ValueSource[] sources = { ValueSource.Modes, ValueSource.ImportFile, ValueSource.Telemetry, ValueSource.Diag, ValueSource.Current };
             for (int s = 0; s < sources.Length; s++)
             {
                 p.SetVarValue(10.0 + s, 0, 1, sources[s], false, null);

@@ -5,9 +5,7 @@ using Modes.DataAccess;
 using Modes.DataAccess.ModesStorageDataSetTableAdapters;
 using System.Data;
 using System.Diagnostics.Contracts;
-using Infrastructure;
 using System.Threading.Tasks;
-using Universal.EntLib.Data;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Renteza.Modes.Component.NSI.Private;
 namespace Modes.BusinessLogic
@@ -22,7 +20,7 @@ namespace Modes.BusinessLogic
 
             IEnumerable<GenObjectType> genObgTypes = metadataDataset.MODES_ObjectTypes.Select(n => new GenObjectType(name: n.name,
                 description: n.description, xmlTag: n.xmlTag, infrangible: n.IsinfrangibleNull() ? null : (bool?)n.infrangible,
-                useInUI: n.IsuseInUINull() ? 0 : n.useInUI, icon: n.IsiconNull() ? null : n.icon, id: n.id));
+                useInUI: n.IsuseInUINull() ? 0 : n.useInUI, rawIcon: n.IsiconNull() ? null : n.icon, id: n.id));
 
             foreach (GenObjectType o in genObgTypes)
             {
@@ -59,7 +57,7 @@ namespace Modes.BusinessLogic
             Dictionary<int, MetadataDataSet.MODES_EnumValuesRow[]> enumValueTypes = metadataDataset.MODES_EnumValues.GroupBy(n => n.idValueType).ToDictionary(n => n.Key, k => k.ToArray());
 
             IOrderedEnumerable<MetadataDataSet.MODES_ObjectTypes_ParamsRow> sortedParams =
-                metadataDataset.MODES_ObjectTypes_Params.OrderBy(n => n.IsorderNull() ? Int32.MaxValue : n.order);
+                Enumerable.OrderBy(metadataDataset.MODES_ObjectTypes_Params, n => n.IsorderNull() ? Int32.MaxValue : n.order);
 
             foreach (MetadataDataSet.MODES_ObjectTypes_ParamsRow p1 in sortedParams)
             {
@@ -231,7 +229,7 @@ namespace Modes.BusinessLogic
             ModesStorageDataSet.MODES_VarValRow[] varValuesRows = null;
 
             {
-                ParamKey paramKey = new ParamKey { IdObject = genObj.Id, IdParam = idParam };
+                ParamKey paramKey = new ParamKey { IdObject = genObj.IdInner, IdParam = idParam };
 
                 storageExtended.VarValuesListDic.TryGetValue(paramKey, out varValuesRows);
             }
@@ -679,6 +677,12 @@ namespace Modes.BusinessLogic
 
             GenObject[] allobjs = result.SelectMany(n => n.GetFlatList()).Cast<GenObject>().ToArray();
             Dictionary<int, GenObject> genObjDictionary = allobjs.ToDictionary(o => o.IdInner);
+            SetConstProperties(allobjs);
+            SetConstPropertyValues(allobjs, storageExtended);
+            foreach (GenObject n in result)
+            {
+                SetVarProperties(n, fillData);
+            }
 
             foreach (GenObject n in result)
             {

@@ -32,6 +32,9 @@ namespace Modes.DataAccess
             {
                 TableName = "MODES_Objects";
                 DataColumn id = Columns.Add("id", typeof(int));
+                id.AutoIncrement = true;
+                id.AutoIncrementSeed = -1;
+                id.AutoIncrementStep = -1;
                 Columns.Add("inner", typeof(int));
                 Columns.Add("order", typeof(int));
                 Columns.Add("name", typeof(string));
@@ -115,9 +118,15 @@ namespace Modes.DataAccess
             public MODES_ConstValDataTable()
             {
                 TableName = "MODES_ConstVal";
+                DataColumn id = Columns.Add("id", typeof(int));
+                id.AutoIncrement = true;
+                id.AutoIncrementSeed = -1;
+                id.AutoIncrementStep = -1;
                 Columns.Add("idObject", typeof(int));
                 Columns.Add("idParam", typeof(int));
                 Columns.Add("value", typeof(string));
+                Columns.Add("dt", typeof(DateTime));
+                PrimaryKey = new[] { id };
             }
 
             public MODES_ConstValRow this[int index]
@@ -157,9 +166,11 @@ namespace Modes.DataAccess
             {
             }
 
+            public int id { get { return (int)this["id"]; } set { this["id"] = value; } }
             public int idObject { get { return (int)this["idObject"]; } set { this["idObject"] = value; } }
             public int idParam { get { return (int)this["idParam"]; } set { this["idParam"] = value; } }
             public string value { get { return IsNull("value") ? null : (string)this["value"]; } set { this["value"] = value; } }
+            public DateTime dt { get { return (DateTime)this["dt"]; } set { this["dt"] = value; } }
 
             public bool IsvalueNull() { return IsNull("value"); }
         }

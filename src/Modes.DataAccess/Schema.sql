@@ -1,2 +1,302 @@
--- Схема базы данных Modes для PostgreSQL (стоит вместо SQL Server): таблицы, которые читают и пишут задачи программы.
--- Имена таблиц и столбцов в нижнем регистре без кавычек: запросы кода пишут их как idObject или [idObject].
+-- Схема PostgreSQL 15 для таблиц типизированных наборов Modes.DataAccess:
+-- EquipmentsDataSet, MetadataDataSet, DataDataSet, OptionsDataSet (MODES_Layers), MaketListDataSet.
+-- Имена таблиц и столбцов - в нижнем регистре без кавычек; зарезервированные слова
+-- ("inner", "order", "offset", "user") - в кавычках.
+-- Типы: int -> integer, string -> text, bool -> boolean, DateTime -> timestamp, Guid -> uuid, byte[] -> bytea.
+-- Столбцы совпадают со столбцами типизированных таблиц (кроме вычисляемых URight и StationInners
+-- у MODES_Makets): лишний столбец из SELECT * попал бы в DataSet и сорвал Merge(..., MissingSchemaAction.Error),
+-- а Merge таблиц требует совпадения типов (поэтому idsource - integer, как Int32 в DataSet).
+-- serial - там, где продукт добавляет строки без id (в DataSet такой id - AutoIncrement от -1).
+
+-- EquipmentsDataSet
+
+CREATE TABLE IF NOT EXISTS modes_objects (
+    id serial PRIMARY KEY,
+    -- постоянный идентификатор объекта; id - идентификатор его версии (dtlive1..dtlive2)
+    "inner" integer NOT NULL,
+    "order" integer,
+    name text NOT NULL,
+    description text,
+    idobjecttype integer NOT NULL,
+    higher integer,
+    idarea integer,
+    dtlive1 timestamp NOT NULL,
+    dtlive2 timestamp
+);
+
+CREATE TABLE IF NOT EXISTS modes_constval (
+    id serial PRIMARY KEY,
+    -- modes_objects.id (не inner)
+    idobject integer NOT NULL,
+    idparam integer NOT NULL,
+    value text,
+    dt timestamp NOT NULL
+);
+
+-- MetadataDataSet (id задаёт продукт: max(id) + 1 в AdapterMetadata, данные НСИ)
+
+CREATE TABLE IF NOT EXISTS modes_objecttypes (
+    id integer PRIMARY KEY,
+    name text NOT NULL,
+    description text,
+    xmltag text,
+    infrangible boolean,
+    useinui integer,
+    icon bytea
+);
+
+CREATE TABLE IF NOT EXISTS modes_objecttypes_params (
+    id integer PRIMARY KEY,
+    idobjecttype integer NOT NULL,
+    idparam integer NOT NULL,
+    -- true - условно-постоянная характеристика (MODES_ConstVal), false - переменная (MODES_VarVal)
+    const boolean NOT NULL DEFAULT false,
+    description text,
+    "order" integer,
+    dtlive1 timestamp NOT NULL,
+    dtlive2 timestamp,
+    input boolean NOT NULL DEFAULT false,
+    required boolean NOT NULL DEFAULT false,
+    -- ParamSource; 1 - значение по умолчанию при импорте НСИ (aGW_NSITask)
+    idsource integer NOT NULL DEFAULT 1,
+    defval text,
+    defsource integer,
+    donteditinui boolean NOT NULL DEFAULT false,
+    -- правила отображения НСИ (XML); NULL - правил нет
+    viewparamrules text
+);
+
+CREATE TABLE IF NOT EXISTS modes_objecttypesparams_task (
+    id integer PRIMARY KEY,
+    -- modes_objecttypes_params.id
+    idotp integer NOT NULL,
+    -- 0 - ВСВГО, 1 - РСВ, 2 - ОУ
+    idtask integer NOT NULL,
+    isclient boolean NOT NULL DEFAULT false
+);
+
+CREATE TABLE IF NOT EXISTS modes_objecttypesparams_area (
+    id integer PRIMARY KEY,
+    -- modes_objecttypes_params.id
+    idotp integer NOT NULL,
+    idarea integer NOT NULL,
+    -- шаг значений, секунд
+    step integer NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS modes_params (
+    id integer PRIMARY KEY,
+    name text NOT NULL,
+    xmltag text,
+    -- 1 - double, 2 - int, 3 - bool, 4 - string, 5 - DateTime, иначе перечисление
+    idvaluetype integer NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS modes_valuetypes (
+    id integer PRIMARY KEY,
+    name text,
+    description text
+);
+
+CREATE TABLE IF NOT EXISTS modes_enumvalues (
+    -- значение перечисления (уникально в пределах idvaluetype и версии dtlive1)
+    id integer,
+    idvaluetype integer,
+    name text NOT NULL,
+    description text,
+    dtlive1 timestamp,
+    dtlive2 timestamp,
+    PRIMARY KEY (idvaluetype, id, dtlive1)
+);
+
+-- DataDataSet (строку задают 5 ключевых столбцов, как VarValDicKey; id нет)
+
+CREATE TABLE IF NOT EXISTS modes_varval (
+    -- inner объекта
+    idobject integer,
+    idparam integer,
+    idlayer integer,
+    -- ValueSource
+    idsource integer,
+    dt timestamp,
+    value text,
+    manual boolean NOT NULL DEFAULT false,
+    "user" integer,
+    comment text,
+    PRIMARY KEY (idobject, idparam, idlayer, idsource, dt)
+);
+
+-- OptionsDataSet
+
+CREATE TABLE IF NOT EXISTS modes_layers (
+    id integer PRIMARY KEY,
+    idtask integer NOT NULL,
+    name text NOT NULL,
+    localoffset integer NOT NULL,
+    "offset" integer NOT NULL,
+    idarea integer NOT NULL,
+    -- ModesTreeKind: 0 - не задан, 1 - все, 2 - экспорт, 3 - архив
+    idtreekind integer NOT NULL,
+    -- DayOfWeek
+    day integer,
+    period integer
+);
+
+-- MaketListDataSet и их копии OffLine (те же столбцы)
+
+CREATE TABLE IF NOT EXISTS modes_makets (
+    mrid uuid PRIMARY KEY,
+    dtcreated timestamp,
+    dtreceived timestamp,
+    dtsent timestamp,
+    dttarget timestamp NOT NULL,
+    -- биты StatePosted | StateProceed
+    state integer NOT NULL,
+    idtask integer NOT NULL,
+    aftergateclosed boolean,
+    sender text,
+    comment text,
+    checkpassed boolean,
+    sigvalid boolean,
+    idlayer integer,
+    stationcount integer NOT NULL DEFAULT 0,
+    hasstationdata boolean NOT NULL DEFAULT false,
+    isstationmaket boolean NOT NULL DEFAULT false,
+    idlayeraccepted integer,
+    idarea integer NOT NULL,
+    innercc text,
+    mppmreply text
+);
+
+CREATE TABLE IF NOT EXISTS modes_maketsaccept (
+    id serial PRIMARY KEY,
+    -- modes_makets.mrid
+    mridmaket uuid NOT NULL,
+    idobject integer NOT NULL,
+    idlayer integer NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS modes_maketobjects (
+    id serial PRIMARY KEY,
+    -- modes_makets.mrid
+    maketmrid uuid NOT NULL,
+    -- inner объекта
+    idobject integer NOT NULL,
+    childmaket uuid
+);
+
+CREATE TABLE IF NOT EXISTS modes_maketvalues (
+    id serial PRIMARY KEY,
+    -- modes_makets.mrid
+    maketmrid uuid NOT NULL,
+    idobject integer NOT NULL,
+    idparam integer NOT NULL,
+    -- ValueSource
+    idsource integer NOT NULL,
+    idlayer integer NOT NULL,
+    dt timestamp NOT NULL,
+    value text,
+    manual boolean,
+    comment text
+);
+
+CREATE TABLE IF NOT EXISTS modes_childmakets (
+    id serial PRIMARY KEY,
+    -- modes_makets.mrid
+    maketmrid uuid NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS modes_maketsoffline (
+    mrid uuid PRIMARY KEY,
+    dtcreated timestamp,
+    dtreceived timestamp,
+    dtsent timestamp,
+    dttarget timestamp NOT NULL,
+    state integer NOT NULL,
+    idtask integer NOT NULL,
+    aftergateclosed boolean,
+    sender text,
+    comment text,
+    checkpassed boolean,
+    sigvalid boolean,
+    idlayer integer,
+    stationcount integer NOT NULL DEFAULT 0,
+    hasstationdata boolean NOT NULL DEFAULT false,
+    isstationmaket boolean NOT NULL DEFAULT false,
+    idlayeraccepted integer,
+    idarea integer NOT NULL,
+    innercc text,
+    mppmreply text
+);
+
+CREATE TABLE IF NOT EXISTS modes_maketsacceptoffline (
+    id serial PRIMARY KEY,
+    mridmaket uuid NOT NULL,
+    idobject integer NOT NULL,
+    idlayer integer NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS modes_maketobjectsoffline (
+    id serial PRIMARY KEY,
+    maketmrid uuid NOT NULL,
+    idobject integer NOT NULL,
+    childmaket uuid
+);
+
+CREATE TABLE IF NOT EXISTS modes_maketvaluesoffline (
+    id serial PRIMARY KEY,
+    maketmrid uuid NOT NULL,
+    idobject integer NOT NULL,
+    idparam integer NOT NULL,
+    idsource integer NOT NULL,
+    idlayer integer NOT NULL,
+    dt timestamp NOT NULL,
+    value text,
+    manual boolean,
+    comment text
+);
+
+CREATE TABLE IF NOT EXISTS modes_childmaketsoffline (
+    id serial PRIMARY KEY,
+    maketmrid uuid NOT NULL
+);
+
+-- Версия метаданных по зонам (ManagerMetadataSql.GetMetaDataVersion)
+CREATE TABLE IF NOT EXISTS modes_metadataversion (
+    idarea integer PRIMARY KEY,
+    version timestamp NOT NULL
+);
+
+-- Таблицы ASP.NET Membership/Roles и таблицы привязки пользователей к станциям (PostgreSQL 15),
+-- только столбцы, которые читают и пишут запросы ManagerMaketList (GetMaketsWithStationsInner, GetGuidRgt,
+-- GetStationUnSendMaketByDate) и AdapterSecurity (UpdateUsers, RemoveUsers, FillAdditionalData).
+-- Имена - в нижнем регистре без кавычек; uniqueidentifier -> uuid, nvarchar -> text.
+
+CREATE TABLE IF NOT EXISTS aspnet_users (
+    userid uuid PRIMARY KEY,
+    loweredusername text NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS aspnet_roles (
+    roleid uuid PRIMARY KEY,
+    rolename text NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS aspnet_usersinroles (
+    userid uuid NOT NULL,
+    roleid uuid NOT NULL,
+    PRIMARY KEY (userid, roleid)
+);
+
+-- станции (modes_objects."inner"), закреплённые за пользователем
+CREATE TABLE IF NOT EXISTS aspnet_usersinmap (
+    userlogin text NOT NULL,
+    idinnerstation integer NOT NULL
+);
+
+-- роли, снятые с пользователя на станции; roleid - имя роли (сравнивается с aspnet_roles.rolename)
+CREATE TABLE IF NOT EXISTS aspnet_usersexcluderoles (
+    userlogin text NOT NULL,
+    idinnerstation integer NOT NULL,
+    roleid text NOT NULL
+);

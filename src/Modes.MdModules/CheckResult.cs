@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Modes.BusinessLogic;
 
 namespace Modes.MdModules
@@ -39,6 +40,7 @@ namespace Modes.MdModules
     /// </summary>
     public interface ICheck
     {
+        void CheckGenObjects(IList<IGenObject> genObjects);
     }
 
     /// <summary>
@@ -46,6 +48,7 @@ namespace Modes.MdModules
     /// </summary>
     public interface ICalc
     {
+        void Calculate(IGenObject genObject);
     }
 
     /// <summary>

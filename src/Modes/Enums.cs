@@ -3,27 +3,27 @@ using System;
 namespace Modes
 {
     /// <summary>
-    /// Источник значения (код idSource в базе данных)
+    /// Источник значения (код idSource в базе данных). В слое два ряда значений: Modes (он же Station, StationMaket) и ImportFile
     /// </summary>
     public enum ValueSource
     {
         NotDefined = 0,
         Modes = 1,
-        Station = 2,
+        Station = Modes,
+        StationMaket = Modes,
+        ImportFile = 2,
         Both = 3,
         Client = 4,
         Maket = 5,
-        StationMaket = 6,
-        ImportFile = 7,
-        Telemetry = 8,
-        Diag = 9,
-        EditingStudy = 10,
-        Original = 11,
-        Edited = 12,
-        Database = 13,
-        Local = 14,
-        Current = 15,
-        Any = 16
+        Telemetry = 7,
+        Diag = 8,
+        EditingStudy = 9,
+        Original = 10,
+        Edited = 11,
+        Database = 12,
+        Local = 13,
+        Current = 14,
+        Any = 15
     }
 
     /// <summary>
@@ -87,7 +87,8 @@ namespace Modes
     }
 
     /// <summary>
-    /// Тип модели (набор таблиц и правила работы с ней)
+    /// Тип модели (набор таблиц и правила работы с ней); DiagramUpravlenie - та же офлайновая модель, что OffLine,
+    /// RastrUpravlenie - та же оперативная модель 53500, что Model53500
     /// </summary>
     public enum ModelType
     {
@@ -98,8 +99,8 @@ namespace Modes
         Model53101 = 4,
         Model53500 = 5,
         OffLine = 6,
-        RastrUpravlenie = 7,
-        DiagramUpravlenie = 8
+        DiagramUpravlenie = OffLine,
+        RastrUpravlenie = Model53500
     }
 
     /// <summary>
@@ -126,48 +127,49 @@ namespace Modes
     }
 
     /// <summary>
-    /// Состояние отправки макета (биты поля state)
+    /// Состояние отправки макета: младшие биты поля state (одно состояние под несколькими именами - одно значение)
     /// </summary>
     [Flags]
     public enum StatePosted
     {
         None = 0,
-        Ready = 1,
-        received = Ready,
-        Posted = 2,
-        posted = Posted,
-        Send = Posted,
+        received = 1,
+        Ready = received,
+        posted = 2,
+        Posted = posted,
         sent = 4,
         stationSent = sent,
-        Gated = 8,
-        NotGated = 16,
-        Error = NotGated,
-        needAdjust = 32
+        Send = sent,
+        Gated = sent,
+        needAdjust = 8,
+        NotGated = needAdjust,
+        Error = needAdjust
     }
 
     /// <summary>
-    /// Состояние обработки макета (биты поля state)
+    /// Состояние обработки макета: старшие биты поля state. Принятый полностью макет - 65 (received | Accepted),
+    /// частично - 129 (received | PartiallyAccepted), созданный - 18 (posted | normal)
     /// </summary>
     [Flags]
     public enum StateProceed
     {
         Start = 0,
-        Approved = 64,
-        normal = Approved,
-        Accepted = Approved,
-        PrAccepted = Approved,
-        PartiallyAccepted = 128,
-        AcceptedOUT = PartiallyAccepted,
-        Accepting = 256,
-        notIspolnen = Accepting,
-        AcceptedIgnoreOUT = 512,
-        Received = 1024,
-        Rejected = 2048,
-        remarkOutOfDate = Rejected,
-        PrDeleting = 4096,
-        terminated = PrDeleting,
-        PrSuperseded = 8192,
-        timeChanged = PrSuperseded
+        normal = 16,
+        Received = normal,
+        Approved = normal,
+        notIspolnen = 32,
+        Rejected = notIspolnen,
+        PrDeleting = notIspolnen,
+        remarkOutOfDate = 64,
+        Accepted = remarkOutOfDate,
+        PrAccepted = remarkOutOfDate,
+        terminated = 128,
+        PartiallyAccepted = terminated,
+        Accepting = terminated,
+        AcceptedOUT = terminated,
+        timeChanged = 256,
+        PrSuperseded = timeChanged,
+        AcceptedIgnoreOUT = 512
     }
 
     /// <summary>

@@ -6,3 +6,59 @@ namespace Modes.Entities
 namespace Modes.DataAccess.Entities
 {
 }
+
+namespace Modes.Abstract
+{
+}
+
+namespace Modes.Services
+{
+}
+
+namespace Modes.Common
+{
+}
+
+namespace Modes.TableOperations
+{
+}
+
+namespace Modes.ModesDataSetTableAdapters
+{
+}
+
+namespace Modes.ModesMaketListDataSetTableAdapters
+{
+}
+
+namespace Modes.BusinessLogic.ManagerBusinessObjects
+{
+}
+
+namespace Modes.BusinessLogic.Converters
+{
+}
+
+namespace Modes.DataAccess.Timeline
+{
+}
+
+namespace Modes.DataAccess.ModesStorageDataSetTableAdapters
+{
+}
+
+namespace Modes.DataAccess.DataDataSetTableAdapters
+{
+}
+
+namespace Modes.DataAccess.EquipmentsDataSetTableAdapters
+{
+}
+
+namespace Modes.DataAccess.OptionsDataSetTableAdapters
+{
+}
+
+namespace Modes.NetAccess.NetInfo
+{
+}

@@ -9,7 +9,6 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using Microsoft.Practices.EnterpriseLibrary.Data.Sql;
-using Renteza.Cryptography;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Modes.Abstract;
 using Modes.BusinessLogic;
@@ -304,7 +303,7 @@ namespace Modes.BusinessLogic
                                     var varValKey = new VarValDicKey
                                                     {
                                                         IdLayer = idLayer,
-                                                        IdObject = obj.Id,
+                                                        IdObject = obj.IdInner,
                                                         IdParam = (obj.VarParams[varParamIndex]).Id,
                                                         Source = modesSource,
                                                         Dt = tempTime
@@ -461,7 +460,7 @@ namespace Modes.BusinessLogic
                             {
                                 Dt = tempTimeModes,
                                 IdLayer = idLayer,
-                                IdObject = obj.Id,
+                                IdObject = obj.IdInner,
                                 IdParam = (varParam).Id,
                                 Source = (ValueSource) idSource
                             };
@@ -484,7 +483,7 @@ namespace Modes.BusinessLogic
             else
             {
                 foundRow = storageExtended.ModesStorage.MODES_VarVal.NewMODES_VarValRow();
-                foundRow.idObject = obj.Id;
+                foundRow.idObject = obj.IdInner;
                 foundRow.idParam = varParam.Id;
                 foundRow.idLayer = (byte) (idLayer);
                 foundRow.idSource = (byte) idSource;

@@ -10,7 +10,6 @@ using Modes.BusinessLogic.ManagerBusinessObjects;
 using Modes.BusinessLogic.Converters;
 using Modes.DataAccess.Timeline;
 using System.Data;
-using Modes.Task;
 
 namespace Modes.BusinessLogic
 {
@@ -28,11 +27,11 @@ namespace Modes.BusinessLogic
 			if (source != null)
 			{
 				toDel2 = dbValues.MODES_VarVal.Where(n =>
-					n.idLayer == idLayer && (Modes.DataAccess.DataDataSet.ValueSource)n.idSource == source).ToArray();
+					!(n.idLayer == idLayer && (ValueSource)n.idSource == source)).ToArray();
 			}
 			else
 			{
-				toDel2 = dbValues.MODES_VarVal.Where(n => n.idLayer == idLayer).ToArray();
+				toDel2 = dbValues.MODES_VarVal.Where(n => n.idLayer != idLayer).ToArray();
 			}
 
 			foreach (var row in toDel2)
@@ -330,7 +329,7 @@ namespace Modes.BusinessLogic
 			if (sourceFromEditLayer)
 			{
 				var l = targetLayerIndex;
-				if (outputSource == ValueSource.Modes)
+				if (outputSource != ValueSource.Both)
 				{
 					allowedRowIndecies.Add(l, l);
 				}
@@ -584,7 +583,7 @@ namespace Modes.BusinessLogic
 						IdLayer = layer.Id,
 						IsManual = manual,
 						IsDbPoint = isDbPoint,
-						Source = Modes.DataAccess.DataDataSet.ValueSource.Modes,
+						Source = ValueSource.Modes,
 						Value = value,
 						Comment = comment
 					};
@@ -611,7 +610,7 @@ namespace Modes.BusinessLogic
 						IdLayer = layer.Id,
 						IsManual = manual,
 						IsDbPoint = isDbPoint,
-						Source = Modes.DataAccess.DataDataSet.ValueSource.ImportFile,
+						Source = ValueSource.ImportFile,
 						Value = value,
 						Comment = comment
 					};
@@ -633,7 +632,7 @@ namespace Modes.BusinessLogic
 
 			if (sourceFromEditLayer)
 			{
-				if (outputSource == ValueSource.Modes)
+				if (outputSource != ValueSource.Both)
 				{
 					allowedRowIndecies.Add(targetLayerIndex, targetLayerIndex);
 				}

@@ -9,10 +9,8 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
-using GenericList;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Modes.DataAccess;
-using Modes.EventArgs;
 using Modes.MdModules;
 using DataSet = System.Data.DataSet;
 
@@ -356,7 +354,7 @@ namespace Modes.BusinessLogic
 
         private class VarParamFilter
         {
-            public static void FilterVarParams(IEnumerable<Modes.GenObject> objLst, ModesStorageExtended storageExtended, Renteza.Modes.Component.NSI.Private.ViewParamRules viewParamRules)
+            public static void FilterVarParams(IEnumerable<GenObject> objLst, ModesStorageExtended storageExtended, Renteza.Modes.Component.NSI.Private.ViewParamRules viewParamRules)
             {
                 List<IParamBase> paramsToDel = new List<IParamBase>();
 
@@ -377,7 +375,7 @@ namespace Modes.BusinessLogic
                 }
             }
 
-            public static void FilterConstParams(IEnumerable<Modes.GenObject> objLst, ModesStorageExtended storageExtended, Renteza.Modes.Component.NSI.Private.ViewParamRules viewParamRules)
+            public static void FilterConstParams(IEnumerable<GenObject> objLst, ModesStorageExtended storageExtended, Renteza.Modes.Component.NSI.Private.ViewParamRules viewParamRules)
             {
                 List<IParamBase> paramsToDel = new List<IParamBase>();
 

@@ -60,6 +60,21 @@ namespace Modes.BusinessLogic
     }
 
     /// <summary>
+    /// Офлайновый макет станции и его пересечения с макетами на центр
+    /// </summary>
+    public class MaketMaketOffLineCross
+    {
+        public MaketMaketOffLineCross(Guid mridOffLine, OffLineCross[] crosses)
+        {
+            MridOffLine = mridOffLine;
+            Crosses = crosses;
+        }
+
+        public Guid MridOffLine { get; private set; }
+        public OffLineCross[] Crosses { get; private set; }
+    }
+
+    /// <summary>
     /// Источник значения по умолчанию у характеристики (поле defSource)
     /// </summary>
     public static class DefaultValueSource

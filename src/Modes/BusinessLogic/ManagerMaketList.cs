@@ -317,10 +317,6 @@ namespace Modes.BusinessLogic
 
             makets.EndInit();
 
-            if (makets.MODES_Makets.Rows.Count == 0)
-            {
-                makets = null;
-            }
 
             return makets;
         }
@@ -1278,7 +1274,7 @@ SELECT distinct D.[idInnerStation] as [inner]
         /// </summary>
         /// <param name="mrid">мрид макета</param>
         /// <param name="Answer">ответ</param>
-        public void SetMaketGateAnswer(Guid mrid, string Answer, string comment)
+        public void SetMaketGateAnswer(Guid mrid, string Answer, string comment = null)
         {
             DbCommand cmd = _dataBase.GetSqlStringCommand(string.Format(
                     @"

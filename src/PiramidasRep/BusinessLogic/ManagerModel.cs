@@ -204,7 +204,7 @@ namespace Modes.BusinessLogic
             Dictionary<int, int> objInnersDic = objectInners.ToDictionary(n => n);
 
             OptionsDataSet layersDataset = _managerOptions.GetLayersByArea(idArea);
-            OptionsDataSet.MODES_LayersRow layerRow = layersDataset.MODES_Layers.Single(l => l.idLayer == idlayer);
+            OptionsDataSet.MODES_LayersRow layerRow = layersDataset.MODES_Layers.Single(l => l.id == idlayer);
             int idTask = layerRow.idTask;
 
             MetadataDataSet metadataDataset = _metadataManager.GetMetadataByDay(dt, idArea);
@@ -213,7 +213,7 @@ namespace Modes.BusinessLogic
             _dataManager.SetUneditableParamsValuesToLayer(actualData, dt, idlayer);
 
             //Оставляем только затрагиваемые объекты
-            List<EquipmentsDataSet.MODES_ObjectsRow> objectsToRemove = equipmentDataset.MODES_Objects.Where(r => !objInnersDic.ContainsKey(r.idInner)).ToList();
+            List<EquipmentsDataSet.MODES_ObjectsRow> objectsToRemove = equipmentDataset.MODES_Objects.Where(r => !objInnersDic.ContainsKey(r.inner)).ToList();
             foreach (EquipmentsDataSet.MODES_ObjectsRow objectRow in objectsToRemove)
             {
                 equipmentDataset.MODES_Objects.RemoveMODES_ObjectsRow(objectRow);
@@ -386,7 +386,7 @@ namespace Modes.BusinessLogic
             _dataManager.SetUneditableParamsValuesToLayer(actualData, dt, idlayer);
 
             //Оставляем только акцептуемые объекты
-            List<EquipmentsDataSet.MODES_ObjectsRow> objectsToRemove = equipmentDataset.MODES_Objects.Where(r => !objInnersDic.ContainsKey(r.idInner)).ToList();
+            List<EquipmentsDataSet.MODES_ObjectsRow> objectsToRemove = equipmentDataset.MODES_Objects.Where(r => !objInnersDic.ContainsKey(r.inner)).ToList();
             foreach (EquipmentsDataSet.MODES_ObjectsRow objectRow in objectsToRemove)
             {
                 equipmentDataset.MODES_Objects.RemoveMODES_ObjectsRow(objectRow);

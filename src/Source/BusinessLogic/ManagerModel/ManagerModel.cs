@@ -265,7 +265,7 @@ namespace Modes.BusinessLogic
                             optionsDataset.MODES_Layers,
                             n => n.localOffSet == layerOffset);
                 System.Collections.Generic.List<int> ids = System.Linq.Enumerable.ToList(
-                            System.Linq.Enumerable.Select(objList, n => n.Id));
+                            System.Linq.Enumerable.Select(objList, n => n.IdInner));
                 Modes.DataAccess.DataDataSet dataValues =
                     _dataManager.GetActualDataForObjects(ids, date, 0, 0, null);
                 Modes.DataAccess.ModesStorageDataSet mds = GetVarValDatasetForSavingGenObjects(
@@ -350,7 +350,7 @@ namespace Modes.BusinessLogic
                     IGenObject newObj = obj;
                     newObj.ResetValuesToLayer(layerOffset, modesSource);
                 }
-                this.SetParametersToTask(idtask, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Cast<GenObject>(genObjs)));
+                SetParametersToTask(idtask, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Cast<GenObject>(genObjs)));
                 foreach (GenObject genObjClone in genObjs)
                 {
                     IGenObject topLevelObj;
@@ -495,7 +495,7 @@ namespace Modes.BusinessLogic
             Modes.DataAccess.EquipmentsDataSet equipmentDataset = _equipmentManager.GetEquipmentsByDay(dt, idArea);
             Modes.DataAccess.EquipmentsDataSet.MODES_ObjectsRow[] toDel = System.Linq.Enumerable.ToArray(
                 System.Data.TypedTableBaseExtensions.Where(
-                    equipmentDataset.MODES_Objects, n => !objInners.ContainsKey(n.idInner)));
+                    equipmentDataset.MODES_Objects, n => !objInners.ContainsKey(n.inner)));
             foreach (Modes.DataAccess.EquipmentsDataSet.MODES_ObjectsRow dr in toDel)
             {
                 equipmentDataset.MODES_Objects.RemoveMODES_ObjectsRow(dr);

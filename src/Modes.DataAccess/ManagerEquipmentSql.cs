@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Linq;
+using Microsoft.Practices.EnterpriseLibrary.Data;
+
+namespace Modes.DataAccess
+{
+    /// <summary>
+    /// Оборудование в базе данных: версии объектов (MODES_Objects) и их условно-постоянные значения (MODES_ConstVal)
+    /// </summary>
+    public class ManagerEquipmentSql : IManagerEquipment
+    {
+        private const string Objects = @"SELECT O.id, O.""inner"", O.""order"", O.name, O.description, O.idObjectType, O.higher, O.idArea, O.dtLive1, O.dtLive2
+            FROM MODES_Objects O WHERE ";
+        private const string Alive = "O.dtLive1 <= @date AND (O.dtLive2 IS NULL OR O.dtLive2 > @date)";
+        private const string InArea = "(O.idArea = @idArea OR O.idArea IS NULL)";
+
+        private readonly Database _db;
+
+        public ManagerEquipmentSql(Database db, ModelType modelType)
+        {
+            _db = db;
+            ManagerModelType = modelType;
+        }
+
+        public ModelType ManagerModelType { get; private set; }
+
+        public EquipmentsDataSet GetEquipments()
+        {
+            return Load("TRUE", null, null);
+        }
+
+        public EquipmentsDataSet GetEquipmentsByArea(int idArea)
+        {
+            return Load(InArea, null, idArea);
+        }
+
+        public EquipmentsDataSet GetEquipmentsByDay(DateTime date, int idArea)
+        {
+            return Load(Alive + " AND " + InArea, date, idArea);
+        }
+
+        public EquipmentsDataSet GetEquipmentsByDayForObjs(DateTime date, List<int> objInners, int idArea)
+        {
+            return Load(Alive + " AND " + InArea + " AND O.\"inner\" IN (" + InnersList(objInners) + ")", date, idArea);
+        }
+
+        /// <summary>
+        /// Объект с внутренним кодом idInner и все его потомки, живые на сутки date
+        /// </summary>
+        public EquipmentsDataSet GetEquipmentByDay(DateTime date, int idInner, int idArea)
+        {
+            return Load(Alive + " AND " + InArea + @" AND O.""inner"" IN (
+                WITH RECURSIVE tree(""inner"") AS (
+                    SELECT @idInner
+                    UNION SELECT C.""inner"" FROM MODES_Objects C JOIN tree T ON C.higher = T.""inner""
+                        WHERE C.dtLive1 <= @date AND (C.dtLive2 IS NULL OR C.dtLive2 > @date))
+                SELECT ""inner"" FROM tree)", date, idArea, idInner);
+        }
+
+        /// <summary>
+        /// Интервал вокруг суток date, в котором состав оборудования не меняется: [последнее изменение не позже date, первое изменение после date)
+        /// </summary>
+        public DateTime?[] GetPermanentRangeFromDay(DateTime date)
+        {
+            DbCommand cmd = _db.GetSqlStringCommand(@"SELECT
+                (SELECT max(d) FROM (SELECT dtLive1 AS d FROM MODES_Objects UNION ALL SELECT dtLive2 FROM MODES_Objects) X WHERE d <= @date),
+                (SELECT min(d) FROM (SELECT dtLive1 AS d FROM MODES_Objects UNION ALL SELECT dtLive2 FROM MODES_Objects) X WHERE d > @date)");
+            _db.AddInParameter(cmd, "@date", DbType.DateTime, date);
+            DataRow row = _db.ExecuteDataSet(cmd).Tables[0].Rows[0];
+            return new[] { Utc(row[0]), Utc(row[1]) };
+        }
+
+        private EquipmentsDataSet Load(string where, DateTime? date, int? idArea, int? idInner = null)
+        {
+            EquipmentsDataSet result = new EquipmentsDataSet();
+            DbCommand objects = Command(Objects + where, date, idArea, idInner);
+            _db.LoadDataSet(objects, result, "MODES_Objects");
+            DbCommand constVal = Command("SELECT V.id, V.idObject, V.idParam, V.value, V.dt FROM MODES_ConstVal V WHERE V.idObject IN (SELECT O.id FROM MODES_Objects O WHERE "
+                + where + ")", date, idArea, idInner);
+            _db.LoadDataSet(constVal, result, "MODES_ConstVal");
+            return result;
+        }
+
+        private DbCommand Command(string sql, DateTime? date, int? idArea, int? idInner)
+        {
+            DbCommand cmd = _db.GetSqlStringCommand(sql);
+            if (date.HasValue)
+            {
+                _db.AddInParameter(cmd, "@date", DbType.DateTime, date.Value);
+            }
+            if (idArea.HasValue)
+            {
+                _db.AddInParameter(cmd, "@idArea", DbType.Int32, idArea.Value);
+            }
+            if (idInner.HasValue)
+            {
+                _db.AddInParameter(cmd, "@idInner", DbType.Int32, idInner.Value);
+            }
+            return cmd;
+        }
+
+        internal static string InnersList(IEnumerable<int> inners)
+        {
+            string list = string.Join(",", inners);
+            return list.Length == 0 ? "NULL" : list;
+        }
+
+        private static DateTime? Utc(object value)
+        {
+            return value == DBNull.Value ? (DateTime?)null : DateTime.SpecifyKind((DateTime)value, DateTimeKind.Utc);
+        }
+    }
+}
