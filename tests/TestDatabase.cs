@@ -4,6 +4,7 @@ using Microsoft.Practices.EnterpriseLibrary.Data;
 using Microsoft.Practices.EnterpriseLibrary.Data.Sql;
 using Modes.BusinessLogic;
 using Modes.DataAccess;
+using Modes.NetAccess;
 using Xunit;
 
 namespace Modes.Tests
@@ -20,7 +21,7 @@ namespace Modes.Tests
 TRUNCATE modes_objects, modes_constval, modes_objecttypes, modes_objecttypes_params, modes_objecttypesparams_task,
     modes_objecttypesparams_area, modes_params, modes_valuetypes, modes_enumvalues, modes_varval, modes_layers, modes_metadataversion, modes_makets, modes_maketsaccept, modes_maketobjects,
     modes_maketvalues, modes_childmakets, modes_maketsoffline, modes_maketsacceptoffline, modes_maketobjectsoffline, modes_maketvaluesoffline,
-    modes_childmaketsoffline, aspnet_usersinmap RESTART IDENTITY;
+    modes_childmaketsoffline, aspnet_usersinmap, aspnet_users, aspnet_roles, aspnet_usersinroles RESTART IDENTITY;
 INSERT INTO modes_layers VALUES (2,0,'ВСВГО',0,0,0,2,NULL,NULL),
     (3,1,'РСВ',60,60,0,2,NULL,NULL), (4,2,'ОУ',120,120,0,3,NULL,NULL);
 INSERT INTO modes_objecttypes VALUES (0,'station','Станция','st',true,1,'\x01'), (1,'section','Секция','sec',false,1,NULL), (2,'gen','Генератор','gen',false,1,NULL);
@@ -47,7 +48,11 @@ SELECT setval(pg_get_serial_sequence('modes_objects','id'), 100);
 INSERT INTO modes_constval (idobject, idparam, value, dt) VALUES (3,3,'120','2000-01-01'), (4,3,'80','2000-01-01');
 INSERT INTO modes_varval VALUES (12,1,2,1,'2026-12-09 21:00','50',false,1,NULL), (12,1,2,1,'2026-12-10 03:00','70',false,1,NULL),
     (13,1,2,1,'2026-12-09 21:00','30',false,1,NULL), (12,2,2,1,'2026-12-09 21:00','2',false,1,NULL);
-INSERT INTO modes_metadataversion VALUES (0,'2026-11-01');";
+INSERT INTO modes_metadataversion VALUES (0,'2026-11-01');
+INSERT INTO aspnet_usersinmap VALUES ('operator', 10);
+INSERT INTO aspnet_users VALUES ('00000000-0000-0000-0000-000000000001', 'operator');
+INSERT INTO aspnet_roles VALUES ('00000000-0000-0000-0000-000000000002', 'view_53500');
+INSERT INTO aspnet_usersinroles VALUES ('00000000-0000-0000-0000-000000000001', '00000000-0000-0000-0000-000000000002');";
 
         public TestDatabase()
         {
@@ -59,7 +64,9 @@ INSERT INTO modes_metadataversion VALUES (0,'2026-11-01');";
             Equipment = new ManagerEquipmentSql(Db, ModelType.So);
             Data = new ManagerDataSql(Db);
             Options = new ManagerOptionsSql(Db);
-            Model = new ManagerModel(Metadata, Equipment, Data, null, Options, null, Db, ModelType.So);
+            MaketList = new ManagerMaketList(Db, ModelType.So, "operator");
+            MaketListOffLine = new ManagerMaketList(Db, ModelType.OffLine, "operator");
+            Model = new ManagerModel(Metadata, Equipment, Data, MaketList, Options, new ServiceClient(MaketList, MaketListOffLine), Db, ModelType.So);
         }
 
         public Database Db { get; private set; }
@@ -67,6 +74,8 @@ INSERT INTO modes_metadataversion VALUES (0,'2026-11-01');";
         public ManagerEquipmentSql Equipment { get; private set; }
         public ManagerDataSql Data { get; private set; }
         public ManagerOptionsSql Options { get; private set; }
+        public ManagerMaketList MaketList { get; private set; }
+        public ManagerMaketList MaketListOffLine { get; private set; }
         public ManagerModel Model { get; private set; }
     }
 
