@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+
+namespace Modes.DataAccess
+{
+    /// <summary>
+    /// Настройки: слои
+    /// </summary>
+    public interface IManagerOptions
+    {
+        OptionsDataSet GetLayers();
+        OptionsDataSet GetLayersByArea(int idArea);
+    }
+}
