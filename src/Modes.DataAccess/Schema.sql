@@ -269,17 +269,28 @@ CREATE TABLE IF NOT EXISTS modes_metadataversion (
 
 -- Таблицы ASP.NET Membership/Roles и таблицы привязки пользователей к станциям (PostgreSQL 15),
 -- только столбцы, которые читают и пишут запросы ManagerMaketList (GetMaketsWithStationsInner, GetGuidRgt,
--- GetStationUnSendMaketByDate) и AdapterSecurity (UpdateUsers, RemoveUsers, FillAdditionalData).
+-- GetStationUnSendMaketByDate), AdapterSecurity (SetUsers, RemoveUsers, FillAdditionalData) и AspSqlRoleProvider
+-- (карточка пользователя с числовым id, описание и функции роли).
 -- Имена - в нижнем регистре без кавычек; uniqueidentifier -> uuid, nvarchar -> text.
 
 CREATE TABLE IF NOT EXISTS aspnet_users (
     userid uuid PRIMARY KEY,
-    loweredusername text NOT NULL
+    loweredusername text NOT NULL,
+    id serial UNIQUE,
+    name text,
+    description text,
+    email text,
+    phone text,
+    comment text,
+    password text,
+    islocaluser boolean NOT NULL DEFAULT false
 );
 
 CREATE TABLE IF NOT EXISTS aspnet_roles (
     roleid uuid PRIMARY KEY,
-    rolename text NOT NULL
+    rolename text NOT NULL,
+    description text,
+    functions text[]
 );
 
 CREATE TABLE IF NOT EXISTS aspnet_usersinroles (

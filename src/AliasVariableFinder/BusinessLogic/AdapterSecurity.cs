@@ -326,14 +326,14 @@ namespace Modes.BusinessLogic
                    {
                        string query = "delete aspnet_UsersInMap where userLogin = @userLogin delete aspnet_UsersExcludeRoles where userLogin = @userLogin";
                        List<string> roleValues = new List<string>();
-                       foreach (KeyValuePair<int, List<string>> pair in user[i].ExcludeRoles)
+                       foreach (KeyValuePair<int, List<string>> pair in user[i].ExcludeRoles ?? new Dictionary<int, List<string>>())
                            foreach (string role in pair.Value)
                            {
                                query = String.Format("{0} insert aspnet_UsersExcludeRoles (userLogin, idInnerStation, roleId) values (@userLogin, {1}, @role{2})", query, pair.Key, roleValues.Count);
                                roleValues.Add(role);
                            }
                        
-                       foreach (int staNum in user[i].ControlledStations)
+                       foreach (int staNum in user[i].ControlledStations ?? new int[0])
                        {
                            query = String.Format("{0} insert aspnet_UsersInMap (userLogin, idInnerStation) values (@userLogin, {1})", query, staNum);
                        }
