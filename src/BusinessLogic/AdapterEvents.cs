@@ -126,7 +126,7 @@ namespace Modes.BusinessLogic
             }
 
             resultEvent.Message = message;
-            resultEvent.Name = (eventCategoryCollection.FindEventById( resultEvent.Id ) as MEvent).Name;
+            resultEvent.Name = eventCategoryCollection.FindEventById( resultEvent.Id ).Name;
 
             return resultEvent;            
         }
@@ -533,7 +533,7 @@ namespace Modes.BusinessLogic
                                                 break;
 
                                             case "SubSystemEquipment":
-                                                e9.SubSystemEquipment = (DataAccess.ModelType)Convert.ToInt32(p.value);
+                                                e9.SubSystemEquipment = (ModelType)Convert.ToInt32(p.value);
                                                 break;
                                         }
                                 }

@@ -300,3 +300,41 @@ CREATE TABLE IF NOT EXISTS aspnet_usersexcluderoles (
     idinnerstation integer NOT NULL,
     roleid text NOT NULL
 );
+
+-- Журнал событий (AdapterEvents, ManagerEventsSql): справочник категорий, типов событий (id = Modes.EventType)
+-- и их параметров; события и значения их параметров (параметр-список - несколько строк с одним idparam)
+
+CREATE TABLE IF NOT EXISTS modes_eventcategories (
+    id integer PRIMARY KEY,
+    name text NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS modes_eventtypes (
+    id integer PRIMARY KEY,
+    idcategory integer NOT NULL REFERENCES modes_eventcategories (id),
+    name text NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS modes_eventtypeparams (
+    idevent integer NOT NULL REFERENCES modes_eventtypes (id),
+    id integer NOT NULL,
+    name text NOT NULL,
+    listparam boolean NOT NULL DEFAULT false,
+    description text,
+    PRIMARY KEY (idevent, id)
+);
+
+CREATE TABLE IF NOT EXISTS modes_event (
+    id serial PRIMARY KEY,
+    evid integer NOT NULL,
+    "user" text,
+    "time" timestamp NOT NULL,
+    message text,
+    host text
+);
+
+CREATE TABLE IF NOT EXISTS modes_eventparams (
+    idevent integer NOT NULL REFERENCES modes_event (id),
+    idparam integer NOT NULL,
+    value text
+);

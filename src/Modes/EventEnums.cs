@@ -1,0 +1,23 @@
+namespace Modes
+{
+    /// <summary>
+    /// Вид обновлённой НСИ в событии MEventNSIInfo (хранится числом в параметре NsiType)
+    /// </summary>
+    public enum NSIType
+    {
+    }
+
+    /// <summary>
+    /// Система-получатель экспорта в событии MEventExport (хранится числом в параметре TargetSystem)
+    /// </summary>
+    public enum ExportSystem
+    {
+    }
+
+    /// <summary>
+    /// Вид экспортированных данных в событии MEventExport (хранится числом в параметре DataType)
+    /// </summary>
+    public enum ExportDataType
+    {
+    }
+}
