@@ -41,6 +41,10 @@ namespace Modes.Server
             ManagerModel model = new ManagerModel(new ManagerMetadataSql(db), new ManagerEquipmentSql(db, modelType), new ManagerDataSql(db),
                 maketList, new ManagerOptionsSql(db), new ServiceClient(maketList, maketListOffLine), db, modelType);
 
+            string catalog = (string)new DbConnectionStringBuilder { ConnectionString = connectionString }["Database"];
+            AdapterSecurity security = new AdapterSecurity(connectionString, db, catalog, "Modes.Server", 30);
+            AdapterEvents events = new AdapterEvents(new ManagerEventsSql(db));
+
             DateTime today = TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(DateTime.UtcNow).Date);
             IModesTimeSlice slice = model.GetModesTimeSlice(today, 0);
             Logger.LogWrite(ELevel.Info, ETaskType.SYSTEM, string.Format("Модель на {0:dd.MM.yyyy}: объектов {1}",
