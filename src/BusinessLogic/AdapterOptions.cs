@@ -217,7 +217,7 @@ namespace Modes.BusinessLogic
                     OptionsDataSet.MODES_GateWayLayerRow _pkGWSecLayer = null;
 
                     foreach (OptionsDataSet.MODES_GateWayLayerRow _rSL in MODES_ASSecureRules.MODES_GateWayLayer.Rows)
-                        if (_no.idLayer == _rSL.idLayer & _no.NType == _rSL.type)
+                        if (_rSL.RowState != DataRowState.Deleted && _no.idLayer == _rSL.idLayer & _no.NType == _rSL.type)
                         {
                             _pkGWSecLayer = _rSL;
                             break;

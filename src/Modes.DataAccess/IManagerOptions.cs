@@ -12,5 +12,7 @@ namespace Modes.DataAccess
     {
         OptionsDataSet GetLayers();
         OptionsDataSet GetLayersByArea(int idArea);
+        void SetInfoLayers(OptionsDataSet layers);
+        int[] GetUsedZone(string login);
     }
 }

@@ -300,3 +300,44 @@ CREATE TABLE IF NOT EXISTS aspnet_usersexcluderoles (
     idinnerstation integer NOT NULL,
     roleid text NOT NULL
 );
+
+-- Внешние модули, слои и задачи, расписание запросов к шлюзу (AdapterModules, AdapterOptions, AdapterSchedule)
+
+-- сборка модуля name ('check', 'calc', 'autofill'), действующая с dt
+CREATE TABLE IF NOT EXISTS modes_modules (
+    id serial PRIMARY KEY,
+    name text NOT NULL,
+    dt timestamp NOT NULL,
+    module bytea,
+    UNIQUE (name, dt)
+);
+
+CREATE TABLE IF NOT EXISTS modes_tasks (
+    id integer PRIMARY KEY,
+    name text NOT NULL
+);
+
+-- ограничение слоя шлюзом: type 0 - смещение оповещения, 1 - системное смещение слоя (минуты от начала целевых суток)
+CREATE TABLE IF NOT EXISTS modes_gatewaylayer (
+    idlayer integer NOT NULL,
+    type integer NOT NULL,
+    "offset" integer NOT NULL,
+    PRIMARY KEY (idlayer, type)
+);
+
+-- расписание запросов к шлюзу: type - ScheduleType, dayquery - DayOfWeek, timequery - минуты от начала суток
+CREATE TABLE IF NOT EXISTS modes_schedule (
+    id integer PRIMARY KEY,
+    type integer NOT NULL,
+    dayquery integer NOT NULL,
+    timequery integer NOT NULL,
+    dttargetoffset integer NOT NULL,
+    uidquery text NOT NULL,
+    description text,
+    idarea integer NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS modes_scheduleversion (
+    idarea integer PRIMARY KEY,
+    version timestamp NOT NULL
+);

@@ -49,6 +49,11 @@ namespace Modes.MdModules
     public interface ICalc
     {
         void Calculate(IGenObject genObject);
+
+        /// <summary>
+        /// Расчёт объектов списка (needsCalcOnly - только объектов с признаком NeedsCalc)
+        /// </summary>
+        void Calculate(IList<IGenObject> genObjects, bool needsCalcOnly);
     }
 
     /// <summary>

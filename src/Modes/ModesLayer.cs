@@ -52,11 +52,25 @@ namespace Modes
         /// </summary>
         public static ModesLayer GetCurrentLayer(DateTime now, DateTime dtTarget, IEnumerable<ModesLayer> layers)
         {
-            List<ModesLayer> sorted = layers.OrderBy(n => n.OffsetLocal).ToList();
+            return GetCurrentLayer(now, dtTarget, layers, n => n.OffsetLocal);
+        }
+
+        /// <summary>
+        /// Текущий слой суток dtTarget на текущий момент (DateTime.UtcNow) по локальному или системному смещению слоёв
+        /// </summary>
+        public static ModesLayer GetCurrentLayer(DateTime dtTarget, IEnumerable<ModesLayer> layers, LayerOffset layerOffset)
+        {
+            return GetCurrentLayer(DateTime.UtcNow, dtTarget, layers,
+                layerOffset == LayerOffset.Local ? (Func<ModesLayer, int>)(n => n.OffsetLocal) : n => n.OffsetSystem);
+        }
+
+        private static ModesLayer GetCurrentLayer(DateTime now, DateTime dtTarget, IEnumerable<ModesLayer> layers, Func<ModesLayer, int> offset)
+        {
+            List<ModesLayer> sorted = layers.OrderBy(offset).ToList();
             ModesLayer result = sorted.FirstOrDefault();
             foreach (ModesLayer layer in sorted)
             {
-                if (dtTarget.AddMinutes(layer.OffsetLocal) <= now)
+                if (dtTarget.AddMinutes(offset(layer)) <= now)
                 {
                     result = layer;
                 }

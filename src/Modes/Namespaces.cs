@@ -62,3 +62,15 @@ namespace Modes.DataAccess.OptionsDataSetTableAdapters
 namespace Modes.NetAccess.NetInfo
 {
 }
+
+namespace Modes.BusinessLogic.Soap
+{
+}
+
+namespace Modes.NetExchange
+{
+}
+
+namespace Modes.NetExchange.BusinessLogic
+{
+}

@@ -1,0 +1,29 @@
+using System;
+
+namespace Modes
+{
+    /// <summary>
+    /// Тип запроса расписания шлюза (код type в MODES_Schedule). Один тип под двумя именами - одно значение
+    /// </summary>
+    public enum ScheduleType
+    {
+        SOShedule = 0,
+        PG = SOShedule,
+        Backup = 1,
+        BACK = Backup
+    }
+
+    /// <summary>
+    /// Строка расписания запросов к шлюзу СО (MODES_Schedule)
+    /// </summary>
+    public class ScheduleItem
+    {
+        public ScheduleType Type { get; set; }
+        public DayOfWeek QueryDay { get; set; }
+        public TimeSpan QueryTime { get; set; }
+        public int DayTargetOffset { get; set; }
+        public string QueryUid { get; set; }
+        public string Description { get; set; }
+        public int idArea { get; set; }
+    }
+}
