@@ -38,12 +38,16 @@ namespace Modes.Server
             ModelType modelType = (ModelType)Enum.Parse(typeof(ModelType), ConfigurationManager.AppSettings["ModelType"] ?? "So");
             ManagerMaketList maketList = new ManagerMaketList(db, modelType);
             ManagerMaketList maketListOffLine = new ManagerMaketList(db, ModelType.OffLine);
+            ManagerOptionsSql options = new ManagerOptionsSql(db);
             ManagerModel model = new ManagerModel(new ManagerMetadataSql(db), new ManagerEquipmentSql(db, modelType), new ManagerDataSql(db),
-                maketList, new ManagerOptionsSql(db), new ServiceClient(maketList, maketListOffLine), db, modelType);
+                maketList, options, new ServiceClient(maketList, maketListOffLine), db, modelType);
 
             string catalog = (string)new DbConnectionStringBuilder { ConnectionString = connectionString }["Database"];
             AdapterSecurity security = new AdapterSecurity(connectionString, db, catalog, "Modes.Server", 30);
             AdapterEvents events = new AdapterEvents(new ManagerEventsSql(db));
+            AdapterModules modules = new AdapterModules(new ManagerModulesSql(db));
+            AdapterOptions adapterOptions = new AdapterOptions(options);
+            AdapterSchedule schedule = new AdapterSchedule(options);
 
             DateTime today = TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(DateTime.UtcNow).Date);
             IModesTimeSlice slice = model.GetModesTimeSlice(today, 0);
