@@ -14,6 +14,9 @@ namespace Modes.DataAccess
             DataSetName = "EquipmentsDataSet";
             Tables.Add(new MODES_ObjectsDataTable());
             Tables.Add(new MODES_ConstValDataTable());
+            // Связь без ограничений: значения могут ссылаться на объекты вне набора
+            Relations.Add(new DataRelation("FK_MODES_ConstVal_MODES_Objects",
+                MODES_Objects.Columns["id"], MODES_ConstVal.Columns["idObject"], false));
         }
 
         public MODES_ObjectsDataTable MODES_Objects
@@ -111,6 +114,12 @@ namespace Modes.DataAccess
             public bool IsidAreaNull() { return IsNull("idArea"); }
             public bool IsdtLive2Null() { return IsNull("dtLive2"); }
             public void SetdtLive2Null() { this["dtLive2"] = DBNull.Value; }
+
+            public MODES_ConstValRow[] GetMODES_ConstValRows()
+            {
+                DataRelation relation = Table.ChildRelations["FK_MODES_ConstVal_MODES_Objects"];
+                return relation == null ? new MODES_ConstValRow[0] : (MODES_ConstValRow[])GetChildRows(relation);
+            }
         }
 
         public class MODES_ConstValDataTable : TypedTableBase<MODES_ConstValRow>

@@ -10,6 +10,7 @@ namespace Modes.DataAccess
     /// </summary>
     public interface IManagerMetadata
     {
+        MetadataDataSet GetMetadata();
         MetadataDataSet GetMetadataByDay(DateTime date, int idArea);
         DateTime GetMetaDataVersion(int idArea);
     }

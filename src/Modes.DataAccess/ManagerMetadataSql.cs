@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Linq;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 
 namespace Modes.DataAccess
@@ -10,11 +11,36 @@ namespace Modes.DataAccess
     /// </summary>
     public class ManagerMetadataSql : IManagerMetadata
     {
+        private const string ObjectTypes = "SELECT id, name, description, xmlTag, infrangible, useInUI, icon FROM MODES_ObjectTypes";
+        private const string Params = "SELECT id, name, xmlTag, idValueType FROM MODES_Params";
+        private const string ValueTypes = "SELECT id, name, description FROM MODES_ValueTypes";
+        private const string EnumValues = "SELECT id, idValueType, name, description, dtLive1, dtLive2 FROM MODES_EnumValues";
+        private const string ObjectTypesParams = @"SELECT P.id, P.idObjectType, P.idParam, P.""const"", P.description, P.""order"", P.dtLive1, P.dtLive2,
+                P.input, P.required, P.idSource, P.defVal, P.defSource, P.dontEditInUI, P.viewParamRules ";
+        private const string Tasks = "SELECT T.id, T.idOtp, T.idTask, T.isClient FROM MODES_ObjectTypesParams_Task T";
+        private const string Areas = "SELECT A.id, A.idOtp, A.idArea, A.step FROM MODES_ObjectTypesParams_Area A";
+
         private readonly Database _db;
 
         public ManagerMetadataSql(Database db)
         {
             _db = db;
+        }
+
+        /// <summary>
+        /// Все метаданные: все версии характеристик типов и значений перечислений
+        /// </summary>
+        public MetadataDataSet GetMetadata()
+        {
+            MetadataDataSet result = new MetadataDataSet();
+            Load(result, "MODES_ObjectTypes", ObjectTypes, DateTime.MinValue, 0);
+            Load(result, "MODES_Params", Params, DateTime.MinValue, 0);
+            Load(result, "MODES_ValueTypes", ValueTypes, DateTime.MinValue, 0);
+            Load(result, "MODES_EnumValues", EnumValues, DateTime.MinValue, 0);
+            Load(result, "MODES_ObjectTypes_Params", ObjectTypesParams + "FROM MODES_ObjectTypes_Params P", DateTime.MinValue, 0);
+            Load(result, "MODES_ObjectTypesParams_Task", Tasks, DateTime.MinValue, 0);
+            Load(result, "MODES_ObjectTypesParams_Area", Areas, DateTime.MinValue, 0);
+            return result;
         }
 
         /// <summary>
@@ -28,15 +54,14 @@ namespace Modes.DataAccess
                   AND (P.""const"" OR EXISTS (SELECT 1 FROM MODES_ObjectTypesParams_Area A WHERE A.idOtp = P.id AND A.idArea = @idArea))";
             MetadataDataSet result = new MetadataDataSet();
             result.EnforceConstraints = false;
-            Load(result, "MODES_ObjectTypes", "SELECT id, name, description, xmlTag, infrangible, useInUI, icon FROM MODES_ObjectTypes", date, idArea);
-            Load(result, "MODES_Params", "SELECT id, name, xmlTag, idValueType FROM MODES_Params", date, idArea);
-            Load(result, "MODES_ValueTypes", "SELECT id, name, description FROM MODES_ValueTypes", date, idArea);
-            Load(result, "MODES_EnumValues", @"SELECT id, idValueType, name, description, dtLive1, dtLive2 FROM MODES_EnumValues
+            Load(result, "MODES_ObjectTypes", ObjectTypes, date, idArea);
+            Load(result, "MODES_Params", Params, date, idArea);
+            Load(result, "MODES_ValueTypes", ValueTypes, date, idArea);
+            Load(result, "MODES_EnumValues", EnumValues + @"
                 WHERE (dtLive1 IS NULL OR dtLive1 <= @date) AND (dtLive2 IS NULL OR dtLive2 > @date)", date, idArea);
-            Load(result, "MODES_ObjectTypes_Params", @"SELECT P.id, P.idObjectType, P.idParam, P.""const"", P.description, P.""order"", P.dtLive1, P.dtLive2,
-                P.input, P.required, P.idSource, P.defVal, P.defSource, P.dontEditInUI, P.viewParamRules " + otp, date, idArea);
-            Load(result, "MODES_ObjectTypesParams_Task", "SELECT T.id, T.idOtp, T.idTask, T.isClient FROM MODES_ObjectTypesParams_Task T WHERE T.idOtp IN (SELECT P.id " + otp + ")", date, idArea);
-            Load(result, "MODES_ObjectTypesParams_Area", "SELECT A.id, A.idOtp, A.idArea, A.step FROM MODES_ObjectTypesParams_Area A WHERE A.idArea = @idArea AND A.idOtp IN (SELECT P.id " + otp + ")", date, idArea);
+            Load(result, "MODES_ObjectTypes_Params", ObjectTypesParams + otp, date, idArea);
+            Load(result, "MODES_ObjectTypesParams_Task", Tasks + " WHERE T.idOtp IN (SELECT P.id " + otp + ")", date, idArea);
+            Load(result, "MODES_ObjectTypesParams_Area", Areas + " WHERE A.idArea = @idArea AND A.idOtp IN (SELECT P.id " + otp + ")", date, idArea);
             result.EnforceConstraints = true;
             return result;
         }
@@ -50,6 +75,129 @@ namespace Modes.DataAccess
             _db.AddInParameter(cmd, "@idArea", DbType.Int32, idArea);
             object version = _db.ExecuteScalar(cmd);
             return version == null || version == DBNull.Value ? DateTime.MinValue : DateTime.SpecifyKind((DateTime)version, DateTimeKind.Utc);
+        }
+
+        /// <summary>
+        /// Записывает изменения метаданных: удалённые, изменённые и добавленные строки всех таблиц набора
+        /// (по первичному ключу таблицы; в добавленной строке пустые столбцы получают значения по умолчанию);
+        /// inTransaction - одной транзакцией: при ошибке не записывается ничего
+        /// </summary>
+        public void UpdateMetadata(MetadataDataSet changes, bool inTransaction)
+        {
+            DbConnection connection = null;
+            DbTransaction transaction = null;
+            if (inTransaction)
+            {
+                connection = _db.CreateConnection();
+                connection.Open();
+                transaction = connection.BeginTransaction();
+            }
+            try
+            {
+                foreach (DataTable table in changes.Tables)
+                {
+                    foreach (DataRowState state in new[] { DataRowState.Deleted, DataRowState.Modified, DataRowState.Added })
+                    {
+                        foreach (DataRow row in table.Rows.Cast<DataRow>().Where(n => n.RowState == state).ToList())
+                        {
+                            DbCommand cmd = RowCommand(table, row);
+                            if (transaction != null)
+                            {
+                                _db.ExecuteNonQuery(cmd, transaction);
+                            }
+                            else
+                            {
+                                _db.ExecuteNonQuery(cmd);
+                            }
+                        }
+                    }
+                }
+                if (transaction != null)
+                {
+                    transaction.Commit();
+                }
+            }
+            catch
+            {
+                if (transaction != null)
+                {
+                    transaction.Rollback();
+                }
+                throw;
+            }
+            finally
+            {
+                if (connection != null)
+                {
+                    connection.Dispose();
+                }
+            }
+        }
+
+        private DbCommand RowCommand(DataTable table, DataRow row)
+        {
+            string name = table.TableName.ToLowerInvariant();
+            DataColumn[] key = table.PrimaryKey;
+            string where = string.Join(" AND ", key.Select((n, i) => ColumnName(n) + " = @k" + i));
+            DataColumn[] columns = table.Columns.Cast<DataColumn>()
+                .Where(n => row.RowState != DataRowState.Added || !row.IsNull(n)).ToArray();
+            string sql;
+            if (row.RowState == DataRowState.Deleted)
+            {
+                sql = "DELETE FROM " + name + " WHERE " + where;
+            }
+            else if (row.RowState == DataRowState.Modified)
+            {
+                sql = "UPDATE " + name + " SET " + string.Join(", ", columns.Select((n, i) => ColumnName(n) + " = @p" + i)) + " WHERE " + where;
+            }
+            else
+            {
+                sql = "INSERT INTO " + name + " (" + string.Join(", ", columns.Select(ColumnName)) + ") VALUES ("
+                    + string.Join(", ", columns.Select((n, i) => "@p" + i)) + ")";
+            }
+
+            DbCommand cmd = _db.GetSqlStringCommand(sql);
+            if (row.RowState != DataRowState.Deleted)
+            {
+                for (int i = 0; i < columns.Length; i++)
+                {
+                    _db.AddInParameter(cmd, "@p" + i, DbTypeOf(columns[i]), row[columns[i]]);
+                }
+            }
+            if (row.RowState != DataRowState.Added)
+            {
+                for (int i = 0; i < key.Length; i++)
+                {
+                    _db.AddInParameter(cmd, "@k" + i, DbTypeOf(key[i]), row[key[i], DataRowVersion.Original]);
+                }
+            }
+            return cmd;
+        }
+
+        private static string ColumnName(DataColumn column)
+        {
+            return "\"" + column.ColumnName.ToLowerInvariant() + "\"";
+        }
+
+        private static DbType DbTypeOf(DataColumn column)
+        {
+            if (column.DataType == typeof(int))
+            {
+                return DbType.Int32;
+            }
+            if (column.DataType == typeof(bool))
+            {
+                return DbType.Boolean;
+            }
+            if (column.DataType == typeof(DateTime))
+            {
+                return DbType.DateTime;
+            }
+            if (column.DataType == typeof(byte[]))
+            {
+                return DbType.Binary;
+            }
+            return DbType.String;
         }
 
         private void Load(DataSet ds, string table, string sql, DateTime date, int idArea)

@@ -393,6 +393,7 @@ namespace Modes.DataAccess
             public string xmlTag { get { return IsNull("xmlTag") ? null : (string)this["xmlTag"]; } set { this["xmlTag"] = value; } }
             public int idValueType { get { return (int)this["idValueType"]; } set { this["idValueType"] = value; } }
 
+            public bool IsnameNull() { return IsNull("name"); }
             public bool IsxmlTagNull() { return IsNull("xmlTag"); }
         }
 
@@ -501,6 +502,7 @@ namespace Modes.DataAccess
             public DateTime dtLive2 { get { return (DateTime)this["dtLive2"]; } set { this["dtLive2"] = value; } }
 
             public bool IsdtLive2Null() { return IsNull("dtLive2"); }
+            public void SetdtLive2Null() { this["dtLive2"] = DBNull.Value; }
         }
     }
 }

@@ -34,6 +34,9 @@ namespace Modes.DataAccess
                 MODES_ObjectTypes_Params.Columns["id"], MODES_ObjectTypesParams_Area.Columns["idOtp"], false));
             Relations.Add(new DataRelation("FK_MODES_EnumValues_MODES_ValueTypes",
                 MODES_ValueTypes.Columns["id"], MODES_EnumValues.Columns["idValueType"], false));
+            // Та же связь, что в EquipmentsDataSet
+            Relations.Add(new DataRelation("FK_MODES_ConstVal_MODES_Objects",
+                MODES_Objects.Columns["id"], MODES_ConstVal.Columns["idObject"], false));
         }
 
         public MODES_ObjectTypesDataTable MODES_ObjectTypes

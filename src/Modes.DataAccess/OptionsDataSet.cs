@@ -4,7 +4,7 @@ using System.Data;
 namespace Modes.DataAccess
 {
     /// <summary>
-    /// Типизированный набор настроек: слои планирования (MODES_Layers)
+    /// Типизированный набор настроек: слои планирования (MODES_Layers), абоненты макетов (MODES_MaketAbonents)
     /// </summary>
     [Serializable]
     public partial class OptionsDataSet : DataSet
@@ -13,11 +13,17 @@ namespace Modes.DataAccess
         {
             DataSetName = "OptionsDataSet";
             Tables.Add(new MODES_LayersDataTable());
+            Tables.Add(new MODES_MaketAbonentsDataTable());
         }
 
         public MODES_LayersDataTable MODES_Layers
         {
             get { return (MODES_LayersDataTable)Tables["MODES_Layers"]; }
+        }
+
+        public MODES_MaketAbonentsDataTable MODES_MaketAbonents
+        {
+            get { return (MODES_MaketAbonentsDataTable)Tables["MODES_MaketAbonents"]; }
         }
 
         public class MODES_LayersDataTable : TypedTableBase<MODES_LayersRow>
@@ -81,6 +87,43 @@ namespace Modes.DataAccess
 
             public bool IsdayNull() { return IsNull("day"); }
             public bool IsperiodNull() { return IsNull("period"); }
+        }
+
+        public class MODES_MaketAbonentsDataTable : TypedTableBase<MODES_MaketAbonentsRow>
+        {
+            public MODES_MaketAbonentsDataTable()
+            {
+                TableName = "MODES_MaketAbonents";
+                Columns.Add("idGate", typeof(int));
+                Columns.Add("date", typeof(DateTime));
+                Columns.Add("name", typeof(string));
+            }
+
+            protected override DataTable CreateInstance()
+            {
+                return new MODES_MaketAbonentsDataTable();
+            }
+
+            protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
+            {
+                return new MODES_MaketAbonentsRow(builder);
+            }
+
+            protected override Type GetRowType()
+            {
+                return typeof(MODES_MaketAbonentsRow);
+            }
+        }
+
+        public class MODES_MaketAbonentsRow : DataRow
+        {
+            internal MODES_MaketAbonentsRow(DataRowBuilder builder) : base(builder)
+            {
+            }
+
+            public int idGate { get { return (int)this["idGate"]; } set { this["idGate"] = value; } }
+            public DateTime date { get { return (DateTime)this["date"]; } set { this["date"] = value; } }
+            public string name { get { return (string)this["name"]; } set { this["name"] = value; } }
         }
     }
 }

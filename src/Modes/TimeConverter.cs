@@ -20,6 +20,14 @@ namespace Modes
         }
 
         /// <summary>
+        /// Системное время (UTC) в местное время синхронной зоны zone
+        /// </summary>
+        public static DateTime SystemToLocalHqEx(this DateTime systemTime, SyncZone zone)
+        {
+            return DateTime.SpecifyKind(ToUtc(systemTime) + (zone == SyncZone.Second ? Hq2Offset : Hq1Offset), DateTimeKind.Unspecified);
+        }
+
+        /// <summary>
         /// Местное время головного офиса в системное время (UTC)
         /// </summary>
         public static DateTime LocalHqToSystemEx(DateTime localTime)

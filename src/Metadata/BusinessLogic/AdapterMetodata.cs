@@ -23,6 +23,7 @@ namespace Modes.BusinessLogic
         }
         public AdapterMetadata(ManagerMetadataSql manager)
         {
+            this.manager_ = manager;
             this.managerMetadata_ = manager;
 
             ServiceDS_ = this.managerMetadata_.GetMetadata();
@@ -428,11 +429,11 @@ namespace Modes.BusinessLogic
 
             switch (idValueType)
             {
-                case 1: return ModesValueType.BooleanValueType;
-                case 2: return ModesValueType.FloatValueType;
-                case 3: return ModesValueType.StringValueType;
-                case 4: return ModesValueType.DoubleValueType;
-                case 5: return ModesValueType.IntValueType;
+                case 1: return ModesValueType.DoubleValueType;
+                case 2: return ModesValueType.IntValueType;
+                case 3: return ModesValueType.BooleanValueType;
+                case 4: return ModesValueType.StringValueType;
+                case 5: return ModesValueType.DateTime;
                 default: return (ModesValueType)defaultIdValueType;
             }
         }
@@ -558,6 +559,7 @@ namespace Modes.BusinessLogic
             var analyzeResult = nsiAnalize.CheckModel(TimeConverter.LocalHqToSystemEx(DateTime.Now.Date), false, out errors);
             if (!string.IsNullOrWhiteSpace(analyzeResult))
             {
+                ServiceDS_.RejectChanges();
                 throw new Exception(analyzeResult);
             }
 
@@ -731,6 +733,7 @@ namespace Modes.BusinessLogic
             DataSet hasChanges = ServiceDS_.GetChanges();
             if (hasChanges != null)
                 managerMetadata_.UpdateMetadata((MetadataDataSet)hasChanges, true);
+            ServiceDS_.AcceptChanges();
         }
 
         public void DelVarParam(int idObjectTypeParam)
@@ -815,6 +818,7 @@ namespace Modes.BusinessLogic
             var analyzeResult = nsiAnalize.CheckModel(TimeConverter.LocalHqToSystemEx(DateTime.Now.Date), false,out errors);
             if (!string.IsNullOrWhiteSpace(analyzeResult))
             {
+                ServiceDS_.RejectChanges();
                 throw new Exception(analyzeResult);
             }
 
