@@ -300,3 +300,33 @@ CREATE TABLE IF NOT EXISTS aspnet_usersexcluderoles (
     idinnerstation integer NOT NULL,
     roleid text NOT NULL
 );
+
+-- Плановые графики (ManagerPlan): факторы, версии графиков по суткам и типам, значения версий
+
+CREATE TABLE IF NOT EXISTS modes_planfactors (
+    id integer PRIMARY KEY,
+    name text NOT NULL,
+    description text,
+    defaultcolourname text
+);
+
+CREATE TABLE IF NOT EXISTS modes_planversions (
+    id serial PRIMARY KEY,
+    -- сутки (начало местных суток в системном времени)
+    day timestamp NOT NULL,
+    -- версия графика (время составления)
+    dtrecived timestamp NOT NULL,
+    -- PlanType
+    type integer NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS modes_planvalues (
+    -- modes_planversions.id
+    idversion integer NOT NULL,
+    objtype integer NOT NULL,
+    objname text NOT NULL,
+    idfactor integer NOT NULL,
+    -- конец интервала значения
+    dt timestamp NOT NULL,
+    value double precision NOT NULL
+);

@@ -30,6 +30,15 @@ namespace Modes.BusinessLogic
         public int Inner { get; private set; }
         public string Name { get; private set; }
         public int IdObjectType { get; private set; }
+
+        /// <summary>
+        /// Тип объекта (как в плановых графиках СО) - тот же, что IdObjectType
+        /// </summary>
+        public int IdTypeEquipment
+        {
+            get { return IdObjectType; }
+        }
+
         public string Description { get; private set; }
         public bool IsSection { get; private set; }
         public int? HigherInner { get; private set; }
