@@ -39,7 +39,8 @@ namespace Modes.Server
             ManagerMaketList maketList = new ManagerMaketList(db, modelType);
             ManagerMaketList maketListOffLine = new ManagerMaketList(db, ModelType.OffLine);
             ManagerOptionsSql options = new ManagerOptionsSql(db);
-            ManagerModel model = new ManagerModel(new ManagerMetadataSql(db), new ManagerEquipmentSql(db, modelType), new ManagerDataSql(db),
+            ManagerMetadataSql metadata = new ManagerMetadataSql(db);
+            ManagerModel model = new ManagerModel(metadata, new ManagerEquipmentSql(db, modelType), new ManagerDataSql(db),
                 maketList, options, new ServiceClient(maketList, maketListOffLine), db, modelType);
 
             string catalog = (string)new DbConnectionStringBuilder { ConnectionString = connectionString }["Database"];
@@ -48,6 +49,8 @@ namespace Modes.Server
             AdapterModules modules = new AdapterModules(new ManagerModulesSql(db));
             AdapterOptions adapterOptions = new AdapterOptions(options);
             AdapterSchedule schedule = new AdapterSchedule(options);
+            AdapterMetadata adapterMetadata = new AdapterMetadata(metadata);
+            AdapterPlan plans = new AdapterPlan(new ManagerPlan(db));
 
             DateTime today = TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(DateTime.UtcNow).Date);
             IModesTimeSlice slice = model.GetModesTimeSlice(today, 0);
