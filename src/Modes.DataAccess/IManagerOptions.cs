@@ -6,7 +6,7 @@ using System.Data.Common;
 namespace Modes.DataAccess
 {
     /// <summary>
-    /// Настройки: слои
+    /// Настройки: слои, соответствие видов ремонта заявок, системные параметры
     /// </summary>
     public interface IManagerOptions
     {
@@ -14,5 +14,7 @@ namespace Modes.DataAccess
         OptionsDataSet GetLayersByArea(int idArea);
         void SetInfoLayers(OptionsDataSet layers);
         int[] GetUsedZone(string login);
+        OptionsDataSet GetZVKRepairTypeMapping();
+        OptionsDataSet GetSysOptions();
     }
 }

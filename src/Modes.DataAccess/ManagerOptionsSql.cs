@@ -100,6 +100,27 @@ namespace Modes.DataAccess
         }
 
         /// <summary>
+        /// Соответствие видов ремонта ПК Заявки видам ремонта Системы по подсистеме и типу объекта
+        /// </summary>
+        public OptionsDataSet GetZVKRepairTypeMapping()
+        {
+            OptionsDataSet result = new OptionsDataSet();
+            _db.LoadDataSet(_db.GetSqlStringCommand("SELECT idObjectType, modelType, zvkIdent, modesIdent FROM MODES_zvkRepairTypeMapping"),
+                result, "MODES_zvkRepairTypeMapping");
+            return result;
+        }
+
+        /// <summary>
+        /// Системные параметры (имя - значение)
+        /// </summary>
+        public OptionsDataSet GetSysOptions()
+        {
+            OptionsDataSet result = new OptionsDataSet();
+            _db.LoadDataSet(_db.GetSqlStringCommand("SELECT name, value FROM MODES_Options"), result, "MODES_Options");
+            return result;
+        }
+
+        /// <summary>
         /// Расписание запросов к шлюзу по порядку id
         /// </summary>
         public OptionsDataSet GetSchedule()

@@ -18,6 +18,8 @@ namespace Modes.DataAccess
             Tables.Add(new MODES_GateWayLayerDataTable());
             Tables.Add(new MODES_ScheduleDataTable());
             Tables.Add(new MODES_MaketAbonentsDataTable());
+            Tables.Add(new MODES_zvkRepairTypeMappingDataTable());
+            Tables.Add(new MODES_OptionsDataTable());
         }
 
         public MODES_LayersDataTable MODES_Layers

@@ -420,3 +420,100 @@ CREATE TABLE IF NOT EXISTS modes_planvalues (
     dt timestamp NOT NULL,
     value double precision NOT NULL
 );
+
+-- Заявки на ремонт (AdapterZVK, ManagerZVKSql): заявки, справочники, связь оборудования и атрибутов;
+-- соответствие видов ремонта и системные параметры (ManagerOptionsSql.GetZVKRepairTypeMapping, GetSysOptions)
+
+CREATE TABLE IF NOT EXISTS modes_zvkbody (
+    -- id заявки в ПК Заявки
+    id integer PRIMARY KEY,
+    idinnerequipment integer NOT NULL,
+    -- ModelType подсистемы оборудования
+    modeltype integer NOT NULL,
+    -- оборудование ПК Заявки (modes_zvkobjectsmap.deviceid)
+    deviceid integer NOT NULL,
+    repairtype integer NOT NULL,
+    writedate timestamp NOT NULL,
+    selfnumber integer NOT NULL,
+    aliennumber integer NOT NULL,
+    userstate integer NOT NULL,
+    workstate integer NOT NULL,
+    devicestate text,
+    createdate timestamp NOT NULL,
+    -- даты заявки в системном времени
+    plandatebegin timestamp,
+    plandateend timestamp,
+    needrepairdatebegin timestamp,
+    needrepairdateend timestamp,
+    permitrepairdatebegin timestamp,
+    permitrepairdateend timestamp,
+    factrepairdatebegin timestamp,
+    factrepairdateend timestamp,
+    enterprisename text,
+    zvkcategory integer NOT NULL,
+    condconstruction text,
+    devicetypeid integer NOT NULL,
+    contentworks text,
+    secureinstructions text,
+    relayinstructions text,
+    operationalinstructions text,
+    remaininwork text,
+    derivedfromwork text,
+    power double precision,
+    powerdown double precision,
+    gtpgvalues text
+);
+
+CREATE TABLE IF NOT EXISTS modes_zvkobjectsmap (
+    id serial PRIMARY KEY,
+    deviceid integer NOT NULL,
+    ident text NOT NULL,
+    idinnerequipment integer NOT NULL,
+    modeltype integer NOT NULL
+);
+
+-- атрибут заявки (свойство Modes.ZVKHeader) - имя характеристики объекта
+CREATE TABLE IF NOT EXISTS modes_zvkparamsmap (
+    attrzvk text NOT NULL,
+    autofill boolean NOT NULL,
+    nameparam text NOT NULL,
+    "order" integer NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS modes_zvkcategory (
+    id integer PRIMARY KEY,
+    ident text NOT NULL,
+    description text
+);
+
+CREATE TABLE IF NOT EXISTS modes_zvkuserstate (
+    id integer PRIMARY KEY,
+    ident text NOT NULL,
+    description text
+);
+
+CREATE TABLE IF NOT EXISTS modes_zvkworkstate (
+    id integer PRIMARY KEY,
+    ident text NOT NULL,
+    description text
+);
+
+CREATE TABLE IF NOT EXISTS modes_zvkrepairtype (
+    id integer PRIMARY KEY,
+    ident text NOT NULL,
+    description text
+);
+
+-- вид ремонта ПК Заявки (zvkident) - вид ремонта Системы (modesident) для подсистемы и типа объекта
+CREATE TABLE IF NOT EXISTS modes_zvkrepairtypemapping (
+    idobjecttype integer NOT NULL,
+    modeltype integer NOT NULL,
+    zvkident text NOT NULL,
+    modesident text NOT NULL
+);
+
+-- системные параметры: zvkTimeZone, zvkTimeZone2 - смещение местного времени заявок (часы) первой и второй синхронной зоны
+CREATE TABLE IF NOT EXISTS modes_options (
+    name text PRIMARY KEY,
+    value text
+);

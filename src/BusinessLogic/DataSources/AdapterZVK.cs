@@ -400,6 +400,9 @@ namespace Modes.BusinessLogic
 					case ModelType.Model53500:
 						zone = utilityEquipments53500.GetEquipmentAreaByIdInner(zvkRow.idInnerEquipment, LocalTransits.LocalToSystemEx(dtSyncDate, ctZoneOffset));
 						break;
+					case ModelType.Model53101:
+						zone = utilityEquipments53101.GetEquipmentAreaByIdInner(zvkRow.idInnerEquipment, LocalTransits.LocalToSystemEx(dtSyncDate, ctZoneOffset));
+						break;
 				}
 
 				if(!zone.HasValue)
@@ -408,6 +411,9 @@ namespace Modes.BusinessLogic
 					{
 						case ModelType.Model53500:
 							zone = utilityEquipments53500.GetEquipmentAreaByIdInner(zvkRow.idInnerEquipment, LocalTransits.LocalToSystemEx(dtSyncDate, ctZoneOffsetSecond));
+							break;
+						case ModelType.Model53101:
+							zone = utilityEquipments53101.GetEquipmentAreaByIdInner(zvkRow.idInnerEquipment, LocalTransits.LocalToSystemEx(dtSyncDate, ctZoneOffsetSecond));
 							break;
 					}
 				}
@@ -592,6 +598,7 @@ namespace Modes.BusinessLogic
 			}
 
 			_zvkManager.SetMappingEquipments(dataset, false);
+			NeedInitialized = true;
 		}
 
 		#region support methods

@@ -32,7 +32,6 @@ namespace Modes.BusinessLogic {
                         for (k = 0; k < dicInner[pair.Value.inner].Count; k++) {
                             if (pair.Value.dtLive1 > dicInner[pair.Value.inner][k].dtLive1) {
                                 j = k + 1;
-                                break;
                             }
                         }
                         dicInner[pair.Value.inner].Insert(j, pair.Value);
@@ -241,6 +240,7 @@ namespace Modes.BusinessLogic {
                     foreach (var row in col)
                         if (row.dtLive1 <= dt && (row.IsdtLive2Null() || row.dtLive2 > dt)) {
                             if (row.idObjectType == 1) return row.inner;
+                            if (row.IshigherNull()) break;
                             idInner = row.higher;
                             found = true;
                             break;

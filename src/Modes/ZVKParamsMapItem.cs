@@ -1,0 +1,16 @@
+using System;
+
+namespace Modes
+{
+    /// <summary>
+    /// Соответствие атрибута заявки (свойства ZVKHeader) характеристике объекта
+    /// </summary>
+    [Serializable]
+    public class ZVKParamsMapItem
+    {
+        public string AttrZVK { get; set; }
+        public bool Autofill { get; set; }
+        public string NameParam { get; set; }
+        public int Order { get; set; }
+    }
+}
