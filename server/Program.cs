@@ -51,6 +51,11 @@ namespace Modes.Server
             AdapterSchedule schedule = new AdapterSchedule(options);
             AdapterMetadata adapterMetadata = new AdapterMetadata(metadata);
             AdapterPlan plans = new AdapterPlan(new ManagerPlan(db));
+            UtilityEquipments53500 equipments53500 = new UtilityEquipments53500();
+            equipments53500.PrepEquipments(metadata, new ManagerEquipmentSql(db, ModelType.Model53500));
+            UtilityEquipments53101 equipments53101 = new UtilityEquipments53101();
+            equipments53101.PrepEquipments(metadata, new ManagerEquipmentSql(db, ModelType.Model53101));
+            AdapterZVK zvk = new AdapterZVK(new ManagerZVKSql(db), equipments53500, equipments53101, options);
 
             DateTime today = TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(DateTime.UtcNow).Date);
             IModesTimeSlice slice = model.GetModesTimeSlice(today, 0);
