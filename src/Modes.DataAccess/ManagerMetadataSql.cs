@@ -67,6 +67,16 @@ namespace Modes.DataAccess
         }
 
         /// <summary>
+        /// Неделимые типы объектов (infrangible)
+        /// </summary>
+        public MetadataDataSet GetInfrangibleTypes()
+        {
+            MetadataDataSet result = new MetadataDataSet();
+            Load(result, "MODES_ObjectTypes", ObjectTypes + " WHERE infrangible", DateTime.MinValue, 0);
+            return result;
+        }
+
+        /// <summary>
         /// Версия метаданных зоны (DateTime.MinValue, если версия не записана)
         /// </summary>
         public DateTime GetMetaDataVersion(int idArea)

@@ -420,3 +420,67 @@ CREATE TABLE IF NOT EXISTS modes_planvalues (
     dt timestamp NOT NULL,
     value double precision NOT NULL
 );
+
+-- Бизнес-процессы (AdapterBusinessProcesses, BusinessProcessesManagerSql): описания процессов - задача планирования
+-- (ModesTaskType 0..2), станции, этапы по порядку с функциями (FunctionType) и участниками; экземпляры процессов
+-- по станции и суткам (dt - начало московских суток в системном времени)
+
+CREATE TABLE IF NOT EXISTS modes_processhead (
+    id serial PRIMARY KEY,
+    idtask integer NOT NULL,
+    description text,
+    shortname text NOT NULL,
+    enabled boolean NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS modes_processstation (
+    id serial PRIMARY KEY,
+    -- modes_objects."inner" станции
+    innerstation integer NOT NULL,
+    idph integer NOT NULL REFERENCES modes_processhead (id) ON DELETE CASCADE,
+    -- область станции: 0, 1 (слои области)
+    idarea integer NOT NULL,
+    stationdescriber text,
+    UNIQUE (innerstation, idph)
+);
+
+CREATE TABLE IF NOT EXISTS modes_processstage (
+    id serial PRIMARY KEY,
+    idph integer NOT NULL REFERENCES modes_processhead (id) ON DELETE CASCADE,
+    description text,
+    shortname text NOT NULL,
+    -- минуты до автоматического перехода на следующий этап (меньше 10 - без ограничения)
+    timelimit integer NOT NULL,
+    "order" integer NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS modes_processstagefunction (
+    idps integer NOT NULL REFERENCES modes_processstage (id) ON DELETE CASCADE,
+    function integer NOT NULL,
+    PRIMARY KEY (idps, function)
+);
+
+CREATE TABLE IF NOT EXISTS modes_processstageuser (
+    id serial PRIMARY KEY,
+    login text NOT NULL,
+    idps integer NOT NULL REFERENCES modes_processstage (id) ON DELETE CASCADE,
+    UNIQUE (login, idps)
+);
+
+CREATE TABLE IF NOT EXISTS modes_process (
+    id serial PRIMARY KEY,
+    -- modes_processhead.id; текущий (idps) и предыдущий (idpspreview) этапы; у завершённого процесса idps пуст
+    idph integer,
+    idps integer,
+    idpspreview integer,
+    mrid uuid,
+    login text NOT NULL,
+    description text,
+    innerstation integer NOT NULL,
+    dt timestamp NOT NULL,
+    -- задача отправленного макета и время отправки
+    sendtask integer,
+    maketsending integer NOT NULL DEFAULT 0,
+    dtsent timestamp,
+    dtchange timestamp
+);

@@ -6,6 +6,30 @@ namespace Modes
     public enum AuthRoles
     {
         admin,
-        adminsys
+        adminsys,
+        /// <summary>
+        /// Планирование станции на этапе ModesTaskType.ControlPS
+        /// </summary>
+        PlanControlPS,
+        /// <summary>
+        /// Планирование станции на этапе ModesTaskType.PlanTDM
+        /// </summary>
+        PlanTDM,
+        /// <summary>
+        /// Планирование станции на этапе ModesTaskType.PlanPPD
+        /// </summary>
+        PlanPPD,
+        /// <summary>
+        /// Просмотр (участник бизнес-процесса без права планирования)
+        /// </summary>
+        NetworkUser,
+        /// <summary>
+        /// Настройка бизнес-процессов станций, которыми управляет пользователь
+        /// </summary>
+        SetProgram,
+        /// <summary>
+        /// Настройка всех бизнес-процессов
+        /// </summary>
+        BPConfig
     }
 }

@@ -28,7 +28,8 @@ namespace Modes
 
     /// <summary>
     /// Задача планирования. Одна задача под несколькими именами - одно значение:
-    /// 0 - ВСВГО (расчёт), 1 - РСВ (команда, план), 2 - ОУ (печать, факт)
+    /// 0 - ВСВГО (расчёт), 1 - РСВ (команда, план), 2 - ОУ (печать, факт).
+    /// Этапы бизнес-процессов (PlanPPD, PlanTDM, ControlPS) - те же задачи 0..2: код задачи слоя и макета
     /// </summary>
     public enum ModesTaskType
     {
@@ -48,13 +49,13 @@ namespace Modes
         Actual = Ou,
         Heat = Ou,
         TDaily = Ou,
+        PlanPPD = Vsvgo,
+        PlanTDM = Rsv,
+        ControlPS = Ou,
         VSVGP = 3,
         Back = 4,
         Salo = 5,
-        Graph = 6,
-        ControlPS = 7,
-        PlanTDM = 8,
-        PlanPPD = 9
+        Graph = 6
     }
 
     /// <summary>

@@ -5,6 +5,10 @@ namespace Modes
     /// </summary>
     public enum NSIType
     {
+        /// <summary>
+        /// Слои планирования (MODES_Layers)
+        /// </summary>
+        Layers
     }
 
     /// <summary>

@@ -416,7 +416,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                                 NetAccess.MEventMaket Mevt = AMODESEvent as NetAccess.MEventMaket;
                                 List<RefreshBP> refresh = new List<RefreshBP>();
                                 
-                                foreach (DataRow R in managerMaket.GetMaketsInfragibleObjects(Mevt.Mrid).Rows)
+                                foreach (DataRow R in managerMaket.GetMaketsInfragibleObjects(new[] { Mevt.Mrid }).Rows)
                                     try
                                     {
                                         int Inner =(int) R[1];
@@ -953,7 +953,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     return new ResultOperation() { Completed = false, CompletedMessage = "Пользователю не хватает прав на выполнение операции." };
 
                 List<int> Inners = new List<int>();
-                foreach (DataRow R in managerMaket.GetMaketsInfragibleObjects(Mrid).Rows)
+                foreach (DataRow R in managerMaket.GetMaketsInfragibleObjects(new[] { Mrid }).Rows)
                 {
                     int Inner = (int)R[1];
                     if (!UStRigs.TryGetValue(Inner, out UStR) || !UStR.Task.Contains(Task))
@@ -1107,7 +1107,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
 
                         DataSets.BusinessProcessesDataSet.ProcessHeadRow[] Roe =  BPDataSet.ProcessHead.Select(" id = " + idBP) as DataSets.BusinessProcessesDataSet.ProcessHeadRow[];
-                        if (Roe !=null || Roe.Length != 0) Roe[0].enabled = false;
+                        if (Roe !=null && Roe.Length != 0) Roe[0].enabled = false;
                         Dictionary<int, BusinessProcessesManagerSql.UpdDescriber> Errors = null;
                         BPM.SaveBusinessProcessesDataProcess(BPDataSet, ref Errors);
                         FillDBCash();
@@ -1213,7 +1213,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
                     #region Проверка на список доступных процессов
                     if(sprcs.Prcs.Count == 0) return new ResultOperation() { Completed = true };
-                    ModesLayer Layer = CurrentLayerUtil.GetCurrentLayer(dt, Layers[sprcs.Prcs[0].Stations[0].IdArea], 0); if (Layer == null)
+                    ModesLayer Layer = CurrentLayerUtil.GetCurrentLayer(dt, Layers[sprcs.idArea], 0); if (Layer == null)
                     {
                             return new ResultOperation()
                             {
@@ -1321,7 +1321,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
                 BusinessProcess RProms = null;
                 if (!Model.TryGetValue(GetCurrentModelId(PRow, dt, idInner, user), out RProms) || !RProms.HasFullRigth(user))
-                        throw new Exception( "У пользователя не хватает прав на остановку процесса " + RProms.CorrectName);
+                        throw new Exception( "У пользователя не хватает прав на остановку процесса " + (RProms == null ? null : RProms.CorrectName));
 
                 Guid? Mrid = null;
                 BPdesc = new RefreshBP (EventType.BPMessageRallBackFailure, idInner, dt, null, RProms.id, Tarr.GetMessage("Бизнес-процесс прекращён."), null);
@@ -1472,8 +1472,8 @@ namespace Modes.BusinessLogic.BusinesProcesses
                             BP.IsEdit = true;
                             break;
                     }
-                    BP.IsAgreement = true;
-                    BP.IsSend = false;
+                    BP.IsAgreement |= (FunctionType)RPh.function == FunctionType.Agreement;
+                    BP.IsSend |= (FunctionType)RPh.function == FunctionType.Send;
                     BP.State = Common.State.Fine;
                 }
             }
@@ -1602,7 +1602,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                         if (ProcessInstances.TryGetValue(Key, out Ins))
                             foreach (DataSets.BusinessProcessesDataSet.ProcessRow R in Ins.ToArray())
                                 if (R.RowState == DataRowState.Detached) Ins.Remove(R);
-                        if (Ins.Count == 0) ProcessInstances.Remove(Key);
+                        if (Ins != null && Ins.Count == 0) ProcessInstances.Remove(Key);
                     }
                     else if (Err.Value.State == Common.State.Add)
                     {
@@ -1712,7 +1712,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                                         RSt.innerStation = St.IdInner;
                                         RSt.stationDescriber = St.Description;
                                         RSt.idPH = Bp.id;
-                                        RSt.idArea = 115;
+                                        RSt.idArea = St.IdArea;
                                         BPDataSet.ProcessStation.AddProcessStationRow(RSt);
                                     }
                                 }
@@ -1871,7 +1871,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                             n.innerStation = Ix;
                             n.stationDescriber = Ix.ToString();
                             n.idPH = BP.Id;
-                            n.idArea = 125;
+                            n.idArea = UtilityEquipments53500.GetEquipmentAreaByIdInner(Ix, DateTime.UtcNow) ?? 0;
                             BPDataSet.ProcessStation.AddProcessStationRow(n);
                         }
                     foreach(KeyValuePair<int, DataSets.BusinessProcessesDataSet.ProcessStationRow> k in RSts)
@@ -1959,7 +1959,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 UserStationProcesses.Clear();
                 UserDescription.Clear();
 
-                foreach (ModesUserInfo UI in adapterSec.GetAllUsers().Select(TTT => new ModesUserInfo(TTT) ))
+                foreach (ModesUserInfo UI in (adapterSec.GetAllUsers() ?? new Common.CardUser[0]).Select(TTT => new ModesUserInfo(TTT) ))
                 {
                     if (!UserDescription.ContainsKey(UI.Login)) UserDescription.Add(UI.Login, string.IsNullOrWhiteSpace(UI.Description) ? UI.Login : UI.Description);
                     if (UI.ControlledStations == null || UI.ControlledStations.Count == 0) continue;
@@ -2306,7 +2306,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                                 {
                                     if (bsNew.TimeLimit > 10 && bp.GetNextStage(bsNew.id) != null)
                                         setAutoChange(CurrentKey, DateTime.UtcNow.AddMinutes(bsNew.TimeLimit));
-                                    InternalEvent(null, new RefreshBP[] { refr });
+                                    if (InternalEvent != null) InternalEvent(null, new RefreshBP[] { refr });
                                 }
                                 else
                                 {
@@ -2434,7 +2434,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
             else
             {
                 BusinessStage CurSt = Prc.GetStage(Tarr.IdStageCurrent.Value);
-                if (CurSt.IsEdit & !WriteRight)
+                if (CurSt != null && CurSt.IsEdit & !WriteRight)
                     throw new Exception(string.Format("У пользователя нет прав на этап '{0}'", CurSt == null ? "Завершено" : CurSt.ShortName));
 
                 BusinessStage NewCr = Prc.GetStage(idStage);
@@ -2443,7 +2443,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 string messErr = string.Format("У пользователя нет прав для перевода процесс с этапа '{0}' на '{1}'", CurSt == null ? "Завершено" : CurSt.ShortName, NewCr == null ? "Завершено" : NewCr.ShortName);
                 Path.SetStage(NewCr);
 
-                if (CurSt.HasUserRigth(user))
+                if (CurSt != null && CurSt.HasUserRigth(user))
                 {
                     if ( Prc.RollStageByUser( Tarr.IdStageCurrent.Value,user).Where(R=> R.id == NewCr.id ).Count() != 0)
                     {
@@ -2648,7 +2648,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
             {
                 //По станции были назначены объекты 
                 List<int> Objects = new List<int>();
-                foreach (DataRow row in managerMaket.GetMaketsInfragibleObjects(Mrid).Rows)
+                foreach (DataRow row in managerMaket.GetMaketsInfragibleObjects(new[] { Mrid }).Rows)
                     Objects.Add((int)row[1]);
 
                 BusinessProcess bp = null;

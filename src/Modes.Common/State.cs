@@ -1,0 +1,12 @@
+namespace Modes.Common
+{
+    /// <summary>
+    /// Состояние элемента, переданного на сохранение: без изменений, добавлен (изменён), удалён
+    /// </summary>
+    public enum State
+    {
+        Fine,
+        Add,
+        Delete
+    }
+}
