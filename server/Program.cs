@@ -5,8 +5,9 @@ using System.Threading;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Microsoft.Practices.EnterpriseLibrary.Data.Sql;
 using Modes.BusinessLogic;
-using Modes.DataAccess;
+using Modes.BusinessLogic.BusinesProcesses;
 using Modes.NetAccess;
+using Modes.DataAccess;
 
 namespace Modes.Server
 {
@@ -56,6 +57,15 @@ namespace Modes.Server
             UtilityEquipments53101 equipments53101 = new UtilityEquipments53101();
             equipments53101.PrepEquipments(metadata, new ManagerEquipmentSql(db, ModelType.Model53101));
             AdapterZVK zvk = new AdapterZVK(new ManagerZVKSql(db), equipments53500, equipments53101, options);
+            AdapterBusinessProcesses businessProcesses = new AdapterBusinessProcesses(new BusinessProcessesManagerSql(db), security,
+                adapterOptions, maketList, equipments53500);
+            security.UpdateSecurity += names =>
+            {
+                foreach (string name in names)
+                {
+                    businessProcesses.OnMODESEvent(new MEventUserAccess(EventType.ChangeUserState_ChangeRight) { UserAffected = name });
+                }
+            };
 
             DateTime today = TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(DateTime.UtcNow).Date);
             IModesTimeSlice slice = model.GetModesTimeSlice(today, 0);
@@ -63,6 +73,7 @@ namespace Modes.Server
                 TimeConverter.SystemToLocalHqEx(slice.Date), slice.GetGenObjectFlatList().Count));
             Logger.LogWrite(ELevel.Info, ETaskType.SYSTEM, "Сервер Modes запущен");
             WaitForStop();
+            businessProcesses.Stop();
             Logger.LogWrite(ELevel.Info, ETaskType.SYSTEM, "Сервер Modes остановлен");
             return 0;
         }
