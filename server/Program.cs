@@ -4,7 +4,10 @@ using System.Data.Common;
 using System.Threading;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Microsoft.Practices.EnterpriseLibrary.Data.Sql;
+using Modes.Api;
 using Modes.BusinessLogic;
+using Modes.BusinessLogic.SOInteraction;
+using Modes.Common;
 using Modes.DataAccess;
 using Modes.NetAccess;
 
@@ -46,11 +49,28 @@ namespace Modes.Server
             string catalog = (string)new DbConnectionStringBuilder { ConnectionString = connectionString }["Database"];
             AdapterSecurity security = new AdapterSecurity(connectionString, db, catalog, "Modes.Server", 30);
             AdapterEvents events = new AdapterEvents(new ManagerEventsSql(db));
-            AdapterModules modules = new AdapterModules(new ManagerModulesSql(db));
+            ManagerModulesSql managerModules = new ManagerModulesSql(db);
+            AdapterModules modules = new AdapterModules(managerModules);
             AdapterOptions adapterOptions = new AdapterOptions(options);
             AdapterSchedule schedule = new AdapterSchedule(options);
             AdapterMetadata adapterMetadata = new AdapterMetadata(metadata);
-            AdapterPlan plans = new AdapterPlan(new ManagerPlan(db));
+            ManagerPlan managerPlan = new ManagerPlan(db);
+            AdapterPlan plans = new AdapterPlan(managerPlan);
+
+            // пул соединений со шлюзом СО: API сервера, менеджеры, пользователь сервера, число потоков, расписание, квитанции
+            GateWayManager gateWays = new GateWayManager(db, ConfigurationManager.AppSettings["GatewayUrl"]);
+            ManagerBack53500 versions = new ManagerBack53500(db);
+            string login = ConfigurationManager.AppSettings["ServiceLogin"] ?? "modes";
+            ModesUserInfo user = new ModesUserInfo(security.GetUserByLogin(login) ?? new CardUser(login, 0, login, "Сервер Modes", null, null, null, null, true));
+            ModesApi api = new ModesApi(user, model, maketList, events, security, modules, plans, gateWays, versions, new ManagerOriginals(db));
+            AGW_ConnectionPoolManager.GetMODESApi = () => api;
+            AGW_ConnectionPoolManager.SetManagers(null, gateWays, null, null, managerModules, managerPlan, options, versions, null);
+            AGW_ConnectionPoolManager.SetLocalParam(new LocalParams { UI = user });
+            AGW_ConnectionPoolManager.SetQueueLength(int.Parse(ConfigurationManager.AppSettings["QueueLength"] ?? "4"));
+            int nsiPeriod = int.Parse(ConfigurationManager.AppSettings["NSIPeriod"] ?? "120");
+            int newsPeriod = int.Parse(ConfigurationManager.AppSettings["NewsPeriod"] ?? "30");
+            new Thread(() => AGW_ConnectionPoolManager.ReBuildShedule(login, nsiPeriod, newsPeriod)) { IsBackground = true }.Start();
+            AGW_ConnectionPoolManager.StartSendAcc();
 
             DateTime today = TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(DateTime.UtcNow).Date);
             IModesTimeSlice slice = model.GetModesTimeSlice(today, 0);

@@ -233,7 +233,10 @@ namespace Modes.BusinessLogic.SOInteraction
                     //Получим уведомления с данного шлюза
                     SendNotify("Получение уведомления СО для участника " + GetClietn(CP),
                         CyrPr = (Int32)(CyrPr + PrAdd * 0.5));
-                    XmlDocument RespXML = MessageManager.GetBackData(CP, Day, (Int32)TargetTask, LogPrefix).Result;
+                    MessageManager.ResultSOSend BackReply = MessageManager.GetBackData(CP, Day, (Int32)TargetTask, LogPrefix);
+                    if (BackReply.IsSOError)
+                        throw new Exception(BackReply.SOError);
+                    XmlDocument RespXML = BackReply.Result;
 
                     //Сохраним документ как есть в БД
                     SendNotify("Сохранение оригинала уведомления СО для станции " + GetClietn(CP),
@@ -336,7 +339,10 @@ namespace Modes.BusinessLogic.SOInteraction
                 String curStat = "ошибка ";
                 try
                 {
-                    XmlDocument BackXMLInfo = MessageManager.GetBackInfo(CP, TimeConverter.SystemToLocalHqEx(dtTarget), LogPrefix).Result;
+                    MessageManager.ResultSOSend InfoReply = MessageManager.GetBackInfo(CP, TimeConverter.SystemToLocalHqEx(dtTarget), LogPrefix);
+                    if (InfoReply.IsSOError)
+                        throw new Exception(InfoReply.SOError);
+                    XmlDocument BackXMLInfo = InfoReply.Result;
                     curStat = "ошибка анализа полученных данных";
                     foreach (XmlNode nBackInf in BackXMLInfo.DocumentElement.SelectNodes("back_infoitem"))
                     {

@@ -25,7 +25,7 @@ namespace Modes.BusinessLogic.SOInteraction
     {
 #region Исходящие квитанции по расписанию
         private static Thread cycleSendAcc;
-        private static AutoResetEvent _accWaitEvent;
+        private static AutoResetEvent _accWaitEvent = new AutoResetEvent(false);
         /// <summary>
         /// Запустить выгрузку квитанций по расписанию
         /// </summary>
@@ -146,19 +146,19 @@ namespace Modes.BusinessLogic.SOInteraction
 
         static LocalParams LocalParam;
         static object ThreadLocker = new object();
-        static AutoResetEvent WorkThreadStart;
+        static AutoResetEvent WorkThreadStart = new AutoResetEvent(false);
         static int IdleWorkThread;
-        static List<AGW_WorkThread> ThreadPool;
+        static List<AGW_WorkThread> ThreadPool = new List<AGW_WorkThread>();
         static int MaxTreadCount;
         static int CreaterdThreadCount;
         static int ActivatedThreadCount;
         static readonly DateTime NullTime = new DateTime(2011, 1, 1);
-        static SQueue TaskQueue;
+        static SQueue TaskQueue = new SQueue();
         static object TaskLocker = new object();
         static object MessagePostLocker = new object();
         static object MapiLocker = new object();
         static object LockerManager = new object();
-        static TreeSource[] ObjectsSource;
+        static TreeSource[] ObjectsSource = { new TreeSource(0), new TreeSource(1) };
         static AGW_Model ModelManager;
         static SortedList<DateTime, GCPCover> Lxx = new SortedList<DateTime,GCPCover>();
         static object lockerModelCP = new object();
@@ -360,7 +360,7 @@ namespace Modes.BusinessLogic.SOInteraction
         static void CompleteTask(AGW_WorkThread wt, AGW_TaskItem Task, ResultTaskOperate TaskResult)
         {
             PostMessages(TaskResult.ResultMessages);
-            if (Task.SetComplete(TaskResult.IsComplete, TaskResult.MaxWait))
+            if (Task.SetComplete(TaskResult.IsComplete, TaskResult.MaxWait) || BuildingShedule && Task.IsSchedule)
             {
                 lock (TaskLocker)
                 {
@@ -615,7 +615,7 @@ namespace Modes.BusinessLogic.SOInteraction
             if (ModelManager == null)
             {
                 if (Gate != null)
-                    GCP = ((IApiGateConnect)GetMApi.Invoke()).GetGateWayConnect(false, dtTarget, new string[] { ClientId }).SelectMany(RRR => RRR.Gates).Where(k => k.idGate == Gate);
+                    GCP = ((IApiGateConnect)GetMApi.Invoke()).GetGateWayConnect(false, dtTarget, new string[] { ClientId }).SelectMany(RRR => RRR.Gates).Where(k => k.Gate.idGate == Gate);
                 else
                     GCP = ((IApiGateConnect)GetMApi.Invoke()).GetGateWayConnect(false, dtTarget, new string[] { ClientId }).SelectMany(RRR => RRR.Gates);
             }

@@ -11,7 +11,7 @@ namespace Modes.DataAccess
     /// Настройки в базе данных: слои задач, задачи, ограничения слоёв шлюзом, зоны пользователя,
     /// расписание запросов к шлюзу
     /// </summary>
-    public class ManagerOptionsSql : IManagerOptions, IManagerSchedule
+    public class ManagerOptionsSql : ManagerOptions, IManagerOptions, IManagerSchedule
     {
         private const string Layers = @"SELECT id, idTask, name, localOffSet, ""offset"", idArea, idTreeKind, day, period FROM MODES_Layers";
 
@@ -102,7 +102,7 @@ namespace Modes.DataAccess
         /// <summary>
         /// Расписание запросов к шлюзу по порядку id
         /// </summary>
-        public OptionsDataSet GetSchedule()
+        public override OptionsDataSet GetSchedule()
         {
             OptionsDataSet result = new OptionsDataSet();
             _db.LoadDataSet(_db.GetSqlStringCommand(@"SELECT id, type, dayQuery, timeQuery, dtTargetOffset, uidQuery, description, idArea

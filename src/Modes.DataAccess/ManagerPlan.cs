@@ -185,6 +185,15 @@ namespace Modes.DataAccess
                 .Select(n => new GateTaskVersion { clientId = ClientId, DtTarget = n.day, xTask = n.type, Version = n.dtRecived }).ToArray();
         }
 
+        /// <summary>
+        /// Версии плановых графиков станций на сутки dt, полученные от шлюзов и квитированные (MODES_GateTaskVersion)
+        /// </summary>
+        public List<GateTaskVersion> GetShortVersion(DateTime dt)
+        {
+            return ManagerBack53500.Read(_db, @"SELECT gateTask, xTask, clientId, dtTarget, version, idGate, ""inner"", accLevel
+                FROM MODES_GateTaskVersion WHERE gateTask = 1 AND dtTarget = @dt", dt, null);
+        }
+
         private HashSet<string> PlanObjects(DateTime day, PlanType type)
         {
             DbCommand cmd = _db.GetSqlStringCommand(@"SELECT DISTINCT V.objType, V.objName FROM MODES_PlanValues V

@@ -420,3 +420,110 @@ CREATE TABLE IF NOT EXISTS modes_planvalues (
     dt timestamp NOT NULL,
     value double precision NOT NULL
 );
+
+-- Шлюз СО (AGW_ConnectionPoolManager, GateWayManager, ManagerBack53500, ManagerOriginals): адреса шлюзов, подключения
+-- участников, сертификаты, абоненты макетов, состав шлюзов, параметры обмена, версии с квитанциями, архив оригиналов
+
+-- idgate - шлюз (у одного шлюза может быть несколько адресов); idarea - синхронная зона
+CREATE TABLE IF NOT EXISTS modes_gateway (
+    id serial PRIMARY KEY,
+    idgate integer NOT NULL,
+    gateurl text NOT NULL,
+    gatereverseurl text,
+    description text NOT NULL,
+    idarea integer,
+    mailabonents text
+);
+
+-- подключение участника clientid (modes_objects.name) к адресу idgateuri (modes_gateway.id) шлюза idgate
+CREATE TABLE IF NOT EXISTS modes_gatewayconnect (
+    id serial PRIMARY KEY,
+    clientid text NOT NULL,
+    idgate integer NOT NULL,
+    idgateuri integer NOT NULL,
+    abonentto text NOT NULL,
+    abonentfrom text NOT NULL,
+    abonentack text,
+    gateusername text,
+    gatepassword text,
+    -- modes_certificates.id сертификата НСИ
+    certnsi integer
+);
+
+-- data - сертификат с закрытым ключом (PKCS#12 без пароля)
+CREATE TABLE IF NOT EXISTS modes_certificates (
+    id serial PRIMARY KEY,
+    name text,
+    serial text,
+    description text,
+    data bytea
+);
+
+-- сертификат пользователя для задачи task (GateTasks 0..5) подключения gatewaycp (modes_gatewayconnect.id)
+CREATE TABLE IF NOT EXISTS modes_gwobjectusercertificate (
+    gatewaycp integer NOT NULL,
+    "user" text NOT NULL,
+    task integer NOT NULL,
+    certificate integer
+);
+
+CREATE TABLE IF NOT EXISTS modes_maketabonents (
+    id serial PRIMARY KEY,
+    idgate integer NOT NULL,
+    date timestamp NOT NULL,
+    name text NOT NULL
+);
+
+-- станция name (modes_objects.name) закреплена за шлюзом gate
+CREATE TABLE IF NOT EXISTS modes_gateinfrmember (
+    name text NOT NULL,
+    gate integer NOT NULL
+);
+
+-- параметры обмена (одна строка; без строки - по умолчанию): повторные опросы в окне, минуты до повтора после ошибки
+-- (-1 - нарастающая пауза), сохранение ответов, proxy, почта макетов
+CREATE TABLE IF NOT EXISTS modes_autoupdategw (
+    pgcheck boolean NOT NULL DEFAULT false,
+    backcheck boolean NOT NULL DEFAULT false,
+    pgreset integer NOT NULL DEFAULT -1,
+    backreset integer NOT NULL DEFAULT -1,
+    saveforcedbackpgmppmreply boolean NOT NULL DEFAULT false,
+    saverefusemaket boolean NOT NULL DEFAULT false,
+    useproxy boolean NOT NULL DEFAULT false,
+    proxyaddress text,
+    proxyusername text,
+    proxypassword text,
+    proxyusentlm boolean NOT NULL DEFAULT false,
+    maketmailsmtpserver text,
+    maketmailsmtpport integer NOT NULL DEFAULT 25,
+    maketmailsmtpauth boolean NOT NULL DEFAULT false,
+    maketmailsmtpuser text,
+    maketmailsmtppass text,
+    maketmailfrom text
+);
+
+-- версии данных шлюза и квитанции: gatetask 1 - ПГ (xtask - PlanType), 2 - обратный ход (xtask - ModesTaskType);
+-- acclevel null - квитанция не отправлена
+CREATE TABLE IF NOT EXISTS modes_gatetaskversion (
+    id serial PRIMARY KEY,
+    gatetask integer NOT NULL,
+    xtask integer NOT NULL,
+    clientid text NOT NULL,
+    dttarget timestamp NOT NULL,
+    version timestamp NOT NULL,
+    idgate integer NOT NULL,
+    "inner" integer NOT NULL,
+    acclevel integer
+);
+
+-- оригиналы обмена: type - OriginalStorageType, data - документ, soresponse - ответ шлюза (UTF-8)
+CREATE TABLE IF NOT EXISTS modes_originals (
+    id serial PRIMARY KEY,
+    dttarget timestamp NOT NULL,
+    type integer NOT NULL,
+    idgate integer NOT NULL,
+    dt timestamp NOT NULL,
+    data bytea,
+    soresponse bytea,
+    author text
+);

@@ -5,6 +5,9 @@ namespace Modes
     /// </summary>
     public enum NSIType
     {
+        GateWay = 0,
+        GateConnect = 1,
+        IEC = 2
     }
 
     /// <summary>

@@ -74,3 +74,39 @@ namespace Modes.NetExchange
 namespace Modes.NetExchange.BusinessLogic
 {
 }
+
+namespace Infrastructure
+{
+}
+
+namespace NWModes
+{
+}
+
+namespace Modes.RoleProvider
+{
+}
+
+namespace Modes.SecurityReal
+{
+}
+
+namespace Modes.CoreXmlSchema
+{
+}
+
+namespace Modes.Soap.MessagePresenter
+{
+}
+
+namespace Modes.Soap.ISO
+{
+}
+
+namespace Modes.Interval
+{
+}
+
+namespace Modes.DataAccess.TableAdapters
+{
+}

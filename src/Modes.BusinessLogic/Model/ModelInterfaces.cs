@@ -283,7 +283,7 @@ namespace Modes.BusinessLogic
         DateTime? DtTo { get; }
         int IdArea { get; }
         int GridStep { get; }
-        DateTime Date { get; }
+        DateTime Date { get; set; }
         ReadOnlyCollection<IGenObject> GenTree { get; }
         bool IsReadOnly { get; }
         IGenObject FindGenObject(string typeName, string objName);

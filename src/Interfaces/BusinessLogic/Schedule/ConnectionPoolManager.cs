@@ -236,15 +236,15 @@ namespace Modes.BusinessLogic.SOInteraction
                                     {
                                         if (!int.TryParse(rep.SubType.Substring(3), out TaskType))
                                             TaskType = 0;
-                                        task = new AGW_PlanGTask(isScheduled: true, promtOrcur: false,
-                                            targetDate: datetimetarget, 
-                                            taskType: (PlanType)TaskType,
-                                            gate: RPC.gate,
-                                            clientId: RPC.ClietnId,
-                                            priority: Priority.Schedule,
-                                            timestart: startOffset,
-                                            timeend: endOffset,
-                                            baseIncrement: rep.BaseIncrement, callPeriod: 10080, UserLogin: UserLogin);
+                                        task = new AGW_PlanGTask(GetData: true, AllForced: false,
+                                            dtTarget: datetimetarget, 
+                                            TargetPlan: (PlanType)TaskType,
+                                            Gate: RPC.gate,
+                                            ClientId: RPC.ClietnId,
+                                            Priority: Priority.Schedule,
+                                            TimeStart: startOffset,
+                                            TimeAbsolutelyEnd: endOffset,
+                                            baseIncrement: rep.BaseIncrement, CallPeriod: 10080, UserLogin: UserLogin);
                                     }
                                     else
                                     {
@@ -264,15 +264,15 @@ namespace Modes.BusinessLogic.SOInteraction
                                                 break;
                                         }
 
-                                        task = new AGW_BackTask(isScheduled: true, promtOrcur: false,
-                                        targetDate: datetimetarget,
-                                        taskType: (ModesTaskType)TaskType,
-                                        gate: RPC.gate,
-                                            clientId: RPC.ClietnId,
-                                        priority: Priority.Schedule,
-                                        timestart: startOffset,
-                                        timeend: endOffset,
-                                            baseIncrement: rep.BaseIncrement, callPeriod: 10080, UserLogin: UserLogin);
+                                        task = new AGW_BackTask(GetData: true, AllForced: false,
+                                        dtTarget: datetimetarget,
+                                        TargetTask: (ModesTaskType)TaskType,
+                                        Gate: RPC.gate,
+                                            ClientId: RPC.ClietnId,
+                                        Priority: Priority.Schedule,
+                                        TimeStart: startOffset,
+                                        TimeAbsolutelyEnd: endOffset,
+                                            baseIncrement: rep.BaseIncrement, CallPeriod: 10080, UserLogin: UserLogin);
                                     }
 
                                     if (startOffset > timeZoneTimestemp)
@@ -311,27 +311,27 @@ namespace Modes.BusinessLogic.SOInteraction
                     }
                 }
                 //добавляем задачу - обновление НСИ
-                ListCyrcledTasks.Add(new AGW_NSITask(isScheduled: true,
-                                                    promtOrcur: false,
-                                                    priority: Priority.Schedule,
-                                                    timestart: timeZoneTimestemp + Math.Max(QeueryNSI, 120),
-                                                    timeend: timeZoneTimestemp + Math.Max(QeueryNSI, 120) + 30,
+                ListCyrcledTasks.Add(new AGW_NSITask(GetData: true,
+                                                    AllForced: false,
+                                                    Priority: Priority.Schedule,
+                                                    TimeStart: timeZoneTimestemp + Math.Max(QeueryNSI, 120),
+                                                    TimeAbsolutelyEnd: timeZoneTimestemp + Math.Max(QeueryNSI, 120) + 30,
                                                     baseIncrement: -1,
-                                                    callPeriod: Math.Max(QeueryNSI, 120),
+                                                    CallPeriod: Math.Max(QeueryNSI, 120),
                                                     UserLogin: UserLogin));
                 //добавляем задачу - обновление новей
-                ListCyrcledTasks.Add(new AGW_NewsTask(isScheduled: true,
-                                    promtOrcur: false,
-                                    priority: Priority.Schedule,
-                                    timestart: timeZoneTimestemp + Math.Max(qeuryNews, 30),
-                                    timeend: timeZoneTimestemp + Math.Max(qeuryNews, 30) + 30,
+                ListCyrcledTasks.Add(new AGW_NewsTask(GetData: true,
+                                    AllForced: false,
+                                    Priority: Priority.Schedule,
+                                    TimeStart: timeZoneTimestemp + Math.Max(qeuryNews, 30),
+                                    TimeAbsolutelyEnd: timeZoneTimestemp + Math.Max(qeuryNews, 30) + 30,
                                     baseIncrement: -1,
-                                    callPeriod: Math.Max(qeuryNews, 30),
+                                    CallPeriod: Math.Max(qeuryNews, 30),
                                     UserLogin: UserLogin));
                 //добавляем задачу - перемещение задачи о перестроении под новое расписание, 3 - даты смены часовых поясов 0-перемещение при смене минут, 1-смена дней, 2-смена часов, 3 следующие трое суток
-                ListCyrcledTasks.Add(new AGW_ReInit(timestart: GetCurretTimeOffset(GetTimeZoneChangeTime(DateTime.UtcNow, DateTime.UtcNow.AddDays(30), 3)),
+                ListCyrcledTasks.Add(new AGW_ReInit(timeStart: GetCurretTimeOffset(GetTimeZoneChangeTime(DateTime.UtcNow, DateTime.UtcNow.AddDays(30), 3)),
                                     qeueryNSI: QeueryNSI,
-                                    qeueryNews: qeuryNews,
+                                    qeuryNews: qeuryNews,
                                     userLogin: UserLogin));
                 ExecuteAsync(ListCyrcledTasks);
 
@@ -483,7 +483,7 @@ namespace Modes.BusinessLogic.SOInteraction
             /// <summary>
             /// переносит задачу на следующий запуск
             /// </summary>
-            public bool SetComplete(bool IsComplete, int MaxWait)
+            public bool SetComplete(bool IsComplete, int MaxWait = -1)
             {
                 ExecThread = null;
                 long now = GetCurretTimeOffset(DateTime.UtcNow);
@@ -579,7 +579,7 @@ namespace Modes.BusinessLogic.SOInteraction
             /// <summary>
             /// возвращает точки связи, пригодные для задачи, без дочерних при наличии родительской
             /// </summary>
-            protected List<Modes.DataAccess.GateConnectionParam> GetAvalibleConections(Modes.DataAccess.GateTasks TargetTask, string ClientId, DateTime dtTarget, bool CopySubObjects, int? Gate)
+            protected List<Modes.DataAccess.GateConnectionParam> GetAvalibleConections(Modes.DataAccess.GateTasks TargetTask, string ClientId, DateTime dtTarget, bool CopySubObjects, int? Gate = null)
             {
                 var byClient = new Dictionary<string, List<Modes.DataAccess.GateConnectionParam>>();
                 foreach (Modes.DataAccess.GateConnectionParam cp in GetConnParam(UserLogin, ClientId, dtTarget, CopySubObjects, Gate))

@@ -105,7 +105,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         {
                             if (val.Priority < Lst[base_num].Priority)
                             {
-                                while (base_num - 1 > 0 && val.ExecuteOff == Lst[base_num - 1].ExecuteOff &&
+                                while (base_num - 1 >= 0 && val.ExecuteOff == Lst[base_num - 1].ExecuteOff &&
                                        val.Priority < Lst[base_num - 1].Priority) base_num--;
                             }
                             else if (val.Priority > Lst[base_num].Priority)
@@ -140,7 +140,7 @@ namespace Modes.BusinessLogic.SOInteraction
                             else
                             {
                                 end = base_num - 1;
-                                base_num = (base_num - 1 - Start)/2;
+                                base_num = Start + (base_num - 1 - Start)/2;
                             }
                         }
 
@@ -190,7 +190,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 WaitTime = -1;
                 if (Lst.Count > 0)
                 {
-                    while (true)
+                    while (Lst.Count > 0)
                     {
                         Current = Lst[0];
                         if (Current.IsOutOfTime(CurrentTime))

@@ -137,7 +137,7 @@ namespace Modes.BusinessLogic.SOInteraction
 								Type = TargetPlan
 							});
 					}
-					if (PL.Count != 0)
+					if (manRes.Count != 0)
 					{
 						foreach (var Tr4 in manRes)
 						{
@@ -240,6 +240,8 @@ namespace Modes.BusinessLogic.SOInteraction
 				try
 				{
 					var mrpg = MessageManager.GetPGInfo(CP, dt, LogPrefix);
+					if (mrpg.IsSOError)
+						throw new Exception(mrpg.SOError);
 					XmlDocument doc = mrpg.Result;
 
 					t = string.Format("ошибка анализа полученных данных");

@@ -140,7 +140,7 @@ namespace Modes.BusinessLogic.SOInteraction
                                     StringBuilder SB = new StringBuilder(result.SOError);
 
                                     if (result.Result != null)
-                                        SB.Append(DataParser.DataParser.ParseMaketSendResponse(result.Result, FullErrorMessage, false));
+                                        SB.Append(Modes.BusinessLogic.SO.DataParser.DataParser.ParseMaketSendResponse(result.Result, FullErrorMessage, false));
                                     ErrorText = "Ошибка шлюза СО: " + (ExternError = SB.ToString());
                                     throw new Exception();
                                 }

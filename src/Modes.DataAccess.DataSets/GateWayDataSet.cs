@@ -1,0 +1,263 @@
+using System;
+using System.Data;
+
+namespace Modes.DataAccess.DataSets
+{
+    /// <summary>
+    /// Типизированный набор шлюзов СО: адреса шлюзов, подключения участников, сертификаты и сертификаты пользователей
+    /// по задачам, абоненты макетов, объекты подключений на сутки (SubObjectList), подключения по задачам расписания
+    /// (GateConnectByTask) и полученные версии с квитанциями (GateTaskVersion)
+    /// </summary>
+    [Serializable]
+    public class GateWayDataSet : DataSet
+    {
+        public GateWayDataSet()
+        {
+            DataSetName = "GateWayDataSet";
+            Tables.Add(new MODES_GateWayDataTable());
+            Tables.Add(new MODES_GateWayConnectDataTable());
+            Tables.Add(new MODES_CertificatesDataTable());
+            Tables.Add(new MODES_GWObjectUserСertificateDataTable());
+            Tables.Add(new MODES_MaketAbonentsDataTable());
+            Tables.Add(new SubObjectListDataTable());
+            Tables.Add(new GateConnectByTaskDataTable());
+            Tables.Add(new GateTaskVersionDataTable());
+        }
+
+        public MODES_GateWayDataTable MODES_GateWay { get { return (MODES_GateWayDataTable)Tables["MODES_GateWay"]; } }
+        public MODES_GateWayConnectDataTable MODES_GateWayConnect { get { return (MODES_GateWayConnectDataTable)Tables["MODES_GateWayConnect"]; } }
+        public MODES_CertificatesDataTable MODES_Certificates { get { return (MODES_CertificatesDataTable)Tables["MODES_Certificates"]; } }
+        public MODES_GWObjectUserСertificateDataTable MODES_GWObjectUserСertificate { get { return (MODES_GWObjectUserСertificateDataTable)Tables["MODES_GWObjectUserСertificate"]; } }
+        public MODES_MaketAbonentsDataTable MODES_MaketAbonents { get { return (MODES_MaketAbonentsDataTable)Tables["MODES_MaketAbonents"]; } }
+        public SubObjectListDataTable SubObjectList { get { return (SubObjectListDataTable)Tables["SubObjectList"]; } }
+        public GateConnectByTaskDataTable GateConnectByTask { get { return (GateConnectByTaskDataTable)Tables["GateConnectByTask"]; } }
+        public GateTaskVersionDataTable GateTaskVersion { get { return (GateTaskVersionDataTable)Tables["GateTaskVersion"]; } }
+
+        /// <summary>
+        /// Общая часть типизированных таблиц набора: имя, столбцы (имя, тип - попарно), строки типа TRow
+        /// </summary>
+        public abstract class GateTable<TRow> : TypedTableBase<TRow> where TRow : DataRow
+        {
+            protected GateTable(string name, params object[] columns)
+            {
+                TableName = name;
+                for (int i = 0; i < columns.Length; i += 2)
+                    Columns.Add((string)columns[i], (Type)columns[i + 1]);
+            }
+
+            protected override DataTable CreateInstance()
+            {
+                return (DataTable)Activator.CreateInstance(GetType());
+            }
+
+            protected override Type GetRowType()
+            {
+                return typeof(TRow);
+            }
+        }
+
+        public class MODES_GateWayDataTable : GateTable<MODES_GateWayRow>
+        {
+            public MODES_GateWayDataTable() : base("MODES_GateWay", "id", typeof(int), "idGate", typeof(int), "gateURL", typeof(string),
+                "gateReverseURL", typeof(string), "description", typeof(string), "idArea", typeof(int), "MailAbonents", typeof(string))
+            {
+            }
+
+            protected override DataRow NewRowFromBuilder(DataRowBuilder builder) { return new MODES_GateWayRow(builder); }
+        }
+
+        public class MODES_GateWayRow : DataRow
+        {
+            internal MODES_GateWayRow(DataRowBuilder builder) : base(builder) { }
+
+            public int id { get { return (int)this["id"]; } }
+            public int idGate { get { return (int)this["idGate"]; } }
+            public string gateURL { get { return (string)this["gateURL"]; } }
+            public string gateReverseURL { get { return (string)this["gateReverseURL"]; } }
+            public string description { get { return (string)this["description"]; } }
+            public int idArea { get { return (int)this["idArea"]; } }
+            public string MailAbonents { get { return (string)this["MailAbonents"]; } }
+            public bool IsgateReverseURLNull() { return IsNull("gateReverseURL"); }
+            public bool IsidAreaNull() { return IsNull("idArea"); }
+            public bool IsMailAbonentsNull() { return IsNull("MailAbonents"); }
+        }
+
+        public class MODES_GateWayConnectDataTable : GateTable<MODES_GateWayConnectRow>
+        {
+            public MODES_GateWayConnectDataTable() : base("MODES_GateWayConnect", "id", typeof(int), "clientId", typeof(string),
+                "idGate", typeof(int), "idGateURI", typeof(int), "abonentTo", typeof(string), "abonentFrom", typeof(string),
+                "abonentAck", typeof(string), "gateUserName", typeof(string), "gatePassword", typeof(string), "CertNSI", typeof(int))
+            {
+            }
+
+            protected override DataRow NewRowFromBuilder(DataRowBuilder builder) { return new MODES_GateWayConnectRow(builder); }
+        }
+
+        public class MODES_GateWayConnectRow : DataRow
+        {
+            internal MODES_GateWayConnectRow(DataRowBuilder builder) : base(builder) { }
+
+            public int id { get { return (int)this["id"]; } }
+            public string clientId { get { return (string)this["clientId"]; } }
+            public int idGate { get { return (int)this["idGate"]; } }
+            public int idGateURI { get { return (int)this["idGateURI"]; } }
+            public string abonentTo { get { return (string)this["abonentTo"]; } }
+            public string abonentFrom { get { return (string)this["abonentFrom"]; } }
+            public string abonentAck { get { return (string)this["abonentAck"]; } }
+            public string gateUserName { get { return IsNull("gateUserName") ? null : (string)this["gateUserName"]; } }
+            public string gatePassword { get { return IsNull("gatePassword") ? null : (string)this["gatePassword"]; } }
+            public int CertNSI { get { return IsNull("CertNSI") ? 0 : (int)this["CertNSI"]; } }
+            public bool IsabonentAckNull() { return IsNull("abonentAck"); }
+        }
+
+        public class MODES_CertificatesDataTable : GateTable<MODES_CertificatesRow>
+        {
+            public MODES_CertificatesDataTable() : base("MODES_Certificates", "id", typeof(int), "name", typeof(string),
+                "serial", typeof(string), "description", typeof(string), "data", typeof(byte[]))
+            {
+            }
+
+            public DataColumn idColumn { get { return Columns["id"]; } }
+
+            protected override DataRow NewRowFromBuilder(DataRowBuilder builder) { return new MODES_CertificatesRow(builder); }
+        }
+
+        public class MODES_CertificatesRow : DataRow
+        {
+            internal MODES_CertificatesRow(DataRowBuilder builder) : base(builder) { }
+
+            public int id { get { return (int)this["id"]; } }
+            public string name { get { return IsNull("name") ? null : (string)this["name"]; } }
+            public string serial { get { return IsNull("serial") ? null : (string)this["serial"]; } }
+            public string description { get { return (string)this["description"]; } }
+            public byte[] data { get { return IsNull("data") ? null : (byte[])this["data"]; } }
+            public bool IsdescriptionNull() { return IsNull("description"); }
+        }
+
+        public class MODES_GWObjectUserСertificateDataTable : GateTable<MODES_GWObjectUserСertificateRow>
+        {
+            public MODES_GWObjectUserСertificateDataTable() : base("MODES_GWObjectUserСertificate", "GateWayCP", typeof(int),
+                "User", typeof(string), "Task", typeof(int), "Certificate", typeof(int))
+            {
+            }
+
+            protected override DataRow NewRowFromBuilder(DataRowBuilder builder) { return new MODES_GWObjectUserСertificateRow(builder); }
+        }
+
+        public class MODES_GWObjectUserСertificateRow : DataRow
+        {
+            internal MODES_GWObjectUserСertificateRow(DataRowBuilder builder) : base(builder) { }
+
+            public int GateWayCP { get { return (int)this["GateWayCP"]; } }
+            public string User { get { return (string)this["User"]; } }
+            public int Task { get { return (int)this["Task"]; } }
+            public int Certificate { get { return (int)this["Certificate"]; } }
+            public bool IsCertificateNull() { return IsNull("Certificate"); }
+        }
+
+        public class MODES_MaketAbonentsDataTable : GateTable<MODES_MaketAbonentsRow>
+        {
+            public MODES_MaketAbonentsDataTable() : base("MODES_MaketAbonents", "idGate", typeof(int), "date", typeof(DateTime), "name", typeof(string))
+            {
+            }
+
+            protected override DataRow NewRowFromBuilder(DataRowBuilder builder) { return new MODES_MaketAbonentsRow(builder); }
+        }
+
+        public class MODES_MaketAbonentsRow : DataRow
+        {
+            internal MODES_MaketAbonentsRow(DataRowBuilder builder) : base(builder) { }
+
+            public int idGate { get { return (int)this["idGate"]; } }
+            public DateTime date { get { return (DateTime)this["date"]; } }
+            public string name { get { return (string)this["name"]; } }
+        }
+
+        public class SubObjectListDataTable : GateTable<SubObjectListRow>
+        {
+            public SubObjectListDataTable() : base("SubObjectList", "inner", typeof(int), "name", typeof(string), "description", typeof(string),
+                "higher", typeof(int), "gate", typeof(int), "idArea", typeof(int), "IsAlive", typeof(bool), "IsUseAble", typeof(bool),
+                "IsInfrangible", typeof(bool), "SyntId", typeof(string))
+            {
+            }
+
+            public int Count { get { return Rows.Count; } }
+
+            protected override DataRow NewRowFromBuilder(DataRowBuilder builder) { return new SubObjectListRow(builder); }
+        }
+
+        public class SubObjectListRow : DataRow
+        {
+            internal SubObjectListRow(DataRowBuilder builder) : base(builder) { }
+
+            public int inner { get { return (int)this["inner"]; } }
+            public string name { get { return (string)this["name"]; } }
+            public string description { get { return (string)this["description"]; } }
+            public int higher { get { return (int)this["higher"]; } }
+            public int gate { get { return (int)this["gate"]; } }
+            public int idArea { get { return (int)this["idArea"]; } }
+            public bool IsAlive { get { return (bool)this["IsAlive"]; } }
+            public bool IsUseAble { get { return (bool)this["IsUseAble"]; } }
+            public bool IsInfrangible { get { return (bool)this["IsInfrangible"]; } }
+            public string SyntId { get { return (string)this["SyntId"]; } }
+            public bool IsdescriptionNull() { return IsNull("description"); }
+            public bool IshigherNull() { return IsNull("higher"); }
+            public bool IsgateNull() { return IsNull("gate"); }
+            public bool IsidAreaNull() { return IsNull("idArea"); }
+        }
+
+        public class GateConnectByTaskDataTable : GateTable<GateConnectByTaskRow>
+        {
+            public GateConnectByTaskDataTable() : base("GateConnectByTask", "inner", typeof(int), "gate", typeof(int), "Task", typeof(int),
+                "IdCP", typeof(int), "idArea", typeof(int), "clientId", typeof(string), "idObjectType", typeof(int), "higher", typeof(int))
+            {
+            }
+
+            protected override DataRow NewRowFromBuilder(DataRowBuilder builder) { return new GateConnectByTaskRow(builder); }
+        }
+
+        /// <summary>
+        /// Объект подключения на шлюзе gate: задача, по которой у подключения IdCP есть сертификат; idObjectType 1 - неразрушимый
+        /// </summary>
+        public class GateConnectByTaskRow : DataRow
+        {
+            internal GateConnectByTaskRow(DataRowBuilder builder) : base(builder) { }
+
+            public int inner { get { return (int)this["inner"]; } }
+            public int gate { get { return (int)this["gate"]; } }
+            public int Task { get { return (int)this["Task"]; } }
+            public int IdCP { get { return (int)this["IdCP"]; } }
+            public int idArea { get { return (int)this["idArea"]; } }
+            public string clientId { get { return (string)this["clientId"]; } }
+            public int idObjectType { get { return (int)this["idObjectType"]; } }
+            public int higher { get { return (int)this["higher"]; } }
+            public bool IsTaskNull() { return IsNull("Task"); }
+            public bool IsIdCPNull() { return IsNull("IdCP"); }
+            public bool IshigherNull() { return IsNull("higher"); }
+        }
+
+        public class GateTaskVersionDataTable : GateTable<GateTaskVersionRow>
+        {
+            public GateTaskVersionDataTable() : base("GateTaskVersion", "inner", typeof(int), "IdGate", typeof(int),
+                "DtTarget", typeof(DateTime), "Type", typeof(int), "SubType", typeof(int))
+            {
+            }
+
+            protected override DataRow NewRowFromBuilder(DataRowBuilder builder) { return new GateTaskVersionRow(builder); }
+        }
+
+        /// <summary>
+        /// Квитированная версия данных станции: Type - ScheduleType (0 - ПГ, 1 - обратный ход), SubType - тип графика (задача)
+        /// </summary>
+        public class GateTaskVersionRow : DataRow
+        {
+            internal GateTaskVersionRow(DataRowBuilder builder) : base(builder) { }
+
+            public int inner { get { return (int)this["inner"]; } }
+            public int IdGate { get { return (int)this["IdGate"]; } }
+            public DateTime DtTarget { get { return (DateTime)this["DtTarget"]; } }
+            public int Type { get { return (int)this["Type"]; } }
+            public int SubType { get { return (int)this["SubType"]; } }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Modes.DataAccess.News
+{
+    /// <summary>
+    /// Менеджер новостей СО (задача новостей - отдельный выпуск)
+    /// </summary>
+    public class ManagerNews
+    {
+    }
+}

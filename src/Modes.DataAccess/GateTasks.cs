@@ -1,0 +1,59 @@
+namespace Modes.DataAccess
+{
+    /// <summary>
+    /// Задача подключения к шлюзу СО. Значения 0..5 - виды сертификатов подключения (MODES_GWObjectUserСertificate.Task):
+    /// НСИ, плановые графики (ПГ), обратный ход (ОХ) и отправка макетов ОУ, РСВ, ВСВГО; имена одной задачи - одно значение.
+    /// Значения от 6 - виды сообщений, которые шлюз адресует иначе (квитанции - абоненту квитанций, применение ПГ -
+    /// абоненту макетов); они подписываются сертификатом своей задачи (User_Task_Certificates.GetCertificate)
+    /// </summary>
+    public enum GateTasks
+    {
+        None = 0,
+        getNSIModValue = None,
+        OV_Inf = None,
+        PowerGrid = 1,
+        ttPG = PowerGrid,
+        ttPGP = PowerGrid,
+        getPGData = PowerGrid,
+        PG = PowerGrid,
+        PGTU = PowerGrid,
+        GetAccПГ = PowerGrid,
+        GetComПГ = PowerGrid,
+        Backup = 2,
+        Market53500 = Backup,
+        getMISData = Backup,
+        OT = Backup,
+        OTU = Backup,
+        GetAccОХ = Backup,
+        GetComОХ = Backup,
+        OU = 3,
+        RSV = 4,
+        VSVGO = 5,
+        setPGConfirm = 6,
+        setMIConfirm = 7,
+        applyPGDataToSD = 8,
+        getLastModelPGVersion = 9,
+        applyPGDataToAF = 10
+    }
+
+    /// <summary>
+    /// Вид оригинала обмена со шлюзом в архиве оригиналов (MODES_Originals.type). К PGACC прибавляется тип графика
+    /// (PlanType), к MIACC - задача (ModesTaskType)
+    /// </summary>
+    public enum OriginalStorageType
+    {
+        PG = 1,
+        emFactAcc = 2,
+        emFactAccSalo = 3,
+        emFactAccTotal = 4,
+        SO_RefusedSent = 5,
+        SO_SendDiszpetcerMaket = 6,
+        SO_SendRezerv = 7,
+        SO_SendVsvgo = 8,
+        SendOutMail = 9,
+        SendReserveMail = 10,
+        SendVsvgoMail = 11,
+        PGACC = 100,
+        MIACC = 200
+    }
+}
