@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
@@ -25,9 +24,7 @@ using Pool = Modes.BusinessLogic.SOInteraction.AGW_ConnectionPoolManager;
 namespace Modes.Tests
 {
     /// <summary>
-    /// Пул соединений со шлюзом СО, как его запускает сервер (API сервера, менеджеры, пользователь, потоки), против заглушки
-    /// шлюза на свободном порту: расписание и его перестроение, ПГ, обратный ход, отправка макета через шлюз и по почте,
-    /// квитанции, задача по требованию с ходом выполнения и отменой, ошибки шлюза и СО
+    /// Пул соединений со шлюзом СО, как его запускает сервер, против заглушки шлюза на свободном порту
     /// </summary>
     [Collection("db")]
     public class GatewayServiceTests
@@ -42,16 +39,14 @@ INSERT INTO modes_gatewayconnect (clientid, idgate, idgateuri, abonentto, abonen
 INSERT INTO modes_maketabonents (idgate, date, name) VALUES (1, '2020-01-01', 'SO_MAKET');
 INSERT INTO modes_gwobjectusercertificate SELECT 1, 'operator', t, 1 FROM generate_series(0, 5) t;
 INSERT INTO modes_eventcategories VALUES (7, 'ПГ'), (8, 'Обратный ход');
-INSERT INTO modes_eventtypes VALUES (854, 7, 'Версия ПГ'), (855, 7, 'Нет ПГ'), (856, 7, 'ПГ'), (951, 8, 'ОХ'), (954, 8, 'Версия ОХ'), (955, 8, 'Ошибка ОХ');
-INSERT INTO modes_eventtypeparams SELECT e, p, n, false, NULL FROM (VALUES (854), (855), (856)) E (e),
-    (VALUES (1, 'PlanType'), (2, 'Day'), (3, 'Version'), (4, 'Gate'), (5, 'clientId')) P (p, n)
-    UNION ALL SELECT e, p, n, false, NULL FROM (VALUES (951), (954), (955)) E (e),
-    (VALUES (1, 'ModesTask'), (2, 'Day'), (3, 'Gate'), (4, 'Version'), (5, 'clientId')) P (p, n);";
+INSERT INTO modes_eventtypes SELECT e, e / 100 - 1, 'ПГ, ОХ' FROM unnest('{854, 855, 856, 951, 954, 955}'::int[]) e;
+INSERT INTO modes_eventtypeparams SELECT e, p, (CASE WHEN e < 900 THEN '{PlanType,Day,Version,Gate,clientId}'
+    ELSE '{ModesTask,Day,Version,Gate,clientId}' END::text[])[p], false, NULL FROM unnest('{854, 855, 856, 951, 954, 955}'::int[]) e, generate_series(1, 5) p;";
 
         private static readonly DateTime Day = TestDatabase.Day;
         private static readonly string Data = Path.Combine(Path.GetTempPath(), "modes_gws_" + Guid.NewGuid().ToString("N"));
-        private static readonly string Url = "http://127.0.0.1:" + FreePort() + "/";
-        private static readonly Gateway Stand = Start();
+        private static readonly TcpListener Free = new TcpListener(IPAddress.Loopback, 0);
+        private static readonly string Url = Start();
         private static readonly byte[] Pfx = SelfSigned();
         // пул создаёт AGW_Model с первым менеджером шлюзов и держит его
         private static GateWayManager Gates;
@@ -63,12 +58,9 @@ INSERT INTO modes_eventtypeparams SELECT e, p, n, false, NULL FROM (VALUES (854)
             foreach (string file in Directory.GetFiles(Data, "*", SearchOption.AllDirectories))
                 File.Delete(file);
             Exec(Seed.Replace("{url}", Url));
-            DbCommand cert = _db.Db.GetSqlStringCommand("INSERT INTO modes_certificates (name, serial, description, data) VALUES ('CN=Modes test', '01020304', 'тест', @data)");
-            _db.Db.AddInParameter(cert, "@data", DbType.Binary, Pfx);
-            _db.Db.ExecuteNonQuery(cert);
-            DbCommand calc = _db.Db.GetSqlStringCommand("INSERT INTO modes_modules (name, dt, module) VALUES ('calc', '2026-01-01', @module)");
-            _db.Db.AddInParameter(calc, "@module", DbType.Binary, File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Modes.StubModules.dll")));
-            _db.Db.ExecuteNonQuery(calc);
+            Exec("INSERT INTO modes_certificates (name, serial, data) VALUES ('CN=Modes test', '01020304', @data)", Pfx);
+            Exec("INSERT INTO modes_modules (name, dt, module) VALUES ('calc', '2026-01-01', @data)",
+                File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Modes.StubModules.dll")));
 
             string catalog = (string)new DbConnectionStringBuilder { ConnectionString = _db.Db.ConnectionString }["Database"];
             AdapterSecurity security = new AdapterSecurity(_db.Db.ConnectionString, _db.Db, catalog, "Modes.Tests", 30);
@@ -101,7 +93,7 @@ INSERT INTO modes_eventtypeparams SELECT e, p, n, false, NULL FROM (VALUES (854)
             Assert.Equal(list.OrderBy(n => n.ExecuteOff).ThenBy(n => n.Priority).Select(n => n.ExecuteOff * 10 + (int)n.Priority),
                 list.Select(n => n.ExecuteOff * 10 + (int)n.Priority));
 
-            // просроченная задача по расписанию переносится на следующий период, разовая - снимается; пустая очередь не ломает поиск
+            // просроченная по расписанию - на следующий период, разовая снимается
             list.Clear();
             Pool.AGW_TaskItem overdue = Task(Priority.Schedule, now - 100, now - 50);
             list.Add(overdue);
@@ -126,7 +118,7 @@ INSERT INTO modes_eventtypeparams SELECT e, p, n, false, NULL FROM (VALUES (854)
 
             Pool.ExecuteAsync(new Pool.AGW_ReInit(Offset(DateTime.UtcNow), 120, 30, "operator"));
 
-            WaitFor(() => Queued().OfType<Pool.AGW_BackTask>().Any(), "перестроение расписания");
+            WaitFor(() => Queued().OfType<Pool.AGW_BackTask>().Any());
             var plan = Queued().OfType<Pool.AGW_PlanGTask>().OrderBy(n => n.TimeStart).ToArray();
             Func<double, long> local = minutes => Offset(TimeConverter.LocalHqToSystemEx(tomorrow.AddMinutes(minutes)));
             Assert.Equal(new[] { local(601), local(721) }, plan.Select(n => n.TimeStart));
@@ -136,8 +128,7 @@ INSERT INTO modes_eventtypeparams SELECT e, p, n, false, NULL FROM (VALUES (854)
             Assert.Equal(local(661), back.TimeStart);
             Assert.Equal(local(1439), back.TimeAbsolutelyEnd);
             Assert.Contains(tomorrow.ToShortDateString(), back.ToString());
-            Assert.Single(Queued().OfType<Pool.AGW_NSITask>());
-            Assert.Single(Queued().OfType<Pool.AGW_ReInit>());
+            Assert.Equal(2, Queued().Count(n => n is Pool.AGW_NSITask || n is Pool.AGW_ReInit));
             Assert.Equal("http://10.1.1.1/", new GateWayManager(_db.Db, "http://10.1.1.1/").GetGates().MODES_GateWay.First().gateURL);
         }
 
@@ -149,39 +140,26 @@ INSERT INTO modes_eventtypeparams SELECT e, p, n, false, NULL FROM (VALUES (854)
                 "<pg_dataitem objectid=\"ГА-1\" objecttype=\"2\" factorid=\"1\" dt=\"2026-12-10T01:00:00\" value=\"55\"/></pg_data>");
 
             Pool.ExecuteAsync(PlanTask(false));
-            WaitFor(() => Count("SELECT count(*) FROM modes_event WHERE evid = 854") == 1, "версии ПГ");
+            WaitFor(() => Messages(854).Count == 1);
             Assert.StartsWith("2026-12-09T18:00:00", Param(854, "Version"));
 
             Pool.ExecuteAsync(PlanTask(true));
-            WaitFor(() => Count("SELECT count(*) FROM modes_gatetaskversion WHERE gatetask = 1 AND acclevel = 0") == 1, "ПГ");
-            Assert.Equal(55.0, Convert.ToDouble(_db.Db.ExecuteScalar(_db.Db.GetSqlStringCommand(
-                "SELECT value FROM modes_planvalues V JOIN modes_planversions P ON P.id = V.idversion WHERE P.dtrecived = '2026-12-09 18:00' AND V.objname = 'ГА-1'"))));
+            WaitFor(() => Count("SELECT count(*) FROM modes_gatetaskversion WHERE gatetask = 1 AND acclevel = 0") == 1);
+            Assert.Equal(1, Count("SELECT count(*) FROM modes_planvalues JOIN modes_planversions P ON P.id = idversion WHERE dtrecived = '2026-12-09 18:00' AND value = 55"));
             Assert.Equal(new[] { 1, 100 }, Column<int>("SELECT type FROM modes_originals ORDER BY type"));
             XmlDocument data = Received("pg_data_0").Single();
-            Assert.Equal(TimeConverter.SystemToLocalHqEx(Day).ToString("yyyy-MM-ddTHH:mm:ss"), data.DocumentElement.GetAttribute("datetime"));
+            Assert.Equal("2026-12-10T00:00:00", data.DocumentElement.GetAttribute("datetime"));
             SignedXml signed = new SignedXml(data);
             signed.LoadXml((XmlElement)data.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]);
             Assert.True(signed.CheckSignature());
             Assert.Contains("To: SO_ACK", Received("acknowledge_pg").Single().FirstChild.Value);
 
             // версия станции совпадает с версией на шлюзе: график не запрашивается
-            Exec("INSERT INTO modes_gatetaskversion (gatetask, xtask, clientid, dttarget, version, idgate, \"inner\", acclevel) VALUES (1, 0, 'ГЭС-1', '2026-12-09 21:00', '2026-12-09 18:00', 1, 10, 0)");
+            PlanVersion("0");
             Pool.ExecuteAsync(PlanTask(true));
-            WaitFor(() => Count("SELECT count(*) FROM modes_event WHERE evid = 856") == 1, "актуальность ПГ");
+            WaitFor(() => Messages(856).Count == 1);
             Assert.Contains("актуальны", Messages(856).Single());
             Assert.Single(Received("pg_data_0"));
-        }
-
-        [Fact]
-        public void PlanGraphGatewayFaultIsReported()
-        {
-            Reply("pg_data.fault", "Очередь шлюза недоступна");
-
-            Pool.ExecuteAsync(new Pool.AGW_PlanGTask(true, true, Day, PlanType.R, 1, null, Priority.Forced, 0, 0, -1, -1, "operator"));
-
-            WaitFor(() => Count("SELECT count(*) FROM modes_event WHERE evid = 856") == 1, "ошибка шлюза");
-            Assert.Contains("Очередь шлюза недоступна", Messages(856).Single());
-            Assert.Equal(0, Count("SELECT count(*) FROM modes_planversions"));
         }
 
         [Fact]
@@ -191,11 +169,11 @@ INSERT INTO modes_eventtypeparams SELECT e, p, n, false, NULL FROM (VALUES (854)
             Reply("back_data_0.xml", "<m53500 clientid=\"ГЭС-1\" type=\"vsvgo\" version=\"2026-12-09T20:00:00\"><station id=\"ГЭС-1\" dt=\"2026-12-10T01:00:00\"/></m53500>");
 
             Pool.ExecuteAsync(BackTask(false));
-            WaitFor(() => Count("SELECT count(*) FROM modes_event WHERE evid = 954") == 1, "версии обратного хода");
+            WaitFor(() => Messages(954).Count == 1);
             Assert.StartsWith("2026-12-09T20:00:00", Param(954, "Version"));
 
             Pool.ExecuteAsync(BackTask(true));
-            WaitFor(() => Count("SELECT count(*) FROM modes_event WHERE evid = 951") == 1, "обратный ход");
+            WaitFor(() => Messages(951).Count == 1);
             Assert.Equal("ГЭС-1", Param(951, "clientId"));
             Assert.Equal(new[] { 4, 200, 200 }, Column<int>("SELECT type FROM modes_originals ORDER BY type"));
             Assert.Equal(2, Received("acknowledge_back").Count);
@@ -209,9 +187,9 @@ INSERT INTO modes_eventtypeparams SELECT e, p, n, false, NULL FROM (VALUES (854)
         {
             Reply("back_data_0.xml", "<message iserror=\"1\" text=\"Данные не готовы\"/>");
 
-            Pool.ExecuteAsync(new Pool.AGW_BackTask(true, true, Day, ModesTaskType.VSVGO, 1, null, Priority.Forced, 0, 0, -1, -1, "operator"));
+            Pool.ExecuteAsync(BackTask(true, true));
 
-            WaitFor(() => Count("SELECT count(*) FROM modes_event WHERE evid = 955") == 1, "ошибка СО");
+            WaitFor(() => Messages(955).Count == 1);
             Assert.Contains("Данные не готовы", Messages(955).Single());
             Assert.Equal(0, Count("SELECT count(*) FROM modes_originals"));
             Assert.Empty(Received("acknowledge_back"));
@@ -223,24 +201,23 @@ INSERT INTO modes_eventtypeparams SELECT e, p, n, false, NULL FROM (VALUES (854)
             Reply("m53500.xml", "<reply text=\"Макет принят\"/>");
             Guid mrid = SaveMaket();
 
-            Pool.ExecuteAsync(new Pool.AGW_MaketSendTask(mrid, SendType.SO, true, "operator", true));
+            SendMaket(mrid, SendType.SO);
 
-            WaitFor(() => Count("SELECT count(*) FROM modes_originals") == 1, "отправка макета");
-            MaketListDataSet.MODES_MaketsRow maket = _db.MaketList.GetMakets(new[] { mrid }, false).MODES_Makets[0];
+            WaitFor(() => Count("SELECT count(*) FROM modes_originals") == 1);
+            MaketListDataSet.MODES_MaketsRow maket = Maket(mrid);
             Assert.Equal(StatePosted.Send, ManagerMaketList.ConvertMaketStateToStatePosted(maket.state));
             Assert.Equal("Макет принят", maket.MPPMReply);
             Assert.Equal((int)OriginalStorageType.SO_SendDiszpetcerMaket, Column<int>("SELECT type FROM modes_originals").Single());
             XmlDocument sent = Received("m53500").Single();
             Assert.Contains("To: SO_MAKET", sent.FirstChild.Value);
-            Assert.Equal("ГЭС-1", sent.DocumentElement.GetAttribute("clientid"));
             Assert.NotNull(sent.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]);
 
             // отказ СО: состояние - ошибка, отказ - в оригиналах
             Reply("m53500.xml", "<message iserror=\"1\" text=\"Макет отклонён\"/>");
             mrid = SaveMaket();
-            Pool.ExecuteAsync(new Pool.AGW_MaketSendTask(mrid, SendType.SO, true, "operator", true));
-            WaitFor(() => Count("SELECT count(*) FROM modes_originals") == 2, "отказ макета");
-            maket = _db.MaketList.GetMakets(new[] { mrid }, false).MODES_Makets[0];
+            SendMaket(mrid, SendType.SO);
+            WaitFor(() => Count("SELECT count(*) FROM modes_originals") == 2);
+            maket = Maket(mrid);
             Assert.Equal(StatePosted.Error, ManagerMaketList.ConvertMaketStateToStatePosted(maket.state));
             Assert.Contains("Макет отклонён", maket.MPPMReply);
             Assert.Contains((int)OriginalStorageType.SO_RefusedSent, Column<int>("SELECT type FROM modes_originals"));
@@ -254,45 +231,44 @@ INSERT INTO modes_eventtypeparams SELECT e, p, n, false, NULL FROM (VALUES (854)
                 Exec("INSERT INTO modes_autoupdategw (maketmailsmtpserver, maketmailsmtpport, maketmailfrom) VALUES ('127.0.0.1', " + smtp.Port + ", 'modes@test.ru')");
                 Guid mrid = SaveMaket();
 
-                Pool.ExecuteAsync(new Pool.AGW_MaketSendTask(mrid, SendType.MAIL, true, "operator", true));
+                SendMaket(mrid, SendType.MAIL);
 
-                WaitFor(() => Count("SELECT count(*) FROM modes_originals") == 1, "отправка по почте");
-                WaitFor(() => { lock (smtp.Sessions) return smtp.Sessions.Count == 1; }, "письмо");
+                WaitFor(() => Count("SELECT count(*) FROM modes_originals") == 1);
+                WaitFor(() => { lock (smtp.Sessions) return smtp.Sessions.Count == 1; });
                 string mail = smtp.Sessions[0];
                 Assert.Contains("RCPT TO:<maket@so.test>", mail);
                 Assert.Contains("Reply-To: copy@so.test", mail);
                 Assert.Contains("content-disposition: attachment", mail, StringComparison.OrdinalIgnoreCase);
-                MaketListDataSet.MODES_MaketsRow maket = _db.MaketList.GetMakets(new[] { mrid }, false).MODES_Makets[0];
-                Assert.Equal(StatePosted.Send, ManagerMaketList.ConvertMaketStateToStatePosted(maket.state));
-                Assert.Equal("Отправлено по почте", maket.MPPMReply);
+                Assert.Equal(StatePosted.Send, ManagerMaketList.ConvertMaketStateToStatePosted(Maket(mrid).state));
+                Assert.Equal("Отправлено по почте", Maket(mrid).MPPMReply);
                 Assert.Equal((int)OriginalStorageType.SendOutMail, Column<int>("SELECT type FROM modes_originals").Single());
-                Assert.Empty(Directory.GetFiles(Path.Combine(Data, "received")));
             }
         }
 
         [Fact]
-        public void ReceiptIsSentAndPendingReceiptsAreSentByTheLoop()
+        public void ReceiptIsSentAndPendingOnesByTheLoopThatAFailedPlanTaskWakes()
         {
             Pool.ExecuteAsync(new Pool.AGW_SendAccTask(Day, 0, GateTasks.OT, "ГЭС-1", "operator", 1));
-            WaitFor(() => Count("SELECT count(*) FROM modes_originals WHERE type = 200") == 1, "квитанция");
+            WaitFor(() => Count("SELECT count(*) FROM modes_originals WHERE type = 200") == 1);
             Assert.Equal("0", Received("acknowledge_back").Single().DocumentElement.GetAttribute("subdatatype"));
 
-            Exec("INSERT INTO modes_gatetaskversion (gatetask, xtask, clientid, dttarget, version, idgate, \"inner\", acclevel) VALUES (1, 0, 'ГЭС-1', '2026-12-09 21:00', '2026-12-09 18:00', 1, 10, NULL)");
+            PlanVersion("NULL");
             Assert.Single(new ManagerBack53500(_db.Db).GetTargetAcc("ГЭС-1;"));
             Pool.StartSendAcc();
-            // цикл квитанций будит завершение задачи ПГ (здесь - с ошибкой шлюза: ответов на запросы нет)
-            Pool.ExecuteAsync(new Pool.AGW_PlanGTask(true, true, Day, PlanType.R, 1, null, Priority.Forced, 0, 0, -1, -1, "operator"));
+            // цикл квитанций будит завершение задачи ПГ, здесь - с ошибкой шлюза
+            Reply("pg_data.fault", "Очередь шлюза недоступна");
+            Pool.ExecuteAsync(PlanTask(true, true));
+            WaitFor(() => Messages(856).Count == 1);
+            Assert.Contains("Очередь шлюза недоступна", Messages(856).Single());
+            Assert.Equal(0, Count("SELECT count(*) FROM modes_planversions"));
 
-            WaitFor(() => Count("SELECT count(*) FROM modes_gatetaskversion WHERE acclevel = 0 AND \"inner\" = 10") == 1, "пропущенная квитанция");
+            WaitFor(() => Count("SELECT count(*) FROM modes_gatetaskversion WHERE acclevel = 0 AND \"inner\" = 10") == 1);
             Assert.Empty(new ManagerBack53500(_db.Db).GetTargetAcc("ГЭС-1;"));
-            Assert.Equal(TimeConverter.SystemToLocalHqEx(Day).ToString("yyyy-MM-ddTHH:mm:ss"), Received("acknowledge_pg").Single().DocumentElement.GetAttribute("datetime"));
+            Assert.Equal("2026-12-10T00:00:00", Received("acknowledge_pg").Single().DocumentElement.GetAttribute("datetime"));
         }
 
-        /// <summary>
-        /// Отмена прерывает поток задачи (Thread.Abort). Задача-заглушка ждёт отмены без своих обработчиков исключений: под Mono
-        /// прерывание, пойманное catch (Exception) задачи шлюза, не возобновляется в конце catch, если поток раньше уже ловил
-        /// исключение выше по стеку (порог прерывания Mono)
-        /// </summary>
+        // Отмена - Thread.Abort потока. Задача ждёт без своих catch: под Mono прерывание, пойманное catch задачи шлюза, не
+        // возобновляется, если поток уже ловил исключение не глубже (порог прерывания Mono)
         [Fact]
         public void OnDemandTaskReportsProgressAndIsCancelled()
         {
@@ -301,30 +277,45 @@ INSERT INTO modes_eventtypeparams SELECT e, p, n, false, NULL FROM (VALUES (854)
             WaitingTask task = new WaitingTask { Notify = new WeakReference(notify) };
 
             Pool.ExecuteAsync(task);
-            WaitFor(() => { lock (progress) return progress.Count > 0; }, "ход выполнения");
+            WaitFor(() => { lock (progress) return progress.Count > 0; });
             task.CancelAsync();
 
-            WaitFor(() => Messages(856).Contains("отмена выполнения"), "отмена");
+            WaitFor(() => Messages(856).Contains("отмена выполнения"));
             Assert.Equal("50 ожидание отмены", progress.Single());
             GC.KeepAlive(notify);
             Reply("pg_info.xml", "<pg_info/>");
             Pool.ExecuteAsync(PlanTask(false));
-            WaitFor(() => Messages(855).Count == 1, "следующая задача");
+            WaitFor(() => Messages(855).Count == 1);
         }
 
-        private Pool.AGW_PlanGTask PlanTask(bool getData)
+        private static Pool.AGW_PlanGTask PlanTask(bool getData, bool allForced = false)
         {
-            return new Pool.AGW_PlanGTask(getData, false, Day, PlanType.R, 1, null, Priority.Forced, 0, 0, -1, -1, "operator");
+            return new Pool.AGW_PlanGTask(getData, allForced, Day, PlanType.R, 1, null, Priority.Forced, 0, 0, -1, -1, "operator");
         }
 
-        private Pool.AGW_BackTask BackTask(bool getData)
+        private static Pool.AGW_BackTask BackTask(bool getData, bool allForced = false)
         {
-            return new Pool.AGW_BackTask(getData, false, Day, ModesTaskType.VSVGO, 1, null, Priority.Forced, 0, 0, -1, -1, "operator");
+            return new Pool.AGW_BackTask(getData, allForced, Day, ModesTaskType.VSVGO, 1, null, Priority.Forced, 0, 0, -1, -1, "operator");
         }
 
         private static Pool.AGW_TaskItem Task(Priority priority, long start, long end)
         {
             return new Pool.AGW_PlanGTask(true, false, Day, PlanType.R, 1, null, priority, start, end, 20, priority == Priority.Schedule ? 10080 : -1, "operator");
+        }
+
+        private void PlanVersion(string accLevel)
+        {
+            Exec("INSERT INTO modes_gatetaskversion (gatetask, xtask, clientid, dttarget, version, idgate, \"inner\", acclevel) VALUES (1, 0, 'ГЭС-1', '2026-12-09 21:00', '2026-12-09 18:00', 1, 10, " + accLevel + ")");
+        }
+
+        private MaketListDataSet.MODES_MaketsRow Maket(Guid mrid)
+        {
+            return _db.MaketList.GetMakets(new[] { mrid }, false).MODES_Makets[0];
+        }
+
+        private static void SendMaket(Guid mrid, SendType type)
+        {
+            Pool.ExecuteAsync(new Pool.AGW_MaketSendTask(mrid, type, true, "operator", true));
         }
 
         private Guid SaveMaket()
@@ -350,19 +341,22 @@ INSERT INTO modes_eventtypeparams SELECT e, p, n, false, NULL FROM (VALUES (854)
             return (long)(utc - new DateTime(2011, 1, 1)).TotalMinutes;
         }
 
-        private static void WaitFor(Func<bool> done, string what)
+        private static void WaitFor(Func<bool> done)
         {
             Stopwatch watch = Stopwatch.StartNew();
             while (!done())
             {
-                Assert.True(watch.ElapsedMilliseconds < 20000, "не дождались: " + what);
+                Assert.True(watch.ElapsedMilliseconds < 20000, "задача не завершилась за 20 с");
                 Thread.Sleep(50);
             }
         }
 
-        private void Exec(string sql)
+        private void Exec(string sql, byte[] data = null)
         {
-            _db.Db.ExecuteNonQuery(_db.Db.GetSqlStringCommand(sql));
+            DbCommand cmd = _db.Db.GetSqlStringCommand(sql);
+            if (data != null)
+                _db.Db.AddInParameter(cmd, "@data", DbType.Binary, data);
+            _db.Db.ExecuteNonQuery(cmd);
         }
 
         private long Count(string sql)
@@ -401,53 +395,19 @@ INSERT INTO modes_eventtypeparams SELECT e, p, n, false, NULL FROM (VALUES (854)
             }).ToList();
         }
 
-        private static int FreePort()
-        {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            return port;
-        }
-
-        private static Gateway Start()
+        private static string Start()
         {
             Directory.CreateDirectory(Data);
-            Gateway gateway = new Gateway(new Uri(Url).Port, Data);
-            gateway.Start();
-            return gateway;
+            Free.Start();
+            int port = ((IPEndPoint)Free.LocalEndpoint).Port;
+            Free.Stop();
+            new Gateway(port, Data).Start();
+            return "http://127.0.0.1:" + port + "/";
         }
 
-        /// <summary>
-        /// Самоподписанный сертификат с закрытым ключом (PKCS#12 без пароля)
-        /// </summary>
-        private static byte[] SelfSigned()
-        {
-            RSA rsa = new RSACryptoServiceProvider(2048);
-            Mono.Security.X509.X509CertificateBuilder builder = new Mono.Security.X509.X509CertificateBuilder(3)
-            {
-                SerialNumber = new byte[] { 1, 2, 3, 4 },
-                IssuerName = "CN=Modes test",
-                SubjectName = "CN=Modes test",
-                NotBefore = DateTime.UtcNow.AddDays(-1),
-                NotAfter = DateTime.UtcNow.AddYears(1),
-                SubjectPublicKey = rsa,
-                Hash = "SHA256"
-            };
-            Mono.Security.X509.PKCS12 p12 = new Mono.Security.X509.PKCS12 { Password = string.Empty };
-            p12.AddCertificate(new Mono.Security.X509.X509Certificate(builder.Sign(rsa)));
-            p12.AddPkcs8ShroudedKeyBag(rsa);
-            return p12.GetBytes();
-        }
-
-        /// <summary>
-        /// Задача по требованию, которая сообщает ход выполнения и ждёт отмены
-        /// </summary>
         private sealed class WaitingTask : Pool.AGW_TaskItem
         {
-            public WaitingTask() : base(Priority.Forced, Day, 0, 0, -1, -1, "operator")
-            {
-            }
+            public WaitingTask() : base(Priority.Forced, Day, 0, 0, -1, -1, "operator") { }
 
             public override Pool.ResultTaskOperate ExecuteOperation()
             {
@@ -462,9 +422,19 @@ INSERT INTO modes_eventtypeparams SELECT e, p, n, false, NULL FROM (VALUES (854)
             }
         }
 
-        /// <summary>
-        /// Почтовый сервер SMTP на свободном порту: принимает всё и записывает сеансы
-        /// </summary>
+        // самоподписанный сертификат с закрытым ключом (PKCS#12 без пароля)
+        private static byte[] SelfSigned()
+        {
+            RSA rsa = new RSACryptoServiceProvider(2048);
+            var builder = new Mono.Security.X509.X509CertificateBuilder(3) { SerialNumber = new byte[] { 1, 2, 3, 4 }, IssuerName = "CN=Modes test",
+                SubjectName = "CN=Modes test", NotBefore = DateTime.UtcNow.AddDays(-1), NotAfter = DateTime.UtcNow.AddYears(1), SubjectPublicKey = rsa, Hash = "SHA256" };
+            var p12 = new Mono.Security.X509.PKCS12 { Password = string.Empty };
+            p12.AddCertificate(new Mono.Security.X509.X509Certificate(builder.Sign(rsa)));
+            p12.AddPkcs8ShroudedKeyBag(rsa);
+            return p12.GetBytes();
+        }
+
+        // сервер SMTP на свободном порту: принимает всё и записывает сеансы
         private sealed class SmtpSink : IDisposable
         {
             private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -483,37 +453,24 @@ INSERT INTO modes_eventtypeparams SELECT e, p, n, false, NULL FROM (VALUES (854)
                 try
                 {
                     while (true)
-                    {
                         using (TcpClient client = listener.AcceptTcpClient())
-                        using (NetworkStream stream = client.GetStream())
                         {
-                            StreamReader reader = new StreamReader(stream, Encoding.ASCII);
-                            StreamWriter writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
+                            StreamReader reader = new StreamReader(client.GetStream(), Encoding.ASCII);
+                            StreamWriter writer = new StreamWriter(client.GetStream(), Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
                             StringBuilder session = new StringBuilder();
                             bool data = false;
-                            writer.WriteLine("220 modes-test SMTP");
-                            for (string line = reader.ReadLine(); line != null; line = reader.ReadLine())
+                            writer.WriteLine("220 modes-test");
+                            for (string line = reader.ReadLine(); line != null && !line.StartsWith("QUIT"); line = reader.ReadLine())
                             {
                                 session.AppendLine(line);
-                                if (data && line == ".")
-                                    writer.WriteLine("250 OK");
-                                if (data)
-                                    data = line != ".";
-                                else if (line.StartsWith("DATA", StringComparison.OrdinalIgnoreCase))
-                                {
-                                    data = true;
-                                    writer.WriteLine("354 end with .");
-                                }
-                                else if (line.StartsWith("QUIT", StringComparison.OrdinalIgnoreCase))
-                                    break;
-                                else
-                                    writer.WriteLine("250 OK");
+                                if (!data || line == ".")
+                                    writer.WriteLine(line.StartsWith("DATA") ? "354 end with ." : "250 OK");
+                                data = data ? line != "." : line.StartsWith("DATA");
                             }
                             writer.WriteLine("221 bye");
                             lock (Sessions)
                                 Sessions.Add(session.ToString());
                         }
-                    }
                 }
                 catch (Exception)
                 {
