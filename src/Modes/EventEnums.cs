@@ -5,10 +5,13 @@ namespace Modes
     /// </summary>
     public enum NSIType
     {
+        GateWay = 0,
+        GateConnect = 1,
+        IEC = 2,
         /// <summary>
         /// Слои планирования (MODES_Layers)
         /// </summary>
-        Layers
+        Layers = 3
     }
 
     /// <summary>

@@ -47,5 +47,13 @@ namespace Modes
             return ControlledStations.Contains(stationInner) && IsRoles(role)
                 && !(excludeRoles.TryGetValue(stationInner, out excluded) && excluded.Contains(role.ToString(), StringComparer.OrdinalIgnoreCase));
         }
+
+        /// <summary>
+        /// У пользователя есть роль задачи на станции (ВСВГО - PlanPPD, РСВ - PlanTDM, ОУ - PlanControlPS)
+        /// </summary>
+        public bool IsRoles(int idInner, ModesTaskType task)
+        {
+            return IsRoles(idInner, task == ModesTaskType.Vsvgo ? AuthRoles.PlanPPD : task == ModesTaskType.Rsv ? AuthRoles.PlanTDM : AuthRoles.PlanControlPS);
+        }
     }
 }

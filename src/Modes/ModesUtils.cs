@@ -25,4 +25,14 @@ namespace Modes
             return ModesTaskToString(task);
         }
     }
+
+    /// <summary>
+    /// Способ отправки макета в СО: через шлюз, по почте или через шлюз и по почте
+    /// </summary>
+    public enum SendType
+    {
+        SO = 0,
+        MAIL = 1,
+        BothWithMail = 2
+    }
 }
