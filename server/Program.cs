@@ -11,6 +11,8 @@ using Modes.BusinessLogic.SOInteraction;
 using Modes.Common;
 using Modes.NetAccess;
 using Modes.DataAccess;
+using Modes.DataAccess.OriginalsArchive;
+using Modes.InterLevel;
 
 namespace Modes.Server
 {
@@ -77,7 +79,9 @@ namespace Modes.Server
             ManagerBack53500 versions = new ManagerBack53500(db);
             string login = ConfigurationManager.AppSettings["ServiceLogin"] ?? "modes";
             ModesUserInfo user = new ModesUserInfo(security.GetUserByLogin(login) ?? new CardUser(login, 0, login, "Сервер Modes", null, null, null, null, true));
-            ModesApi api = new ModesApi(user, model, maketList, events, security, modules, plans, gateWays, versions, new ManagerOriginals(db));
+            ManagerOriginalsArchiveSQL originals = new ManagerOriginalsArchiveSQL(db);
+            ModesApi api = new ModesApi(user, model, maketList, events, security, modules, plans, gateWays, versions, originals,
+                adapterOptions, businessProcesses);
             AGW_ConnectionPoolManager.GetMODESApi = () => api;
             AGW_ConnectionPoolManager.SetManagers(null, gateWays, null, null, managerModules, managerPlan, options, versions, null);
             AGW_ConnectionPoolManager.SetLocalParam(new LocalParams { UI = user });
@@ -86,6 +90,11 @@ namespace Modes.Server
             int newsPeriod = int.Parse(ConfigurationManager.AppSettings["NewsPeriod"] ?? "30");
             new Thread(() => AGW_ConnectionPoolManager.ReBuildShedule(login, nsiPeriod, newsPeriod)) { IsBackground = true }.Start();
             AGW_ConnectionPoolManager.StartSendAcc();
+
+            // импорт документов СО и абонентов, аналитика макетов и заявок
+            AdapterImportSO importSO = new AdapterImportSO(equipments53500, maketList, options, modules, originals,
+                new ManagerInterLevelSql(db), new ManagerEquipmentSql(db, modelType), metadata, managerPlan);
+            AdapterMaketsAnalitic analitic = new AdapterMaketsAnalitic(api, api);
 
             DateTime today = TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(DateTime.UtcNow).Date);
             IModesTimeSlice slice = model.GetModesTimeSlice(today, 0);

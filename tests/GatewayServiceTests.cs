@@ -16,7 +16,9 @@ using System.Xml;
 using Modes.Api;
 using Modes.BusinessLogic;
 using Modes.BusinessLogic.SOInteraction;
+using Modes.BusinessLogic.BusinesProcesses;
 using Modes.DataAccess;
+using Modes.DataAccess.OriginalsArchive;
 using Modes.GatewayStub;
 using Xunit;
 using Pool = Modes.BusinessLogic.SOInteraction.AGW_ConnectionPoolManager;
@@ -69,8 +71,10 @@ INSERT INTO modes_eventtypeparams SELECT e, p, (CASE WHEN e < 900 THEN '{PlanTyp
             ModesUserInfo user = new ModesUserInfo(security.GetUserByLogin("operator"));
             Gates = Gates ?? new GateWayManager(_db.Db);
             ManagerBack53500 versions = new ManagerBack53500(_db.Db);
+            AdapterOptions options = new AdapterOptions(_db.Options);
             ModesApi api = new ModesApi(user, _db.Model, _db.MaketList, new AdapterEvents(new ManagerEventsSql(_db.Db)), security,
-                new AdapterModules(new ManagerModulesSql(_db.Db)), new AdapterPlan(new ManagerPlan(_db.Db)), Gates, versions, new ManagerOriginals(_db.Db));
+                new AdapterModules(new ManagerModulesSql(_db.Db)), new AdapterPlan(new ManagerPlan(_db.Db)), Gates, versions, new ManagerOriginalsArchiveSQL(_db.Db),
+                options, new AdapterBusinessProcesses(new BusinessProcessesManagerSql(_db.Db), security, options, _db.MaketList, null));
             Pool.GetMODESApi = () => api;
             Pool.SetManagers(null, Gates, null, null, new ManagerModulesSql(_db.Db), new ManagerPlan(_db.Db), _db.Options, versions, null);
             Pool.SetLocalParam(new LocalParams { UI = user });

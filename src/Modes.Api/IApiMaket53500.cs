@@ -11,6 +11,12 @@ namespace Modes.Api
     public interface IApiMaket53500
     {
         IList<IMaketHeader> GetMaketHeaders(Guid[] mrids);
+
+        /// <summary>
+        /// Заголовки макетов на сутки с dt1 до dt2
+        /// </summary>
+        IList<IMaketHeader> GetMaketHeaders(DateTime dt1, DateTime dt2);
+        IList<IMaketEquipmentInfo> GetMaketEquipmentInfo(IList<Guid> mrids);
         Dictionary<Guid, IMaketEquipmentInfo> GetMaketsInfragibleObjects(Guid[] mrids);
         IList<IMaketEquipment> GetMaketEquipment(IList<Guid> mrids);
 

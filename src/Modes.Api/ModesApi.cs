@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using Modes.BusinessLogic;
+using Modes.BusinessLogic.BusinesProcesses;
 using Modes.BusinessLogic.SO.DataParser;
 using Modes.BusinessLogic.SOInteraction;
 using Modes.Common;
 using Modes.DataAccess;
+using Modes.DataAccess.OriginalsArchive;
 using Modes.NetAccess;
 
 namespace Modes.Api
@@ -15,7 +17,8 @@ namespace Modes.Api
     /// API сервера для пула соединений со шлюзом СО: каждый член передаётся адаптеру или менеджеру, который делает работу
     /// (события - AdapterEvents, пользователи - AdapterSecurity, макеты - ManagerModel и ManagerMaketList, формирование
     /// макета - ManagerModel с модулем расчёта суток из AdapterModules, графики - AdapterPlan, версии и квитанции -
-    /// ManagerBack53500, оригиналы - ManagerOriginals, шлюзы - пул и GateWayManager)
+    /// ManagerBack53500, оригиналы - ManagerOriginalsArchiveSQL, шлюзы - пул и GateWayManager, слои - AdapterOptions); события
+    /// передаются и бизнес-процессам (AdapterBusinessProcesses)
     /// </summary>
     public class ModesApi : IAggregateApi
     {
@@ -27,10 +30,13 @@ namespace Modes.Api
         private readonly AdapterPlan plans;
         private readonly GateWayManager gates;
         private readonly ManagerBack53500 versions;
-        private readonly ManagerOriginals originals;
+        private readonly ManagerOriginalsArchiveSQL originals;
+        private readonly AdapterOptions options;
+        private readonly AdapterBusinessProcesses businessProcesses;
 
         public ModesApi(ModesUserInfo user, ManagerModel model, ManagerMaketList makets, AdapterEvents events, AdapterSecurity security,
-            AdapterModules modules, AdapterPlan plans, GateWayManager gates, ManagerBack53500 versions, ManagerOriginals originals)
+            AdapterModules modules, AdapterPlan plans, GateWayManager gates, ManagerBack53500 versions, ManagerOriginalsArchiveSQL originals,
+            AdapterOptions options, AdapterBusinessProcesses businessProcesses)
         {
             UserInfoRoles = user;
             this.model = model;
@@ -42,12 +48,15 @@ namespace Modes.Api
             this.gates = gates;
             this.versions = versions;
             this.originals = originals;
+            this.options = options;
+            this.businessProcesses = businessProcesses;
         }
 
         public ModesUserInfo UserInfoRoles { get; private set; }
 
         /// <summary>
-        /// Записывает событие в журнал (время и автор - текущие, если не заданы)
+        /// Записывает событие в журнал (время и автор - текущие, если не заданы) и передаёт бизнес-процессам;
+        /// после сохранения слоев из НСИ сбрасывает кэш слоев
         /// </summary>
         public void GenerateEvent(MEvent ev)
         {
@@ -55,11 +64,20 @@ namespace Modes.Api
                 ev.Date = DateTime.UtcNow;
             ev.User = ev.User ?? UserInfoRoles.Login;
             events.AddEvent(ev);
+            MEventNSIInfo nsi = ev as MEventNSIInfo;
+            if (nsi != null && nsi.Id == EventType.DataBaseNSI_SaveNSI && nsi.Type == NSIType.Layers)
+                options.ResetCash();
+            businessProcesses.OnMODESEvent(ev);
         }
 
-        public IModesTimeSlice GetGenObjectsForDay(DateTime dtTarget, int idArea, bool fillValues)
+        public IModesTimeSlice GetGenObjectsForDay(DateTime dtTarget, int idArea, bool fillValues, int treeKind = 0)
         {
-            return model.GetModesTimeSlice(dtTarget, idArea, fillValues);
+            return model.GetModesTimeSlice(dtTarget, idArea, fillValues, treeKind);
+        }
+
+        public IEnumerable<ModesLayer> GetLayersByArea(int idArea)
+        {
+            return options.GetLayersByArea(idArea);
         }
 
         /// <summary>
@@ -136,6 +154,16 @@ namespace Modes.Api
         public IList<IMaketHeader> GetMaketHeaders(Guid[] mrids)
         {
             return model.GetMaketHeaders(mrids);
+        }
+
+        public IList<IMaketHeader> GetMaketHeaders(DateTime dt1, DateTime dt2)
+        {
+            return model.GetMaketHeaders(dt1, dt2);
+        }
+
+        public IList<IMaketEquipmentInfo> GetMaketEquipmentInfo(IList<Guid> mrids)
+        {
+            return model.GetMaketEquipmentInfo(mrids);
         }
 
         public Dictionary<Guid, IMaketEquipmentInfo> GetMaketsInfragibleObjects(Guid[] mrids)

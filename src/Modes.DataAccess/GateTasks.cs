@@ -53,6 +53,12 @@ namespace Modes.DataAccess
         SendOutMail = 9,
         SendReserveMail = 10,
         SendVsvgoMail = 11,
+        /// <summary>
+        /// Макеты участника, полученные обратным ходом (разбираются в макет станции без расчёта): новый, принятый, просроченный
+        /// </summary>
+        MAKET_TOCELL = 12,
+        MAKET_TOCELL_ACCEPTED = 13,
+        MAKET_TOCELL_OVERDUE = 14,
         PGACC = 100,
         MIACC = 200
     }

@@ -54,7 +54,15 @@ namespace Modes.DataAccess
         /// </summary>
         ModesUserInfo UserInfoRoles { get; }
 
-        IModesTimeSlice GetGenObjectsForDay(DateTime dtTarget, int idArea, bool fillValues);
+        /// <summary>
+        /// Новый срез модели на сутки (treeKind - вид дерева ModesTreeKind, 0 - все объекты)
+        /// </summary>
+        IModesTimeSlice GetGenObjectsForDay(DateTime dtTarget, int idArea, bool fillValues, int treeKind = 0);
+
+        /// <summary>
+        /// Слои планирования зоны idArea
+        /// </summary>
+        IEnumerable<ModesLayer> GetLayersByArea(int idArea);
 
         /// <summary>
         /// Лицензированные экземпляры (лицензии нет: пустой список)

@@ -677,7 +677,7 @@ CREATE TABLE IF NOT EXISTS modes_gatetaskversion (
     acclevel integer
 );
 
--- оригиналы обмена: type - OriginalStorageType, data - документ, soresponse - ответ шлюза (UTF-8)
+-- оригиналы обмена: type - OriginalStorageType, data - документ, soresponse - ответ шлюза (UTF-16, GZip)
 CREATE TABLE IF NOT EXISTS modes_originals (
     id serial PRIMARY KEY,
     dttarget timestamp NOT NULL,
@@ -687,4 +687,18 @@ CREATE TABLE IF NOT EXISTS modes_originals (
     data bytea,
     soresponse bytea,
     author text
+);
+
+-- Импорт из СО и межуровневый обмен (AdapterImportSO): источник оригинала (автор - абонент, idsource - его номер документа);
+-- абоненты и станции (внутренние коды), чьё оборудование абонент присылает
+ALTER TABLE modes_originals ADD COLUMN IF NOT EXISTS idsource integer;
+
+CREATE TABLE IF NOT EXISTS modes_interlevelabonents (
+    id integer PRIMARY KEY,
+    sql_uid uuid NOT NULL UNIQUE
+);
+
+CREATE TABLE IF NOT EXISTS modes_interlevelobjects (
+    idabonent integer NOT NULL,
+    idinner integer NOT NULL
 );

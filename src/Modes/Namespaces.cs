@@ -110,3 +110,7 @@ namespace Modes.Interval
 namespace Modes.DataAccess.TableAdapters
 {
 }
+
+namespace Modes.PlanRecorder
+{
+}

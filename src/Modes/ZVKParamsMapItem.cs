@@ -1,4 +1,5 @@
 using System;
+using Modes.DataAccess;
 
 namespace Modes
 {
@@ -6,7 +7,7 @@ namespace Modes
     /// Соответствие атрибута заявки (свойства ZVKHeader) характеристике объекта
     /// </summary>
     [Serializable]
-    public class ZVKParamsMapItem
+    public class ZVKParamsMapItem : IZVKParamsMapItem
     {
         public string AttrZVK { get; set; }
         public bool Autofill { get; set; }

@@ -39,6 +39,14 @@ namespace Modes.BusinessLogic
             get { return IdObjectType; }
         }
 
+        /// <summary>
+        /// Внутренний код объекта - тот же, что Inner
+        /// </summary>
+        public int IdInner
+        {
+            get { return Inner; }
+        }
+
         public string Description { get; private set; }
         public bool IsSection { get; private set; }
         public int? HigherInner { get; private set; }
@@ -52,6 +60,11 @@ namespace Modes.BusinessLogic
         public string TypeName { get; set; }
         public string TypeTypeDescription { get; set; }
         public int useInUI { get; set; }
+
+        /// <summary>
+        /// Объект неделимого типа (станция): MODES_ObjectTypes.infrangible
+        /// </summary>
+        public bool Infrangible { get; set; }
 
         /// <summary>
         /// Порядок в дереве: по полю order, затем по имени

@@ -376,6 +376,7 @@ namespace Modes.BusinessLogic
                             a.TypeName = objType.name;
                             a.TypeTypeDescription = objType.description;
                             a.useInUI = objType.useInUI;
+                            a.Infrangible = !objType.IsinfrangibleNull() && objType.infrangible;
                         }
                         dictEquipment.Add(p.inner, a);
                     }

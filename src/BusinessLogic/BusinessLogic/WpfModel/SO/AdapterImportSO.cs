@@ -296,6 +296,7 @@ namespace Modes.BusinessLogic
 			treeSource[1].ClearCache = true;
 
 			objectKeySource.ClearCacheStEq = true;
+			abonents = null;
 
 		}
 
@@ -337,6 +338,7 @@ namespace Modes.BusinessLogic
 
                 if (ab.HasValue)
                 {
+                    if (abonents == null) GetAbonents(null);
                     if (abonents.TryGetValue(ab.Value, out aA))
                     {
                         if (!(aA.dtStart <= dtTarget && (!aA.dtEnd.HasValue || aA.dtEnd.Value > dtTarget)))

@@ -769,11 +769,11 @@ namespace Modes.BusinessLogic {
                     if (iVP.GetValue(j) != null)
                         return false;
                 }
+            }
                 foreach (IGenObject child in _go.Children) {
                     if (!AllValuesNotNullValues(child))
                         return false;
                 }
-            }
 
             return true;
         }
