@@ -11,6 +11,8 @@ using Modes.BusinessLogic.SOInteraction;
 using Modes.Common;
 using Modes.NetAccess;
 using Modes.DataAccess;
+using Modes.DataAccess.GraphInitialization;
+using Modes.DataAccess.News;
 
 namespace Modes.Server
 {
@@ -44,7 +46,8 @@ namespace Modes.Server
             ManagerMaketList maketListOffLine = new ManagerMaketList(db, ModelType.OffLine);
             ManagerOptionsSql options = new ManagerOptionsSql(db);
             ManagerMetadataSql metadata = new ManagerMetadataSql(db);
-            ManagerModel model = new ManagerModel(metadata, new ManagerEquipmentSql(db, modelType), new ManagerDataSql(db),
+            ManagerEquipmentSql equipment = new ManagerEquipmentSql(db, modelType);
+            ManagerModel model = new ManagerModel(metadata, equipment, new ManagerDataSql(db),
                 maketList, options, new ServiceClient(maketList, maketListOffLine), db, modelType);
 
             string catalog = (string)new DbConnectionStringBuilder { ConnectionString = connectionString }["Database"];
@@ -72,14 +75,16 @@ namespace Modes.Server
                 }
             };
 
-            // пул соединений со шлюзом СО: API сервера, менеджеры, пользователь сервера, число потоков, расписание, квитанции
+            // пул соединений со шлюзом СО: API сервера, менеджеры (задачи НСИ и новостей пишут через них), пользователь сервера,
+            // число потоков, расписание, квитанции
             GateWayManager gateWays = new GateWayManager(db, ConfigurationManager.AppSettings["GatewayUrl"]);
             ManagerBack53500 versions = new ManagerBack53500(db);
             string login = ConfigurationManager.AppSettings["ServiceLogin"] ?? "modes";
             ModesUserInfo user = new ModesUserInfo(security.GetUserByLogin(login) ?? new CardUser(login, 0, login, "Сервер Modes", null, null, null, null, true));
             ModesApi api = new ModesApi(user, model, maketList, events, security, modules, plans, gateWays, versions, new ManagerOriginals(db));
             AGW_ConnectionPoolManager.GetMODESApi = () => api;
-            AGW_ConnectionPoolManager.SetManagers(null, gateWays, null, null, managerModules, managerPlan, options, versions, null);
+            AGW_ConnectionPoolManager.SetManagers(new ManagerNews(db), gateWays, equipment, metadata, managerModules, managerPlan, options, versions,
+                new ManagerGI(db));
             AGW_ConnectionPoolManager.SetLocalParam(new LocalParams { UI = user });
             AGW_ConnectionPoolManager.SetQueueLength(int.Parse(ConfigurationManager.AppSettings["QueueLength"] ?? "4"));
             int nsiPeriod = int.Parse(ConfigurationManager.AppSettings["NSIPeriod"] ?? "120");

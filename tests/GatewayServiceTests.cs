@@ -425,7 +425,7 @@ INSERT INTO modes_eventtypeparams SELECT e, p, (CASE WHEN e < 900 THEN '{PlanTyp
         }
 
         // самоподписанный сертификат с закрытым ключом (PKCS#12 без пароля)
-        private static byte[] SelfSigned()
+        internal static byte[] SelfSigned()
         {
             RSA rsa = new RSACryptoServiceProvider(2048);
             var builder = new Mono.Security.X509.X509CertificateBuilder(3) { SerialNumber = new byte[] { 1, 2, 3, 4 }, IssuerName = "CN=Modes test",

@@ -430,6 +430,7 @@ namespace Modes.BusinessLogic.SOInteraction
             {
                 switch ((NSIType)TType)
                 {
+                    case NSIType.НСИOID:
                     case NSIType.GateWay:
                         try
                         {

@@ -6,7 +6,7 @@ namespace Modes.DataAccess.DataSets
     /// <summary>
     /// Типизированный набор шлюзов СО: адреса шлюзов, подключения участников, сертификаты и сертификаты пользователей
     /// по задачам, абоненты макетов, объекты подключений на сутки (SubObjectList), подключения по задачам расписания
-    /// (GateConnectByTask) и полученные версии с квитанциями (GateTaskVersion)
+    /// (GateConnectByTask), полученные версии с квитанциями (GateTaskVersion) и станции шлюзов (MODES_GateInfrMember)
     /// </summary>
     [Serializable]
     public class GateWayDataSet : DataSet
@@ -22,6 +22,17 @@ namespace Modes.DataAccess.DataSets
             Tables.Add(new SubObjectListDataTable());
             Tables.Add(new GateConnectByTaskDataTable());
             Tables.Add(new GateTaskVersionDataTable());
+            Tables.Add(new MODES_GateInfrMemberDataTable());
+            MODES_GWObjectUserСertificate.PrimaryKey = new[] { MODES_GWObjectUserСertificate.Columns["GateWayCP"],
+                MODES_GWObjectUserСertificate.Columns["User"], MODES_GWObjectUserСertificate.Columns["Task"] };
+            // Связи без ограничений (для id новых строк, которые задаёт база): сертификаты подключений и пользователей,
+            // адреса шлюзов подключений, подключения сертификатов пользователей
+            Relations.Add(new DataRelation("FK_Connect_Certificates", MODES_Certificates.Columns["id"], MODES_GateWayConnect.Columns["CertNSI"], false));
+            Relations.Add(new DataRelation("FK_UserCertificate_Certificates", MODES_Certificates.Columns["id"],
+                MODES_GWObjectUserСertificate.Columns["Certificate"], false));
+            Relations.Add(new DataRelation("FK_Connect_GateWay", MODES_GateWay.Columns["id"], MODES_GateWayConnect.Columns["idGateURI"], false));
+            Relations.Add(new DataRelation("FK_UserCertificate_Connect", MODES_GateWayConnect.Columns["id"],
+                MODES_GWObjectUserСertificate.Columns["GateWayCP"], false));
         }
 
         public MODES_GateWayDataTable MODES_GateWay { get { return (MODES_GateWayDataTable)Tables["MODES_GateWay"]; } }
@@ -32,6 +43,7 @@ namespace Modes.DataAccess.DataSets
         public SubObjectListDataTable SubObjectList { get { return (SubObjectListDataTable)Tables["SubObjectList"]; } }
         public GateConnectByTaskDataTable GateConnectByTask { get { return (GateConnectByTaskDataTable)Tables["GateConnectByTask"]; } }
         public GateTaskVersionDataTable GateTaskVersion { get { return (GateTaskVersionDataTable)Tables["GateTaskVersion"]; } }
+        public MODES_GateInfrMemberDataTable MODES_GateInfrMember { get { return (MODES_GateInfrMemberDataTable)Tables["MODES_GateInfrMember"]; } }
 
         /// <summary>
         /// Общая часть типизированных таблиц набора: имя, столбцы (имя, тип - попарно), строки типа TRow
@@ -43,6 +55,18 @@ namespace Modes.DataAccess.DataSets
                 TableName = name;
                 for (int i = 0; i < columns.Length; i += 2)
                     Columns.Add((string)columns[i], (Type)columns[i + 1]);
+            }
+
+            /// <summary>
+            /// Столбец id - первичный ключ; новые строки получают временные отрицательные id (базу задаёт менеджер)
+            /// </summary>
+            protected void NewIds(string name)
+            {
+                DataColumn id = Columns[name];
+                id.AutoIncrement = true;
+                id.AutoIncrementSeed = -1;
+                id.AutoIncrementStep = -1;
+                PrimaryKey = new[] { id };
             }
 
             protected override DataTable CreateInstance()
@@ -61,7 +85,14 @@ namespace Modes.DataAccess.DataSets
             public MODES_GateWayDataTable() : base("MODES_GateWay", "id", typeof(int), "idGate", typeof(int), "gateURL", typeof(string),
                 "gateReverseURL", typeof(string), "description", typeof(string), "idArea", typeof(int), "MailAbonents", typeof(string))
             {
+                NewIds("id");
             }
+
+            public DataColumn idColumn { get { return Columns["id"]; } }
+
+            public MODES_GateWayRow NewMODES_GateWayRow() { return (MODES_GateWayRow)NewRow(); }
+
+            public void AddMODES_GateWayRow(MODES_GateWayRow row) { Rows.Add(row); }
 
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder) { return new MODES_GateWayRow(builder); }
         }
@@ -71,14 +102,15 @@ namespace Modes.DataAccess.DataSets
             internal MODES_GateWayRow(DataRowBuilder builder) : base(builder) { }
 
             public int id { get { return (int)this["id"]; } }
-            public int idGate { get { return (int)this["idGate"]; } }
-            public string gateURL { get { return (string)this["gateURL"]; } }
-            public string gateReverseURL { get { return (string)this["gateReverseURL"]; } }
-            public string description { get { return (string)this["description"]; } }
-            public int idArea { get { return (int)this["idArea"]; } }
-            public string MailAbonents { get { return (string)this["MailAbonents"]; } }
+            public int idGate { get { return (int)this["idGate"]; } set { this["idGate"] = value; } }
+            public string gateURL { get { return (string)this["gateURL"]; } set { this["gateURL"] = value; } }
+            public string gateReverseURL { get { return (string)this["gateReverseURL"]; } set { this["gateReverseURL"] = value; } }
+            public string description { get { return (string)this["description"]; } set { this["description"] = value; } }
+            public int idArea { get { return (int)this["idArea"]; } set { this["idArea"] = value; } }
+            public string MailAbonents { get { return (string)this["MailAbonents"]; } set { this["MailAbonents"] = value; } }
             public bool IsgateReverseURLNull() { return IsNull("gateReverseURL"); }
             public bool IsidAreaNull() { return IsNull("idArea"); }
+            public void SetidAreaNull() { this["idArea"] = DBNull.Value; }
             public bool IsMailAbonentsNull() { return IsNull("MailAbonents"); }
         }
 
@@ -88,7 +120,14 @@ namespace Modes.DataAccess.DataSets
                 "idGate", typeof(int), "idGateURI", typeof(int), "abonentTo", typeof(string), "abonentFrom", typeof(string),
                 "abonentAck", typeof(string), "gateUserName", typeof(string), "gatePassword", typeof(string), "CertNSI", typeof(int))
             {
+                NewIds("id");
             }
+
+            public DataColumn idColumn { get { return Columns["id"]; } }
+
+            public MODES_GateWayConnectRow NewMODES_GateWayConnectRow() { return (MODES_GateWayConnectRow)NewRow(); }
+
+            public void AddMODES_GateWayConnectRow(MODES_GateWayConnectRow row) { Rows.Add(row); }
 
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder) { return new MODES_GateWayConnectRow(builder); }
         }
@@ -98,16 +137,17 @@ namespace Modes.DataAccess.DataSets
             internal MODES_GateWayConnectRow(DataRowBuilder builder) : base(builder) { }
 
             public int id { get { return (int)this["id"]; } }
-            public string clientId { get { return (string)this["clientId"]; } }
-            public int idGate { get { return (int)this["idGate"]; } }
-            public int idGateURI { get { return (int)this["idGateURI"]; } }
-            public string abonentTo { get { return (string)this["abonentTo"]; } }
-            public string abonentFrom { get { return (string)this["abonentFrom"]; } }
-            public string abonentAck { get { return (string)this["abonentAck"]; } }
-            public string gateUserName { get { return IsNull("gateUserName") ? null : (string)this["gateUserName"]; } }
-            public string gatePassword { get { return IsNull("gatePassword") ? null : (string)this["gatePassword"]; } }
-            public int CertNSI { get { return IsNull("CertNSI") ? 0 : (int)this["CertNSI"]; } }
+            public string clientId { get { return (string)this["clientId"]; } set { this["clientId"] = value; } }
+            public int idGate { get { return (int)this["idGate"]; } set { this["idGate"] = value; } }
+            public int idGateURI { get { return (int)this["idGateURI"]; } set { this["idGateURI"] = value; } }
+            public string abonentTo { get { return (string)this["abonentTo"]; } set { this["abonentTo"] = value; } }
+            public string abonentFrom { get { return (string)this["abonentFrom"]; } set { this["abonentFrom"] = value; } }
+            public string abonentAck { get { return (string)this["abonentAck"]; } set { this["abonentAck"] = value; } }
+            public string gateUserName { get { return IsNull("gateUserName") ? null : (string)this["gateUserName"]; } set { this["gateUserName"] = value; } }
+            public string gatePassword { get { return IsNull("gatePassword") ? null : (string)this["gatePassword"]; } set { this["gatePassword"] = value; } }
+            public int CertNSI { get { return IsNull("CertNSI") ? 0 : (int)this["CertNSI"]; } set { this["CertNSI"] = value; } }
             public bool IsabonentAckNull() { return IsNull("abonentAck"); }
+            public void SetabonentAckNull() { this["abonentAck"] = DBNull.Value; }
         }
 
         public class MODES_CertificatesDataTable : GateTable<MODES_CertificatesRow>
@@ -115,9 +155,14 @@ namespace Modes.DataAccess.DataSets
             public MODES_CertificatesDataTable() : base("MODES_Certificates", "id", typeof(int), "name", typeof(string),
                 "serial", typeof(string), "description", typeof(string), "data", typeof(byte[]))
             {
+                NewIds("id");
             }
 
             public DataColumn idColumn { get { return Columns["id"]; } }
+
+            public MODES_CertificatesRow NewMODES_CertificatesRow() { return (MODES_CertificatesRow)NewRow(); }
+
+            public void AddMODES_CertificatesRow(MODES_CertificatesRow row) { Rows.Add(row); }
 
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder) { return new MODES_CertificatesRow(builder); }
         }
@@ -127,9 +172,9 @@ namespace Modes.DataAccess.DataSets
             internal MODES_CertificatesRow(DataRowBuilder builder) : base(builder) { }
 
             public int id { get { return (int)this["id"]; } }
-            public string name { get { return IsNull("name") ? null : (string)this["name"]; } }
-            public string serial { get { return IsNull("serial") ? null : (string)this["serial"]; } }
-            public string description { get { return (string)this["description"]; } }
+            public string name { get { return IsNull("name") ? null : (string)this["name"]; } set { this["name"] = value; } }
+            public string serial { get { return IsNull("serial") ? null : (string)this["serial"]; } set { this["serial"] = value; } }
+            public string description { get { return (string)this["description"]; } set { this["description"] = value; } }
             public byte[] data { get { return IsNull("data") ? null : (byte[])this["data"]; } }
             public bool IsdescriptionNull() { return IsNull("description"); }
         }
@@ -141,6 +186,10 @@ namespace Modes.DataAccess.DataSets
             {
             }
 
+            public MODES_GWObjectUserСertificateRow NewMODES_GWObjectUserСertificateRow() { return (MODES_GWObjectUserСertificateRow)NewRow(); }
+
+            public void AddMODES_GWObjectUserСertificateRow(MODES_GWObjectUserСertificateRow row) { Rows.Add(row); }
+
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder) { return new MODES_GWObjectUserСertificateRow(builder); }
         }
 
@@ -148,11 +197,12 @@ namespace Modes.DataAccess.DataSets
         {
             internal MODES_GWObjectUserСertificateRow(DataRowBuilder builder) : base(builder) { }
 
-            public int GateWayCP { get { return (int)this["GateWayCP"]; } }
-            public string User { get { return (string)this["User"]; } }
-            public int Task { get { return (int)this["Task"]; } }
-            public int Certificate { get { return (int)this["Certificate"]; } }
+            public int GateWayCP { get { return (int)this["GateWayCP"]; } set { this["GateWayCP"] = value; } }
+            public string User { get { return (string)this["User"]; } set { this["User"] = value; } }
+            public int Task { get { return (int)this["Task"]; } set { this["Task"] = value; } }
+            public int Certificate { get { return (int)this["Certificate"]; } set { this["Certificate"] = value; } }
             public bool IsCertificateNull() { return IsNull("Certificate"); }
+            public void SetCertificateNull() { this["Certificate"] = DBNull.Value; }
         }
 
         public class MODES_MaketAbonentsDataTable : GateTable<MODES_MaketAbonentsRow>
@@ -171,6 +221,31 @@ namespace Modes.DataAccess.DataSets
             public int idGate { get { return (int)this["idGate"]; } }
             public DateTime date { get { return (DateTime)this["date"]; } }
             public string name { get { return (string)this["name"]; } }
+        }
+
+        /// <summary>
+        /// Станция name, закреплённая за шлюзом gate
+        /// </summary>
+        public class MODES_GateInfrMemberDataTable : GateTable<MODES_GateInfrMemberRow>
+        {
+            public MODES_GateInfrMemberDataTable() : base("MODES_GateInfrMember", "name", typeof(string), "gate", typeof(int))
+            {
+                PrimaryKey = new[] { Columns["name"] };
+            }
+
+            public MODES_GateInfrMemberRow NewMODES_GateInfrMemberRow() { return (MODES_GateInfrMemberRow)NewRow(); }
+
+            public void AddMODES_GateInfrMemberRow(MODES_GateInfrMemberRow row) { Rows.Add(row); }
+
+            protected override DataRow NewRowFromBuilder(DataRowBuilder builder) { return new MODES_GateInfrMemberRow(builder); }
+        }
+
+        public class MODES_GateInfrMemberRow : DataRow
+        {
+            internal MODES_GateInfrMemberRow(DataRowBuilder builder) : base(builder) { }
+
+            public string name { get { return (string)this["name"]; } set { this["name"] = value; } }
+            public int gate { get { return (int)this["gate"]; } set { this["gate"] = value; } }
         }
 
         public class SubObjectListDataTable : GateTable<SubObjectListRow>

@@ -50,6 +50,11 @@ namespace Modes.DataAccess
                 PrimaryKey = new[] { id };
             }
 
+            public DataColumn idColumn
+            {
+                get { return Columns["id"]; }
+            }
+
             public MODES_ObjectsRow this[int index]
             {
                 get { return (MODES_ObjectsRow)Rows[index]; }
@@ -112,6 +117,7 @@ namespace Modes.DataAccess
             public bool IshigherNull() { return IsNull("higher"); }
             public void SethigherNull() { this["higher"] = DBNull.Value; }
             public bool IsidAreaNull() { return IsNull("idArea"); }
+            public void SetidAreaNull() { this["idArea"] = DBNull.Value; }
             public bool IsdtLive2Null() { return IsNull("dtLive2"); }
             public void SetdtLive2Null() { this["dtLive2"] = DBNull.Value; }
 
@@ -136,6 +142,11 @@ namespace Modes.DataAccess
                 Columns.Add("value", typeof(string));
                 Columns.Add("dt", typeof(DateTime));
                 PrimaryKey = new[] { id };
+            }
+
+            public DataColumn idColumn
+            {
+                get { return Columns["id"]; }
             }
 
             public MODES_ConstValRow this[int index]

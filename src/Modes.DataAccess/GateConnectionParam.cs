@@ -30,6 +30,11 @@ namespace Modes.DataAccess
         public string GateReverseURL { get; set; }
         public string MailAbonents { get; set; }
         public List<GateWay> SubUri { get; private set; }
+
+        /// <summary>
+        /// Что сделать с шлюзом при сохранении (AGW_Model.SetAllGates)
+        /// </summary>
+        public DBObjectState State { get; set; }
     }
 
     /// <summary>
@@ -55,6 +60,14 @@ namespace Modes.DataAccess
         public string name { get; set; }
         public string description { get; set; }
         public int inner { get; set; }
+
+        /// <summary>
+        /// Станция для сообщений: описание или имя
+        /// </summary>
+        public string GetStr()
+        {
+            return string.IsNullOrWhiteSpace(description) ? name : description;
+        }
     }
 
     /// <summary>
@@ -123,6 +136,14 @@ namespace Modes.DataAccess
         {
             certs[(int)cert.Task] = cert;
         }
+
+        /// <summary>
+        /// Заданные сертификаты пользователя
+        /// </summary>
+        public IEnumerable<TC> GetAllCerts()
+        {
+            return certs.Where(n => n != null);
+        }
     }
 
     /// <summary>
@@ -154,6 +175,11 @@ namespace Modes.DataAccess
         public int id { get; set; }
         public string clientId { get; private set; }
         public GateWay Gate { get; private set; }
+
+        /// <summary>
+        /// Что сделать с подключением при сохранении (AGW_Model.UpdateGateWayConnect)
+        /// </summary>
+        public DBObjectState State { get; set; }
         public string abonentTo { get; set; }
         public string abonentFrom { get; set; }
         public string abonentAck { get; set; }

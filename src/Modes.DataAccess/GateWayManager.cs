@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
 using Microsoft.Practices.EnterpriseLibrary.Data;
+using Modes.Common;
 using Modes.DataAccess.DataSets;
 
 namespace Modes.DataAccess
@@ -129,6 +131,109 @@ namespace Modes.DataAccess
         {
             return _db.ExecuteDataSet(_db.GetSqlStringCommand("SELECT DISTINCT clientId FROM MODES_GateWayConnect ORDER BY clientId"))
                 .Tables[0].Rows.Cast<DataRow>().Select(n => (string)n[0]).ToArray();
+        }
+
+        /// <summary>
+        /// Записывает изменения сертификатов, адресов шлюзов, подключений и сертификатов пользователей одной транзакцией
+        /// </summary>
+        public ResultOperation SaveGateWayData(GateWayDataSet changes)
+        {
+            return Save(changes, changes.MODES_Certificates, changes.MODES_GateWay, changes.MODES_GateWayConnect, changes.MODES_GWObjectUserСertificate);
+        }
+
+        /// <summary>
+        /// Записывает изменения адресов шлюзов
+        /// </summary>
+        public ResultOperation SetGates(GateWayDataSet changes)
+        {
+            return Save(changes, changes.MODES_GateWay);
+        }
+
+        /// <summary>
+        /// Сертификаты (без самих сертификатов)
+        /// </summary>
+        public GateWayDataSet GetCertificates()
+        {
+            GateWayDataSet result = new GateWayDataSet();
+            _db.LoadDataSet(_db.GetSqlStringCommand("SELECT id, name, serial, description FROM MODES_Certificates ORDER BY id"), result, "MODES_Certificates");
+            return result;
+        }
+
+        /// <summary>
+        /// Записывает изменения сертификатов
+        /// </summary>
+        public ResultOperation SaveCertificates(GateWayDataSet changes)
+        {
+            return Save(changes, changes.MODES_Certificates);
+        }
+
+        /// <summary>
+        /// Станции, закреплённые за шлюзами
+        /// </summary>
+        public GateWayDataSet GetGateInfrMemberActual()
+        {
+            GateWayDataSet result = new GateWayDataSet();
+            _db.LoadDataSet(_db.GetSqlStringCommand("SELECT name, gate FROM MODES_GateInfrMember ORDER BY name"), result, "MODES_GateInfrMember");
+            return result;
+        }
+
+        /// <summary>
+        /// Записывает изменения станций шлюзов
+        /// </summary>
+        public void SaveGateInfrMemberActual(GateWayDataSet changes)
+        {
+            DataSetChanges.Save(_db, changes, true, changes.MODES_GateInfrMember);
+        }
+
+        /// <summary>
+        /// Ведущая станция подключения: объекты подключений (GetSubObjects) читаются из оборудования и станций шлюзов
+        /// при каждом запросе, хранимых сведений о ней нет - пересчитывать нечего
+        /// </summary>
+        public void UpdateParentStaion()
+        {
+        }
+
+        /// <summary>
+        /// Следующие id таблиц НСИ (новые строки задачи НСИ получают их в наборе)
+        /// </summary>
+        public IEnumerable<KeyValuePair<string, long>> GetTableCurrentSeed()
+        {
+            string[] tables = { "MODES_ConstVal", "MODES_Objects", "MODES_Modules", "MODES_MaketAbonents", "MODES_ObjectTypes", "MODES_ObjectTypes_Params",
+                "MODES_ObjectTypesParams_Area", "MODES_ObjectTypesParams_Task", "MODES_Params", "MODES_PlanFactors", "MODES_Schedule" };
+            DataRow seeds = _db.ExecuteDataSet(_db.GetSqlStringCommand("SELECT " + string.Join(", ",
+                tables.Select(n => "(SELECT COALESCE(max(id), 0) + 1 FROM " + n + ")")))).Tables[0].Rows[0];
+            return tables.Select((n, i) => new KeyValuePair<string, long>(n, Convert.ToInt64(seeds[i]))).ToList();
+        }
+
+        // адрес шлюза из настройки сервера не записывается вместо адреса из базы; шлюз без своего idGate - id адреса
+        private ResultOperation Save(GateWayDataSet changes, params DataTable[] tables)
+        {
+            try
+            {
+                if (_gateUrl != null)
+                {
+                    DataTable stored = _db.ExecuteDataSet(_db.GetSqlStringCommand("SELECT id, gateURL, gateReverseURL FROM MODES_GateWay")).Tables[0];
+                    foreach (GateWayDataSet.MODES_GateWayRow row in changes.MODES_GateWay.Where(n => n.RowState == DataRowState.Modified))
+                    {
+                        DataRow db = stored.Rows.Cast<DataRow>().FirstOrDefault(n => (int)n[0] == (int)row["id", DataRowVersion.Original]);
+                        if (db != null && row.gateURL == _gateUrl)
+                        {
+                            row["gateURL"] = db[1];
+                        }
+                        if (db != null && !row.IsgateReverseURLNull() && row.gateReverseURL == _gateUrl)
+                        {
+                            row["gateReverseURL"] = db[2];
+                        }
+                    }
+                }
+                DataSetChanges.Save(_db, changes, true, tables);
+                _db.ExecuteNonQuery(_db.GetSqlStringCommand("UPDATE MODES_GateWay SET idGate = id WHERE idGate < 0"));
+                return new ResultOperation { Completed = true };
+            }
+            catch (Exception ex)
+            {
+                return new ResultOperation { Completed = false, CompletedMessage = ex.Message };
+            }
         }
 
         private DbCommand Command(string sql)

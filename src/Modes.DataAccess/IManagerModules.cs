@@ -9,5 +9,8 @@ namespace Modes.DataAccess
     {
         ModulesDataSet GetAllPeriods();
         ModulesDataSet GetModuleByDate(DateTime dt, string name);
+        void UpdateModule(ModulesDataSet changes, bool inTransaction);
+        void SetNewVersion(DateTime version, ModesModule module);
+        DateTime GetVersionModule(ModesModule module);
     }
 }

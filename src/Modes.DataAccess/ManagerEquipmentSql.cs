@@ -10,7 +10,7 @@ namespace Modes.DataAccess
     /// <summary>
     /// Оборудование в базе данных: версии объектов (MODES_Objects) и их условно-постоянные значения (MODES_ConstVal)
     /// </summary>
-    public class ManagerEquipmentSql : IManagerEquipment
+    public class ManagerEquipmentSql : ManagerEquipments, IManagerEquipment
     {
         private const string Objects = @"SELECT O.id, O.""inner"", O.""order"", O.name, O.description, O.idObjectType, O.higher, O.idArea, O.dtLive1, O.dtLive2
             FROM MODES_Objects O WHERE ";
@@ -27,7 +27,7 @@ namespace Modes.DataAccess
 
         public ModelType ManagerModelType { get; private set; }
 
-        public EquipmentsDataSet GetEquipments()
+        public override EquipmentsDataSet GetEquipments()
         {
             return Load("TRUE", null, null);
         }
@@ -71,6 +71,52 @@ namespace Modes.DataAccess
             _db.AddInParameter(cmd, "@date", DbType.DateTime, date);
             DataRow row = _db.ExecuteDataSet(cmd).Tables[0].Rows[0];
             return new[] { Utc(row[0]), Utc(row[1]) };
+        }
+
+        /// <summary>
+        /// Записывает изменения оборудования: объекты, затем их значения
+        /// </summary>
+        public override void UpdateEquipments(EquipmentsDataSet changes, bool inTransaction)
+        {
+            DataSetChanges.Save(_db, changes, inTransaction);
+        }
+
+        /// <summary>
+        /// Записывает версию реестра оборудования станции clientId (isGI - версию графиков разворота)
+        /// </summary>
+        public override void SetNewVersion(string clientId, DateTime version, bool isGI)
+        {
+            DbCommand cmd = _db.GetSqlStringCommand(isGI
+                ? @"INSERT INTO MODES_EquipmentVersion (name, versionGI) VALUES (@name, @version)
+                    ON CONFLICT (name) DO UPDATE SET versionGI = EXCLUDED.versionGI"
+                : @"INSERT INTO MODES_EquipmentVersion (name, version) VALUES (@name, @version)
+                    ON CONFLICT (name) DO UPDATE SET version = EXCLUDED.version");
+            _db.AddInParameter(cmd, "@name", DbType.String, clientId);
+            _db.AddInParameter(cmd, "@version", DbType.DateTime, version);
+            _db.ExecuteNonQuery(cmd);
+        }
+
+        /// <summary>
+        /// Версии станций stations: [0] - реестра оборудования, [1] - графиков разворота (1900-02-02 - версии нет)
+        /// </summary>
+        public override Dictionary<string, DateTime[]> GetEquipmentsVersion(IEnumerable<string> stations)
+        {
+            Dictionary<string, DateTime[]> result = new Dictionary<string, DateTime[]>();
+            DateTime never = new DateTime(1900, 2, 2);
+            foreach (string name in stations)
+            {
+                result[name] = new[] { never, never };
+            }
+            DataTable versions = _db.ExecuteDataSet(_db.GetSqlStringCommand(
+                "SELECT name, COALESCE(version, '1900-02-02'), COALESCE(versionGI, '1900-02-02') FROM MODES_EquipmentVersion")).Tables[0];
+            foreach (DataRow row in versions.Rows)
+            {
+                if (result.ContainsKey((string)row[0]))
+                {
+                    result[(string)row[0]] = new[] { (DateTime)row[1], (DateTime)row[2] };
+                }
+            }
+            return result;
         }
 
         private EquipmentsDataSet Load(string where, DateTime? date, int? idArea, int? idInner = null)

@@ -9,7 +9,7 @@ namespace Modes.DataAccess
     /// <summary>
     /// Метаданные в базе данных: типы объектов и характеристики, действующие на сутки
     /// </summary>
-    public class ManagerMetadataSql : IManagerMetadata
+    public class ManagerMetadataSql : ManagerMetadata, IManagerMetadata
     {
         private const string ObjectTypes = "SELECT id, name, description, xmlTag, infrangible, useInUI, icon FROM MODES_ObjectTypes";
         private const string Params = "SELECT id, name, xmlTag, idValueType FROM MODES_Params";
@@ -30,7 +30,7 @@ namespace Modes.DataAccess
         /// <summary>
         /// Все метаданные: все версии характеристик типов и значений перечислений
         /// </summary>
-        public MetadataDataSet GetMetadata()
+        public override MetadataDataSet GetMetadata()
         {
             MetadataDataSet result = new MetadataDataSet();
             Load(result, "MODES_ObjectTypes", ObjectTypes, DateTime.MinValue, 0);
@@ -79,7 +79,7 @@ namespace Modes.DataAccess
         /// <summary>
         /// Версия метаданных зоны (DateTime.MinValue, если версия не записана)
         /// </summary>
-        public DateTime GetMetaDataVersion(int idArea)
+        public override DateTime GetMetaDataVersion(int idArea)
         {
             DbCommand cmd = _db.GetSqlStringCommand("SELECT version FROM MODES_MetadataVersion WHERE idArea = @idArea");
             _db.AddInParameter(cmd, "@idArea", DbType.Int32, idArea);
@@ -92,122 +92,21 @@ namespace Modes.DataAccess
         /// (по первичному ключу таблицы; в добавленной строке пустые столбцы получают значения по умолчанию);
         /// inTransaction - одной транзакцией: при ошибке не записывается ничего
         /// </summary>
-        public void UpdateMetadata(MetadataDataSet changes, bool inTransaction)
+        public override void UpdateMetadata(MetadataDataSet changes, bool inTransaction)
         {
-            DbConnection connection = null;
-            DbTransaction transaction = null;
-            if (inTransaction)
-            {
-                connection = _db.CreateConnection();
-                connection.Open();
-                transaction = connection.BeginTransaction();
-            }
-            try
-            {
-                foreach (DataTable table in changes.Tables)
-                {
-                    foreach (DataRowState state in new[] { DataRowState.Deleted, DataRowState.Modified, DataRowState.Added })
-                    {
-                        foreach (DataRow row in table.Rows.Cast<DataRow>().Where(n => n.RowState == state).ToList())
-                        {
-                            DbCommand cmd = RowCommand(table, row);
-                            if (transaction != null)
-                            {
-                                _db.ExecuteNonQuery(cmd, transaction);
-                            }
-                            else
-                            {
-                                _db.ExecuteNonQuery(cmd);
-                            }
-                        }
-                    }
-                }
-                if (transaction != null)
-                {
-                    transaction.Commit();
-                }
-            }
-            catch
-            {
-                if (transaction != null)
-                {
-                    transaction.Rollback();
-                }
-                throw;
-            }
-            finally
-            {
-                if (connection != null)
-                {
-                    connection.Dispose();
-                }
-            }
+            DataSetChanges.Save(_db, changes, inTransaction);
         }
 
-        private DbCommand RowCommand(DataTable table, DataRow row)
+        /// <summary>
+        /// Записывает версию метаданных зоны idArea
+        /// </summary>
+        public override void SetNewVersion(DateTime version, int idArea)
         {
-            string name = table.TableName.ToLowerInvariant();
-            DataColumn[] key = table.PrimaryKey;
-            string where = string.Join(" AND ", key.Select((n, i) => ColumnName(n) + " = @k" + i));
-            DataColumn[] columns = table.Columns.Cast<DataColumn>()
-                .Where(n => row.RowState != DataRowState.Added || !row.IsNull(n)).ToArray();
-            string sql;
-            if (row.RowState == DataRowState.Deleted)
-            {
-                sql = "DELETE FROM " + name + " WHERE " + where;
-            }
-            else if (row.RowState == DataRowState.Modified)
-            {
-                sql = "UPDATE " + name + " SET " + string.Join(", ", columns.Select((n, i) => ColumnName(n) + " = @p" + i)) + " WHERE " + where;
-            }
-            else
-            {
-                sql = "INSERT INTO " + name + " (" + string.Join(", ", columns.Select(ColumnName)) + ") VALUES ("
-                    + string.Join(", ", columns.Select((n, i) => "@p" + i)) + ")";
-            }
-
-            DbCommand cmd = _db.GetSqlStringCommand(sql);
-            if (row.RowState != DataRowState.Deleted)
-            {
-                for (int i = 0; i < columns.Length; i++)
-                {
-                    _db.AddInParameter(cmd, "@p" + i, DbTypeOf(columns[i]), row[columns[i]]);
-                }
-            }
-            if (row.RowState != DataRowState.Added)
-            {
-                for (int i = 0; i < key.Length; i++)
-                {
-                    _db.AddInParameter(cmd, "@k" + i, DbTypeOf(key[i]), row[key[i], DataRowVersion.Original]);
-                }
-            }
-            return cmd;
-        }
-
-        private static string ColumnName(DataColumn column)
-        {
-            return "\"" + column.ColumnName.ToLowerInvariant() + "\"";
-        }
-
-        private static DbType DbTypeOf(DataColumn column)
-        {
-            if (column.DataType == typeof(int))
-            {
-                return DbType.Int32;
-            }
-            if (column.DataType == typeof(bool))
-            {
-                return DbType.Boolean;
-            }
-            if (column.DataType == typeof(DateTime))
-            {
-                return DbType.DateTime;
-            }
-            if (column.DataType == typeof(byte[]))
-            {
-                return DbType.Binary;
-            }
-            return DbType.String;
+            DbCommand cmd = _db.GetSqlStringCommand(@"INSERT INTO MODES_MetadataVersion (idArea, version) VALUES (@idArea, @version)
+                ON CONFLICT (idArea) DO UPDATE SET version = EXCLUDED.version");
+            _db.AddInParameter(cmd, "@idArea", DbType.Int32, idArea);
+            _db.AddInParameter(cmd, "@version", DbType.DateTime, version);
+            _db.ExecuteNonQuery(cmd);
         }
 
         private void Load(DataSet ds, string table, string sql, DateTime date, int idArea)

@@ -39,5 +39,36 @@ namespace Modes.DataAccess
             _db.LoadDataSet(cmd, result, "MODES_Modules");
             return result;
         }
+
+        /// <summary>
+        /// Записывает изменения модулей (периоды и сборки)
+        /// </summary>
+        public void UpdateModule(ModulesDataSet changes, bool inTransaction)
+        {
+            DataSetChanges.Save(_db, changes, inTransaction);
+        }
+
+        /// <summary>
+        /// Записывает версию модуля, полученную со шлюза СО
+        /// </summary>
+        public void SetNewVersion(DateTime version, ModesModule module)
+        {
+            DbCommand cmd = _db.GetSqlStringCommand(@"INSERT INTO MODES_ModuleVersion (module, version) VALUES (@module, @version)
+                ON CONFLICT (module) DO UPDATE SET version = EXCLUDED.version");
+            _db.AddInParameter(cmd, "@module", DbType.Int32, (int)module);
+            _db.AddInParameter(cmd, "@version", DbType.DateTime, version);
+            _db.ExecuteNonQuery(cmd);
+        }
+
+        /// <summary>
+        /// Версия модуля (DateTime.MinValue, если версия не записана)
+        /// </summary>
+        public DateTime GetVersionModule(ModesModule module)
+        {
+            DbCommand cmd = _db.GetSqlStringCommand("SELECT version FROM MODES_ModuleVersion WHERE module = @module");
+            _db.AddInParameter(cmd, "@module", DbType.Int32, (int)module);
+            object version = _db.ExecuteScalar(cmd);
+            return version == null || version == DBNull.Value ? DateTime.MinValue : DateTime.SpecifyKind((DateTime)version, DateTimeKind.Utc);
+        }
     }
 }

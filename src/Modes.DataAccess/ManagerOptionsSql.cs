@@ -134,7 +134,7 @@ namespace Modes.DataAccess
         /// <summary>
         /// Записывает изменения расписания (добавленные, изменённые и удалённые строки) одной транзакцией
         /// </summary>
-        public void SetSchedule(OptionsDataSet schedule)
+        public override void SetSchedule(OptionsDataSet schedule)
         {
             List<DbCommand> commands = new List<DbCommand>();
             foreach (OptionsDataSet.MODES_ScheduleRow row in schedule.MODES_Schedule.ToArray())
@@ -177,12 +177,91 @@ namespace Modes.DataAccess
         /// <summary>
         /// Версия расписания зоны (DateTime.MinValue, если версия не записана)
         /// </summary>
-        public DateTime GetScheduleVersion(int idArea)
+        public override DateTime GetScheduleVersion(int idArea)
         {
             DbCommand cmd = _db.GetSqlStringCommand("SELECT version FROM MODES_ScheduleVersion WHERE idArea = @idArea");
             _db.AddInParameter(cmd, "@idArea", DbType.Int32, idArea);
             object version = _db.ExecuteScalar(cmd);
             return version == null || version == DBNull.Value ? DateTime.MinValue : DateTime.SpecifyKind((DateTime)version, DateTimeKind.Utc);
+        }
+
+        /// <summary>
+        /// Абоненты макетов шлюзов
+        /// </summary>
+        public override OptionsDataSet GetAbonents()
+        {
+            OptionsDataSet result = new OptionsDataSet();
+            _db.LoadDataSet(_db.GetSqlStringCommand("SELECT id, idGate, date, name FROM MODES_MaketAbonents ORDER BY id"), result, "MODES_MaketAbonents");
+            return result;
+        }
+
+        /// <summary>
+        /// Записывает изменения абонентов макетов одной транзакцией
+        /// </summary>
+        public override void SetAbonents(OptionsDataSet abonents)
+        {
+            DataSetChanges.Save(_db, abonents, true, abonents.MODES_MaketAbonents);
+        }
+
+        /// <summary>
+        /// Записывает версию НСИ зоны idArea; версии в базе есть только у расписания (NSIType.Schedule)
+        /// </summary>
+        public override void SetVersion(NSIType type, int idArea, DateTime version)
+        {
+            if (type != NSIType.Schedule)
+            {
+                throw new NotSupportedException("Версия НСИ " + type + " не хранится");
+            }
+            DbCommand cmd = _db.GetSqlStringCommand(@"INSERT INTO MODES_ScheduleVersion (idArea, version) VALUES (@idArea, @version)
+                ON CONFLICT (idArea) DO UPDATE SET version = EXCLUDED.version");
+            _db.AddInParameter(cmd, "@idArea", DbType.Int32, idArea);
+            _db.AddInParameter(cmd, "@version", DbType.DateTime, version);
+            _db.ExecuteNonQuery(cmd);
+        }
+
+        /// <summary>
+        /// Дата последнего обновления НСИ (1900-02-02, если НСИ не обновлялась)
+        /// </summary>
+        public override DateTime GetLastNSISyncDate()
+        {
+            return GetDateOption("LastNSISyncDate");
+        }
+
+        public override void SetLastNSISyncDate(DateTime date)
+        {
+            SetDateOption("LastNSISyncDate", date);
+        }
+
+        /// <summary>
+        /// Дата последнего получения новостей (1900-02-02, если новости не получались)
+        /// </summary>
+        public override DateTime GetLastNewsSyncDate()
+        {
+            return GetDateOption("LastNewsSyncDate");
+        }
+
+        public override void SetLastNewsSyncDate(DateTime date)
+        {
+            SetDateOption("LastNewsSyncDate", date);
+        }
+
+        // дата - системным временем в MODES_Options (name, value), в формате "o" без зоны
+        private DateTime GetDateOption(string name)
+        {
+            DbCommand cmd = _db.GetSqlStringCommand("SELECT value FROM MODES_Options WHERE name = @name");
+            _db.AddInParameter(cmd, "@name", DbType.String, name);
+            object value = _db.ExecuteScalar(cmd);
+            return value == null || value == DBNull.Value ? new DateTime(1900, 2, 2, 0, 0, 0, DateTimeKind.Utc)
+                : DateTime.SpecifyKind(DateTime.Parse((string)value, System.Globalization.CultureInfo.InvariantCulture), DateTimeKind.Utc);
+        }
+
+        private void SetDateOption(string name, DateTime date)
+        {
+            DbCommand cmd = _db.GetSqlStringCommand(@"INSERT INTO MODES_Options (name, value) VALUES (@name, @value)
+                ON CONFLICT (name) DO UPDATE SET value = EXCLUDED.value");
+            _db.AddInParameter(cmd, "@name", DbType.String, name);
+            _db.AddInParameter(cmd, "@value", DbType.String, DateTime.SpecifyKind(date, DateTimeKind.Unspecified).ToString("s"));
+            _db.ExecuteNonQuery(cmd);
         }
 
         private void Execute(List<DbCommand> commands)

@@ -71,6 +71,22 @@ namespace Modes.DataAccess
             }
         }
 
+        /// <summary>
+        /// Все факторы плана (для задачи НСИ)
+        /// </summary>
+        public PlanDataSet GetAllPlanFactors()
+        {
+            return GetPlanFactors();
+        }
+
+        /// <summary>
+        /// Записывает изменения факторов плана одной транзакцией
+        /// </summary>
+        public void SetPlanFactors(PlanDataSet factors)
+        {
+            DataSetChanges.Save(_db, factors, true, factors.MODES_PlanFactors);
+        }
+
         public PlanDataSet GetPlanFactors()
         {
             PlanDataSet result = new PlanDataSet();

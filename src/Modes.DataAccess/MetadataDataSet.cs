@@ -81,6 +81,21 @@ namespace Modes.DataAccess
                 PrimaryKey = new[] { id };
             }
 
+            public MODES_ObjectTypesRow NewMODES_ObjectTypesRow()
+            {
+                return (MODES_ObjectTypesRow)NewRow();
+            }
+
+            public void AddMODES_ObjectTypesRow(MODES_ObjectTypesRow row)
+            {
+                Rows.Add(row);
+            }
+
+            public DataColumn idColumn
+            {
+                get { return Columns["id"]; }
+            }
+
             public MODES_ObjectTypesRow this[int index]
             {
                 get { return (MODES_ObjectTypesRow)Rows[index]; }
@@ -149,6 +164,11 @@ namespace Modes.DataAccess
                 Columns.Add("dontEditInUI", typeof(bool));
                 Columns.Add("viewParamRules", typeof(string));
                 PrimaryKey = new[] { id };
+            }
+
+            public DataColumn idColumn
+            {
+                get { return Columns["id"]; }
             }
 
             public MODES_ObjectTypes_ParamsRow this[int index]
@@ -236,6 +256,11 @@ namespace Modes.DataAccess
                 PrimaryKey = new[] { id };
             }
 
+            public DataColumn idColumn
+            {
+                get { return Columns["id"]; }
+            }
+
             public MODES_ObjectTypesParams_TaskRow this[int index]
             {
                 get { return (MODES_ObjectTypesParams_TaskRow)Rows[index]; }
@@ -291,6 +316,11 @@ namespace Modes.DataAccess
                 PrimaryKey = new[] { id };
             }
 
+            public DataColumn idColumn
+            {
+                get { return Columns["id"]; }
+            }
+
             public MODES_ObjectTypesParams_AreaRow this[int index]
             {
                 get { return (MODES_ObjectTypesParams_AreaRow)Rows[index]; }
@@ -344,6 +374,11 @@ namespace Modes.DataAccess
                 Columns.Add("xmlTag", typeof(string));
                 Columns.Add("idValueType", typeof(int));
                 PrimaryKey = new[] { id };
+            }
+
+            public DataColumn idColumn
+            {
+                get { return Columns["id"]; }
             }
 
             public MODES_ParamsRow this[int index]
@@ -408,6 +443,16 @@ namespace Modes.DataAccess
                 PrimaryKey = new[] { id };
             }
 
+            public MODES_ValueTypesRow NewMODES_ValueTypesRow()
+            {
+                return (MODES_ValueTypesRow)NewRow();
+            }
+
+            public void AddMODES_ValueTypesRow(MODES_ValueTypesRow row)
+            {
+                Rows.Add(row);
+            }
+
             public MODES_ValueTypesRow this[int index]
             {
                 get { return (MODES_ValueTypesRow)Rows[index]; }
@@ -465,6 +510,16 @@ namespace Modes.DataAccess
                 DataColumn dtLive1 = Columns.Add("dtLive1", typeof(DateTime));
                 Columns.Add("dtLive2", typeof(DateTime));
                 PrimaryKey = new[] { idValueType, id, dtLive1 };
+            }
+
+            public MODES_EnumValuesRow NewMODES_EnumValuesRow()
+            {
+                return (MODES_EnumValuesRow)NewRow();
+            }
+
+            public void AddMODES_EnumValuesRow(MODES_EnumValuesRow row)
+            {
+                Rows.Add(row);
             }
 
             public MODES_EnumValuesRow this[int index]

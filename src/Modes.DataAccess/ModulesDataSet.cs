@@ -35,6 +35,21 @@ namespace Modes.DataAccess
                 PrimaryKey = new[] { id };
             }
 
+            public MODES_ModulesRow NewMODES_ModulesRow()
+            {
+                return (MODES_ModulesRow)NewRow();
+            }
+
+            public void AddMODES_ModulesRow(MODES_ModulesRow row)
+            {
+                Rows.Add(row);
+            }
+
+            public DataColumn idColumn
+            {
+                get { return Columns["id"]; }
+            }
+
             protected override DataTable CreateInstance()
             {
                 return new MODES_ModulesDataTable();

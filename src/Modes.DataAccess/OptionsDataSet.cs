@@ -216,6 +216,11 @@ namespace Modes.DataAccess
                 PrimaryKey = new[] { id };
             }
 
+            public DataColumn idColumn
+            {
+                get { return Columns["id"]; }
+            }
+
             public MODES_ScheduleRow NewMODES_ScheduleRow()
             {
                 return (MODES_ScheduleRow)NewRow();
@@ -274,6 +279,11 @@ namespace Modes.DataAccess
                 Columns.Add("date", typeof(DateTime));
                 Columns.Add("name", typeof(string));
                 PrimaryKey = new[] { id };
+            }
+
+            public DataColumn idColumn
+            {
+                get { return Columns["id"]; }
             }
 
             public MODES_MaketAbonentsRow NewMODES_MaketAbonentsRow()

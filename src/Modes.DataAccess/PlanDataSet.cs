@@ -44,6 +44,21 @@ namespace Modes.DataAccess
                 PrimaryKey = new[] { id };
             }
 
+            public MODES_PlanFactorsRow NewMODES_PlanFactorsRow()
+            {
+                return (MODES_PlanFactorsRow)NewRow();
+            }
+
+            public void AddMODES_PlanFactorsRow(MODES_PlanFactorsRow row)
+            {
+                Rows.Add(row);
+            }
+
+            public DataColumn idColumn
+            {
+                get { return Columns["id"]; }
+            }
+
             public MODES_PlanFactorsRow this[int index]
             {
                 get { return (MODES_PlanFactorsRow)Rows[index]; }

@@ -688,3 +688,67 @@ CREATE TABLE IF NOT EXISTS modes_originals (
     soresponse bytea,
     author text
 );
+
+-- Задачи НСИ и новостей шлюза СО (AGW_NSITask, AGW_NewsTask): версии реестра оборудования и графиков разворота станций,
+-- версии модулей, графики разворота (ManagerGI), новости и их версии по шлюзам (ManagerNews);
+-- даты последнего обновления НСИ и новостей - в modes_options (LastNSISyncDate, LastNewsSyncDate)
+
+-- name - станция (modes_objects.name); версии со шлюза: version - реестра оборудования, versiongi - графиков разворота
+CREATE TABLE IF NOT EXISTS modes_equipmentversion (
+    name text PRIMARY KEY,
+    version timestamp,
+    versiongi timestamp
+);
+
+-- module - ModesModule (0 - автозаполнение, 1 - дорасчёт, 2 - проверка)
+CREATE TABLE IF NOT EXISTS modes_moduleversion (
+    module integer PRIMARY KEY,
+    version timestamp NOT NULL
+);
+
+-- график разворота главного объекта mainobj (modes_objects."inner")
+CREATE TABLE IF NOT EXISTS modes_powerplan (
+    id serial PRIMARY KEY,
+    mainobj integer NOT NULL,
+    "order" integer NOT NULL,
+    type integer NOT NULL,
+    comment text,
+    statecontrolfrom integer NOT NULL,
+    statecontrolto integer,
+    statedescription text,
+    analyzeparam integer NOT NULL,
+    analyzeparamvalues text
+);
+
+CREATE TABLE IF NOT EXISTS modes_powerplanobj (
+    idplan integer NOT NULL,
+    "inner" integer NOT NULL
+);
+
+-- точка характеристики idparam объекта: time - от начала разворота
+CREATE TABLE IF NOT EXISTS modes_powerplanvalue (
+    idplan integer NOT NULL,
+    "inner" integer NOT NULL,
+    idparam integer NOT NULL,
+    time integer NOT NULL,
+    value double precision NOT NULL
+);
+
+-- новость СО со шлюза idgate (body - текст новости)
+CREATE TABLE IF NOT EXISTS modes_news (
+    id serial PRIMARY KEY,
+    uid uuid NOT NULL UNIQUE,
+    created timestamp NOT NULL,
+    modified timestamp NOT NULL,
+    published timestamp NOT NULL,
+    caption text,
+    body text,
+    author text,
+    idgate integer NOT NULL,
+    isread boolean NOT NULL DEFAULT false
+);
+
+CREATE TABLE IF NOT EXISTS modes_newsversion (
+    idgate integer PRIMARY KEY,
+    version timestamp NOT NULL
+);

@@ -29,6 +29,13 @@ namespace Modes.NetAccess
         {
         }
 
+        /// <summary>
+        /// НСИ сохранена в базе данных (EventType.DataBaseNSI_SaveNSI)
+        /// </summary>
+        public MEventNSIInfo() : this(EventType.DataBaseNSI_SaveNSI)
+        {
+        }
+
         public NSIType Type { get; set; }
         public DateTime DTTarget { get; set; }
         public string[] Tables { get; set; }
@@ -113,6 +120,10 @@ namespace Modes.NetAccess
         {
         }
 
+        public MEventNSIInfoGW(EEventID id) : this((int)id)
+        {
+        }
+
         public string SubSystem { get; set; }
         public DateTime Version { get; set; }
     }
@@ -192,5 +203,14 @@ namespace Modes.NetAccess
         public string Station { get; set; }
         public DateTime DtTarget { get; set; }
         public ModesTaskType TaskType { get; set; }
+    }
+
+    /// <summary>
+    /// События НСИ шлюза, которые код называет по имени (755 - НСИ актуальна, 756 - получена, 757 - ошибка)
+    /// </summary>
+    public enum EEventID
+    {
+        UnknownGWNSIRequestEventID = 757,
+        NSIUpdatesAvalible = 758
     }
 }

@@ -6,12 +6,24 @@ namespace Modes
     public enum NSIType
     {
         GateWay = 0,
+        GateWays = GateWay,
         GateConnect = 1,
         IEC = 2,
         /// <summary>
         /// Слои планирования (MODES_Layers)
         /// </summary>
-        Layers = 3
+        Layers = 3,
+        Schedule = 4,
+        Equipments = 5,
+        Modules = 6,
+        /// <summary>
+        /// Метаданные
+        /// </summary>
+        NSI = 7,
+        /// <summary>
+        /// Вся НСИ (очистка кэшей после синхронизации)
+        /// </summary>
+        НСИOID = 8
     }
 
     /// <summary>

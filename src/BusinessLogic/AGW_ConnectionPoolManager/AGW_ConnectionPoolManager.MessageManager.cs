@@ -45,7 +45,7 @@ namespace Modes.BusinessLogic.SOInteraction {
                 if (dtTarget.HasValue & CP.Gate.idArea.HasValue)
                     messageModuleData.DocumentElement.SetAttribute("datetime", XmlConvert.ToString(CP.Gate.idArea == 0 ? dtTarget.Value : TimeConverter.SystemHq1ToSystemHq2(dtTarget.Value), XmlDateTimeSerializationMode.Unspecified));
                 var TMPMess = new MessageManager();
-                ResultSOSend TMPReply = TMPMess.Start(50, LogPrefix, LogSuffix, CP, AGW_ConnectionPoolManager.GetSwapGateUrl(), XMLSignature.SignMessage(ref messageModuleData, CP), AGW_ConnectionPoolManager.GetReservURI(CP));
+                ResultSOSend TMPReply = TMPMess.Start(50, LogPrefix, LogSuffix, CP, AGW_ConnectionPoolManager.GetSwapGateUrl(), XMLSignature.SignMessage(ref messageModuleData, CP), AGW_ConnectionPoolManager.GetReservURI(CP), true, true);
                 TMPMess = null;
 
                 return TMPReply;

@@ -268,7 +268,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     };
                     lstNsiInfo.Add(evt);
                 }
-                mngrOptions.SetLastNSISyncDate(TimeConverter.SystemToLocalHqEx(TimeConverter.SystemToLocalHqEx(DateTime.UtcNow).Date));
+                mngrOptions.SetLastNSISyncDate(TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(DateTime.UtcNow).Date));
 
                 if(_planToUpload!=null && _planToUpload.Count>0)
                 {

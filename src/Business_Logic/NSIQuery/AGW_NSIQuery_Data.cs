@@ -120,6 +120,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     return result;
                 result.ResultMessages.Clear();
                 ModelImage = new Dictionary<string, List<Recycled>>(3000);
+                MVers.ChangeData = dtTarget;
 
                 //Попытка интеграции
                 try

@@ -28,7 +28,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     List<GateConnectionParam> Avalible = GetAvalibleConections(GateTasks.None, null, TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(DateTime.UtcNow).Date), this.GetData);
                     List<GateConnectionParam> AvalibleVersion = new List<GateConnectionParam>(5);
                     foreach (GateConnectionParam atm in Avalible)
-                        if (atm.CanGroupOperate) AvalibleVersion.Add(atm);
+                        if (atm.CanGroupOperate == true) AvalibleVersion.Add(atm);
                     if (AvalibleVersion.Count == 0)
                     {
                         Logger.LogWrite(ELevel.Error, ETaskType.AGW, LogPrefix + String.Format("У пользователя {0} нет прав на получение НСИ ни с одной станции", UserLogin));
@@ -48,7 +48,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         {
                             Meta gM = new Meta(CP);
                             //Параметры шлюза добавлять только 1 раз
-                            if (MVers.GateMaketAbonets.Count(VGM => VGM.Gate.id == CP.Gate.id) == 0)
+                            if (MVers.GateMaketAbonets.Count(VGM => VGM.CP.Gate.idGate == CP.Gate.idGate) == 0)
                                 MVers.GateMaketAbonets.Add(gM);
 
                             XmlDocument DOut = MessageManager.GetNSIVersion(CP, LogPrefix).Result;

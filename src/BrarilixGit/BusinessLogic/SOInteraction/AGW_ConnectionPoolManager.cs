@@ -358,7 +358,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 _gates = new Dictionary<int, GateWay>();
                 List<GateWay> cfg = AGW_ConnectionPoolManager.GetAllGatesLocal();
                 for (int i = 0; i < cfg.Count; i++)
-                    if (!_gates.ContainsKey(cfg[i].idURI)) _gates.Add(cfg[i].idURI, cfg[i]);
+                    if (!_gates.ContainsKey(cfg[i].idGate)) _gates.Add(cfg[i].idGate, cfg[i]);
 
                 if (GetData) trR = Data();
                 else
@@ -386,7 +386,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     lstGenCP = GetAvalibleConections(GateTasks.News, null, TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(DateTime.UtcNow).Date), GetData);
                     InstandetGen = new List<GateConnectionParam>(5);
                     foreach (GateConnectionParam cp in lstGenCP)
-                        if (cp.CanGroupOperate && cp.Gate.idArea != null) InstandetGen.Add(cp);
+                        if (cp.CanGroupOperate == true && cp.Gate.idArea != null) InstandetGen.Add(cp);
                     if (InstandetGen.Count == 0)
                     {
                         Logger.LogWrite(ELevel.Error, ETaskType.Sync, LogPrefix + string.Format("У пользователя {0} нет прав на получение новостей ни с одной станции", UserLogin));

@@ -21,7 +21,7 @@ namespace Modes.BusinessLogic.SOInteraction
         {
             private void GetModule( GateConnectionParam CP, string moduleName, string moduleClass, string moduleClassV3, DateTime DtTarget )
             {
-                var res = MessageManager.GetModuleData( moduleName, CP, DtTarget, LogPrefix );
+                var res = MessageManager.GetModuleData( moduleName, CP, DtTarget, LogPrefix, null );
 				Dictionary<DateTime, ModulesDataSet.MODES_ModulesRow> ModActual = new Dictionary<DateTime, ModulesDataSet.MODES_ModulesRow>();
 				SortedDictionary<DateTime, byte[]> IncModules = new SortedDictionary<DateTime, byte[]>();
 				foreach ( XmlElement E in res.Result.DocumentElement.GetElementsByTagName( "version" ) )
@@ -365,7 +365,7 @@ namespace Modes.BusinessLogic.SOInteraction
                             if (prm.HasAttribute("defsource"))
                                 defSource = XmlConvert.ToInt32(prm.Attributes["defsource"].Value);
                             else
-                                defSource = null;
+                                defSource = DBNull.Value;
                             inpSrcVal = prm.HasAttribute( "defval" ) ? prm.Attributes[ "defval" ].Value : null;
                         }
                         ObjTypeParam otu = null;

@@ -315,7 +315,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 CPRow.idGateURI = item.Gate.idURI;
                 CPRow.gatePassword = item.gatePassword;
                 CPRow.gateUserName = item.gateUserName;
-                CPRow.idGate = 100500; 
+                CPRow.idGate = item.Gate.idGate;
                 
                 string certNSI = GetCertKey(item.CertNSI.Subject, item.CertNSI.Serial);
                 if (certNSI == null) throw new Exception("Не задан сертификат получения НСИ");
@@ -619,7 +619,7 @@ namespace Modes.BusinessLogic.SOInteraction
         {
             GateWayDataSet.MODES_CertificatesRow res = dt.Rows.Find(id) as GateWayDataSet.MODES_CertificatesRow;
             if (res == null) return TC.Empty(Task);
-            else return new TC(res.name, res.serial, res.IsdescriptionNull() ? String.Empty : res.description) { Task = Task };
+            else return new TC(res.name, res.serial, res.IsdescriptionNull() ? String.Empty : res.description) { Task = Task, Data = res.data };
         }
 
         

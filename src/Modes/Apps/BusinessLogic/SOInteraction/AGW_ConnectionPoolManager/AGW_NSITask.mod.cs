@@ -180,7 +180,7 @@ namespace Modes.BusinessLogic.SOInteraction
             /// <param name="InArea"></param>
             /// <param name="OutArea"></param>
             /// <returns></returns>
-            private static DateTime TimeConv(DateTime dt, int InArea, int OutArea)
+            private static DateTime TimeConv(DateTime dt, int InArea, int OutArea = 0)
             {
                 if (InArea == OutArea)
                     return dt;
@@ -426,10 +426,10 @@ namespace Modes.BusinessLogic.SOInteraction
             {
                 public int Id { get { return ((EquipmentsDataSet.MODES_ObjectsRow)Dr).id; } }
                 public List<ConstV> CV;
-                private bool isst;
-                private string modelHigherId;
-                private string modesKey;
-                private System.Nullable<int> _idArea;
+                private bool xq;
+                private string xt;
+                private string xr;
+                private System.Nullable<int> xu;
                 private static Func<EquipmentsDataSet.MODES_ConstValRow, ConstV> ConstValConvertor=new Func<EquipmentsDataSet.MODES_ConstValRow,ConstV>(xx => new ConstV(xx));
             }
         }
