@@ -219,6 +219,7 @@ INSERT INTO modes_eventtypeparams SELECT e, p, (ARRAY['SubSystem','Version'])[p]
 
             // сертификаты: описание известного, новый; описания - в запрошенные
             Assert.True(model.SetCertificate(new[] { new TC("CN=Modes test", "01020304", "тестовый"), new TC("CN=Other", "09", "другой") }).Completed);
+            Assert.Equal("1", Text("SELECT count(*) FROM modes_certificates WHERE data IS NOT NULL"));
             SertificatePM[] meta = model.FillCertificateMeta(new[] { new SertificatePM("CN=Modes test", "01020304") });
             Assert.Equal(new[] { "CN=Modes test тестовый", "CN=New новый", "CN=Other другой" }, meta.Select(n => n.Subject + " " + n.description).OrderBy(n => n));
         }

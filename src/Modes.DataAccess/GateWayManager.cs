@@ -150,12 +150,12 @@ namespace Modes.DataAccess
         }
 
         /// <summary>
-        /// Сертификаты (без самих сертификатов)
+        /// Сертификаты
         /// </summary>
         public GateWayDataSet GetCertificates()
         {
             GateWayDataSet result = new GateWayDataSet();
-            _db.LoadDataSet(_db.GetSqlStringCommand("SELECT id, name, serial, description FROM MODES_Certificates ORDER BY id"), result, "MODES_Certificates");
+            _db.LoadDataSet(_db.GetSqlStringCommand("SELECT id, name, serial, description, data FROM MODES_Certificates ORDER BY id"), result, "MODES_Certificates");
             return result;
         }
 
