@@ -147,14 +147,14 @@ INSERT INTO modes_eventtypeparams SELECT e, p, (CASE WHEN e < 900 THEN '{PlanTyp
 
             Pool.ExecuteAsync(PlanTask(false));
             WaitFor(() => Messages(854).Count == 1);
-            Assert.StartsWith("2026-12-09T18:00:00", Param(854, "Version"));
+            Assert.StartsWith(TestDatabase.At("2026-12-09T18:00:00"), Param(854, "Version"));
 
             Pool.ExecuteAsync(PlanTask(true));
             WaitFor(() => Count("SELECT count(*) FROM modes_gatetaskversion WHERE gatetask = 1 AND acclevel = 0") == 1);
             Assert.Equal(1, Count("SELECT count(*) FROM modes_planvalues JOIN modes_planversions P ON P.id = idversion WHERE dtrecived = '2026-12-09 18:00' AND value = 55"));
             Assert.Equal(new[] { 1, 100 }, Column<int>("SELECT type FROM modes_originals ORDER BY type"));
             XmlDocument data = Received("pg_data_0").Single();
-            Assert.Equal("2026-12-10T00:00:00", data.DocumentElement.GetAttribute("datetime"));
+            Assert.Equal(TestDatabase.At("2026-12-10T00:00:00"), data.DocumentElement.GetAttribute("datetime"));
             SignedXml signed = new SignedXml(data);
             signed.LoadXml((XmlElement)data.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]);
             Assert.True(signed.CheckSignature());
@@ -176,7 +176,7 @@ INSERT INTO modes_eventtypeparams SELECT e, p, (CASE WHEN e < 900 THEN '{PlanTyp
 
             Pool.ExecuteAsync(BackTask(false));
             WaitFor(() => Messages(954).Count == 1);
-            Assert.StartsWith("2026-12-09T20:00:00", Param(954, "Version"));
+            Assert.StartsWith(TestDatabase.At("2026-12-09T20:00:00"), Param(954, "Version"));
 
             Pool.ExecuteAsync(BackTask(true));
             WaitFor(() => Messages(951).Count == 1);
@@ -270,7 +270,7 @@ INSERT INTO modes_eventtypeparams SELECT e, p, (CASE WHEN e < 900 THEN '{PlanTyp
 
             WaitFor(() => Count("SELECT count(*) FROM modes_gatetaskversion WHERE acclevel = 0 AND \"inner\" = 10") == 1);
             Assert.Empty(new ManagerBack53500(_db.Db).GetTargetAcc("ГЭС-1;"));
-            Assert.Equal("2026-12-10T00:00:00", Received("acknowledge_pg").Single().DocumentElement.GetAttribute("datetime"));
+            Assert.Equal(TestDatabase.At("2026-12-10T00:00:00"), Received("acknowledge_pg").Single().DocumentElement.GetAttribute("datetime"));
         }
 
         // Отмена - Thread.Abort потока. Задача ждёт без своих catch: под Mono прерывание, пойманное catch задачи шлюза, не
@@ -359,7 +359,7 @@ INSERT INTO modes_eventtypeparams SELECT e, p, (CASE WHEN e < 900 THEN '{PlanTyp
 
         private void Exec(string sql, byte[] data = null)
         {
-            DbCommand cmd = _db.Db.GetSqlStringCommand(sql);
+            DbCommand cmd = _db.Db.GetSqlStringCommand(TestDatabase.At(sql));
             if (data != null)
                 _db.Db.AddInParameter(cmd, "@data", DbType.Binary, data);
             _db.Db.ExecuteNonQuery(cmd);
@@ -367,7 +367,7 @@ INSERT INTO modes_eventtypeparams SELECT e, p, (CASE WHEN e < 900 THEN '{PlanTyp
 
         private long Count(string sql)
         {
-            return Convert.ToInt64(_db.Db.ExecuteScalar(_db.Db.GetSqlStringCommand(sql)));
+            return Convert.ToInt64(_db.Db.ExecuteScalar(_db.Db.GetSqlStringCommand(TestDatabase.At(sql))));
         }
 
         private List<T> Column<T>(string sql)
@@ -388,7 +388,7 @@ INSERT INTO modes_eventtypeparams SELECT e, p, (CASE WHEN e < 900 THEN '{PlanTyp
 
         private static void Reply(string name, string text)
         {
-            File.WriteAllText(Path.Combine(Data, name), text);
+            File.WriteAllText(Path.Combine(Data, name), TestDatabase.At(text));
         }
 
         private static List<XmlDocument> Received(string name)

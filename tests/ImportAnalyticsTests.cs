@@ -24,7 +24,7 @@ namespace Modes.Tests
     public class ImportAnalyticsTests
     {
         private static readonly DateTime Day = TestDatabase.Day;
-        private static readonly DateTime Received = new DateTime(2026, 12, 9, 15, 0, 0, DateTimeKind.Utc);
+        private static readonly DateTime Received = Day.AddHours(-6);
         private static readonly Guid A1 = new Guid("00000000-0000-0000-0000-0000000000a1");
         private static readonly Guid A2 = new Guid("00000000-0000-0000-0000-0000000000a2");
         private readonly TestDatabase _db = new TestDatabase();
@@ -49,12 +49,12 @@ INSERT INTO modes_interlevelobjects VALUES (1,10), (2,20)");
 
         private object Sql(string sql)
         {
-            return _db.Db.ExecuteScalar(_db.Db.GetSqlStringCommand(sql));
+            return _db.Db.ExecuteScalar(_db.Db.GetSqlStringCommand(TestDatabase.At(sql)));
         }
 
         private static byte[] Doc(string xml)
         {
-            return GZipCompressor.Compress(Encoding.Unicode.GetBytes(xml));
+            return GZipCompressor.Compress(Encoding.Unicode.GetBytes(TestDatabase.At(xml)));
         }
 
         private ResultOperationSaveOriginal Pbr(Guid? author, int idSource, string version, string items)
@@ -71,8 +71,8 @@ INSERT INTO modes_interlevelobjects VALUES (1,10), (2,20)");
 
         private string[] PlanValues(string version)
         {
-            DbCommand cmd = _db.Db.GetSqlStringCommand(@"SELECT objtype || ' ' || objname || ' ' || extract(hour FROM dt) || ' ' || value FROM modes_planvalues
-                WHERE idversion = (SELECT id FROM modes_planversions WHERE dtrecived = '2026-12-09 " + version + ":00') ORDER BY 1");
+            DbCommand cmd = _db.Db.GetSqlStringCommand(TestDatabase.At(@"SELECT objtype || ' ' || objname || ' ' || extract(hour FROM dt) || ' ' || value FROM modes_planvalues
+                WHERE idversion = (SELECT id FROM modes_planversions WHERE dtrecived = '2026-12-09 " + version + ":00') ORDER BY 1"));
             return _db.Db.ExecuteDataSet(cmd).Tables[0].Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]).ToArray();
         }
 
@@ -83,7 +83,7 @@ INSERT INTO modes_interlevelobjects VALUES (1,10), (2,20)");
             ResultOperationSaveOriginal result = Pbr(A1, 7, "12", items);
             Assert.True(result.Completed, result.CompletedMessage);
             Assert.Equal(new[] { "ГЭС-1" }, result.Statinos);
-            Assert.Equal(new DateTime(2026, 12, 9, 12, 0, 0), result.Version);
+            Assert.Equal(TestDatabase.LocalDay.AddHours(-12), result.Version);
             Assert.Equal(new[] { "1 ГЭС-1 22 15", "1 ГЭС-1 23 12", "2 ГА-1 22 50", "3 Н-1 22 10", "3 Н-1 23 12", "3 Н-3 22 5" }, PlanValues("12"));
             Assert.Equal(A1.ToString(), Sql("SELECT author FROM modes_originals WHERE idsource = 7"));
 
@@ -134,7 +134,7 @@ INSERT INTO modes_interlevelobjects VALUES (1,10), (2,20)");
             Assert.Equal(2, layer);
 
             MaketListDataSet maket = _db.MaketList.GetMakets(new[] { mrid }, true);
-            Assert.Equal(new DateTime(2026, 12, 9, 14, 0, 0), maket.MODES_Makets[0].dtReceived);
+            Assert.Equal(TestDatabase.LocalDay.AddHours(-10), maket.MODES_Makets[0].dtReceived);
             Assert.Equal("55", maket.MODES_MaketValues.First(n => n.idObject == 12 && n.idParam == 1).value);
             Assert.Equal("33", maket.MODES_MaketValues.Where(n => n.idObject == 13 && n.idParam == 1).OrderBy(n => n.dt).Last().value);
 

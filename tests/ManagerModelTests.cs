@@ -55,7 +55,7 @@ namespace Modes.Tests
             Assert.Equal(2, ga1.GetVarParam("Статус").GetValue(0));
             ga2.ResetValuesToLayer(0, ValueSource.Modes);
             Assert.Equal(30.0, ga2.GetVarParam("P").GetValue(10));
-            Assert.Equal(new DateTime(2026, 12, 1), slice.DtFrom);
+            Assert.Equal(TestDatabase.LocalDay.AddDays(-9), slice.DtFrom);
             Assert.Null(slice.DtTo);
         }
 

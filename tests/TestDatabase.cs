@@ -1,5 +1,6 @@
 using System;
 using System.Data.Common;
+using System.Text.RegularExpressions;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Microsoft.Practices.EnterpriseLibrary.Data.Sql;
 using Modes.BusinessLogic;
@@ -10,12 +11,24 @@ using Xunit;
 namespace Modes.Tests
 {
     /// <summary>
-    /// Тестовая база (PostgreSQL из scripts/db) с данными на сутки 10.12.2026: станция, секция, три агрегата (один выведен),
+    /// Тестовая база (PostgreSQL из scripts/db) с данными на сутки Day: станция, секция, три агрегата (один выведен),
     /// слои, характеристики (мощность, состояние, макс. мощность, резерв с правилом отображения) и значения
     /// </summary>
     public class TestDatabase
     {
-        public static readonly DateTime Day = TimeConverter.LocalHqToSystemEx(new DateTime(2026, 12, 10));
+        /// <summary>
+        /// Завтрашние сутки (HQ): правка не задним числом, слои суток ещё не начали действовать
+        /// </summary>
+        public static readonly DateTime Day = TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(DateTime.UtcNow).Date.AddDays(1));
+        public static readonly DateTime LocalDay = TimeConverter.SystemToLocalHqEx(Day);
+
+        /// <summary>
+        /// Даты 2026-12-ДД текста, записанного для суток 10.12.2026, - на столько же дней от суток Day
+        /// </summary>
+        public static string At(string text)
+        {
+            return Regex.Replace(text, @"2026-12-(\d\d)", m => LocalDay.AddDays(int.Parse(m.Groups[1].Value) - 10).ToString("yyyy-MM-dd"));
+        }
 
         private const string Seed = @"
 TRUNCATE modes_objects, modes_constval, modes_objecttypes, modes_objecttypes_params, modes_objecttypesparams_task,
@@ -58,7 +71,7 @@ INSERT INTO aspnet_usersinroles VALUES ('00000000-0000-0000-0000-000000000001', 
         {
             Db = new SqlDatabase(Environment.GetEnvironmentVariable("MODES_TEST_DB")
                 ?? "Host=127.0.0.1;Port=5432;Database=modes;Username=modes;Password=modes");
-            DbCommand seed = Db.GetSqlStringCommand(Seed);
+            DbCommand seed = Db.GetSqlStringCommand(At(Seed));
             Db.ExecuteNonQuery(seed);
             Metadata = new ManagerMetadataSql(Db);
             Equipment = new ManagerEquipmentSql(Db, ModelType.So);

@@ -44,7 +44,7 @@ INSERT INTO modes_objects (id, ""inner"", ""order"", name, description, idobject
     [Collection("db")]
     public class ZvkTests : IClassFixture<ZvkEquipment>
     {
-        private static readonly DateTime From = TestDatabase.Day;
+        private static readonly DateTime From = TimeConverter.LocalHqToSystemEx(new DateTime(2026, 12, 10));
         private static readonly DateTime To = new DateTime(2026, 12, 31);
         private readonly ZvkEquipment _eq;
         private readonly AdapterZVK _zvk;
