@@ -20,8 +20,7 @@ namespace Modes.Tests
     public class BusinessProcessTests : IDisposable
     {
         private const string Seed = @"
-TRUNCATE modes_process, modes_processhead, aspnet_users, aspnet_roles, aspnet_usersinroles, aspnet_usersinmap RESTART IDENTITY CASCADE;
-INSERT INTO aspnet_roles (roleid, rolename) SELECT gen_random_uuid(), r FROM unnest(ARRAY['planppd', 'setprogram', 'bpconfig']) r;
+TRUNCATE modes_process, modes_processhead, aspnet_users, aspnet_usersinroles, aspnet_usersinmap RESTART IDENTITY CASCADE;
 INSERT INTO aspnet_users (userid, loweredusername, description) VALUES (gen_random_uuid(), 'operator', 'Оператор'),
     (gen_random_uuid(), 'chief', 'Начальник'), (gen_random_uuid(), 'admin', NULL);
 INSERT INTO aspnet_usersinroles SELECT u.userid, r.roleid FROM aspnet_users u, aspnet_roles r

@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Common;
 using System.Linq;
 using Microsoft.Practices.EnterpriseLibrary.Data;
+using Modes.Api;
 using Modes.BusinessLogic;
+using Modes.BusinessLogic.BusinesProcesses;
+using Modes.Common;
 using Modes.DataAccess;
 using Modes.NetAccess;
 using Renteza.Modes.Event.Filtration;
@@ -18,25 +22,15 @@ namespace Modes.Tests
     {
         private static readonly DateTime Day = TestDatabase.Day;
 
-        // Категории 0 (НСИ), 1 (макеты), 3 (пользователи); тип 456 - в справочнике, но не пишется
-        private const string Seed = @"
-TRUNCATE modes_eventparams, modes_event, modes_eventtypeparams, modes_eventtypes, modes_eventcategories RESTART IDENTITY;
-INSERT INTO modes_eventcategories VALUES (0,'НСИ'), (1,'Макеты'), (3,'Пользователи');
-INSERT INTO modes_eventtypes VALUES (101,0,'Импорт НСИ'), (201,1,'Импорт макета'), (202,1,'Экспорт макета'), (215,1,'Ошибка шлюза'),
-    (401,3,'Смена пароля'), (456,3,'Вход');
-INSERT INTO modes_eventtypeparams VALUES (101,1,'Tables',true,'таблицы'), (101,2,'NsiType',false,NULL), (101,3,'DTTarget',false,NULL),
-    (201,1,'DTTarget',false,NULL), (201,2,'Task',false,NULL), (201,3,'Layer',false,NULL), (201,4,'Sender',false,NULL), (201,5,'Mrid',false,NULL),
-    (202,1,'DTTarget',false,NULL), (202,2,'Task',false,NULL), (202,3,'Layer',false,NULL), (202,4,'Sender',false,NULL), (202,5,'Mrid',false,NULL),
-    (215,1,'DTTarget',false,NULL), (215,2,'Task',false,NULL), (215,3,'Layer',false,NULL), (215,4,'Sender',false,NULL), (215,5,'Mrid',false,NULL),
-    (401,7,'UserAffected',false,NULL), (456,7,'UserAffected',false,NULL);";
-
+        // справочник событий - из src/Modes.DataAccess/Data.sql (scripts/db)
+        private readonly TestDatabase _base = new TestDatabase();
         private readonly Database _db;
         private readonly AdapterEvents _events;
 
         public EventsTests()
         {
-            _db = new TestDatabase().Db;
-            _db.ExecuteNonQuery(_db.GetSqlStringCommand(Seed));
+            _db = _base.Db;
+            _db.ExecuteNonQuery(_db.GetSqlStringCommand("TRUNCATE modes_eventparams, modes_event RESTART IDENTITY"));
             _events = new AdapterEvents(new ManagerEventsSql(_db));
         }
 
@@ -115,9 +109,32 @@ INSERT INTO modes_eventtypeparams VALUES (101,1,'Tables',true,'таблицы'),
         [Fact]
         public void AddEventSkipsTypesOutsideCatalogueAnd456()
         {
-            Assert.False(_events.AddEvent(new MEventUserAccess(EventType.RoleChange) { Date = Day }));
+            Assert.False(_events.AddEvent(new MEventUserAccess(999) { Date = Day }));
             Assert.True(_events.AddEvent(new MEventUserAccess(456) { Date = Day, UserAffected = "operator" }));
             Assert.Empty(Read(null, Day.AddYears(-1), Day.AddYears(1)));
+        }
+
+        /// <summary>
+        /// База, как её строит scripts/db: событие, которое шлёт сервер (ошибка НСИ), записано в журнал через фасад,
+        /// а пользователь получает роль admin через SetUsers
+        /// </summary>
+        [Fact]
+        public void ShippedCatalogueJournalsServerEventsAndShippedRolesGiveAdmin()
+        {
+            string catalog = (string)new DbConnectionStringBuilder { ConnectionString = _db.ConnectionString }["Database"];
+            AdapterSecurity security = new AdapterSecurity(_db.ConnectionString, _db, catalog, "Modes.Tests", 30);
+            AdapterOptions options = new AdapterOptions(_base.Options);
+            AdapterBusinessProcesses bp = new AdapterBusinessProcesses(new BusinessProcessesManagerSql(_db), security, options, _base.MaketList, null);
+            ModesApi api = new ModesApi(new ModesUserInfo(security.GetUserByLogin("operator")), _base.Model, _base.MaketList, _events, security,
+                null, null, null, null, null, options, bp);
+            api.GenerateEvent(new MEventNSIInfoGW(757) { SubSystem = "WrongEQ", Version = Day, Message = "Оборудование не в лицензии" });
+            bp.Stop();
+
+            MEventNSIInfoGW read = (MEventNSIInfoGW)Read(null, Day.AddDays(-2), Day.AddDays(1)).Single();
+            Assert.Equal(new object[] { "Ошибка НСИ", "WrongEQ", Day, "operator" }, new object[] { read.Name, read.SubSystem, read.Version, read.User });
+
+            security.SetUsers(new[] { new CardUser("chief", 0, "Начальник", null, null, null, null, "pw", false) { Roles = new[] { "admin" } } });
+            Assert.True(security.IsUserAdmin("chief"));
         }
 
         [Fact]

@@ -34,18 +34,13 @@ namespace Modes.Tests
         private const string Seed = @"
 TRUNCATE modes_gateway, modes_gatewayconnect, modes_certificates, modes_gwobjectusercertificate, modes_maketabonents,
     modes_gateinfrmember, modes_autoupdategw, modes_gatetaskversion, modes_originals, modes_schedule, modes_planversions, modes_planvalues, modes_modules,
-    modes_eventparams, modes_event, modes_eventtypeparams, modes_eventtypes, modes_eventcategories RESTART IDENTITY;
+    modes_eventparams, modes_event RESTART IDENTITY;
 INSERT INTO modes_gateway (idgate, gateurl, description, idarea, mailabonents) VALUES (1, '{url}', 'Шлюз СО', 0, 'maket@so.test;copy@so.test');
 INSERT INTO modes_gatewayconnect (clientid, idgate, idgateuri, abonentto, abonentfrom, abonentack, gateusername, gatepassword)
     VALUES ('ГЭС-1', 1, 1, 'SO_DATA', 'GES1', 'SO_ACK', 'ges1', 'secret');
 INSERT INTO modes_maketabonents (idgate, date, name) VALUES (1, '2020-01-01', 'SO_MAKET');
 INSERT INTO modes_gwobjectusercertificate SELECT 1, 'operator', t, 1 FROM generate_series(0, 5) t;
-INSERT INTO aspnet_roles VALUES ('00000000-0000-0000-0000-000000000003', 'planppd'), ('00000000-0000-0000-0000-000000000004', 'plancontrolps');
-INSERT INTO aspnet_usersinroles SELECT '00000000-0000-0000-0000-000000000001', roleid FROM aspnet_roles WHERE rolename LIKE 'plan%';
-INSERT INTO modes_eventcategories VALUES (7, 'ПГ'), (8, 'Обратный ход');
-INSERT INTO modes_eventtypes SELECT e, e / 100 - 1, 'ПГ, ОХ' FROM unnest('{854, 855, 856, 951, 954, 955}'::int[]) e;
-INSERT INTO modes_eventtypeparams SELECT e, p, (CASE WHEN e < 900 THEN '{PlanType,Day,Version,Gate,clientId}'
-    ELSE '{ModesTask,Day,Version,Gate,clientId}' END::text[])[p], false, NULL FROM unnest('{854, 855, 856, 951, 954, 955}'::int[]) e, generate_series(1, 5) p;";
+INSERT INTO aspnet_usersinroles SELECT '00000000-0000-0000-0000-000000000001', roleid FROM aspnet_roles WHERE rolename IN ('planppd', 'plancontrolps');";
 
         private static readonly DateTime Day = TestDatabase.Day;
         private static readonly string Data = Path.Combine(Path.GetTempPath(), "modes_gws_" + Guid.NewGuid().ToString("N"));

@@ -239,7 +239,7 @@ INSERT INTO modes_interlevelobjects VALUES (1,10), (2,20)");
             Assert.Equal(3, api.GetLayersByArea(0).Count());
             Sql("INSERT INTO modes_layers VALUES (5,1,'РСВ-2',90,90,0,2,NULL,NULL)");
             Assert.Equal(3, api.GetLayersByArea(0).Count());
-            api.GenerateEvent(new MEventNSIInfo(EventType.DataBaseNSI_SaveNSI) { Type = NSIType.Layers });
+            api.GenerateEvent(new MEventNSIInfo(EventType.DataBaseNSI_SaveNSI) { Type = NSIType.Layers, Tables = new string[0] });
             Assert.Equal(4, api.GetLayersByArea(0).Count());
             bp.Stop();
         }

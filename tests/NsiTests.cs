@@ -32,7 +32,7 @@ TRUNCATE modes_objects, modes_constval, modes_objecttypes, modes_objecttypes_par
     modes_params, modes_valuetypes, modes_enumvalues, modes_metadataversion, modes_planfactors, modes_schedule, modes_scheduleversion, modes_modules,
     modes_moduleversion, modes_options, modes_equipmentversion, modes_powerplan, modes_powerplanobj, modes_powerplanvalue, modes_news, modes_newsversion,
     modes_gateway, modes_gatewayconnect, modes_certificates, modes_gwobjectusercertificate, modes_maketabonents, modes_gateinfrmember, modes_autoupdategw,
-    modes_eventparams, modes_event, modes_eventtypeparams, modes_eventtypes, modes_eventcategories RESTART IDENTITY;
+    modes_eventparams, modes_event RESTART IDENTITY;
 INSERT INTO modes_objecttypes VALUES (0,'oes','Энергосистема','oes',NULL,1,NULL), (1,'station','Станция','station',true,1,NULL),
     (2,'section','Секция','section',NULL,1,NULL), (3,'gen','Генератор','gen',NULL,1,NULL);
 INSERT INTO modes_valuetypes VALUES (1,'Число','Число'), (101,'Состояние','Состояние');
@@ -58,10 +58,7 @@ INSERT INTO modes_gatewayconnect (clientid, idgate, idgateuri, abonentto, abonen
     VALUES ('ГЭС-2',2,2,'SO2','GES2',NULL,1), ('ГЭС-1',1,1,'SO','GES1','SO_ACK',1);
 INSERT INTO modes_gwobjectusercertificate VALUES (1,'operator',0,1), (2,'operator',0,1);
 INSERT INTO modes_maketabonents (idgate, date, name) VALUES (1,'2020-01-01','SO_MAKET');
-INSERT INTO modes_gateinfrmember VALUES ('ГЭС-1',1);
-INSERT INTO modes_eventcategories VALUES (0,'НСИ'), (6,'НСИ шлюза');
-INSERT INTO modes_eventtypes SELECT e, 6, 'НСИ шлюза' FROM generate_series(755, 764) e;
-INSERT INTO modes_eventtypeparams SELECT e, p, (ARRAY['SubSystem','Version'])[p], false, NULL FROM generate_series(755, 764) e, generate_series(1, 2) p;";
+INSERT INTO modes_gateinfrmember VALUES ('ГЭС-1',1);";
 
         private static readonly string[] Folders = { Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "modes_nsi_" + Guid.NewGuid())).FullName,
             Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "modes_nsi_" + Guid.NewGuid())).FullName };

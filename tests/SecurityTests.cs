@@ -15,20 +15,14 @@ namespace Modes.Tests
     public class SecurityTests
     {
         private const string Seed = @"
-TRUNCATE aspnet_users, aspnet_roles, aspnet_usersinroles, aspnet_usersinmap, aspnet_usersexcluderoles RESTART IDENTITY;
-INSERT INTO aspnet_roles VALUES ('00000000-0000-0000-0000-000000000001', 'admin', 'Администратор', '{users,roles}'),
-    ('00000000-0000-0000-0000-000000000002', 'adminsys', 'Системный администратор', NULL),
-    ('00000000-0000-0000-0000-000000000003', 'admin_53500', 'Администратор станции', NULL),
-    ('00000000-0000-0000-0000-000000000004', 'view_53500', 'Просмотр', NULL);
+TRUNCATE aspnet_users, aspnet_usersinroles, aspnet_usersinmap, aspnet_usersexcluderoles RESTART IDENTITY;
+UPDATE aspnet_roles SET functions = CASE rolename WHEN 'admin' THEN '{users,roles}'::text[] END;
 INSERT INTO aspnet_users (userid, loweredusername, name, email, islocaluser) VALUES
     ('00000000-0000-0000-0000-000000000011', 'ivanov', 'Иванов', 'ivanov@modes.ru', true),
     ('00000000-0000-0000-0000-000000000012', 'petrov', 'Петров', NULL, false),
     ('00000000-0000-0000-0000-000000000013', 'sidorov', 'Сидоров', NULL, false);
-INSERT INTO aspnet_usersinroles VALUES ('00000000-0000-0000-0000-000000000011', '00000000-0000-0000-0000-000000000001'),
-    ('00000000-0000-0000-0000-000000000011', '00000000-0000-0000-0000-000000000004'),
-    ('00000000-0000-0000-0000-000000000012', '00000000-0000-0000-0000-000000000003'),
-    ('00000000-0000-0000-0000-000000000012', '00000000-0000-0000-0000-000000000004'),
-    ('00000000-0000-0000-0000-000000000013', '00000000-0000-0000-0000-000000000002');
+INSERT INTO aspnet_usersinroles SELECT u.userid, r.roleid FROM aspnet_users u, aspnet_roles r WHERE (u.loweredusername, r.rolename)
+    IN (('ivanov', 'admin'), ('ivanov', 'view_53500'), ('petrov', 'admin_53500'), ('petrov', 'view_53500'), ('sidorov', 'adminsys'));
 INSERT INTO aspnet_usersinmap VALUES ('petrov', 10), ('petrov', 20);
 INSERT INTO aspnet_usersexcluderoles VALUES ('petrov', 20, 'admin_53500');";
 
@@ -82,7 +76,8 @@ INSERT INTO aspnet_usersexcluderoles VALUES ('petrov', 20, 'admin_53500');";
         {
             Assert.Equal(new[] { "ivanov", "petrov", "sidorov" }, _security.GetAllUsers().Select(n => n.UserLogin));
             CardRole[] roles = _security.GetAllRoles();
-            Assert.Equal(new[] { "admin", "admin_53500", "adminsys", "view_53500" }, roles.Select(n => n.Name));
+            Assert.Equal(new[] { "admin", "admin_53500", "adminsys", "bpconfig", "editou_53500", "editrsv_53500", "editvsvgo_53500", "networkuser",
+                "plancontrolps", "planppd", "plantdm", "setprogram", "view_53500" }, roles.Select(n => n.Name));
             Assert.Equal(new[] { "users", "roles" }, roles[0].Functions);
             Assert.Empty(roles[1].Functions);
         }

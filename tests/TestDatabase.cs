@@ -34,7 +34,7 @@ namespace Modes.Tests
 TRUNCATE modes_objects, modes_constval, modes_objecttypes, modes_objecttypes_params, modes_objecttypesparams_task,
     modes_objecttypesparams_area, modes_params, modes_valuetypes, modes_enumvalues, modes_varval, modes_layers, modes_metadataversion, modes_makets, modes_maketsaccept, modes_maketobjects,
     modes_maketvalues, modes_childmakets, modes_maketsoffline, modes_maketsacceptoffline, modes_maketobjectsoffline, modes_maketvaluesoffline,
-    modes_childmaketsoffline, aspnet_usersinmap, aspnet_users, aspnet_roles, aspnet_usersinroles RESTART IDENTITY;
+    modes_childmaketsoffline, aspnet_usersinmap, aspnet_users, aspnet_usersinroles RESTART IDENTITY;
 INSERT INTO modes_layers VALUES (2,0,'ВСВГО',0,0,0,2,NULL,NULL),
     (3,1,'РСВ',60,60,0,2,NULL,NULL), (4,2,'ОУ',120,120,0,3,NULL,NULL);
 INSERT INTO modes_objecttypes VALUES (0,'station','Станция','st',true,1,'\x01'), (1,'section','Секция','sec',false,1,NULL), (2,'gen','Генератор','gen',false,1,NULL);
@@ -64,8 +64,7 @@ INSERT INTO modes_varval VALUES (12,1,2,1,'2026-12-09 21:00','50',false,1,NULL),
 INSERT INTO modes_metadataversion VALUES (0,'2026-11-01');
 INSERT INTO aspnet_usersinmap VALUES ('operator', 10);
 INSERT INTO aspnet_users VALUES ('00000000-0000-0000-0000-000000000001', 'operator');
-INSERT INTO aspnet_roles VALUES ('00000000-0000-0000-0000-000000000002', 'view_53500');
-INSERT INTO aspnet_usersinroles VALUES ('00000000-0000-0000-0000-000000000001', '00000000-0000-0000-0000-000000000002');";
+INSERT INTO aspnet_usersinroles SELECT '00000000-0000-0000-0000-000000000001', roleid FROM aspnet_roles WHERE rolename = 'view_53500';";
 
         public TestDatabase()
         {
