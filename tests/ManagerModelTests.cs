@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
 using System.Linq;
 using Modes.BusinessLogic;
 using Modes.DataAccess;
@@ -57,6 +58,17 @@ namespace Modes.Tests
             Assert.Equal(30.0, ga2.GetVarParam("P").GetValue(10));
             Assert.Equal(TestDatabase.LocalDay.AddDays(-9), slice.DtFrom);
             Assert.Null(slice.DtTo);
+        }
+
+        [Fact]
+        public void ConstantTakesTheValueValidOnTheDay()
+        {
+            DbCommand cmd = _db.Db.GetSqlStringCommand("INSERT INTO modes_constval (idobject, idparam, value, dt) VALUES (3, 3, '130', @dt)");
+            _db.Db.AddInParameter(cmd, "@dt", DbType.DateTime, Day.AddDays(2));
+            _db.Db.ExecuteNonQuery(cmd);
+
+            Assert.Equal(120.0, _db.Model.GetModesTimeSlice(Day, 0).FindGenObjectByIdInner(12).GetConstParam("Pmax").GetValue());
+            Assert.Equal(130.0, _db.Model.GetGenObjectForDay(12, Day.AddDays(3), 0).GetConstParam("Pmax").GetValue());
         }
 
         [Fact]

@@ -124,8 +124,10 @@ namespace Modes.DataAccess
             EquipmentsDataSet result = new EquipmentsDataSet();
             DbCommand objects = Command(Objects + where, date, idArea, idInner);
             _db.LoadDataSet(objects, result, "MODES_Objects");
+            // на сутки - по объекту и параметру значение, действующее на сутки (последнее с dt не позже date)
             DbCommand constVal = Command("SELECT V.id, V.idObject, V.idParam, V.value, V.dt FROM MODES_ConstVal V WHERE V.idObject IN (SELECT O.id FROM MODES_Objects O WHERE "
-                + where + ")", date, idArea, idInner);
+                + where + ")" + (date.HasValue ? @" AND V.dt = (SELECT max(C.dt) FROM MODES_ConstVal C
+                    WHERE C.idObject = V.idObject AND C.idParam = V.idParam AND C.dt <= @date)" : ""), date, idArea, idInner);
             _db.LoadDataSet(constVal, result, "MODES_ConstVal");
             return result;
         }
