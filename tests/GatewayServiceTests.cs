@@ -39,14 +39,13 @@ INSERT INTO modes_gateway (idgate, gateurl, description, idarea, mailabonents) V
 INSERT INTO modes_gatewayconnect (clientid, idgate, idgateuri, abonentto, abonentfrom, abonentack, gateusername, gatepassword)
     VALUES ('ГЭС-1', 1, 1, 'SO_DATA', 'GES1', 'SO_ACK', 'ges1', 'secret');
 INSERT INTO modes_maketabonents (idgate, date, name) VALUES (1, '2020-01-01', 'SO_MAKET');
-INSERT INTO modes_gwobjectusercertificate SELECT 1, 'operator', t, 1 FROM generate_series(0, 5) t;
 INSERT INTO aspnet_usersinroles SELECT '00000000-0000-0000-0000-000000000001', roleid FROM aspnet_roles WHERE rolename IN ('planppd', 'plancontrolps');";
 
         private static readonly DateTime Day = TestDatabase.Day;
         private static readonly string Data = Path.Combine(Path.GetTempPath(), "modes_gws_" + Guid.NewGuid().ToString("N"));
         private static readonly TcpListener Free = new TcpListener(IPAddress.Loopback, 0);
         private static readonly string Url = Start();
-        private static readonly byte[] Pfx = SelfSigned();
+        internal static readonly string Serial = InstallCertificate();
         // пул создаёт AGW_Model с первым менеджером шлюзов и держит его
         private static GateWayManager Gates;
 
@@ -57,7 +56,6 @@ INSERT INTO aspnet_usersinroles SELECT '00000000-0000-0000-0000-000000000001', r
             foreach (string file in Directory.GetFiles(Data, "*", SearchOption.AllDirectories))
                 File.Delete(file);
             Exec(Seed.Replace("{url}", Url));
-            Exec("INSERT INTO modes_certificates (name, serial, data) VALUES ('CN=Modes test', '01020304', @data)", Pfx);
             Exec("INSERT INTO modes_modules (name, dt, module) VALUES ('calc', '2026-01-01', @data)",
                 File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Modes.StubModules.dll")));
 
@@ -65,6 +63,7 @@ INSERT INTO aspnet_usersinroles SELECT '00000000-0000-0000-0000-000000000001', r
             AdapterSecurity security = new AdapterSecurity(_db.Db.ConnectionString, _db.Db, catalog, "Modes.Tests", 30);
             ModesUserInfo user = new ModesUserInfo(security.GetUserByLogin("operator"));
             Gates = Gates ?? new GateWayManager(_db.Db);
+            Certificate(Serial, 0, 1, 2, 3, 4, 5);
             ManagerBack53500 versions = new ManagerBack53500(_db.Db);
             AdapterOptions options = new AdapterOptions(_db.Options);
             ModesApi api = new ModesApi(user, _db.Model, _db.MaketList, new AdapterEvents(new ManagerEventsSql(_db.Db)), security,
@@ -289,6 +288,30 @@ INSERT INTO aspnet_usersinroles SELECT '00000000-0000-0000-0000-000000000001', r
             WaitFor(() => Messages(855).Count == 1);
         }
 
+        [Fact]
+        public void RequestOfAUserWithoutHisCertificateInTheStoreIsRefused()
+        {
+            Certificate("0BADC0DE", 1);
+            Pool.ClearCache(null);
+
+            Pool.ExecuteAsync(PlanTask(false));
+
+            WaitFor(() => Messages(856).Count == 1);
+            Assert.Contains("Нет сертификата пользователя 'operator'", Messages(856).Single());
+            Assert.Empty(Received("pg_info"));
+        }
+
+        // сертификат CN=Modes test с номером serial - пользователю operator подключения ГЭС-1 на задачи tasks, как в конфигурации шлюзов
+        private void Certificate(string serial, params int[] tasks)
+        {
+            AGW_Model model = new AGW_Model(Gates);
+            Assert.True(model.SetCertificate(new[] { new TC("CN=Modes test", serial, "тестовый") }).Completed);
+            User_Task_Certificates rights = new User_Task_Certificates("operator");
+            foreach (int task in tasks)
+                rights.SetCertificate(new TC("CN=Modes test", serial, null) { Task = (GateTasks)task });
+            Assert.True(model.UpdateUserRight(new[] { new GateUserUpdater { Id = 1, UsersSertificate = new[] { rights } } }, "operator").Completed);
+        }
+
         private static Pool.AGW_PlanGTask PlanTask(bool getData, bool allForced = false)
         {
             return new Pool.AGW_PlanGTask(getData, allForced, Day, PlanType.R, 1, null, Priority.Forced, 0, 0, -1, -1, "operator");
@@ -423,16 +446,29 @@ INSERT INTO aspnet_usersinroles SELECT '00000000-0000-0000-0000-000000000001', r
             }
         }
 
-        // самоподписанный сертификат с закрытым ключом (PKCS#12 без пароля)
-        internal static byte[] SelfSigned()
+        // самоподписанный сертификат с закрытым ключом и новым номером - в хранилище My, как сертификат сервера (certmgr, README);
+        // HOME хоста тестов - tests/obj/home (mono.runsettings); возвращает серийный номер
+        private static string InstallCertificate()
         {
             RSA rsa = new RSACryptoServiceProvider(2048);
-            var builder = new Mono.Security.X509.X509CertificateBuilder(3) { SerialNumber = new byte[] { 1, 2, 3, 4 }, IssuerName = "CN=Modes test",
+            byte[] serial = Guid.NewGuid().ToByteArray().Take(8).ToArray();
+            serial[0] &= 0x7f;
+            var builder = new Mono.Security.X509.X509CertificateBuilder(3) { SerialNumber = serial, IssuerName = "CN=Modes test",
                 SubjectName = "CN=Modes test", NotBefore = DateTime.UtcNow.AddDays(-1), NotAfter = DateTime.UtcNow.AddYears(1), SubjectPublicKey = rsa, Hash = "SHA256" };
+            byte[] cer = builder.Sign(rsa);
             var p12 = new Mono.Security.X509.PKCS12 { Password = string.Empty };
-            p12.AddCertificate(new Mono.Security.X509.X509Certificate(builder.Sign(rsa)));
+            p12.AddCertificate(new Mono.Security.X509.X509Certificate(cer));
             p12.AddPkcs8ShroudedKeyBag(rsa);
-            return p12.GetBytes();
+            string cerFile = Path.Combine(Data, "modes.cer"), p12File = Path.Combine(Data, "modes.p12");
+            File.WriteAllBytes(cerFile, cer);
+            File.WriteAllBytes(p12File, p12.GetBytes());
+            foreach (string args in new[] { "-add -c My " + cerFile, "-importKey -c -p \"\" My " + p12File })
+                using (Process certmgr = Process.Start(new ProcessStartInfo("certmgr", args) { UseShellExecute = false, RedirectStandardOutput = true }))
+                {
+                    certmgr.StandardOutput.ReadToEnd();
+                    certmgr.WaitForExit();
+                }
+            return new System.Security.Cryptography.X509Certificates.X509Certificate2(cer).SerialNumber;
         }
 
         // сервер SMTP на свободном порту: принимает всё и записывает сеансы

@@ -78,7 +78,7 @@ INSERT INTO modes_gateinfrmember VALUES ('ГЭС-1',1);";
                     File.Copy(file, Path.Combine(Folders[i], Path.GetFileName(file)));
             }
             Exec(Seed.Replace("{a}", Urls[0]).Replace("{b}", Urls[1]).Replace("{today}", Today.ToString("s")).Replace("{d}", "'1999-12-31 21:00'"));
-            Exec("INSERT INTO modes_certificates (name, serial, data) VALUES ('CN=Modes test', '01020304', @data)", GatewayServiceTests.SelfSigned());
+            Exec("INSERT INTO modes_certificates (name, serial) VALUES ('CN=Modes test', '" + GatewayServiceTests.Serial + "')");
 
             string catalog = (string)new DbConnectionStringBuilder { ConnectionString = _db.Db.ConnectionString }["Database"];
             AdapterSecurity security = new AdapterSecurity(_db.Db.ConnectionString, _db.Db, catalog, "Modes.Tests", 30);
@@ -187,7 +187,7 @@ INSERT INTO modes_gateinfrmember VALUES ('ГЭС-1',1);";
             GateConnectionParam ges1 = Pool.GetGateWayConnect("operator", null, true, Today).Single(n => n.clientId == "ГЭС-1").Gates.Single();
             Assert.Equal(new[] { "ГЭС-1" }, ges1.SubInfr.Select(n => n.name));
             Assert.True(ges1.CanGroupOperate == true && ges1.IsUseable == true);
-            Assert.NotNull(ges1.CertNSI.Data);
+            Assert.Equal(GatewayServiceTests.Serial, ges1.CertNSI.Serial);
             Assert.True(ges1.SetMaketAbonetByDate(Today) && ges1.abonentTo == "SO_MAKET");
             Assert.Equal(new[] { "ГЭС-1", "ГЭС-2" }, Pool.GetAllClientId("operator"));
             Task(false).ExecuteOperation();
@@ -205,7 +205,7 @@ INSERT INTO modes_gateinfrmember VALUES ('ГЭС-1',1);";
 
             // права пользователей подключения заменяются целиком
             User_Task_Certificates dispatcher = new User_Task_Certificates("dispatcher");
-            dispatcher.SetCertificate(new TC("CN=Modes test", "01020304", null) { Task = GateTasks.Backup });
+            dispatcher.SetCertificate(new TC("CN=Modes test", GatewayServiceTests.Serial, null) { Task = GateTasks.Backup });
             AGW_Model model = new AGW_Model(new GateWayManager(_db.Db));
             Assert.True(model.UpdateUserRight(new[] { new GateUserUpdater { Id = 2, UsersSertificate = new[] { dispatcher } } }, "operator").Completed);
             Assert.Equal("1 operator 0 1,2 dispatcher 2 1,3 operator 0 2", Text(
@@ -219,18 +219,15 @@ INSERT INTO modes_gateinfrmember VALUES ('ГЭС-1',1);";
             Assert.Equal("1 Шлюз СО 1,2 Шлюз второй зоны,3 Шлюз СО 3", Text("SELECT idgate || ' ' || description FROM modes_gateway ORDER BY id"));
 
             // сертификаты: описание известного, новый; описания - в запрошенные
-            Assert.True(model.SetCertificate(new[] { new TC("CN=Modes test", "01020304", "тестовый"), new TC("CN=Other", "09", "другой") }).Completed);
-            Assert.Equal("1", Text("SELECT count(*) FROM modes_certificates WHERE data IS NOT NULL"));
-            SertificatePM[] meta = model.FillCertificateMeta(new[] { new SertificatePM("CN=Modes test", "01020304") });
+            Assert.True(model.SetCertificate(new[] { new TC("CN=Modes test", GatewayServiceTests.Serial, "тестовый"), new TC("CN=Other", "09", "другой") }).Completed);
+            Assert.Equal("3", Text("SELECT count(*) FROM modes_certificates"));
+            SertificatePM[] meta = model.FillCertificateMeta(new[] { new SertificatePM("CN=Modes test", GatewayServiceTests.Serial) });
             Assert.Equal(new[] { "CN=Modes test тестовый", "CN=New новый", "CN=Other другой" }, meta.Select(n => n.Subject + " " + n.description).OrderBy(n => n));
         }
 
-        private void Exec(string sql, byte[] data = null)
+        private void Exec(string sql)
         {
-            DbCommand cmd = _db.Db.GetSqlStringCommand(sql);
-            if (data != null)
-                _db.Db.AddInParameter(cmd, "@data", DbType.Binary, data);
-            _db.Db.ExecuteNonQuery(cmd);
+            _db.Db.ExecuteNonQuery(_db.Db.GetSqlStringCommand(sql));
         }
 
         // значения первого столбца через запятую

@@ -153,7 +153,7 @@ namespace Modes.DataAccess.DataSets
         public class MODES_CertificatesDataTable : GateTable<MODES_CertificatesRow>
         {
             public MODES_CertificatesDataTable() : base("MODES_Certificates", "id", typeof(int), "name", typeof(string),
-                "serial", typeof(string), "description", typeof(string), "data", typeof(byte[]))
+                "serial", typeof(string), "description", typeof(string))
             {
                 NewIds("id");
             }
@@ -175,7 +175,6 @@ namespace Modes.DataAccess.DataSets
             public string name { get { return IsNull("name") ? null : (string)this["name"]; } set { this["name"] = value; } }
             public string serial { get { return IsNull("serial") ? null : (string)this["serial"]; } set { this["serial"] = value; } }
             public string description { get { return (string)this["description"]; } set { this["description"] = value; } }
-            public byte[] data { get { return IsNull("data") ? null : (byte[])this["data"]; } }
             public bool IsdescriptionNull() { return IsNull("description"); }
         }
 

@@ -86,7 +86,7 @@ namespace Modes.DataAccess
     }
 
     /// <summary>
-    /// Сертификат задачи подключения: субъект, серийный номер, описание и сам сертификат с закрытым ключом (PKCS#12)
+    /// Сертификат задачи подключения: субъект, серийный номер и описание; сам сертификат с закрытым ключом - в хранилище My пользователя
     /// </summary>
     public class TC
     {
@@ -101,7 +101,6 @@ namespace Modes.DataAccess
         public string Serial { get; private set; }
         public string Description { get; private set; }
         public GateTasks Task { get; set; }
-        public byte[] Data { get; set; }
 
         public static TC Empty(GateTasks task)
         {

@@ -55,7 +55,7 @@ namespace Modes.DataAccess
         {
             DbCommand cmd = Command(Gates + @";
                 SELECT id, clientId, idGate, idGateURI, abonentTo, abonentFrom, abonentAck, gateUserName, gatePassword, CertNSI FROM MODES_GateWayConnect ORDER BY id;
-                SELECT id, name, serial, description, data FROM MODES_Certificates;
+                SELECT id, name, serial, description FROM MODES_Certificates;
                 SELECT gateWayCP AS GateWayCP, ""user"" AS User, task AS Task, certificate AS Certificate FROM MODES_GWObjectUserCertificate;
                 SELECT idGate, date, name FROM MODES_MaketAbonents");
             GateWayDataSet result = new GateWayDataSet();
@@ -155,7 +155,7 @@ namespace Modes.DataAccess
         public GateWayDataSet GetCertificates()
         {
             GateWayDataSet result = new GateWayDataSet();
-            _db.LoadDataSet(_db.GetSqlStringCommand("SELECT id, name, serial, description, data FROM MODES_Certificates ORDER BY id"), result, "MODES_Certificates");
+            _db.LoadDataSet(_db.GetSqlStringCommand("SELECT id, name, serial, description FROM MODES_Certificates ORDER BY id"), result, "MODES_Certificates");
             return result;
         }
 

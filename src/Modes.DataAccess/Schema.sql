@@ -611,13 +611,12 @@ CREATE TABLE IF NOT EXISTS modes_gatewayconnect (
     certnsi integer
 );
 
--- data - сертификат с закрытым ключом (PKCS#12 без пароля)
+-- сертификат (субъект name, серийный номер serial) с закрытым ключом - в хранилище My пользователя, от имени которого работает сервер
 CREATE TABLE IF NOT EXISTS modes_certificates (
     id serial PRIMARY KEY,
     name text,
     serial text,
-    description text,
-    data bytea
+    description text
 );
 
 -- сертификат пользователя для задачи task (GateTasks 0..5) подключения gatewaycp (modes_gatewayconnect.id)

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
@@ -16,10 +17,9 @@ namespace Modes
         /// </summary>
         public static XmlDocument SignMessage(ref XmlDocument message, GateConnectionParam cp)
         {
-            TC tc = cp.TCerts[0].GetCertificate(cp.CurrrentTask);
-            if (tc.Data == null)
+            X509Certificate2 cert = Find(cp.TCerts[0].GetCertificate(cp.CurrrentTask));
+            if (cert == null)
                 throw new Exception(string.Format("Нет сертификата пользователя '{0}' для задачи {1} подключения {2}", cp.TCerts[0].User, cp.CurrrentTask, cp));
-            X509Certificate2 cert = new X509Certificate2(tc.Data, string.Empty, X509KeyStorageFlags.Exportable);
 
             SignedXml signed = new SignedXml(message) { SigningKey = cert.PrivateKey };
             Reference reference = new Reference(string.Empty);
@@ -30,6 +30,26 @@ namespace Modes
             signed.ComputeSignature();
             message.DocumentElement.AppendChild(message.ImportNode(signed.GetXml(), true));
             return message;
+        }
+
+        /// <summary>
+        /// Сертификат с закрытым ключом из хранилища My текущего пользователя: по серийному номеру, без номера - по субъекту
+        /// </summary>
+        private static X509Certificate2 Find(TC tc)
+        {
+            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadOnly);
+            try
+            {
+                X509Certificate2Collection found = string.IsNullOrEmpty(tc.Serial)
+                    ? store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, tc.Subject ?? string.Empty, false)
+                    : store.Certificates.Find(X509FindType.FindBySerialNumber, tc.Serial, false);
+                return found.Cast<X509Certificate2>().FirstOrDefault(n => n.HasPrivateKey);
+            }
+            finally
+            {
+                store.Close();
+            }
         }
     }
 }

@@ -619,7 +619,7 @@ namespace Modes.BusinessLogic.SOInteraction
         {
             GateWayDataSet.MODES_CertificatesRow res = dt.Rows.Find(id) as GateWayDataSet.MODES_CertificatesRow;
             if (res == null) return TC.Empty(Task);
-            else return new TC(res.name, res.serial, res.IsdescriptionNull() ? String.Empty : res.description) { Task = Task, Data = res.data };
+            else return new TC(res.name, res.serial, res.IsdescriptionNull() ? String.Empty : res.description) { Task = Task };
         }
 
         
