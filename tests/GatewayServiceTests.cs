@@ -63,7 +63,8 @@ INSERT INTO aspnet_usersinroles SELECT '00000000-0000-0000-0000-000000000001', r
             AdapterSecurity security = new AdapterSecurity(_db.Db.ConnectionString, _db.Db, catalog, "Modes.Tests", 30);
             ModesUserInfo user = new ModesUserInfo(security.GetUserByLogin("operator"));
             Gates = Gates ?? new GateWayManager(_db.Db);
-            Certificate(Serial, 0, 1, 2, 3, 4, 5);
+            // НСИ, ПГ, обратный ход и макеты ВСВГО; макетов ОУ и РСВ - нет
+            Certificate(Serial, 0, 1, 2, 5);
             ManagerBack53500 versions = new ManagerBack53500(_db.Db);
             AdapterOptions options = new AdapterOptions(_db.Options);
             ModesApi api = new ModesApi(user, _db.Model, _db.MaketList, new AdapterEvents(new ManagerEventsSql(_db.Db)), security,
@@ -207,7 +208,7 @@ INSERT INTO aspnet_usersinroles SELECT '00000000-0000-0000-0000-000000000001', r
             MaketListDataSet.MODES_MaketsRow maket = Maket(mrid);
             Assert.Equal(StatePosted.Send, ManagerMaketList.ConvertMaketStateToStatePosted(maket.state));
             Assert.Equal("Макет принят", maket.MPPMReply);
-            Assert.Equal((int)OriginalStorageType.SO_SendDiszpetcerMaket, Column<int>("SELECT type FROM modes_originals").Single());
+            Assert.Equal((int)OriginalStorageType.SO_SendVsvgo, Column<int>("SELECT type FROM modes_originals").Single());
             XmlDocument sent = Received("m53500").Single();
             Assert.Contains("To: SO_MAKET", sent.FirstChild.Value);
             Assert.NotNull(sent.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]);
@@ -241,7 +242,7 @@ INSERT INTO aspnet_usersinroles SELECT '00000000-0000-0000-0000-000000000001', r
                 Assert.Contains("content-disposition: attachment", mail, StringComparison.OrdinalIgnoreCase);
                 Assert.Equal(StatePosted.Send, ManagerMaketList.ConvertMaketStateToStatePosted(Maket(mrid).state));
                 Assert.Equal("Отправлено по почте", Maket(mrid).MPPMReply);
-                Assert.Equal((int)OriginalStorageType.SendOutMail, Column<int>("SELECT type FROM modes_originals").Single());
+                Assert.Equal((int)OriginalStorageType.SendVsvgoMail, Column<int>("SELECT type FROM modes_originals").Single());
             }
         }
 

@@ -41,7 +41,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     {
                         ClientId = Ersatz.GenTree[0].Name;
 
-                        List<GateConnectionParam> alows = this.GetAvalibleConections((header.Id_Task == 2) ? GateTasks.VSVGO : (header.Id_Task == 1) ? GateTasks.RSV : GateTasks.OU, Ersatz.GenTree[0].Name, header.DtTarget, false, null);
+                        List<GateConnectionParam> alows = this.GetAvalibleConections(GtToMT((ModesTaskType)header.Id_Task), Ersatz.GenTree[0].Name, header.DtTarget, false, null);
 
                         Dictionary<GateConnectionParam, List<string>> ConParam2Infr = new Dictionary<GateConnectionParam, List<string>>(3);
 
@@ -145,7 +145,7 @@ namespace Modes.BusinessLogic.SOInteraction
                                     throw new Exception();
                                 }
                                 string ext = string.Empty;
-                                Originals.Add(new Tuple<OriginalStorageType, int, XmlDocument, XmlDocument, string>(header.Id_Task == 0 ? OriginalStorageType.SO_SendDiszpetcerMaket : (header.Id_Task == 1 ? OriginalStorageType.SO_SendRezerv : OriginalStorageType.SO_SendVsvgo), CPM.Key.Gate.idGate, mkt, result.Result, null));
+                                Originals.Add(new Tuple<OriginalStorageType, int, XmlDocument, XmlDocument, string>(header.Id_Task == 2 ? OriginalStorageType.SO_SendDiszpetcerMaket : (header.Id_Task == 1 ? OriginalStorageType.SO_SendRezerv : OriginalStorageType.SO_SendVsvgo), CPM.Key.Gate.idGate, mkt, result.Result, null));
                                 if (result.Result.DocumentElement.HasAttribute("text"))
                                 {
                                     rez.Comment = rez.Comment + string.Format("{0}Шлюз '{1}':", string.IsNullOrWhiteSpace(rez.Comment) ? null : "\n", CPM.Key.Gate.gateName);
@@ -163,7 +163,7 @@ namespace Modes.BusinessLogic.SOInteraction
                                 IsChech = false;
                                 if (ErrorText != null) throw new Exception(ErrorText);
                                 ExternError = "Отправлено по почте";
-                                Originals.Add(new Tuple<OriginalStorageType, int, XmlDocument, XmlDocument, string>(header.Id_Task == 0 ? OriginalStorageType.SendOutMail : (header.Id_Task == 1 ? OriginalStorageType.SendReserveMail : OriginalStorageType.SendVsvgoMail), CPM.Key.Gate.idGate, mkt, null, null));
+                                Originals.Add(new Tuple<OriginalStorageType, int, XmlDocument, XmlDocument, string>(header.Id_Task == 2 ? OriginalStorageType.SendOutMail : (header.Id_Task == 1 ? OriginalStorageType.SendReserveMail : OriginalStorageType.SendVsvgoMail), CPM.Key.Gate.idGate, mkt, null, null));
 
                             }
 
