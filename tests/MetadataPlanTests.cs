@@ -56,15 +56,18 @@ namespace Modes.Tests
             AdapterMetadata adapter = new AdapterMetadata(_db.Metadata);
 
             Assert.True(adapter.AddParam("T", 1, "t"));
-            Assert.True(adapter.AddVarParam(2, 10001, false, Day, null, true, false, 0, "", 3, 5, "Температура", new[] { 0 }, 0, new[] { 0 }));
+            Assert.True(adapter.AddVarParam(2, 10001, false, Day, null, true, false, null, "", 3, 5, "Температура", new[] { 0 }, 0, new[] { 0 }));
 
-            Assert.Equal(1, Scalar("SELECT COUNT(*) FROM modes_objecttypes_params WHERE idparam = 10001 AND NOT donteditinui"));
+            Assert.Equal(1, Scalar("SELECT COUNT(*) FROM modes_objecttypes_params WHERE idparam = 10001 AND NOT donteditinui AND defsource IS NULL"));
             Assert.Equal(3600, Scalar("SELECT step FROM modes_objecttypesparams_area A JOIN modes_objecttypes_params P ON P.id = A.idotp WHERE P.idparam = 10001"));
             adapter.ResetCollectionData();
             IVarParamDefinition t = Gen(adapter, 0).VarParams["T"];
             Assert.True(t.IsVsvgoParam && !t.IsRsvParam);
             Assert.Equal(ModesValueType.Double, t.ValueType);
             Assert.Contains("T", ((IModesCollection<IGenObjectType>)_db.Model.GetObjectTypes(Day, 0))[2].VarParams.Select(n => n.Name));
+            adapter.EditParam(new[] { new VarParamPropertyes { isEdited = true, id = t.idOtp, dt1 = Day, isInput = true, defSource = null, defVal = "",
+                idSource = 3, order = 5, description = "Температура воздуха", idAreas = new[] { 0 }, stepType = 0, idTasks = new[] { 0 } } });
+            Assert.Equal(1, Scalar("SELECT COUNT(*) FROM modes_objecttypes_params WHERE description = 'Температура воздуха' AND defsource IS NULL"));
 
             adapter.DelVarParam(t.idOtp);
             adapter.DelParam(10001);
@@ -79,6 +82,7 @@ namespace Modes.Tests
         public void EditBreakingTheModelIsRefusedAndNotSaved()
         {
             AdapterMetadata adapter = new AdapterMetadata(_db.Metadata);
+            AdapterMetadata other = new AdapterMetadata(_db.Metadata);
             DateTime future = Day.AddYears(1);
 
             // Статус (характеристика 3) живёт без конца: новая инкарнация с будущей даты её пересекает
@@ -95,6 +99,10 @@ namespace Modes.Tests
             // отказ не оставляет изменений: следующая правка проходит
             Assert.True(adapter.AddVarParam(2, 3, false, future, null, false, false, 0, "", 3, 6, "Pmax", new[] { 1 }, 1, new int[0]));
             Assert.Equal(86400, Scalar("SELECT step FROM modes_objecttypesparams_area A JOIN modes_objecttypes_params P ON P.id = A.idotp WHERE P.idparam = 3 AND NOT P.\"const\""));
+
+            // правка, которую база не приняла (второй адаптер выдал тот же id), сообщает об ошибке
+            Assert.ThrowsAny<Exception>(() => other.EditParam(new[] { new VarParamPropertyes { isAdded = true, idObjectType = 2, idParam = 3, dt1 = future,
+                defSource = 0, defVal = "", idSource = 3, order = 6, description = "Pmax", idAreas = new[] { 1 }, stepType = 1, idTasks = new int[0] } }));
         }
 
         [Fact]

@@ -69,6 +69,12 @@ INSERT INTO aspnet_usersexcluderoles VALUES ('petrov', 20, 'admin_53500');";
             Assert.Equal("sidorov", byLogin[0].UserLogin);
             Assert.Null(byLogin[1]);
             Assert.Equal(new[] { "petrov" }, _security.GetUsersById(new[] { 2, 99 }).Select(n => n.UserLogin));
+
+            // адаптер только над строкой соединения читает станции и исключённые роли из той же базы
+            string catalog = (string)new DbConnectionStringBuilder { ConnectionString = _db.Db.ConnectionString }["Database"];
+            AdapterSecurity byConnection = new AdapterSecurity(_db.Db.ConnectionString, catalog, "Modes.Tests", 30);
+            Assert.Equal(new[] { 10, 20 }, byConnection.GetUserByLogin("petrov").ControlledStations);
+            Assert.Equal(new[] { "admin_53500" }, byConnection.GetUserByLogin("petrov").ExcludeRoles[20]);
         }
 
         [Fact]
@@ -120,6 +126,23 @@ INSERT INTO aspnet_usersexcluderoles VALUES ('petrov', 20, 'admin_53500');";
                 new object[] { stored.Name, stored.Description, stored.Email, stored.Phone, stored.Comment, stored.Password, stored.IsLocalUser });
             Assert.Equal(new[] { "view_53500" }, stored.Roles);
             Assert.Equal(new[] { 10 }, stored.ControlledStations);
+        }
+
+        [Fact]
+        public void SetUsersKeepsStoredStationsOrExcludedRolesThatAreNotGiven()
+        {
+            CardUser petrov = _security.GetUserByLogin("petrov");
+            petrov.ControlledStations = null;
+            petrov.ExcludeRoles = new Dictionary<int, List<string>> { { 10, new List<string> { "admin_53500" } } };
+            _security.SetUsers(new[] { petrov });
+            Assert.Equal(new[] { 10, 20 }, NewAdapter().GetUserByLogin("petrov").ControlledStations);
+            Assert.Equal(new[] { 10 }, NewAdapter().GetUserByLogin("petrov").ExcludeRoles.Keys);
+
+            petrov.ControlledStations = new[] { 30 };
+            petrov.ExcludeRoles = null;
+            _security.SetUsers(new[] { petrov });
+            Assert.Equal(new[] { 30 }, NewAdapter().GetUserByLogin("petrov").ControlledStations);
+            Assert.Equal(new[] { 10 }, NewAdapter().GetUserByLogin("petrov").ExcludeRoles.Keys);
         }
 
         [Fact]

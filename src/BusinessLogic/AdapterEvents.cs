@@ -126,7 +126,14 @@ namespace Modes.BusinessLogic
             }
 
             resultEvent.Message = message;
-            resultEvent.Name = eventCategoryCollection.FindEventById( resultEvent.Id ).Name;
+            EventDefinition definition = eventCategoryCollection.FindEventById( resultEvent.Id );
+            if (definition == null)
+            {
+                throw new Exception(
+                    String.Format("Не удалось создать событие : нет описания события - {0}", type)
+                    );
+            }
+            resultEvent.Name = definition.Name;
 
             return resultEvent;            
         }
@@ -371,7 +378,7 @@ namespace Modes.BusinessLogic
                                 e1gw.User = r.user;
                                 e1gw.Date = r.time;
                                 e1gw.Name = finded.Name;
-                                e1gw.Message = r.message;
+                                e1gw.Message = r.IsmessageNull() ? "" : r.message;
                                 e1gw.Host = r.host;
 
                                 EventsDataSet.MODES_EventParamsRow[] param1gw = r.GetMODES_EventParamsRows();
@@ -407,7 +414,7 @@ namespace Modes.BusinessLogic
                                 e8.User = r.user;
                                 e8.Date = r.time;
                                 e8.Name = finded.Name;
-                                e8.Message = r.message;
+                                e8.Message = r.IsmessageNull() ? "" : r.message;
                                 e8.Host = r.host;
 
                                 EventsDataSet.MODES_EventParamsRow[] param8 = r.GetMODES_EventParamsRows();

@@ -254,6 +254,7 @@ namespace Modes.BusinessLogic
         {
             if (DontEditInUI)
                 return false;
+            if (_internalValues == null) throw new ModesCommonExeption("Значения не загружены");
             return _internalValues.HasData(layerOffset, source);
         }
 

@@ -205,6 +205,7 @@ namespace Modes.BusinessLogic
         {
             if (DontEditInUI)
                 return false;
+            if (_internalValues == null) throw new ModesCommonExeption("Значения не загружены");
             return _internalValues.HasData(layerOffset, source);
         }
 

@@ -161,7 +161,7 @@ namespace Modes.DataAccess
                 Columns.Add("idSource", typeof(int));
                 Columns.Add("defVal", typeof(string));
                 Columns.Add("defSource", typeof(int));
-                Columns.Add("dontEditInUI", typeof(bool));
+                Columns.Add("dontEditInUI", typeof(bool)).DefaultValue = false;
                 Columns.Add("viewParamRules", typeof(string));
                 PrimaryKey = new[] { id };
             }
@@ -230,6 +230,7 @@ namespace Modes.DataAccess
             public bool IsdefValNull() { return IsNull("defVal"); }
             public void SetdefValNull() { this["defVal"] = DBNull.Value; }
             public bool IsdefSourceNull() { return IsNull("defSource"); }
+            public void SetdefSourceNull() { this["defSource"] = DBNull.Value; }
 
             public MODES_ObjectTypesParams_TaskRow[] GetMODES_ObjectTypesParams_TaskRows()
             {

@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Linq;
 using Microsoft.Practices.EnterpriseLibrary.Data;
+using Microsoft.Practices.EnterpriseLibrary.Data.Sql;
 using Modes.Api;
 using Modes.Security;
 
@@ -23,6 +24,10 @@ namespace Modes.BusinessLogic
         {
             m_Provider = new AspSqlRoleProvider(dataSource, catalog, applicationName, commandTimeout);
             m_Provider.OnAccessUpdate += new AspSqlRoleProvider.AccessUpdate(OnUpdateSecurity);
+            usersInMap = new Dictionary<string, List<int>>();
+            usersExcludeRoles = new Dictionary<string, Dictionary<int, List<string>>>();
+            db = new SqlDatabase(new DbConnectionStringBuilder { ConnectionString = dataSource, ["Database"] = catalog }.ConnectionString);
+            FillAdditionalData();
         }
 		
         public Common.CardUser GetUserByLogin(string userLogin)
@@ -57,7 +62,7 @@ namespace Modes.BusinessLogic
             lock (locker)
             {                          
                UserInfo ui = m_Provider.GetUserByLogin(userLogin);
-               if (ui == null)
+               if (ui == null || ui.Roles == null)
                    return false;
                 foreach (RoleInfo role in ui.Roles)
                     if (AuthRoles.admin.ToString().ToLower().Equals(role.Name) ||
@@ -83,8 +88,9 @@ namespace Modes.BusinessLogic
                 if (changes[i] != null)
                     names[i] = changes[i].Name;
             }
-            if (cm != null)
-                cm(names);
+            SecurityUpdate handler = cm;
+            if (handler != null)
+                handler(names);
         }
 		
 		
@@ -326,14 +332,16 @@ namespace Modes.BusinessLogic
                    {
                        string query = "delete aspnet_UsersInMap where userLogin = @userLogin delete aspnet_UsersExcludeRoles where userLogin = @userLogin";
                        List<string> roleValues = new List<string>();
-                       foreach (KeyValuePair<int, List<string>> pair in user[i].ExcludeRoles ?? new Dictionary<int, List<string>>())
+                       Dictionary<int, List<string>> storedRoles;
+                       List<int> storedStations;
+                       foreach (KeyValuePair<int, List<string>> pair in user[i].ExcludeRoles ?? (usersExcludeRoles.TryGetValue(user[i].UserLogin, out storedRoles) ? storedRoles : new Dictionary<int, List<string>>()))
                            foreach (string role in pair.Value)
                            {
                                query = String.Format("{0} insert aspnet_UsersExcludeRoles (userLogin, idInnerStation, roleId) values (@userLogin, {1}, @role{2})", query, pair.Key, roleValues.Count);
                                roleValues.Add(role);
                            }
                        
-                       foreach (int staNum in user[i].ControlledStations ?? new int[0])
+                       foreach (int staNum in user[i].ControlledStations ?? (usersInMap.TryGetValue(user[i].UserLogin, out storedStations) ? storedStations.ToArray() : new int[0]))
                        {
                            query = String.Format("{0} insert aspnet_UsersInMap (userLogin, idInnerStation) values (@userLogin, {1})", query, staNum);
                        }

@@ -676,7 +676,7 @@ namespace Modes.BusinessLogic
 																			).ToDictionary(n => n.id);
 
 					var dsOpt = managerOptions.GetZVKRepairTypeMapping();
-					zvkRepairTypeMapping = new Dictionary<ZVKRepairTypeMapping, Dictionary<string, string>>();
+					var repairTypeMapping = new Dictionary<ZVKRepairTypeMapping, Dictionary<string, string>>();
 
 					foreach (OptionsDataSet.MODES_zvkRepairTypeMappingRow row in dsOpt.MODES_zvkRepairTypeMapping.Rows)
 					{
@@ -686,11 +686,12 @@ namespace Modes.BusinessLogic
 							ModelType = (ModelType)row.modelType
 						};
 
-						if (!zvkRepairTypeMapping.ContainsKey(item))
-							zvkRepairTypeMapping.Add(item, new Dictionary<string, string>());
+						if (!repairTypeMapping.ContainsKey(item))
+							repairTypeMapping.Add(item, new Dictionary<string, string>());
 
-						zvkRepairTypeMapping[item].Add(row.zvkIdent, row.modesIdent);
+						repairTypeMapping[item].Add(row.zvkIdent, row.modesIdent);
 					}
+					zvkRepairTypeMapping = repairTypeMapping;
 
 					NeedInitialized = false;
 				}

@@ -607,7 +607,10 @@ namespace Modes.BusinessLogic
                 objTypeParamRow.dtLive2 = dt2.Value;
             else
                 objTypeParamRow.SetdtLive2Null();
-            objTypeParamRow.defSource = defSource.Value;
+            if (defSource != null)
+                objTypeParamRow.defSource = defSource.Value;
+            else
+                objTypeParamRow.SetdefSourceNull();
             if (defVal != "")
                 objTypeParamRow.defVal = defVal;
             else
@@ -751,6 +754,7 @@ namespace Modes.BusinessLogic
                 catch (Exception ex)
                 {
                     ServiceDS_.RejectChanges();
+                    throw;
                 }
             }
         }
@@ -834,6 +838,7 @@ namespace Modes.BusinessLogic
                 catch (Exception ex)
                 {
                     ServiceDS_.RejectChanges();
+                    throw;
                 }
             }
         }
@@ -857,7 +862,10 @@ namespace Modes.BusinessLogic
                             otpRow.dtLive2 = dt2.Value;
                         else
                             otpRow.SetdtLive2Null();
-                        otpRow.defSource = defSource.Value;
+                        if (defSource != null)
+                            otpRow.defSource = defSource.Value;
+                        else
+                            otpRow.SetdefSourceNull();
                         if (defVal != "")
                             otpRow.defVal = defVal;
                         else

@@ -296,7 +296,7 @@ namespace Modes.BusinessLogic
 			treeSource[1].ClearCache = true;
 
 			objectKeySource.ClearCacheStEq = true;
-			abonents = null;
+			lock (locker) abonents = null;
 
 		}
 
@@ -366,7 +366,7 @@ namespace Modes.BusinessLogic
 			ResultOperation res = mngrCorr.Set(interLevelAbonents);
 			if (res.Completed)
 			{
-                abonents = null;
+                lock (locker) abonents = null;
                 GetAbonents(null);
 			}
 

@@ -320,6 +320,8 @@ public override void ResetEditValues()
             }
             else
             {
+                if (_internalValues == null)
+                    throw new ModesCommonExeption("Значения не загружены");
                 return _internalValues.HasData(layerOffset, source);
             }
         }

@@ -193,6 +193,8 @@ namespace Modes.BusinessLogic
         {
             if ( DontEditInUI )
                 return false;
+            else if ( _internalValues == null )
+                throw new Modes.ModesCommonExeption( "Значения не загружены" );
             else
                 return _internalValues.HasData( layerOffset, source );
         }
