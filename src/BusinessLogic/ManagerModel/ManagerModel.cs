@@ -314,14 +314,14 @@ namespace Modes.BusinessLogic
 						var sourceParam = varParamListSource[i];
 						var targetParam = varParamListTarget[i];
 						AdjustDbValues(target, b, storageExtended, targetObj, sourceParam, targetParam,
-							date, idUser, idlayerTarget, outputSource, keepComment, targetLayerIndex, sourceFromEditLayer);
+							date, idUser, idlayerTarget, outputSource, keepComment, targetLayerIndex, sourceFromEditLayer, hasStationData);
 				}
 			}
 		}
 
 		private void AdjustDbValues(ValueCell[,] cellMatrix, bool[,] b, ModesStorageExtended storageExtended, IGenObject genObj,
 			IVarParam varParam, IVarParam sourceParam, DateTime date, int idUser, int idTargetLayer,
-			ValueSource outputSource, bool keepComment, int targetLayerIndex, bool sourceFromEditLayer)
+			ValueSource outputSource, bool keepComment, int targetLayerIndex, bool sourceFromEditLayer, bool hasStationData)
 		{
 			var rows = cellMatrix.GetLength(0);
 			var cols = cellMatrix.GetLength(1);
@@ -342,9 +342,11 @@ namespace Modes.BusinessLogic
 			else
 			{
 				var l = targetLayerIndex;
-				allowedRowIndecies.Add(l, l);
+				if (outputSource != ValueSource.Both || hasStationData)
+					allowedRowIndecies.Add(l, l);
 				l--;
-				allowedRowIndecies.Add(l, l);
+				if (outputSource == ValueSource.Both)
+					allowedRowIndecies.Add(l, l);
 			}
 
 			for (int i = 0; i < rows; i++)
