@@ -81,6 +81,20 @@ namespace Modes.Tests
         }
 
         [Fact]
+        public void AcceptSupersedesOnlyTheMaketsAllOfWhoseAcceptedObjectsItTakes()
+        {
+            var building = new ManagerModel(_db.Metadata, _db.Equipment, _db.Data, _db.MaketList, _db.Options, _db.Model.ServiceClient, _db.Db, ModelType.Building);
+            Guid a = SaveMaket(), b = SaveMaket(), c = SaveMaket();
+            Guid[] affected;
+            building.AcceptMaket53500(a, new[] { 10, 11, 12, 13 }, Day, 3, out affected, 7, true);
+            building.AcceptMaket53500(b, new[] { 11, 12 }, Day, 3, out affected, 7, true);
+            building.AcceptMaket53500(c, new[] { 10, 11, 12 }, Day, 3, out affected, 7, true);
+            Func<Guid, StateProceed> proceed = mrid => ManagerMaketList.ConvertMaketStateToStateProceed(_db.MaketList.GetMakets(new[] { mrid }, false).MODES_Makets[0].state);
+            Assert.Equal(StateProceed.Accepting, proceed(a));
+            Assert.Equal(StateProceed.PrSuperseded, proceed(b));
+        }
+
+        [Fact]
         public void StationMaketTakesTheTaskLayerValues()
         {
             IGenObject station = _db.Model.GetModesTimeSlice(Day, 0).GenTree.Single();
@@ -211,6 +225,10 @@ namespace Modes.Tests
             Assert.Equal(new[] { mrid }, online.GetGuidRgt(new[] { mrid }, true));
             Assert.Empty(offline.GetGuidRgt(new[] { mrid }, true));
             Assert.Equal(1, online.GetMaketsInfragibleObjects(new[] { mrid }).Rows.Count);
+            Guid[] affected;
+            _db.Model.AcceptMaket53500(mrid, new[] { 10, 11, 12, 13 }, Day, 3, out affected, 7, true);
+            Assert.Single(online.GetAcceptMaketByObjects(new List<int> { 12 }, Day, 3).MODES_Makets);
+            Assert.Empty(offline.GetAcceptMaketByObjects(new List<int> { 12 }, Day, 3).MODES_Makets);
             Assert.Throws<NotSupportedException>(() => new ManagerMaketListProxy(client, ModelType.So).GetMakets(new[] { mrid }, true));
         }
     }

@@ -117,6 +117,11 @@ namespace Modes.Tests
             Assert.Equal("Станция", station.TypeTypeDescription);
             Assert.Equal(new[] { "ГА-1", "ГА-2" }, station.Children.Single().Children.Select(n => n.Name));
             Assert.Same(station, station.Children.Single().Owner);
+
+            // дерево вида 2: объекта, типа которого нет в метаданных суток, в дереве нет
+            _db.Db.ExecuteNonQuery(_db.Db.GetSqlStringCommand(@"UPDATE modes_objecttypes SET useinui = 2 WHERE id = 0;
+                INSERT INTO modes_objects (id, ""inner"", ""order"", name, idobjecttype, idarea, dtlive1) VALUES (6, 30, 1, 'ПС-1', 9, 0, '2000-01-01')"));
+            Assert.Equal("ГЭС-1", _db.Model.GetObjectsTreeForDay(Day, 0, out from, out to, 2).Single().Name);
         }
 
         [Fact]

@@ -19,6 +19,7 @@ namespace Modes.NetAccess
         MaketListDataSet GetMaketHeaders53500(Guid[] mridMaket);
         MaketListDataSet GetMaketHeadersOffLine(Guid[] mridMaket);
         MaketListDataSet GetAcceptMaket53500ByObjects(List<int> lstIdInnerObjects, DateTime date, int idlayer);
+        MaketListDataSet GetAcceptMaketOffLineByObjects(List<int> lstIdInnerObjects, DateTime date, int idlayer);
         DataTable GetMaketsInfragibleObjects(Guid[] mridMakets);
         DataTable GetMaketsOffLineInfragibleObjects(Guid[] mridMakets);
         Guid[] GetGuidRgt(Guid[] mridMakets, bool WhithHas);

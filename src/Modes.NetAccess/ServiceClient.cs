@@ -67,6 +67,11 @@ namespace Modes.NetAccess
             return _online.GetAcceptMaketByObjects(lstIdInnerObjects, date, idlayer);
         }
 
+        public MaketListDataSet GetAcceptMaketOffLineByObjects(List<int> lstIdInnerObjects, DateTime date, int idlayer)
+        {
+            return _offLine.GetAcceptMaketByObjects(lstIdInnerObjects, date, idlayer);
+        }
+
         public DataTable GetMaketsInfragibleObjects(Guid[] mridMakets)
         {
             return _online.GetMaketsInfragibleObjects(mridMakets);

@@ -53,8 +53,9 @@ namespace Modes.BusinessLogic
             // Привести к нему содержимое таблицы Makets.    
             foreach (var m in depMakets.MODES_Makets)
             {
-                var c = (from row in depMakets.MODES_MaketsAccept where row.RowState == DataRowState.Deleted select row).Count();
-                var commonCount = depMakets.MODES_MaketsAccept.Count;
+                var maketRows = (from row in depMakets.MODES_MaketsAccept where (Guid)row["mridMaket", DataRowVersion.Original] == m.mrid select row).ToList();
+                var c = (from row in maketRows where row.RowState == DataRowState.Deleted select row).Count();
+                var commonCount = maketRows.Count;
                 var prevState = ManagerMaketList.ConvertMaketStateToStatePosted(m.state);
                 if (commonCount == c)
                 {
@@ -366,7 +367,7 @@ namespace Modes.BusinessLogic
                     {
                         objType = null;
                     }
-                    if ((!dictEquipment.ContainsKey(p.inner)) && (!(treeKind == 2) || ((objType.useInUI == 0) || (objType.useInUI == 2))))
+                    if ((!dictEquipment.ContainsKey(p.inner)) && (!(treeKind == 2) || ((objType != null) && ((objType.useInUI == 0) || (objType.useInUI == 2)))))
                     {
                         var a = new HeaderEquipments(p.id, p.order, p.inner, p.name, p.idObjectType, p.description, p.idObjectType == 1, p.IshigherNull() ? (int?) null : p.higher, p.IsidAreaNull() ? (int?) null : p.idArea, p.dtLive1, p.IsdtLive2Null() ? (DateTime?) null : p.dtLive2);
                         a.Children = new List<HeaderEquipments>();

@@ -96,7 +96,7 @@ namespace Modes.DataAccess
             }
             else if (_modelType == ModelType.DiagramUpravlenie)
             {
-                return _proxy.GetAcceptMaket53500ByObjects(lstIdInnerObjects, date, idlayer);
+                return _proxy.GetAcceptMaketOffLineByObjects(lstIdInnerObjects, date, idlayer);
             }
             else
             {
