@@ -213,14 +213,15 @@ INSERT INTO aspnet_usersinroles SELECT '00000000-0000-0000-0000-000000000001', r
             Assert.Contains("To: SO_MAKET", sent.FirstChild.Value);
             Assert.NotNull(sent.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]);
 
-            // отказ СО: состояние - ошибка, отказ - в оригиналах
-            Reply("m53500.xml", "<message iserror=\"1\" text=\"Макет отклонён\"/>");
+            // отказ СО: состояние - ошибка, ошибки объектов (без характеристики) - в ответе, отказ - в оригиналах
+            Reply("m53500.xml", "<message iserror=\"1\" text=\"Макет отклонён\"><inputerror objid=\"ГА-1\" dt=\"2026-12-10T01:00:00\" message=\"нет значения\"/></message>");
             mrid = SaveMaket();
             SendMaket(mrid, SendType.SO);
             WaitFor(() => Count("SELECT count(*) FROM modes_originals") == 2);
             maket = Maket(mrid);
             Assert.Equal(StatePosted.Error, ManagerMaketList.ConvertMaketStateToStatePosted(maket.state));
             Assert.Contains("Макет отклонён", maket.MPPMReply);
+            Assert.Contains("объект 'ГА-1'(pId=) за", maket.MPPMReply);
             Assert.Contains((int)OriginalStorageType.SO_RefusedSent, Column<int>("SELECT type FROM modes_originals"));
         }
 

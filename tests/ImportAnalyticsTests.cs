@@ -101,6 +101,12 @@ INSERT INTO modes_interlevelobjects VALUES (1,10), (2,20)");
             _import.ResetCash();
             Pbr(A1, 11, "17", Item("Н-4", 3, 22, 4));
             Assert.Equal(new[] { "1 ГЭС-1 22 4", "3 Н-4 22 4" }, PlanValues("17"));
+
+            // документ с XML-декларацией
+            PlanType type;
+            Assert.True(_import.importPBR(Day, OriginalStorageType.PG, 5, Received, Doc("<?xml version=\"1.0\" encoding=\"utf-16\"?><pg synczone=\"first\" plantype=\"0\" version=\"2026-12-09T18:00:00\">"
+                + Item("ГА-1", 2, 22, 60) + "</pg>"), null, A1, 12, out type, true).Completed);
+            Assert.Equal(new[] { "2 ГА-1 22 60" }, PlanValues("18"));
         }
 
         [Fact]
@@ -163,13 +169,13 @@ INSERT INTO modes_interlevelobjects VALUES (1,10), (2,20)");
             Assert.Empty(_analitic.CheckObjectDataByZVK(ga1, zvk, map));
         }
 
-        private Guid SaveMaket()
+        private Guid SaveMaket(int idLayer = 2)
         {
             IGenObject station = _db.Model.GetModesTimeSlice(Day, 0).FindGenObjectByIdInner(10);
             foreach (IGenObject obj in station.GetFlatList())
                 obj.IncludeInMaket = true;
             List<Guid> uids;
-            _db.Model.UpdateMakets(_db.Model.CreateMaket53500(new[] { new QuerySaveMaket { date = Day, idArea = 0, idLayer = 2, rootObjects = new[] { station } } },
+            _db.Model.UpdateMakets(_db.Model.CreateMaket53500(new[] { new QuerySaveMaket { date = Day, idArea = 0, idLayer = idLayer, rootObjects = new[] { station } } },
                 out uids, ValueSource.Client, "ГЭС-1"));
             return uids.Single();
         }
@@ -225,6 +231,16 @@ INSERT INTO modes_interlevelobjects VALUES (1,10), (2,20)");
             tree = _analitic.GetNotSendedChangesForStationList(stations, Day, 2, 0, 0);
             Assert.False(Node(tree, "ГА-1").IsChanged);
             Assert.Equal("P", Assert.Single(Node(tree, "ГА-2").Children).Name);
+        }
+
+        [Fact]
+        public void UnsentChangesHoldTheParametersTheSentMaketLacks()
+        {
+            // отправленный макет РСВ несёт только мощность: состояние агрегата - неотправленное
+            SaveMaket(3);
+            Sql("UPDATE modes_makets SET state = 20, dtsent = '2026-12-09 10:00'");
+            IChangedGenObject ga1 = Node(_analitic.GetNotSendedChangesForStationList(new List<string> { "ГЭС-1" }, Day, 3, 60, 0), "ГА-1");
+            Assert.True(Param(ga1, "Статус").IsChanged);
         }
 
         [Fact]

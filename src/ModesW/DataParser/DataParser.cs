@@ -344,9 +344,9 @@ namespace Modes.BusinessLogic.SO.DataParser
                     if (item.HasAttribute("objid") & item.HasAttribute("dt") & item.HasAttribute("message"))
                     {
                         i++;
-                        if (i == 5 & !FullErrorMessage)
+                        if (i > 5 & !FullErrorMessage)
                             break;
-                        Sb.AppendFormat("\nобъект '{0}'(pId={1}) за '{2}': '{3}'", item.Attributes["objid"].Value, item.Attributes["parid"].Value, TimeConverter.SystemToLocalHqEx(XmlConvert.ToDateTime(item.Attributes["dt"].Value, XmlDateTimeSerializationMode.Unspecified)), item.Attributes["message"].Value);
+                        Sb.AppendFormat("\nобъект '{0}'(pId={1}) за '{2}': '{3}'", item.Attributes["objid"].Value, item.GetAttribute("parid"), TimeConverter.SystemToLocalHqEx(XmlConvert.ToDateTime(item.Attributes["dt"].Value, XmlDateTimeSerializationMode.Unspecified)), item.Attributes["message"].Value);
                     }
             }
             return Sb.ToString();
@@ -361,7 +361,7 @@ namespace Modes.BusinessLogic.SO.DataParser
         /// <param name="pType"></param>
         public void ParsePG(XmlDocument xml, List<PlanValueItem> OutPlanValues, out DateTime dtVersion, out PlanType pType)
         {
-            int targetArea = "second".Equals(xml.ChildNodes[0].Attributes["synczone"].Value) ? 1 : 0;
+            int targetArea = "second".Equals(xml.DocumentElement.Attributes["synczone"].Value) ? 1 : 0;
 
             pType = (PlanType)XmlConvert.ToInt32(xml.DocumentElement.Attributes["plantype"].Value);
             dtVersion = XmlConvert.ToDateTime(xml.DocumentElement.Attributes["version"].Value, XmlDateTimeSerializationMode.Unspecified);

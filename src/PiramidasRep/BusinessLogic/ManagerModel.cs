@@ -41,7 +41,7 @@ namespace Modes.BusinessLogic
         {
             if (subObj.IncludeInMaket != false)
             {
-                var values = valuesDataset.MODES_VarVal.Where(n => n.dt >= dt1.ToUniversalTime() && n.dt <= dt2.ToUniversalTime());
+                var values = valuesDataset.MODES_VarVal.Where(n => n.idObject == subObj.IdInner && n.dt >= dt1.ToUniversalTime() && n.dt <= dt2.ToUniversalTime());
                 foreach (var item in values)
                 {
                     DataAccess.MaketListDataSet.MODES_MaketValuesRow dr = maketLisrDataset.MODES_MaketValues.NewMODES_MaketValuesRow();

@@ -550,8 +550,9 @@ namespace Modes.BusinessLogic {
                                     objBase = item.Value.ivpForGo1.GetValue(j);
 
                                 if (j >= item.Value.ivpForGo2.PointCount) {
-                                    vpc.AddValue(j, item.Value.ivpForGo2.Id, objBase, objMaket, item.Value.ivpForGo2.GetPointInfo(j).IsRealPoint);
+                                    vpc.AddValue(j, item.Value.ivpForGo2.Id, objBase, objMaket, false);
                                     vpc.IsChanged = true;
+                                    VarParamCollectionChangedCreated = true;
                                 }
                                 else {
                                     if (ipv.GetType() == typeof(VarParamEnum)) {
@@ -590,6 +591,7 @@ namespace Modes.BusinessLogic {
                                     vpc.AddValue(j, item.Value.ivpForGo1.Id, objBase, objMaket,
                                         item.Value.ivpForGo2.GetPointInfo(j).IsRealPoint);
                                     vpc.IsChanged = true;
+                                    VarParamCollectionChangedCreated = true;
                                 }
                             }
                         }
@@ -608,6 +610,7 @@ namespace Modes.BusinessLogic {
 
                                 vpc.AddValue(j, item.Value.ivpForGo1.Id, objBase, objMaket, false);
                                 vpc.IsChanged = true;
+                                VarParamCollectionChangedCreated = true;
                             }
                         }
                         else {
@@ -624,6 +627,7 @@ namespace Modes.BusinessLogic {
                                 vpc.AddValue(j, item.Value.ivpForGo2.Id, objBase, objMaket,
                                     item.Value.ivpForGo2.GetPointInfo(j).IsRealPoint);
                                 vpc.IsChanged = true;
+                                VarParamCollectionChangedCreated = true;
                             }
                         }
                     }
