@@ -225,6 +225,23 @@ INSERT INTO modes_gateinfrmember VALUES ('ГЭС-1',1);";
             Assert.Equal(new[] { "CN=Modes test тестовый", "CN=New новый", "CN=Other другой" }, meta.Select(n => n.Subject + " " + n.description).OrderBy(n => n));
         }
 
+        [Fact]
+        public void StartUpGraphSavedAgainAfterAFailedSaveIsStoredUnderItsNewId()
+        {
+            var gi = new ManagerGI(_db.Db);
+            var plan = new PowerPlanMod(10, 1, 0, "разворот", 0, null, null, 1, null);
+            var obj = new PowerPlanObjMod(12);
+            obj.AddParam(new PowerPlanObjParamValueMod(60, 50, 1));
+            plan.AddObject(obj);
+            // второй график не записывается (символ NUL в тексте): запись откатывается целиком
+            var plans = new List<PowerPlanMod> { plan, new PowerPlanMod(13, 2, 0, "ошибка\0", 0, null, null, 1, null) };
+            Assert.False(gi.SetData(plans).Completed);
+            plans.RemoveAt(1);
+            Assert.True(gi.SetData(plans).Completed);
+            Assert.Equal("12 60 50", Text(@"SELECT V.""inner"" || ' ' || time || ' ' || value FROM modes_powerplan P JOIN modes_powerplanvalue V ON V.idplan = P.id"));
+            Assert.Equal(plan.id, gi.GetData().Single().id);
+        }
+
         private void Exec(string sql)
         {
             _db.Db.ExecuteNonQuery(_db.Db.GetSqlStringCommand(sql));

@@ -220,6 +220,11 @@ INSERT INTO modes_gatewaylayer VALUES (2,0,15), (3,1,300)");
             Assert.Equal("ou", only.QueryUid);
             Assert.Equal(ScheduleType.BACK, only.Type);
 
+            // запись в базу не удалась: ошибка - вызывающему, расписание прежнее
+            pg.Description = "ПГ\0";
+            Assert.ThrowsAny<Exception>(() => schedule.SetSchedule(new List<ScheduleItem> { back, pg }));
+            Assert.Equal("ou", schedule.GetSchedule().Single().QueryUid);
+
             Exec("INSERT INTO modes_scheduleversion VALUES (0, '2026-11-15'), (1, '2026-11-20')");
             Assert.Equal(new DateTime(2026, 11, 15), schedule.GetScheduleVersion());
         }

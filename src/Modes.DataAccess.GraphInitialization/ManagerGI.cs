@@ -56,6 +56,8 @@ namespace Modes.DataAccess.GraphInitialization
         /// </summary>
         public ResultOperation SetData(List<PowerPlanMod> plans)
         {
+            // id записанных планов: плану - только после фиксации транзакции
+            Dictionary<PowerPlanMod, int> ids = new Dictionary<PowerPlanMod, int>();
             try
             {
                 using (DbConnection connection = _db.CreateConnection())
@@ -91,18 +93,18 @@ namespace Modes.DataAccess.GraphInitialization
                             _db.AddInParameter(cmd, "@description", DbType.String, plan.StateDescription);
                             _db.AddInParameter(cmd, "@param", DbType.Int32, plan.AnalyzeParam);
                             _db.AddInParameter(cmd, "@values", DbType.String, plan.AnalyzeParamValues);
-                            plan.id = Convert.ToInt32(_db.ExecuteScalar(cmd, transaction));
+                            ids[plan] = Convert.ToInt32(_db.ExecuteScalar(cmd, transaction));
                             foreach (PowerPlanObjMod obj in plan.Objects)
                             {
                                 DbCommand objCmd = _db.GetSqlStringCommand(@"INSERT INTO MODES_PowerPlanObj (idPlan, ""inner"") VALUES (@id, @inner)");
-                                _db.AddInParameter(objCmd, "@id", DbType.Int32, plan.id);
+                                _db.AddInParameter(objCmd, "@id", DbType.Int32, ids[plan]);
                                 _db.AddInParameter(objCmd, "@inner", DbType.Int32, obj.IdInner);
                                 _db.ExecuteNonQuery(objCmd, transaction);
                                 foreach (PowerPlanObjParamValueMod point in obj.Params)
                                 {
                                     DbCommand pointCmd = _db.GetSqlStringCommand(@"INSERT INTO MODES_PowerPlanValue (idPlan, ""inner"", idParam, time, value)
                                         VALUES (@id, @inner, @param, @time, @value)");
-                                    _db.AddInParameter(pointCmd, "@id", DbType.Int32, plan.id);
+                                    _db.AddInParameter(pointCmd, "@id", DbType.Int32, ids[plan]);
                                     _db.AddInParameter(pointCmd, "@inner", DbType.Int32, obj.IdInner);
                                     _db.AddInParameter(pointCmd, "@param", DbType.Int32, point.IdParam);
                                     _db.AddInParameter(pointCmd, "@time", DbType.Int32, point.Time);
@@ -116,6 +118,7 @@ namespace Modes.DataAccess.GraphInitialization
                 }
                 foreach (PowerPlanMod plan in plans.Where(n => n.State == State.Add))
                 {
+                    plan.id = ids[plan];
                     plan.State = State.INDB;
                 }
                 return new ResultOperation { Completed = true };

@@ -128,6 +128,7 @@ namespace Modes.BusinessLogic
 			catch
 			{
 				optSchedule.RejectChanges();
+				throw;
 			}
 		}
 
