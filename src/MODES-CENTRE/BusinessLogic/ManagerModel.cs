@@ -62,7 +62,7 @@ namespace Modes.BusinessLogic
 
             doc.DocumentElement.SetAttribute("type", modesTaskType == ModesTaskType.Actual ? "ou" : modesTaskType == ModesTaskType.Plan ? "rsv" : "vsvgo");
 
-            int fillStep = IGO.GetFlatList().SelectMany(R => R.VarParams).Min(E => E.Step);
+            int fillStep = IGO.GetFlatList().SelectMany(R => R.VarParams).Select(E => E.Step).DefaultIfEmpty().Min();
 
 
 

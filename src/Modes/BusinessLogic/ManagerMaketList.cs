@@ -411,7 +411,7 @@ namespace Modes.BusinessLogic
             {
                 conn = connection;
             }
-            DbTransaction trans;
+            DbTransaction trans = null;
             try
             {
                 if (conn.State != ConnectionState.Open)
@@ -646,6 +646,10 @@ namespace Modes.BusinessLogic
             }
             finally
             {
+                if (transaction == null && trans != null)
+                {
+                    trans.Dispose();
+                }
                 if (connection == null)
                 {
                     conn.Close();
