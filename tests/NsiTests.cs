@@ -162,6 +162,69 @@ INSERT INTO modes_gateinfrmember VALUES ('ГЭС-1',1);";
         }
 
         [Fact]
+        public void ObjectTypeWithoutXmlTagIsTakenIntoTheMetadata()
+        {
+            string model = Path.Combine(Folders[0], "db_model.xml");
+            File.WriteAllText(model, File.ReadAllText(model).Replace("  <abonent", "  <objecttype id=\"4\" useInUI=\"1\" name=\"Прочее\" dtlive1=\"1999-12-31T21:00:00\"/>\n  <abonent"));
+
+            Pool.ResultTaskOperate result = Task(true).ExecuteOperation();
+
+            Assert.True(result.IsComplete, result.Comment);
+            Assert.Equal("Прочее", Text("SELECT description FROM modes_objecttypes WHERE id = 4"));
+            Assert.NotEmpty(new AdapterMetadata(_db.Metadata).GetAllParams());
+        }
+
+        [Fact]
+        public void ScheduleIsFetchedFromTheGatewayWithTheNewestScheduleVersion()
+        {
+            // шлюз 2 той же зоны: новее метаданные, старше расписание
+            Exec("UPDATE modes_gateway SET idarea = 0 WHERE id = 2");
+            File.Copy(Path.Combine(Folders[0], "db_model.xml"), Path.Combine(Folders[1], "db_model.xml"), true);
+            File.WriteAllText(Path.Combine(Folders[1], "version.xml"), File.ReadAllText(Path.Combine(Folders[1], "version.xml"))
+                .Replace("db_model=\"2026-12-05", "db_model=\"2026-12-06").Replace("schedulequery=\"2026-12-02", "schedulequery=\"2026-11-20"));
+
+            Task(true).ExecuteOperation();
+
+            Assert.Single(Received(0, "schedulequery"));
+            Assert.Empty(Received(1, "schedulequery"));
+        }
+
+        [Fact]
+        public void StartUpGraphsOfAStationAreKeptAndRefetchedWhenTheGatewayFails()
+        {
+            Exec("INSERT INTO modes_powerplan (mainobj, \"order\", type, comment, statecontrolfrom, analyzeparam) VALUES (10, 1, 1, 'прежний', 0, 2)");
+            File.WriteAllText(Path.Combine(Folders[0], "pspsquery.xml"), "<message iserror=\"1\" text=\"Нет данных\"/>");
+
+            Task(true).ExecuteOperation();
+
+            Assert.Equal("прежний", Text("SELECT comment FROM modes_powerplan"));
+            Assert.Equal("", Text("SELECT COALESCE(versiongi::text, '') FROM modes_equipmentversion"));
+        }
+
+        [Fact]
+        public void StartUpGraphVersionNotGivenByTheGatewayIsStoredAsNone()
+        {
+            string version = Path.Combine(Folders[0], "version.xml");
+            File.WriteAllText(version, File.ReadAllText(version).Replace(" psps=\"2026-12-05T10:00:00\"", ""));
+
+            Task(true).ExecuteOperation();
+
+            Assert.Equal("1900-02-02 00:00:00", Text("SELECT versiongi::text FROM modes_equipmentversion"));
+        }
+
+        [Fact]
+        public void NewsErrorIsReportedAndNothingIsSaved()
+        {
+            File.WriteAllText(Path.Combine(Folders[0], "newsquery.xml"), "<data><newsitem uid=\"5b0e7a52-6a4f-4f7e-9c1e-2f0d1b2c3a41\"/></data>");
+
+            Pool.ResultTaskOperate result = News(true).ExecuteOperation();
+
+            Assert.False(result.IsComplete);
+            Assert.Equal(759, result.ResultMessages.Single().Id);
+            Assert.Equal("0,0", Text("SELECT count(*) FROM modes_newsversion UNION ALL SELECT count(*) FROM modes_options WHERE name = 'LastNewsSyncDate'"));
+        }
+
+        [Fact]
         public void NewsVersionsThenDownloadedIntoTheNewsTable()
         {
             Pool.ResultTaskOperate result = News(false).ExecuteOperation();

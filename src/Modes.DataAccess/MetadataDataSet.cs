@@ -124,7 +124,7 @@ namespace Modes.DataAccess
             }
 
             public int id { get { return (int)this["id"]; } set { this["id"] = value; } }
-            public string name { get { return (string)this["name"]; } set { this["name"] = value; } }
+            public string name { get { return IsNull("name") ? null : (string)this["name"]; } set { this["name"] = value; } }
             public string description { get { return IsNull("description") ? null : (string)this["description"]; } set { this["description"] = value; } }
             public string xmlTag { get { return IsNull("xmlTag") ? null : (string)this["xmlTag"]; } set { this["xmlTag"] = value; } }
             public bool infrangible { get { return (bool)this["infrangible"]; } set { this["infrangible"] = value; } }

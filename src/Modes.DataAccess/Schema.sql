@@ -37,13 +37,14 @@ CREATE TABLE IF NOT EXISTS modes_constval (
 
 CREATE TABLE IF NOT EXISTS modes_objecttypes (
     id integer PRIMARY KEY,
-    name text NOT NULL,
+    name text,
     description text,
     xmltag text,
     infrangible boolean,
     useinui integer,
     icon bytea
 );
+ALTER TABLE modes_objecttypes ALTER COLUMN name DROP NOT NULL;
 
 CREATE TABLE IF NOT EXISTS modes_objecttypes_params (
     id integer PRIMARY KEY,

@@ -275,7 +275,10 @@ namespace Modes.BusinessLogic.SOInteraction
                     Logger.LogWrite(ELevel.llInfo, ETaskType.NSIUpdater, string.Format("{0}Обновление графиков разворота({1})...", LogPrefix, _planToUpload.Count));
                     var rs = _mngrGI.SetData(_planToUpload);
                     if(!rs.Completed)
+                    {
                         Logger.LogWrite(ELevel.llError, ETaskType.NSIUpdater, string.Format("{0}Ошибка обновление графиков разворота: {1}", LogPrefix, rs.CompletedMessage));
+                        MVers.lstChangedEquipmentGI.Clear();
+                    }
                     else
                         Logger.LogWrite(ELevel.llInfo, ETaskType.NSIUpdater, string.Format("{0}Обновление графиков разворота выполнено", LogPrefix));
                 }
@@ -287,7 +290,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         var st = MVers.lstChangedEquipmentGI[i];
                         lock (AGW_ConnectionPoolManager.LockerManager)
                         {
-                            mngrEquipments.SetNewVersion(st.ClietnId, st.Version.Year < 1900 ? new DateTime(1900, 2, 2) : st.VersionGI, true);
+                            mngrEquipments.SetNewVersion(st.ClietnId, st.VersionGI.Year < 1900 ? new DateTime(1900, 2, 2) : st.VersionGI, true);
                         }
                         MEventNSIInfoGW evt = new MEventNSIInfoGW(756)
                         {

@@ -148,9 +148,9 @@ namespace Modes.BusinessLogic.SOInteraction
                             updateZ2 = true;
                     }
                     if (updateZ1)
-                        GetSchedule(MVers.ModelSZ1.CP);
+                        GetSchedule(MVers.ScheduleZ1.CP);
                     if (updateZ2)
-                        GetSchedule(MVers.ModelSZ2.CP);                    
+                        GetSchedule(MVers.ScheduleZ2.CP);                    
                     // ---Получение модулей и сборок-------------------------------
                     bool update;
                     what = "автозаполнения";

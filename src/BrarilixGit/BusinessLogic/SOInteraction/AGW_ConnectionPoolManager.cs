@@ -506,6 +506,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         }
                         catch
                         {
+                            throw;
                         }
                         _cyrPr = 75;
                     }

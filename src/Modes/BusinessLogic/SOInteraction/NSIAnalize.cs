@@ -960,7 +960,8 @@ namespace Modes.BusinessLogic.SOInteraction
                 }
                 public void AddItem(MetadataDataSet.MODES_ObjectTypesRow item)
                 {
-                    addItem(item.xmlTag, item,new ObjType(item));
+                    if (item.xmlTag != null)
+                        addItem(item.xmlTag, item,new ObjType(item));
                 }
 
                 public void AddItem(ObjType item)

@@ -161,6 +161,11 @@ namespace Modes.BusinessLogic.SOInteraction
                     catch (Exception ex)
                     {
                         Logger.LogWrite(ELevel.Warning, ETaskType.SetNSI, LogPrefix + "Ошибка получения графиков разворота: " + ex.Message);
+                        foreach (var subId in valuePair.Key.SubObjectSyntId)
+                            if (processing.TryGetValue(subId.Value, out var ids))
+                                planToDel.ExceptWith(ids);
+                        if (valuePair.Key.SubInfr != null)
+                            MVers.lstChangedEquipmentGI.RemoveAll(st => valuePair.Key.SubInfr.Any(o => o.name == st.ClietnId));
                     }
                 }
                 foreach (int  idPlan in  planToDel)

@@ -250,7 +250,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     xTag = Type.Attributes[ "xmltag" ] == null ? null : Type.Attributes[ "xmltag" ].Value;
                     bIcon = Type.HasAttribute( "icon" ) ? Convert.FromBase64String( Type.Attributes[ "icon" ].Value ) : null;
                     spInfrangible = DBNull.Value;
-                    if ( xTag.Equals( "station" ) )
+                    if ( "station".Equals( xTag ) )
                         spInfrangible = 1;
                     sKey = ObjectType.GetKey( null, valueTypeId );
                     ota = null;
