@@ -112,6 +112,14 @@ namespace Modes.Tests
             Assert.Contains("рожден раньше родителя", analize.CheckModel(border, true, out info));
             analize.Apply();
             Assert.Equal(new DateTime(2000, 1, 1), ga1.dtLive1);
+
+            // без оборудования исправляются и записываются метаданные
+            MetadataDataSet.MODES_EnumValuesRow repair = meta.MODES_EnumValues.Single(n => n.id == 2);
+            repair.dtLive2 = repair.dtLive1.AddDays(-1);
+            analize = new Modes.BusinessLogic.SOInteraction.NSIAnalize(null, null, meta, null);
+            analize.CheckModel(border, true, out info);
+            analize.Apply();
+            Assert.Equal(repair.dtLive1, repair.dtLive2);
         }
 
         private AdapterPlan ImportPlans()

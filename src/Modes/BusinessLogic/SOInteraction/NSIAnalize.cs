@@ -625,9 +625,10 @@ namespace Modes.BusinessLogic.SOInteraction
                 TypeParams.Apply();
                 Plans.Apply();
                 MaketAbonents.Apply();
-                foreach (var scan in FlatNSI)
-                    foreach(var item in scan.Value)
-                        item.Apply();
+                if (FlatNSI != null)
+                    foreach (var scan in FlatNSI)
+                        foreach(var item in scan.Value)
+                            item.Apply();
                 foreach (var item in excludedItems)
                     item.Apply();
 
@@ -1387,8 +1388,8 @@ namespace Modes.BusinessLogic.SOInteraction
                     if (Children != null)
                     {
                         List<NSIObject> parentsC = model.FlatNSI[strInner];
-                        for (int i = 0; i < Children.Count; i++)
-                            Children[i].CheckObject(parentsC, correct, ref info, ref important, dtBorder);
+                        foreach (var child in Children.ToArray())
+                            child.CheckObject(parentsC, correct, ref info, ref important, dtBorder);
                     }
                 }
 
