@@ -6,11 +6,13 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization.Formatters.Binary;
 using Modes.Api;
 using Modes.BusinessLogic;
 using Modes.BusinessLogic.BusinesProcesses;
 using Modes.BusinessLogic.SOInteraction;
 using Modes.DataAccess;
+using Modes.DataAccess.DataSets;
 using Modes.DataAccess.OriginalsArchive;
 using Modes.DataAccess.GraphInitialization;
 using Modes.DataAccess.News;
@@ -286,6 +288,19 @@ INSERT INTO modes_gateinfrmember VALUES ('ГЭС-1',1);";
             Assert.Equal("3", Text("SELECT count(*) FROM modes_certificates"));
             SertificatePM[] meta = model.FillCertificateMeta(new[] { new SertificatePM("CN=Modes test", GatewayServiceTests.Serial) });
             Assert.Equal(new[] { "CN=Modes test тестовый", "CN=New новый", "CN=Other другой" }, meta.Select(n => n.Subject + " " + n.description).OrderBy(n => n));
+
+            // подключения на новом шлюзе и на шлюзе, найденном по адресу, - в группе своего шлюза
+            Pool.UpdateGateWayConnect(new[] { new GateConnectionParam("SO4", "GES4", null, null, new GateWay("http://so4/", 0, "Шлюз СО 4", 0, -1, null, null), "u4", "p4", cert, "ГЭС-4", 0),
+                new GateConnectionParam("SO5", "GES5", null, null, new GateWay(Urls[1], null, "Шлюз СО 2", 0, 0, null, null), "u5", "p5", cert, "ГЭС-5", 0) }, "operator");
+            Assert.Equal("ГЭС-4 4 4,ГЭС-5 2 2", Text(@"SELECT clientid || ' ' || C.idgate || ' ' || G.idgate FROM modes_gatewayconnect C
+                JOIN modes_gateway G ON G.id = C.idgateuri WHERE clientid IN ('ГЭС-4', 'ГЭС-5') ORDER BY 1"));
+
+            // набор шлюзов передаётся между процессами
+            BinaryFormatter formatter = new BinaryFormatter();
+            MemoryStream stream = new MemoryStream();
+            formatter.Serialize(stream, new GateWayManager(_db.Db).GetGateWayData("operator", null, true));
+            stream.Position = 0;
+            Assert.Equal(4, ((GateWayDataSet)formatter.Deserialize(stream)).MODES_GateWay.Rows.Count);
         }
 
         private void Exec(string sql)

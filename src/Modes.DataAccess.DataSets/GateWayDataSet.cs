@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace Modes.DataAccess.DataSets
 {
@@ -33,6 +34,14 @@ namespace Modes.DataAccess.DataSets
             Relations.Add(new DataRelation("FK_Connect_GateWay", MODES_GateWay.Columns["id"], MODES_GateWayConnect.Columns["idGateURI"], false));
             Relations.Add(new DataRelation("FK_UserCertificate_Connect", MODES_GateWayConnect.Columns["id"],
                 MODES_GWObjectUserСertificate.Columns["GateWayCP"], false));
+        }
+
+        /// <summary>
+        /// Набор, восстановленный при десериализации (передача между процессами и доменами): таблицы и связи - как у нового
+        /// </summary>
+        protected GateWayDataSet(SerializationInfo info, StreamingContext context) : this()
+        {
+            GetSerializationData(info, context);
         }
 
         public MODES_GateWayDataTable MODES_GateWay { get { return (MODES_GateWayDataTable)Tables["MODES_GateWay"]; } }

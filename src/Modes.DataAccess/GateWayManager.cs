@@ -205,7 +205,7 @@ namespace Modes.DataAccess
             return tables.Select((n, i) => new KeyValuePair<string, long>(n, Convert.ToInt64(seeds[i]))).ToList();
         }
 
-        // адрес шлюза из настройки сервера не записывается вместо адреса из базы; шлюз без своего idGate - id адреса
+        // адрес шлюза из настройки сервера не записывается вместо адреса из базы; шлюз без своего idGate - id адреса (и у его подключений)
         private ResultOperation Save(GateWayDataSet changes, params DataTable[] tables)
         {
             try
@@ -228,6 +228,7 @@ namespace Modes.DataAccess
                 }
                 DataSetChanges.Save(_db, changes, true, tables);
                 _db.ExecuteNonQuery(_db.GetSqlStringCommand("UPDATE MODES_GateWay SET idGate = id WHERE idGate < 0"));
+                _db.ExecuteNonQuery(_db.GetSqlStringCommand("UPDATE MODES_GateWayConnect SET idGate = (SELECT G.idGate FROM MODES_GateWay G WHERE G.id = idGateURI) WHERE idGate < 0"));
                 return new ResultOperation { Completed = true };
             }
             catch (Exception ex)

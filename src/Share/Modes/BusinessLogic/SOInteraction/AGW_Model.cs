@@ -315,7 +315,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 CPRow.idGateURI = item.Gate.idURI;
                 CPRow.gatePassword = item.gatePassword;
                 CPRow.gateUserName = item.gateUserName;
-                CPRow.idGate = item.Gate.idGate;
+                CPRow.idGate = Target_Gw == null ? item.Gate.idGate : Target_Gw.idGate;
                 
                 string certNSI = GetCertKey(item.CertNSI.Subject, item.CertNSI.Serial);
                 if (certNSI == null) throw new Exception("Не задан сертификат получения НСИ");
