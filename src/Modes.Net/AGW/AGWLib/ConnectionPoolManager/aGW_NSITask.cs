@@ -47,8 +47,10 @@ namespace Modes.BusinessLogic.SOInteraction
 									CP.Gate.gateName, moduleName));
 							}
 						}
-						catch
+						catch (Exception ex)
 						{
+							Logger.LogWrite(ELevel.Error, ETaskType.AGW_Task,
+								string.Format("Ошибка проверки модуля {0} со шлюза {1}: {2}", moduleName, CP.Gate.gateName, ex.Message));
 						}
 						finally
 						{
