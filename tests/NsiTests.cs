@@ -6,11 +6,13 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization.Formatters.Binary;
 using Modes.Api;
 using Modes.BusinessLogic;
 using Modes.BusinessLogic.BusinesProcesses;
 using Modes.BusinessLogic.SOInteraction;
 using Modes.DataAccess;
+using Modes.DataAccess.DataSets;
 using Modes.DataAccess.OriginalsArchive;
 using Modes.DataAccess.GraphInitialization;
 using Modes.DataAccess.News;
@@ -162,6 +164,69 @@ INSERT INTO modes_gateinfrmember VALUES ('ГЭС-1',1);";
         }
 
         [Fact]
+        public void ObjectTypeWithoutXmlTagIsTakenIntoTheMetadata()
+        {
+            string model = Path.Combine(Folders[0], "db_model.xml");
+            File.WriteAllText(model, File.ReadAllText(model).Replace("  <abonent", "  <objecttype id=\"4\" useInUI=\"1\" name=\"Прочее\" dtlive1=\"1999-12-31T21:00:00\"/>\n  <abonent"));
+
+            Pool.ResultTaskOperate result = Task(true).ExecuteOperation();
+
+            Assert.True(result.IsComplete, result.Comment);
+            Assert.Equal("Прочее", Text("SELECT description FROM modes_objecttypes WHERE id = 4"));
+            Assert.NotEmpty(new AdapterMetadata(_db.Metadata).GetAllParams());
+        }
+
+        [Fact]
+        public void ScheduleIsFetchedFromTheGatewayWithTheNewestScheduleVersion()
+        {
+            // шлюз 2 той же зоны: новее метаданные, старше расписание
+            Exec("UPDATE modes_gateway SET idarea = 0 WHERE id = 2");
+            File.Copy(Path.Combine(Folders[0], "db_model.xml"), Path.Combine(Folders[1], "db_model.xml"), true);
+            File.WriteAllText(Path.Combine(Folders[1], "version.xml"), File.ReadAllText(Path.Combine(Folders[1], "version.xml"))
+                .Replace("db_model=\"2026-12-05", "db_model=\"2026-12-06").Replace("schedulequery=\"2026-12-02", "schedulequery=\"2026-11-20"));
+
+            Task(true).ExecuteOperation();
+
+            Assert.Single(Received(0, "schedulequery"));
+            Assert.Empty(Received(1, "schedulequery"));
+        }
+
+        [Fact]
+        public void StartUpGraphsOfAStationAreKeptAndRefetchedWhenTheGatewayFails()
+        {
+            Exec("INSERT INTO modes_powerplan (mainobj, \"order\", type, comment, statecontrolfrom, analyzeparam) VALUES (10, 1, 1, 'прежний', 0, 2)");
+            File.WriteAllText(Path.Combine(Folders[0], "pspsquery.xml"), "<message iserror=\"1\" text=\"Нет данных\"/>");
+
+            Task(true).ExecuteOperation();
+
+            Assert.Equal("прежний", Text("SELECT comment FROM modes_powerplan"));
+            Assert.Equal("", Text("SELECT COALESCE(versiongi::text, '') FROM modes_equipmentversion"));
+        }
+
+        [Fact]
+        public void StartUpGraphVersionNotGivenByTheGatewayIsStoredAsNone()
+        {
+            string version = Path.Combine(Folders[0], "version.xml");
+            File.WriteAllText(version, File.ReadAllText(version).Replace(" psps=\"2026-12-05T10:00:00\"", ""));
+
+            Task(true).ExecuteOperation();
+
+            Assert.Equal("1900-02-02 00:00:00", Text("SELECT versiongi::text FROM modes_equipmentversion"));
+        }
+
+        [Fact]
+        public void NewsErrorIsReportedAndNothingIsSaved()
+        {
+            File.WriteAllText(Path.Combine(Folders[0], "newsquery.xml"), "<data><newsitem uid=\"5b0e7a52-6a4f-4f7e-9c1e-2f0d1b2c3a41\"/></data>");
+
+            Pool.ResultTaskOperate result = News(true).ExecuteOperation();
+
+            Assert.False(result.IsComplete);
+            Assert.Equal(759, result.ResultMessages.Single().Id);
+            Assert.Equal("0,0", Text("SELECT count(*) FROM modes_newsversion UNION ALL SELECT count(*) FROM modes_options WHERE name = 'LastNewsSyncDate'"));
+        }
+
+        [Fact]
         public void NewsVersionsThenDownloadedIntoTheNewsTable()
         {
             Pool.ResultTaskOperate result = News(false).ExecuteOperation();
@@ -223,6 +288,19 @@ INSERT INTO modes_gateinfrmember VALUES ('ГЭС-1',1);";
             Assert.Equal("3", Text("SELECT count(*) FROM modes_certificates"));
             SertificatePM[] meta = model.FillCertificateMeta(new[] { new SertificatePM("CN=Modes test", GatewayServiceTests.Serial) });
             Assert.Equal(new[] { "CN=Modes test тестовый", "CN=New новый", "CN=Other другой" }, meta.Select(n => n.Subject + " " + n.description).OrderBy(n => n));
+
+            // подключения на новом шлюзе и на шлюзе, найденном по адресу, - в группе своего шлюза
+            Pool.UpdateGateWayConnect(new[] { new GateConnectionParam("SO4", "GES4", null, null, new GateWay("http://so4/", 0, "Шлюз СО 4", 0, -1, null, null), "u4", "p4", cert, "ГЭС-4", 0),
+                new GateConnectionParam("SO5", "GES5", null, null, new GateWay(Urls[1], null, "Шлюз СО 2", 0, 0, null, null), "u5", "p5", cert, "ГЭС-5", 0) }, "operator");
+            Assert.Equal("ГЭС-4 4 4,ГЭС-5 2 2", Text(@"SELECT clientid || ' ' || C.idgate || ' ' || G.idgate FROM modes_gatewayconnect C
+                JOIN modes_gateway G ON G.id = C.idgateuri WHERE clientid IN ('ГЭС-4', 'ГЭС-5') ORDER BY 1"));
+
+            // набор шлюзов передаётся между процессами
+            BinaryFormatter formatter = new BinaryFormatter();
+            MemoryStream stream = new MemoryStream();
+            formatter.Serialize(stream, new GateWayManager(_db.Db).GetGateWayData("operator", null, true));
+            stream.Position = 0;
+            Assert.Equal(4, ((GateWayDataSet)formatter.Deserialize(stream)).MODES_GateWay.Rows.Count);
         }
 
         [Fact]

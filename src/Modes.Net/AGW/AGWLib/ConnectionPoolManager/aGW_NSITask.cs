@@ -47,8 +47,10 @@ namespace Modes.BusinessLogic.SOInteraction
 									CP.Gate.gateName, moduleName));
 							}
 						}
-						catch
+						catch (Exception ex)
 						{
+							Logger.LogWrite(ELevel.Error, ETaskType.AGW_Task,
+								string.Format("Ошибка проверки модуля {0} со шлюза {1}: {2}", moduleName, CP.Gate.gateName, ex.Message));
 						}
 						finally
 						{
@@ -250,7 +252,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     xTag = Type.Attributes[ "xmltag" ] == null ? null : Type.Attributes[ "xmltag" ].Value;
                     bIcon = Type.HasAttribute( "icon" ) ? Convert.FromBase64String( Type.Attributes[ "icon" ].Value ) : null;
                     spInfrangible = DBNull.Value;
-                    if ( xTag.Equals( "station" ) )
+                    if ( "station".Equals( xTag ) )
                         spInfrangible = 1;
                     sKey = ObjectType.GetKey( null, valueTypeId );
                     ota = null;
