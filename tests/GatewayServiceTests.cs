@@ -302,6 +302,19 @@ INSERT INTO aspnet_usersinroles SELECT '00000000-0000-0000-0000-000000000001', r
             Assert.Empty(Received("pg_info"));
         }
 
+        [Fact]
+        public void ConnectionMarkedUnusableIsNotUsedThoughItHasTheTaskCertificate()
+        {
+            // станция закреплена за другим шлюзом: подключение через шлюз 1 непригодно
+            Exec("INSERT INTO modes_gateinfrmember (name, gate) VALUES ('ГЭС-1', 2)");
+
+            Pool.ExecuteAsync(PlanTask(false));
+
+            WaitFor(() => Messages(855).Count == 1);
+            Assert.Contains("нет прав на получение ПГ", Messages(855).Single());
+            Assert.Empty(Received("pg_info"));
+        }
+
         // сертификат CN=Modes test с номером serial - пользователю operator подключения ГЭС-1 на задачи tasks, как в конфигурации шлюзов
         private void Certificate(string serial, params int[] tasks)
         {

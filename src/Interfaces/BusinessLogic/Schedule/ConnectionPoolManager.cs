@@ -584,9 +584,9 @@ namespace Modes.BusinessLogic.SOInteraction
                 var byClient = new Dictionary<string, List<Modes.DataAccess.GateConnectionParam>>();
                 foreach (Modes.DataAccess.GateConnectionParam cp in GetConnParam(UserLogin, ClientId, dtTarget, CopySubObjects, Gate))
                 {
-                    if ((cp.IsUseable ?? true) && TargetTask == Modes.DataAccess.GateTasks.None
+                    if ((cp.IsUseable ?? true) && (TargetTask == Modes.DataAccess.GateTasks.None
                         || !string.IsNullOrWhiteSpace(cp.TCerts[0].GetCertificate(TargetTask).Subject)
-                        || !string.IsNullOrWhiteSpace(cp.TCerts[0].GetCertificate(TargetTask).Serial))
+                        || !string.IsNullOrWhiteSpace(cp.TCerts[0].GetCertificate(TargetTask).Serial)))
                     {
                         List<Modes.DataAccess.GateConnectionParam> list = null;
                         if (!byClient.TryGetValue(cp.clientId, out list))
