@@ -110,6 +110,24 @@ INSERT INTO aspnet_usersinroles SELECT '00000000-0000-0000-0000-000000000001', r
         }
 
         [Fact]
+        public void TreeCacheLendsATreeToOneTakerAndReplacesIdleTreesOfOtherDays()
+        {
+            Type type = typeof(Pool).GetNestedType("TreeSource", BindingFlags.NonPublic);
+            object trees = Activator.CreateInstance(type, 0);
+            Func<DateTime, IGenObject> take = day => (IGenObject)type.GetMethod("GetIGO").Invoke(trees, new object[] { day, "ГЭС-1" });
+            // месяц назад - до выбытия ГА-3: состав оборудования того дня ограничен с обеих сторон
+            IGenObject[] taken = Enumerable.Range(0, 5).Select(n => take(Day.AddMonths(-1))).ToArray();
+            Assert.Equal(5, taken.Distinct().Count());
+            foreach (IGenObject station in taken)
+                type.GetMethod("Release").Invoke(trees, new object[] { station.TimeSlice });
+
+            // пять свободных деревьев, ни одно не на этот день
+            var today = System.Threading.Tasks.Task.Run(() => take(Day));
+            Assert.True(today.Wait(20000), "древо на день не выдано за 20 с");
+            Assert.Equal("ГЭС-1", today.Result.Name);
+        }
+
+        [Fact]
         public void PeriodicRebuildSchedulesPlanAndBackTasksInTheirWeeklyWindows()
         {
             DateTime tomorrow = TimeConverter.SystemToLocalHqEx(DateTime.UtcNow).Date.AddDays(1);

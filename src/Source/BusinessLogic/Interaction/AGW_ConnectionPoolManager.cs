@@ -550,8 +550,7 @@ namespace Modes.BusinessLogic.SOInteraction
                                 ITarget = i;
                             }
 
-                            if ((oldestItem == -1 || (Lxx[i].StartUse > Lxx[oldestItem].StartUse)) && 
-                                Lxx[i].StartUse != null)
+                            if (oldestItem == -1 || (Lxx[i].StartUse ?? DateTime.MinValue) < (Lxx[oldestItem].StartUse ?? DateTime.MinValue))
                             {
                                 oldestItem = i;
                             }
@@ -579,10 +578,10 @@ namespace Modes.BusinessLogic.SOInteraction
                         {
                             MTSDsc mtsTarget = Lxx[oldestItem];
 
-                            if ((DateTime.UtcNow - mtsTarget.StartUse).Value.TotalSeconds > 30)
+                            if ((DateTime.UtcNow - (mtsTarget.StartUse ?? DateTime.MinValue)).TotalSeconds > 30)
                             {
 
-                                // Копия леса занята дольше допустимого -- заменяем ее новой копией
+                                // Копия леса свободна или занята дольше допустимого -- заменяем ее новой копией
                                 Logger.LogWrite(ELevel.levWarning, ETaskType.order_1_4_2_SQLManager, "Исключаем подвисшее древо");
                                 MTSDsc temp = new MTSDsc { MTS = GetMApi().GetGenObjectsForDay(dtTarget, idArea, false), StartUse = DateTime.UtcNow };
                                 temp.dtFrom = temp.MTS.DtFrom ?? DateTime.MinValue;
@@ -617,10 +616,10 @@ namespace Modes.BusinessLogic.SOInteraction
 
                 if (ret != null)
                 {
-                    item.StartUse = null;
+                    item.StartUse = DateTime.UtcNow;
                 }
                 else
-                    item.StartUse = DateTime.UtcNow;
+                    item.StartUse = null;
 
                 TryGetEvent.Set();
 
