@@ -204,6 +204,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 foreach (string ReplyTo in Emails)
                     if (!ReplyTo.Equals(Emails[0])) Msg.ReplyToList.Add(ReplyTo);
 
+                using (Msg)
                 using (var ms = new System.IO.MemoryStream())
                 using (var writer = XmlWriter.Create(ms, new XmlWriterSettings() { Encoding = Encoding.UTF8 }))
                 {
@@ -229,7 +230,8 @@ namespace Modes.BusinessLogic.SOInteraction
                     var SmtpS = new System.Net.Mail.SmtpClient(CP.MaketMailSMTPServer, CP.MaketMailSMTPPort);
                     if (CP.MaketMailSMTPAuth) SmtpS.Credentials = new System.Net.NetworkCredential(CP.MaketMailSMTPUser, CP.MaketMailSMTPPass);
                     SmtpS.Port = CP.MaketMailSMTPPort;
-                    SmtpS.Send(msg);
+                    using (SmtpS)
+                        SmtpS.Send(msg);
                     return null;
                 }
                 catch (Exception e)
