@@ -40,7 +40,7 @@ public partial class kitsgw : SoapHttpClientProtocol
             if (proxyUseNTLM)
             {
                 var cache = new CredentialCache();
-                cache.Add(new Uri(proxyUrl), "NTLM", string.IsNullOrEmpty(proxyUser) ? CredentialCache.DefaultNetworkCredentials : new NetworkCredential(proxyUser, proxyPassword));
+                cache.Add(proxy.Address, "NTLM", string.IsNullOrEmpty(proxyUser) ? CredentialCache.DefaultNetworkCredentials : new NetworkCredential(proxyUser, proxyPassword));
                 proxy.Credentials = cache;
             }
             else if (!string.IsNullOrEmpty(proxyUser))

@@ -41,9 +41,9 @@ namespace Modes.Tests
 
         /// <summary>
         /// Обмен, как его ведёт MessageManager.MessageSender: PutAsync, по PutCompleted - GetAsync,
-        /// на отказ 2033 - повторный GetAsync; вызывающий поток ждёт событий
+        /// на отказ 2033 - повторный GetAsync; вызывающий поток ждёт событий; proxy - с NTLM
         /// </summary>
-        (XmlElement Reply, Exception Error, int NotYet) Exchange(string request)
+        (XmlElement Reply, Exception Error, int NotYet) Exchange(string request, string proxy = null)
         {
             var doc = new XmlDocument();
             doc.LoadXml(request);
@@ -52,7 +52,7 @@ namespace Modes.Tests
             int notYet = 0;
             string correlId = null;
             var done = new ManualResetEvent(false);
-            using (var kits = new kitsgw(url, "modes", "secret", null, false, null, null))
+            using (var kits = new kitsgw(url, "modes", "secret", proxy, proxy != null, "modes", "secret"))
             {
                 kits.Timeout = 20000;
                 kits.PutCompleted += (s, e) =>
@@ -142,6 +142,18 @@ namespace Modes.Tests
             Assert.Null(r.Reply);
             Assert.Equal("Очередь шлюза недоступна", r.Error.Message);
             Assert.Contains("no reply file", Exchange("<getdata query=\"db_model\"/>").Error.Message);
+        }
+
+        [Fact]
+        public void ProxyGivenAsHostAndPortWithNtlmCarriesTheExchange()
+        {
+            Data("version.xml", "<data db_reestr=\"2024-01-10T00:00:00\"/>");
+
+            // proxy - сама заглушка (принимает запрос с полным адресом), задана без схемы
+            var r = Exchange("<getdata query=\"version\"/>", new Uri(url).Authority);
+
+            Assert.Null(r.Error);
+            Assert.Equal("2024-01-10T00:00:00", r.Reply.GetAttribute("db_reestr"));
         }
 
         [Fact]
