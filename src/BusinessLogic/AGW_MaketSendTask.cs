@@ -103,6 +103,11 @@ namespace Modes.BusinessLogic.SOInteraction
                                 TT.Item3, TT.Item4, TT.Item5);
                     }
                 }
+                else
+                {
+                    tskResult.Comment = "Макет не найден";
+                    tskResult.IsComplete = false;
+                }
                 #endregion
                 Logger.LogWrite(ELevel.Medium, ETaskType.SoapDB, this.LogPrefix + "Запрос отправки макета выполнен");
                 return tskResult;

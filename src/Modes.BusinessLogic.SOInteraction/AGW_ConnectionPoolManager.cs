@@ -112,8 +112,9 @@ namespace Modes.BusinessLogic.SOInteraction
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Logger.LogWrite(ELevel.ERROR, ETaskType.SYSTEM, "Ошибка отправки пропущенных квитанций: " + ex.Message);
                 }
             }
         }
@@ -127,6 +128,7 @@ namespace Modes.BusinessLogic.SOInteraction
             {
                 if (cycleSendAcc != null)
                     cycleSendAcc.Abort();
+                cycleSendAcc = null;
             }
             catch {}
         }

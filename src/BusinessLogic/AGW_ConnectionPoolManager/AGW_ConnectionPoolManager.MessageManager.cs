@@ -373,8 +373,8 @@ namespace Modes.BusinessLogic.SOInteraction {
                         put.To = CP.abonentTo;
 
                     put.InData = Query.DocumentElement;
-                    kits.PutAsync(put);
                     State = MessageSenderState.Sending;
+                    kits.PutAsync(put);
 
                 }
 
@@ -382,8 +382,8 @@ namespace Modes.BusinessLogic.SOInteraction {
                     //Запрос ответа
                     var ans = new global::Get();
                     ans.MsgId = correlId;
-                    kits.GetAsync(ans);
                     State = MessageSenderState.Receiving;
+                    kits.GetAsync(ans);
                 }
 
 

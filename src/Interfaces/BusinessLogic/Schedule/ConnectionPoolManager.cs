@@ -334,6 +334,7 @@ namespace Modes.BusinessLogic.SOInteraction
                                     qeuryNews: qeuryNews,
                                     userLogin: UserLogin));
                 ExecuteAsync(ListCyrcledTasks);
+                Logger.LogWrite(ELevel.Log1, ETaskType.SOShedule, "Расписания перестроено");
 
                 #endregion
             }
@@ -341,7 +342,6 @@ namespace Modes.BusinessLogic.SOInteraction
             {
                 Logger.LogWrite(ELevel.Err, ETaskType.SOShedule, "При построение расписания возникла ошибка: " + ex.Message);
             }
-            Logger.LogWrite(ELevel.Log1, ETaskType.SOShedule, "Расписания перестроено");
             BuildingShedule = false;
         }
 
@@ -540,8 +540,11 @@ namespace Modes.BusinessLogic.SOInteraction
                         dtTarget = TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(dtTarget).AddMinutes(_callPeriod).Date);
                     }
                 }
-                LogPrefix += " Задача не выполнена и будет перезапущена.";
-                Logger.LogWrite(ELevel.Log1, ETaskType.SOShedule, ToString());
+                if (!IsComplete)
+                {
+                    LogPrefix += " Задача не выполнена и будет перезапущена.";
+                    Logger.LogWrite(ELevel.Log1, ETaskType.SOShedule, ToString());
+                }
                 return true;
             }
 

@@ -290,8 +290,8 @@ namespace Modes.BusinessLogic.SOInteraction
             #region Конструктор потока
             public AGW_WorkThread(int Number)
             {
-                ToLog(ELevel.levInfo, Number.ToString("Созан поток _0"));
                 this.Number = Number;
+                ToLog(ELevel.levInfo, Number.ToString("Созан поток _0"));
                 th = new Thread(main);
                 th.IsBackground = true;
                 th.Name = Number.ToString("Поток 0");
@@ -305,7 +305,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 {
                     AGW_TaskItem Current;
                     long WaitTime;
-                    while (true)
+                    while (!IsStoped)
                     {
                         lock (ThreadLocker)
                             IdleWorkThread--;
@@ -925,6 +925,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         ms.StateChanged -= ms_StateChanged;
                         ms.Dispose();
                     }
+                    MRE.Dispose();
                     MRE = null;
                 }
                 #endregion
