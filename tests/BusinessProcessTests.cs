@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Modes.BusinessLogic;
 using Modes.BusinessLogic.BusinesProcesses;
 using Modes.Common;
@@ -215,6 +217,22 @@ INSERT INTO modes_processstageuser (login, idps) VALUES ('operator', 1), ('chief
             Block("chief", "s3");
             Assert.Single(_bp.UnBlockProcessByUser(null, Day, "s3", "chief"));
             Assert.False(Lock(null).IsBlock);
+        }
+
+        [Fact]
+        public void SessionOfAClientIsRecordedUnderTheLock()
+        {
+            Start();
+            Block("operator", "s1");
+            Task other;
+            lock (typeof(AdapterBase).GetField("locker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_bp))
+            {
+                // запрос под блокировкой читает сессии, пока другой пользователь той же сессии ждёт её
+                other = Task.Run(() => Block("chief", "s1"));
+                Thread.Sleep(300);
+                Assert.Equal("Оператор", Lock("s2").UserDesc);
+            }
+            Assert.Throws<AggregateException>(() => other.Wait());
         }
 
         [Fact]

@@ -380,8 +380,9 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
         private void SetSession(string Login, string Session)
         {
-            if (User_Session.ContainsKey(Session)) User_Session[Session] = Login;
-            else User_Session.Add(Session, Login);
+            lock (locker)
+                if (User_Session.ContainsKey(Session)) User_Session[Session] = Login;
+                else User_Session.Add(Session, Login);
         }
 
         private string GetSessionUser(string Session)
