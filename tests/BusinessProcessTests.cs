@@ -151,8 +151,11 @@ INSERT INTO modes_processstageuser (login, idps) VALUES ('operator', 1), ('chief
         }
 
         [Fact]
-        public void SetBPContentChangesStageUsersWithinUserStations()
+        public void SetBPContentChangesStageUsersWithinUserStationsAndRejectsOverlap()
         {
+            Sql(@"INSERT INTO modes_processhead (idtask, shortname, enabled) VALUES (0, 'Второй', true);
+                INSERT INTO modes_processstation (innerstation, idph, idarea, stationdescriber) VALUES (30, 2, 0, 'ГЭС-3');
+                INSERT INTO modes_processstage (idph, shortname, timelimit, ""order"") VALUES (2, 'Отпр', 0, 0)");
             Start();
             BPRefine refine = new BPRefine
             {
@@ -168,6 +171,11 @@ INSERT INTO modes_processstageuser (login, idps) VALUES ('operator', 1), ('chief
             Assert.Throws<Exception>(() => _bp.SetBPContent(User("chief"), new[] { refine }));
             _bp.SetBPContent(User("admin"), new[] { refine });
             Assert.Equal(0, Sql("SELECT idarea FROM modes_processstation WHERE innerstation = 20"));
+
+            refine.Stations = new[] { 10, 20, 30 };
+            Exception ex = Assert.Throws<Exception>(() => _bp.SetBPContent(User("admin"), new[] { refine }));
+            Assert.Contains("участвует на одном этапе планирования", ex.Message);
+            Assert.Equal(0L, Sql("SELECT count(*) FROM modes_processstation WHERE idph = 1 AND innerstation = 30"));
         }
 
         [Fact]

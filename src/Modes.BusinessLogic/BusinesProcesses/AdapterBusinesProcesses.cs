@@ -1911,28 +1911,28 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
             Dictionary<int, DataSets.BusinessProcessesDataSet.ProcessHeadRow> SdProc = BPDataSet.ProcessHead.Select().Cast<DataSets.BusinessProcessesDataSet.ProcessHeadRow>().ToDictionary(W => W.id);
             //Проверка, что на станции не накладывающиеся процессы
-            Dictionary<string, List<string>[]> Stat_IBp = new Dictionary<string, List<string>[]>(5);
+            Dictionary<int, KeyValuePair<string, List<string>[]>> Stat_IBp = new Dictionary<int, KeyValuePair<string, List<string>[]>>(5);
             foreach (DataRow Row in BPDataSet.ProcessStation.Select())
             {
                 DataSets.BusinessProcessesDataSet.ProcessStationRow Rows = (DataSets.BusinessProcessesDataSet.ProcessStationRow)Row;
-                List<string>[] StBP = null;
-                if (!Stat_IBp.TryGetValue(Rows.stationDescriber, out StBP)) 
-                    Stat_IBp.Add(Rows.stationDescriber, StBP = new List<string>[]{new List<string>(), new List<string>(), new List<string>()});
+                KeyValuePair<string, List<string>[]> StBP;
+                if (!Stat_IBp.TryGetValue(Rows.innerStation, out StBP)) 
+                    Stat_IBp.Add(Rows.innerStation, StBP = new KeyValuePair<string, List<string>[]>(Rows.stationDescriber, new List<string>[]{new List<string>(), new List<string>(), new List<string>()}));
               
                 DataSets.BusinessProcessesDataSet.ProcessHeadRow pr;
-                if (SdProc.TryGetValue(Rows.idPH, out pr) && pr.enabled) StBP[pr.idTask].Add(string.Format("{0}({1})", pr.description, pr.shortName));
+                if (SdProc.TryGetValue(Rows.idPH, out pr) && pr.enabled) StBP.Value[pr.idTask].Add(string.Format("{0}({1})", pr.description, pr.shortName));
             }
 
             StringBuilder sb = new StringBuilder();
-            foreach (KeyValuePair<string, List<string>[]> SdProc_ in Stat_IBp)
+            foreach (KeyValuePair<int, KeyValuePair<string, List<string>[]>> SdProc_ in Stat_IBp)
                 for (int i = 0; i != 3; i++)
                 {
-                    if (SdProc_.Value[i].Count > 1)
+                    if (SdProc_.Value.Value[i].Count > 1)
                     {
                         if (sb.Length > 0) sb.AppendFormat("\n");
-                        sb.AppendFormat("Станция '{0}' участвует на одном этапе планирования в бизнес-процессах:\n", SdProc_.Key, ModesUtils.ModesTaskToString((ModesTaskType)i));
+                        sb.AppendFormat("Станция '{0}' участвует на одном этапе планирования в бизнес-процессах:\n", SdProc_.Value.Key, ModesUtils.ModesTaskToString((ModesTaskType)i));
                         bool s = false;
-                        foreach (string p in SdProc_.Value[i]) 
+                        foreach (string p in SdProc_.Value.Value[i]) 
                         {
                             sb.AppendFormat("{0}{1}", s ? "; " : string.Empty, p);
                             s = true;
