@@ -9,6 +9,7 @@ using Modes.BusinessLogic;
 using Modes.BusinessLogic.BusinesProcesses;
 using Modes.Common;
 using Modes.DataAccess;
+using Modes.DataAccess.DataSets;
 using Modes.NetAccess;
 using Xunit;
 using RefreshBP = Modes.BusinessLogic.BusinesProcesses.AdapterBusinessProcesses.RefreshBP;
@@ -176,6 +177,35 @@ INSERT INTO modes_processstageuser (login, idps) VALUES ('operator', 1), ('chief
             Exception ex = Assert.Throws<Exception>(() => _bp.SetBPContent(User("admin"), new[] { refine }));
             Assert.Contains("участвует на одном этапе планирования", ex.Message);
             Assert.Equal(0L, Sql("SELECT count(*) FROM modes_processstation WHERE idph = 1 AND innerstation = 30"));
+        }
+
+        [Fact]
+        public void NewDescriptionRowsTakeDatabaseIdsAlsoWhenSavedAgainAfterAFailure()
+        {
+            BusinessProcessesManagerSql manager = new BusinessProcessesManagerSql(_db.Db);
+            BusinessProcessesDataSet ds = manager.GetBusinessProcessesData(Day);
+            BusinessProcessesDataSet.ProcessHeadRow head = ds.ProcessHead.NewProcessHeadRow();
+            head.idTask = 1;
+            head.shortName = "РСВ";
+            head.enabled = true;
+            ds.ProcessHead.AddProcessHeadRow(head);
+            BusinessProcessesDataSet.ProcessStageRow stage = ds.ProcessStage.NewProcessStageRow();
+            stage.idPH = head.id;
+            stage.timeLimit = 0;
+            stage.order = 0;
+            ds.ProcessStage.AddProcessStageRow(stage);
+            // этап без названия не записывается, описание откатывается; с названием записывается вновь
+            Assert.NotNull(manager.SaveBusinessProcessesAll(ds));
+
+            stage.shortName = "Ввод";
+            Assert.Null(manager.SaveBusinessProcessesAll(ds));
+            Assert.Equal(head.id, Sql("SELECT idph FROM modes_processstage WHERE id = " + stage.id));
+
+            head.enabled = false;
+            stage.shortName = "Согл";
+            Assert.Null(manager.SaveBusinessProcessesAll(ds));
+            Assert.Equal(false, Sql("SELECT enabled FROM modes_processhead WHERE id = " + head.id));
+            Assert.Equal("Согл", Sql("SELECT shortname FROM modes_processstage WHERE id = " + stage.id));
         }
 
         [Fact]

@@ -124,13 +124,13 @@ namespace Modes.DataAccess
                     SaveRows(ds.ProcessStage.Select(null, null, changed), tr, stageIds, StageCommand);
                     foreach (BusinessProcessesDataSet.ProcessStationRow row in ds.ProcessStation.Select(null, null, DataViewRowState.Added))
                         row.idPH = Map(headIds, row.idPH);
-                    SaveRows(ds.ProcessStation.Select(null, null, changed), tr, null, StationCommand);
+                    SaveRows(ds.ProcessStation.Select(null, null, changed), tr, new Dictionary<int, int>(), StationCommand);
                     foreach (BusinessProcessesDataSet.ProcessStageFunctionRow row in ds.ProcessStageFunction.Select(null, null, DataViewRowState.Added))
                         row.idPS = Map(stageIds, row.idPS);
                     SaveRows(ds.ProcessStageFunction.Select(null, null, changed), tr, null, FunctionCommand);
                     foreach (BusinessProcessesDataSet.ProcessStageUserRow row in ds.ProcessStageUser.Select(null, null, DataViewRowState.Added))
                         row.idPS = Map(stageIds, row.idPS);
-                    SaveRows(ds.ProcessStageUser.Select(null, null, changed), tr, null, UserCommand);
+                    SaveRows(ds.ProcessStageUser.Select(null, null, changed), tr, new Dictionary<int, int>(), UserCommand);
                     return 0;
                 });
             }
@@ -216,7 +216,7 @@ namespace Modes.DataAccess
 
         /// <summary>
         /// Записывает строки описания процессов командой, которую command строит по строке; код из базы
-        /// добавленной строки (команда с RETURNING id) - в ids по её временному коду
+        /// добавленной строки (команда с RETURNING id) - в ids по её временному коду и в саму строку
         /// </summary>
         private void SaveRows(DataRow[] rows, DbTransaction tr, Dictionary<int, int> ids, Func<DataRow, DbCommand> command)
         {
@@ -224,7 +224,11 @@ namespace Modes.DataAccess
             {
                 DbCommand cmd = command(row);
                 if (ids != null && row.RowState == DataRowState.Added)
-                    ids.Add((int)row["id"], Convert.ToInt32(_db.ExecuteScalar(cmd, tr)));
+                {
+                    int id = Convert.ToInt32(_db.ExecuteScalar(cmd, tr));
+                    ids.Add((int)row["id"], id);
+                    row["id"] = id;
+                }
                 else
                     _db.ExecuteNonQuery(cmd, tr);
             }
@@ -260,7 +264,7 @@ namespace Modes.DataAccess
         private DbCommand StationCommand(DataRow row)
         {
             DbCommand cmd = Command(row, "DELETE FROM MODES_ProcessStation WHERE id = @id",
-                "INSERT INTO MODES_ProcessStation (innerStation, idPH, idArea, stationDescriber) VALUES (@innerStation, @idPH, @idArea, @stationDescriber)", null);
+                "INSERT INTO MODES_ProcessStation (innerStation, idPH, idArea, stationDescriber) VALUES (@innerStation, @idPH, @idArea, @stationDescriber) RETURNING id", null);
             if (row.RowState == DataRowState.Deleted) return cmd;
             _db.AddInParameter(cmd, "@innerStation", DbType.Int32, row["innerStation"]);
             _db.AddInParameter(cmd, "@idPH", DbType.Int32, row["idPH"]);
@@ -283,7 +287,7 @@ namespace Modes.DataAccess
         private DbCommand UserCommand(DataRow row)
         {
             DbCommand cmd = Command(row, "DELETE FROM MODES_ProcessStageUser WHERE id = @id",
-                "INSERT INTO MODES_ProcessStageUser (login, idPS) VALUES (@login, @idPS)", null);
+                "INSERT INTO MODES_ProcessStageUser (login, idPS) VALUES (@login, @idPS) RETURNING id", null);
             if (row.RowState == DataRowState.Deleted) return cmd;
             _db.AddInParameter(cmd, "@login", DbType.String, row["login"]);
             _db.AddInParameter(cmd, "@idPS", DbType.Int32, row["idPS"]);
