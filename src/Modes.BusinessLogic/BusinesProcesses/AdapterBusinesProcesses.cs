@@ -452,7 +452,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                                         }//Редактируемо
                                         else if (MevB.Id.Equals(EventType.ChangeMaketState_UnlockMaket) | MevB.Id.Equals(EventType.ChangeMaketState_RejectSendMaket))
                                         {
-                                            int pos = MevB.Message == null ? 100500 : (MevB.Message.IndexOf("Причина") + 10);
+                                            int pos = MevB.Message == null ? 100500 : (MevB.Message.Contains("Причина") ? MevB.Message.IndexOf("Причина") + 10 : 0);
                                             updateBPStationStage(MevB.User, r.Inner, DateTime.SpecifyKind(r.dt, DateTimeKind.Utc), MevB.Mrid, MevB.Message == null || MevB.Message.Length <= pos ? "Отказ отправки макета" : MevB.Message.Substring(pos));
                                         }
                                         else if (MevB.Id.Equals(EventType.ChangeMaketState_SendMaket))
@@ -495,7 +495,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     }
                 }
            }
-            catch { }
+            catch (Exception w) { Logger.LogWrite(ELevel.Error, ETaskType.BPProces, "OnMODESEvent: " + w.Message); }
             return null;
         }
 
@@ -610,7 +610,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                                     if (BlockType.IsBlock)
                                     {
                                         BPs.BlockType = BlockType.Type;
-                                        BPs.Description = BlockType.Type == BPBlockType.LockUser ? BlockType.UserDesc : (PRow.IsdescriptionNull() ? string.Empty : PRow.description);
+                                        BPs.Description = BlockType.Type == BPBlockType.LockUser ? BlockType.UserDesc : (PRow == null || PRow.IsdescriptionNull() ? string.Empty : PRow.description);
                                     }
                                     else
                                     {
@@ -732,7 +732,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                         if (BlockType.IsBlock)
                         {
                             BPs.BlockType = BlockType.Type;
-                            BPs.Description = BlockType.Type == BPBlockType.LockUser ? BlockType.UserDesc : (PRow.IsdescriptionNull() ? string.Empty : PRow.description);
+                            BPs.Description = BlockType.Type == BPBlockType.LockUser ? BlockType.UserDesc : (PRow == null || PRow.IsdescriptionNull() ? string.Empty : PRow.description);
                         }
                         else
                         {
@@ -1110,10 +1110,10 @@ namespace Modes.BusinessLogic.BusinesProcesses
                         DataSets.BusinessProcessesDataSet.ProcessHeadRow[] Roe =  BPDataSet.ProcessHead.Select(" id = " + idBP) as DataSets.BusinessProcessesDataSet.ProcessHeadRow[];
                         if (Roe !=null && Roe.Length != 0) Roe[0].enabled = false;
                         Dictionary<int, BusinessProcessesManagerSql.UpdDescriber> Errors = null;
-                        BPM.SaveBusinessProcessesDataProcess(BPDataSet, ref Errors);
+                        OpRes = BPM.SaveBusinessProcessesDataProcess(BPDataSet, ref Errors);
                         FillDBCash();
 
-                        RemoveMakets(RemovedMakets.ToArray());
+                        if (OpRes.Completed) RemoveMakets(RemovedMakets.ToArray());
                     }
                     else { OpRes.Completed = false; OpRes.CompletedMessage = "У пользователя недостаточно прав для остановки бизнес-процесса"; }
             }
@@ -1842,7 +1842,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     if (SdProc_.Value.Value[i].Count > 1)
                     {
                         if (sb.Length > 0) sb.AppendFormat("\n");
-                        sb.AppendFormat("Станция '{0}' участвует на одном этапе планирования в бизнес-процессах:\n", SdProc_.Key, ModesUtils.ModesTaskToString((ModesTaskType)i));
+                        sb.AppendFormat("Станция '{0}' участвует на одном этапе планирования {1} в бизнес-процессах:\n", SdProc_.Value.Key, ModesUtils.ModesTaskToString((ModesTaskType)i));
                         bool s = false;
                         foreach (string p in SdProc_.Value.Value[i])
                         {
@@ -1930,7 +1930,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     if (SdProc_.Value.Value[i].Count > 1)
                     {
                         if (sb.Length > 0) sb.AppendFormat("\n");
-                        sb.AppendFormat("Станция '{0}' участвует на одном этапе планирования в бизнес-процессах:\n", SdProc_.Value.Key, ModesUtils.ModesTaskToString((ModesTaskType)i));
+                        sb.AppendFormat("Станция '{0}' участвует на одном этапе планирования {1} в бизнес-процессах:\n", SdProc_.Value.Key, ModesUtils.ModesTaskToString((ModesTaskType)i));
                         bool s = false;
                         foreach (string p in SdProc_.Value.Value[i]) 
                         {
@@ -2524,6 +2524,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 PRows[0].dtChange = DateTime.UtcNow;
 
                 ResultOperation r = SaveProcessChanges();
+                if (!r.Completed) throw new Exception(r.CompletedMessage);
                 string KeyBP = getProcesKey(idInner, dt);
                 setAutoChange(KeyBP, null);
                 BlockedProcessByMaket.Remove(KeyBP);
@@ -2558,7 +2559,8 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 PRow.description = GetTruncateString(Comment);
             }
 
-            SaveProcessChanges();
+            ResultOperation r = SaveProcessChanges();
+            if (!r.Completed) throw new Exception(r.CompletedMessage);
 
             string Key = getProcesKey(idInner, dt);
             BlockedProcessByMaket.Remove(Key); BlockedProcessByUser.Remove(Key);
@@ -2708,7 +2710,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     managerMaket.UpdateMakets(Ms, null, null);
                     if (InternalEvent != null) InternalEvent(Mrids, null);
                 }
-                catch { }
+                catch (Exception w) { Logger.LogWrite(ELevel.Error, ETaskType.BPProces, "RemoveMakets: " + w.Message); }
             }
         }
 
