@@ -2,11 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Modes.BusinessLogic;
 using Modes.BusinessLogic.BusinesProcesses;
 using Modes.Common;
 using Modes.DataAccess;
+using Modes.DataAccess.DataSets;
 using Modes.NetAccess;
 using Xunit;
 using RefreshBP = Modes.BusinessLogic.BusinesProcesses.AdapterBusinessProcesses.RefreshBP;
@@ -149,8 +152,11 @@ INSERT INTO modes_processstageuser (login, idps) VALUES ('operator', 1), ('chief
         }
 
         [Fact]
-        public void SetBPContentChangesStageUsersWithinUserStations()
+        public void SetBPContentChangesStageUsersWithinUserStationsAndRejectsOverlap()
         {
+            Sql(@"INSERT INTO modes_processhead (idtask, shortname, enabled) VALUES (0, 'Второй', true);
+                INSERT INTO modes_processstation (innerstation, idph, idarea, stationdescriber) VALUES (30, 2, 0, 'ГЭС-3');
+                INSERT INTO modes_processstage (idph, shortname, timelimit, ""order"") VALUES (2, 'Отпр', 0, 0)");
             Start();
             BPRefine refine = new BPRefine
             {
@@ -166,6 +172,40 @@ INSERT INTO modes_processstageuser (login, idps) VALUES ('operator', 1), ('chief
             Assert.Throws<Exception>(() => _bp.SetBPContent(User("chief"), new[] { refine }));
             _bp.SetBPContent(User("admin"), new[] { refine });
             Assert.Equal(0, Sql("SELECT idarea FROM modes_processstation WHERE innerstation = 20"));
+
+            refine.Stations = new[] { 10, 20, 30 };
+            Exception ex = Assert.Throws<Exception>(() => _bp.SetBPContent(User("admin"), new[] { refine }));
+            Assert.Contains("участвует на одном этапе планирования", ex.Message);
+            Assert.Equal(0L, Sql("SELECT count(*) FROM modes_processstation WHERE idph = 1 AND innerstation = 30"));
+        }
+
+        [Fact]
+        public void NewDescriptionRowsTakeDatabaseIdsAlsoWhenSavedAgainAfterAFailure()
+        {
+            BusinessProcessesManagerSql manager = new BusinessProcessesManagerSql(_db.Db);
+            BusinessProcessesDataSet ds = manager.GetBusinessProcessesData(Day);
+            BusinessProcessesDataSet.ProcessHeadRow head = ds.ProcessHead.NewProcessHeadRow();
+            head.idTask = 1;
+            head.shortName = "РСВ";
+            head.enabled = true;
+            ds.ProcessHead.AddProcessHeadRow(head);
+            BusinessProcessesDataSet.ProcessStageRow stage = ds.ProcessStage.NewProcessStageRow();
+            stage.idPH = head.id;
+            stage.timeLimit = 0;
+            stage.order = 0;
+            ds.ProcessStage.AddProcessStageRow(stage);
+            // этап без названия не записывается, описание откатывается; с названием записывается вновь
+            Assert.NotNull(manager.SaveBusinessProcessesAll(ds));
+
+            stage.shortName = "Ввод";
+            Assert.Null(manager.SaveBusinessProcessesAll(ds));
+            Assert.Equal(head.id, Sql("SELECT idph FROM modes_processstage WHERE id = " + stage.id));
+
+            head.enabled = false;
+            stage.shortName = "Согл";
+            Assert.Null(manager.SaveBusinessProcessesAll(ds));
+            Assert.Equal(false, Sql("SELECT enabled FROM modes_processhead WHERE id = " + head.id));
+            Assert.Equal("Согл", Sql("SELECT shortname FROM modes_processstage WHERE id = " + stage.id));
         }
 
         [Fact]
@@ -215,6 +255,22 @@ INSERT INTO modes_processstageuser (login, idps) VALUES ('operator', 1), ('chief
             Block("chief", "s3");
             Assert.Single(_bp.UnBlockProcessByUser(null, Day, "s3", "chief"));
             Assert.False(Lock(null).IsBlock);
+        }
+
+        [Fact]
+        public void SessionOfAClientIsRecordedUnderTheLock()
+        {
+            Start();
+            Block("operator", "s1");
+            Task other;
+            lock (typeof(AdapterBase).GetField("locker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_bp))
+            {
+                // запрос под блокировкой читает сессии, пока другой пользователь той же сессии ждёт её
+                other = Task.Run(() => Block("chief", "s1"));
+                Thread.Sleep(300);
+                Assert.Equal("Оператор", Lock("s2").UserDesc);
+            }
+            Assert.Throws<AggregateException>(() => other.Wait());
         }
 
         [Fact]

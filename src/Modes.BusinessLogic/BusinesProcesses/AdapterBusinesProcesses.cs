@@ -380,8 +380,9 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
         private void SetSession(string Login, string Session)
         {
-            if (User_Session.ContainsKey(Session)) User_Session[Session] = Login;
-            else User_Session.Add(Session, Login);
+            lock (locker)
+                if (User_Session.ContainsKey(Session)) User_Session[Session] = Login;
+                else User_Session.Add(Session, Login);
         }
 
         private string GetSessionUser(string Session)
@@ -451,7 +452,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                                         }//Редактируемо
                                         else if (MevB.Id.Equals(EventType.ChangeMaketState_UnlockMaket) | MevB.Id.Equals(EventType.ChangeMaketState_RejectSendMaket))
                                         {
-                                            int pos = MevB.Message == null ? 100500 : (MevB.Message.IndexOf("Причина") + 10);
+                                            int pos = MevB.Message == null ? 100500 : (MevB.Message.Contains("Причина") ? MevB.Message.IndexOf("Причина") + 10 : 0);
                                             updateBPStationStage(MevB.User, r.Inner, DateTime.SpecifyKind(r.dt, DateTimeKind.Utc), MevB.Mrid, MevB.Message == null || MevB.Message.Length <= pos ? "Отказ отправки макета" : MevB.Message.Substring(pos));
                                         }
                                         else if (MevB.Id.Equals(EventType.ChangeMaketState_SendMaket))
@@ -494,7 +495,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     }
                 }
            }
-            catch { }
+            catch (Exception w) { Logger.LogWrite(ELevel.Error, ETaskType.BPProces, "OnMODESEvent: " + w.Message); }
             return null;
         }
 
@@ -609,7 +610,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                                     if (BlockType.IsBlock)
                                     {
                                         BPs.BlockType = BlockType.Type;
-                                        BPs.Description = BlockType.Type == BPBlockType.LockUser ? BlockType.UserDesc : (PRow.IsdescriptionNull() ? string.Empty : PRow.description);
+                                        BPs.Description = BlockType.Type == BPBlockType.LockUser ? BlockType.UserDesc : (PRow == null || PRow.IsdescriptionNull() ? string.Empty : PRow.description);
                                     }
                                     else
                                     {
@@ -731,7 +732,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                         if (BlockType.IsBlock)
                         {
                             BPs.BlockType = BlockType.Type;
-                            BPs.Description = BlockType.Type == BPBlockType.LockUser ? BlockType.UserDesc : (PRow.IsdescriptionNull() ? string.Empty : PRow.description);
+                            BPs.Description = BlockType.Type == BPBlockType.LockUser ? BlockType.UserDesc : (PRow == null || PRow.IsdescriptionNull() ? string.Empty : PRow.description);
                         }
                         else
                         {
@@ -1109,10 +1110,10 @@ namespace Modes.BusinessLogic.BusinesProcesses
                         DataSets.BusinessProcessesDataSet.ProcessHeadRow[] Roe =  BPDataSet.ProcessHead.Select(" id = " + idBP) as DataSets.BusinessProcessesDataSet.ProcessHeadRow[];
                         if (Roe !=null && Roe.Length != 0) Roe[0].enabled = false;
                         Dictionary<int, BusinessProcessesManagerSql.UpdDescriber> Errors = null;
-                        BPM.SaveBusinessProcessesDataProcess(BPDataSet, ref Errors);
+                        OpRes = BPM.SaveBusinessProcessesDataProcess(BPDataSet, ref Errors);
                         FillDBCash();
 
-                        RemoveMakets(RemovedMakets.ToArray());
+                        if (OpRes.Completed) RemoveMakets(RemovedMakets.ToArray());
                     }
                     else { OpRes.Completed = false; OpRes.CompletedMessage = "У пользователя недостаточно прав для остановки бизнес-процесса"; }
             }
@@ -1841,7 +1842,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     if (SdProc_.Value.Value[i].Count > 1)
                     {
                         if (sb.Length > 0) sb.AppendFormat("\n");
-                        sb.AppendFormat("Станция '{0}' участвует на одном этапе планирования в бизнес-процессах:\n", SdProc_.Key, ModesUtils.ModesTaskToString((ModesTaskType)i));
+                        sb.AppendFormat("Станция '{0}' участвует на одном этапе планирования {1} в бизнес-процессах:\n", SdProc_.Value.Key, ModesUtils.ModesTaskToString((ModesTaskType)i));
                         bool s = false;
                         foreach (string p in SdProc_.Value.Value[i])
                         {
@@ -1910,28 +1911,28 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
             Dictionary<int, DataSets.BusinessProcessesDataSet.ProcessHeadRow> SdProc = BPDataSet.ProcessHead.Select().Cast<DataSets.BusinessProcessesDataSet.ProcessHeadRow>().ToDictionary(W => W.id);
             //Проверка, что на станции не накладывающиеся процессы
-            Dictionary<string, List<string>[]> Stat_IBp = new Dictionary<string, List<string>[]>(5);
+            Dictionary<int, KeyValuePair<string, List<string>[]>> Stat_IBp = new Dictionary<int, KeyValuePair<string, List<string>[]>>(5);
             foreach (DataRow Row in BPDataSet.ProcessStation.Select())
             {
                 DataSets.BusinessProcessesDataSet.ProcessStationRow Rows = (DataSets.BusinessProcessesDataSet.ProcessStationRow)Row;
-                List<string>[] StBP = null;
-                if (!Stat_IBp.TryGetValue(Rows.stationDescriber, out StBP)) 
-                    Stat_IBp.Add(Rows.stationDescriber, StBP = new List<string>[]{new List<string>(), new List<string>(), new List<string>()});
+                KeyValuePair<string, List<string>[]> StBP;
+                if (!Stat_IBp.TryGetValue(Rows.innerStation, out StBP)) 
+                    Stat_IBp.Add(Rows.innerStation, StBP = new KeyValuePair<string, List<string>[]>(Rows.stationDescriber, new List<string>[]{new List<string>(), new List<string>(), new List<string>()}));
               
                 DataSets.BusinessProcessesDataSet.ProcessHeadRow pr;
-                if (SdProc.TryGetValue(Rows.idPH, out pr) && pr.enabled) StBP[pr.idTask].Add(string.Format("{0}({1})", pr.description, pr.shortName));
+                if (SdProc.TryGetValue(Rows.idPH, out pr) && pr.enabled) StBP.Value[pr.idTask].Add(string.Format("{0}({1})", pr.description, pr.shortName));
             }
 
             StringBuilder sb = new StringBuilder();
-            foreach (KeyValuePair<string, List<string>[]> SdProc_ in Stat_IBp)
+            foreach (KeyValuePair<int, KeyValuePair<string, List<string>[]>> SdProc_ in Stat_IBp)
                 for (int i = 0; i != 3; i++)
                 {
-                    if (SdProc_.Value[i].Count > 1)
+                    if (SdProc_.Value.Value[i].Count > 1)
                     {
                         if (sb.Length > 0) sb.AppendFormat("\n");
-                        sb.AppendFormat("Станция '{0}' участвует на одном этапе планирования в бизнес-процессах:\n", SdProc_.Key, ModesUtils.ModesTaskToString((ModesTaskType)i));
+                        sb.AppendFormat("Станция '{0}' участвует на одном этапе планирования {1} в бизнес-процессах:\n", SdProc_.Value.Key, ModesUtils.ModesTaskToString((ModesTaskType)i));
                         bool s = false;
-                        foreach (string p in SdProc_.Value[i]) 
+                        foreach (string p in SdProc_.Value.Value[i]) 
                         {
                             sb.AppendFormat("{0}{1}", s ? "; " : string.Empty, p);
                             s = true;
@@ -2523,6 +2524,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 PRows[0].dtChange = DateTime.UtcNow;
 
                 ResultOperation r = SaveProcessChanges();
+                if (!r.Completed) throw new Exception(r.CompletedMessage);
                 string KeyBP = getProcesKey(idInner, dt);
                 setAutoChange(KeyBP, null);
                 BlockedProcessByMaket.Remove(KeyBP);
@@ -2557,7 +2559,8 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 PRow.description = GetTruncateString(Comment);
             }
 
-            SaveProcessChanges();
+            ResultOperation r = SaveProcessChanges();
+            if (!r.Completed) throw new Exception(r.CompletedMessage);
 
             string Key = getProcesKey(idInner, dt);
             BlockedProcessByMaket.Remove(Key); BlockedProcessByUser.Remove(Key);
@@ -2707,7 +2710,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     managerMaket.UpdateMakets(Ms, null, null);
                     if (InternalEvent != null) InternalEvent(Mrids, null);
                 }
-                catch { }
+                catch (Exception w) { Logger.LogWrite(ELevel.Error, ETaskType.BPProces, "RemoveMakets: " + w.Message); }
             }
         }
 
