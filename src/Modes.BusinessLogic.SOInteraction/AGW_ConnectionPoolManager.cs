@@ -112,7 +112,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is ThreadAbortException))
                 {
                     Logger.LogWrite(ELevel.ERROR, ETaskType.SYSTEM, "Ошибка отправки пропущенных квитанций: " + ex.Message);
                 }
