@@ -363,5 +363,20 @@ INSERT INTO modes_processstageuser (login, idps) VALUES ('operator', 1), ('chief
             _bp.OnMODESEvent(new MEventUserAccess(EventType.ChangeUserState_ChangeRight) { UserAffected = "operator" });
             Assert.Throws<Exception>(() => _bp.BlockProcess(10, next, "s1", "operator", null));
         }
+
+        [Fact]
+        public void FailedDeletionOfTheProcessKeepsItAndItsMaket()
+        {
+            SeedProcessAndMaket(3);
+            Sql("UPDATE modes_process SET mrid = '" + Mrid + "'");
+            Start();
+            RefreshBP deleted;
+            Block("chief", "s1");
+            Sql("ALTER TABLE modes_process RENAME TO modes_process_off");
+            try { Assert.False(_bp.DeleteBPByDay("chief", "s1", 10, Day, out deleted).Completed); }
+            finally { Sql("ALTER TABLE modes_process_off RENAME TO modes_process"); }
+            Assert.Equal(1L, Sql("SELECT count(*) FROM modes_makets"));
+            Assert.Equal(3, _bp.GetBPStationStage("chief", 10, Day, "s1").IdStageCurrent);
+        }
     }
 }

@@ -424,7 +424,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                                         updateBPStationStage(AMODESEvent.User, Inner, DateTime.SpecifyKind(Mevt.DTTarget, DateTimeKind.Utc), Mevt.Mrid, "Создан макет");
                                         refresh.Add(new RefreshBP( EventType.BPStationMessageInfo, Inner, Mevt.DTTarget, null, null, "Создан макет", null));
                                     }
-                                    catch { }
+                                    catch (Exception w) { Logger.LogWrite(ELevel.Error, ETaskType.BPProces, "OnMODESEvent: " + w.Message); }
                                 return refresh;
                             }
 
@@ -901,7 +901,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     PRowItem.description = "Созданный макет удалён";
                 }
                 ResultOperation r = SaveProcessChanges();
-                if (!r.Completed) throw new Exception(r.CompletedMessage);
+                if (!r.Completed) { foreach (DataSets.BusinessProcessesDataSet.ProcessRow PRowItem in PRow_) PRowItem.RejectChanges(); throw new Exception(r.CompletedMessage); }
 
                 RemoveMakets(new Guid[] { mrid});
             }
@@ -1332,7 +1332,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 PRow.Delete();
 
                 ResultOperation RRs = SaveProcessChanges();
-                if (Mrid.HasValue) RemoveMakets(new Guid[] { Mrid.Value });
+                if (!RRs.Completed) PRow.RejectChanges(); else if (Mrid.HasValue) RemoveMakets(new Guid[] { Mrid.Value });
 
                 setAutoChange(Key, null);
                 return RRs;
@@ -2311,6 +2311,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                                 }
                                 else
                                 {
+                                    PRow.RejectChanges();
                                     Logger.LogWrite(ELevel.Error, ETaskType.BPProces,"autoEndTimer_Elapsed error 1: " + r.CompletedMessage);
                                 }
                             }
@@ -2470,7 +2471,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
             PRow.dtChange = DateTime.UtcNow;
 
             ResultOperation r = SaveProcessChanges();
-            if (!r.Completed)throw new Exception( r.CompletedMessage);
+            if (!r.Completed) { PRow.RejectChanges(); throw new Exception( r.CompletedMessage); }
             if (MaketRemove.HasValue) RemoveMakets(new Guid[] { MaketRemove.Value });
 
 
@@ -2524,7 +2525,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 PRows[0].dtChange = DateTime.UtcNow;
 
                 ResultOperation r = SaveProcessChanges();
-                if (!r.Completed) throw new Exception(r.CompletedMessage);
+                if (!r.Completed) { PRows[0].RejectChanges(); throw new Exception(r.CompletedMessage); }
                 string KeyBP = getProcesKey(idInner, dt);
                 setAutoChange(KeyBP, null);
                 BlockedProcessByMaket.Remove(KeyBP);
@@ -2560,7 +2561,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
             }
 
             ResultOperation r = SaveProcessChanges();
-            if (!r.Completed) throw new Exception(r.CompletedMessage);
+            if (!r.Completed) { PRow.RejectChanges(); throw new Exception(r.CompletedMessage); }
 
             string Key = getProcesKey(idInner, dt);
             BlockedProcessByMaket.Remove(Key); BlockedProcessByUser.Remove(Key);
@@ -2689,7 +2690,8 @@ namespace Modes.BusinessLogic.BusinesProcesses
                         BlockedProcessByUser.Remove(Key);
                         BlockedProcessByMaket.Remove(Key);
                     }
-                if (ToSave) SaveProcessChanges();
+                ResultOperation r = ToSave ? SaveProcessChanges() : null;
+                if (r != null && !r.Completed) { BPDataSet.Process.RejectChanges(); throw new Exception(r.CompletedMessage); }
             }
         }
 

@@ -341,6 +341,8 @@ namespace Modes.BusinessLogic.SOInteraction
             catch (System.Exception ex)
             {
                 Logger.LogWrite(ELevel.Err, ETaskType.SOShedule, "При построение расписания возникла ошибка: " + ex.Message);
+                //перестроение повторяется через период обновления НСИ: без него в очереди нет задач по расписанию
+                ExecuteAsync(new AGW_ReInit(timeStart: GetCurretTimeOffset(DateTime.UtcNow) + Math.Max(QeueryNSI, 120), qeueryNSI: QeueryNSI, qeuryNews: qeuryNews, userLogin: UserLogin));
             }
             BuildingShedule = false;
         }
