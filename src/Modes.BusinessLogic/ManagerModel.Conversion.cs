@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using Modes.DataAccess;
-using Modes.DataAccess.ModesStorageDataSetTableAdapters;
 using System.Data;
 using System.Diagnostics.Contracts;
 using System.Threading.Tasks;

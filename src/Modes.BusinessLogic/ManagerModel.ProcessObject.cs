@@ -2,13 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Modes.DataAccess;
-using Modes.DataAccess.ModesStorageDataSetTableAdapters;
-using Modes.TableOperations;
-using Modes.ModesDataSetTableAdapters;
-using Modes.ModesMaketListDataSetTableAdapters;
-using Modes.BusinessLogic.ManagerBusinessObjects;
-using Modes.BusinessLogic.Converters;
-using Modes.DataAccess.Timeline;
 using System.Data;
 
 namespace Modes.BusinessLogic

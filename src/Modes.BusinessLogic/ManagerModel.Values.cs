@@ -10,10 +10,8 @@ using System.Xml;
 using System.Xml.Linq;
 using Microsoft.Practices.EnterpriseLibrary.Data.Sql;
 using Microsoft.Practices.EnterpriseLibrary.Data;
-using Modes.Abstract;
 using Modes.BusinessLogic;
 using Modes.DataAccess;
-using Modes.Services;
 using Renteza.Modes.Component.NSI.Private;
 
 #endregion

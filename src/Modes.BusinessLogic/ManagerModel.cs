@@ -3,12 +3,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Modes.DataAccess;
-using Modes.DataAccess.DataDataSetTableAdapters;
-using Modes.DataAccess.EquipmentsDataSetTableAdapters;
-using Modes.DataAccess.OptionsDataSetTableAdapters;
 using Modes.MdModules;
 using Modes.NetAccess;
-using Modes.NetAccess.NetInfo;
 using Renteza.Modes.Component.NSI.Private;
 namespace Modes.BusinessLogic
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
 using System.Globalization;
-using Modes.DataAccess.Entities;
-using Modes.Entities;
 using DA = Modes.DataAccess;
 
 namespace Modes.BusinessLogic

@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using Modes.DataAccess.Entities;
-using Modes.Entities;
 using DA = Modes.DataAccess;
 
 namespace Modes.BusinessLogic
