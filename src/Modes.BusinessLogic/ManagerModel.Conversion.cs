@@ -250,7 +250,7 @@ namespace Modes.BusinessLogic
                             int timeSec = lt.Hour * 3600 + lt.Minute * 60 + lt.Second;
                             int index = timeSec / step;
                             ValueSource source = (ValueSource)row.idSource;
-                            int localOffset = storageExtended.LayersDic1[row.idLayer].localOffSet;
+                            int localOffset = storageExtended.LayersDic[row.idLayer].localOffSet;
                             {
                                 Double? value = null;
                                 if (!row.IsvalueNull())
@@ -346,7 +346,7 @@ namespace Modes.BusinessLogic
                             int timeSec = lt.Hour * 3600 + lt.Minute * 60 + lt.Second;
                             int index = timeSec / step;
                             ValueSource source = (ValueSource)row.idSource;
-                            int localOffset = storageExtended.LayersDic1[row.idLayer].localOffSet;
+                            int localOffset = storageExtended.LayersDic[row.idLayer].localOffSet;
                             Nullable<int> val = null;
                             if (!row.IsvalueNull())
                                 val = int.Parse(row.value, System.Globalization.CultureInfo.InvariantCulture);
@@ -416,7 +416,7 @@ namespace Modes.BusinessLogic
                             int timeSec = lt.Hour * 3600 + lt.Minute * 60 + lt.Second;
                             int index = timeSec / step;
                             ValueSource source = (ValueSource)row.idSource;
-                            int localOffset = storageExtended.LayersDic1[row.idLayer].localOffSet;
+                            int localOffset = storageExtended.LayersDic[row.idLayer].localOffSet;
                             Nullable<bool> val = null;
                             if (!row.IsvalueNull())
                             {
@@ -494,7 +494,7 @@ namespace Modes.BusinessLogic
                             int timeSec = lt.Hour * 3600 + lt.Minute * 60 + lt.Second;
                             int index = timeSec / step;
                             ValueSource source = (ValueSource)row.idSource;
-                            int localOffset = storageExtended.LayersDic1[row.idLayer].localOffSet;
+                            int localOffset = storageExtended.LayersDic[row.idLayer].localOffSet;
                             string val = null;
                             if (!row.IsvalueNull())
                                 val = row.value;
@@ -609,7 +609,7 @@ namespace Modes.BusinessLogic
                             int timeSec = lt.Hour * 3600 + lt.Minute * 60 + lt.Second;
                             int index = timeSec / step;
                             ValueSource source = (ValueSource)row.idSource;
-                            int localOffset = storageExtended.LayersDic1[row.idLayer].localOffSet;
+                            int localOffset = storageExtended.LayersDic[row.idLayer].localOffSet;
                             int? val = null;
                             if (!row.IsvalueNull())
                                 val = int.Parse(row.value, System.Globalization.CultureInfo.InvariantCulture);

@@ -90,7 +90,7 @@ namespace Modes.BusinessLogic
                 }
 
                 //Заполнение графика
-                FillM(timedMaketList, doc, IGO, TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(dtTarget).AddSeconds(fillStep)), fillStep, actualSource, planSource, scheduleSource, modesTaskType, SyncZone, timeSlice);
+                FillMaketNodes(timedMaketList, doc, IGO, TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(dtTarget).AddSeconds(fillStep)), fillStep, actualSource, planSource, scheduleSource, modesTaskType, SyncZone, timeSlice);
 
                 foreach (KeyValuePair<int, List<XmlElement>> pair in timedMaketList)
                     foreach (XmlElement el in pair.Value)

@@ -202,9 +202,9 @@ namespace Modes.BusinessLogic
 			int idlayerTarget, bool sourceFromEditLayer, ModesStorageExtended storageExtended, DateTime date, int idUser,
 			ValueSource outputSource, bool hasStationData, bool keepComment = false)
 		{
-			var idSourceTask = storageExtended.LayersDic1[idlayerSource].idTask;
+			var idSourceTask = storageExtended.LayersDic[idlayerSource].idTask;
 			var sourceTask = idSourceTask == 0 ? Modes.ModesTaskType.Electro : (idSourceTask == 1 ? ModesTaskType.Gas : idSourceTask == 2 ? ModesTaskType.Heat : throw new NotSupportedException());
-			var idTargetTask = storageExtended.LayersDic1[idlayerTarget].idTask;
+			var idTargetTask = storageExtended.LayersDic[idlayerTarget].idTask;
 			var targetTask = idTargetTask == 0 ? Modes.ModesTaskType.Electro : (idTargetTask == 1 ? ModesTaskType.Gas : idTargetTask == 2 ? ModesTaskType.Heat : throw new NotSupportedException());
 
 			if (!sourceFromEditLayer)
@@ -512,7 +512,7 @@ namespace Modes.BusinessLogic
 			}
 			else
 			{
-				var localOffset = storageExtended.LayersDic1[idlayerSource].localOffSet;
+				var localOffset = storageExtended.LayersDic[idlayerSource].localOffSet;
 				if (hasStationData)
 				{
 					sourceParam.ResetEditValuesToLayer(localOffset, ValueSource.Modes);

@@ -588,7 +588,7 @@ namespace Modes.BusinessLogic
             }
         }
         #endregion FillDataValues =============
-        #region m
+        #region Maket
         private int GetIdLayer(ModesStorageDataSet storageDataSet, int offset)
         {
             int idLayer;
@@ -610,20 +610,20 @@ namespace Modes.BusinessLogic
             }
             return idLayer;
         }
-        private void FillM(SortedDictionary<int, List<XmlElement>> AA, XmlDocument rez,
-                          IGenObject I_GOGO, DateTime baseTime, int minStep,
-                          ParamSource P0, ParamSource P1, ParamSource P2
+        private void FillMaketNodes(SortedDictionary<int, List<XmlElement>> nodesByType, XmlDocument doc,
+                          IGenObject genObj, DateTime baseTime, int minStep,
+                          ParamSource actualSource, ParamSource planSource, ParamSource scheduleSource
             , ModesTaskType modesTaskType, SyncZone SyncZone,
                           IModesTimeSlice mts_so)
         {
 
-            var gen_so = mts_so.FindGenObjectByIdInner(I_GOGO.IdInner);
+            var gen_so = mts_so.FindGenObjectByIdInner(genObj.IdInner);
             gen_so.SetVarParametersToTask(modesTaskType);
 
             foreach (IVarParam vp in gen_so.VarParams)
-                if (I_GOGO.GenObjType.VarParams[vp.Name].IsInput & !I_GOGO.GenObjType.VarParams[vp.Name].IsRequired)
+                if (genObj.GenObjType.VarParams[vp.Name].IsInput & !genObj.GenObjType.VarParams[vp.Name].IsRequired)
                 {
-                    var d = I_GOGO.GenObjType.VarParams[vp.Name];
+                    var d = genObj.GenObjType.VarParams[vp.Name];
                     for (int i = 0; i < d.PointCount; i++)
                     {
                         if (vp.IsManualyEdited(i)) break;
@@ -632,36 +632,36 @@ namespace Modes.BusinessLogic
                 }
             mts_so.Calculator.Calculate(gen_so); // Вычисляем, результат - в gen_so
 
-            if (I_GOGO.IncludeInMaket.HasValue && I_GOGO.IncludeInMaket.Value == true)
+            if (genObj.IncludeInMaket.HasValue && genObj.IncludeInMaket.Value == true)
             {
                 var ch = false;
-                object[] values = new object[I_GOGO.VarParams.Count];
-                var request = new bool[I_GOGO.VarParams.Count];
-                var valueRequired = new bool[I_GOGO.VarParams.Count];
+                object[] values = new object[genObj.VarParams.Count];
+                var request = new bool[genObj.VarParams.Count];
+                var valueRequired = new bool[genObj.VarParams.Count];
                 for (var i = 0; i != values.Length; i++)
                     values[i] = "Ppz";
 
-                for (var Pi = 0; Pi != I_GOGO.MaxPointCount; Pi++)
+                for (var Pi = 0; Pi != genObj.MaxPointCount; Pi++)
                 {
                     ch = false;
 
-                    for (var i = 0; i != I_GOGO.VarParams.Count; i++)
+                    for (var i = 0; i != genObj.VarParams.Count; i++)
                     {
                         request[i] = false;
-                        if (I_GOGO.VarParams[i].PointCount > Pi)
+                        if (genObj.VarParams[i].PointCount > Pi)
                         {
-                            var V = I_GOGO.GenObjType.VarParams[I_GOGO.VarParams[i].Name];
-                            if (Pi == 0) valueRequired[i] = I_GOGO.VarParams[i].IsRequired;
-                            if (I_GOGO.VarParams[i].IsInput & !valueRequired[i])
-                                valueRequired[i] = (I_GOGO.VarParams[i].IsManualyEdited(Pi) ||
-                                                   !Object.Equals(I_GOGO.VarParams[i].GetValue(Pi),
+                            var V = genObj.GenObjType.VarParams[genObj.VarParams[i].Name];
+                            if (Pi == 0) valueRequired[i] = genObj.VarParams[i].IsRequired;
+                            if (genObj.VarParams[i].IsInput & !valueRequired[i])
+                                valueRequired[i] = (genObj.VarParams[i].IsManualyEdited(Pi) ||
+                                                   !Object.Equals(genObj.VarParams[i].GetValue(Pi),
                                                                   gen_so.VarParams[i].GetValue(Pi)));
                            
                             
-                            if (V.ParamSource == P0 || V.ParamSource == P1|| V.ParamSource == P2)
+                            if (V.ParamSource == actualSource || V.ParamSource == planSource|| V.ParamSource == scheduleSource)
                             {
-                                if (I_GOGO.VarParams[i].IsInput & valueRequired[i] &
-                                    !Object.Equals(I_GOGO.VarParams[i].GetValue(Pi), (Object)values[i]))
+                                if (genObj.VarParams[i].IsInput & valueRequired[i] &
+                                    !Object.Equals(genObj.VarParams[i].GetValue(Pi), values[i]))
                                 {
                                     request[i] = ch = true;
                                 }
@@ -670,37 +670,37 @@ namespace Modes.BusinessLogic
                     }
                     if (ch | Pi == 0)
                     {
-                        var node = rez.CreateElement(I_GOGO.GenObjType.XmlTag);
-                        node.SetAttribute("id", I_GOGO.Name);
+                        var node = doc.CreateElement(genObj.GenObjType.XmlTag);
+                        node.SetAttribute("id", genObj.Name);
                         node.SetAttribute("dt", XmlConvert.ToString(
                             SyncZone == SyncZone.Local
                                 ? baseTime.AddSeconds(minStep*Pi).UtcNowHqToSystem()
                                 : baseTime.AddSeconds(minStep*Pi).UtcNowSystemHq1ToSystemHq2(),
                             XmlDateTimeSerializationMode.Unspecified));
-                        for (var i = 0; i != I_GOGO.VarParams.Count; i++)
-                            if (!I_GOGO.VarParams[i].DontEditInUI)
+                        for (var i = 0; i != genObj.VarParams.Count; i++)
+                            if (!genObj.VarParams[i].DontEditInUI)
                             {
-                                var v = I_GOGO.GenObjType.VarParams[I_GOGO.VarParams[i].Name].ParamSource;
+                                var v = genObj.GenObjType.VarParams[genObj.VarParams[i].Name].ParamSource;
                                 if (!(
-                                         (v == P0 || v == P1|| v == P2) &
-                                         I_GOGO.VarParams[i].PointCount > Pi &
-                                         (I_GOGO.VarParams[i].IsInput & I_GOGO.VarParams[i].IsRequired)) &
+                                         (v == actualSource || v == planSource|| v == scheduleSource) &
+                                         genObj.VarParams[i].PointCount > Pi &
+                                         (genObj.VarParams[i].IsInput & genObj.VarParams[i].IsRequired)) &
                                      !request[i])
                                 {
                                     continue;
                                 }
-                                values[i] = I_GOGO.VarParams[i].GetValue(Pi);
+                                values[i] = genObj.VarParams[i].GetValue(Pi);
                                 if (values[i] != null)
                                 {
-                                    var tag = GetTag(I_GOGO.GenObjType.VarParams,
-                                                     I_GOGO.VarParams[i].Name, I_GOGO.GenObjType.Id);
+                                    var tag = GetTag(genObj.GenObjType.VarParams,
+                                                     genObj.VarParams[i].Name, genObj.GenObjType.Id);
                                     if (string.IsNullOrWhiteSpace(tag))
                                     {
                                         throw new Exception(
                                             string.Format(
                                                 "Невозможно описать в макете объект '{0}'({1}, тип '{2}') , поскольку не задан параметр tag его характеристики '{3}'({4})"
-                                                , I_GOGO.Description, I_GOGO.Name, I_GOGO.GenObjType.Description
-                                                , I_GOGO.VarParams[i].Description, I_GOGO.VarParams[i].Name));
+                                                , genObj.Description, genObj.Name, genObj.GenObjType.Description
+                                                , genObj.VarParams[i].Description, genObj.VarParams[i].Name));
                                     }
                                     if (values[i] is bool)
                                         node.SetAttribute(tag, string.Format("{0}", ((bool) values[i]) ? "1" : "0"));
@@ -714,16 +714,16 @@ namespace Modes.BusinessLogic
                                 }
                             }
                         List<XmlElement> x;
-                        if (!AA.TryGetValue(I_GOGO.GenObjType.Id, out x))
+                        if (!nodesByType.TryGetValue(genObj.GenObjType.Id, out x))
                         {
-                            AA.Add(I_GOGO.GenObjType.Id, x = new List<XmlElement>(10));
+                            nodesByType.Add(genObj.GenObjType.Id, x = new List<XmlElement>(10));
                         }
                         x.Add(node);
                     }
                 }
 
-                foreach (GenObject G in I_GOGO.Children)
-                    FillM(AA, rez, G, baseTime, minStep, P0, P1, P2, modesTaskType, SyncZone, mts_so);
+                foreach (GenObject G in genObj.Children)
+                    FillMaketNodes(nodesByType, doc, G, baseTime, minStep, actualSource, planSource, scheduleSource, modesTaskType, SyncZone, mts_so);
             }
         }
 

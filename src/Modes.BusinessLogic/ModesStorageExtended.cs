@@ -24,7 +24,7 @@ namespace Modes.BusinessLogic
         public Dictionary<ParamLinkKey, ModesStorageDataSet.MODES_ObjectTypes_ParamsRow> ParamLinkDic { get; private set; }
         public Dictionary<int, ModesStorageDataSet.MODES_ObjectTypesParams_AreaRow> ObjectTypeParamAreaDic { get; private set; }
         public Dictionary<int, ModesStorageDataSet.MODES_ParamsRow> ParamsDic { get; private set; }
-        public Dictionary<int, ModesStorageDataSet.MODES_LayersRow> LayersDic1 { get; private set; }
+        public Dictionary<int, ModesStorageDataSet.MODES_LayersRow> LayersDic { get; private set; }
         public Dictionary<int, ModesEnumValue[]> EnumValuesListDic { get; private set; }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace Modes.BusinessLogic
             }
             ObjectTypeParamAreaDic = Alive(ModesStorage.MODES_ObjectTypesParams_Area).ToDictionary(n => n.idOtp);
             ParamsDic = Alive(ModesStorage.MODES_Params).ToDictionary(n => n.id);
-            LayersDic1 = Alive(ModesStorage.MODES_Layers).ToDictionary(n => n.id);
+            LayersDic = Alive(ModesStorage.MODES_Layers).ToDictionary(n => n.id);
             EnumValuesListDic = Alive(ModesStorage.MODES_EnumValues).GroupBy(n => n.idValueType).ToDictionary(n => n.Key,
                 n => n.Select(e => new ModesEnumValue { Id = e.id, Name = e.name, Description = e.description }).ToArray());
             Layers = Alive(ModesStorage.MODES_Layers).Select(n => new ModesLayer(n.id, n.idTask, n.name, n.localOffSet, n.offset, n.idArea,
