@@ -28,9 +28,8 @@ namespace Modes.BusinessLogic
 
             // Making lists from Object type parameters using tasks
             Dictionary<int, List<MetadataDataSet.MODES_ObjectTypesParams_TaskRow>> otpTasks = new Dictionary<int, List<MetadataDataSet.MODES_ObjectTypesParams_TaskRow>>();
-            foreach (MetadataDataSet.MODES_ObjectTypesParams_TaskRow task in metadataDataset.MODES_ObjectTypesParams_Task)
+            foreach (MetadataDataSet.MODES_ObjectTypesParams_TaskRow taskRow in metadataDataset.MODES_ObjectTypesParams_Task)
             {
-                MetadataDataSet.MODES_ObjectTypesParams_TaskRow taskRow = task;
                 List<MetadataDataSet.MODES_ObjectTypesParams_TaskRow> taskList;
                 if (otpTasks.TryGetValue(taskRow.idOtp, out taskList))
                 {
@@ -127,33 +126,32 @@ namespace Modes.BusinessLogic
                 }
                 else
                 {
-                    bool calculation = false;
-                    bool command = false;
-                    bool print = false;
-                    bool calcIsClient = false;
-                    bool commandIsClient = false;
-                    bool printIsClient = false;
+                    bool isVsvgo = false;
+                    bool isRsv = false;
+                    bool isOu = false;
+                    bool isBackVsvgo = false;
+                    bool isBackRsv = false;
+                    bool isBackOu = false;
 
                     // Works with otpTasks dictionary
                     List<MetadataDataSet.MODES_ObjectTypesParams_TaskRow> tasks;
                     if (otpTasks.TryGetValue(p1.id, out tasks))
                     {
-                        foreach (MetadataDataSet.MODES_ObjectTypesParams_TaskRow task in tasks)
+                        foreach (MetadataDataSet.MODES_ObjectTypesParams_TaskRow taskRow in tasks)
                         {
-                            MetadataDataSet.MODES_ObjectTypesParams_TaskRow taskRow = task;
                             switch (taskRow.idTask)
                             {
                                 case 0:
-                                    calculation = true;
-                                    calcIsClient = taskRow.isClient;
+                                    isVsvgo = true;
+                                    isBackVsvgo = taskRow.isClient;
                                     break;
                                 case 1:
-                                    command = true;
-                                    commandIsClient = taskRow.isClient;
+                                    isRsv = true;
+                                    isBackRsv = taskRow.isClient;
                                     break;
                                 case 2:
-                                    print = true;
-                                    printIsClient = taskRow.isClient;
+                                    isOu = true;
+                                    isBackOu = taskRow.isClient;
                                     break;
                             }
                         }
@@ -162,7 +160,7 @@ namespace Modes.BusinessLogic
                     if (!p1.IsdtLive2Null())
                         dtLive2 = p1.dtLive2;
                     VarParamDefinition p = new VarParamDefinition(p1.id, p1.idParam, paramsDic[p1.idParam].name, p1.description, order, paramsDic[p1.idParam].xmlTag, areaIndexes[p1.id].step, p1.input,
-                        p1.required, p1.idSource, modesValueType, idValueTypeTmp, calculation, command, print, calcIsClient, commandIsClient, printIsClient, p1.defVal,
+                        p1.required, p1.idSource, modesValueType, idValueTypeTmp, isVsvgo, isRsv, isOu, isBackVsvgo, isBackRsv, isBackOu, p1.defVal,
                         p1.IsdefSourceNull() ? null : (int?)p1.defSource, enumValues, p1.dtLive1, dtLive2, p1.dontEditInUI, LiveState.Loaded, modesValueTypeName);
                     ((VarParamCollection)result[p1.idObjectType].VarParams).AddVarParam(p);
 
@@ -191,11 +189,11 @@ namespace Modes.BusinessLogic
                 foreach (int child in childList)
                 {
                     ModesStorageDataSet.MODES_ObjectsRow row = allObjs[child];
-                    GenObject go = new GenObject(row.name, row.description, ((IModesCollection<IGenObjectType>)objTypes)[row.idObjectType], row.IsorderNull() ? 0 : row.order, row.id, row.inner);
+                    GenObject go = new GenObject(row.name, row.description, objTypes[row.idObjectType], row.IsorderNull() ? 0 : row.order, row.id, row.inner);
                     children.Add(go);
                 }
 
-                foreach (GenObject n in children.OrderBy(n => new GenObjSortKey { Order = n.Order, Name = n.Description, IdObjectType = ((IModesCollectionItem)n.GenObjType).Id }))
+                foreach (GenObject n in children.OrderBy(n => new GenObjSortKey { Order = n.Order, Name = n.Description, IdObjectType = n.GenObjType.Id }))
                 {
                     genObj.AddChild(n);
                     SetSubTree(storageExtended, n, objTypes, objChildren, allObjs);
@@ -259,14 +257,14 @@ namespace Modes.BusinessLogic
                                     if (double.TryParse(row.value, System.Globalization.NumberStyles.Float,
                                         System.Globalization.CultureInfo.InvariantCulture, out tmp))
                                     {
-                                        value = (Double?)tmp;
+                                        value = tmp;
                                     }
                                     else
                                     {
                                         if (double.TryParse(row.value, System.Globalization.NumberStyles.Float,
                                             System.Globalization.CultureInfo.GetCultureInfo("RU-ru"), out tmp))
                                         {
-                                            value = (Double?)tmp;
+                                            value = tmp;
                                         }
                                     }
                                 }
@@ -295,10 +293,10 @@ namespace Modes.BusinessLogic
                                         switch (modesValueType)
                                         {
                                             case ModesValueType.Double:
-                                                doubleDefValue = (Double?)(Double)val;
+                                                doubleDefValue = (Double)val;
                                                 break;
                                             case ModesValueType.Int:
-                                                doubleDefValue = (Double?)(Double)(int)val;
+                                                doubleDefValue = (int)val;
                                                 break;
                                             case ModesValueType.Bool:
                                                 throw new NotSupportedException();
@@ -320,14 +318,14 @@ namespace Modes.BusinessLogic
                             if (double.TryParse(paramLinkRow.defVal, System.Globalization.NumberStyles.Float,
                                             System.Globalization.CultureInfo.InvariantCulture, out tmp))
                             {
-                                doubleDefValue = (Double?)tmp;
+                                doubleDefValue = tmp;
                             }
                             else
                             {
                                 if (double.TryParse(paramLinkRow.defVal, System.Globalization.NumberStyles.Float,
                                     System.Globalization.CultureInfo.GetCultureInfo("RU-ru"), out tmp))
                                 {
-                                    doubleDefValue = (Double?)tmp;
+                                    doubleDefValue = tmp;
                                 }
                             }
                         }
@@ -373,10 +371,10 @@ namespace Modes.BusinessLogic
                                         switch (modesValueType)
                                         {
                                             case ModesValueType.Double:
-                                                intDefValue = (Nullable<int>)(int)(Double)val;
+                                                intDefValue = (int)(Double)val;
                                                 break;
                                             case ModesValueType.Int:
-                                                intDefValue = (Nullable<int>)(int)val;
+                                                intDefValue = (int)val;
                                                 break;
                                             case ModesValueType.Bool:
                                                 throw new NotSupportedException();
@@ -398,7 +396,7 @@ namespace Modes.BusinessLogic
                             if (int.TryParse(paramLinkRow.defVal, System.Globalization.NumberStyles.Any,
                                             System.Globalization.CultureInfo.InvariantCulture, out tmp))
                             {
-                                intDefValue = (Nullable<int>)tmp;
+                                intDefValue = tmp;
                             }
                         }
                     }
@@ -436,7 +434,7 @@ namespace Modes.BusinessLogic
                     Nullable<bool> boolDefValue = null;
                     if (!paramLinkRow.IsdefSourceNull())
                     {
-                        if (paramLinkRow.defSource == (int)ConstantItem.ConstParam)
+                        if (paramLinkRow.defSource == ConstantItem.ConstParam)
                         {
                             int idParamDef;
                             if (int.TryParse(paramLinkRow.defVal, out idParamDef))
@@ -471,7 +469,7 @@ namespace Modes.BusinessLogic
                             }
 
                         }
-                        else if (paramLinkRow.defSource == (int)ConstantItem.ValConst)
+                        else if (paramLinkRow.defSource == ConstantItem.ValConst)
                         {
                             bool tmp;
                             if (bool.TryParse(paramLinkRow.defVal, out tmp))
@@ -581,7 +579,7 @@ namespace Modes.BusinessLogic
                                             case ModesValueType.DateTime:
                                                 throw new NotSupportedException();
                                             case ModesValueType.Enum:
-                                                intDefValueEnum = (Nullable<int>)(int)val;
+                                                intDefValueEnum = (int)val;
                                                 break;
                                         }
                                     }
@@ -591,7 +589,7 @@ namespace Modes.BusinessLogic
                         }
                         else if (paramLinkRow.defSource == ConstantItem.ValConst)
                         {
-                            intDefValueEnum = (Nullable<int>)Int32.Parse(paramLinkRow.defVal, System.Globalization.NumberStyles.Any,
+                            intDefValueEnum = Int32.Parse(paramLinkRow.defVal, System.Globalization.NumberStyles.Any,
                                     System.Globalization.CultureInfo.InvariantCulture);
                         }
                     }
@@ -643,7 +641,7 @@ namespace Modes.BusinessLogic
             {
                 if (objRow.IshigherNull() || !allObjs.ContainsKey(objRow.higher))
                 {
-                    GenObject root = new GenObject(objRow.name, objRow.description, ((IModesCollection<IGenObjectType>)objTypes)[objRow.idObjectType],
+                    GenObject root = new GenObject(objRow.name, objRow.description, objTypes[objRow.idObjectType],
                         objRow.IsorderNull() ? 0 : objRow.order, objRow.id, objRow.inner);
                     roots.Add(root);
                 }
@@ -661,7 +659,7 @@ namespace Modes.BusinessLogic
                 }
             }
 
-            result.AddRange(roots.OrderBy(n => new GenObjSortKey { Order = n.Order, Name = n.Description, IdObjectType = ((IModesCollectionItem)n.GenObjType).Id }));
+            result.AddRange(roots.OrderBy(n => new GenObjSortKey { Order = n.Order, Name = n.Description, IdObjectType = n.GenObjType.Id }));
 
             int idArea = storageExtended.ModesStorage.MODES_Layers[0].idArea;
             ViewParamRules viewParamRules = GetViewParamRules(storageExtended);
