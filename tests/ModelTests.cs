@@ -139,7 +139,7 @@ namespace Modes.Tests
 
             obj.SetVarParametersToTask(ModesTaskType.Plan);
             Assert.Equal(new[] { "Pплан" }, obj.VarParams.Select(n => n.Name));
-            obj.SetVarParametersToTask(ModesTaskType.Electro);
+            obj.SetVarParametersToTask(ModesTaskType.Vsvgo);
             Assert.Equal(new[] { "P" }, obj.VarParams.Select(n => n.Name));
             Assert.Throws<ArgumentOutOfRangeException>(() => obj.SetVarParametersToTask(ModesTaskType.Back));
         }

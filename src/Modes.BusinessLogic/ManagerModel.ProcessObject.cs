@@ -29,8 +29,7 @@ namespace Modes.BusinessLogic
 
 			foreach (var row in toDel2)
 			{
-				var tmp = row;
-				dbValues.MODES_VarVal.RemoveMODES_VarValRow(tmp);
+				dbValues.MODES_VarVal.RemoveMODES_VarValRow(row);
 			}
 
 			var groups = dbValues.MODES_VarVal.GroupBy(n => n.idObject);
@@ -203,9 +202,9 @@ namespace Modes.BusinessLogic
 			ValueSource outputSource, bool hasStationData, bool keepComment = false)
 		{
 			var idSourceTask = storageExtended.LayersDic[idlayerSource].idTask;
-			var sourceTask = idSourceTask == 0 ? Modes.ModesTaskType.Electro : (idSourceTask == 1 ? ModesTaskType.Gas : idSourceTask == 2 ? ModesTaskType.Heat : throw new NotSupportedException());
+			var sourceTask = idSourceTask == 0 ? Modes.ModesTaskType.Vsvgo : (idSourceTask == 1 ? ModesTaskType.Rsv : idSourceTask == 2 ? ModesTaskType.Ou : throw new NotSupportedException());
 			var idTargetTask = storageExtended.LayersDic[idlayerTarget].idTask;
-			var targetTask = idTargetTask == 0 ? Modes.ModesTaskType.Electro : (idTargetTask == 1 ? ModesTaskType.Gas : idTargetTask == 2 ? ModesTaskType.Heat : throw new NotSupportedException());
+			var targetTask = idTargetTask == 0 ? Modes.ModesTaskType.Vsvgo : (idTargetTask == 1 ? ModesTaskType.Rsv : idTargetTask == 2 ? ModesTaskType.Ou : throw new NotSupportedException());
 
 			if (!sourceFromEditLayer)
 			sourceObj.SetVarParametersToTask(sourceTask);
@@ -736,11 +735,11 @@ namespace Modes.BusinessLogic
 			{
 				switch (targetIdTask)
 				{
-					case (int)ModesTaskType.Gas:
-						item.SetVarParametersToTask(ModesTaskType.Gas);
+					case (int)ModesTaskType.Rsv:
+						item.SetVarParametersToTask(ModesTaskType.Rsv);
 						break;
-					case (int)ModesTaskType.Heat:
-						item.SetVarParametersToTask(ModesTaskType.Heat);
+					case (int)ModesTaskType.Ou:
+						item.SetVarParametersToTask(ModesTaskType.Ou);
 						break;
 				}
 			}
