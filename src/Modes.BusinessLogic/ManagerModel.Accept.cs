@@ -73,15 +73,15 @@ namespace Modes.BusinessLogic
             MaketListDataSet.MODES_MaketsRow maketRow = maketDataset.MODES_Makets[0];
             if (mrd != Guid.Empty) maketRow = maketDataset.MODES_Makets.Where(n => n.mrid == mrd).First();
             //Объединяем данные
-            var della = new ModesStorageDataSet();
-            della.BeginInit();
-            della.Merge(metadataDataset, false, MissingSchemaAction.Error);
-            della.Merge(equipmentDataset, false, MissingSchemaAction.Error);
+            var storageDataset = new ModesStorageDataSet();
+            storageDataset.BeginInit();
+            storageDataset.Merge(metadataDataset, false, MissingSchemaAction.Error);
+            storageDataset.Merge(equipmentDataset, false, MissingSchemaAction.Error);
             //Во время акцепта при применении данных к десериализованным объектам
             //обращаемся к параметрам объектов по локализованным именам
             //которые в свою очередь берем из таблицы MODES_Layers
             //(Не факт что таблица макетов может быть пустой, поэтому объединяем с Ignore чтобы не возникло ошибки)
-            della.Merge(optionsDataSet, false, MissingSchemaAction.Ignore);
+            storageDataset.Merge(optionsDataSet, false, MissingSchemaAction.Ignore);
 
             //Для режима 534
             //Во время акцепта для получения список параметров для акцепта
@@ -89,11 +89,9 @@ namespace Modes.BusinessLogic
             //и за датой возьмем всё тоже что в нём лежит
             if (mrd == Guid.Empty)
             {
-                foreach (MaketListDataSet.MODES_MaketValuesRow row in maketDataset.MODES_MaketValues)
+                foreach (MaketListDataSet.MODES_MaketValuesRow value in maketDataset.MODES_MaketValues)
                 {
-                    MaketListDataSet.MODES_MaketValuesRow value = row;
-
-                    var val = della.MODES_VarVal.NewMODES_VarValRow();
+                    var val = storageDataset.MODES_VarVal.NewMODES_VarValRow();
                     val.dt = value.dt;
                     val.idLayer = value.idLayer;
                     val.idObject = value.idObject;
@@ -103,7 +101,7 @@ namespace Modes.BusinessLogic
                     val.manual = value.manual;
                     val.comment = value.comment;
 
-                    della.MODES_VarVal.Rows.Add(val);
+                    storageDataset.MODES_VarVal.Rows.Add(val);
                 }
             }
             else
@@ -113,7 +111,7 @@ namespace Modes.BusinessLogic
                 {
                     if (value.maketMrid == mrd)
                     {
-                        var val = della.MODES_VarVal.NewMODES_VarValRow();
+                        var val = storageDataset.MODES_VarVal.NewMODES_VarValRow();
                         val.dt = value.dt;
                         val.idLayer = value.idLayer;
                         val.idObject = value.idObject;
@@ -123,13 +121,13 @@ namespace Modes.BusinessLogic
                         val.manual = value.manual ;
                         val.comment = value.comment;
 
-                        della.MODES_VarVal.Rows.Add(val);
+                        storageDataset.MODES_VarVal.Rows.Add(val);
                     }
                 }
             }
-            della.EndInit();
+            storageDataset.EndInit();
             //Обвязываеся гендатасетом
-            var modesStorage = new ModesStorageExtended(della);
+            var modesStorage = new ModesStorageExtended(storageDataset);
             modesStorage.InitializeAll();
             //Находим дату
             DateTime maketDt;
@@ -159,9 +157,7 @@ namespace Modes.BusinessLogic
 
             Maket53500Equipment maket = new Maket53500Equipment(genObjects, maketRow.mrid);
             
-            IMaketEquipment result = (IMaketEquipment)maket;
-
-            return result;
+            return maket;
         }
 
         public void AcceptMaket53101(MaketListDataSet maketDataSet, int[] objInners, IList<int> objsToDeleteLst, DateTime dt, int idlayer, out Guid[] maketsAffected, int idUser, bool autoAck)

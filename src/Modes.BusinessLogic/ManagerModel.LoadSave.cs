@@ -315,9 +315,8 @@ namespace Modes.BusinessLogic
                 int, int> dict1 = new System.Collections.Generic.Dictionary<int, int>(cnt);
             System.Collections.Generic.Dictionary<
                 int, IGenObject> dict2 = new System.Collections.Generic.Dictionary<int, IGenObject>(cnt);
-            foreach (IGenObject obj in objList)
+            foreach (IGenObject genObj in objList)
             {
-                IGenObject genObj = obj;
                 if (!genObj.DataLoaded)
                 {
                     throw new Modes.ModesCommonExeption("Значения не загружены");
@@ -347,8 +346,7 @@ namespace Modes.BusinessLogic
                 this.RefreshObjects(genObjs, mds.MODES_VarVal, idArea);
                 foreach (IGenObject obj in genObjs)
                 {
-                    IGenObject newObj = obj;
-                    newObj.ResetValuesToLayer(layerOffset, modesSource);
+                    obj.ResetValuesToLayer(layerOffset, modesSource);
                 }
                 SetParametersToTask(idtask, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Cast<GenObject>(genObjs)));
                 foreach (GenObject genObjClone in genObjs)
@@ -435,9 +433,8 @@ namespace Modes.BusinessLogic
                 System.Linq.Enumerable.Select(
                     flat, n => n.IdInner), n => n, n => n);
             int stationCount = 0;
-            foreach (IGenObject xx in flat)
+            foreach (IGenObject gobj in flat)
             {
-                IGenObject gobj = xx;
                 if (gobj.GenObjType.Name == "station")
                 {
                     stationCount++;
@@ -457,7 +454,7 @@ namespace Modes.BusinessLogic
                 mlRow.dtReceived = System.DateTime.UtcNow;
             }
             mlRow.dtTarget = dt;
-            mlRow.state = 18;
+            mlRow.state = (int)MaketState.Creating;
             mlRow.idTask = layerRow.idTask;
             mlRow.sender = sender;
             if (idInnerControlCenter != null) mlRow.innerCC = idInnerControlCenter;
@@ -553,9 +550,8 @@ namespace Modes.BusinessLogic
                 dr2.comment = dr.comment;
                 mlDs.MODES_MaketValues.AddMODES_MaketValuesRow(dr2);
             }
-            foreach (IGenObject obj in flat)
+            foreach (IGenObject genObj in flat)
             {
-                IGenObject genObj = obj;
                 Modes.DataAccess.MaketListDataSet.MODES_MaketObjectsRow moDr =
                      mlDs.MODES_MaketObjects.NewMODES_MaketObjectsRow();
                 moDr.maketMrid = mlRow.mrid;

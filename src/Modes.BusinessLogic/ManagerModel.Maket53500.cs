@@ -220,9 +220,8 @@ namespace Modes.BusinessLogic
             #region Формирование набора конечных объектов по макетам
 
             var finalObjects = new Dictionary<DateTime, List<IGenObject>>();
-            foreach (var query in queries)
+            foreach (var q in queries)
             {
-                var q = query;
                 if (!finalObjects.ContainsKey(q.date))
                     finalObjects.Add(q.date, new List<IGenObject>());
 
@@ -243,9 +242,8 @@ namespace Modes.BusinessLogic
             var layers = allLayers.MODES_Layers.ToDictionary(n => n.id, layer => new Modes.ModesLayer(layer.id, layer.idTask, 
                 layer.name, layer.localOffSet, layer.offset, layer.idArea, null, null));
 
-            foreach (var query in queries)
+            foreach (var q in queries)
             {
-                var q = query;
                 var framgents = q.rootObjects.SelectMany(n => n.GetFlatList());
                 ModesLayer curLayer = null;
                 if (!layers.TryGetValue(q.idLayer, out curLayer)) curLayer = null;
@@ -299,9 +297,8 @@ namespace Modes.BusinessLogic
 
             Logger.LogWrite(ELevel.Debug, ETaskType.Make, "Генерация данных...");
 
-            foreach (var query in queries)
+            foreach (var q in queries)
             {
-                var q = query;
 
                 Logger.LogWrite(ELevel.Debug, ETaskType.Make, "Генерация исходных данных для макета...");
 

@@ -94,15 +94,15 @@ namespace Modes.BusinessLogic
 
         public void RejectMaket53101(MaketListDataSet maketDataSet, IList<int> objInnersToDeleteLst, int idUser)
         {
-            var idInnerRow = maketDataSet.MODES_Makets[0];
-            var lastAcceptedlayer = idInnerRow.idLayerAccepted;
-            var proceed = ManagerMaketList.ConvertMaketStateToStateProceed(idInnerRow.state);
+            var maketRow = maketDataSet.MODES_Makets[0];
+            var lastAcceptedlayer = maketRow.idLayerAccepted;
+            var proceed = ManagerMaketList.ConvertMaketStateToStateProceed(maketRow.state);
             if ((proceed == StateProceed.PrAccepted) || (proceed == StateProceed.Accepting))
             {
-                var postState = ManagerMaketList.ConvertMaketStateToStatePosted(idInnerRow.state);
-                idInnerRow.state = ManagerMaketList.ConvertMaketStateToInt(postState, StateProceed.PrDeleting);
+                var postState = ManagerMaketList.ConvertMaketStateToStatePosted(maketRow.state);
+                maketRow.state = ManagerMaketList.ConvertMaketStateToInt(postState, StateProceed.PrDeleting);
 
-                var dtHere = new DateTime(idInnerRow.dtTarget.Ticks, DateTimeKind.Utc);
+                var dtHere = new DateTime(maketRow.dtTarget.Ticks, DateTimeKind.Utc);
                 // Отклонить состояние объекта, соответствующее макету
                 foreach (var row in maketDataSet.MODES_MaketsAccept)
                 {
@@ -115,21 +115,21 @@ namespace Modes.BusinessLogic
 
                     var dbTran = connection.BeginTransaction(IsolationLevel.ReadCommitted);
 
-                    var dt1 = this._dataManager.GetActualDataForObjects(objInnersToDeleteLst, dtHere, 0, 0, dbTran);
-                    if (idInnerRow.isStationMaket)
+                    var dbValues = this._dataManager.GetActualDataForObjects(objInnersToDeleteLst, dtHere, 0, 0, dbTran);
+                    if (maketRow.isStationMaket)
                     {
-                        dt1.MODES_VarVal.DeleteData(objInnersToDeleteLst, lastAcceptedlayer, (int) Layers.Station);
+                        dbValues.MODES_VarVal.DeleteData(objInnersToDeleteLst, lastAcceptedlayer, (int) Layers.Station);
                     }
                     else
                     {
-                        if (idInnerRow.hasStationData)
+                        if (maketRow.hasStationData)
                         {
-                            dt1.MODES_VarVal.DeleteData(objInnersToDeleteLst, lastAcceptedlayer, (int) Layers.Station);
+                            dbValues.MODES_VarVal.DeleteData(objInnersToDeleteLst, lastAcceptedlayer, (int) Layers.Station);
                         }
-                        dt1.MODES_VarVal.DeleteData(objInnersToDeleteLst, lastAcceptedlayer, (int) Layers.Operational);
+                        dbValues.MODES_VarVal.DeleteData(objInnersToDeleteLst, lastAcceptedlayer, (int) Layers.Operational);
                     }
 
-                    this._dataManager.Update(dt1, idUser, false, connection, dbTran);
+                    this._dataManager.Update(dbValues, idUser, false, connection, dbTran);
                     this._maketListManager.UpdateMakets(maketDataSet, connection, dbTran);
 
                     dbTran.Commit();
@@ -146,17 +146,16 @@ namespace Modes.BusinessLogic
         public void RejectMaket53500(Guid maketUid, int idUser)
         {
             // установить состояние макета Predeleted
-            var lstMrid = new List<Guid> {maketUid};
 
             var mds = this._maketListManager.GetMakets(new[] {maketUid}, true);
 
-            var idInnerRow = mds.MODES_Makets[0];
-            var lastAcceptedlayer = idInnerRow.idLayerAccepted;
-            var proceed = ManagerMaketList.ConvertMaketStateToStateProceed(idInnerRow.state);
+            var maketRow = mds.MODES_Makets[0];
+            var lastAcceptedlayer = maketRow.idLayerAccepted;
+            var proceed = ManagerMaketList.ConvertMaketStateToStateProceed(maketRow.state);
             if ((proceed == StateProceed.PrAccepted) || (proceed == StateProceed.Accepting))
             {
-                var postState = ManagerMaketList.ConvertMaketStateToStatePosted(idInnerRow.state);
-                idInnerRow.state = ManagerMaketList.ConvertMaketStateToInt(postState, StateProceed.PrDeleting);
+                var postState = ManagerMaketList.ConvertMaketStateToStatePosted(maketRow.state);
+                maketRow.state = ManagerMaketList.ConvertMaketStateToInt(postState, StateProceed.PrDeleting);
 
                 var objToDelList = new List<int>();
                 // Отклонить состояние объекта, соответствующее макету
@@ -166,26 +165,26 @@ namespace Modes.BusinessLogic
                     row.Delete();
                 }
 
-                var dtHere = new DateTime(idInnerRow.dtTarget.Ticks, DateTimeKind.Utc);
+                var dtHere = new DateTime(maketRow.dtTarget.Ticks, DateTimeKind.Utc);
                 using (var connection = this._db.CreateConnection())
                 {
                     connection.Open();
 
                     var dbTran = connection.BeginTransaction(IsolationLevel.ReadCommitted);
-                    var dt1 = this._dataManager.GetActualDataForObjects(objToDelList, dtHere, 0, 0, dbTran);
-                    if (idInnerRow.isStationMaket)
+                    var dbValues = this._dataManager.GetActualDataForObjects(objToDelList, dtHere, 0, 0, dbTran);
+                    if (maketRow.isStationMaket)
                     {
-                        dt1.MODES_VarVal.DeleteData(objToDelList, lastAcceptedlayer, (int) Layers.Station);
+                        dbValues.MODES_VarVal.DeleteData(objToDelList, lastAcceptedlayer, (int) Layers.Station);
                     }
                     else
                     {
-                        if (idInnerRow.hasStationData)
+                        if (maketRow.hasStationData)
                         {
-                            dt1.MODES_VarVal.DeleteData(objToDelList, lastAcceptedlayer, (int) Layers.Station);
+                            dbValues.MODES_VarVal.DeleteData(objToDelList, lastAcceptedlayer, (int) Layers.Station);
                         }
-                        dt1.MODES_VarVal.DeleteData(objToDelList, lastAcceptedlayer, (int) Layers.Operational);
+                        dbValues.MODES_VarVal.DeleteData(objToDelList, lastAcceptedlayer, (int) Layers.Operational);
                     }
-                    this._dataManager.Update(dt1, idUser, false, connection, dbTran);
+                    this._dataManager.Update(dbValues, idUser, false, connection, dbTran);
                     this._maketListManager.UpdateMakets(mds, connection, dbTran);
 
                     dbTran.Commit();
@@ -355,7 +354,7 @@ namespace Modes.BusinessLogic
 
             var metadataByDay = this._metadataManager.GetMetadataByDay(dtStart, 0);
 
-            var objTypes = metadataByDay.MODES_ObjectTypes.ToDictionary(RRR => RRR.id);
+            var objTypes = metadataByDay.MODES_ObjectTypes.ToDictionary(n => n.id);
             var dictEquipment = new Dictionary<int, HeaderEquipments>();
 
             foreach (var p in objects.MODES_Objects)
