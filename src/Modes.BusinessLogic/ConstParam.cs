@@ -15,8 +15,7 @@ namespace Modes.BusinessLogic
 
         public override string ToString()
         {
-            string str = string.Format("{0} = \"{1}\"", Name, GetValue());
-            return str;
+            return string.Format("{0} = \"{1}\"", Name, GetValue());
         }
 
         public abstract ConstParam Clone();

@@ -26,8 +26,7 @@ namespace Modes.BusinessLogic
 
         public override ConstParam Clone()
         {
-            ConstParamBool res = new ConstParamBool((IConstParamDefinition)ParamDef, Value);
-            return res;
+            return new ConstParamBool((IConstParamDefinition)ParamDef, Value);
         }
     }
 }

@@ -26,8 +26,7 @@ namespace Modes.BusinessLogic
 
         public override ConstParam Clone()
         {
-            ConstParamDouble res = new ConstParamDouble((IConstParamDefinition)ParamDef, Value);
-            return res;
+            return new ConstParamDouble((IConstParamDefinition)ParamDef, Value);
         }
     }
 }

@@ -54,8 +54,7 @@ namespace Modes.BusinessLogic
 
         public override ConstParam Clone()
         {
-            ConstParamEnum res = new ConstParamEnum((IConstParamDefinition)ParamDef, Value, EnumValues);
-            return res;
+            return new ConstParamEnum((IConstParamDefinition)ParamDef, Value, EnumValues);
         }
     }
 }

@@ -26,8 +26,7 @@ namespace Modes.BusinessLogic
 
         public override ConstParam Clone()
         {
-            ConstParamInt res = new ConstParamInt((IConstParamDefinition)ParamDef, Value);
-            return res;
+            return new ConstParamInt((IConstParamDefinition)ParamDef, Value);
         }
     }
 }

@@ -59,8 +59,7 @@ namespace Modes.BusinessLogic
 
         public override ConstParam Clone()
         {
-            ConstParamLink res = new ConstParamLink((IConstParamDefinition)ParamDef, ValueStr);
-            return res;
+            return new ConstParamLink((IConstParamDefinition)ParamDef, ValueStr);
         }
     }
 }

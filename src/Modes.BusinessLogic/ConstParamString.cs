@@ -26,8 +26,7 @@ namespace Modes.BusinessLogic
 
         public override ConstParam Clone()
         {
-            ConstParamString res = new ConstParamString((IConstParamDefinition)ParamDef, Value);
-            return res;
+            return new ConstParamString((IConstParamDefinition)ParamDef, Value);
         }
     }
 }

@@ -461,9 +461,9 @@ namespace Modes.BusinessLogic
                     foreach (IGenObject parent in parents)
                     {
                         ((GenObject)parent).SetNeedsCalc(true);
-                        this.SetNeensCalcLnk(true,(GenObject)parent);
+                        this.SetNeedsCalcLnk(true,(GenObject)parent);
                     }
-                    this.SetNeensCalcLnk(true,this);
+                    this.SetNeedsCalcLnk(true,this);
                 }
             }
         }
@@ -473,7 +473,7 @@ namespace Modes.BusinessLogic
         /// </summary>
         /// <param name="val"></param>
         /// <param name="genObj"></param>
-        private void SetNeensCalcLnk(bool val, GenObject genObj)
+        private void SetNeedsCalcLnk(bool val, GenObject genObj)
         {
             IList<IGenObject> linkedObjs = GenObject.GetLinkedObjects(genObj);
             foreach (GenObject linkedObj in linkedObjs)
@@ -951,8 +951,7 @@ namespace Modes.BusinessLogic
                 List<Modes.MdModules.CheckResult> allResults= new List<Modes.MdModules.CheckResult>();
                 allResults.AddRange(_internalCheckResultsErrors);
                 allResults.AddRange(_internalCheckResultsWarnings);
-                ReadOnlyCollection<Modes.MdModules.CheckResult> temp = new ReadOnlyCollection<Modes.MdModules.CheckResult>(allResults);
-                return temp; 
+                return new ReadOnlyCollection<Modes.MdModules.CheckResult>(allResults);
             }
         }
         /// <summary>

@@ -20,8 +20,7 @@ namespace Modes.BusinessLogic
                 }
                 catch
                 {
-                    string message = "Тип с внутренним идентификатором" + id + " не найден в коллекции";
-                    throw new Exception(message);
+                    throw new Exception("Тип с внутренним идентификатором" + id + " не найден в коллекции");
                 }
             }
         }

@@ -41,14 +41,12 @@ namespace Modes.BusinessLogic
 
         public bool TryGetValue(int id, out IModesEnumValue enumValue)
         {
-            var result = itemIds.TryGetValue(id, out enumValue);
-            return result;
+            return itemIds.TryGetValue(id, out enumValue);
         }
 
         public bool TryGetValue(string name, out IModesEnumValue enumValue)
         {
-            var result = itemNames.TryGetValue(name, out enumValue);
-            return result;
+            return itemNames.TryGetValue(name, out enumValue);
         }
     }
 }

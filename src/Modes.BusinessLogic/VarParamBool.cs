@@ -18,8 +18,7 @@ namespace Modes.BusinessLogic
 
         internal override void NewVarValues()
         {
-            VarValues<bool?> values = new VarValues<bool?>(this.PointCount);
-            this.SetVarValues(values);
+            this.SetVarValues(new VarValues<bool?>(this.PointCount));
             this._modifications.SetAll(false);
         }
 
@@ -166,8 +165,7 @@ namespace Modes.BusinessLogic
 
         public override object GetValue(int i)
         {
-            object val = this[i];
-            return val;
+            return this[i];
         }
 
         public override Type ClrType

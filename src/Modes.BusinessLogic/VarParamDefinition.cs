@@ -17,7 +17,7 @@ namespace Modes.BusinessLogic
             this.Step = step;
             this.IsInput = input;
             this.IsRequired = required;
-            this.OnlySO = paramSource == 2;
+            this.OnlySO = paramSource == (int)ParamSource.OnlySo;
             this.ParamSource = (ParamSource) paramSource;
             this.PointCount = 86400/Step;
             this.IsVsvgoParam = isVsvgoParam;
@@ -29,7 +29,7 @@ namespace Modes.BusinessLogic
             this.DontEditInUI = dontEditInUI;
             this.DefaultValue = defaultValue;
             this.DefaultValueSource = defaultValueSource;
-            if (paramSource == 3) // Локальный
+            if (paramSource == (int)ParamSource.Local) // Локальный
                 this.IsLocal = true;
 
             this.EnumValues = enumValues;

@@ -30,8 +30,7 @@ namespace Modes.BusinessLogic
 
         internal override void NewVarValues()
         {
-            var v = new VarValues<Double?>(PointCount);
-            SetVarValues(v);
+            SetVarValues(new VarValues<Double?>(PointCount));
             _modifications.SetAll(false);
         }
 
@@ -47,8 +46,7 @@ namespace Modes.BusinessLogic
             {
                 if (_internalValues == null)
                     throw new ModesCommonExeption("Значения не загружены");
-                var result = (_internalValues[i, false]);
-                return result;
+                return _internalValues[i, false];
             }
             set
             {
@@ -110,8 +108,7 @@ namespace Modes.BusinessLogic
 
         public override object GetValue(int i)
         {
-            var result = this[i, false];
-            return result;
+            return this[i, false];
         }
 
         public override Type ClrType

@@ -47,8 +47,7 @@ namespace Modes.BusinessLogic
 
         internal override void NewVarValues()
         {
-            var v = new VarValues<Int32?>(PointCount);
-            SetVarValues(v);
+            SetVarValues(new VarValues<Int32?>(PointCount));
             _modifications.SetAll(false);
         }
 
@@ -63,8 +62,7 @@ namespace Modes.BusinessLogic
             {
                 if (_internalValues == null)
                     throw new ModesCommonExeption("Значения не загружены");
-                var result = (_internalValues[i, isManual]);
-                return result;
+                return _internalValues[i, isManual];
             }
             set
             {
@@ -150,8 +148,7 @@ namespace Modes.BusinessLogic
 
         public override object GetValue(int i)
         {
-            var result = this[i, false];
-            return result;
+            return this[i, false];
         }
 
         public override Type ClrType

@@ -23,8 +23,7 @@ namespace Modes.BusinessLogic
 
         internal override void NewVarValues()
         {
-            VarValues<string> vv = new VarValues<string>( PointCount );
-            SetVarValues( vv );
+            SetVarValues( new VarValues<string>( PointCount ) );
             _modifications.SetAll( false );
         }
 

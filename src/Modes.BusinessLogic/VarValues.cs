@@ -117,8 +117,7 @@ namespace Modes.BusinessLogic
         {
             get
             {
-                T value = _layerForEdit[ i ];
-                return value;
+                return _layerForEdit[ i ];
             }
             set
             {
@@ -359,20 +358,17 @@ namespace Modes.BusinessLogic
 
         public bool IsManualyEdited( int i )
         {
-            bool res = _layerForEditIsManual[ i ];
-            return res;
+            return _layerForEditIsManual[ i ];
         }
 
         public string GetComment( int i )
         {
-            string res = _layerForEditComments[ i ];
-            return res;
+            return _layerForEditComments[ i ];
         }
 
         public VarValues<T> Clone()
         {
-            VarValues<T> vv = new VarValues<T>( this );
-            return vv;
+            return new VarValues<T>( this );
         }
     }
 }
