@@ -731,9 +731,7 @@ namespace Modes.BusinessLogic
 
         private string GetTag(IVarParamCollection Collection, string PName, int idObjType)
         {
-            string tag = Collection[PName].XmlTag;
-
-            return tag;
+            return Collection[PName].XmlTag;
         }
 
         #endregion
