@@ -166,8 +166,7 @@ namespace Modes.BusinessLogic
                 {
                     Guid[] mrids = maketsDataset.MODES_Makets.Select(n => n.mrid).ToArray();
                     var makets_from_db = GetMakets(mrids, false);
-                    MaketListDataSet maketsDataset1 = GetAdjustedMaketsDataset(maketsDataset, makets_from_db);
-                    UpdateMakets(maketsDataset1);
+                    UpdateMakets(GetAdjustedMaketsDataset(maketsDataset, makets_from_db));
                 }
             }
         }
@@ -226,10 +225,8 @@ namespace Modes.BusinessLogic
                                 }
                             }
 
-                            foreach (MaketListDataSet.MODES_MaketsAcceptRow row1 in maketsAcceptGroups[maket.mrid])
+                            foreach (MaketListDataSet.MODES_MaketsAcceptRow row in maketsAcceptGroups[maket.mrid])
                             {
-                                MaketListDataSet.MODES_MaketsAcceptRow row = row1;
-
                                 if (!accept_objectsRows.ContainsKey(row.idObject))
                                 {
                                     MaketListDataSet.MODES_MaketsAcceptRow newRow = maketsFromDb.MODES_MaketsAccept.NewMODES_MaketsAcceptRow();
@@ -241,10 +238,8 @@ namespace Modes.BusinessLogic
                         }
                         else // удаляем подтверждения пользователя
                         {
-                            foreach (MaketListDataSet.MODES_MaketsAcceptRow row1 in maketsDbAcceptGroupsIndexed[maket.mrid])
+                            foreach (MaketListDataSet.MODES_MaketsAcceptRow row in maketsDbAcceptGroupsIndexed[maket.mrid])
                             {
-                                MaketListDataSet.MODES_MaketsAcceptRow row = row1;
-
                                 row.Delete();
                             }
                         }
@@ -254,10 +249,8 @@ namespace Modes.BusinessLogic
 
                         if (maketsAcceptGroups.ContainsKey(maket.mrid))
                         {
-                            foreach (MaketListDataSet.MODES_MaketsAcceptRow row1 in maketsAcceptGroups[maket.mrid])
+                            foreach (MaketListDataSet.MODES_MaketsAcceptRow row in maketsAcceptGroups[maket.mrid])
                             {
-                                MaketListDataSet.MODES_MaketsAcceptRow row = row1;
-
                                 MaketListDataSet.MODES_MaketsAcceptRow newRow = maketsFromDb.MODES_MaketsAccept.NewMODES_MaketsAcceptRow();
                                 newRow.ItemArray = row.ItemArray;
                                 maketsFromDb.MODES_MaketsAccept.AddMODES_MaketsAcceptRow(newRow);
@@ -710,9 +703,9 @@ namespace Modes.BusinessLogic
                 Select(n => n.mridMaket).Distinct().ToDictionary(n => n);
 
             // удаляем подписи не для этого слоя
-            List<MaketListDataSet.MODES_MaketsAcceptRow> deleted_rows_sgn1 = maketSet.MODES_MaketsAccept.Where(n =>
+            List<MaketListDataSet.MODES_MaketsAcceptRow> deleted_rows_sgn = maketSet.MODES_MaketsAccept.Where(n =>
                 !mridToSave.ContainsKey(n.mridMaket)).ToList();
-            foreach (MaketListDataSet.MODES_MaketsAcceptRow tr in deleted_rows_sgn1)
+            foreach (MaketListDataSet.MODES_MaketsAcceptRow tr in deleted_rows_sgn)
             {
                 maketSet.MODES_MaketsAccept.RemoveMODES_MaketsAcceptRow(tr);
             }
@@ -790,9 +783,9 @@ namespace Modes.BusinessLogic
             return maketSet;
         }
 
-        private DataSet GetMaketsWithStationsInner(DbCommand cdm)
+        private DataSet GetMaketsWithStationsInner(DbCommand cmd)
         {
-            DataSet dsData = _dataBase.ExecuteDataSet(cdm);
+            DataSet dsData = _dataBase.ExecuteDataSet(cmd);
 
             StringBuilder strInners = new StringBuilder();
 
@@ -808,7 +801,7 @@ namespace Modes.BusinessLogic
 			            				            on	T.[user] = U.[id] AND 
 							                               U.[Login] = @stationsUserLogin
                             where B.[maketMrid] IN ( '00000000-0000-0000-0000-000000000000'
-                            ", cdm.CommandText, UserLogin);
+                            ", cmd.CommandText, UserLogin);
 
                 foreach (DataRow r in dsData.Tables[0].Rows)
                 {
@@ -816,20 +809,20 @@ namespace Modes.BusinessLogic
                 }
                 strInners.Append(" ) order by B.[maketMrid]");
 
-                cdm.CommandText = strInners.ToString();
+                cmd.CommandText = strInners.ToString();
             }
             else
-                cdm.CommandText = String.Format(@"
+                cmd.CommandText = String.Format(@"
                                 SELECT B.[maketMrid], B.[idObject] FROM 
 		                            [MODES_MaketObjects{2}] as B join
 		                            [aspnet_UsersInMap] as C on C.[idInnerStation] = B.[idObject] AND C.[userLogin] = @stationsUserLogin
 		                            where exists(
 			                            SELECT A.[idTask]  FROM ({0}) as A  where A.[mrid] = B.[maketMrid] 
-			                             )  order by B.[maketMrid]", cdm.CommandText, UserLogin, _modelTypePrefix);
+			                             )  order by B.[maketMrid]", cmd.CommandText, UserLogin, _modelTypePrefix);
 
-            _dataBase.AddInParameter(cdm, "@stationsUserLogin", DbType.String, UserLogin);
+            _dataBase.AddInParameter(cmd, "@stationsUserLogin", DbType.String, UserLogin);
 
-            using (IDataReader rr = _dataBase.ExecuteReader(cdm))
+            using (IDataReader rr = _dataBase.ExecuteReader(cmd))
             {
                 Dictionary<Guid, string> idInnerObjectsDic = new Dictionary<Guid, string>();
                 Guid? mrid = null;
@@ -846,7 +839,7 @@ namespace Modes.BusinessLogic
 
                         strInners.Clear();
 
-                        mrid = new Guid?(id);
+                        mrid = id;
                     }
 
                     strInners.AppendFormat(";{0}", inner.ToString());
@@ -859,9 +852,9 @@ namespace Modes.BusinessLogic
 
                 foreach (DataRow r in dsData.Tables[0].Rows)
                 {
-                    string ii = null;
-                    if (idInnerObjectsDic.TryGetValue((Guid)r[0], out ii))
-                        r["StationInners"] = ii;
+                    string stationInners = null;
+                    if (idInnerObjectsDic.TryGetValue((Guid)r[0], out stationInners))
+                        r["StationInners"] = stationInners;
                     else
                         r["StationInners"] = string.Empty;
                 }
@@ -1119,18 +1112,18 @@ namespace Modes.BusinessLogic
                 {
                     // начало очередного макета 
                     // распределяем по макетам
-                    Guid mrid = (Guid)dr["MridOff"];
-                    Guid mridOff = (Guid)dr["Mrid"];
+                    Guid mridOff = (Guid)dr["MridOff"];
+                    Guid mrid = (Guid)dr["Mrid"];
                     int idObject = (int)dr["idObject"];
                     DateTime dtSent = (DateTime)dr["dtSent"];
                     // выбор до конца разрыва по объектам 
                     if ((lastIdObject != -1 && lastIdObject != idObject) ||
-                        (ptrMridOff.HasValue && ptrMridOff.Value != mrid))
+                        (ptrMridOff.HasValue && ptrMridOff.Value != mridOff))
                     {
                         list.Add(new OffLineCross(ptrMrid.Value, lastSendDt, lastIdObject));
                     }
 
-                    if (ptrMridOff.HasValue && ptrMridOff.Value != mrid)
+                    if (ptrMridOff.HasValue && ptrMridOff.Value != mridOff)
                     {
                         answers.Add(new MaketMaketOffLineCross(ptrMridOff.Value, list.ToArray()));
                         list.Clear();
@@ -1140,8 +1133,8 @@ namespace Modes.BusinessLogic
                     lastSendDt = dtSent;
 
                     // высчитываем данные о макетах
-                    ptrMridOff = new Guid?(mrid);
-                    ptrMrid = new Guid?(mridOff);
+                    ptrMridOff = mridOff;
+                    ptrMrid = mrid;
                     lastIdObject = idObject;
                 }
 
