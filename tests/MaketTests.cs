@@ -215,8 +215,8 @@ namespace Modes.Tests
         {
             Guid mrid = SaveMaket();
             IServiceClient client = _db.Model.ServiceClient;
-            var online = new ManagerMaketListProxy(client, ModelType.RastrUpravlenie);
-            var offline = new ManagerMaketListProxy(client, ModelType.DiagramUpravlenie);
+            var online = new ManagerMaketListProxy(client, ModelType.Model53500);
+            var offline = new ManagerMaketListProxy(client, ModelType.OffLine);
 
             Assert.Single(online.GetMakets(new[] { mrid }, true).MODES_Makets);
             Assert.Empty(offline.GetMakets(new[] { mrid }, true).MODES_Makets);

@@ -21,11 +21,11 @@ namespace Modes.DataAccess
 
         public MaketListDataSet GetMakets(Guid[] arrMrid, bool fillData)
         {
-            if (_modelType == ModelType.RastrUpravlenie)
+            if (_modelType == ModelType.Model53500)
             {
                 return _proxy.GetMakets53500(arrMrid, fillData);
             }
-            else if (_modelType == ModelType.DiagramUpravlenie)
+            else if (_modelType == ModelType.OffLine)
             {
                 return _proxy.GetMaketsOffLine(arrMrid, fillData);
             }
@@ -37,11 +37,11 @@ namespace Modes.DataAccess
 
         public MaketListDataSet GetMaketHeaders(DateTime dt1, DateTime dt2)
         {
-            if (_modelType == ModelType.RastrUpravlenie)
+            if (_modelType == ModelType.Model53500)
             {
                 return _proxy.GetMaketHeaders53500(dt1, dt2);
             }
-            else if (_modelType == ModelType.DiagramUpravlenie)
+            else if (_modelType == ModelType.OffLine)
             {
                 return _proxy.GetMaketHeadersOffLine(dt1, dt2);
             }
@@ -53,11 +53,11 @@ namespace Modes.DataAccess
 
         public MaketListDataSet GetMaketHeaders(DateTime dt, int layer)
         {
-            if (_modelType == ModelType.RastrUpravlenie)
+            if (_modelType == ModelType.Model53500)
             {
                 return _proxy.GetMaketHeaders53500(dt, layer);
             }
-            else if (_modelType == ModelType.DiagramUpravlenie)
+            else if (_modelType == ModelType.OffLine)
             {
                 return _proxy.GetMaketHeadersOffLine(dt, layer);
             }
@@ -69,11 +69,11 @@ namespace Modes.DataAccess
 
         public MaketListDataSet GetMaketHeaders(Guid[] mridMaket)
         {
-            if (_modelType == ModelType.RastrUpravlenie)
+            if (_modelType == ModelType.Model53500)
             {
                 return _proxy.GetMaketHeaders53500(mridMaket);
             }
-            else if (_modelType == ModelType.DiagramUpravlenie)
+            else if (_modelType == ModelType.OffLine)
             {
                 return _proxy.GetMaketHeadersOffLine(mridMaket);
             }
@@ -90,11 +90,11 @@ namespace Modes.DataAccess
 
         public MaketListDataSet GetAcceptMaketByObjects(List<int> lstIdInnerObjects, DateTime date, int idlayer)
         {
-            if (_modelType == ModelType.RastrUpravlenie)
+            if (_modelType == ModelType.Model53500)
             {
                 return _proxy.GetAcceptMaket53500ByObjects(lstIdInnerObjects, date, idlayer);
             }
-            else if (_modelType == ModelType.DiagramUpravlenie)
+            else if (_modelType == ModelType.OffLine)
             {
                 return _proxy.GetAcceptMaketOffLineByObjects(lstIdInnerObjects, date, idlayer);
             }
@@ -122,11 +122,11 @@ namespace Modes.DataAccess
         /// <returns>панцирь Id_comp - mRID -N</returns>
         public System.Data.DataTable GetMaketsInfragibleObjects(System.Guid[] mridMakets)
         {
-            if (_modelType == ModelType.RastrUpravlenie)
+            if (_modelType == ModelType.Model53500)
             {
                 return _proxy.GetMaketsInfragibleObjects(mridMakets);
             }
-            else if (_modelType == ModelType.DiagramUpravlenie)
+            else if (_modelType == ModelType.OffLine)
             {
                 return _proxy.GetMaketsOffLineInfragibleObjects(mridMakets);
             }
@@ -143,11 +143,11 @@ namespace Modes.DataAccess
 		public HashSet<Guid> GetGuidRgt(Guid[] mridMakets, bool WhithHas)
 		{
 			Guid[] retGuid = null;
-            if (_modelType == ModelType.RastrUpravlenie)
+            if (_modelType == ModelType.Model53500)
             {
                 retGuid = _proxy.GetGuidRgt(mridMakets, WhithHas);
             }
-            else if (_modelType == ModelType.DiagramUpravlenie)
+            else if (_modelType == ModelType.OffLine)
             {
                 retGuid = _proxy.GetGuidRgtOffLine(mridMakets, WhithHas);
             }
