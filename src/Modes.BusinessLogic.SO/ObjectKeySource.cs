@@ -93,9 +93,9 @@ namespace Modes.BusinessLogic.SO
                 dtFrom = ste.dtFrom;
                 for (int i = 0; i != ste.StationEquipments.Count; i++)
                     if (stations == null || stations.Contains(ste.StationEquipments[i].Item1))
-                        for (int B = 0; B != ste.StationEquipments[i].Item3.Count; B++)
-                            if (!Result.ContainsKey(ste.StationEquipments[i].Item3[B]))
-                                Result.Add(ste.StationEquipments[i].Item3[B], ste.StationEquipments[i].Item2);
+                        for (int j = 0; j != ste.StationEquipments[i].Item3.Count; j++)
+                            if (!Result.ContainsKey(ste.StationEquipments[i].Item3[j]))
+                                Result.Add(ste.StationEquipments[i].Item3[j], ste.StationEquipments[i].Item2);
 
                 return Result;
             }

@@ -62,7 +62,7 @@ namespace Modes.BusinessLogic.SO
             }
         }
 
-        List<MTSDsc> Lxx;
+        List<MTSDsc> slices;
         public bool ClearCache;
 
         [DllImport("kernel32.dll")]
@@ -81,7 +81,7 @@ namespace Modes.BusinessLogic.SO
         {
             this.idArea = idArea;
             this.mngrModel = mngrModel;
-            this.Lxx = new List<MTSDsc>();
+            this.slices = new List<MTSDsc>();
             locker = new object();
             this.ClearCache = false;
             this.aModules = aModules;
@@ -95,9 +95,9 @@ namespace Modes.BusinessLogic.SO
                 {
                     ClearCache = false;
                     Logger.LogWrite(ELevel.LogInfo, ETaskType.TT_SERGO, "Очистка кэша леса для взаимодействия с СО");
-                    foreach (var item in Lxx)
+                    foreach (var item in slices)
                         item.MTS = null;
-                    Lxx.Clear();
+                    slices.Clear();
                 }
                 else if (Environment.WorkingSet > 1024 * 1024 * 1024)
                 {
@@ -114,13 +114,13 @@ namespace Modes.BusinessLogic.SO
                 lock (locker)
                 {
                     int bestDts = -1, Leader = -1;
-                    for (int i = 0; i < Lxx.Count; i++)
+                    for (int i = 0; i < slices.Count; i++)
                     {
-                        if ((Lxx[i].StartUse == null) && (Lxx[i].MTS.DtFrom == null || Lxx[i].MTS.DtFrom <= dtTarget) && (Lxx[i].MTS.DtTo == null || Lxx[i].MTS.DtTo > dtTarget))
+                        if ((slices[i].StartUse == null) && (slices[i].MTS.DtFrom == null || slices[i].MTS.DtFrom <= dtTarget) && (slices[i].MTS.DtTo == null || slices[i].MTS.DtTo > dtTarget))
                         {
                             bestDts = i;
                         }
-                        if (Leader == -1 || Lxx[i].StartUse != null && Lxx[Leader].StartUse != null && Lxx[Leader].StartUse.Value > Lxx[i].StartUse.Value)
+                        if (Leader == -1 || slices[i].StartUse != null && slices[Leader].StartUse != null && slices[Leader].StartUse.Value > slices[i].StartUse.Value)
                         {
                             Leader = i;
                         }
@@ -129,7 +129,7 @@ namespace Modes.BusinessLogic.SO
                     //Есть свободный обработчик
                     if (bestDts != -1)
                     {
-                        var selected = Lxx[bestDts];
+                        var selected = slices[bestDts];
                         var IGO = selected.GetClinet(clientId);
                         if (IGO == null) //Если НЕТ такого клиента, то зачем резервировать обработчик. Требуется снова получить обработчик и он может вернуть null
                         { }
@@ -140,11 +140,11 @@ namespace Modes.BusinessLogic.SO
                     }
                     else
                         //Все ТС заняты. Если есть запас по памяти, то создаем новый ТС
-                        if (Lxx.Count < 5)
+                        if (slices.Count < 5)
                     {
                         IModesTimeSlice mts = GetMTS(dtTarget);
                         var newTs = new MTSDsc() { MTS = mts, dtFrom = mts.DtFrom ?? DateTime.MinValue, dtTo = mts.DtTo == null ? DateTime.MaxValue : mts.DtTo.Value, StartUse = DateTime.UtcNow };
-                        Lxx.Add(newTs);
+                        slices.Add(newTs);
                         var IGO = newTs.GetClinet(clientId);
                         if (IGO == null) //Если НЕТ такого клиента, то зачем резервировать обработчик. Требуется снова получить обработчик и он может вернуть null
                             newTs.StartUse = null;
@@ -155,7 +155,7 @@ namespace Modes.BusinessLogic.SO
                         //Свободных нет. Если есть лидер и он уже давно занят, то снести его
                         if (Leader != -1)
                     {
-                        var leaderTS = Lxx[Leader];
+                        var leaderTS = slices[Leader];
                         //Если с начала захвата ТС прошло более 30 секунд, то снести ТС
                         if (leaderTS.StartUse == null || (DateTime.UtcNow - leaderTS.StartUse.Value).TotalSeconds > 30)
                         {
@@ -165,8 +165,8 @@ namespace Modes.BusinessLogic.SO
 
                             leaderTS.MTS = null;
                             leaderTS.Clients.Clear(); leaderTS.Clients = null;
-                            Lxx.RemoveAt(Leader);
-                            Lxx.Add(newTs);
+                            slices.RemoveAt(Leader);
+                            slices.Add(newTs);
 
                             var IGO = newTs.GetClinet(clientId);
                             if (IGO == null) //Если НЕТ такого клиента, то зачем резервировать обработчик. Требуется снова получить обработчик и он может вернуть null
@@ -185,7 +185,7 @@ namespace Modes.BusinessLogic.SO
         {
             lock (locker)
             {
-                foreach (var item in Lxx)
+                foreach (var item in slices)
                     if (item.MTS == TargetTS)
                     {
                         item.StartUse = null;
