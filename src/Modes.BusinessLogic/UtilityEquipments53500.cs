@@ -57,12 +57,11 @@ namespace Modes.BusinessLogic {
             flag.WaitOne();
             int? id = null;
             if (!dicInner.ContainsKey(idInnerEquipment)) return id;
-            EquipmentsDataSet.MODES_ObjectsRow row = null, _row;
+            EquipmentsDataSet.MODES_ObjectsRow row = null;
             foreach (var item in dicInner[idInnerEquipment]) {
-                _row = item;
-                if (IsAlive(dt, _row)) {
+                if (IsAlive(dt, item)) {
                     if (row != null) return id;
-                    row = _row;
+                    row = item;
                 }
             }
             while (true) {
@@ -72,10 +71,9 @@ namespace Modes.BusinessLogic {
                 int higher = row.higher;
                 row = null;
                 foreach (var item in dicInner[higher]) {
-                    _row = item;
-                    if (IsAlive(dt, _row)) {
+                    if (IsAlive(dt, item)) {
                         if (row != null) return id;
-                        row = _row;
+                        row = item;
                     }
                 }
             }
@@ -84,17 +82,16 @@ namespace Modes.BusinessLogic {
             flag.WaitOne();
             int? id = null;
             if (!dicInner.ContainsKey(idInnerEquipment)) return id;
-            EquipmentsDataSet.MODES_ObjectsRow row = null, _row;
+            EquipmentsDataSet.MODES_ObjectsRow row = null;
             foreach (var item in dicInner[idInnerEquipment]) {
-                _row = item;
-                if (IsAnyAlive(dt, _row)) {
-                    if (IsAlive(dt, _row)) {
-                        row = _row;
+                if (IsAnyAlive(dt, item)) {
+                    if (IsAlive(dt, item)) {
+                        row = item;
                         break;
                     }
-                    else if (row == null) row = _row;
+                    else if (row == null) row = item;
                     else {
-                        if (_row.dtLive1 < row.dtLive1) row = _row;
+                        if (item.dtLive1 < row.dtLive1) row = item;
                     }
                 }
             }
@@ -105,15 +102,14 @@ namespace Modes.BusinessLogic {
                 int higher = row.higher;
                 row = null;
                 foreach (var item in dicInner[higher]) {
-                    _row = item;
-                    if (IsAnyAlive(dt, _row)) {
-                        if (IsAlive(dt, _row)) {
-                            row = _row;
+                    if (IsAnyAlive(dt, item)) {
+                        if (IsAlive(dt, item)) {
+                            row = item;
                             break;
                         }
-                        else if (row == null) row = _row;
+                        else if (row == null) row = item;
                         else {
-                            if (_row.dtLive1 < row.dtLive1) row = _row;
+                            if (item.dtLive1 < row.dtLive1) row = item;
                         }
                     }
                 }
