@@ -13,7 +13,6 @@ using Modes.InterLevel;
 using Modes.Common;
 using Modes.DataAccess;
 
-using Modes.PlanRecorder;
 using Modes.DataAccess.OriginalsArchive;
 
 

@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using Modes.BusinessLogic.Soap;
 using Modes.DataAccess;
-using Modes.NetExchange;
-using Modes.NetExchange.BusinessLogic;
 
 namespace Modes.BusinessLogic
 {
