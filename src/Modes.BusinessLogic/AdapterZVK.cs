@@ -33,7 +33,6 @@ namespace Modes.BusinessLogic
 			NeedInitialized = true;
 		}
 
-		#region 3 этап
 		public ZVKDataSet GetZvks(DateTime dtBegin, DateTime dtEnd, ModelType modelType)
 		{
 			if(NeedInitialized)
@@ -91,7 +90,6 @@ namespace Modes.BusinessLogic
 			string cnName = GetZVKEquipmentName(inner, modelType, deviceId);
 			return string.Format("{0}\\{1}", enterprise, cnName);
 		}
-		#endregion
 
 		/// <summary>
 		/// Получить заявки 53500 по фильтру
@@ -555,10 +553,8 @@ namespace Modes.BusinessLogic
 
 			var lst = new List<ZVKObjectMap>();
 
-			foreach (var isCacheElement in zvkObjectsMap)
+			foreach (ZVKObjectMap item in zvkObjectsMap)
 			{
-				ZVKObjectMap item = isCacheElement;
-
 				if (!item.Deleted && Equal(dataset, item))
 					continue;
 				
@@ -567,10 +563,8 @@ namespace Modes.BusinessLogic
 
 			var removeList = new List<ZVKDataSet.MODES_zvkObjectsMapRow>();
 
-			foreach (var isCacheElement in lst)
+			foreach (ZVKObjectMap item in lst)
 			{
-				ZVKObjectMap item = isCacheElement;
-
 				if (item.Deleted)
 				{
 					ZVKDataSet.MODES_zvkObjectsMapRow row = FindObjectsMapRow(dataset, item);
@@ -591,9 +585,8 @@ namespace Modes.BusinessLogic
 				}
 			}
 
-			foreach (var toIsRemove in removeList)
+			foreach (ZVKDataSet.MODES_zvkObjectsMapRow row in removeList)
 			{
-				ZVKDataSet.MODES_zvkObjectsMapRow row = toIsRemove;
 				row.Delete();
 			}
 
@@ -726,7 +719,7 @@ namespace Modes.BusinessLogic
 
 				ZVKHeader zvkHeader = new ZVKHeader();
 
-				zvkHeader.EquipmentZVK = zvkHeader.EquipmentZVK = string.Format("{0}\\{1}", row.IsEnterpriseNameNull() ? "Не определено" : row.EnterpriseName, GetZVKEquipmentName(row.idInnerEquipment, row.modelType, row.deviceId));
+				zvkHeader.EquipmentZVK = string.Format("{0}\\{1}", row.IsEnterpriseNameNull() ? "Не определено" : row.EnterpriseName, GetZVKEquipmentName(row.idInnerEquipment, row.modelType, row.deviceId));
 				
 				try
 				{
@@ -1101,7 +1094,7 @@ namespace Modes.BusinessLogic
 		private int GetTimeShift(string name)
 		{
 			var options = managerOptions.GetSysOptions();
-			var row = options.MODES_Options.SingleOrDefault(n => n.name == (name));
+			var row = options.MODES_Options.SingleOrDefault(n => n.name == name);
 			string value = null;
 
 			if (row != null)
