@@ -168,9 +168,8 @@ namespace Modes.BusinessLogic
                                 EventsDataSet.MODES_EventParamsRow[] param1 = r.GetMODES_EventParamsRows();
                                 List<string> tables = new List<string>();
 
-                                foreach (EventsDataSet.MODES_EventParamsRow row in param1)
+                                foreach (EventsDataSet.MODES_EventParamsRow p in param1)
                                 {
-                                    EventsDataSet.MODES_EventParamsRow p = row;
                                     if (finded.Params.ContainsId(p.idParam))
                                     switch (finded.Params[p.idParam].Name)
                                     {
@@ -207,9 +206,8 @@ namespace Modes.BusinessLogic
 
                                 EventsDataSet.MODES_EventParamsRow[] param2 = r.GetMODES_EventParamsRows();
 
-                                foreach (EventsDataSet.MODES_EventParamsRow row in param2)
+                                foreach (EventsDataSet.MODES_EventParamsRow p in param2)
                                 {
-                                    EventsDataSet.MODES_EventParamsRow p = row;
                                     if (finded.Params.ContainsId(p.idParam))
                                     switch (finded.Params[p.idParam].Name)
                                     {
@@ -255,9 +253,8 @@ namespace Modes.BusinessLogic
 
                                 List<int> equipments = new List<int>();
 
-                                foreach (EventsDataSet.MODES_EventParamsRow row in param3)
+                                foreach (EventsDataSet.MODES_EventParamsRow p in param3)
                                 {
-                                    EventsDataSet.MODES_EventParamsRow p = row;
                                     if (finded.Params.ContainsId(p.idParam))
                                         switch (finded.Params[p.idParam].Name)
                                         {
@@ -320,9 +317,8 @@ namespace Modes.BusinessLogic
                                 EventsDataSet.MODES_EventParamsRow[] param5 = r.GetMODES_EventParamsRows();
                                 if (param5 != null)
                                 {
-                                    foreach (EventsDataSet.MODES_EventParamsRow row in param5)
+                                    foreach (EventsDataSet.MODES_EventParamsRow p in param5)
                                     {
-                                        EventsDataSet.MODES_EventParamsRow p = row;
                                         if (finded.Params.ContainsId(p.idParam))
                                         {
                                             switch (finded.Params[p.idParam].Name)
@@ -384,9 +380,8 @@ namespace Modes.BusinessLogic
                                 EventsDataSet.MODES_EventParamsRow[] param1gw = r.GetMODES_EventParamsRows();
                                 if (param1gw != null)
                                 {
-                                    foreach (EventsDataSet.MODES_EventParamsRow row in param1gw)
+                                    foreach (EventsDataSet.MODES_EventParamsRow p in param1gw)
                                     {
-                                        EventsDataSet.MODES_EventParamsRow p = row;
                                         if (finded.Params.ContainsId(p.idParam))
                                             switch (finded.Params[p.idParam].Name)
                                             {
@@ -420,9 +415,8 @@ namespace Modes.BusinessLogic
                                 EventsDataSet.MODES_EventParamsRow[] param8 = r.GetMODES_EventParamsRows();
                                 if (param8 != null)
                                 {
-                                    foreach (EventsDataSet.MODES_EventParamsRow row in param8)
+                                    foreach (EventsDataSet.MODES_EventParamsRow p in param8)
                                     {
-                                        EventsDataSet.MODES_EventParamsRow p = row;
                                         if (finded.Params.ContainsId(p.idParam))
                                             switch (finded.Params[p.idParam].Name)
                                             {
@@ -469,9 +463,8 @@ namespace Modes.BusinessLogic
                                 EventsDataSet.MODES_EventParamsRow[] param7 = r.GetMODES_EventParamsRows();
                                 if (param7 != null)
                                 {
-                                    foreach (EventsDataSet.MODES_EventParamsRow row in param7)
+                                    foreach (EventsDataSet.MODES_EventParamsRow p in param7)
                                     {
-                                        EventsDataSet.MODES_EventParamsRow p = row;
                                         if (finded.Params.ContainsId(p.idParam))
                                             switch (finded.Params[p.idParam].Name)
                                             {
@@ -515,9 +508,8 @@ namespace Modes.BusinessLogic
                                 e9.Host = r.host;
 
                                 EventsDataSet.MODES_EventParamsRow[] param9 = r.GetMODES_EventParamsRows();
-                                foreach (EventsDataSet.MODES_EventParamsRow row in param9)
+                                foreach (EventsDataSet.MODES_EventParamsRow p in param9)
                                 {
-                                    EventsDataSet.MODES_EventParamsRow p = row;
                                     if (finded.Params.ContainsId(p.idParam))
                                         switch (finded.Params[p.idParam].Name)
                                         {
@@ -561,9 +553,8 @@ namespace Modes.BusinessLogic
                                 event10.Message = r.IsmessageNull() ? "" : r.message;
                                 event10.Host = r.host;
                                 EventsDataSet.MODES_EventParamsRow[] param10 = r.GetMODES_EventParamsRows();
-                                foreach (EventsDataSet.MODES_EventParamsRow row in param10)
+                                foreach (EventsDataSet.MODES_EventParamsRow p in param10)
                                 {
-                                    EventsDataSet.MODES_EventParamsRow p = row;
                                     if (finded.Params.ContainsId(p.idParam))
                                         switch (finded.Params[p.idParam].Name)
                                         {
@@ -598,9 +589,8 @@ namespace Modes.BusinessLogic
                                 event11.Message = r.IsmessageNull() ? "" : r.message;
                                 event11.Host = r.host;
                                 EventsDataSet.MODES_EventParamsRow[] param11 = r.GetMODES_EventParamsRows();
-                                foreach (EventsDataSet.MODES_EventParamsRow row in param11)
+                                foreach (EventsDataSet.MODES_EventParamsRow p in param11)
                                 {
-                                    EventsDataSet.MODES_EventParamsRow p = row;
                                     if (finded.Params.ContainsId(p.idParam))
                                         switch (finded.Params[p.idParam].Name)
                                         {
