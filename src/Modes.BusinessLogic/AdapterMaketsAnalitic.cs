@@ -133,9 +133,7 @@ namespace Modes.BusinessLogic {
             if (nameClass == string.Empty)
                 return null;
 
-            Type returnType = a.GetType(nameClass);
-            
-            return returnType;
+            return a.GetType(nameClass);
         }
 
         /// <summary>
@@ -244,7 +242,7 @@ namespace Modes.BusinessLogic {
             GetNotSendedChangesForStationList(List<string> lstNameEquipment, DateTime dt, int idLayer, int offset, int idArea) {
 
             // С текущим смещением
-            IList<int> layersInt = _aggregate.GetLayersByArea(idArea).Where(new Func<ModesLayer, bool>(n => n.OffsetLocal <= offset)).Select(new Func<ModesLayer, int>(n => n.Id)).ToArray<int>();
+            IList<int> layersInt = _aggregate.GetLayersByArea(idArea).Where(n => n.OffsetLocal <= offset).Select(n => n.Id).ToArray();
 
             Dictionary<Guid, IMaketEquipment> dictMakets = new Dictionary<Guid, IMaketEquipment>();
             List<IChangedGenObject> resultGiList = new List<IChangedGenObject>();
@@ -256,7 +254,7 @@ namespace Modes.BusinessLogic {
 
             IList<IMaketHeader> maketHeaderList =
                 _maketApi.GetMaketHeaders(dt, TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(dt).AddDays(1))).
-                Where(new Func<IMaketHeader, bool>(n => layersInt.Contains(n.Id_Layer.Value))).ToArray<IMaketHeader>();
+                Where(n => layersInt.Contains(n.Id_Layer.Value)).ToArray();
 
             IList<IMaketEquipmentInfo> maketEquipInfoList = _maketApi.GetMaketEquipmentInfo(maketHeaderList.Select(n =>n.Mrid).ToList());
 
@@ -338,8 +336,7 @@ namespace Modes.BusinessLogic {
                 if (AllValuesNotNullValues(genTree))
                     return resultGiList;
                 else {
-                    foreach (IGenObject go2 in flatList) {
-                        IGenObject go = go2;
+                    foreach (IGenObject go in flatList) {
                         GetNewChanged(go, changedGenObjectDict[go.Id]);
                         
                     }
@@ -351,15 +348,13 @@ namespace Modes.BusinessLogic {
                     // заявки получаются с 53500 сервера
                     List<Guid> lstGuids = new List<Guid>();
                     lstGuids.Add(needGuid);
-                    IMaketEquipment tempME = _maketApi.GetMaketEquipment(lstGuids)[0];
-                    dictMakets.Add(needGuid, tempME);
+                    dictMakets.Add(needGuid, _maketApi.GetMaketEquipment(lstGuids)[0]);
                 }
 
                 IMaketEquipment resultME = dictMakets[needGuid];
 
                 if (resultME == null) {
-                    foreach (IGenObject go2 in flatList) {
-                        IGenObject go = go2;
+                    foreach (IGenObject go in flatList) {
                         GetNewChanged(go, changedGenObjectDict[go.Id]);
                     }
                 }
@@ -370,8 +365,7 @@ namespace Modes.BusinessLogic {
                     for (int i = 0; i < resultME.GenTree.Count; i++) {
                         IList<IGenObject> tempList = resultME.GenTree[i].GetFlatList();
                         // в пределах каждого просматриваем станции
-                        foreach (IGenObject go2 in tempList) {
-                            IGenObject go = go2;
+                        foreach (IGenObject go in tempList) {
                             if (go.IdInner == idStation) {
                                 resultStation = go;
                                 break;
@@ -383,16 +377,14 @@ namespace Modes.BusinessLogic {
                     IList<IGenObject> resultFlatList = resultStation.GetFlatList();
                     Dictionary<int, IGenObject> resultDict = new Dictionary<int, IGenObject>();
                     foreach (IGenObject item in resultFlatList) {
-                        IGenObject tempGO = item;
-                        resultDict.Add(tempGO.Id, tempGO);
+                        resultDict.Add(item.Id, item);
                     }
 
                     // теперь сравнение для указанной станции
 
 
 
-                    foreach (IGenObject go2 in flatList) {
-                        IGenObject go = go2;
+                    foreach (IGenObject go in flatList) {
                         if (resultDict.ContainsKey(go.Id)) {
                             Compare(go, resultDict[go.Id], changedGenObjectDict[go.Id], false);
                         }
@@ -446,8 +438,7 @@ namespace Modes.BusinessLogic {
                     listChangedGO.Add(vpc);
                 }
                 // Изменения для станций
-                List<IChangedGenObject> tempVarParList = listChangedGO.ToList();
-                foreach (IChangedGenObject vpcItem in tempVarParList) {
+                foreach (IChangedGenObject vpcItem in listChangedGO) {
                     chahged.Children.Insert(0, vpcItem);
                 }
                 
@@ -808,15 +799,13 @@ namespace Modes.BusinessLogic {
                 if (!dictMakets.ContainsKey(needGuid)) {
                     List<Guid> lstGuids = new List<Guid>();
                     lstGuids.Add(needGuid);
-                    IMaketEquipment tempME = _maketApi.GetMaketEquipment(lstGuids)[0];
-                    dictMakets.Add(needGuid, tempME);
+                    dictMakets.Add(needGuid, _maketApi.GetMaketEquipment(lstGuids)[0]);
                 }
 
                 IMaketEquipment resultME = dictMakets[needGuid];
 
                 if (resultME == null) {
-                    foreach(IGenObject go2 in flatList){
-                        IGenObject go = go2;
+                    foreach (IGenObject go in flatList) {
                         GetNewChanged(go, changedGenObjectDict[go.Id]);
                     }
                 }
@@ -825,8 +814,7 @@ namespace Modes.BusinessLogic {
                     for (int i = 0; i < resultME.GenTree.Count; i++) {
                         IList<IGenObject> tempList = resultME.GenTree[i].GetFlatList();
                         // в пределах каждого просматриваем станции
-                        foreach (IGenObject go2 in tempList) {
-                            IGenObject go = go2;
+                        foreach (IGenObject go in tempList) {
                             if (go.Id == idStation) {
                                 resultStation = go;
                                 break;
@@ -837,14 +825,12 @@ namespace Modes.BusinessLogic {
                     IList<IGenObject> resultFlatList = resultStation.GetFlatList();
                     Dictionary<int, IGenObject> resultDict = new Dictionary<int, IGenObject>();
                     foreach (IGenObject item in resultFlatList) {
-                        IGenObject tempGO = item;
-                        resultDict.Add(tempGO.Id, tempGO);
+                        resultDict.Add(item.Id, item);
                     }
 
 
 
-                    foreach (IGenObject go2 in flatList) {
-                        IGenObject go = go2;
+                    foreach (IGenObject go in flatList) {
                         if (resultDict.ContainsKey(go.Id))
                             Compare(go, resultDict[go.Id], changedGenObjectDict[go.Id], true);
                         else
