@@ -202,14 +202,12 @@ namespace Modes.BusinessLogic
                 sortedVarList = pair.Value.OrderBy(n => n.Order);
                 foreach (IVarParamDefinition ivp in sortedVarList)
                 {
-                    var item = ivp;
-                    ((VarParamCollection)curGenObjType.VarParams).AddItem(item);
+                    ((VarParamCollection)curGenObjType.VarParams).AddItem(ivp);
                 }
             }
 
             this.collection = collection;
-            IGenObjectTypeCollection ret = collection;
-            return ret;
+            return collection;
         }
 
         public List<IParamDefinition> GetAllParams()
@@ -217,11 +215,9 @@ namespace Modes.BusinessLogic
             if (DictionaryesIsEmpty)
                 FillDictionaryes(this.manager_);
             var paramList = new List<IParamDefinition>();
-            ParamDefinition temp;
             foreach (KeyValuePair<int, IParamDefinition> pair in this.DicParamDefinitionByID)
             {
-                temp = new ParamDefinition(pair.Value.Id, pair.Value.Name, pair.Value.Description, 0, pair.Value.XmlTag, pair.Value.ValueType, pair.Value.IdValueType);
-                paramList.Add(temp);
+                paramList.Add(new ParamDefinition(pair.Value.Id, pair.Value.Name, pair.Value.Description, 0, pair.Value.XmlTag, pair.Value.ValueType, pair.Value.IdValueType));
             }
             return paramList;
         }
@@ -392,10 +388,9 @@ namespace Modes.BusinessLogic
         {
             ModesEnumCollection EnumCollection = new ModesEnumCollection();
 
-            List<MetadataDataSet.MODES_EnumValuesRow> EnumRow = valueTypeRow.GetMODES_EnumValuesRows().ToList();
             ModesEnumValue modesEnumItem;
             bool IsNOtAdd;
-            foreach (MetadataDataSet.MODES_EnumValuesRow item in EnumRow)
+            foreach (MetadataDataSet.MODES_EnumValuesRow item in valueTypeRow.GetMODES_EnumValuesRows())
             {
                 IsNOtAdd = true;
                 if (item.IsdtLive2Null())
@@ -422,7 +417,6 @@ namespace Modes.BusinessLogic
 
         private ModesValueType getValueType(int idValueType)
         {
-            const int defaultIdValueType = 0; //ModesValueType.UnknownValueType
             //в словаре DicValueTypeLVarID нет значений для type > 99 поэтому if
             if (idValueType > 99)
                 return ModesValueType.EnumValueType;
@@ -434,7 +428,7 @@ namespace Modes.BusinessLogic
                 case 3: return ModesValueType.BooleanValueType;
                 case 4: return ModesValueType.StringValueType;
                 case 5: return ModesValueType.DateTime;
-                default: return (ModesValueType)defaultIdValueType;
+                default: return ModesValueType.UnknownValueType;
             }
         }
 
@@ -445,8 +439,7 @@ namespace Modes.BusinessLogic
             tasksInfo.isRsv = false; tasksInfo.isBackRsv = false;
             tasksInfo.isOu = false; tasksInfo.isBackOu = false;
 
-            List<MetadataDataSet.MODES_ObjectTypesParams_TaskRow> tasksRows = objTypeParam.GetMODES_ObjectTypesParams_TaskRows().ToList();
-            foreach (MetadataDataSet.MODES_ObjectTypesParams_TaskRow taskRow in tasksRows)
+            foreach (MetadataDataSet.MODES_ObjectTypesParams_TaskRow taskRow in objTypeParam.GetMODES_ObjectTypesParams_TaskRows())
             {
                 switch (taskRow.idTask)
                 {
@@ -481,8 +474,7 @@ namespace Modes.BusinessLogic
             if (areas == null)
                 return 0;
 
-            List<MetadataDataSet.MODES_ObjectTypesParams_AreaRow>  areasList = areas.ToList();
-            foreach (MetadataDataSet.MODES_ObjectTypesParams_AreaRow a in areasList)
+            foreach (MetadataDataSet.MODES_ObjectTypesParams_AreaRow a in areas)
             {
                 if (a.idOtp == idOtp && a.idArea == idArea)
                     return a.step;
@@ -599,7 +591,7 @@ namespace Modes.BusinessLogic
             objTypeParamRow.description = description;
             objTypeParamRow.order = order;
             objTypeParamRow.idObjectType = idObjectType;
-            objTypeParamRow.idSource = 3;
+            objTypeParamRow.idSource = (int)ParamSource.Local;
             objTypeParamRow.input = input;
             objTypeParamRow.required = required;
             objTypeParamRow.dtLive1 = dt1;
@@ -796,8 +788,7 @@ namespace Modes.BusinessLogic
 
         public void EditParam(VarParamPropertyes[] VarReincornations)
         {
-            List<VarParamPropertyes> VarReincornations_ = VarReincornations.ToList();
-            foreach (var varReinc in VarReincornations_)
+            foreach (var varReinc in VarReincornations)
             {
                 if (varReinc.isAdded)
                 {
@@ -854,7 +845,7 @@ namespace Modes.BusinessLogic
                     {
                         otpRow.description = description;
                         otpRow.order = order;
-                        otpRow.idSource = 3;
+                        otpRow.idSource = (int)ParamSource.Local;
                         otpRow.input = input;
                         otpRow.required = required;
                         otpRow.dtLive1 = dt1;
