@@ -68,7 +68,7 @@ namespace Modes.BusinessLogic
 
             locker = new object();
             parser = new Modes.BusinessLogic.SO.DataParser.DataParser();
-            mngrModel = new ManagerModel(mngrmeta, mngreq, new spc(), mngrMaket, mngrOpt, null, null, ModelType.INTER);
+            mngrModel = new ManagerModel(mngrmeta, mngreq, new EmptyManagerData(), mngrMaket, mngrOpt, null, null, ModelType.INTER);
             objectKeySource = new Modes.BusinessLogic.SO.ObjectKeySource(mngrModel);
             treeSource =
                 new Modes.BusinessLogic.SO.TreeSource[] 
@@ -163,14 +163,14 @@ namespace Modes.BusinessLogic
                         foreach (KeyValuePair<string, List<PlanValueItem>> kv in dictStationopWarn)
                         {
 
-                            foreach (var lgPlan in from RRR in kv.Value
-                                                   group RRR by new { RRR.ObjFactor, RRR.Type } into rr
+                            foreach (var lgPlan in from item in kv.Value
+                                                   group item by new { item.ObjFactor, item.Type } into rr
                                                    select rr)
                             {
 
                                 foreach (var lgTime in
-                                    from RRR in lgPlan
-                                    group RRR by RRR.DT into rr
+                                    from item in lgPlan
+                                    group item by item.DT into rr
                                     orderby rr.Key
                                     select rr)
                                 {
@@ -198,7 +198,7 @@ namespace Modes.BusinessLogic
                     }
                     catch (Exception exp)
                     {
-                        return new ResultOperationSaveOriginal() { Completed = false, CompletedMessage = "Ошибка записи ПГ: " + exp.Message }; ;
+                        return new ResultOperationSaveOriginal() { Completed = false, CompletedMessage = "Ошибка записи ПГ: " + exp.Message };
                     }
 
                     if (
@@ -236,7 +236,7 @@ namespace Modes.BusinessLogic
 
 
             if (originalContains(autor, idSource))
-					return new ResultOperationSaveOriginal() { Completed = true, Statinos = new string[] { }, Version = DateTime.UtcNow}; ;
+					return new ResultOperationSaveOriginal() { Completed = true, Statinos = new string[] { }, Version = DateTime.UtcNow};
 
 
 			AbonentRepresent aA = null;
@@ -305,7 +305,7 @@ namespace Modes.BusinessLogic
 			lock (locker)
 			{
                 if(abonents == null)
-                    abonents = mngrCorr.Get(null).ToDictionary(RRR => RRR.Sql_uid, ZZZ => new AbonentRepresent() { data = ZZZ, dtStart = DateTime.MaxValue });
+                    abonents = mngrCorr.Get(null).ToDictionary(abonent => abonent.Sql_uid, abonent => new AbonentRepresent() { data = abonent, dtStart = DateTime.MaxValue });
 
                 if (abonents.ContainsKey(uid))
                     return abonents[uid].data;
@@ -319,12 +319,12 @@ namespace Modes.BusinessLogic
             lock (locker)
 			{
                 if (abonents == null)
-                    abonents = mngrCorr.Get(null).ToDictionary(RRR => RRR.Sql_uid, ZZZ => new AbonentRepresent() { data = ZZZ, dtStart = DateTime.MaxValue });
+                    abonents = mngrCorr.Get(null).ToDictionary(abonent => abonent.Sql_uid, abonent => new AbonentRepresent() { data = abonent, dtStart = DateTime.MaxValue });
 
                 if (Ids == null)
-                    return abonents.Select(RRR => RRR.Value.data).ToArray();
+                    return abonents.Select(pair => pair.Value.data).ToArray();
 
-                return abonents.Select(RRR => RRR.Value.data).Where(RRR => Ids.Contains(RRR.id)).ToArray();
+                return abonents.Select(pair => pair.Value.data).Where(abonent => Ids.Contains(abonent.id)).ToArray();
             }
         }
 
@@ -375,14 +375,14 @@ namespace Modes.BusinessLogic
 
 
 
-        public DataModel[] GetOriginals(int[] p, bool p_2, bool p_3)
+        public DataModel[] GetOriginals(int[] ids, bool withData, bool withResponse)
         {
-            return ((ManagerOriginalsArchiveSQL)mngrArch).GetMaketOriginal(p, p_2, p_3);
+            return ((ManagerOriginalsArchiveSQL)mngrArch).GetMaketOriginal(ids, withData, withResponse);
         }
 
-        public DataModel[] GetOriginals(DateTime? nullable, DateTime? nullable_2, bool p, bool p_2)
+        public DataModel[] GetOriginals(DateTime? dtFrom, DateTime? dtTo, bool withData, bool withResponse)
         {
-            return ((ManagerOriginalsArchiveSQL)mngrArch).GetMaketOriginal(nullable, nullable_2, p, p_2);
+            return ((ManagerOriginalsArchiveSQL)mngrArch).GetMaketOriginal(dtFrom, dtTo, withData, withResponse);
         }
 
         public ResultOperation SaveOriginal(DateTime DtTarget, int Type, int IdGate, DateTime dt, byte[] data, byte[] SoResponse, Guid? autor, int? id)
@@ -393,7 +393,7 @@ namespace Modes.BusinessLogic
 
 
 
-        class spc : IManagerData
+        class EmptyManagerData : IManagerData
         {
             #region IManagerData Members
 
