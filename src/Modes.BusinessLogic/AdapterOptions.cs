@@ -189,7 +189,7 @@ namespace Modes.BusinessLogic
         public void SetLayersChange(ModesLayerChange[] Change)
         {
             // Загружаем текущее состояние слоёв в набор данных
-            OptionsDataSet MODES_ASSecureRules = managerOptions.GetLayers();
+            OptionsDataSet layersDs = managerOptions.GetLayers();
 
             // обновляем Local и System слоёв
             
@@ -201,7 +201,7 @@ namespace Modes.BusinessLogic
                 if (_no.SystemOffset != null)
                 {
                     // пытаемся его изменить но если не нашли то создали
-                    foreach (OptionsDataSet.MODES_LayersRow _pkLayer in MODES_ASSecureRules.MODES_Layers)
+                    foreach (OptionsDataSet.MODES_LayersRow _pkLayer in layersDs.MODES_Layers)
                         if (_pkLayer.id == _no.idLayer)
                         {
                             _pkLayer.offset = (int)_no.SystemOffset;
@@ -213,7 +213,7 @@ namespace Modes.BusinessLogic
                     // пытаемся его изменить , но если не нашли то создать
                     OptionsDataSet.MODES_GateWayLayerRow _pkGWSecLayer = null;
 
-                    foreach (OptionsDataSet.MODES_GateWayLayerRow _rSL in MODES_ASSecureRules.MODES_GateWayLayer.Rows)
+                    foreach (OptionsDataSet.MODES_GateWayLayerRow _rSL in layersDs.MODES_GateWayLayer.Rows)
                         if (_rSL.RowState != DataRowState.Deleted && _no.idLayer == _rSL.idLayer & _no.NType == _rSL.type)
                         {
                             _pkGWSecLayer = _rSL;
@@ -232,19 +232,19 @@ namespace Modes.BusinessLogic
                         if (_pkGWSecLayer == null)
                         {
                             // добавить в конец список
-                            _pkGWSecLayer = MODES_ASSecureRules.MODES_GateWayLayer.NewMODES_GateWayLayerRow();
+                            _pkGWSecLayer = layersDs.MODES_GateWayLayer.NewMODES_GateWayLayerRow();
 
                             _pkGWSecLayer.idLayer = _no.idLayer;
                             _pkGWSecLayer.offset = _no.NotifyOffset;
                             _pkGWSecLayer.type = _no.NType;
-                            MODES_ASSecureRules.MODES_GateWayLayer.AddMODES_GateWayLayerRow(_pkGWSecLayer);
+                            layersDs.MODES_GateWayLayer.AddMODES_GateWayLayerRow(_pkGWSecLayer);
                         }
                         else
                             _pkGWSecLayer.offset = _no.NotifyOffset;
                     }
             }
 
-            managerOptions.SetInfoLayers(MODES_ASSecureRules);
+            managerOptions.SetInfoLayers(layersDs);
         }
 
         public LocalCCInfo GetLocalCCInfo(string Login)
