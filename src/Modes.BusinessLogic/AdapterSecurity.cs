@@ -15,7 +15,7 @@ namespace Modes.BusinessLogic
         private AspSqlRoleProvider m_Provider;
         private object locker = new object();
 		
-        private SecurityUpdate cm;
+        private SecurityUpdate updateSecurity;
         private AdapterSecurity()
         { }
 		
@@ -88,7 +88,7 @@ namespace Modes.BusinessLogic
                 if (changes[i] != null)
                     names[i] = changes[i].Name;
             }
-            SecurityUpdate handler = cm;
+            SecurityUpdate handler = updateSecurity;
             if (handler != null)
                 handler(names);
         }
@@ -99,23 +99,23 @@ namespace Modes.BusinessLogic
 	 {
 	 	add { 
 			SecurityUpdate prevHandler;     
-			SecurityUpdate eh = cm;
+			SecurityUpdate eh = updateSecurity;
 			do
 			{
 				 prevHandler = eh;
 				 SecurityUpdate newHandler = (SecurityUpdate) Delegate.Combine(prevHandler, value);
-				 eh = System.Threading.Interlocked.CompareExchange<SecurityUpdate>(ref cm, newHandler, prevHandler);
+				 eh = System.Threading.Interlocked.CompareExchange<SecurityUpdate>(ref updateSecurity, newHandler, prevHandler);
 			}
 			while (eh != prevHandler);
 		}
 	 	remove { 
 			SecurityUpdate prevHandler;     
-			SecurityUpdate eh = cm;
+			SecurityUpdate eh = updateSecurity;
 			do
 			{
 				prevHandler = eh;
 				SecurityUpdate newHandler = (SecurityUpdate) Delegate.Remove(prevHandler, value);
-				eh = System.Threading.Interlocked.CompareExchange<SecurityUpdate>(ref cm, newHandler, prevHandler);
+				eh = System.Threading.Interlocked.CompareExchange<SecurityUpdate>(ref updateSecurity, newHandler, prevHandler);
 			}
 			while (eh != prevHandler);
 		}
