@@ -36,7 +36,7 @@ namespace Modes.BusinessLogic
             for (int i = 0; i < lstFactors.MODES_PlanFactors.Count; i++)
             {
                 PlanFactorItem pfi = new PlanFactorItem();
-                pfi.Id = (int)lstFactors.MODES_PlanFactors[i].id;
+                pfi.Id = lstFactors.MODES_PlanFactors[i].id;
                 pfi.Name = lstFactors.MODES_PlanFactors[i].name;
                 pfi.Description = lstFactors.MODES_PlanFactors[i].description;
                 pfi.DefaultColourName = lstFactors.MODES_PlanFactors[i].defaultColourName;
@@ -280,7 +280,7 @@ namespace Modes.BusinessLogic
 
         private PlanValueItem CreatePvi(PlanDataSet.MODES_PlanValuesRow row)
         {
-            PlanValueItem item = new PlanValueItem()
+            return new PlanValueItem()
             {
                 DT = row.dt,
                 ObjFactor = row.idFactor,
@@ -289,12 +289,11 @@ namespace Modes.BusinessLogic
                 Type = (PlanType)row.type,
                 Value = row.value
             };
-            return item;
         }
 
         private PlanValueItem CreatePvi(PlanDataSet.MODES_PlanValuesRow row, DateTime dt)
         {
-            PlanValueItem item = new PlanValueItem()
+            return new PlanValueItem()
             {
                 DT = dt,
                 ObjFactor = row.idFactor,
@@ -303,7 +302,6 @@ namespace Modes.BusinessLogic
                 Type = (PlanType)row.type,
                 Value = row.value
             };
-            return item;
         }
 
         private void FillItems(PlanDataSet.MODES_PlanValuesRow row, PlanDataSet.MODES_PlanValuesRow nextRow, int step, ref IList<PlanValueItem> pvItems)
