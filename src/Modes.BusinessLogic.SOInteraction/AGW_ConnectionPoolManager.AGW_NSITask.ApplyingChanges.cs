@@ -3,17 +3,10 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Xml;
-using Modes.BusinessLogic.Providers;
 using Modes.DataAccess;
 using Modes.DataAccess.DataSets;
-using Modes.DataAccess.Equipments;
 using Modes.DataAccess.GraphInitialization;
-using Modes.DataAccess.Message.Processing;
-using Modes.DataAccess.ModesUserInfoData;
 using Modes.NetAccess;
-using Modes.Providers;
-using Modes.Providers.SOInformationSettings;
-using Modes.Providers.SOInformationSettings.UtmForecast;
 
 namespace Modes.BusinessLogic.SOInteraction
 {

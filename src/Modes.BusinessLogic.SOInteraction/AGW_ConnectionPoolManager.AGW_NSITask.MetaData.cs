@@ -11,7 +11,6 @@ using System.Security.Cryptography.Xml;
 using System.Xml;
 using System.IO;
 using Modes.BusinessLogic.SOInteraction;
-using Refs;
 
 namespace Modes.BusinessLogic.SOInteraction
 {

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using Modes.DataAccess;
-using Modes.DataAccess.EquipmentsDataSetTableAdapters;
 using System.Xml;
 using Modes;
-using Modes.DataAccess.DataSetsTableAdapters;
 using Modes.DataAccess.DataSets;
 
 namespace Modes.BusinessLogic.SOInteraction

@@ -4,8 +4,6 @@ using System.Linq;
 using Modes.DataAccess;
 using Modes.NetAccess;
 using System.Xml;
-using Modes.NetAccess.NMessage;
-using Modes.BusinessLogic.GWInteraction;
 
 
 namespace Modes.BusinessLogic.SOInteraction

@@ -1,21 +1,27 @@
-using System;using System.Collections.Generic;using System.Linq;using System.Text;using System.Security.Cryptography.X509Certificates;using System.Security.Cryptography;using System.Web.Services;using System.Globalization;using System.IO;using System.Xml;using System.Net;using System.Threading;using System.Xml.Linq;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography;
+using System.Web.Services;
+using System.Globalization;
+using System.IO;
+using System.Xml;
+using System.Net;
+using System.Threading;
+using System.Xml.Linq;
 using Modes.DataAccess;
 using Modes.NetAccess;
-using Modes.DataAccess.EquipmentsDataSetTableAdapters;
-using Modes.DataAccess.DataSetsTableAdapters;
-using Modes.DataAccess.DataSets;using Microsoft.Practices.EnterpriseLibrary.Data;using System.Data.Common;
+using Modes.DataAccess.DataSets;
+using Microsoft.Practices.EnterpriseLibrary.Data;
+using System.Data.Common;
 
 using Modes.Common;
 using System.Diagnostics;
 
 using System.Reflection;
 using System.Security.AccessControl;
-
-using Modes.PlanTemplateLibrary;
-using Modes.DataAccess.EquipmentsDataSetTableAdapters.ViewsPermissionsTableAdapters;
-using Renteza.Cryptography;
-using Modes.BusinessLogic.DBCoherer;
-using SOLibrary;
 
 namespace Modes.BusinessLogic.SOInteraction
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Modes.DataAccess;
 using Modes.Common;
-using Modes.CommonUI;
 using Modes.DataAccess.DataSets;
 
 using System.Data;
