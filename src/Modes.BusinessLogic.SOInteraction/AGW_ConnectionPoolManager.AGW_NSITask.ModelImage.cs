@@ -424,10 +424,10 @@ namespace Modes.BusinessLogic.SOInteraction
             {
                 public int Id { get { return ((EquipmentsDataSet.MODES_ObjectsRow)Dr).id; } }
                 public List<ConstV> CV;
-                private bool xq;
-                private string xt;
-                private string xr;
-                private System.Nullable<int> xu;
+                private bool _isStation;
+                private string _modesHigherKey;
+                private string _modesKey;
+                private int? _idArea;
                 private static Func<EquipmentsDataSet.MODES_ConstValRow, ConstV> ConstValConvertor=new Func<EquipmentsDataSet.MODES_ConstValRow,ConstV>(xx => new ConstV(xx));
             }
         }

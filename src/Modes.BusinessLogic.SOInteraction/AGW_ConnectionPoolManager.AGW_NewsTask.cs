@@ -34,26 +34,26 @@ namespace Modes.BusinessLogic.SOInteraction
             {
                 public bool isStation
                 {
-                    get => xq;
-                    set => xq = value;
+                    get => _isStation;
+                    set => _isStation = value;
                 }
 
                 public string ModesKey
                 {
-                    get => xr;
-                    private set => xr = value;
+                    get => _modesKey;
+                    private set => _modesKey = value;
                 }
 
                 public string ModesHigherKey
                 {
-                    get => xt;
-                    set => xt = value;
+                    get => _modesHigherKey;
+                    set => _modesHigherKey = value;
                 }
 
                 public int? idArea
                 {
-                    get => xu;
-                    set => xu = value;
+                    get => _idArea;
+                    set => _idArea = value;
                 }
 
                 public int inner
