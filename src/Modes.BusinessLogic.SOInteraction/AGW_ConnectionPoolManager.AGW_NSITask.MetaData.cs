@@ -112,17 +112,17 @@ namespace Modes.BusinessLogic.SOInteraction
                 if (!xDocOt.HasAttribute("dtlive1"))
                     throw new Exception("Не удалось опеделить синхронную зону");
                 DateTime dtl1 = XmlConvert.ToDateTime(xDocOt.Attributes["dtlive1"].Value, XmlDateTimeSerializationMode.Unspecified);
-                int iWinterTime = -1;
+                int syncZone = -1;
                 if (TimeConverter.SystemToLocalHqEx(dtl1, SyncZone.Urals).TimeOfDay.TotalMinutes == 0)
-                    iWinterTime = (int)SyncZone.Urals;
+                    syncZone = (int)SyncZone.Urals;
                 else if (TimeConverter.SystemToLocalHqEx(dtl1, SyncZone.Moscow).TimeOfDay.TotalMinutes == 0)
-                    iWinterTime = (int)SyncZone.Moscow;
+                    syncZone = (int)SyncZone.Moscow;
                 else
                     throw new Exception("Не удалось опеделить синхронную зону");
 
                 if (!meta.CP.Gate.idArea.HasValue)
-                    meta.CP.Gate.idArea = iWinterTime;
-                if (meta.CP.Gate.idArea.Value != iWinterTime)
+                    meta.CP.Gate.idArea = syncZone;
+                if (meta.CP.Gate.idArea.Value != syncZone)
                     throw new Exception("Ошибка НСИ. Данные не в формате синхронной зоны.");
             }
             void ChangesMetaData(Meta meta)
@@ -136,23 +136,23 @@ namespace Modes.BusinessLogic.SOInteraction
                 List<Recycled> la;
                 PlanDataSet.MODES_PlanFactorsRow PlFctr;
                 PlanDataSet.MODES_PlanFactorsRow ModelPlFctr;
-                int pfc;
+                int valueTypeId;
                 List<Recycled> pfca;
                 MetadataDataSet.MODES_ValueTypesRow VtypeRow;
                 int enumValue; object dt2;
                 MetadataDataSet.MODES_EnumValuesRow EnumRow;
-                int valueTypeId; string xTag; DateTime validsince;
+                int objectTypeId; string xTag; DateTime validsince;
                 object spInfrangible; DateTime dtl1;
                 MetadataDataSet.MODES_ObjectTypesRow OtRow;
-                object @const; byte src; int order;
-                string inpVal; string inpSrc; object inpSrcVal; object defSource;
-                bool isVSVGO, isRSV, isOU; bool no_init, isRequired; int i;
-                string sXtag; byte[] bIcon; int xTagValueTypeId;
+                bool @const; byte src; int order;
+                string shortName; string prmXmlTag; object defVal; object defSource;
+                bool isVSVGO, isRSV, isOU; bool isInput, isRequired; int i;
+                string otName; byte[] bIcon; int prmValueTypeId;
                 Recycled vta;
-                List<Recycled> prma; int filterDTIndex;
+                List<Recycled> prma; int useInUI;
                 List<Recycled> ota; MetadataDataSet.MODES_ParamsRow PrmRow;
-                DateTime orderingDT; int valueInEnumVT;
-                int? objectTypeId; int prmId; MetadataDataSet.MODES_ObjectTypes_ParamsRow OTpRow;
+                DateTime prmDtLive1; int step;
+                int prmId; MetadataDataSet.MODES_ObjectTypes_ParamsRow OTpRow;
 
                 foreach ( XmlNode PlanFctr in meta.xDoc.DocumentElement.SelectNodes( "planfactor" ) )
                 {
@@ -171,7 +171,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         PlFctr.description = sDesc;
                         PlFctr.defaultColourName = sColor;
                         PlanActulal.MODES_PlanFactors.AddMODES_PlanFactorsRow( PlFctr );
-                        Recycled.AddIncarnation( ModelImage,( Recycled )new PlanFct( PlFctr, TOState.derived ) );
+                        Recycled.AddIncarnation( ModelImage,new PlanFct( PlFctr, TOState.derived ) );
                     }
                     else
                     {/* Изменние типа показателя плана */
@@ -185,22 +185,22 @@ namespace Modes.BusinessLogic.SOInteraction
                 foreach ( XmlNode valuetype in meta.xDoc.DocumentElement.SelectNodes( "valuetype" ) )
                 {
                     nd = valuetype;
-                    pfc = int.Parse( nd.Attributes[ "id" ].Value );
+                    valueTypeId = int.Parse( nd.Attributes[ "id" ].Value );
                     sName = nd.Attributes[ "name" ].Value;
-                    sKey = ValueType.GetKey( null, pfc );
+                    sKey = ValueType.GetKey( null, valueTypeId );
                     pfca = null;
                     if ( !ModelImage.TryGetValue( sKey, out pfca ) || pfca == null || pfca.Count == 0 )
                     {/* Добавление типа значения */
                         VtypeRow = MetaActual.MODES_ValueTypes.NewMODES_ValueTypesRow();
-                        VtypeRow.id = pfc;
+                        VtypeRow.id = valueTypeId;
                         VtypeRow.name = VtypeRow.description = sName;
                         MetaActual.MODES_ValueTypes.AddMODES_ValueTypesRow( VtypeRow );
-                        Recycled.AddIncarnation( ModelImage,( Recycled )new ValueType( VtypeRow, TOState.derived ) );
+                        Recycled.AddIncarnation( ModelImage,new ValueType( VtypeRow, TOState.derived ) );
                     }
                     else
                     {/* Изменение типа значения */
                         MetadataDataSet.MODES_ValueTypesRow vtr = (MetadataDataSet.MODES_ValueTypesRow)pfca[0].Dr;
-                        ( (MetadataDataSet.MODES_ValueTypesRow)pfca[ 0 ].Dr ).name = vtr.description = sName;
+                        vtr.name = vtr.description = sName;
                         pfca[ 0 ].state = TOState.derived;
                     }
                     foreach ( XmlElement enumValueNode in nd.ChildNodes )
@@ -218,19 +218,19 @@ namespace Modes.BusinessLogic.SOInteraction
                         }
                         else
                             dt2 = DBNull.Value;
-                        sKey = Enum.GetKey( null, enumValue, pfc );
+                        sKey = Enum.GetKey( null, enumValue, valueTypeId );
                         vta = null;
                         if ( !Recycled.TryGetIncarnation( ModelImage, sKey, validsince, out vta ) )
                         {
                             EnumRow = MetaActual.MODES_EnumValues.NewMODES_EnumValuesRow();
                             EnumRow.id = enumValue;
-                            EnumRow.idValueType = pfc;
+                            EnumRow.idValueType = valueTypeId;
                             EnumRow.name = sName;
                             EnumRow.description = sDesc;
                             EnumRow.dtLive1 = validsince;
                             EnumRow[ "dtLive2" ] = dt2;
                             MetaActual.MODES_EnumValues.AddMODES_EnumValuesRow( EnumRow );
-                            Recycled.AddIncarnation( ModelImage,( TimeOrdered )new Enum( EnumRow, TOState.derived ) );
+                            Recycled.AddIncarnation( ModelImage,new Enum( EnumRow, TOState.derived ) );
                         }
                         else
                         {
@@ -245,27 +245,27 @@ namespace Modes.BusinessLogic.SOInteraction
                 }
                 foreach ( XmlElement Type in meta.xDoc.DocumentElement.SelectNodes( "objecttype" ) )
                 {
-                    valueTypeId = XmlConvert.ToInt32( Type.Attributes[ "id" ].Value );
-                    filterDTIndex = XmlConvert.ToInt32(Type.Attributes["useInUI"].Value);
-                    sXtag = Type.Attributes[ "name" ] == null ? null : Type.Attributes[ "name" ].Value;
+                    objectTypeId = XmlConvert.ToInt32( Type.Attributes[ "id" ].Value );
+                    useInUI = XmlConvert.ToInt32(Type.Attributes["useInUI"].Value);
+                    otName = Type.Attributes[ "name" ] == null ? null : Type.Attributes[ "name" ].Value;
                     xTag = Type.Attributes[ "xmltag" ] == null ? null : Type.Attributes[ "xmltag" ].Value;
                     bIcon = Type.HasAttribute( "icon" ) ? Convert.FromBase64String( Type.Attributes[ "icon" ].Value ) : null;
                     spInfrangible = DBNull.Value;
                     if ( "station".Equals( xTag ) )
                         spInfrangible = 1;
-                    sKey = ObjectType.GetKey( null, valueTypeId );
+                    sKey = ObjectType.GetKey( null, objectTypeId );
                     ota = null;
                     if ( !ModelImage.TryGetValue( sKey, out ota ) || ota == null || ota.Count == 0 )
                     {/* Добавление типа обьекта */
                         OtRow = MetaActual.MODES_ObjectTypes.NewMODES_ObjectTypesRow();
-                        OtRow.id = valueTypeId;
-                        OtRow.description = sXtag;
+                        OtRow.id = objectTypeId;
+                        OtRow.description = otName;
                         OtRow.xmlTag = OtRow.name = xTag;
                         OtRow.icon = bIcon;
                         OtRow[ "infrangible" ] = spInfrangible;
-                        OtRow.useInUI = filterDTIndex;
+                        OtRow.useInUI = useInUI;
                         MetaActual.MODES_ObjectTypes.AddMODES_ObjectTypesRow( OtRow );
-                        Recycled.AddIncarnation( ModelImage,( Recycled )new ObjectType( OtRow, TOState.derived ) );
+                        Recycled.AddIncarnation( ModelImage,new ObjectType( OtRow, TOState.derived ) );
                     }
                     else
                     {/* Изменение типа обьекта */
@@ -274,38 +274,38 @@ namespace Modes.BusinessLogic.SOInteraction
                         OtRow.xmlTag = OtRow.name = xTag;
                         OtRow.icon = bIcon;
                         OtRow[ "infrangible" ] = spInfrangible;
-                        OtRow.useInUI = filterDTIndex;
-                        OtRow.description = sXtag;
+                        OtRow.useInUI = useInUI;
+                        OtRow.description = otName;
                     }
                     foreach ( XmlElement prm in Type.ChildNodes )
                     {
-                        objectTypeId = prmId = XmlConvert.ToInt32( prm.Attributes[ "id" ].Value );
-                        inpVal = prm.HasAttribute( "name_short" ) ? prm.Attributes[ "name_short" ].Value : string.Empty;
-                        inpSrc = prm.HasAttribute( "xmltag" ) ? prm.Attributes[ "xmltag" ].Value : string.Empty;
-                        xTagValueTypeId = XmlConvert.ToInt32( prm.Attributes[ "type" ].Value );
+                        prmId = XmlConvert.ToInt32( prm.Attributes[ "id" ].Value );
+                        shortName = prm.HasAttribute( "name_short" ) ? prm.Attributes[ "name_short" ].Value : string.Empty;
+                        prmXmlTag = prm.HasAttribute( "xmltag" ) ? prm.Attributes[ "xmltag" ].Value : string.Empty;
+                        prmValueTypeId = XmlConvert.ToInt32( prm.Attributes[ "type" ].Value );
                         prma = null;
                         sKey = Param_.GetKey( null, prmId );
                         if ( !ModelImage.TryGetValue( sKey, out prma ) || prma == null || prma.Count == 0 )
                         {/* Добавление типа параметра */
                             PrmRow = MetaActual.MODES_Params.NewMODES_ParamsRow();
                             PrmRow.id = prmId;
-                            PrmRow.name = inpVal;
-                            PrmRow.xmlTag = inpSrc;
-                            PrmRow.idValueType = xTagValueTypeId;
+                            PrmRow.name = shortName;
+                            PrmRow.xmlTag = prmXmlTag;
+                            PrmRow.idValueType = prmValueTypeId;
                             MetaActual.MODES_Params.AddMODES_ParamsRow( PrmRow );
-                            Recycled.AddIncarnation( ModelImage,( Recycled )new Param_( PrmRow, TOState.derived ) );
+                            Recycled.AddIncarnation( ModelImage,new Param_( PrmRow, TOState.derived ) );
                         }
                         else
                         {/* Изменение типа параметра */
                             prma[ 0 ].state = TOState.derived;
                             PrmRow = (MetadataDataSet.MODES_ParamsRow)prma[0].Dr;
-                            PrmRow.idValueType = xTagValueTypeId;
-                            PrmRow.name = inpVal;
-                            PrmRow.xmlTag = inpSrc;
+                            PrmRow.idValueType = prmValueTypeId;
+                            PrmRow.name = shortName;
+                            PrmRow.xmlTag = prmXmlTag;
                         }
                         /* Добавление параметра */
                         @const = prm.Name.Equals( "constparam" ); 
-                        orderingDT = TimeConv( XmlConvert.ToDateTime( prm.Attributes[ "dtlive1" ].Value, XmlDateTimeSerializationMode.Unspecified ), meta.CP.Gate.idArea.Value );
+                        prmDtLive1 = TimeConv( XmlConvert.ToDateTime( prm.Attributes[ "dtlive1" ].Value, XmlDateTimeSerializationMode.Unspecified ), meta.CP.Gate.idArea.Value );
                         dt2 = DBNull.Value;
                         if ( prm.HasAttribute( "dtlive2" ) )
                             dt2 = TimeConv( XmlConvert.ToDateTime( prm.Attributes[ "dtlive2" ].Value, XmlDateTimeSerializationMode.Unspecified ), meta.CP.Gate.idArea.Value );
@@ -313,8 +313,8 @@ namespace Modes.BusinessLogic.SOInteraction
                         sDesc = prm.Attributes[ "name" ].Value;
                         order = prm.HasAttribute("order") ? XmlConvert.ToInt32(prm.Attributes["order"].Value) : 0;
 
-                        no_init = isRequired = false; defSource = inpSrcVal = DBNull.Value;
-                        valueInEnumVT = -1; object dontEditInUI = DBNull.Value;
+                        isInput = isRequired = false; defSource = defVal = DBNull.Value;
+                        step = -1; object dontEditInUI = DBNull.Value;
                         isVSVGO = prm.HasAttribute("isVSVGO") ? prm.Attributes["isVSVGO"].Value.Equals("1") : true;
                         isRSV = prm.HasAttribute("isRSV") ? prm.Attributes["isRSV"].Value.Equals("1") : true;
                         isOU = prm.HasAttribute("isOU") ? prm.Attributes["isOU"].Value.Equals("1") : true;
@@ -358,31 +358,31 @@ namespace Modes.BusinessLogic.SOInteraction
                         {
                             dontEditInUI = false;
                         }
-                        if ( !( bool )@const )
+                        if ( !@const )
                         {
-                            valueInEnumVT = XmlConvert.ToInt32( prm.Attributes[ "step" ].Value );
-                            no_init = prm.Attributes[ "input" ].Value.Equals( "1" );
+                            step = XmlConvert.ToInt32( prm.Attributes[ "step" ].Value );
+                            isInput = prm.Attributes[ "input" ].Value.Equals( "1" );
                             isRequired = prm.Attributes["required"].Value.Equals("1");
                             if (prm.HasAttribute("defsource"))
                                 defSource = XmlConvert.ToInt32(prm.Attributes["defsource"].Value);
                             else
                                 defSource = DBNull.Value;
-                            inpSrcVal = prm.HasAttribute( "defval" ) ? prm.Attributes[ "defval" ].Value : null;
+                            defVal = prm.HasAttribute( "defval" ) ? prm.Attributes[ "defval" ].Value : null;
                         }
                         ObjTypeParam otu = null;
                         Recycled otuIncarnation = null;
-                        sKey = ObjTypeParam.GetKey( null, valueTypeId, prmId, ( bool )@const);
-                        if ( !Recycled.TryGetIncarnation( ModelImage, sKey, orderingDT, out otuIncarnation ) )
+                        sKey = ObjTypeParam.GetKey( null, objectTypeId, prmId, @const);
+                        if ( !Recycled.TryGetIncarnation( ModelImage, sKey, prmDtLive1, out otuIncarnation ) )
                         {
                             OTpRow = MetaActual.MODES_ObjectTypes_Params.NewMODES_ObjectTypes_ParamsRow();
-                            OTpRow.idObjectType = valueTypeId;
+                            OTpRow.idObjectType = objectTypeId;
                             OTpRow.idParam = prmId;
-                            OTpRow._const = ( bool )@const;
-                            OTpRow.dtLive1 = orderingDT;
+                            OTpRow._const = @const;
+                            OTpRow.dtLive1 = prmDtLive1;
                             OTpRow[ "dtLive2" ] = dt2;
-                            OTpRow.input = no_init;
+                            OTpRow.input = isInput;
                             OTpRow.required = isRequired;
-                            OTpRow[ "defVal" ] = inpSrcVal;
+                            OTpRow[ "defVal" ] = defVal;
                             OTpRow[ "defSource" ] = defSource;
                             OTpRow.idSource = src;
                             OTpRow.order = order;
@@ -391,18 +391,18 @@ namespace Modes.BusinessLogic.SOInteraction
                             OTpRow.dontEditInUI = (dontEditInUI as bool?).HasValue && ((bool)dontEditInUI);
 
                             MetaActual.MODES_ObjectTypes_Params.AddMODES_ObjectTypes_ParamsRow( OTpRow );
-                            Recycled.AddIncarnation( ModelImage, ( TimeOrdered )( otu = new ObjTypeParam( OTpRow, TOState.derived ) ), default( DateTime? ) );
+                            Recycled.AddIncarnation( ModelImage, otu = new ObjTypeParam( OTpRow, TOState.derived ), default( DateTime? ) );
                         }
                         else
                         {
                             otu = (ObjTypeParam)otuIncarnation;
                             otu.state = TOState.derived;
-                            Recycled.clearOld( ModelImage, (TimeOrdered)otu );
+                            Recycled.clearOld( ModelImage, otu );
                             OTpRow = ( MetadataDataSet.MODES_ObjectTypes_ParamsRow )otu.Dr;
                             OTpRow[ "dtLive2" ] = dt2;
-                            OTpRow.input = no_init;
+                            OTpRow.input = isInput;
                             OTpRow.required = isRequired;
-                            OTpRow[ "defVal" ] = inpSrcVal;
+                            OTpRow[ "defVal" ] = defVal;
                             OTpRow[ "defSource" ] = defSource;
                             OTpRow.idSource = src;
                             OTpRow.order = order;
@@ -412,11 +412,9 @@ namespace Modes.BusinessLogic.SOInteraction
                         }
                         ///Добавление зависимостей типам задач(клииенты, сервреа)
                         MetadataDataSet.MODES_ObjectTypesParams_TaskRow otopTask = null;
-                        MetadataDataSet.MODES_ObjectTypesParams_TaskRow otopLink;
                         if ((otopTask = otu.Tascs[0]) == null & isVSVGO)
                         { //Планирование
-                            otu.Tascs[0] = otopLink = MetaActual.MODES_ObjectTypesParams_Task.NewMODES_ObjectTypesParams_TaskRow();
-                            otopTask = otopLink;
+                            otu.Tascs[0] = otopTask = MetaActual.MODES_ObjectTypesParams_Task.NewMODES_ObjectTypesParams_TaskRow();
                             otopTask["idOtp"] = otu.Dr["id"];
                             otopTask.idTask = 0;
                             otopTask.isClient = false;
@@ -430,8 +428,7 @@ namespace Modes.BusinessLogic.SOInteraction
                             }
                         if ((otopTask = otu.Tascs[1]) == null & isRSV)
                         { //Сводки
-                            otu.Tascs[1] = otopLink = MetaActual.MODES_ObjectTypesParams_Task.NewMODES_ObjectTypesParams_TaskRow();
-                            otopTask = otopLink;
+                            otu.Tascs[1] = otopTask = MetaActual.MODES_ObjectTypesParams_Task.NewMODES_ObjectTypesParams_TaskRow();
                             otopTask["idOtp"] = otu.Dr["id"];
                             otopTask.idTask = 1;
                             otopTask.isClient = false;
@@ -445,8 +442,7 @@ namespace Modes.BusinessLogic.SOInteraction
                             }
                         if ((otopTask = otu.Tascs[2]) == null & isOU)
                         { //ОУ
-                            otu.Tascs[2] = otopLink = MetaActual.MODES_ObjectTypesParams_Task.NewMODES_ObjectTypesParams_TaskRow();
-                            otopTask = otopLink;
+                            otu.Tascs[2] = otopTask = MetaActual.MODES_ObjectTypesParams_Task.NewMODES_ObjectTypesParams_TaskRow();
                             otopTask["idOtp"] = otu.Dr["id"];
                             otopTask.idTask = 2;
                             otopTask.isClient = false;
@@ -458,7 +454,7 @@ namespace Modes.BusinessLogic.SOInteraction
                                 otopTask.Delete();
                                 otu.Tascs[2] = null;
                             }
-                        if (!(bool)@const)
+                        if (!@const)
                         {
                             otu.AreaRemoveFlag[ meta.CP.Gate.idArea.Value ] = false;
                             if ( otu.Areas[ meta.CP.Gate.idArea.Value ] == null )
@@ -466,11 +462,11 @@ namespace Modes.BusinessLogic.SOInteraction
                                 otu.Areas[ meta.CP.Gate.idArea.Value ] = MetaActual.MODES_ObjectTypesParams_Area.NewMODES_ObjectTypesParams_AreaRow();
                                 otu.Areas[ meta.CP.Gate.idArea.Value ][ "idOtp" ] = otu.Dr[ "id" ];
                                 otu.Areas[ meta.CP.Gate.idArea.Value ].idArea = meta.CP.Gate.idArea.Value;
-                                otu.Areas[ meta.CP.Gate.idArea.Value ].step = valueInEnumVT;
+                                otu.Areas[ meta.CP.Gate.idArea.Value ].step = step;
                                 MetaActual.MODES_ObjectTypesParams_Area.AddMODES_ObjectTypesParams_AreaRow( otu.Areas[ meta.CP.Gate.idArea.Value ] );
                             }
                             else
-                                otu.Areas[ meta.CP.Gate.idArea.Value ].step = valueInEnumVT;
+                                otu.Areas[ meta.CP.Gate.idArea.Value ].step = step;
                         }
                     }
                 }
