@@ -79,15 +79,15 @@ namespace Modes.BusinessLogic.SOInteraction
                     foreach (DataRow R in MetaActual.MODES_ObjectTypes_Params.Select())
                     {
                         MetadataDataSet.MODES_ObjectTypes_ParamsRow oPTR = (MetadataDataSet.MODES_ObjectTypes_ParamsRow)R;
-                        ObjTypeParam ParsnipsOTP = new ObjTypeParam(oPTR, TOState.existent);
-                        ParsnipsOTP.AreaRemoveFlag[0] = updateZ1;
-                        ParsnipsOTP.AreaRemoveFlag[1] = updateZ2;
+                        ObjTypeParam otp = new ObjTypeParam(oPTR, TOState.existent);
+                        otp.AreaRemoveFlag[0] = updateZ1;
+                        otp.AreaRemoveFlag[1] = updateZ2;
                         if (oPTR.idSource == 3
                             || !(updateZ1 & updateZ2)
-                               && (updateZ1 & ParsnipsOTP.Areas[0] == null | updateZ2 & ParsnipsOTP.Areas[1] == null))
-                            Recycled.AddIncarnation(ModelImage, ParsnipsOTP);
+                               && (updateZ1 & otp.Areas[0] == null | updateZ2 & otp.Areas[1] == null))
+                            Recycled.AddIncarnation(ModelImage, otp);
                         else
-                            Recycled.AddIncarnation(ModelImage, ParsnipsOTP, dtTarget);
+                            Recycled.AddIncarnation(ModelImage, otp, dtTarget);
                     }
                     foreach (DataRow R in DSScheduleAbonents.MODES_Schedule.Select())
                     {
@@ -197,15 +197,11 @@ namespace Modes.BusinessLogic.SOInteraction
                 try
                 {
                     // Запрос НСИ
-                    string s = "Полученение реестра оборудования от имени " + CP.clientId;
-                    var cyr = MVers.CyrPr += (int)(MVers.PrAdd * 0.8);
-                    SendNotify(s, cyr);
+                    SendNotify("Полученение реестра оборудования от имени " + CP.clientId, MVers.CyrPr += (int)(MVers.PrAdd * 0.8));
                     MessageManager.ResultSOSend res = MessageManager.GetNSIObjects(CP, dtTarget, LogPrefix);
 
                     reply = res.Result;
-                    s = "Анализ полученного реестра оборудования";
-                    cyr = MVers.CyrPr += (int)(MVers.PrAdd * 0.2);
-                    SendNotify(s, cyr);
+                    SendNotify("Анализ полученного реестра оборудования", MVers.CyrPr += (int)(MVers.PrAdd * 0.2));
 
                     what = "обработке";
                     // выявление несоответствия моделям в кэше конфигурации

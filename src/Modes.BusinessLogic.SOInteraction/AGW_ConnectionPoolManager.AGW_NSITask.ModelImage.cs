@@ -155,14 +155,14 @@ namespace Modes.BusinessLogic.SOInteraction
                                 EQDS.MODES_ConstVal.AddMODES_ConstValRow(cvr);
                                 RO.CV.Add(CV = new ConstV(cvr));
                                 if ((idParamOnOTP % 10).Equals(1))
-                                    ((ConstV)CV).Value = ParamValue;
+                                    CV.Value = ParamValue;
                             }
                             else
                             {
-                                EquipmentsDataSet.MODES_ConstValRow cvr = (EquipmentsDataSet.MODES_ConstValRow)((ConstV)CV).Dr;
+                                EquipmentsDataSet.MODES_ConstValRow cvr = (EquipmentsDataSet.MODES_ConstValRow)CV.Dr;
                                 cvr.value = ParamValue;
                                 if ((idParamOnOTP % 10).Equals(1))
-                                    ((ConstV)CV).Value = ParamValue;
+                                    CV.Value = ParamValue;
                             }
                             CV.Remove = false;
                         }
@@ -190,7 +190,7 @@ namespace Modes.BusinessLogic.SOInteraction
             internal override List<Modes.NetAccess.MEvent> GetExternalError(string ErrorText)
             {
                 List<Modes.NetAccess.MEvent> RezList = new List<Modes.NetAccess.MEvent>();
-                RezList.Add(new Modes.NetAccess.MEventNSIInfoGW(757) { SubSystem = "", Version = DateTime.MinValue, Message = ErrorText });
+                RezList.Add(new Modes.NetAccess.MEventNSIInfoGW(Modes.NetAccess.EEventID.UnknownGWNSIRequestEventID) { SubSystem = "", Version = DateTime.MinValue, Message = ErrorText });
                 return RezList;
             }
             public override string ToString()

@@ -223,7 +223,6 @@ namespace Modes.BusinessLogic.SOInteraction
                         foreach (DataRow Row in GateInfrMemberActual.MODES_GateInfrMember.Select())
                         {
                             GateWayDataSet.MODES_GateInfrMemberRow Nom = (GateWayDataSet.MODES_GateInfrMemberRow)Row;
-                            string RR = StationOnGates_.GetKey(Nom, null);
                             Recycled.AddIncarnation(ModelImage, new StationOnGates_(Nom, TOState.deleted)
                             {
                                 Premission = StationKeys.Contains(Objects_.GetModesKey(Nom.name, 1)),
@@ -401,7 +400,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     if (!string.IsNullOrWhiteSpace(Errors))
                     {
                         Logger.LogWrite(ELevel.warning, ETaskType.NSIAcquisition, string.Format("{0}Были обнаружены ошибки целостности модели (вероятная причина - ошибка последовательности отбновления НСИ): {1}\n", LogPrefix, Errors));
-                        result.ResultMessages.Add(new MEventNSIInfoGW(757)
+                        result.ResultMessages.Add(new MEventNSIInfoGW(EEventID.UnknownGWNSIRequestEventID)
                             {
                                 SubSystem="Model_sz0",
                                 Message = Errors,
@@ -436,7 +435,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 {
                     //Сообщение об ошибке
                     result.IsComplete = false;
-                    result.ResultMessages.Add(new MEventNSIInfoGW(757)
+                    result.ResultMessages.Add(new MEventNSIInfoGW(EEventID.UnknownGWNSIRequestEventID)
                     {
                         SubSystem = "Model_sz0",
                         Message = exc.Message,

@@ -569,10 +569,9 @@ namespace Modes.BusinessLogic.SOInteraction
                             MTSDsc temp = new MTSDsc { MTS = GetMApi().GetGenObjectsForDay(dtTarget, idArea, false), StartUse = DateTime.UtcNow };
                             temp.dtFrom = temp.MTS.DtFrom ?? DateTime.MinValue;
                             temp.dtTo = temp.MTS.DtTo ?? DateTime.MaxValue;
-                            MTSDsc curr = temp;
-                            Lxx.Add(curr);
+                            Lxx.Add(temp);
 
-                            return GetFromCash(clientId, curr, out ITarget);
+                            return GetFromCash(clientId, temp, out ITarget);
                         }
                         if (oldestItem != -1)
                         {
@@ -586,17 +585,16 @@ namespace Modes.BusinessLogic.SOInteraction
                                 MTSDsc temp = new MTSDsc { MTS = GetMApi().GetGenObjectsForDay(dtTarget, idArea, false), StartUse = DateTime.UtcNow };
                                 temp.dtFrom = temp.MTS.DtFrom ?? DateTime.MinValue;
                                 temp.dtTo = temp.MTS.DtTo ?? DateTime.MaxValue;
-                                MTSDsc curr = temp;
 
                                 mtsTarget.MTS = null;
                                 mtsTarget.Clients.Clear();
                                 mtsTarget.Clients = null;
 
                                 Lxx.RemoveAt(oldestItem);
-                                Lxx.Add(curr);
+                                Lxx.Add(temp);
 
 
-                                return GetFromCash(clientId, curr, out ITarget);
+                                return GetFromCash(clientId, temp, out ITarget);
 
 
                             }
