@@ -385,7 +385,6 @@ namespace Modes.BusinessLogic.SOInteraction
                 List<GateConnectionParam> lstGenCP,InstandetGen;
                 XmlDocument Vs;
                 DateTime Ntf;
-                Exception ex;
 
                 try
                 {
@@ -415,9 +414,8 @@ namespace Modes.BusinessLogic.SOInteraction
                                     _versions.Add(cp.Gate.idGate, new KeyValuePair<GateConnectionParam, DateTime>(cp, Ntf));
                             }
                         }
-                        catch (Exception FIexc)
+                        catch (Exception ex)
                         {
-                            ex = FIexc;
                             trR.IsComplete = false;
                             trR.Comment = ErrorText;
                             errs = new Modes.NetAccess.MEventNSIInfoGW(759);
@@ -436,9 +434,8 @@ namespace Modes.BusinessLogic.SOInteraction
                         trR.ResultMessages.Add(errs);
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    ex = ex2;
                     trR.IsComplete = false; trR.ResultMessages.Clear();
                     errs = new Modes.NetAccess.MEventNSIInfoGW(759);
                     errs.SubSystem = string.Empty;
@@ -459,32 +456,28 @@ namespace Modes.BusinessLogic.SOInteraction
                 ResultTaskOperate trR = Vers(5);
                 if (!trR.IsComplete) return trR;
 
-                List<MEvent> ErrFromVers; ErrFromVers = new List<MEvent>(trR.ResultMessages); trR.ResultMessages.Clear();
+                trR.ResultMessages.Clear();
                 Modes.NetAccess.MEventNSIInfoGW errs;
-                Exception ex;
                 bool IsSet;
                 try
                 {
                     try
                     {
-                        string GetStr = "Полученение новостей ";
-                        SendNotify(GetStr, _cyrPr += _prAdd);
+                        SendNotify("Полученение новостей ", _cyrPr += _prAdd);
                         try
                         {
-                            KeyValuePair<int, KeyValuePair<GateConnectionParam, DateTime>> d;
                             foreach (KeyValuePair<int, KeyValuePair<GateConnectionParam, DateTime>> D in _versions)
                             {
-                                d = D;
                                 DateTime gtVers = DateTime.MinValue; IsSet = false;
                                 try
                                 {
                                     System.Threading.Monitor.Enter(LockerManager, ref IsSet);
-                                    gtVers = _mngrNews.GetNewsVersionByGate(d.Key);
+                                    gtVers = _mngrNews.GetNewsVersionByGate(D.Key);
                                 }
                                 finally { if (IsSet) System.Threading.Monitor.Exit(LockerManager); }
-                                if (gtVers < d.Value.Value | AllForced)
+                                if (gtVers < D.Value.Value | AllForced)
                                 {
-                                    MessageManager.ResultSOSend RS = AGW_ConnectionPoolManager.MessageManager.GetNewsMeta(d.Value.Key,
+                                    MessageManager.ResultSOSend RS = AGW_ConnectionPoolManager.MessageManager.GetNewsMeta(D.Value.Key,
                                         (gtVers == DateTime.MinValue | AllForced) ? DateTime.Now.AddMonths(-3) : dtTarget, LogPrefix);
                                     foreach (XmlElement ND in RS.Result.DocumentElement.SelectNodes("newsitem"))
                                         _news.Add(new News(-1, new Guid(ND.Attributes["uid"].Value), XmlConvert.ToDateTime(ND.Attributes["create"].Value, XmlDateTimeSerializationMode.Unspecified),
@@ -492,20 +485,20 @@ namespace Modes.BusinessLogic.SOInteraction
                                             XmlConvert.ToDateTime(ND.Attributes["publish"].Value, XmlDateTimeSerializationMode.Unspecified),
                                             ND.Attributes["caption"].Value,
                                             Encoding.Unicode.GetString(Convert.FromBase64String(ND.Attributes["body"].Value)),
-                                            ND.Attributes["author"].Value, d.Value.Key.Gate.idGate, false));
+                                            ND.Attributes["author"].Value, D.Value.Key.Gate.idGate, false));
 
                                     errs = new Modes.NetAccess.MEventNSIInfoGW(763);
-                                    errs.Message = string.Format("Со шлюза '{0}' получены новости", d.Value.Key.Gate.gateName);
-                                    if (_gates.ContainsKey(d.Value.Key.Gate.idGate)) errs.SubSystem = _gates[d.Value.Key.Gate.idGate].gateName; else errs.SubSystem = d.Value.Key.Gate.gateName;
-                                    errs.Version = d.Value.Value;
+                                    errs.Message = string.Format("Со шлюза '{0}' получены новости", D.Value.Key.Gate.gateName);
+                                    if (_gates.ContainsKey(D.Value.Key.Gate.idGate)) errs.SubSystem = _gates[D.Value.Key.Gate.idGate].gateName; else errs.SubSystem = D.Value.Key.Gate.gateName;
+                                    errs.Version = D.Value.Value;
                                     trR.ResultMessages.Add(errs);
                                 }
                                 else
                                 {
                                     errs = new Modes.NetAccess.MEventNSIInfoGW(763);
-                                    errs.Message = string.Format("Новости актуальны", d.Value.Key.Gate.gateName);
-                                    if (_gates.ContainsKey(d.Value.Key.Gate.idGate)) errs.SubSystem = _gates[d.Value.Key.Gate.idGate].gateName; else errs.SubSystem = d.Value.Key.Gate.gateName;
-                                    errs.Version = d.Value.Value;
+                                    errs.Message = string.Format("Новости актуальны", D.Value.Key.Gate.gateName);
+                                    if (_gates.ContainsKey(D.Value.Key.Gate.idGate)) errs.SubSystem = _gates[D.Value.Key.Gate.idGate].gateName; else errs.SubSystem = D.Value.Key.Gate.gateName;
+                                    errs.Version = D.Value.Value;
                                     trR.ResultMessages.Add(errs);
                                 }
                             }
@@ -516,17 +509,15 @@ namespace Modes.BusinessLogic.SOInteraction
                         }
                         _cyrPr = 75;
                     }
-                    catch (Exception FIe)
+                    catch (Exception ex)
                     {
-                        ex = FIe;
                         Logger.LogWrite(ELevel.Error, ETaskType.Sync, LogPrefix + ex.Message);
                         throw new Exception(ex.Message);
                     }
 
                     try
                     {
-                        string GetStr = "Сохранение новостей";
-                        SendNotify(GetStr, _cyrPr += 5);
+                        SendNotify("Сохранение новостей", _cyrPr += 5);
                         if (_news != null && _news.Count > 0)
                         {
                             IsSet = false;
@@ -549,16 +540,14 @@ namespace Modes.BusinessLogic.SOInteraction
                         }
                         AGW_ConnectionPoolManager.mngrOptions.SetLastNewsSyncDate(TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(DateTime.UtcNow).Date));
                     }
-                    catch (Exception FIe)
+                    catch (Exception ex)
                     {
-                        ex = FIe;
                         Logger.LogWrite(ELevel.Error, ETaskType.Sync, LogPrefix + "Ошибка на стадии заненсения обновлений в БД: " + ex.Message);
                         throw new Exception("Полученные новости некорректны.");
                     }
                 }
-                catch (Exception FIexc)
+                catch (Exception ex)
                 {
-                    ex = FIexc;
                     trR.IsComplete = false; trR.ResultMessages.Clear();
                     errs = new Modes.NetAccess.MEventNSIInfoGW(759);
                     errs.SubSystem = string.Empty;
