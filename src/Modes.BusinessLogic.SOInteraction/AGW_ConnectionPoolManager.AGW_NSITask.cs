@@ -257,9 +257,8 @@ namespace Modes.BusinessLogic.SOInteraction
                             plan.AddObject(ppom = new Modes.DataAccess.GraphInitialization.PowerPlanObjMod(idObj));
                         Dictionary<int, Dictionary<int, Modes.DataAccess.GraphInitialization.PowerPlanObjParamValueMod>> values = new Dictionary<int, Dictionary<int, Modes.DataAccess.GraphInitialization.PowerPlanObjParamValueMod>>();
                         paramToClean.Clear();
-                        foreach (var PParams in ppom.Params)
+                        foreach (var ppovom in ppom.Params)
                         {
-                            var ppovom = PParams;
                             Dictionary<int, Modes.DataAccess.GraphInitialization.PowerPlanObjParamValueMod> values2;
                             if (!values.TryGetValue(ppovom.IdParam, out values2))
                                 values.Add(ppovom.IdParam, values2 = new Dictionary<int, Modes.DataAccess.GraphInitialization.PowerPlanObjParamValueMod>());

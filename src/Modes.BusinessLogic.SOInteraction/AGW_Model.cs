@@ -91,8 +91,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 Dictionary<string, GateWayDataSet.SubObjectListRow> Ct = new Dictionary<string, GateWayDataSet.SubObjectListRow>(5);
                 foreach (GateWayDataSet.MODES_GateWayConnectRow row in gda.MODES_GateWayConnect)
                 {
-                    GateWayDataSet.MODES_GateWayConnectRow CPRow = row as GateWayDataSet.MODES_GateWayConnectRow;
-                    if (!Ct.ContainsKey(CPRow.clientId)) Ct.Add(CPRow.clientId, null);
+                    if (!Ct.ContainsKey(row.clientId)) Ct.Add(row.clientId, null);
                 }
                 mngrGW.GetPermanentGange(DtTarget.Value, UserLogin, ref dtFrom, ref dtTo);
 
@@ -381,8 +380,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 item.Value.Delete();
             }
 
-            ResultOperation RO = mngrGW.SaveGateWayData(gda);
-            return RO;            
+            return mngrGW.SaveGateWayData(gda);
         }
 
         public ResultOperation UpdateUserRight(GateUserUpdater[] Urgt, string Login)
@@ -472,8 +470,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 }
             }
 
-            ResultOperation RO = mngrGW.SaveGateWayData(gda);
-            return RO;
+            return mngrGW.SaveGateWayData(gda);
         }
 
         public GateWay[] GetAllGates()
@@ -548,9 +545,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 }
             }
 
-            ResultOperation RO = mngrGW.SetGates(gda);
-
-            return RO;
+            return mngrGW.SetGates(gda);
         }
 
         public ResultOperation SetCertificate(TC[] Certs)
@@ -583,8 +578,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 }
             }
 
-            ResultOperation rslt = mngrGW.SaveCertificates(gda);
-            return rslt;
+            return mngrGW.SaveCertificates(gda);
         }
 
         public SertificatePM[] FillCertificateMeta(SertificatePM[] List)
@@ -604,8 +598,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 }
             }
 
-            SertificatePM[] Aout = Certs.ToArray();
-            return Aout;
+            return Certs.ToArray();
         }
 
         public String[] GetAllClientId(string User)
