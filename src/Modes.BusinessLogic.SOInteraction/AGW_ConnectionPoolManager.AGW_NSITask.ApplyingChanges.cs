@@ -383,7 +383,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         }
                     }
                     if (!string.IsNullOrWhiteSpace(eqListWhariguns))
-                        retVal.Add(new MEventNSIInfoGW(EEventID.UnknownGWNSIRequestEventID) { SubSystem = "WrongEQ", Message = "Получено оборудование, не определённое в лицензии: " + eqListWhariguns, Version = DateTime.MinValue });
+                        retVal.Add(new MEventNSIInfoGW(757) { SubSystem = "WrongEQ", Message = "Получено оборудование, не определённое в лицензии: " + eqListWhariguns, Version = DateTime.MinValue });
                 }
                 return retVal;
             }
