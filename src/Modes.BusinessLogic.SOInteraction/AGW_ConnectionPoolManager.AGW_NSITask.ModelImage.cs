@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using Modes.DataAccess;
-using Modes.DataAccess.EquipmentsDataSetTableAdapters;
 using System.Xml;
 using Modes;
-using Modes.DataAccess.DataSetsTableAdapters;
 using Modes.DataAccess.DataSets;
 
 namespace Modes.BusinessLogic.SOInteraction
@@ -157,14 +155,14 @@ namespace Modes.BusinessLogic.SOInteraction
                                 EQDS.MODES_ConstVal.AddMODES_ConstValRow(cvr);
                                 RO.CV.Add(CV = new ConstV(cvr));
                                 if ((idParamOnOTP % 10).Equals(1))
-                                    ((ConstV)CV).Value = ParamValue;
+                                    CV.Value = ParamValue;
                             }
                             else
                             {
-                                EquipmentsDataSet.MODES_ConstValRow cvr = (EquipmentsDataSet.MODES_ConstValRow)((ConstV)CV).Dr;
+                                EquipmentsDataSet.MODES_ConstValRow cvr = (EquipmentsDataSet.MODES_ConstValRow)CV.Dr;
                                 cvr.value = ParamValue;
                                 if ((idParamOnOTP % 10).Equals(1))
-                                    ((ConstV)CV).Value = ParamValue;
+                                    CV.Value = ParamValue;
                             }
                             CV.Remove = false;
                         }
@@ -192,7 +190,7 @@ namespace Modes.BusinessLogic.SOInteraction
             internal override List<Modes.NetAccess.MEvent> GetExternalError(string ErrorText)
             {
                 List<Modes.NetAccess.MEvent> RezList = new List<Modes.NetAccess.MEvent>();
-                RezList.Add(new Modes.NetAccess.MEventNSIInfoGW(757) { SubSystem = "", Version = DateTime.MinValue, Message = ErrorText });
+                RezList.Add(new Modes.NetAccess.MEventNSIInfoGW(Modes.NetAccess.EEventID.UnknownGWNSIRequestEventID) { SubSystem = "", Version = DateTime.MinValue, Message = ErrorText });
                 return RezList;
             }
             public override string ToString()
@@ -426,10 +424,10 @@ namespace Modes.BusinessLogic.SOInteraction
             {
                 public int Id { get { return ((EquipmentsDataSet.MODES_ObjectsRow)Dr).id; } }
                 public List<ConstV> CV;
-                private bool xq;
-                private string xt;
-                private string xr;
-                private System.Nullable<int> xu;
+                private bool _isStation;
+                private string _modesHigherKey;
+                private string _modesKey;
+                private int? _idArea;
                 private static Func<EquipmentsDataSet.MODES_ConstValRow, ConstV> ConstValConvertor=new Func<EquipmentsDataSet.MODES_ConstValRow,ConstV>(xx => new ConstV(xx));
             }
         }
