@@ -10,11 +10,8 @@ using System.Data.SqlClient;
 using Modes;
 using Modes.DataAccess;
 using Modes.NetAccess;
-using Modes.CoreXmlSchema;
 using Modes.Api;
 using Modes.Common;
-using Modes.Soap.MessagePresenter;
-using Modes.Soap.ISO;
 using Modes.BusinessLogic.SOInteraction;
 
 namespace Modes.BusinessLogic.SOInteraction

@@ -1,7 +1,5 @@
-using Infrastructure;
 using Modes.DataAccess;
 using Modes.NetAccess;
-using NWModes;
 using System;
 using System.Collections.Generic;
 using System.IO.Compression;

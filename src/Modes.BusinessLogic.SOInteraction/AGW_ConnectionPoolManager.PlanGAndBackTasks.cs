@@ -5,8 +5,6 @@ using System.Xml;
 using Modes.Common;
 using Modes.NetAccess;
 using Modes.DataAccess;
-using Modes.RoleProvider;
-using Modes.SecurityReal;
 using System.Linq;
 
 namespace Modes.BusinessLogic.SOInteraction

@@ -5,7 +5,6 @@ using System.Text;
 using System.Xml;
 using System.Data.SqlClient;
 using Modes.DataAccess;
-using Modes.DataAccess.TableAdapters;
 using Modes.NetAccess;
 using Modes.Api;
 using Modes.BusinessLogic.SO;

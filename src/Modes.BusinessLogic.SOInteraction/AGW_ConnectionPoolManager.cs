@@ -10,7 +10,6 @@ using Modes.NetAccess;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using Modes.DataAccess.News;
-using Modes.Interval;
 using Modes.DataAccess.GraphInitialization;
 using System.Xml.Serialization;
 using System.Security.Cryptography;
