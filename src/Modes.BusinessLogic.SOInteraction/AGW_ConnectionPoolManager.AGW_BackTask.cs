@@ -26,7 +26,7 @@ namespace Modes.BusinessLogic.SOInteraction
             {
                 Logger.LogWrite(ELevel.Medium, ETaskType.SoapDB, String.Format("{0}Получение {1} {2} обратного хода{3}: тип {4}; дата {5}",
                     LogPrefix, GetPriority(), AllForced ? "всего" : "неактуального",
-                    String.IsNullOrWhiteSpace(ClientId) ? (String)null : String.Format(" участником {0} ({1})", ClientId, Gate),
+                    String.IsNullOrWhiteSpace(ClientId) ? null : String.Format(" участником {0} ({1})", ClientId, Gate),
                     TargetTask, TimeConverter.SystemToLocalHqEx(dtTarget).ToShortDateString()));
 
                 //Локальная таблица актуальных версий
@@ -36,8 +36,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 {
                     if (mngrBackVersion != null)
                     {
-                        List<GateTaskVersion> sdasd = mngrBackVersion.GetBack53500Versions(this.dtTarget);
-                        foreach (GateTaskVersion TaskVersion in sdasd)
+                        foreach (GateTaskVersion TaskVersion in mngrBackVersion.GetBack53500Versions(this.dtTarget))
                             if (TaskVersion.xTask == (Int32)TargetTask)
                             {
                                 DateTime NewVersion = DateTime.MinValue;
@@ -78,7 +77,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     DateTime LastVer = DateTime.MinValue;
                     if (!this.AllForced)
                     {
-                        SendNotify("Получение актуальных версий на шлюзе " + Connections[0].Gate.gateName, CyrPr = (Int32)(10));
+                        SendNotify("Получение актуальных версий на шлюзе " + Connections[0].Gate.gateName, CyrPr = 10);
 
                         List<BackInfo> BUH = GetBackVersionInfo(Connections[0], result);
                         if (BUH != null)
@@ -116,7 +115,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         }
                         else
                         {
-                            result.ResultMessages.Add(new MEventBack((Int32)(955))
+                            result.ResultMessages.Add(new MEventBack((Int32)MessageCodes.mcBack955_VersionGraphicsBackNotAvalible)
                             {
                                 Day = dtTarget,
                                 Message = String.Format("Для участника {0} уведомления СО этапа {1} на шлюзе {2} актуальны.",
@@ -188,7 +187,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 {
                     result.IsComplete = false;
                     result.ResultMessages.Clear();
-                    result.ResultMessages.Add(new MEventBack((Int32)(955))
+                    result.ResultMessages.Add(new MEventBack((Int32)MessageCodes.mcBack955_VersionGraphicsBackNotAvalible)
                     {
                         Day = dtTarget,
                         Message = String.Format("При получении со шлюза '{0}' уведомления СО на этап {1} за {2} возникла ошибка: \r\n{3}",
@@ -252,7 +251,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     if (!String.IsNullOrWhiteSpace(svReslt.Warning))
                     {
                         result.IsComplete = false;
-                        result.ResultMessages.Add(new MEventBack((Int32)(955))
+                        result.ResultMessages.Add(new MEventBack((Int32)MessageCodes.mcBack955_VersionGraphicsBackNotAvalible)
                         {
                             Type = TargetTask,
                             clientId = CP.clientId,
@@ -281,7 +280,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
                     foreach (SubStations SS in CP.SubInfr)
                         if (svReslt.Statinos.Contains(SS.name))
-                            result.ResultMessages.Add(new MEventBack((Int32)(951))
+                            result.ResultMessages.Add(new MEventBack(951)
                             {
                                 Type = TargetTask,
                                 clientId = SS.name,
@@ -296,7 +295,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
                     curStat = "ошибка отправки квитанции о получении уведомления СО";
                     SendNotify("Отправка квитанции о получени от участника " + GetClietn(CP),
-                        CyrPr = (Int32)(CyrPr) );
+                        CyrPr);
                     //Отправка квитанции обратного хода
                     try
                     {
@@ -318,7 +317,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 catch (Exception ex)
                 {
                     result.IsComplete = false;
-                    result.ResultMessages.Add(new MEventBack((Int32)(955))
+                    result.ResultMessages.Add(new MEventBack((Int32)MessageCodes.mcBack955_VersionGraphicsBackNotAvalible)
                     {
                         Type = TargetTask,
                         clientId = CP.clientId,
@@ -361,7 +360,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 {
                     lst = null;
                     result.IsComplete = false;
-                    result.ResultMessages.Add(new MEventBack((Int32)(955))
+                    result.ResultMessages.Add(new MEventBack((Int32)MessageCodes.mcBack955_VersionGraphicsBackNotAvalible)
                     {
                         clientId = CP.clientId,
                         Day = dtTarget,
@@ -388,7 +387,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 foreach (GateConnectionParam Connection in GetInfoConnection)
                     if (!ResultIDGate.ContainsKey(Connection.Gate.idGate))
                     {
-                        SendNotify("Получение версий обратного хода на шлюзе " + Connection.Gate.gateName, CyrPr = (Int32)(CyrPr + AddPr));
+                        SendNotify("Получение версий обратного хода на шлюзе " + Connection.Gate.gateName, CyrPr = CyrPr + AddPr);
                         List<BackInfo> TDDD = GetBackVersionInfo(Connection, result);
                         if (TDDD != null)
                         {
@@ -406,7 +405,7 @@ namespace Modes.BusinessLogic.SOInteraction
             internal override List<MEvent> GetExternalError(String ErrorText)
             {
                 List<MEvent> res = new List<MEvent>();
-                res.Add(new MEventBack((Int32)(955))
+                res.Add(new MEventBack((Int32)MessageCodes.mcBack955_VersionGraphicsBackNotAvalible)
                 {
                     Day = dtTarget,
                     Message = ErrorText
@@ -417,8 +416,8 @@ namespace Modes.BusinessLogic.SOInteraction
             public override String ToString()
             {
                 return String.Format("{0}Получение {1} уведомлений СО этапа '{2}'{3} на '{4}', смещение {5}",
-                    LogPrefix, GetData ? (String)null : "версий", TargetTask,
-                        String.IsNullOrWhiteSpace(ClientId) ? (String)null : " участником " + ClientId,
+                    LogPrefix, GetData ? null : "версий", TargetTask,
+                        String.IsNullOrWhiteSpace(ClientId) ? null : " участником " + ClientId,
                         TimeConverter.SystemToLocalHqEx(dtTarget).ToShortDateString(), this.WaitTime());
             }
 

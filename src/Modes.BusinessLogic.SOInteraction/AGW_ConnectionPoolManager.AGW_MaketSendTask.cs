@@ -34,7 +34,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
             public AGW_MaketSendTask(Guid Mrid, SendType SendType, Boolean FullErrorMessage, String UserLogin,
                 Boolean GenerateSysMessage)
-                : base(Priority.SendMaket, DateTime.MinValue, (Int64)0, (Int64)10, -1, -1, UserLogin)
+                : base(Priority.SendMaket, DateTime.MinValue, 0, 10, -1, -1, UserLogin)
             {
                 this.Mrid = Mrid;
                 this.SendType = SendType;

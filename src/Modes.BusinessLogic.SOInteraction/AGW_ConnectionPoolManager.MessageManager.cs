@@ -185,8 +185,7 @@ namespace Modes.BusinessLogic.SOInteraction {
                 XmlDocument OriginalAcc;
                 ResultSOSend Results = SendAcknowledge("pg", LogPrefix, CP, dt, PGLayer, out OriginalAcc, AGW_ConnectionPoolManager.GetReservURI(CP), GenerateException, throwIfMPPMError);
 
-                IApiGateConnect API = AGW_ConnectionPoolManager.GetMApi();
-                API.SaveOriginal(TimeConverter.LocalHqToSystemEx(dt), (OriginalStorageType)((int)(OriginalStorageType.PGACC) + PGLayer), CP.Gate.idGate, DateTime.UtcNow, OriginalAcc, Results.Result);
+                AGW_ConnectionPoolManager.GetMApi().SaveOriginal(TimeConverter.LocalHqToSystemEx(dt), (OriginalStorageType)((int)(OriginalStorageType.PGACC) + PGLayer), CP.Gate.idGate, DateTime.UtcNow, OriginalAcc, Results.Result);
 
                 return Results;
             }
@@ -226,8 +225,7 @@ namespace Modes.BusinessLogic.SOInteraction {
                 XmlDocument OriginalAcc;
                 ResultSOSend Results = SendAcknowledge("back", LogPrefix, CP, dt, Task, out OriginalAcc, AGW_ConnectionPoolManager.GetReservURI(CP), GenerateException, throwIfMPPMError);
 
-                IApiGateConnect API = AGW_ConnectionPoolManager.GetMApi();
-                API.SaveOriginal(TimeConverter.LocalHqToSystemEx(dt), (OriginalStorageType)((int)(OriginalStorageType.MIACC)  + Task), CP.Gate.idGate, DateTime.UtcNow, OriginalAcc, Results.Result);
+                AGW_ConnectionPoolManager.GetMApi().SaveOriginal(TimeConverter.LocalHqToSystemEx(dt), (OriginalStorageType)((int)(OriginalStorageType.MIACC)  + Task), CP.Gate.idGate, DateTime.UtcNow, OriginalAcc, Results.Result);
 
                 return Results;
 

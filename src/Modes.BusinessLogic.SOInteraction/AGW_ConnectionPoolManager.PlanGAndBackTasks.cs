@@ -42,9 +42,8 @@ namespace Modes.BusinessLogic.SOInteraction
 				lock (LockerManager)
 				{
 					if (mngrPaln != null)
-						foreach (var rvVer in mngrPaln.GetShortVersion(dtTarget))
+						foreach (var gtvs in mngrPaln.GetShortVersion(dtTarget))
 						{
-							var gtvs = rvVer;
 							if (gtvs.xTask == (int)this.TargetPlan)
 							{
 								DateTime tmp = DateTime.MinValue;
@@ -137,9 +136,8 @@ namespace Modes.BusinessLogic.SOInteraction
 					}
 					if (manRes.Count != 0)
 					{
-						foreach (var Tr4 in manRes)
+						foreach (var gtvf in manRes)
 						{
-							var gtvf = Tr4;
 							if (gtvf.AccLevel == null)
 							{
 								try
@@ -147,7 +145,7 @@ namespace Modes.BusinessLogic.SOInteraction
 									var cspv = GetAvalibleConections(GateTasks.ttPGP, gtvf.clientId, dtTarget, true, Gate);
 									if (cspv.Count > 0)
 									{
-										var mrpgs = MessageManager.SendPGAcknowledge(cspv[0], TimeConverter.SystemToLocalHqEx(dtTarget), (int)TargetPlan, LogPrefix, true, true);
+										MessageManager.SendPGAcknowledge(cspv[0], TimeConverter.SystemToLocalHqEx(dtTarget), (int)TargetPlan, LogPrefix, true, true);
 										gtvf.AccLevel = 0;
 									}
 								}

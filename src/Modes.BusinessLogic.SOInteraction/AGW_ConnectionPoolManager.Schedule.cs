@@ -115,12 +115,11 @@ namespace Modes.BusinessLogic.SOInteraction
                     {
                         foreach (CPRepresenter rp in CPGT)
                         {
-                            CPRepresenter rp1 = rp;
-                            if (rp1.gate == r.IdGate)
+                            if (rp.gate == r.IdGate)
                             {
-                                if (rp1.CompleteTask == null)
-                                    rp1.CompleteTask = new List<string>();
-                                rp1.CompleteTask.Add(CPRepresenter.TaskKey(r.DtTarget, (ScheduleType)r.Type, r.SubType));
+                                if (rp.CompleteTask == null)
+                                    rp.CompleteTask = new List<string>();
+                                rp.CompleteTask.Add(CPRepresenter.TaskKey(r.DtTarget, (ScheduleType)r.Type, r.SubType));
                                 break;
                             }
                         }
@@ -219,9 +218,8 @@ namespace Modes.BusinessLogic.SOInteraction
                         if (CPGTasks.TryGetValue(key, out list))
                         {
                             //loop ALL
-                            foreach (CPRepresenter rpc in list)
+                            foreach (CPRepresenter RPC in list)
                             {
-                                CPRepresenter RPC = rpc;
                                 if (RPC.CanExecuteTask(rep.Type))
                                 {
                                     DateTime datetimetarget = TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(DtStart).AddDays(rep.TargetDayShift));

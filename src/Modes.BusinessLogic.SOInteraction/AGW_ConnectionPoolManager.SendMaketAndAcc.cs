@@ -44,16 +44,15 @@ namespace Modes.BusinessLogic.SOInteraction
 
                         Dictionary<GateConnectionParam, List<string>> ConParam2Infr = new Dictionary<GateConnectionParam, List<string>>(3);
 
-                        var lo_alows = alows;
                         TC TKeyClass = LocalParam == null ? TC.Empty(GateTasks.OU) : LocalParam.PhysKey;
 
-                        if (lo_alows.Count() == 0) throw new Exception("У пользователя нет прав на использование шлюза СО");
+                        if (alows.Count() == 0) throw new Exception("У пользователя нет прав на использование шлюза СО");
 
                         if (Ersatz.GenTree.Count != 1) throw new Exception("Не допустимо отсылать макеты с числом корневых элементов, отличным от 1");
 
                         IGenObject ROOT = Ersatz.GenTree[0];
 
-                        var avalible = lo_alows.Where(N => N.Gate.idArea.HasValue & N.clientId == ROOT.Name & (N.HasRight((ModesTaskType?)header.Id_Task, UserLogin) | !string.IsNullOrWhiteSpace(TKeyClass.Subject)));
+                        var avalible = alows.Where(N => N.Gate.idArea.HasValue & N.clientId == ROOT.Name & (N.HasRight((ModesTaskType?)header.Id_Task, UserLogin) | !string.IsNullOrWhiteSpace(TKeyClass.Subject)));
 
                         if (avalible == null || avalible.Count() == 0) throw new Exception(string.Format("У пользователя нет прав на выполнение задачи: '{0}'  от имени участника '{1}'", (ModesTaskType)header.Id_Task, ROOT.Description));
 
@@ -126,7 +125,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
                                                 string FileName = string.Format("{0}RefuseMaket\\{1}\\{2}_{3}_{4}_{5}.xml", Logger.LogFolder, CPM.Key.Gate.gateName, CPM.Key.clientId,
                                                     XmlConvert.ToString(TimeConverter.SystemToLocalHqEx(header.DtTarget), XmlDateTimeSerializationMode.Unspecified).Substring(0, 10),
-                                                    (header.Id_Task == 2 ? "OU" : header.Id_Task == 1 ? "RSV" : "VSVGO").ToUpper(),
+                                                    (header.Id_Task == (int)ModesTaskType.OU ? "OU" : header.Id_Task == (int)ModesTaskType.RSV ? "RSV" : "VSVGO").ToUpper(),
                                                     DateTime.UtcNow.ToString("yyMMdd_HHmmssfff")
                                                     );
                                                 mkt.Save(FileName);
@@ -144,7 +143,7 @@ namespace Modes.BusinessLogic.SOInteraction
                                     throw new Exception();
                                 }
                                 string ext = string.Empty;
-                                Originals.Add(new Tuple<OriginalStorageType, int, XmlDocument, XmlDocument, string>(header.Id_Task == 2 ? OriginalStorageType.SO_SendDiszpetcerMaket : (header.Id_Task == 1 ? OriginalStorageType.SO_SendRezerv : OriginalStorageType.SO_SendVsvgo), CPM.Key.Gate.idGate, mkt, result.Result, null));
+                                Originals.Add(new Tuple<OriginalStorageType, int, XmlDocument, XmlDocument, string>(header.Id_Task == (int)ModesTaskType.OU ? OriginalStorageType.SO_SendDiszpetcerMaket : (header.Id_Task == (int)ModesTaskType.RSV ? OriginalStorageType.SO_SendRezerv : OriginalStorageType.SO_SendVsvgo), CPM.Key.Gate.idGate, mkt, result.Result, null));
                                 if (result.Result.DocumentElement.HasAttribute("text"))
                                 {
                                     rez.Comment = rez.Comment + string.Format("{0}Шлюз '{1}':", string.IsNullOrWhiteSpace(rez.Comment) ? null : "\n", CPM.Key.Gate.gateName);
@@ -162,7 +161,7 @@ namespace Modes.BusinessLogic.SOInteraction
                                 IsChech = false;
                                 if (ErrorText != null) throw new Exception(ErrorText);
                                 ExternError = "Отправлено по почте";
-                                Originals.Add(new Tuple<OriginalStorageType, int, XmlDocument, XmlDocument, string>(header.Id_Task == 2 ? OriginalStorageType.SendOutMail : (header.Id_Task == 1 ? OriginalStorageType.SendReserveMail : OriginalStorageType.SendVsvgoMail), CPM.Key.Gate.idGate, mkt, null, null));
+                                Originals.Add(new Tuple<OriginalStorageType, int, XmlDocument, XmlDocument, string>(header.Id_Task == (int)ModesTaskType.OU ? OriginalStorageType.SendOutMail : (header.Id_Task == (int)ModesTaskType.RSV ? OriginalStorageType.SendReserveMail : OriginalStorageType.SendVsvgoMail), CPM.Key.Gate.idGate, mkt, null, null));
 
                             }
 
@@ -174,8 +173,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         rez.Comment = rez.Comment + (string.IsNullOrWhiteSpace(rez.Comment) ? null : "\n") + ErrorText + (IsChech ? er.Message : null);
                     }
 
-                    IApiMaket53500 BMaket = (IApiMaket53500)GetMApi();
-                    BMaket.SetGateMaketAnswers(new[] { header.Mrid }, new[] { string.IsNullOrWhiteSpace(ExternError) ? rez.Comment : ExternError }, null);
+                    GetMApi().SetGateMaketAnswers(new[] { header.Mrid }, new[] { string.IsNullOrWhiteSpace(ExternError) ? rez.Comment : ExternError }, null);
                 }
             }
             private GateTasks GtToMT(ModesTaskType MT)
@@ -194,8 +192,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 string ErrorMessage = CP.IsUseAndCorrectMaketMailSending();
                 if (ErrorMessage != null) return ErrorMessage;
 
-                string[] SplitEmail = CP.MailAbonents.Split(new char[] { ';' });
-                var Emails = SplitEmail.Where(Ex => !string.IsNullOrWhiteSpace(Ex)).ToArray();
+                var Emails = CP.MailAbonents.Split(new char[] { ';' }).Where(Ex => !string.IsNullOrWhiteSpace(Ex)).ToArray();
                 if (Emails.Length == 0 || string.IsNullOrWhiteSpace(Emails[0])) return "Не указан почтовый адрес получателя макетов";
 
                 System.Net.Mail.MailMessage Msg = new System.Net.Mail.MailMessage(CP.MaketMailFrom, Emails[0], MaketGetName(maket), "");
@@ -219,8 +216,7 @@ namespace Modes.BusinessLogic.SOInteraction
             private string MaketGetName(XmlDocument maket)
             {
                 string MaketType = maket.DocumentElement.GetAttribute("type").ToUpper();
-                string _Ext = string.Format("{0}_{1}_{2}_{3}", maket.DocumentElement.GetAttribute("clientid"), maket.DocumentElement.GetAttribute("reportdt").Substring(0, 10), MaketType, DateTime.UtcNow.ToString("yyMMdd_HHmmssfff"));
-                return _Ext;
+                return string.Format("{0}_{1}_{2}_{3}", maket.DocumentElement.GetAttribute("clientid"), maket.DocumentElement.GetAttribute("reportdt").Substring(0, 10), MaketType, DateTime.UtcNow.ToString("yyMMdd_HHmmssfff"));
             }
             private string SMTPSendMessage(System.Net.Mail.MailMessage msg, GateConnectionParam CP)
             {
@@ -249,7 +245,7 @@ namespace Modes.BusinessLogic.SOInteraction
             private XmlDocument GenerateMaket(IGenObject Ersatz, IMaketHeader header, string clientid, List<string> Names)
             {
                 SetDaw(Ersatz, Names);
-                return ((IApiMaket53500)GetMApi()).GenerateMaket(Ersatz, header.DtTarget, (ModesTaskType)header.Id_Task, new[] { ParamSource.Current }, false, (SyncZone)header.IdArea);
+                return GetMApi().GenerateMaket(Ersatz, header.DtTarget, (ModesTaskType)header.Id_Task, new[] { ParamSource.Current }, false, (SyncZone)header.IdArea);
             }
             /// <summary>
             /// Для отправки в журнал событий конкретного действия.
@@ -257,7 +253,7 @@ namespace Modes.BusinessLogic.SOInteraction
             /// <param name="ErrorText">Ошибка, который была выявленная.</param>
             internal override List<MEvent> GetExternalError(string ErrorText)
             {
-                ((IApiMaket53500)GetMApi()).ChangeMaketStatePosted53500(Mrid, StatePosted.Error, ErrorText);
+                GetMApi().ChangeMaketStatePosted53500(Mrid, StatePosted.Error, ErrorText);
                 return null;
             }
             public override string ToString()

@@ -81,9 +81,8 @@ namespace Modes.BusinessLogic.SOInteraction
                         }
                     }
 
-                    foreach (GateTaskVersion gtv in ((IApiGateConnect)GetMApi.Invoke()).GetTargetAcc(targetAcc.ToString()))
+                    foreach (GateTaskVersion gt in GetMApi.Invoke().GetTargetAcc(targetAcc.ToString()))
                     {
-                        GateTaskVersion gt = gtv;
                         if (gt.GateTask == GateTasks.GetAccОХ | gt.GateTask == GateTasks.GetComОХ)
                         {
                             Logger.LogWrite(ELevel.DEBUG, ETaskType.SYSTEM, string.Format("Отправляем 'просроченную' квитанцию {0}_{1} от '{2}' на {3}", "ОХ", gt.xTask, gt.clientId, TimeConverter.SystemToLocalHqEx(gt.DtTarget).ToShortDateString()));
@@ -92,13 +91,12 @@ namespace Modes.BusinessLogic.SOInteraction
                             if (!operation.IsComplete)
                                 Logger.LogWrite(ELevel.DEBUG, ETaskType.SYSTEM, string.Format("Ошибка отправки квитанции на {0}: {1}", TimeConverter.SystemToLocalHqEx(gt.DtTarget).ToShortDateString(), operation.Comment));
                             else
-                                ((IApiGateConnect)GetMApi.Invoke()).SetAccComplete(new GateTaskVersion[] { gt });
+                                GetMApi.Invoke().SetAccComplete(new GateTaskVersion[] { gt });
                         }
                     }
 
-                    foreach (GateTaskVersion gtv in ((IApiGateConnect)GetMApi.Invoke()).GetTargetAcc(targetAccPG.ToString()))
+                    foreach (GateTaskVersion gt in GetMApi.Invoke().GetTargetAcc(targetAccPG.ToString()))
                     {
-                        GateTaskVersion gt = gtv;
                         if (gt.GateTask == GateTasks.GetComПГ | gt.GateTask == GateTasks.GetAccПГ)
                         {
                             Logger.LogWrite(ELevel.DEBUG, ETaskType.SYSTEM, string.Format("Отправляем 'просроченную' квитанцию {0}_{1} от '{2}' на {3}", "ПГ", gt.xTask, gt.clientId, TimeConverter.SystemToLocalHqEx(gt.DtTarget).ToShortDateString()));
@@ -107,7 +105,7 @@ namespace Modes.BusinessLogic.SOInteraction
                             if (!operation.IsComplete)
                                 Logger.LogWrite(ELevel.DEBUG, ETaskType.SYSTEM, string.Format("Ошибка отправки квитанции на {0}: {1}", TimeConverter.SystemToLocalHqEx(gt.DtTarget).ToShortDateString(), operation.Comment));
                             else
-                                ((IApiGateConnect)GetMApi.Invoke()).SetAccComplete(new GateTaskVersion[] { gt });
+                                GetMApi.Invoke().SetAccComplete(new GateTaskVersion[] { gt });
                         }
                     }
                 }
@@ -327,7 +325,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
         static DateTime GetDateByTimeOffset(Int64 offset)
         {
-            return NullTime.AddMinutes((double)offset);
+            return NullTime.AddMinutes(offset);
         }
 
         static AGW_TaskItem GetNearTask(out long WaitTime, int ThreadNumb)
@@ -486,7 +484,7 @@ namespace Modes.BusinessLogic.SOInteraction
             if (mngrGW != null && ModelManager == null)
                 ModelManager = new AGW_Model(mngrGW);
             if (ModelManager == null)
-                return ((IApiGateConnect)GetMApi.Invoke()).GetGateWayConnect(false, dtTarget, Clients);
+                return GetMApi.Invoke().GetGateWayConnect(false, dtTarget, Clients);
             else
             {
                 DateTime? MinDt;
@@ -565,7 +563,7 @@ namespace Modes.BusinessLogic.SOInteraction
             if (mngrGW != null && ModelManager == null)
                 ModelManager = new AGW_Model(mngrGW);
             if (ModelManager == null)
-                return ((IApiGateConnect)GetMApi.Invoke()).GetAllGate();
+                return GetMApi.Invoke().GetAllGate();
             else
             {
                 lock (LockerManager)
@@ -599,7 +597,7 @@ namespace Modes.BusinessLogic.SOInteraction
             if (_sgw == null | ClearParamCache)
             {
                 ClearParamCache = false;
-                _sgw = ((IApiGateConnect)GetMApi.Invoke()).AutoUpdateGS(null, false);
+                _sgw = GetMApi.Invoke().AutoUpdateGS(null, false);
             }
             return _sgw;
         }
@@ -617,9 +615,9 @@ namespace Modes.BusinessLogic.SOInteraction
             if (ModelManager == null)
             {
                 if (Gate != null)
-                    GCP = ((IApiGateConnect)GetMApi.Invoke()).GetGateWayConnect(false, dtTarget, new string[] { ClientId }).SelectMany(RRR => RRR.Gates).Where(k => k.Gate.idGate == Gate);
+                    GCP = GetMApi.Invoke().GetGateWayConnect(false, dtTarget, new string[] { ClientId }).SelectMany(RRR => RRR.Gates).Where(k => k.Gate.idGate == Gate);
                 else
-                    GCP = ((IApiGateConnect)GetMApi.Invoke()).GetGateWayConnect(false, dtTarget, new string[] { ClientId }).SelectMany(RRR => RRR.Gates);
+                    GCP = GetMApi.Invoke().GetGateWayConnect(false, dtTarget, new string[] { ClientId }).SelectMany(RRR => RRR.Gates);
             }
             else
             {
