@@ -79,12 +79,12 @@ namespace Modes.BusinessLogic.SOInteraction
                     {
                         SendNotify("Получение актуальных версий на шлюзе " + Connections[0].Gate.gateName, CyrPr = 10);
 
-                        List<BackInfo> BUH = GetBackVersionInfo(Connections[0], result);
-                        if (BUH != null)
+                        List<BackInfo> VersionInfo = GetBackVersionInfo(Connections[0], result);
+                        if (VersionInfo != null)
                         {
-                            BackInfo[] BUH2 = BUH.Where(XXX => XXX.Type == TargetTask).ToArray();
-                            if (BUH2.Length > 0)
-                                LastVer = BUH2[0].version;
+                            BackInfo[] TaskVersionInfo = VersionInfo.Where(XXX => XXX.Type == TargetTask).ToArray();
+                            if (TaskVersionInfo.Length > 0)
+                                LastVer = TaskVersionInfo[0].version;
                         }
                     }
                     #endregion
@@ -388,18 +388,18 @@ namespace Modes.BusinessLogic.SOInteraction
                     if (!ResultIDGate.ContainsKey(Connection.Gate.idGate))
                     {
                         SendNotify("Получение версий обратного хода на шлюзе " + Connection.Gate.gateName, CyrPr = CyrPr + AddPr);
-                        List<BackInfo> TDDD = GetBackVersionInfo(Connection, result);
-                        if (TDDD != null)
+                        List<BackInfo> GateVersionInfo = GetBackVersionInfo(Connection, result);
+                        if (GateVersionInfo != null)
                         {
-                            ResultIDGate.Add(Connection.Gate.idGate, TDDD);
+                            ResultIDGate.Add(Connection.Gate.idGate, GateVersionInfo);
                             id2Gate.Add(Connection.Gate.idGate, Connection.Gate);
                         }
                     }
-                Dictionary<GateWay, List<BackInfo>> AsAlways = new Dictionary<GateWay, List<BackInfo>>(
+                Dictionary<GateWay, List<BackInfo>> InfoByGate = new Dictionary<GateWay, List<BackInfo>>(
                     ResultIDGate.Count + 1);
                 foreach (KeyValuePair<Int32, List<BackInfo>> KVP in ResultIDGate)
-                    AsAlways.Add(id2Gate[KVP.Key], KVP.Value);
-                return AsAlways;
+                    InfoByGate.Add(id2Gate[KVP.Key], KVP.Value);
+                return InfoByGate;
             }
 
             internal override List<MEvent> GetExternalError(String ErrorText)

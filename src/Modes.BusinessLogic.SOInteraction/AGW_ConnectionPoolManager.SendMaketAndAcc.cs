@@ -234,17 +234,17 @@ namespace Modes.BusinessLogic.SOInteraction
                     return string.Format("Ошибка отправки письма: {0}.\nПроверьте корректность настроек отправки по почте.", e.Message);
                 }
             }
-            private void SetDaw(IGenObject I_GOGO, List<string> InfrNames)
+            private void SetIncludeInMaket(IGenObject Node, List<string> InfrNames)
             {
-                I_GOGO.IncludeInMaket = true;
-                foreach (IGenObject GG in I_GOGO.Children)
+                Node.IncludeInMaket = true;
+                foreach (IGenObject GG in Node.Children)
                     if ((!GG.GenObjType.IsInfrangible) || InfrNames.Contains(GG.Name))
-                        SetDaw(GG, InfrNames);
+                        SetIncludeInMaket(GG, InfrNames);
                     else GG.IncludeInMaket = false;
             }
             private XmlDocument GenerateMaket(IGenObject Ersatz, IMaketHeader header, string clientid, List<string> Names)
             {
-                SetDaw(Ersatz, Names);
+                SetIncludeInMaket(Ersatz, Names);
                 return GetMApi().GenerateMaket(Ersatz, header.DtTarget, (ModesTaskType)header.Id_Task, new[] { ParamSource.Current }, false, (SyncZone)header.IdArea);
             }
             /// <summary>
