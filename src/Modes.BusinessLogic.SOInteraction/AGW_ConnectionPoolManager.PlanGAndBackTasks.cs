@@ -9,10 +9,6 @@ using System.Linq;
 
 namespace Modes.BusinessLogic.SOInteraction
 {
-	#region Set_of_classes
-
-
-
 	public static partial class AGW_ConnectionPoolManager
 	{
 
@@ -452,6 +448,4 @@ namespace Modes.BusinessLogic.SOInteraction
 
 		#endregion
 	}
-
-	#endregion
 }
