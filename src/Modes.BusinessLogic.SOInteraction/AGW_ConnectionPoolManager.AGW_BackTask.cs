@@ -10,11 +10,8 @@ using System.Data.SqlClient;
 using Modes;
 using Modes.DataAccess;
 using Modes.NetAccess;
-using Modes.CoreXmlSchema;
 using Modes.Api;
 using Modes.Common;
-using Modes.Soap.MessagePresenter;
-using Modes.Soap.ISO;
 using Modes.BusinessLogic.SOInteraction;
 
 namespace Modes.BusinessLogic.SOInteraction
@@ -29,7 +26,7 @@ namespace Modes.BusinessLogic.SOInteraction
             {
                 Logger.LogWrite(ELevel.Medium, ETaskType.SoapDB, String.Format("{0}Получение {1} {2} обратного хода{3}: тип {4}; дата {5}",
                     LogPrefix, GetPriority(), AllForced ? "всего" : "неактуального",
-                    String.IsNullOrWhiteSpace(ClientId) ? (String)null : String.Format(" участником {0} ({1})", ClientId, Gate),
+                    String.IsNullOrWhiteSpace(ClientId) ? null : String.Format(" участником {0} ({1})", ClientId, Gate),
                     TargetTask, TimeConverter.SystemToLocalHqEx(dtTarget).ToShortDateString()));
 
                 //Локальная таблица актуальных версий
@@ -39,8 +36,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 {
                     if (mngrBackVersion != null)
                     {
-                        List<GateTaskVersion> sdasd = mngrBackVersion.GetBack53500Versions(this.dtTarget);
-                        foreach (GateTaskVersion TaskVersion in sdasd)
+                        foreach (GateTaskVersion TaskVersion in mngrBackVersion.GetBack53500Versions(this.dtTarget))
                             if (TaskVersion.xTask == (Int32)TargetTask)
                             {
                                 DateTime NewVersion = DateTime.MinValue;
@@ -81,14 +77,14 @@ namespace Modes.BusinessLogic.SOInteraction
                     DateTime LastVer = DateTime.MinValue;
                     if (!this.AllForced)
                     {
-                        SendNotify("Получение актуальных версий на шлюзе " + Connections[0].Gate.gateName, CyrPr = (Int32)(10));
+                        SendNotify("Получение актуальных версий на шлюзе " + Connections[0].Gate.gateName, CyrPr = 10);
 
-                        List<BackInfo> BUH = GetBackVersionInfo(Connections[0], result);
-                        if (BUH != null)
+                        List<BackInfo> VersionInfo = GetBackVersionInfo(Connections[0], result);
+                        if (VersionInfo != null)
                         {
-                            BackInfo[] BUH2 = BUH.Where(XXX => XXX.Type == TargetTask).ToArray();
-                            if (BUH2.Length > 0)
-                                LastVer = BUH2[0].version;
+                            BackInfo[] TaskVersionInfo = VersionInfo.Where(XXX => XXX.Type == TargetTask).ToArray();
+                            if (TaskVersionInfo.Length > 0)
+                                LastVer = TaskVersionInfo[0].version;
                         }
                     }
                     #endregion
@@ -119,7 +115,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         }
                         else
                         {
-                            result.ResultMessages.Add(new MEventBack((Int32)(955))
+                            result.ResultMessages.Add(new MEventBack((Int32)MessageCodes.mcBack955_VersionGraphicsBackNotAvalible)
                             {
                                 Day = dtTarget,
                                 Message = String.Format("Для участника {0} уведомления СО этапа {1} на шлюзе {2} актуальны.",
@@ -191,7 +187,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 {
                     result.IsComplete = false;
                     result.ResultMessages.Clear();
-                    result.ResultMessages.Add(new MEventBack((Int32)(955))
+                    result.ResultMessages.Add(new MEventBack((Int32)MessageCodes.mcBack955_VersionGraphicsBackNotAvalible)
                     {
                         Day = dtTarget,
                         Message = String.Format("При получении со шлюза '{0}' уведомления СО на этап {1} за {2} возникла ошибка: \r\n{3}",
@@ -255,7 +251,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     if (!String.IsNullOrWhiteSpace(svReslt.Warning))
                     {
                         result.IsComplete = false;
-                        result.ResultMessages.Add(new MEventBack((Int32)(955))
+                        result.ResultMessages.Add(new MEventBack((Int32)MessageCodes.mcBack955_VersionGraphicsBackNotAvalible)
                         {
                             Type = TargetTask,
                             clientId = CP.clientId,
@@ -284,7 +280,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
                     foreach (SubStations SS in CP.SubInfr)
                         if (svReslt.Statinos.Contains(SS.name))
-                            result.ResultMessages.Add(new MEventBack((Int32)(951))
+                            result.ResultMessages.Add(new MEventBack(951)
                             {
                                 Type = TargetTask,
                                 clientId = SS.name,
@@ -299,7 +295,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
                     curStat = "ошибка отправки квитанции о получении уведомления СО";
                     SendNotify("Отправка квитанции о получени от участника " + GetClietn(CP),
-                        CyrPr = (Int32)(CyrPr) );
+                        CyrPr);
                     //Отправка квитанции обратного хода
                     try
                     {
@@ -321,7 +317,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 catch (Exception ex)
                 {
                     result.IsComplete = false;
-                    result.ResultMessages.Add(new MEventBack((Int32)(955))
+                    result.ResultMessages.Add(new MEventBack((Int32)MessageCodes.mcBack955_VersionGraphicsBackNotAvalible)
                     {
                         Type = TargetTask,
                         clientId = CP.clientId,
@@ -364,7 +360,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 {
                     lst = null;
                     result.IsComplete = false;
-                    result.ResultMessages.Add(new MEventBack((Int32)(955))
+                    result.ResultMessages.Add(new MEventBack((Int32)MessageCodes.mcBack955_VersionGraphicsBackNotAvalible)
                     {
                         clientId = CP.clientId,
                         Day = dtTarget,
@@ -391,25 +387,25 @@ namespace Modes.BusinessLogic.SOInteraction
                 foreach (GateConnectionParam Connection in GetInfoConnection)
                     if (!ResultIDGate.ContainsKey(Connection.Gate.idGate))
                     {
-                        SendNotify("Получение версий обратного хода на шлюзе " + Connection.Gate.gateName, CyrPr = (Int32)(CyrPr + AddPr));
-                        List<BackInfo> TDDD = GetBackVersionInfo(Connection, result);
-                        if (TDDD != null)
+                        SendNotify("Получение версий обратного хода на шлюзе " + Connection.Gate.gateName, CyrPr = CyrPr + AddPr);
+                        List<BackInfo> GateVersionInfo = GetBackVersionInfo(Connection, result);
+                        if (GateVersionInfo != null)
                         {
-                            ResultIDGate.Add(Connection.Gate.idGate, TDDD);
+                            ResultIDGate.Add(Connection.Gate.idGate, GateVersionInfo);
                             id2Gate.Add(Connection.Gate.idGate, Connection.Gate);
                         }
                     }
-                Dictionary<GateWay, List<BackInfo>> AsAlways = new Dictionary<GateWay, List<BackInfo>>(
+                Dictionary<GateWay, List<BackInfo>> InfoByGate = new Dictionary<GateWay, List<BackInfo>>(
                     ResultIDGate.Count + 1);
                 foreach (KeyValuePair<Int32, List<BackInfo>> KVP in ResultIDGate)
-                    AsAlways.Add(id2Gate[KVP.Key], KVP.Value);
-                return AsAlways;
+                    InfoByGate.Add(id2Gate[KVP.Key], KVP.Value);
+                return InfoByGate;
             }
 
             internal override List<MEvent> GetExternalError(String ErrorText)
             {
                 List<MEvent> res = new List<MEvent>();
-                res.Add(new MEventBack((Int32)(955))
+                res.Add(new MEventBack((Int32)MessageCodes.mcBack955_VersionGraphicsBackNotAvalible)
                 {
                     Day = dtTarget,
                     Message = ErrorText
@@ -420,8 +416,8 @@ namespace Modes.BusinessLogic.SOInteraction
             public override String ToString()
             {
                 return String.Format("{0}Получение {1} уведомлений СО этапа '{2}'{3} на '{4}', смещение {5}",
-                    LogPrefix, GetData ? (String)null : "версий", TargetTask,
-                        String.IsNullOrWhiteSpace(ClientId) ? (String)null : " участником " + ClientId,
+                    LogPrefix, GetData ? null : "версий", TargetTask,
+                        String.IsNullOrWhiteSpace(ClientId) ? null : " участником " + ClientId,
                         TimeConverter.SystemToLocalHqEx(dtTarget).ToShortDateString(), this.WaitTime());
             }
 

@@ -5,16 +5,10 @@ using System.Xml;
 using Modes.Common;
 using Modes.NetAccess;
 using Modes.DataAccess;
-using Modes.RoleProvider;
-using Modes.SecurityReal;
 using System.Linq;
 
 namespace Modes.BusinessLogic.SOInteraction
 {
-	#region Set_of_classes
-
-
-
 	public static partial class AGW_ConnectionPoolManager
 	{
 
@@ -44,9 +38,8 @@ namespace Modes.BusinessLogic.SOInteraction
 				lock (LockerManager)
 				{
 					if (mngrPaln != null)
-						foreach (var rvVer in mngrPaln.GetShortVersion(dtTarget))
+						foreach (var gtvs in mngrPaln.GetShortVersion(dtTarget))
 						{
-							var gtvs = rvVer;
 							if (gtvs.xTask == (int)this.TargetPlan)
 							{
 								DateTime tmp = DateTime.MinValue;
@@ -139,9 +132,8 @@ namespace Modes.BusinessLogic.SOInteraction
 					}
 					if (manRes.Count != 0)
 					{
-						foreach (var Tr4 in manRes)
+						foreach (var gtvf in manRes)
 						{
-							var gtvf = Tr4;
 							if (gtvf.AccLevel == null)
 							{
 								try
@@ -149,7 +141,7 @@ namespace Modes.BusinessLogic.SOInteraction
 									var cspv = GetAvalibleConections(GateTasks.ttPGP, gtvf.clientId, dtTarget, true, Gate);
 									if (cspv.Count > 0)
 									{
-										var mrpgs = MessageManager.SendPGAcknowledge(cspv[0], TimeConverter.SystemToLocalHqEx(dtTarget), (int)TargetPlan, LogPrefix, true, true);
+										MessageManager.SendPGAcknowledge(cspv[0], TimeConverter.SystemToLocalHqEx(dtTarget), (int)TargetPlan, LogPrefix, true, true);
 										gtvf.AccLevel = 0;
 									}
 								}
@@ -456,6 +448,4 @@ namespace Modes.BusinessLogic.SOInteraction
 
 		#endregion
 	}
-
-	#endregion
 }
