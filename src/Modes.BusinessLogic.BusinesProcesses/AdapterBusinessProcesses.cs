@@ -19,7 +19,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
         public delegate void AdapterBPMakeеRemoved(Guid[] mrid);
 
         #region Struct
-        private class BpSDescription
+        private class BPStationDescription
         {
             public string BP { get; private set; }
             /// <summary>
@@ -35,7 +35,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
             /// </summary>
             public string day { get; private set; }
 
-            public BpSDescription(BusinessProcess bp, DateTime dt, int inner)
+            public BPStationDescription(BusinessProcess bp, DateTime dt, int inner)
             {
                 if (bp!=null)
                 {
@@ -62,12 +62,12 @@ namespace Modes.BusinessLogic.BusinesProcesses
         }
         #endregion Struct
         #region Static method
-        private class UsStRh
+        private class UserStationRights
         {
             public List<ModesTaskType> Task = new List<ModesTaskType>();
             public bool IsInfoUser = false;
             public List<int> BPWrite = new List<int>();
-            public UsStRh(ModesUserInfo UI, int StInner)
+            public UserStationRights(ModesUserInfo UI, int StInner)
             {
                 if (UI.IsRoles(StInner,AuthRoles.PlanControlPS)) Task.Add(ModesTaskType.ControlPS);
                 if (UI.IsRoles(StInner,AuthRoles.PlanTDM)) Task.Add(ModesTaskType.PlanTDM);
@@ -101,11 +101,11 @@ namespace Modes.BusinessLogic.BusinesProcesses
             }
         }
 
-        private class StInPrcs
+        private class StationProcesses
         {
             public List<BusinessProcess> Prcs;
             public int idArea;
-            public StInPrcs(int idArea)
+            public StationProcesses(int idArea)
             {
                 this.idArea = idArea;
                 Prcs = new List<BusinessProcess>(3);
@@ -137,7 +137,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
         /// Описание допустимых действий на станциях
         /// Имя пользователя => список (код_станции, роль)
         /// </summary>
-        private Dictionary<string, Dictionary<int, UsStRh>> UserStationProcesses = new Dictionary<string, Dictionary<int, UsStRh>>(5);
+        private Dictionary<string, Dictionary<int, UserStationRights>> UserStationProcesses = new Dictionary<string, Dictionary<int, UserStationRights>>(5);
         /// <summary>
         /// Описание допустимых пользователь
         /// Имя пользователя/Логин => Описание['Если отскутствует, то логин']
@@ -183,7 +183,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
         /// </summary>
         private Dictionary<string, string> User_Session = new Dictionary<string, string>();
 
-        private Dictionary<int, StInPrcs> StaionInProcess;
+        private Dictionary<int, StationProcesses> StaionInProcess;
 
         #endregion DB cash
 
@@ -260,7 +260,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
             List<BusinessProcess> Models = new List<BusinessProcess>();
             lock (locker)
             {
-                Dictionary<int, UsStRh> UStRigs = null;
+                Dictionary<int, UserStationRights> UStRigs = null;
                 if (UserStationProcesses.TryGetValue(UI.Login, out UStRigs))
                     foreach (KeyValuePair<int, BusinessProcess> P in Model)
                     {
@@ -269,7 +269,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                         {
                             foreach (StationDescriber s in bp.Stations.GetEnumerator().ToArray())
                             {
-                                UsStRh StLimit = null;
+                                UserStationRights StLimit = null;
                                 if (UStRigs.TryGetValue(s.IdInner, out StLimit)) s.Users = GetUsersByStationProcess(s.IdInner, P.Key);
                                 else bp.Stations.Remove(s);
                             }
@@ -540,14 +540,14 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
             lock (locker)
             {
-                Dictionary<int, UsStRh> UStRigs = null;
+                Dictionary<int, UserStationRights> UStRigs = null;
                 if (UserStationProcesses.TryGetValue(user, out UStRigs))
                 {
                     DateTime dt = dtStart;
                     do
                     {
-                        StInPrcs sprcs = null;
-                        foreach (KeyValuePair<int, UsStRh> UStn in UserStationProcesses[user])
+                        StationProcesses sprcs = null;
+                        foreach (KeyValuePair<int, UserStationRights> UStn in UserStationProcesses[user])
                             if (UStn.Value != null && StaionInProcess.TryGetValue(UStn.Key, out sprcs))
                             {
                                 BusinessProcess bp = null;
@@ -664,12 +664,12 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
             lock (locker)
             {
-                UsStRh Rigth = null;
-                Dictionary<int, UsStRh> UStRigs = null;
+                UserStationRights Rigth = null;
+                Dictionary<int, UserStationRights> UStRigs = null;
                 if (!UserStationProcesses.TryGetValue(user, out UStRigs) || !UStRigs.TryGetValue(idInner, out Rigth))
                 throw new Exception("У пользователя нет прав на станцию");
 
-                StInPrcs sprcs = null;
+                StationProcesses sprcs = null;
                 if (StaionInProcess.TryGetValue(idInner, out sprcs))
                 {
                     BusinessProcess bp = null;
@@ -778,7 +778,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
         {
             List<int> RInners = new List<int>();
 
-            StInPrcs sprcs = null;
+            StationProcesses sprcs = null;
             lock (locker)
                 foreach (int inner in inners)
                     if (StaionInProcess.TryGetValue(inner, out sprcs))
@@ -810,12 +810,12 @@ namespace Modes.BusinessLogic.BusinesProcesses
             if (refresh == null) refresh = new List<RefreshBP>();
             lock (locker)
             {
-                Dictionary<int, UsStRh> UStRigs = null;
+                Dictionary<int, UserStationRights> UStRigs = null;
                 DateTime dt = dtFrom;
                 if (UserStationProcesses.TryGetValue(UserLogin, out UStRigs))
                     while (dt <= dtTo)
                     {
-                        foreach (KeyValuePair<int, UsStRh> L in UStRigs)
+                        foreach (KeyValuePair<int, UserStationRights> L in UStRigs)
                             if (!L.Value.Task.Contains(TargetTask))
                             {
                                 BPSs.Add(new BPStationState(L.Key, -1, dt) { BlockType = BPBlockType.LockTask, Description = "Нет прав на этап планирования " + ModesUtils.ModesTaskToString(TargetTask) });
@@ -947,8 +947,8 @@ namespace Modes.BusinessLogic.BusinesProcesses
             lock (locker)
             {
                 if (UpdatetdBP == null) UpdatetdBP = new List<RefreshBP>();
-                Dictionary<int, UsStRh> UStRigs = null;
-                UsStRh UStR = null;
+                Dictionary<int, UserStationRights> UStRigs = null;
+                UserStationRights UStR = null;
 
                 if (!UserStationProcesses.TryGetValue(user, out UStRigs))
                     return new ResultOperation() { Completed = false, CompletedMessage = "Пользователю не хватает прав на выполнение операции." };
@@ -989,7 +989,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
         {
             PRow = null;
             List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_ = null;
-            StInPrcs sprcs = null;
+            StationProcesses sprcs = null;
             if (StaionInProcess.TryGetValue(idInner, out sprcs))
                 foreach (BusinessProcess b in sprcs.Prcs)
                 {
@@ -1161,7 +1161,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 if (bRes.IsBlock) return new  ResultOperation() {Completed= false, CompletedMessage = string.Format("Связанный бизнес-процесс заблокирован другим пользователем ({0})",bRes.UserDesc) };
 
 
-                StInPrcs sprcs = null;
+                StationProcesses sprcs = null;
                 if (StaionInProcess.TryGetValue(inner, out sprcs))
                 {
                     #region Проверка на текущий процесс
@@ -1232,7 +1232,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                             BusinessStage Stage = Proc.GetNextStage(-1);
                             if (Stage.HasUserRigth(user))
                             {
-                                UsStRh USR = null; Dictionary<int, UsStRh> USRs = null;
+                                UserStationRights USR = null; Dictionary<int, UserStationRights> USRs = null;
                                 if (UserStationProcesses.TryGetValue(user, out USRs) && USRs.TryGetValue(inner, out USR) && USR != null)
                                 {
                                     try
@@ -1283,8 +1283,8 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 if (!BlockType.IsBlock || !BlockType.ThisSession) throw new Exception("Процесс должен быть заблокированным");
                 BlockedProcessByUser.Remove(getProcesKey(idInner, dt));
 
-                UsStRh Rigth = null;
-                Dictionary<int, UsStRh> UStRigs = null;
+                UserStationRights Rigth = null;
+                Dictionary<int, UserStationRights> UStRigs = null;
                 if (!UserStationProcesses.TryGetValue(user, out UStRigs) || !UStRigs.TryGetValue(idInner, out Rigth) || Rigth == null )
                 {
                     throw new Exception("У пользователя нет прав на участие в бизнес-процессе");
@@ -1314,7 +1314,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
                 if (!(GetCurrentProcess(idInner, dt, out PRow_, out PRow) && (object)PRow != null)) throw new Exception(string.Format("На {0} бизнес-процесс по станции {1} не запущен.", TimeConverter.SystemToLocalHqEx(dt).ToShortDateString(), UtilityEquipments53500.GetEquipmentDescriptionByInner(idInner, dt)));
 
-                BpSDescription Tarr = null;
+                BPStationDescription Tarr = null;
                 ResultOperation r = null;
                 if (!(r = HasUserRigth(PRow, idInner, dt, user, out Tarr)).Completed)
                     throw new Exception(  r.CompletedMessage);
@@ -1368,13 +1368,13 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
             ///Описание возможных процессов по станциям
             /// 
-            if (StaionInProcess == null) StaionInProcess = new Dictionary<int, StInPrcs>(5); else StaionInProcess.Clear();
+            if (StaionInProcess == null) StaionInProcess = new Dictionary<int, StationProcesses>(5); else StaionInProcess.Clear();
             foreach(KeyValuePair<int, BusinessProcess> P in Model)
                 if(P.Value.Enabled)
                 foreach(StationDescriber s in P.Value.Stations.Items)
                 {
-                    StInPrcs ss = null;
-                    if (!StaionInProcess.TryGetValue(s.IdInner, out ss)) StaionInProcess.Add(s.IdInner, ss = new StInPrcs(s.IdArea));
+                    StationProcesses ss = null;
+                    if (!StaionInProcess.TryGetValue(s.IdInner, out ss)) StaionInProcess.Add(s.IdInner, ss = new StationProcesses(s.IdArea));
                     ss.Prcs.Add(P.Value);
                 }
 
@@ -1497,9 +1497,9 @@ namespace Modes.BusinessLogic.BusinesProcesses
             #endregion корректировка
 
             #region Индексация для пользователей - станций
-            foreach (KeyValuePair<string, Dictionary<int, UsStRh>> UStxInf in UserStationProcesses)
+            foreach (KeyValuePair<string, Dictionary<int, UserStationRights>> UStxInf in UserStationProcesses)
             {
-                KeyValuePair<string, Dictionary<int, UsStRh>> UStInf = UStxInf;
+                KeyValuePair<string, Dictionary<int, UserStationRights>> UStInf = UStxInf;
                 foreach (var Val in UStInf.Value)
                     Val.Value.BPWrite.Clear();
             }
@@ -1521,8 +1521,8 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     
                     foreach (StationDescriber SD in bp.Stations.Items)
                     {
-                        UsStRh UStr = null;
-                        foreach (KeyValuePair<string, Dictionary<int, UsStRh>> U_S in UserStationProcesses)
+                        UserStationRights UStr = null;
+                        foreach (KeyValuePair<string, Dictionary<int, UserStationRights>> U_S in UserStationProcesses)
                             if (U_S.Value.TryGetValue(SD.IdInner, out UStr))
                                 if (Users.Contains(U_S.Key))
                                 {
@@ -1964,11 +1964,11 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 {
                     if (!UserDescription.ContainsKey(UI.Login)) UserDescription.Add(UI.Login, string.IsNullOrWhiteSpace(UI.Description) ? UI.Login : UI.Description);
                     if (UI.ControlledStations == null || UI.ControlledStations.Count == 0) continue;
-                    Dictionary<int, UsStRh> UStRigs = new Dictionary<int, UsStRh>(UI.ControlledStations.Count + 3);
+                    Dictionary<int, UserStationRights> UStRigs = new Dictionary<int, UserStationRights>(UI.ControlledStations.Count + 3);
                     UserStationProcesses.Add(UI.Login, UStRigs);
 
                     foreach (int I in UI.ControlledStations)
-                        if (!UStRigs.ContainsKey(I)) UStRigs.Add(I, new UsStRh(UI, I));
+                        if (!UStRigs.ContainsKey(I)) UStRigs.Add(I, new UserStationRights(UI, I));
                 }
             }
             else
@@ -1978,9 +1978,9 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 {
                     if (!UserDescription.ContainsKey(UI.Login)) UserDescription.Add(UI.Login, string.IsNullOrWhiteSpace(UI.Description) ? UI.Login : UI.Description);
                     else UserDescription[UI.Login] = string.IsNullOrWhiteSpace(UI.Description) ? UI.Login : UI.Description;
-                    Dictionary<int, UsStRh> UStRigs = null;
+                    Dictionary<int, UserStationRights> UStRigs = null;
                     if (!UserStationProcesses.TryGetValue(userLogin, out UStRigs)) 
-                        UserStationProcesses.Add(userLogin, UStRigs = new Dictionary<int, UsStRh>(10));
+                        UserStationProcesses.Add(userLogin, UStRigs = new Dictionary<int, UserStationRights>(10));
                     else UStRigs.Clear();
 
                     foreach (KeyValuePair<int, Dictionary<int, List<string>>> SW in StationBpWUser ) 
@@ -1993,7 +1993,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     if (UI.ControlledStations != null)
                     {
                         foreach (int I in UI.ControlledStations)
-                            if (!UStRigs.ContainsKey(I)) UStRigs.Add(I, new UsStRh(UI, I));
+                            if (!UStRigs.ContainsKey(I)) UStRigs.Add(I, new UserStationRights(UI, I));
 
                                  foreach (KeyValuePair<int, BusinessProcess> Bps in Model)
                             if (Bps.Value.Enabled)
@@ -2002,7 +2002,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                                 foreach (BusinessStage Stage in Bps.Value.Stages.Items)
                                     if (Stage.HasUserRigth(userLogin)) { IsBProc = true; break; }
 
-                                UsStRh USR = null;
+                                UserStationRights USR = null;
                                 foreach (StationDescriber ST in Bps.Value.Stations.Items) 
                                     if (UStRigs.TryGetValue(ST.IdInner, out USR))
                                         if (IsBProc)
@@ -2045,14 +2045,14 @@ namespace Modes.BusinessLogic.BusinesProcesses
         /// <param name="inner"></param>
         /// <param name="user"></param>
         /// <returns></returns>
-        private ResultOperation HasUserRigth(DataSets.BusinessProcessesDataSet.ProcessRow PRow, int inner, DateTime dt, string user, out BpSDescription Path, ModesTaskType? idTask = null)
+        private ResultOperation HasUserRigth(DataSets.BusinessProcessesDataSet.ProcessRow PRow, int inner, DateTime dt, string user, out BPStationDescription Path, ModesTaskType? idTask = null)
         {
             string mess = "У пользователя нет прав на использование бизнес-процесса" + (idTask.HasValue ? " этапа " + ModesUtils.ModesTaskToShortString(idTask.Value) : null);
             if (PRow != null) //Если бизнапроцесс есть и работа идёт в нём
             {
                 BusinessProcess Proc = null;
-                Dictionary<int, UsStRh> UStRigs = null;
-                UsStRh USR = null;
+                Dictionary<int, UserStationRights> UStRigs = null;
+                UserStationRights USR = null;
                 int idP = GetCurrentModelId(PRow, dt, inner, user, null);
                 bool Res = Model.TryGetValue(idP, out Proc) && UserStationProcesses.TryGetValue(user, out UStRigs) && UStRigs.TryGetValue(inner, out USR);
                 if (Res)
@@ -2067,7 +2067,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                         if (!(Res = Stage.HasUserRigth(user) & (USR.BPWrite.Contains(idP) || (!Stage.IsEdit & !Stage.IsSend & USR.IsInfoUser))))
                             mess = string.Format("У пользователя нет прав на этап({0})", Stage.CorrectName);
                     }
-                Path = new BpSDescription(Proc, dt, inner);
+                Path = new BPStationDescription(Proc, dt, inner);
                 return new ResultOperation() { Completed = Res, CompletedMessage = mess };
             }
             else//Если процесс не задействован
@@ -2082,8 +2082,8 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 ModesLayer lr;
                 if (!Model.TryGetValue(GetCurrentModelId(dt, inner, user, out lr, idTask), out Proc)) Proc = null;
 
-                Dictionary<int, UsStRh> UStRigs = null;
-                UsStRh USR = null;
+                Dictionary<int, UserStationRights> UStRigs = null;
+                UserStationRights USR = null;
                bool Res = Proc != null && UserStationProcesses.TryGetValue(user, out UStRigs) && UStRigs.TryGetValue(inner, out USR) && USR.BPWrite.Contains(Proc.id);
 
               
@@ -2093,7 +2093,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     if (!(Res = Stage.HasUserRigth(user))) mess = string.Format("У пользователя нет прав на первый этап({0})", Stage.CorrectName);
                 }
 
-                Path = new BpSDescription(Proc, dt, inner);
+                Path = new BPStationDescription(Proc, dt, inner);
                 return new ResultOperation() { Completed = Res, CompletedMessage = mess };
             }
         }
@@ -2107,13 +2107,13 @@ namespace Modes.BusinessLogic.BusinesProcesses
         private List<string> GetSubUser(string UserLogin)
         {
             List<string> Ss = new List<string>();
-            Dictionary<int, UsStRh> Foo = null;
+            Dictionary<int, UserStationRights> Foo = null;
             if (UserStationProcesses.TryGetValue(UserLogin, out Foo))
             {
-                foreach (KeyValuePair<string, Dictionary<int, UsStRh>> F in UserStationProcesses)
+                foreach (KeyValuePair<string, Dictionary<int, UserStationRights>> F in UserStationProcesses)
                 {
                     bool IsSub = true;
-                    foreach (KeyValuePair<int, UsStRh> S in F.Value)
+                    foreach (KeyValuePair<int, UserStationRights> S in F.Value)
                         if (!Foo.ContainsKey(S.Key)) { IsSub = false; break; }
                     if (IsSub) Ss.Add(F.Key);
                 }
@@ -2169,7 +2169,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
         /// <param name="UserLogin"></param>
         /// <param name="URgt">Должен быть передан если слоёв нет</param>
         /// <returns></returns>
-        private int GetCurrentModelId(DataSets.BusinessProcessesDataSet.ProcessRow PRow, DateTime dtTarget, int inner, string UserLogin, UsStRh URgt = null)
+        private int GetCurrentModelId(DataSets.BusinessProcessesDataSet.ProcessRow PRow, DateTime dtTarget, int inner, string UserLogin, UserStationRights URgt = null)
         {
             if (PRow != null && !PRow.IsidPHNull())  return PRow.idPH;
 
@@ -2179,15 +2179,15 @@ namespace Modes.BusinessLogic.BusinesProcesses
             return GetCurrentModelId(dtTarget, inner, UserLogin, out LRgt, null, URgt);
         }
 
-        private int GetCurrentModelId(DateTime dtTarget, int inner, string UserLogin, out ModesLayer LR, ModesTaskType? idTask = null, UsStRh URgt = null)
+        private int GetCurrentModelId(DateTime dtTarget, int inner, string UserLogin, out ModesLayer LR, ModesTaskType? idTask = null, UserStationRights URgt = null)
         {
-            StInPrcs sprcs = null;
+            StationProcesses sprcs = null;
             LR = null;
             if (!StaionInProcess.TryGetValue(inner, out sprcs)) throw new Exception(string.Format("Станция {0} не найдена", inner));
 
             if (URgt == null)
             {
-                Dictionary<int, UsStRh> UStRigs = null;
+                Dictionary<int, UserStationRights> UStRigs = null;
                 if (UserStationProcesses.TryGetValue(UserLogin, out UStRigs)) UStRigs.TryGetValue(inner, out URgt);
             }
 
@@ -2345,7 +2345,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
             DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
             GetCurrentProcess(idInner, dt, out PRow_, out PRow, Prc.Task);
 
-            BpSDescription Path = null;
+            BPStationDescription Path = null;
             ResultOperation UserRight = null;
             if (!(UserRight = HasUserRigth(PRow, idInner, dt, user, out Path, Prc.Task)).Completed)
                 throw new Exception(UserRight.CompletedMessage);
@@ -2547,8 +2547,8 @@ namespace Modes.BusinessLogic.BusinesProcesses
             if (!(GetCurrentProcess(idInner, dt, out PRow_, out PRow) && (object)PRow !=null)) return;
 
 
-            UsStRh Rigth = null;
-            Dictionary<int, UsStRh> UStRigs = null;
+            UserStationRights Rigth = null;
+            Dictionary<int, UserStationRights> UStRigs = null;
             if (!UserStationProcesses.TryGetValue(user, out UStRigs) || !UStRigs.TryGetValue(idInner, out Rigth) ||    !Rigth.BPWrite.Contains(GetCurrentModelId(PRow, dt, idInner, user)))
             { 
                 return;
@@ -2582,7 +2582,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 if (!(GetCurrentProcess(inner, dt, out PRow_, out PRow) && (object)PRow !=null)) throw new Exception(string.Format("На {0} бизнес-процесс по станции {1} не запущен.", TimeConverter.SystemToLocalHqEx(dt).ToShortDateString(), UtilityEquipments53500.GetEquipmentDescriptionByInner(inner,dt)));
 
 
-                BpSDescription Tarr = null;
+                BPStationDescription Tarr = null;
                 ResultOperation r = null;
                 if (!(r =HasUserRigth(PRow, inner , dt, user, out Tarr)).Completed) 
                     throw new Exception(r.CompletedMessage);
@@ -2730,7 +2730,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
         private RefreshBP blockProcessBySession(int inner, DateTime dt, string Session, string user, ModesTaskType? idTask)
         {
 
-            BpSDescription Tarr = null;
+            BPStationDescription Tarr = null;
 
             List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_;
             DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
@@ -2779,7 +2779,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
             }
             if ((object)PRow != null && PRow.IsidPSNull() && !PRow.IsidPHNull())
             {
-                StInPrcs sprcs = null;
+                StationProcesses sprcs = null;
                 if (!StaionInProcess.TryGetValue(inner, out sprcs)) throw new Exception(string.Format("Станция {0} не найдена", inner));
 
                 BusinessProcess bp = null;
