@@ -16,7 +16,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
         /// Операции обновления среды выполнения
         /// </summary>
         /// <param name="mrid"></param>
-        public delegate void AdapterBPMakeеRemoved(Guid[] mrid);
+        public delegate void AdapterBPMaketRemoved(Guid[] mrid);
 
         #region Struct
         private class BPStationDescription
