@@ -555,10 +555,10 @@ namespace Modes.BusinessLogic.BusinesProcesses
                                 if (!Model.TryGetValue(GetCurrentModelId(dt, UStn.Key, user, out lr), out bp)) bp = null;
 
 
-                                List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_ = null;
+                                List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows = null;
                                 DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
-                                if (ProcessInstances.TryGetValue(getProcesKey(UStn.Key, dt), out PRow_)
-                                                && PRow_.Count > 0) PRow = PRow_[0];
+                                if (ProcessInstances.TryGetValue(getProcesKey(UStn.Key, dt), out PRows)
+                                                && PRows.Count > 0) PRow = PRows[0];
 
                                 BPStationState BPs = null;
                                 if (PRow != null && (!PRow.IsidPSNull() || (!PRow.IsSendTaskNull() && bp != null && PRow.SendTask == (int)bp.Task)))
@@ -625,7 +625,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                                 ///
                                 /// Отчет по макетам
                                 ///
-                                BPs.SendedMakets = GetSendedMakets(PRow_);
+                                BPs.SendedMakets = GetSendedMakets(PRows);
                                 if (!BPs.IdStageCurrent.HasValue && !BPs.IdStageLast.HasValue && 
                                     BPs.SendedMakets != null && BPs.IdBP !=-1 && bp != null)
                                 {
@@ -678,9 +678,9 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     if (!Model.TryGetValue(st, out bp)) bp = null;
 
 
-                    List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_ = null;
+                    List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows = null;
                     DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
-                    if (ProcessInstances.TryGetValue(getProcesKey(idInner, dt), out PRow_) && PRow_.Count > 0) PRow = PRow_[0];
+                    if (ProcessInstances.TryGetValue(getProcesKey(idInner, dt), out PRows) && PRows.Count > 0) PRow = PRows[0];
 
                     BPStationState BPs = null;
                     if (PRow != null && (!PRow.IsidPSNull() || (!PRow.IsSendTaskNull()  && bp != null && PRow.SendTask == (int)bp.Task)))
@@ -746,7 +746,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     ///
                     /// Отчет по макетам
                     ///
-                    BPs.SendedMakets = GetSendedMakets(PRow_);
+                    BPs.SendedMakets = GetSendedMakets(PRows);
                     if (!BPs.IdStageCurrent.HasValue && !BPs.IdStageLast.HasValue && 
                         BPs.SendedMakets != null && BPs.IdBP != -1 && bp != null)
                     {
@@ -872,36 +872,36 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
                 //Для станции с сссылкой на БП
                 string Key = getProcesKey(idInner, DtTarget);
-                List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_;
+                List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows;
                 DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
 
-                if (!(GetCurrentProcess(idInner, DtTarget, out PRow_, out PRow) && (object)PRow != null)) throw new Exception(string.Format("По станции {0} не идёт не запущен БП на дату {1}.",UtilityEquipments53500.GetEquipmentDescriptionByInner(idInner,DtTarget), TimeConverter.SystemToLocalHqEx(DtTarget)));
+                if (!(GetCurrentProcess(idInner, DtTarget, out PRows, out PRow) && (object)PRow != null)) throw new Exception(string.Format("По станции {0} не идёт не запущен БП на дату {1}.",UtilityEquipments53500.GetEquipmentDescriptionByInner(idInner,DtTarget), TimeConverter.SystemToLocalHqEx(DtTarget)));
                 if (PRow.IsmridNull()) return refresh;
 
                 List<DataSets.BusinessProcessesDataSet.ProcessRow> DelRows = new List<DataSets.BusinessProcessesDataSet.ProcessRow>();
                 DelRows.Add(PRow);
 
-                PRow_ = new List<DataSets.BusinessProcessesDataSet.ProcessRow>();
+                PRows = new List<DataSets.BusinessProcessesDataSet.ProcessRow>();
                 Guid mrid = PRow.mrid;
                 foreach (DataRow row in BPDataSet.Process)
                 {
                     DataSets.BusinessProcessesDataSet.ProcessRow PRow_T = (DataSets.BusinessProcessesDataSet.ProcessRow)row;
                     if (!PRow_T.IsidPHNull() && !PRow_T.IsidPSNull() && !PRow_T.IsmridNull() && PRow_T.mrid == mrid)
                     {
-                        if (!PRow_.Contains(PRow_T)) PRow_.Add(PRow_T);
+                        if (!PRows.Contains(PRow_T)) PRows.Add(PRow_T);
                         string ErMess = ToMaketDeleteCheck(DtTarget, Session, UserLogin, PRow_T);
                         if (ErMess != null) throw new Exception(ErMess);
                         DelRows.Add(PRow_T);
                         refresh.Add(new RefreshBP(EventType.BPStationMessageInfo, PRow_T.innerStation, DtTarget, -1, -1, "Удаление группового макета", null));
                     }
                 }
-                foreach (DataSets.BusinessProcessesDataSet.ProcessRow PRowItem in PRow_)
+                foreach (DataSets.BusinessProcessesDataSet.ProcessRow PRowItem in PRows)
                 {
                     PRowItem.SetmridNull();
                     PRowItem.description = "Созданный макет удалён";
                 }
                 ResultOperation r = SaveProcessChanges();
-                if (!r.Completed) { foreach (DataSets.BusinessProcessesDataSet.ProcessRow PRowItem in PRow_) PRowItem.RejectChanges(); throw new Exception(r.CompletedMessage); }
+                if (!r.Completed) { foreach (DataSets.BusinessProcessesDataSet.ProcessRow PRowItem in PRows) PRowItem.RejectChanges(); throw new Exception(r.CompletedMessage); }
 
                 RemoveMakets(new Guid[] { mrid});
             }
@@ -988,7 +988,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
         private ResultOperation CanBPMaketOperation(int idInner, ModesTaskType Task, DateTime dtTarget, string UserLogin, string Session, Guid? Mrid, BPBlockType Lock, ref List<RefreshBP> UpdatetdBP, out DataSets.BusinessProcessesDataSet.ProcessRow PRow)
         {
             PRow = null;
-            List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_ = null;
+            List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows = null;
             StationProcesses sprcs = null;
             if (StaionInProcess.TryGetValue(idInner, out sprcs))
                 foreach (BusinessProcess b in sprcs.Prcs)
@@ -999,7 +999,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     ///
                     string Key = getProcesKey(idInner, dtTarget);
                     BusinessStage Stage = null;
-                    if (!ProcessInstances.TryGetValue(Key, out PRow_) || PRow_.Count == 0 || (PRow = PRow_[0]) == null || PRow.IsidPHNull() || PRow.IsidPSNull())
+                    if (!ProcessInstances.TryGetValue(Key, out PRows) || PRows.Count == 0 || (PRow = PRows[0]) == null || PRow.IsidPHNull() || PRow.IsidPSNull())
                         return new ResultOperation() { Completed = false, CompletedMessage = string.Format("По станции {0} должен быть пройден БП '{1}' до этапа отправки ", UtilityEquipments53500.GetEquipmentDescriptionByInner(idInner, dtTarget) , b.Description) };
                     if (!b.id.Equals(PRow.idPH))
                     {
@@ -1107,8 +1107,8 @@ namespace Modes.BusinessLogic.BusinesProcesses
                         }
 
 
-                        DataSets.BusinessProcessesDataSet.ProcessHeadRow[] Roe =  BPDataSet.ProcessHead.Select(" id = " + idBP) as DataSets.BusinessProcessesDataSet.ProcessHeadRow[];
-                        if (Roe !=null && Roe.Length != 0) Roe[0].enabled = false;
+                        DataSets.BusinessProcessesDataSet.ProcessHeadRow[] HeadRows =  BPDataSet.ProcessHead.Select(" id = " + idBP) as DataSets.BusinessProcessesDataSet.ProcessHeadRow[];
+                        if (HeadRows !=null && HeadRows.Length != 0) HeadRows[0].enabled = false;
                         Dictionary<int, BusinessProcessesManagerSql.UpdDescriber> Errors = null;
                         OpRes = BPM.SaveBusinessProcessesDataProcess(BPDataSet, ref Errors);
                         FillDBCash();
@@ -1167,9 +1167,9 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     #region Проверка на текущий процесс
                     ///Проверка на текущий процесс 
                     int? idPH = null, idPS = null;
-                    List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_;
+                    List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows;
                     DataSets.BusinessProcessesDataSet.ProcessRow PRow ;
-                    GetCurrentProcess(inner, dt, out PRow_, out PRow);
+                    GetCurrentProcess(inner, dt, out PRows, out PRow);
                     if( (object)PRow != null)
                     {
                         if (!PRow.IsidPHNull()) idPH = PRow.idPH;
@@ -1310,22 +1310,22 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 string Key = getProcesKey(idInner, dt);
                 BlockedProcessByUser.Remove(Key);
 
-                List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_;
+                List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows;
                 DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
-                if (!(GetCurrentProcess(idInner, dt, out PRow_, out PRow) && (object)PRow != null)) throw new Exception(string.Format("На {0} бизнес-процесс по станции {1} не запущен.", TimeConverter.SystemToLocalHqEx(dt).ToShortDateString(), UtilityEquipments53500.GetEquipmentDescriptionByInner(idInner, dt)));
+                if (!(GetCurrentProcess(idInner, dt, out PRows, out PRow) && (object)PRow != null)) throw new Exception(string.Format("На {0} бизнес-процесс по станции {1} не запущен.", TimeConverter.SystemToLocalHqEx(dt).ToShortDateString(), UtilityEquipments53500.GetEquipmentDescriptionByInner(idInner, dt)));
 
-                BPStationDescription Tarr = null;
+                BPStationDescription Path = null;
                 ResultOperation r = null;
-                if (!(r = HasUserRigth(PRow, idInner, dt, user, out Tarr)).Completed)
+                if (!(r = HasUserRigth(PRow, idInner, dt, user, out Path)).Completed)
                     throw new Exception(  r.CompletedMessage);
 
 
-                BusinessProcess RProms = null;
-                if (!Model.TryGetValue(GetCurrentModelId(PRow, dt, idInner, user), out RProms) || !RProms.HasFullRigth(user))
-                        throw new Exception( "У пользователя не хватает прав на остановку процесса " + (RProms == null ? null : RProms.CorrectName));
+                BusinessProcess bp = null;
+                if (!Model.TryGetValue(GetCurrentModelId(PRow, dt, idInner, user), out bp) || !bp.HasFullRigth(user))
+                        throw new Exception( "У пользователя не хватает прав на остановку процесса " + (bp == null ? null : bp.CorrectName));
 
                 Guid? Mrid = null;
-                BPdesc = new RefreshBP (EventType.BPMessageRallBackFailure, idInner, dt, null, RProms.id, Tarr.GetMessage("Бизнес-процесс прекращён."), null);
+                BPdesc = new RefreshBP (EventType.BPMessageRallBackFailure, idInner, dt, null, bp.id, Path.GetMessage("Бизнес-процесс прекращён."), null);
 
                 if (!PRow.IsmridNull()) Mrid = PRow.mrid;
 
@@ -1380,17 +1380,17 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
 
             BlockedProcessByMaket.Clear();
-            BusinessProcess Bbb = null;
+            BusinessProcess bp = null;
             foreach (KeyValuePair<string, List<DataSets.BusinessProcessesDataSet.ProcessRow>> RRP in ProcessInstances)
-                if (RRP.Value[0] != null && !RRP.Value[0].IsidPHNull() && !RRP.Value[0].IsidPSNull() && Model.TryGetValue(RRP.Value[0].idPH, out Bbb))
+                if (RRP.Value[0] != null && !RRP.Value[0].IsidPHNull() && !RRP.Value[0].IsidPSNull() && Model.TryGetValue(RRP.Value[0].idPH, out bp))
                 {
-                    if (Bbb.IsSendStage( RRP.Value[0].idPS))
+                    if (bp.IsSendStage( RRP.Value[0].idPS))
                     {
                         if (RRP.Value[0].MaketSending == 1)
                             if (!BlockedProcessByMaket.ContainsKey(RRP.Key)) BlockedProcessByMaket.Add(RRP.Key, RRP.Value[0].mrid);
                     }else
                     {
-                        var Stage = Bbb.GetStage(RRP.Value[0].idPS);
+                        var Stage = bp.GetStage(RRP.Value[0].idPS);
                         if (Stage.TimeLimit > 10)
                         {
                             string k = RRP.Key;
@@ -1408,7 +1408,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
         /// <returns></returns>
         private List<BusinessProcess> getModel()
         {
-            Dictionary<int, BusinessProcess> Drs = new Dictionary<int, BusinessProcess>(5);
+            Dictionary<int, BusinessProcess> Processes = new Dictionary<int, BusinessProcess>(5);
             Dictionary<int, BusinessStage> DStgs = new Dictionary<int, BusinessStage>(5);
             //Построение 
             BPDataSet.ProcessHead.PrimaryKey = new DataColumn[] { BPDataSet.ProcessHead.idColumn };
@@ -1431,68 +1431,68 @@ namespace Modes.BusinessLogic.BusinesProcesses
                      State = Common.State.Fine
                     
                 };
-                Drs.Add(RPh.id, BP);
+                Processes.Add(RPh.id, BP);
             }
 
             foreach (DataRow row in BPDataSet.ProcessStage.Select("", "order ASC"))
             {
-                DataSets.BusinessProcessesDataSet.ProcessStageRow RPh = (DataSets.BusinessProcessesDataSet.ProcessStageRow)row;
+                DataSets.BusinessProcessesDataSet.ProcessStageRow RStg = (DataSets.BusinessProcessesDataSet.ProcessStageRow)row;
                 BusinessProcess BP = null;
-                if (Drs.TryGetValue(RPh.idPH, out BP))
+                if (Processes.TryGetValue(RStg.idPH, out BP))
                 {
-                    BusinessStage Stg = null; DStgs.Add(RPh.id, Stg = new BusinessStage());
-                    Stg.id = RPh.id; 
-                    Stg.Description = RPh.IsdescriptionNull() ? string.Empty : RPh.description;
-                    Stg.ShortName = RPh.shortName;
-                    Stg.TimeLimit = RPh.timeLimit < 10 ? -1 : RPh.timeLimit;
+                    BusinessStage Stg = null; DStgs.Add(RStg.id, Stg = new BusinessStage());
+                    Stg.id = RStg.id; 
+                    Stg.Description = RStg.IsdescriptionNull() ? string.Empty : RStg.description;
+                    Stg.ShortName = RStg.shortName;
+                    Stg.TimeLimit = RStg.timeLimit < 10 ? -1 : RStg.timeLimit;
                     BP.Stages.Add(Stg);
                     Stg.State = BP.Stages.State = Common.State.Fine;
                 }
             }
             foreach (DataRow row in BPDataSet.ProcessStation.Select())
             {
-                DataSets.BusinessProcessesDataSet.ProcessStationRow RPh = (DataSets.BusinessProcessesDataSet.ProcessStationRow)row;
+                DataSets.BusinessProcessesDataSet.ProcessStationRow RSt = (DataSets.BusinessProcessesDataSet.ProcessStationRow)row;
                 BusinessProcess BP = null;
-                StationDescriber Kb1 = null;
-                if (Drs.TryGetValue(RPh.idPH, out BP))
+                StationDescriber Station = null;
+                if (Processes.TryGetValue(RSt.idPH, out BP))
                 {
-                    BP.Stations.Add(Kb1 = new StationDescriber(RPh.innerStation, RPh.idArea, RPh.stationDescriber));
-                    Kb1.id = RPh.id;
-                    (Kb1.State) = BP.Stations.State = Common.State.Fine;
+                    BP.Stations.Add(Station = new StationDescriber(RSt.innerStation, RSt.idArea, RSt.stationDescriber));
+                    Station.id = RSt.id;
+                    (Station.State) = BP.Stations.State = Common.State.Fine;
                 }
             }
             foreach (DataRow row in BPDataSet.ProcessStageFunction.Select())
             {
-                DataSets.BusinessProcessesDataSet.ProcessStageFunctionRow RPh = (DataSets.BusinessProcessesDataSet.ProcessStageFunctionRow)row;
-                BusinessStage BP = null;
-                if (DStgs.TryGetValue(RPh.idPS, out BP))
+                DataSets.BusinessProcessesDataSet.ProcessStageFunctionRow RSF = (DataSets.BusinessProcessesDataSet.ProcessStageFunctionRow)row;
+                BusinessStage Stg = null;
+                if (DStgs.TryGetValue(RSF.idPS, out Stg))
                 {
-                    switch ((FunctionType)RPh.function)
+                    switch ((FunctionType)RSF.function)
                     {
                         case FunctionType.Edit:
-                            BP.IsEdit = true;
+                            Stg.IsEdit = true;
                             break;
                     }
-                    BP.IsAgreement |= (FunctionType)RPh.function == FunctionType.Agreement;
-                    BP.IsSend |= (FunctionType)RPh.function == FunctionType.Send;
-                    BP.State = Common.State.Fine;
+                    Stg.IsAgreement |= (FunctionType)RSF.function == FunctionType.Agreement;
+                    Stg.IsSend |= (FunctionType)RSF.function == FunctionType.Send;
+                    Stg.State = Common.State.Fine;
                 }
             }
             foreach (DataRow row in BPDataSet.ProcessStageUser.Select())
             {
-                DataSets.BusinessProcessesDataSet.ProcessStageUserRow RPh = (DataSets.BusinessProcessesDataSet.ProcessStageUserRow)row;
-                BusinessStage BP = null;
+                DataSets.BusinessProcessesDataSet.ProcessStageUserRow RSU = (DataSets.BusinessProcessesDataSet.ProcessStageUserRow)row;
+                BusinessStage Stg = null;
                 UserDescriber UD = null;
-                if (DStgs.TryGetValue(RPh.idPS, out BP))
+                if (DStgs.TryGetValue(RSU.idPS, out Stg))
                 {
-                    BP.Users.Add(UD = new UserDescriber(RPh.login));
-                    BP.Users.State = (UD.State) = Common.State.Fine;
-                    UD.id = RPh.id;
+                    Stg.Users.Add(UD = new UserDescriber(RSU.login));
+                    Stg.Users.State = (UD.State) = Common.State.Fine;
+                    UD.id = RSU.id;
                 }
             }
 
             #region корректировка
-            foreach (BusinessProcess P in Drs.Values)
+            foreach (BusinessProcess P in Processes.Values)
                 if (P.Enabled & !(P.IsValid().Completed)) P.Enabled = false;
             #endregion корректировка
 
@@ -1506,7 +1506,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
             StationBpWUser.Clear();
 
-            foreach (BusinessProcess bp in Drs.Values)
+            foreach (BusinessProcess bp in Processes.Values)
             {
                 if (bp.Enabled)
                 {
@@ -1579,7 +1579,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
             }
 
 
-            return Drs.Values.ToList();
+            return Processes.Values.ToList();
         }
 
 
@@ -1836,15 +1836,15 @@ namespace Modes.BusinessLogic.BusinesProcesses
             }
 
             StringBuilder sb = new StringBuilder();
-            foreach (KeyValuePair<int, KeyValuePair<string, List<string>[]>> SdProc_ in Stat_IBp)
+            foreach (KeyValuePair<int, KeyValuePair<string, List<string>[]>> StationBPs in Stat_IBp)
                 for (int i = 0; i != 3; i++)
                 {
-                    if (SdProc_.Value.Value[i].Count > 1)
+                    if (StationBPs.Value.Value[i].Count > 1)
                     {
                         if (sb.Length > 0) sb.AppendFormat("\n");
-                        sb.AppendFormat("Станция '{0}' участвует на одном этапе планирования {1} в бизнес-процессах:\n", SdProc_.Value.Key, ModesUtils.ModesTaskToString((ModesTaskType)i));
+                        sb.AppendFormat("Станция '{0}' участвует на одном этапе планирования {1} в бизнес-процессах:\n", StationBPs.Value.Key, ModesUtils.ModesTaskToString((ModesTaskType)i));
                         bool s = false;
-                        foreach (string p in SdProc_.Value.Value[i])
+                        foreach (string p in StationBPs.Value.Value[i])
                         {
                             sb.AppendFormat("{0}{1}", s ? "; " : string.Empty, p);
                             s = true;
@@ -1893,16 +1893,16 @@ namespace Modes.BusinessLogic.BusinesProcesses
                          
                     foreach (BPStageRefine Bps in BP.StagesUser)
                     {
-                        Dictionary<string, DataSets.BusinessProcessesDataSet.ProcessStageUserRow> RSts_ = BPDataSet.ProcessStageUser.Select(" idPS =  " + Bps.Id).Cast<DataSets.BusinessProcessesDataSet.ProcessStageUserRow>().ToDictionary(RRR => RRR.login);
+                        Dictionary<string, DataSets.BusinessProcessesDataSet.ProcessStageUserRow> RSUs = BPDataSet.ProcessStageUser.Select(" idPS =  " + Bps.Id).Cast<DataSets.BusinessProcessesDataSet.ProcessStageUserRow>().ToDictionary(RRR => RRR.login);
                         foreach (string Ix in Bps.Users)
-                            if (!RSts_.ContainsKey(Ix))
+                            if (!RSUs.ContainsKey(Ix))
                             {
                                 var n = BPDataSet.ProcessStageUser.NewProcessStageUserRow();
                                 n.idPS = Bps.Id;
                                 n.login = Ix;
                                 BPDataSet.ProcessStageUser.AddProcessStageUserRow(n);
                             }
-                        foreach(KeyValuePair<string, DataSets.BusinessProcessesDataSet.ProcessStageUserRow> k in RSts_)
+                        foreach(KeyValuePair<string, DataSets.BusinessProcessesDataSet.ProcessStageUserRow> k in RSUs)
                             if (!Bps.Users.Contains(k.Key)) k.Value.Delete();
                     }
                 }
@@ -1924,15 +1924,15 @@ namespace Modes.BusinessLogic.BusinesProcesses
             }
 
             StringBuilder sb = new StringBuilder();
-            foreach (KeyValuePair<int, KeyValuePair<string, List<string>[]>> SdProc_ in Stat_IBp)
+            foreach (KeyValuePair<int, KeyValuePair<string, List<string>[]>> StationBPs in Stat_IBp)
                 for (int i = 0; i != 3; i++)
                 {
-                    if (SdProc_.Value.Value[i].Count > 1)
+                    if (StationBPs.Value.Value[i].Count > 1)
                     {
                         if (sb.Length > 0) sb.AppendFormat("\n");
-                        sb.AppendFormat("Станция '{0}' участвует на одном этапе планирования {1} в бизнес-процессах:\n", SdProc_.Value.Key, ModesUtils.ModesTaskToString((ModesTaskType)i));
+                        sb.AppendFormat("Станция '{0}' участвует на одном этапе планирования {1} в бизнес-процессах:\n", StationBPs.Value.Key, ModesUtils.ModesTaskToString((ModesTaskType)i));
                         bool s = false;
-                        foreach (string p in SdProc_.Value.Value[i]) 
+                        foreach (string p in StationBPs.Value.Value[i]) 
                         {
                             sb.AppendFormat("{0}{1}", s ? "; " : string.Empty, p);
                             s = true;
@@ -2107,14 +2107,14 @@ namespace Modes.BusinessLogic.BusinesProcesses
         private List<string> GetSubUser(string UserLogin)
         {
             List<string> Ss = new List<string>();
-            Dictionary<int, UserStationRights> Foo = null;
-            if (UserStationProcesses.TryGetValue(UserLogin, out Foo))
+            Dictionary<int, UserStationRights> UStRigs = null;
+            if (UserStationProcesses.TryGetValue(UserLogin, out UStRigs))
             {
                 foreach (KeyValuePair<string, Dictionary<int, UserStationRights>> F in UserStationProcesses)
                 {
                     bool IsSub = true;
                     foreach (KeyValuePair<int, UserStationRights> S in F.Value)
-                        if (!Foo.ContainsKey(S.Key)) { IsSub = false; break; }
+                        if (!UStRigs.ContainsKey(S.Key)) { IsSub = false; break; }
                     if (IsSub) Ss.Add(F.Key);
                 }
             }
@@ -2129,13 +2129,13 @@ namespace Modes.BusinessLogic.BusinesProcesses
         /// <returns></returns>
         private string GetUsersByStationProcess(int Inner, int Process)
         {
-            Dictionary<int, List<string>> Foo = null;
-            List<string> Fop = null;
-            if ( StationBpWUser.TryGetValue(Inner, out Foo)) 
-                if(Foo.TryGetValue(Process, out Fop) )
+            Dictionary<int, List<string>> ProcessUsers = null;
+            List<string> Users = null;
+            if ( StationBpWUser.TryGetValue(Inner, out ProcessUsers)) 
+                if(ProcessUsers.TryGetValue(Process, out Users) )
                 {
                     StringBuilder sb = new StringBuilder();
-                                foreach (string s in Fop)
+                                foreach (string s in Users)
                                     sb.Append(s + ";");
                                 return sb.ToString();
                 }
@@ -2282,9 +2282,9 @@ namespace Modes.BusinessLogic.BusinesProcesses
                         RefreshBP refr = GetBP(CurrentKey, EventType.BPStationMessageAutoChange, null, null, "Этап завершен автоматически", true);
 
 
-                        List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_ = null;
+                        List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows = null;
                         DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
-                        GetCurrentProcess(refr.Inner, refr.dt, out PRow_, out PRow);
+                        GetCurrentProcess(refr.Inner, refr.dt, out PRows, out PRow);
 
                         Logger.LogWrite(ELevel.Info, ETaskType.BPProces, "autoEndTimer_Elapsed 3.1: " );
                         if (PRow != null && !PRow.IsidPSNull() && PRow.IsmridNull())
@@ -2337,13 +2337,13 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
             if (!Model[idPH].Enabled) throw new Exception(string.Format("Невозможно исполнить отключенный бизнес-процесс ({0})",Model[idPH].Description)) ;
         
-            BPStationState Tarr = new BPStationState( idInner, idPH, dt);
+            BPStationState BPs = new BPStationState( idInner, idPH, dt);
 
-            BusinessProcess Prc = Model[Tarr.IdBP];
+            BusinessProcess Prc = Model[BPs.IdBP];
 
-            List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_;
+            List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows;
             DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
-            GetCurrentProcess(idInner, dt, out PRow_, out PRow, Prc.Task);
+            GetCurrentProcess(idInner, dt, out PRows, out PRow, Prc.Task);
 
             BPStationDescription Path = null;
             ResultOperation UserRight = null;
@@ -2354,23 +2354,23 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
             if (PRow != null)
             {
-                Tarr.IdStageCurrent = PRow.IsidPSNull() ? (int?)null : PRow.idPS;
+                BPs.IdStageCurrent = PRow.IsidPSNull() ? (int?)null : PRow.idPS;
 
-                if (!Tarr.IdStageCurrent.HasValue && !(PRow_ != null && PRow_.Any(RRR => !RRR.IsmridNull() && RRR.SendTask == (int)Prc.Task)))
-                    Tarr.IdStageCurrent = -1;
-                Tarr.IdStageLast = PRow.IsidPSPreviewNull() ? (int?)null : PRow.idPSPreview;
-                Tarr.Mrid = PRow.IsmridNull() ? (Guid?)null : PRow.mrid;
-                Tarr.User = PRow.login;
-                Tarr.Description = PRow.IsdescriptionNull() ? string.Empty : PRow.description;
+                if (!BPs.IdStageCurrent.HasValue && !(PRows != null && PRows.Any(RRR => !RRR.IsmridNull() && RRR.SendTask == (int)Prc.Task)))
+                    BPs.IdStageCurrent = -1;
+                BPs.IdStageLast = PRow.IsidPSPreviewNull() ? (int?)null : PRow.idPSPreview;
+                BPs.Mrid = PRow.IsmridNull() ? (Guid?)null : PRow.mrid;
+                BPs.User = PRow.login;
+                BPs.Description = PRow.IsdescriptionNull() ? string.Empty : PRow.description;
             }
             else
             {
-                Tarr.IdStageCurrent = -1;
+                BPs.IdStageCurrent = -1;
             }
 
 
             Guid? MaketRemove = null;
-            if (!Tarr.IdStageCurrent.HasValue)
+            if (!BPs.IdStageCurrent.HasValue)
             {
                 if (!WriteRight) throw new Exception("У пользователя нет прав на запуск бизнес-процесса" );
 
@@ -2379,7 +2379,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 {
                     OperateType = EventType.BPStationMessageIndividual;
                     PRow = BPDataSet.Process.NewProcessRow();
-                    PRow.innerStation = Tarr.IdInner;
+                    PRow.innerStation = BPs.IdInner;
                     PRow.dt = dt;
                     BusinessStage Stage = Prc.GetNextStage(-1);
                     Path.SetStage(Stage);
@@ -2394,7 +2394,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 }
                 else { throw new Exception("Для перезапуска бизнес-процесса пользователь должен обладать правами на все этапы."); }
             }
-            else if (Tarr.IdStageCurrent == -1)
+            else if (BPs.IdStageCurrent == -1)
             {
                 if (!WriteRight) throw new Exception("У пользователя нет прав на перезапуск бизнес-процесса");
 
@@ -2402,7 +2402,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 {
                     OperateType = EventType.BPStationMessageIndividual;
                     PRow = BPDataSet.Process.NewProcessRow();
-                    PRow.innerStation = Tarr.IdInner;
+                    PRow.innerStation = BPs.IdInner;
                     PRow.dt = dt;
                     BusinessStage Stage = Prc.GetNextStage(-1);
                     Path.SetStage(Stage);
@@ -2417,11 +2417,11 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 }
                 else { throw new Exception(string.Format("У пользователя {0} нет прав на первый этап", user)); }
             }
-            else if (Equals(Tarr.IdStageCurrent, idStage))
+            else if (Equals(BPs.IdStageCurrent, idStage))
             {
                 if (!WriteRight)  throw new Exception("У пользователя нет прав на отправку уведомления");
 
-                BusinessStage CurrSt = Prc.GetStage(Tarr.IdStageCurrent.Value);
+                BusinessStage CurrSt = Prc.GetStage(BPs.IdStageCurrent.Value);
 
                 if (CurrSt.IsSend)
                 {
@@ -2430,12 +2430,12 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     if (!PRow.IsmridNull()) MaketRemove = PRow.mrid;
                     if (Mrid.HasValue) PRow.mrid = Mrid.Value; else PRow.SetmridNull();
                 }
-                else throw new Exception(string.Format("Процесс уже находится на этапе {0}", Prc.GetStage(Tarr.IdStageCurrent.Value) != null ? Prc.GetStage(Tarr.IdStageCurrent.Value).ShortName : "Завершено"));
+                else throw new Exception(string.Format("Процесс уже находится на этапе {0}", Prc.GetStage(BPs.IdStageCurrent.Value) != null ? Prc.GetStage(BPs.IdStageCurrent.Value).ShortName : "Завершено"));
 
             }
             else
             {
-                BusinessStage CurSt = Prc.GetStage(Tarr.IdStageCurrent.Value);
+                BusinessStage CurSt = Prc.GetStage(BPs.IdStageCurrent.Value);
                 if (CurSt != null && CurSt.IsEdit & !WriteRight)
                     throw new Exception(string.Format("У пользователя нет прав на этап '{0}'", CurSt == null ? "Завершено" : CurSt.ShortName));
 
@@ -2447,12 +2447,12 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
                 if (CurSt != null && CurSt.HasUserRigth(user))
                 {
-                    if ( Prc.RollStageByUser( Tarr.IdStageCurrent.Value,user).Where(R=> R.id == NewCr.id ).Count() != 0)
+                    if ( Prc.RollStageByUser( BPs.IdStageCurrent.Value,user).Where(R=> R.id == NewCr.id ).Count() != 0)
                     {
-                        if (Tarr.Mrid.HasValue) MaketRemove = Tarr.Mrid.Value;
+                        if (BPs.Mrid.HasValue) MaketRemove = BPs.Mrid.Value;
                         OperateType = EventType.BPStationMessageRoll;
                     }
-                    else if (Prc.GetNextStagesByUser(Tarr.IdStageCurrent.Value, user).Where(R => R.id == NewCr.id).Count() != 0)
+                    else if (Prc.GetNextStagesByUser(BPs.IdStageCurrent.Value, user).Where(R => R.id == NewCr.id).Count() != 0)
                     {
                         OperateType = EventType.BPStationMessageLock;
                     }
@@ -2541,10 +2541,10 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 throw new Exception("UpdateBPStationStage: Время должно быть в формате Utc и указывать на начало Московских суток:" + dt.ToString());
             }
             
-            List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_;
+            List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows;
             DataSets.BusinessProcessesDataSet.ProcessRow PRow =null;
 
-            if (!(GetCurrentProcess(idInner, dt, out PRow_, out PRow) && (object)PRow !=null)) return;
+            if (!(GetCurrentProcess(idInner, dt, out PRows, out PRow) && (object)PRow !=null)) return;
 
 
             UserStationRights Rigth = null;
@@ -2576,15 +2576,15 @@ namespace Modes.BusinessLogic.BusinesProcesses
             if (Forced)
             {
 
-                List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_;
+                List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows;
                 DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
 
-                if (!(GetCurrentProcess(inner, dt, out PRow_, out PRow) && (object)PRow !=null)) throw new Exception(string.Format("На {0} бизнес-процесс по станции {1} не запущен.", TimeConverter.SystemToLocalHqEx(dt).ToShortDateString(), UtilityEquipments53500.GetEquipmentDescriptionByInner(inner,dt)));
+                if (!(GetCurrentProcess(inner, dt, out PRows, out PRow) && (object)PRow !=null)) throw new Exception(string.Format("На {0} бизнес-процесс по станции {1} не запущен.", TimeConverter.SystemToLocalHqEx(dt).ToShortDateString(), UtilityEquipments53500.GetEquipmentDescriptionByInner(inner,dt)));
 
 
-                BPStationDescription Tarr = null;
+                BPStationDescription Path = null;
                 ResultOperation r = null;
-                if (!(r =HasUserRigth(PRow, inner , dt, user, out Tarr)).Completed) 
+                if (!(r =HasUserRigth(PRow, inner , dt, user, out Path)).Completed) 
                     throw new Exception(r.CompletedMessage);
 
                 BusinessProcess Model = null;
@@ -2603,7 +2603,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     if (Model.HasFullRigth(user))
                     {
                         BlockedProcessByUser.Remove(Key);
-                        RefRes = new RefreshBP(EventType.BPStationMessageInfo,  inner, dt, -12, -10, Tarr.GetMessage("Отмена блокировки."), null);
+                        RefRes = new RefreshBP(EventType.BPStationMessageInfo,  inner, dt, -12, -10, Path.GetMessage("Отмена блокировки."), null);
                     }
                     else
                     {
@@ -2730,13 +2730,13 @@ namespace Modes.BusinessLogic.BusinesProcesses
         private RefreshBP blockProcessBySession(int inner, DateTime dt, string Session, string user, ModesTaskType? idTask)
         {
 
-            BPStationDescription Tarr = null;
+            BPStationDescription Path = null;
 
-            List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_;
+            List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows;
             DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
-            GetCurrentProcess(inner, dt, out PRow_, out PRow, idTask);
+            GetCurrentProcess(inner, dt, out PRows, out PRow, idTask);
             ResultOperation ResOp = null;
-            if (!(ResOp= HasUserRigth(PRow, inner, dt, user, out Tarr, idTask)).Completed)
+            if (!(ResOp= HasUserRigth(PRow, inner, dt, user, out Path, idTask)).Completed)
                 throw new Exception( ResOp.CompletedMessage);
 
             string Key = getProcesKey(inner, dt);
@@ -2746,7 +2746,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
             if (BlockedProcessByMaket.ContainsKey(Key)) throw new Exception("Ранее заблокировано отправляющимся макетом");
 
             if (!BlockedProcessByUser.ContainsKey(Key)) BlockedProcessByUser.Add(Key, Session);
-            return new RefreshBP (EventType.BPStationMessageInfo, inner, dt, null, null, Tarr.GetMessage ("Бизнес-процесс заблокирован."), true);
+            return new RefreshBP (EventType.BPStationMessageInfo, inner, dt, null, null, Path.GetMessage ("Бизнес-процесс заблокирован."), true);
         }
 
         private SendedMaket[] GetSendedMakets(List<DataSets.BusinessProcessesDataSet.ProcessRow> items)
@@ -2785,16 +2785,16 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 BusinessProcess bp = null;
                 if (!Model.TryGetValue(PRow.idPH, out bp)) bp = null;
 
-                ModesTaskType? taretTask_;taretTask_ = null;
+                ModesTaskType? task;task = null;
                 ModesLayer LR;
-                if (targetTask.HasValue) taretTask_ = targetTask;
+                if (targetTask.HasValue) task = targetTask;
                 else
                 {
                     LR = CurrentLayerUtil.GetCurrentLayer(dt, Layers[sprcs.idArea], 0);
-                    if (LR != null) taretTask_ = (ModesTaskType)LR.IdTask;
+                    if (LR != null) task = (ModesTaskType)LR.IdTask;
                 }
 
-                bool Res = (bp != null && taretTask_.HasValue && taretTask_.Value == bp.Task);
+                bool Res = (bp != null && task.HasValue && task.Value == bp.Task);
 
                 if (!Res) PRow = null;
                 return Res;
