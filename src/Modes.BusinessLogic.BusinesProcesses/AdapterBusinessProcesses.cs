@@ -265,7 +265,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     foreach (KeyValuePair<int, BusinessProcess> P in Model)
                     {
                         BusinessProcess bp = P.Value.GetModelByUser(UI.Login);
-                        if ((object)bp != null)
+                        if (bp != null)
                         {
                             foreach (StationDescriber s in bp.Stations.GetEnumerator().ToArray())
                             {
@@ -674,8 +674,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 {
                     BusinessProcess bp = null;
                     ModesLayer lr = null;
-                    int st = GetCurrentModelId( dt, idInner,user, out lr);
-                    if (!Model.TryGetValue(st, out bp)) bp = null;
+                    if (!Model.TryGetValue(GetCurrentModelId( dt, idInner,user, out lr), out bp)) bp = null;
 
 
                     List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows = null;
@@ -875,7 +874,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows;
                 DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
 
-                if (!(GetCurrentProcess(idInner, DtTarget, out PRows, out PRow) && (object)PRow != null)) throw new Exception(string.Format("По станции {0} не идёт не запущен БП на дату {1}.",UtilityEquipments53500.GetEquipmentDescriptionByInner(idInner,DtTarget), TimeConverter.SystemToLocalHqEx(DtTarget)));
+                if (!(GetCurrentProcess(idInner, DtTarget, out PRows, out PRow) && PRow != null)) throw new Exception(string.Format("По станции {0} не идёт не запущен БП на дату {1}.",UtilityEquipments53500.GetEquipmentDescriptionByInner(idInner,DtTarget), TimeConverter.SystemToLocalHqEx(DtTarget)));
                 if (PRow.IsmridNull()) return refresh;
 
                 List<DataSets.BusinessProcessesDataSet.ProcessRow> DelRows = new List<DataSets.BusinessProcessesDataSet.ProcessRow>();
@@ -1170,7 +1169,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows;
                     DataSets.BusinessProcessesDataSet.ProcessRow PRow ;
                     GetCurrentProcess(inner, dt, out PRows, out PRow);
-                    if( (object)PRow != null)
+                    if( PRow != null)
                     {
                         if (!PRow.IsidPHNull()) idPH = PRow.idPH;
                         if (!PRow.IsidPSNull()) idPS = PRow.idPS;
@@ -1312,7 +1311,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
                 List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows;
                 DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
-                if (!(GetCurrentProcess(idInner, dt, out PRows, out PRow) && (object)PRow != null)) throw new Exception(string.Format("На {0} бизнес-процесс по станции {1} не запущен.", TimeConverter.SystemToLocalHqEx(dt).ToShortDateString(), UtilityEquipments53500.GetEquipmentDescriptionByInner(idInner, dt)));
+                if (!(GetCurrentProcess(idInner, dt, out PRows, out PRow) && PRow != null)) throw new Exception(string.Format("На {0} бизнес-процесс по станции {1} не запущен.", TimeConverter.SystemToLocalHqEx(dt).ToShortDateString(), UtilityEquipments53500.GetEquipmentDescriptionByInner(idInner, dt)));
 
                 BPStationDescription Path = null;
                 ResultOperation r = null;
@@ -1393,10 +1392,9 @@ namespace Modes.BusinessLogic.BusinesProcesses
                         var Stage = bp.GetStage(RRP.Value[0].idPS);
                         if (Stage.TimeLimit > 10)
                         {
-                            string k = RRP.Key;
                             //Бизнесс процесс был начат
                             DateTime dt = RRP.Value[0].IsdtChangeNull() ? (DateTime.UtcNow.AddMinutes(Stage.TimeLimit)) : RRP.Value[0].dtChange.AddMinutes(Stage.TimeLimit);
-                            setAutoChange(k, dt);
+                            setAutoChange(RRP.Key, dt);
                         }
                     }
                 }
@@ -1458,7 +1456,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 {
                     BP.Stations.Add(Station = new StationDescriber(RSt.innerStation, RSt.idArea, RSt.stationDescriber));
                     Station.id = RSt.id;
-                    (Station.State) = BP.Stations.State = Common.State.Fine;
+                    Station.State = BP.Stations.State = Common.State.Fine;
                 }
             }
             foreach (DataRow row in BPDataSet.ProcessStageFunction.Select())
@@ -1486,7 +1484,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 if (DStgs.TryGetValue(RSU.idPS, out Stg))
                 {
                     Stg.Users.Add(UD = new UserDescriber(RSU.login));
-                    Stg.Users.State = (UD.State) = Common.State.Fine;
+                    Stg.Users.State = UD.State = Common.State.Fine;
                     UD.id = RSU.id;
                 }
             }
@@ -1497,9 +1495,8 @@ namespace Modes.BusinessLogic.BusinesProcesses
             #endregion корректировка
 
             #region Индексация для пользователей - станций
-            foreach (KeyValuePair<string, Dictionary<int, UserStationRights>> UStxInf in UserStationProcesses)
+            foreach (KeyValuePair<string, Dictionary<int, UserStationRights>> UStInf in UserStationProcesses)
             {
-                KeyValuePair<string, Dictionary<int, UserStationRights>> UStInf = UStxInf;
                 foreach (var Val in UStInf.Value)
                     Val.Value.BPWrite.Clear();
             }
@@ -2144,9 +2141,9 @@ namespace Modes.BusinessLogic.BusinesProcesses
         }
         private bool CanUserChangeBP(BusinessProcess BP, ModesUserInfo UI)
         {
-            if (!UI.IsRoles((AuthRoles.BPConfig)))
+            if (!UI.IsRoles(AuthRoles.BPConfig))
             {
-                if (!UI.IsRoles((AuthRoles.SetProgram))) return false;
+                if (!UI.IsRoles(AuthRoles.SetProgram)) return false;
 
                 foreach (StationDescriber ST in BP.Stations.GetEnumerator())
                     if (!UI.ControlledStations.Contains(ST.IdInner)) return false;
@@ -2206,13 +2203,13 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 if (LR != null && URgt.Task.Contains((ModesTaskType)LR.IdTask))
                 { foreach (BusinessProcess b in sprcs.Prcs) if ((int)b.Task == LR.IdTask) { bpIsolated = b; break; } }
                 
-                if (bpIsolated == null && LR != null && LR.IdTask == 0 && URgt.Task.Contains(ModesTaskType.PlanTDM))
+                if (bpIsolated == null && LR != null && LR.IdTask == (int)ModesTaskType.PlanPPD && URgt.Task.Contains(ModesTaskType.PlanTDM))
                 { foreach (BusinessProcess b in sprcs.Prcs) if (b.Task == ModesTaskType.PlanTDM) { bpIsolated = b; break; } }
 
-                if (bpIsolated == null && LR != null && LR.IdTask == 1 && URgt.Task.Contains(ModesTaskType.ControlPS))
+                if (bpIsolated == null && LR != null && LR.IdTask == (int)ModesTaskType.PlanTDM && URgt.Task.Contains(ModesTaskType.ControlPS))
                 { foreach (BusinessProcess b in sprcs.Prcs) if (b.Task == ModesTaskType.ControlPS) { bpIsolated = b; break; } }
                 
-                if (bpIsolated == null && LR != null && LR.IdTask == 0 && URgt.Task.Contains(ModesTaskType.ControlPS))
+                if (bpIsolated == null && LR != null && LR.IdTask == (int)ModesTaskType.PlanPPD && URgt.Task.Contains(ModesTaskType.ControlPS))
                 { foreach (BusinessProcess b in sprcs.Prcs) if (b.Task == ModesTaskType.ControlPS) { bpIsolated = b; break; } }
 
             }
@@ -2488,7 +2485,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
             IdBP = -10;
             BPStationState BPs = null;
              List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows = null;
-             if (!(ProcessInstances.TryGetValue(getProcesKey(idInner,dt), out PRows) && PRows.Count > 0 && (object)PRows[0] !=null && !PRows[0].IsidPSNull()))
+             if (!(ProcessInstances.TryGetValue(getProcesKey(idInner,dt), out PRows) && PRows.Count > 0 && PRows[0] !=null && !PRows[0].IsidPSNull()))
              {
                   Logger.LogWrite(ELevel.Error, ETaskType.BPProces, "Ошибка при попытке завершения БП. Не найден завершаемый процесс");
                   return;
@@ -2544,7 +2541,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
             List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows;
             DataSets.BusinessProcessesDataSet.ProcessRow PRow =null;
 
-            if (!(GetCurrentProcess(idInner, dt, out PRows, out PRow) && (object)PRow !=null)) return;
+            if (!(GetCurrentProcess(idInner, dt, out PRows, out PRow) && PRow !=null)) return;
 
 
             UserStationRights Rigth = null;
@@ -2579,7 +2576,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows;
                 DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
 
-                if (!(GetCurrentProcess(inner, dt, out PRows, out PRow) && (object)PRow !=null)) throw new Exception(string.Format("На {0} бизнес-процесс по станции {1} не запущен.", TimeConverter.SystemToLocalHqEx(dt).ToShortDateString(), UtilityEquipments53500.GetEquipmentDescriptionByInner(inner,dt)));
+                if (!(GetCurrentProcess(inner, dt, out PRows, out PRow) && PRow !=null)) throw new Exception(string.Format("На {0} бизнес-процесс по станции {1} не запущен.", TimeConverter.SystemToLocalHqEx(dt).ToShortDateString(), UtilityEquipments53500.GetEquipmentDescriptionByInner(inner,dt)));
 
 
                 BPStationDescription Path = null;
@@ -2773,11 +2770,11 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
             if (ProcessInstances.TryGetValue( getProcesKey(inner, dt), out Instances))
             {
-                for(int i = 0; i < Instances.Count; ) if((object)Instances[i] == null) Instances.RemoveAt(i); else i++;
+                for(int i = 0; i < Instances.Count; ) if(Instances[i] == null) Instances.RemoveAt(i); else i++;
 
                 if (Instances.Count > 0) PRow = Instances[0];
             }
-            if ((object)PRow != null && PRow.IsidPSNull() && !PRow.IsidPHNull())
+            if (PRow != null && PRow.IsidPSNull() && !PRow.IsidPHNull())
             {
                 StationProcesses sprcs = null;
                 if (!StaionInProcess.TryGetValue(inner, out sprcs)) throw new Exception(string.Format("Станция {0} не найдена", inner));
@@ -2785,7 +2782,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 BusinessProcess bp = null;
                 if (!Model.TryGetValue(PRow.idPH, out bp)) bp = null;
 
-                ModesTaskType? task;task = null;
+                ModesTaskType? task = null;
                 ModesLayer LR;
                 if (targetTask.HasValue) task = targetTask;
                 else
@@ -2800,7 +2797,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 return Res;
             }
 
-            return (object)PRow != null;
+            return PRow != null;
 
         }
 
