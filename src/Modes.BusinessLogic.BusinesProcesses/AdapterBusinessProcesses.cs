@@ -16,10 +16,10 @@ namespace Modes.BusinessLogic.BusinesProcesses
         /// Операции обновления среды выполнения
         /// </summary>
         /// <param name="mrid"></param>
-        public delegate void AdapterBPMakeеRemoved(Guid[] mrid);
+        public delegate void AdapterBPMaketRemoved(Guid[] mrid);
 
         #region Struct
-        private class BpSDescription
+        private class BPStationDescription
         {
             public string BP { get; private set; }
             /// <summary>
@@ -35,7 +35,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
             /// </summary>
             public string day { get; private set; }
 
-            public BpSDescription(BusinessProcess bp, DateTime dt, int inner)
+            public BPStationDescription(BusinessProcess bp, DateTime dt, int inner)
             {
                 if (bp!=null)
                 {
@@ -62,12 +62,12 @@ namespace Modes.BusinessLogic.BusinesProcesses
         }
         #endregion Struct
         #region Static method
-        private class UsStRh
+        private class UserStationRights
         {
             public List<ModesTaskType> Task = new List<ModesTaskType>();
             public bool IsInfoUser = false;
             public List<int> BPWrite = new List<int>();
-            public UsStRh(ModesUserInfo UI, int StInner)
+            public UserStationRights(ModesUserInfo UI, int StInner)
             {
                 if (UI.IsRoles(StInner,AuthRoles.PlanControlPS)) Task.Add(ModesTaskType.ControlPS);
                 if (UI.IsRoles(StInner,AuthRoles.PlanTDM)) Task.Add(ModesTaskType.PlanTDM);
@@ -101,11 +101,11 @@ namespace Modes.BusinessLogic.BusinesProcesses
             }
         }
 
-        private class StInPrcs
+        private class StationProcesses
         {
             public List<BusinessProcess> Prcs;
             public int idArea;
-            public StInPrcs(int idArea)
+            public StationProcesses(int idArea)
             {
                 this.idArea = idArea;
                 Prcs = new List<BusinessProcess>(3);
@@ -137,7 +137,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
         /// Описание допустимых действий на станциях
         /// Имя пользователя => список (код_станции, роль)
         /// </summary>
-        private Dictionary<string, Dictionary<int, UsStRh>> UserStationProcesses = new Dictionary<string, Dictionary<int, UsStRh>>(5);
+        private Dictionary<string, Dictionary<int, UserStationRights>> UserStationProcesses = new Dictionary<string, Dictionary<int, UserStationRights>>(5);
         /// <summary>
         /// Описание допустимых пользователь
         /// Имя пользователя/Логин => Описание['Если отскутствует, то логин']
@@ -183,7 +183,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
         /// </summary>
         private Dictionary<string, string> User_Session = new Dictionary<string, string>();
 
-        private Dictionary<int, StInPrcs> StaionInProcess;
+        private Dictionary<int, StationProcesses> StaionInProcess;
 
         #endregion DB cash
 
@@ -260,16 +260,16 @@ namespace Modes.BusinessLogic.BusinesProcesses
             List<BusinessProcess> Models = new List<BusinessProcess>();
             lock (locker)
             {
-                Dictionary<int, UsStRh> UStRigs = null;
+                Dictionary<int, UserStationRights> UStRigs = null;
                 if (UserStationProcesses.TryGetValue(UI.Login, out UStRigs))
                     foreach (KeyValuePair<int, BusinessProcess> P in Model)
                     {
                         BusinessProcess bp = P.Value.GetModelByUser(UI.Login);
-                        if ((object)bp != null)
+                        if (bp != null)
                         {
                             foreach (StationDescriber s in bp.Stations.GetEnumerator().ToArray())
                             {
-                                UsStRh StLimit = null;
+                                UserStationRights StLimit = null;
                                 if (UStRigs.TryGetValue(s.IdInner, out StLimit)) s.Users = GetUsersByStationProcess(s.IdInner, P.Key);
                                 else bp.Stations.Remove(s);
                             }
@@ -540,14 +540,14 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
             lock (locker)
             {
-                Dictionary<int, UsStRh> UStRigs = null;
+                Dictionary<int, UserStationRights> UStRigs = null;
                 if (UserStationProcesses.TryGetValue(user, out UStRigs))
                 {
                     DateTime dt = dtStart;
                     do
                     {
-                        StInPrcs sprcs = null;
-                        foreach (KeyValuePair<int, UsStRh> UStn in UserStationProcesses[user])
+                        StationProcesses sprcs = null;
+                        foreach (KeyValuePair<int, UserStationRights> UStn in UserStationProcesses[user])
                             if (UStn.Value != null && StaionInProcess.TryGetValue(UStn.Key, out sprcs))
                             {
                                 BusinessProcess bp = null;
@@ -555,10 +555,10 @@ namespace Modes.BusinessLogic.BusinesProcesses
                                 if (!Model.TryGetValue(GetCurrentModelId(dt, UStn.Key, user, out lr), out bp)) bp = null;
 
 
-                                List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_ = null;
+                                List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows = null;
                                 DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
-                                if (ProcessInstances.TryGetValue(getProcesKey(UStn.Key, dt), out PRow_)
-                                                && PRow_.Count > 0) PRow = PRow_[0];
+                                if (ProcessInstances.TryGetValue(getProcesKey(UStn.Key, dt), out PRows)
+                                                && PRows.Count > 0) PRow = PRows[0];
 
                                 BPStationState BPs = null;
                                 if (PRow != null && (!PRow.IsidPSNull() || (!PRow.IsSendTaskNull() && bp != null && PRow.SendTask == (int)bp.Task)))
@@ -625,7 +625,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                                 ///
                                 /// Отчет по макетам
                                 ///
-                                BPs.SendedMakets = GetSendedMakets(PRow_);
+                                BPs.SendedMakets = GetSendedMakets(PRows);
                                 if (!BPs.IdStageCurrent.HasValue && !BPs.IdStageLast.HasValue && 
                                     BPs.SendedMakets != null && BPs.IdBP !=-1 && bp != null)
                                 {
@@ -664,23 +664,22 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
             lock (locker)
             {
-                UsStRh Rigth = null;
-                Dictionary<int, UsStRh> UStRigs = null;
+                UserStationRights Rigth = null;
+                Dictionary<int, UserStationRights> UStRigs = null;
                 if (!UserStationProcesses.TryGetValue(user, out UStRigs) || !UStRigs.TryGetValue(idInner, out Rigth))
                 throw new Exception("У пользователя нет прав на станцию");
 
-                StInPrcs sprcs = null;
+                StationProcesses sprcs = null;
                 if (StaionInProcess.TryGetValue(idInner, out sprcs))
                 {
                     BusinessProcess bp = null;
                     ModesLayer lr = null;
-                    int st = GetCurrentModelId( dt, idInner,user, out lr);
-                    if (!Model.TryGetValue(st, out bp)) bp = null;
+                    if (!Model.TryGetValue(GetCurrentModelId( dt, idInner,user, out lr), out bp)) bp = null;
 
 
-                    List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_ = null;
+                    List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows = null;
                     DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
-                    if (ProcessInstances.TryGetValue(getProcesKey(idInner, dt), out PRow_) && PRow_.Count > 0) PRow = PRow_[0];
+                    if (ProcessInstances.TryGetValue(getProcesKey(idInner, dt), out PRows) && PRows.Count > 0) PRow = PRows[0];
 
                     BPStationState BPs = null;
                     if (PRow != null && (!PRow.IsidPSNull() || (!PRow.IsSendTaskNull()  && bp != null && PRow.SendTask == (int)bp.Task)))
@@ -746,7 +745,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     ///
                     /// Отчет по макетам
                     ///
-                    BPs.SendedMakets = GetSendedMakets(PRow_);
+                    BPs.SendedMakets = GetSendedMakets(PRows);
                     if (!BPs.IdStageCurrent.HasValue && !BPs.IdStageLast.HasValue && 
                         BPs.SendedMakets != null && BPs.IdBP != -1 && bp != null)
                     {
@@ -778,7 +777,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
         {
             List<int> RInners = new List<int>();
 
-            StInPrcs sprcs = null;
+            StationProcesses sprcs = null;
             lock (locker)
                 foreach (int inner in inners)
                     if (StaionInProcess.TryGetValue(inner, out sprcs))
@@ -810,12 +809,12 @@ namespace Modes.BusinessLogic.BusinesProcesses
             if (refresh == null) refresh = new List<RefreshBP>();
             lock (locker)
             {
-                Dictionary<int, UsStRh> UStRigs = null;
+                Dictionary<int, UserStationRights> UStRigs = null;
                 DateTime dt = dtFrom;
                 if (UserStationProcesses.TryGetValue(UserLogin, out UStRigs))
                     while (dt <= dtTo)
                     {
-                        foreach (KeyValuePair<int, UsStRh> L in UStRigs)
+                        foreach (KeyValuePair<int, UserStationRights> L in UStRigs)
                             if (!L.Value.Task.Contains(TargetTask))
                             {
                                 BPSs.Add(new BPStationState(L.Key, -1, dt) { BlockType = BPBlockType.LockTask, Description = "Нет прав на этап планирования " + ModesUtils.ModesTaskToString(TargetTask) });
@@ -872,36 +871,36 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
                 //Для станции с сссылкой на БП
                 string Key = getProcesKey(idInner, DtTarget);
-                List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_;
+                List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows;
                 DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
 
-                if (!(GetCurrentProcess(idInner, DtTarget, out PRow_, out PRow) && (object)PRow != null)) throw new Exception(string.Format("По станции {0} не идёт не запущен БП на дату {1}.",UtilityEquipments53500.GetEquipmentDescriptionByInner(idInner,DtTarget), TimeConverter.SystemToLocalHqEx(DtTarget)));
+                if (!(GetCurrentProcess(idInner, DtTarget, out PRows, out PRow) && PRow != null)) throw new Exception(string.Format("По станции {0} не идёт не запущен БП на дату {1}.",UtilityEquipments53500.GetEquipmentDescriptionByInner(idInner,DtTarget), TimeConverter.SystemToLocalHqEx(DtTarget)));
                 if (PRow.IsmridNull()) return refresh;
 
                 List<DataSets.BusinessProcessesDataSet.ProcessRow> DelRows = new List<DataSets.BusinessProcessesDataSet.ProcessRow>();
                 DelRows.Add(PRow);
 
-                PRow_ = new List<DataSets.BusinessProcessesDataSet.ProcessRow>();
+                PRows = new List<DataSets.BusinessProcessesDataSet.ProcessRow>();
                 Guid mrid = PRow.mrid;
                 foreach (DataRow row in BPDataSet.Process)
                 {
                     DataSets.BusinessProcessesDataSet.ProcessRow PRow_T = (DataSets.BusinessProcessesDataSet.ProcessRow)row;
                     if (!PRow_T.IsidPHNull() && !PRow_T.IsidPSNull() && !PRow_T.IsmridNull() && PRow_T.mrid == mrid)
                     {
-                        if (!PRow_.Contains(PRow_T)) PRow_.Add(PRow_T);
+                        if (!PRows.Contains(PRow_T)) PRows.Add(PRow_T);
                         string ErMess = ToMaketDeleteCheck(DtTarget, Session, UserLogin, PRow_T);
                         if (ErMess != null) throw new Exception(ErMess);
                         DelRows.Add(PRow_T);
                         refresh.Add(new RefreshBP(EventType.BPStationMessageInfo, PRow_T.innerStation, DtTarget, -1, -1, "Удаление группового макета", null));
                     }
                 }
-                foreach (DataSets.BusinessProcessesDataSet.ProcessRow PRowItem in PRow_)
+                foreach (DataSets.BusinessProcessesDataSet.ProcessRow PRowItem in PRows)
                 {
                     PRowItem.SetmridNull();
                     PRowItem.description = "Созданный макет удалён";
                 }
                 ResultOperation r = SaveProcessChanges();
-                if (!r.Completed) { foreach (DataSets.BusinessProcessesDataSet.ProcessRow PRowItem in PRow_) PRowItem.RejectChanges(); throw new Exception(r.CompletedMessage); }
+                if (!r.Completed) { foreach (DataSets.BusinessProcessesDataSet.ProcessRow PRowItem in PRows) PRowItem.RejectChanges(); throw new Exception(r.CompletedMessage); }
 
                 RemoveMakets(new Guid[] { mrid});
             }
@@ -947,8 +946,8 @@ namespace Modes.BusinessLogic.BusinesProcesses
             lock (locker)
             {
                 if (UpdatetdBP == null) UpdatetdBP = new List<RefreshBP>();
-                Dictionary<int, UsStRh> UStRigs = null;
-                UsStRh UStR = null;
+                Dictionary<int, UserStationRights> UStRigs = null;
+                UserStationRights UStR = null;
 
                 if (!UserStationProcesses.TryGetValue(user, out UStRigs))
                     return new ResultOperation() { Completed = false, CompletedMessage = "Пользователю не хватает прав на выполнение операции." };
@@ -988,8 +987,8 @@ namespace Modes.BusinessLogic.BusinesProcesses
         private ResultOperation CanBPMaketOperation(int idInner, ModesTaskType Task, DateTime dtTarget, string UserLogin, string Session, Guid? Mrid, BPBlockType Lock, ref List<RefreshBP> UpdatetdBP, out DataSets.BusinessProcessesDataSet.ProcessRow PRow)
         {
             PRow = null;
-            List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_ = null;
-            StInPrcs sprcs = null;
+            List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows = null;
+            StationProcesses sprcs = null;
             if (StaionInProcess.TryGetValue(idInner, out sprcs))
                 foreach (BusinessProcess b in sprcs.Prcs)
                 {
@@ -999,7 +998,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     ///
                     string Key = getProcesKey(idInner, dtTarget);
                     BusinessStage Stage = null;
-                    if (!ProcessInstances.TryGetValue(Key, out PRow_) || PRow_.Count == 0 || (PRow = PRow_[0]) == null || PRow.IsidPHNull() || PRow.IsidPSNull())
+                    if (!ProcessInstances.TryGetValue(Key, out PRows) || PRows.Count == 0 || (PRow = PRows[0]) == null || PRow.IsidPHNull() || PRow.IsidPSNull())
                         return new ResultOperation() { Completed = false, CompletedMessage = string.Format("По станции {0} должен быть пройден БП '{1}' до этапа отправки ", UtilityEquipments53500.GetEquipmentDescriptionByInner(idInner, dtTarget) , b.Description) };
                     if (!b.id.Equals(PRow.idPH))
                     {
@@ -1107,8 +1106,8 @@ namespace Modes.BusinessLogic.BusinesProcesses
                         }
 
 
-                        DataSets.BusinessProcessesDataSet.ProcessHeadRow[] Roe =  BPDataSet.ProcessHead.Select(" id = " + idBP) as DataSets.BusinessProcessesDataSet.ProcessHeadRow[];
-                        if (Roe !=null && Roe.Length != 0) Roe[0].enabled = false;
+                        DataSets.BusinessProcessesDataSet.ProcessHeadRow[] HeadRows =  BPDataSet.ProcessHead.Select(" id = " + idBP) as DataSets.BusinessProcessesDataSet.ProcessHeadRow[];
+                        if (HeadRows !=null && HeadRows.Length != 0) HeadRows[0].enabled = false;
                         Dictionary<int, BusinessProcessesManagerSql.UpdDescriber> Errors = null;
                         OpRes = BPM.SaveBusinessProcessesDataProcess(BPDataSet, ref Errors);
                         FillDBCash();
@@ -1161,16 +1160,16 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 if (bRes.IsBlock) return new  ResultOperation() {Completed= false, CompletedMessage = string.Format("Связанный бизнес-процесс заблокирован другим пользователем ({0})",bRes.UserDesc) };
 
 
-                StInPrcs sprcs = null;
+                StationProcesses sprcs = null;
                 if (StaionInProcess.TryGetValue(inner, out sprcs))
                 {
                     #region Проверка на текущий процесс
                     ///Проверка на текущий процесс 
                     int? idPH = null, idPS = null;
-                    List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_;
+                    List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows;
                     DataSets.BusinessProcessesDataSet.ProcessRow PRow ;
-                    GetCurrentProcess(inner, dt, out PRow_, out PRow);
-                    if( (object)PRow != null)
+                    GetCurrentProcess(inner, dt, out PRows, out PRow);
+                    if( PRow != null)
                     {
                         if (!PRow.IsidPHNull()) idPH = PRow.idPH;
                         if (!PRow.IsidPSNull()) idPS = PRow.idPS;
@@ -1232,7 +1231,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                             BusinessStage Stage = Proc.GetNextStage(-1);
                             if (Stage.HasUserRigth(user))
                             {
-                                UsStRh USR = null; Dictionary<int, UsStRh> USRs = null;
+                                UserStationRights USR = null; Dictionary<int, UserStationRights> USRs = null;
                                 if (UserStationProcesses.TryGetValue(user, out USRs) && USRs.TryGetValue(inner, out USR) && USR != null)
                                 {
                                     try
@@ -1283,8 +1282,8 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 if (!BlockType.IsBlock || !BlockType.ThisSession) throw new Exception("Процесс должен быть заблокированным");
                 BlockedProcessByUser.Remove(getProcesKey(idInner, dt));
 
-                UsStRh Rigth = null;
-                Dictionary<int, UsStRh> UStRigs = null;
+                UserStationRights Rigth = null;
+                Dictionary<int, UserStationRights> UStRigs = null;
                 if (!UserStationProcesses.TryGetValue(user, out UStRigs) || !UStRigs.TryGetValue(idInner, out Rigth) || Rigth == null )
                 {
                     throw new Exception("У пользователя нет прав на участие в бизнес-процессе");
@@ -1310,22 +1309,22 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 string Key = getProcesKey(idInner, dt);
                 BlockedProcessByUser.Remove(Key);
 
-                List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_;
+                List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows;
                 DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
-                if (!(GetCurrentProcess(idInner, dt, out PRow_, out PRow) && (object)PRow != null)) throw new Exception(string.Format("На {0} бизнес-процесс по станции {1} не запущен.", TimeConverter.SystemToLocalHqEx(dt).ToShortDateString(), UtilityEquipments53500.GetEquipmentDescriptionByInner(idInner, dt)));
+                if (!(GetCurrentProcess(idInner, dt, out PRows, out PRow) && PRow != null)) throw new Exception(string.Format("На {0} бизнес-процесс по станции {1} не запущен.", TimeConverter.SystemToLocalHqEx(dt).ToShortDateString(), UtilityEquipments53500.GetEquipmentDescriptionByInner(idInner, dt)));
 
-                BpSDescription Tarr = null;
+                BPStationDescription Path = null;
                 ResultOperation r = null;
-                if (!(r = HasUserRigth(PRow, idInner, dt, user, out Tarr)).Completed)
+                if (!(r = HasUserRigth(PRow, idInner, dt, user, out Path)).Completed)
                     throw new Exception(  r.CompletedMessage);
 
 
-                BusinessProcess RProms = null;
-                if (!Model.TryGetValue(GetCurrentModelId(PRow, dt, idInner, user), out RProms) || !RProms.HasFullRigth(user))
-                        throw new Exception( "У пользователя не хватает прав на остановку процесса " + (RProms == null ? null : RProms.CorrectName));
+                BusinessProcess bp = null;
+                if (!Model.TryGetValue(GetCurrentModelId(PRow, dt, idInner, user), out bp) || !bp.HasFullRigth(user))
+                        throw new Exception( "У пользователя не хватает прав на остановку процесса " + (bp == null ? null : bp.CorrectName));
 
                 Guid? Mrid = null;
-                BPdesc = new RefreshBP (EventType.BPMessageRallBackFailure, idInner, dt, null, RProms.id, Tarr.GetMessage("Бизнес-процесс прекращён."), null);
+                BPdesc = new RefreshBP (EventType.BPMessageRallBackFailure, idInner, dt, null, bp.id, Path.GetMessage("Бизнес-процесс прекращён."), null);
 
                 if (!PRow.IsmridNull()) Mrid = PRow.mrid;
 
@@ -1368,35 +1367,34 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
             ///Описание возможных процессов по станциям
             /// 
-            if (StaionInProcess == null) StaionInProcess = new Dictionary<int, StInPrcs>(5); else StaionInProcess.Clear();
+            if (StaionInProcess == null) StaionInProcess = new Dictionary<int, StationProcesses>(5); else StaionInProcess.Clear();
             foreach(KeyValuePair<int, BusinessProcess> P in Model)
                 if(P.Value.Enabled)
                 foreach(StationDescriber s in P.Value.Stations.Items)
                 {
-                    StInPrcs ss = null;
-                    if (!StaionInProcess.TryGetValue(s.IdInner, out ss)) StaionInProcess.Add(s.IdInner, ss = new StInPrcs(s.IdArea));
+                    StationProcesses ss = null;
+                    if (!StaionInProcess.TryGetValue(s.IdInner, out ss)) StaionInProcess.Add(s.IdInner, ss = new StationProcesses(s.IdArea));
                     ss.Prcs.Add(P.Value);
                 }
 
 
             BlockedProcessByMaket.Clear();
-            BusinessProcess Bbb = null;
+            BusinessProcess bp = null;
             foreach (KeyValuePair<string, List<DataSets.BusinessProcessesDataSet.ProcessRow>> RRP in ProcessInstances)
-                if (RRP.Value[0] != null && !RRP.Value[0].IsidPHNull() && !RRP.Value[0].IsidPSNull() && Model.TryGetValue(RRP.Value[0].idPH, out Bbb))
+                if (RRP.Value[0] != null && !RRP.Value[0].IsidPHNull() && !RRP.Value[0].IsidPSNull() && Model.TryGetValue(RRP.Value[0].idPH, out bp))
                 {
-                    if (Bbb.IsSendStage( RRP.Value[0].idPS))
+                    if (bp.IsSendStage( RRP.Value[0].idPS))
                     {
                         if (RRP.Value[0].MaketSending == 1)
                             if (!BlockedProcessByMaket.ContainsKey(RRP.Key)) BlockedProcessByMaket.Add(RRP.Key, RRP.Value[0].mrid);
                     }else
                     {
-                        var Stage = Bbb.GetStage(RRP.Value[0].idPS);
+                        var Stage = bp.GetStage(RRP.Value[0].idPS);
                         if (Stage.TimeLimit > 10)
                         {
-                            string k = RRP.Key;
                             //Бизнесс процесс был начат
                             DateTime dt = RRP.Value[0].IsdtChangeNull() ? (DateTime.UtcNow.AddMinutes(Stage.TimeLimit)) : RRP.Value[0].dtChange.AddMinutes(Stage.TimeLimit);
-                            setAutoChange(k, dt);
+                            setAutoChange(RRP.Key, dt);
                         }
                     }
                 }
@@ -1408,7 +1406,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
         /// <returns></returns>
         private List<BusinessProcess> getModel()
         {
-            Dictionary<int, BusinessProcess> Drs = new Dictionary<int, BusinessProcess>(5);
+            Dictionary<int, BusinessProcess> Processes = new Dictionary<int, BusinessProcess>(5);
             Dictionary<int, BusinessStage> DStgs = new Dictionary<int, BusinessStage>(5);
             //Построение 
             BPDataSet.ProcessHead.PrimaryKey = new DataColumn[] { BPDataSet.ProcessHead.idColumn };
@@ -1431,82 +1429,81 @@ namespace Modes.BusinessLogic.BusinesProcesses
                      State = Common.State.Fine
                     
                 };
-                Drs.Add(RPh.id, BP);
+                Processes.Add(RPh.id, BP);
             }
 
             foreach (DataRow row in BPDataSet.ProcessStage.Select("", "order ASC"))
             {
-                DataSets.BusinessProcessesDataSet.ProcessStageRow RPh = (DataSets.BusinessProcessesDataSet.ProcessStageRow)row;
+                DataSets.BusinessProcessesDataSet.ProcessStageRow RStg = (DataSets.BusinessProcessesDataSet.ProcessStageRow)row;
                 BusinessProcess BP = null;
-                if (Drs.TryGetValue(RPh.idPH, out BP))
+                if (Processes.TryGetValue(RStg.idPH, out BP))
                 {
-                    BusinessStage Stg = null; DStgs.Add(RPh.id, Stg = new BusinessStage());
-                    Stg.id = RPh.id; 
-                    Stg.Description = RPh.IsdescriptionNull() ? string.Empty : RPh.description;
-                    Stg.ShortName = RPh.shortName;
-                    Stg.TimeLimit = RPh.timeLimit < 10 ? -1 : RPh.timeLimit;
+                    BusinessStage Stg = null; DStgs.Add(RStg.id, Stg = new BusinessStage());
+                    Stg.id = RStg.id; 
+                    Stg.Description = RStg.IsdescriptionNull() ? string.Empty : RStg.description;
+                    Stg.ShortName = RStg.shortName;
+                    Stg.TimeLimit = RStg.timeLimit < 10 ? -1 : RStg.timeLimit;
                     BP.Stages.Add(Stg);
                     Stg.State = BP.Stages.State = Common.State.Fine;
                 }
             }
             foreach (DataRow row in BPDataSet.ProcessStation.Select())
             {
-                DataSets.BusinessProcessesDataSet.ProcessStationRow RPh = (DataSets.BusinessProcessesDataSet.ProcessStationRow)row;
+                DataSets.BusinessProcessesDataSet.ProcessStationRow RSt = (DataSets.BusinessProcessesDataSet.ProcessStationRow)row;
                 BusinessProcess BP = null;
-                StationDescriber Kb1 = null;
-                if (Drs.TryGetValue(RPh.idPH, out BP))
+                StationDescriber Station = null;
+                if (Processes.TryGetValue(RSt.idPH, out BP))
                 {
-                    BP.Stations.Add(Kb1 = new StationDescriber(RPh.innerStation, RPh.idArea, RPh.stationDescriber));
-                    Kb1.id = RPh.id;
-                    (Kb1.State) = BP.Stations.State = Common.State.Fine;
+                    BP.Stations.Add(Station = new StationDescriber(RSt.innerStation, RSt.idArea, RSt.stationDescriber));
+                    Station.id = RSt.id;
+                    Station.State = BP.Stations.State = Common.State.Fine;
                 }
             }
             foreach (DataRow row in BPDataSet.ProcessStageFunction.Select())
             {
-                DataSets.BusinessProcessesDataSet.ProcessStageFunctionRow RPh = (DataSets.BusinessProcessesDataSet.ProcessStageFunctionRow)row;
-                BusinessStage BP = null;
-                if (DStgs.TryGetValue(RPh.idPS, out BP))
+                DataSets.BusinessProcessesDataSet.ProcessStageFunctionRow RSF = (DataSets.BusinessProcessesDataSet.ProcessStageFunctionRow)row;
+                BusinessStage Stg = null;
+                if (DStgs.TryGetValue(RSF.idPS, out Stg))
                 {
-                    switch ((FunctionType)RPh.function)
+                    switch ((FunctionType)RSF.function)
                     {
                         case FunctionType.Edit:
-                            BP.IsEdit = true;
+                            Stg.IsEdit = true;
                             break;
                     }
-                    BP.IsAgreement |= (FunctionType)RPh.function == FunctionType.Agreement;
-                    BP.IsSend |= (FunctionType)RPh.function == FunctionType.Send;
-                    BP.State = Common.State.Fine;
+                    Stg.IsAgreement |= (FunctionType)RSF.function == FunctionType.Agreement;
+                    Stg.IsSend |= (FunctionType)RSF.function == FunctionType.Send;
+                    Stg.State = Common.State.Fine;
                 }
             }
             foreach (DataRow row in BPDataSet.ProcessStageUser.Select())
             {
-                DataSets.BusinessProcessesDataSet.ProcessStageUserRow RPh = (DataSets.BusinessProcessesDataSet.ProcessStageUserRow)row;
-                BusinessStage BP = null;
+                DataSets.BusinessProcessesDataSet.ProcessStageUserRow RSU = (DataSets.BusinessProcessesDataSet.ProcessStageUserRow)row;
+                BusinessStage Stg = null;
                 UserDescriber UD = null;
-                if (DStgs.TryGetValue(RPh.idPS, out BP))
+                if (DStgs.TryGetValue(RSU.idPS, out Stg))
                 {
-                    BP.Users.Add(UD = new UserDescriber(RPh.login));
-                    BP.Users.State = (UD.State) = Common.State.Fine;
-                    UD.id = RPh.id;
+                    Stg.Users.Add(UD = new UserDescriber(RSU.login));
+                    Stg.Users.State = UD.State = Common.State.Fine;
+                    UD.id = RSU.id;
                 }
             }
 
             #region корректировка
-            foreach (BusinessProcess P in Drs.Values)
+            foreach (BusinessProcess P in Processes.Values)
                 if (P.Enabled & !(P.IsValid().Completed)) P.Enabled = false;
             #endregion корректировка
 
             #region Индексация для пользователей - станций
-            foreach (KeyValuePair<string, Dictionary<int, UsStRh>> UStxInf in UserStationProcesses)
+            foreach (KeyValuePair<string, Dictionary<int, UserStationRights>> UStInf in UserStationProcesses)
             {
-                KeyValuePair<string, Dictionary<int, UsStRh>> UStInf = UStxInf;
                 foreach (var Val in UStInf.Value)
                     Val.Value.BPWrite.Clear();
             }
 
             StationBpWUser.Clear();
 
-            foreach (BusinessProcess bp in Drs.Values)
+            foreach (BusinessProcess bp in Processes.Values)
             {
                 if (bp.Enabled)
                 {
@@ -1521,8 +1518,8 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     
                     foreach (StationDescriber SD in bp.Stations.Items)
                     {
-                        UsStRh UStr = null;
-                        foreach (KeyValuePair<string, Dictionary<int, UsStRh>> U_S in UserStationProcesses)
+                        UserStationRights UStr = null;
+                        foreach (KeyValuePair<string, Dictionary<int, UserStationRights>> U_S in UserStationProcesses)
                             if (U_S.Value.TryGetValue(SD.IdInner, out UStr))
                                 if (Users.Contains(U_S.Key))
                                 {
@@ -1579,7 +1576,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
             }
 
 
-            return Drs.Values.ToList();
+            return Processes.Values.ToList();
         }
 
 
@@ -1836,15 +1833,15 @@ namespace Modes.BusinessLogic.BusinesProcesses
             }
 
             StringBuilder sb = new StringBuilder();
-            foreach (KeyValuePair<int, KeyValuePair<string, List<string>[]>> SdProc_ in Stat_IBp)
+            foreach (KeyValuePair<int, KeyValuePair<string, List<string>[]>> StationBPs in Stat_IBp)
                 for (int i = 0; i != 3; i++)
                 {
-                    if (SdProc_.Value.Value[i].Count > 1)
+                    if (StationBPs.Value.Value[i].Count > 1)
                     {
                         if (sb.Length > 0) sb.AppendFormat("\n");
-                        sb.AppendFormat("Станция '{0}' участвует на одном этапе планирования {1} в бизнес-процессах:\n", SdProc_.Value.Key, ModesUtils.ModesTaskToString((ModesTaskType)i));
+                        sb.AppendFormat("Станция '{0}' участвует на одном этапе планирования {1} в бизнес-процессах:\n", StationBPs.Value.Key, ModesUtils.ModesTaskToString((ModesTaskType)i));
                         bool s = false;
-                        foreach (string p in SdProc_.Value.Value[i])
+                        foreach (string p in StationBPs.Value.Value[i])
                         {
                             sb.AppendFormat("{0}{1}", s ? "; " : string.Empty, p);
                             s = true;
@@ -1893,16 +1890,16 @@ namespace Modes.BusinessLogic.BusinesProcesses
                          
                     foreach (BPStageRefine Bps in BP.StagesUser)
                     {
-                        Dictionary<string, DataSets.BusinessProcessesDataSet.ProcessStageUserRow> RSts_ = BPDataSet.ProcessStageUser.Select(" idPS =  " + Bps.Id).Cast<DataSets.BusinessProcessesDataSet.ProcessStageUserRow>().ToDictionary(RRR => RRR.login);
+                        Dictionary<string, DataSets.BusinessProcessesDataSet.ProcessStageUserRow> RSUs = BPDataSet.ProcessStageUser.Select(" idPS =  " + Bps.Id).Cast<DataSets.BusinessProcessesDataSet.ProcessStageUserRow>().ToDictionary(RRR => RRR.login);
                         foreach (string Ix in Bps.Users)
-                            if (!RSts_.ContainsKey(Ix))
+                            if (!RSUs.ContainsKey(Ix))
                             {
                                 var n = BPDataSet.ProcessStageUser.NewProcessStageUserRow();
                                 n.idPS = Bps.Id;
                                 n.login = Ix;
                                 BPDataSet.ProcessStageUser.AddProcessStageUserRow(n);
                             }
-                        foreach(KeyValuePair<string, DataSets.BusinessProcessesDataSet.ProcessStageUserRow> k in RSts_)
+                        foreach(KeyValuePair<string, DataSets.BusinessProcessesDataSet.ProcessStageUserRow> k in RSUs)
                             if (!Bps.Users.Contains(k.Key)) k.Value.Delete();
                     }
                 }
@@ -1924,15 +1921,15 @@ namespace Modes.BusinessLogic.BusinesProcesses
             }
 
             StringBuilder sb = new StringBuilder();
-            foreach (KeyValuePair<int, KeyValuePair<string, List<string>[]>> SdProc_ in Stat_IBp)
+            foreach (KeyValuePair<int, KeyValuePair<string, List<string>[]>> StationBPs in Stat_IBp)
                 for (int i = 0; i != 3; i++)
                 {
-                    if (SdProc_.Value.Value[i].Count > 1)
+                    if (StationBPs.Value.Value[i].Count > 1)
                     {
                         if (sb.Length > 0) sb.AppendFormat("\n");
-                        sb.AppendFormat("Станция '{0}' участвует на одном этапе планирования {1} в бизнес-процессах:\n", SdProc_.Value.Key, ModesUtils.ModesTaskToString((ModesTaskType)i));
+                        sb.AppendFormat("Станция '{0}' участвует на одном этапе планирования {1} в бизнес-процессах:\n", StationBPs.Value.Key, ModesUtils.ModesTaskToString((ModesTaskType)i));
                         bool s = false;
-                        foreach (string p in SdProc_.Value.Value[i]) 
+                        foreach (string p in StationBPs.Value.Value[i]) 
                         {
                             sb.AppendFormat("{0}{1}", s ? "; " : string.Empty, p);
                             s = true;
@@ -1964,11 +1961,11 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 {
                     if (!UserDescription.ContainsKey(UI.Login)) UserDescription.Add(UI.Login, string.IsNullOrWhiteSpace(UI.Description) ? UI.Login : UI.Description);
                     if (UI.ControlledStations == null || UI.ControlledStations.Count == 0) continue;
-                    Dictionary<int, UsStRh> UStRigs = new Dictionary<int, UsStRh>(UI.ControlledStations.Count + 3);
+                    Dictionary<int, UserStationRights> UStRigs = new Dictionary<int, UserStationRights>(UI.ControlledStations.Count + 3);
                     UserStationProcesses.Add(UI.Login, UStRigs);
 
                     foreach (int I in UI.ControlledStations)
-                        if (!UStRigs.ContainsKey(I)) UStRigs.Add(I, new UsStRh(UI, I));
+                        if (!UStRigs.ContainsKey(I)) UStRigs.Add(I, new UserStationRights(UI, I));
                 }
             }
             else
@@ -1978,9 +1975,9 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 {
                     if (!UserDescription.ContainsKey(UI.Login)) UserDescription.Add(UI.Login, string.IsNullOrWhiteSpace(UI.Description) ? UI.Login : UI.Description);
                     else UserDescription[UI.Login] = string.IsNullOrWhiteSpace(UI.Description) ? UI.Login : UI.Description;
-                    Dictionary<int, UsStRh> UStRigs = null;
+                    Dictionary<int, UserStationRights> UStRigs = null;
                     if (!UserStationProcesses.TryGetValue(userLogin, out UStRigs)) 
-                        UserStationProcesses.Add(userLogin, UStRigs = new Dictionary<int, UsStRh>(10));
+                        UserStationProcesses.Add(userLogin, UStRigs = new Dictionary<int, UserStationRights>(10));
                     else UStRigs.Clear();
 
                     foreach (KeyValuePair<int, Dictionary<int, List<string>>> SW in StationBpWUser ) 
@@ -1993,7 +1990,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     if (UI.ControlledStations != null)
                     {
                         foreach (int I in UI.ControlledStations)
-                            if (!UStRigs.ContainsKey(I)) UStRigs.Add(I, new UsStRh(UI, I));
+                            if (!UStRigs.ContainsKey(I)) UStRigs.Add(I, new UserStationRights(UI, I));
 
                                  foreach (KeyValuePair<int, BusinessProcess> Bps in Model)
                             if (Bps.Value.Enabled)
@@ -2002,7 +1999,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                                 foreach (BusinessStage Stage in Bps.Value.Stages.Items)
                                     if (Stage.HasUserRigth(userLogin)) { IsBProc = true; break; }
 
-                                UsStRh USR = null;
+                                UserStationRights USR = null;
                                 foreach (StationDescriber ST in Bps.Value.Stations.Items) 
                                     if (UStRigs.TryGetValue(ST.IdInner, out USR))
                                         if (IsBProc)
@@ -2045,14 +2042,14 @@ namespace Modes.BusinessLogic.BusinesProcesses
         /// <param name="inner"></param>
         /// <param name="user"></param>
         /// <returns></returns>
-        private ResultOperation HasUserRigth(DataSets.BusinessProcessesDataSet.ProcessRow PRow, int inner, DateTime dt, string user, out BpSDescription Path, ModesTaskType? idTask = null)
+        private ResultOperation HasUserRigth(DataSets.BusinessProcessesDataSet.ProcessRow PRow, int inner, DateTime dt, string user, out BPStationDescription Path, ModesTaskType? idTask = null)
         {
             string mess = "У пользователя нет прав на использование бизнес-процесса" + (idTask.HasValue ? " этапа " + ModesUtils.ModesTaskToShortString(idTask.Value) : null);
             if (PRow != null) //Если бизнапроцесс есть и работа идёт в нём
             {
                 BusinessProcess Proc = null;
-                Dictionary<int, UsStRh> UStRigs = null;
-                UsStRh USR = null;
+                Dictionary<int, UserStationRights> UStRigs = null;
+                UserStationRights USR = null;
                 int idP = GetCurrentModelId(PRow, dt, inner, user, null);
                 bool Res = Model.TryGetValue(idP, out Proc) && UserStationProcesses.TryGetValue(user, out UStRigs) && UStRigs.TryGetValue(inner, out USR);
                 if (Res)
@@ -2067,7 +2064,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                         if (!(Res = Stage.HasUserRigth(user) & (USR.BPWrite.Contains(idP) || (!Stage.IsEdit & !Stage.IsSend & USR.IsInfoUser))))
                             mess = string.Format("У пользователя нет прав на этап({0})", Stage.CorrectName);
                     }
-                Path = new BpSDescription(Proc, dt, inner);
+                Path = new BPStationDescription(Proc, dt, inner);
                 return new ResultOperation() { Completed = Res, CompletedMessage = mess };
             }
             else//Если процесс не задействован
@@ -2082,8 +2079,8 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 ModesLayer lr;
                 if (!Model.TryGetValue(GetCurrentModelId(dt, inner, user, out lr, idTask), out Proc)) Proc = null;
 
-                Dictionary<int, UsStRh> UStRigs = null;
-                UsStRh USR = null;
+                Dictionary<int, UserStationRights> UStRigs = null;
+                UserStationRights USR = null;
                bool Res = Proc != null && UserStationProcesses.TryGetValue(user, out UStRigs) && UStRigs.TryGetValue(inner, out USR) && USR.BPWrite.Contains(Proc.id);
 
               
@@ -2093,7 +2090,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     if (!(Res = Stage.HasUserRigth(user))) mess = string.Format("У пользователя нет прав на первый этап({0})", Stage.CorrectName);
                 }
 
-                Path = new BpSDescription(Proc, dt, inner);
+                Path = new BPStationDescription(Proc, dt, inner);
                 return new ResultOperation() { Completed = Res, CompletedMessage = mess };
             }
         }
@@ -2107,14 +2104,14 @@ namespace Modes.BusinessLogic.BusinesProcesses
         private List<string> GetSubUser(string UserLogin)
         {
             List<string> Ss = new List<string>();
-            Dictionary<int, UsStRh> Foo = null;
-            if (UserStationProcesses.TryGetValue(UserLogin, out Foo))
+            Dictionary<int, UserStationRights> UStRigs = null;
+            if (UserStationProcesses.TryGetValue(UserLogin, out UStRigs))
             {
-                foreach (KeyValuePair<string, Dictionary<int, UsStRh>> F in UserStationProcesses)
+                foreach (KeyValuePair<string, Dictionary<int, UserStationRights>> F in UserStationProcesses)
                 {
                     bool IsSub = true;
-                    foreach (KeyValuePair<int, UsStRh> S in F.Value)
-                        if (!Foo.ContainsKey(S.Key)) { IsSub = false; break; }
+                    foreach (KeyValuePair<int, UserStationRights> S in F.Value)
+                        if (!UStRigs.ContainsKey(S.Key)) { IsSub = false; break; }
                     if (IsSub) Ss.Add(F.Key);
                 }
             }
@@ -2129,13 +2126,13 @@ namespace Modes.BusinessLogic.BusinesProcesses
         /// <returns></returns>
         private string GetUsersByStationProcess(int Inner, int Process)
         {
-            Dictionary<int, List<string>> Foo = null;
-            List<string> Fop = null;
-            if ( StationBpWUser.TryGetValue(Inner, out Foo)) 
-                if(Foo.TryGetValue(Process, out Fop) )
+            Dictionary<int, List<string>> ProcessUsers = null;
+            List<string> Users = null;
+            if ( StationBpWUser.TryGetValue(Inner, out ProcessUsers)) 
+                if(ProcessUsers.TryGetValue(Process, out Users) )
                 {
                     StringBuilder sb = new StringBuilder();
-                                foreach (string s in Fop)
+                                foreach (string s in Users)
                                     sb.Append(s + ";");
                                 return sb.ToString();
                 }
@@ -2144,9 +2141,9 @@ namespace Modes.BusinessLogic.BusinesProcesses
         }
         private bool CanUserChangeBP(BusinessProcess BP, ModesUserInfo UI)
         {
-            if (!UI.IsRoles((AuthRoles.BPConfig)))
+            if (!UI.IsRoles(AuthRoles.BPConfig))
             {
-                if (!UI.IsRoles((AuthRoles.SetProgram))) return false;
+                if (!UI.IsRoles(AuthRoles.SetProgram)) return false;
 
                 foreach (StationDescriber ST in BP.Stations.GetEnumerator())
                     if (!UI.ControlledStations.Contains(ST.IdInner)) return false;
@@ -2169,7 +2166,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
         /// <param name="UserLogin"></param>
         /// <param name="URgt">Должен быть передан если слоёв нет</param>
         /// <returns></returns>
-        private int GetCurrentModelId(DataSets.BusinessProcessesDataSet.ProcessRow PRow, DateTime dtTarget, int inner, string UserLogin, UsStRh URgt = null)
+        private int GetCurrentModelId(DataSets.BusinessProcessesDataSet.ProcessRow PRow, DateTime dtTarget, int inner, string UserLogin, UserStationRights URgt = null)
         {
             if (PRow != null && !PRow.IsidPHNull())  return PRow.idPH;
 
@@ -2179,15 +2176,15 @@ namespace Modes.BusinessLogic.BusinesProcesses
             return GetCurrentModelId(dtTarget, inner, UserLogin, out LRgt, null, URgt);
         }
 
-        private int GetCurrentModelId(DateTime dtTarget, int inner, string UserLogin, out ModesLayer LR, ModesTaskType? idTask = null, UsStRh URgt = null)
+        private int GetCurrentModelId(DateTime dtTarget, int inner, string UserLogin, out ModesLayer LR, ModesTaskType? idTask = null, UserStationRights URgt = null)
         {
-            StInPrcs sprcs = null;
+            StationProcesses sprcs = null;
             LR = null;
             if (!StaionInProcess.TryGetValue(inner, out sprcs)) throw new Exception(string.Format("Станция {0} не найдена", inner));
 
             if (URgt == null)
             {
-                Dictionary<int, UsStRh> UStRigs = null;
+                Dictionary<int, UserStationRights> UStRigs = null;
                 if (UserStationProcesses.TryGetValue(UserLogin, out UStRigs)) UStRigs.TryGetValue(inner, out URgt);
             }
 
@@ -2206,13 +2203,13 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 if (LR != null && URgt.Task.Contains((ModesTaskType)LR.IdTask))
                 { foreach (BusinessProcess b in sprcs.Prcs) if ((int)b.Task == LR.IdTask) { bpIsolated = b; break; } }
                 
-                if (bpIsolated == null && LR != null && LR.IdTask == 0 && URgt.Task.Contains(ModesTaskType.PlanTDM))
+                if (bpIsolated == null && LR != null && LR.IdTask == (int)ModesTaskType.PlanPPD && URgt.Task.Contains(ModesTaskType.PlanTDM))
                 { foreach (BusinessProcess b in sprcs.Prcs) if (b.Task == ModesTaskType.PlanTDM) { bpIsolated = b; break; } }
 
-                if (bpIsolated == null && LR != null && LR.IdTask == 1 && URgt.Task.Contains(ModesTaskType.ControlPS))
+                if (bpIsolated == null && LR != null && LR.IdTask == (int)ModesTaskType.PlanTDM && URgt.Task.Contains(ModesTaskType.ControlPS))
                 { foreach (BusinessProcess b in sprcs.Prcs) if (b.Task == ModesTaskType.ControlPS) { bpIsolated = b; break; } }
                 
-                if (bpIsolated == null && LR != null && LR.IdTask == 0 && URgt.Task.Contains(ModesTaskType.ControlPS))
+                if (bpIsolated == null && LR != null && LR.IdTask == (int)ModesTaskType.PlanPPD && URgt.Task.Contains(ModesTaskType.ControlPS))
                 { foreach (BusinessProcess b in sprcs.Prcs) if (b.Task == ModesTaskType.ControlPS) { bpIsolated = b; break; } }
 
             }
@@ -2282,9 +2279,9 @@ namespace Modes.BusinessLogic.BusinesProcesses
                         RefreshBP refr = GetBP(CurrentKey, EventType.BPStationMessageAutoChange, null, null, "Этап завершен автоматически", true);
 
 
-                        List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_ = null;
+                        List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows = null;
                         DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
-                        GetCurrentProcess(refr.Inner, refr.dt, out PRow_, out PRow);
+                        GetCurrentProcess(refr.Inner, refr.dt, out PRows, out PRow);
 
                         Logger.LogWrite(ELevel.Info, ETaskType.BPProces, "autoEndTimer_Elapsed 3.1: " );
                         if (PRow != null && !PRow.IsidPSNull() && PRow.IsmridNull())
@@ -2337,15 +2334,15 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
             if (!Model[idPH].Enabled) throw new Exception(string.Format("Невозможно исполнить отключенный бизнес-процесс ({0})",Model[idPH].Description)) ;
         
-            BPStationState Tarr = new BPStationState( idInner, idPH, dt);
+            BPStationState BPs = new BPStationState( idInner, idPH, dt);
 
-            BusinessProcess Prc = Model[Tarr.IdBP];
+            BusinessProcess Prc = Model[BPs.IdBP];
 
-            List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_;
+            List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows;
             DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
-            GetCurrentProcess(idInner, dt, out PRow_, out PRow, Prc.Task);
+            GetCurrentProcess(idInner, dt, out PRows, out PRow, Prc.Task);
 
-            BpSDescription Path = null;
+            BPStationDescription Path = null;
             ResultOperation UserRight = null;
             if (!(UserRight = HasUserRigth(PRow, idInner, dt, user, out Path, Prc.Task)).Completed)
                 throw new Exception(UserRight.CompletedMessage);
@@ -2354,23 +2351,23 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
             if (PRow != null)
             {
-                Tarr.IdStageCurrent = PRow.IsidPSNull() ? (int?)null : PRow.idPS;
+                BPs.IdStageCurrent = PRow.IsidPSNull() ? (int?)null : PRow.idPS;
 
-                if (!Tarr.IdStageCurrent.HasValue && !(PRow_ != null && PRow_.Any(RRR => !RRR.IsmridNull() && RRR.SendTask == (int)Prc.Task)))
-                    Tarr.IdStageCurrent = -1;
-                Tarr.IdStageLast = PRow.IsidPSPreviewNull() ? (int?)null : PRow.idPSPreview;
-                Tarr.Mrid = PRow.IsmridNull() ? (Guid?)null : PRow.mrid;
-                Tarr.User = PRow.login;
-                Tarr.Description = PRow.IsdescriptionNull() ? string.Empty : PRow.description;
+                if (!BPs.IdStageCurrent.HasValue && !(PRows != null && PRows.Any(RRR => !RRR.IsmridNull() && RRR.SendTask == (int)Prc.Task)))
+                    BPs.IdStageCurrent = -1;
+                BPs.IdStageLast = PRow.IsidPSPreviewNull() ? (int?)null : PRow.idPSPreview;
+                BPs.Mrid = PRow.IsmridNull() ? (Guid?)null : PRow.mrid;
+                BPs.User = PRow.login;
+                BPs.Description = PRow.IsdescriptionNull() ? string.Empty : PRow.description;
             }
             else
             {
-                Tarr.IdStageCurrent = -1;
+                BPs.IdStageCurrent = -1;
             }
 
 
             Guid? MaketRemove = null;
-            if (!Tarr.IdStageCurrent.HasValue)
+            if (!BPs.IdStageCurrent.HasValue)
             {
                 if (!WriteRight) throw new Exception("У пользователя нет прав на запуск бизнес-процесса" );
 
@@ -2379,7 +2376,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 {
                     OperateType = EventType.BPStationMessageIndividual;
                     PRow = BPDataSet.Process.NewProcessRow();
-                    PRow.innerStation = Tarr.IdInner;
+                    PRow.innerStation = BPs.IdInner;
                     PRow.dt = dt;
                     BusinessStage Stage = Prc.GetNextStage(-1);
                     Path.SetStage(Stage);
@@ -2394,7 +2391,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 }
                 else { throw new Exception("Для перезапуска бизнес-процесса пользователь должен обладать правами на все этапы."); }
             }
-            else if (Tarr.IdStageCurrent == -1)
+            else if (BPs.IdStageCurrent == -1)
             {
                 if (!WriteRight) throw new Exception("У пользователя нет прав на перезапуск бизнес-процесса");
 
@@ -2402,7 +2399,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 {
                     OperateType = EventType.BPStationMessageIndividual;
                     PRow = BPDataSet.Process.NewProcessRow();
-                    PRow.innerStation = Tarr.IdInner;
+                    PRow.innerStation = BPs.IdInner;
                     PRow.dt = dt;
                     BusinessStage Stage = Prc.GetNextStage(-1);
                     Path.SetStage(Stage);
@@ -2417,11 +2414,11 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 }
                 else { throw new Exception(string.Format("У пользователя {0} нет прав на первый этап", user)); }
             }
-            else if (Equals(Tarr.IdStageCurrent, idStage))
+            else if (Equals(BPs.IdStageCurrent, idStage))
             {
                 if (!WriteRight)  throw new Exception("У пользователя нет прав на отправку уведомления");
 
-                BusinessStage CurrSt = Prc.GetStage(Tarr.IdStageCurrent.Value);
+                BusinessStage CurrSt = Prc.GetStage(BPs.IdStageCurrent.Value);
 
                 if (CurrSt.IsSend)
                 {
@@ -2430,12 +2427,12 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     if (!PRow.IsmridNull()) MaketRemove = PRow.mrid;
                     if (Mrid.HasValue) PRow.mrid = Mrid.Value; else PRow.SetmridNull();
                 }
-                else throw new Exception(string.Format("Процесс уже находится на этапе {0}", Prc.GetStage(Tarr.IdStageCurrent.Value) != null ? Prc.GetStage(Tarr.IdStageCurrent.Value).ShortName : "Завершено"));
+                else throw new Exception(string.Format("Процесс уже находится на этапе {0}", Prc.GetStage(BPs.IdStageCurrent.Value) != null ? Prc.GetStage(BPs.IdStageCurrent.Value).ShortName : "Завершено"));
 
             }
             else
             {
-                BusinessStage CurSt = Prc.GetStage(Tarr.IdStageCurrent.Value);
+                BusinessStage CurSt = Prc.GetStage(BPs.IdStageCurrent.Value);
                 if (CurSt != null && CurSt.IsEdit & !WriteRight)
                     throw new Exception(string.Format("У пользователя нет прав на этап '{0}'", CurSt == null ? "Завершено" : CurSt.ShortName));
 
@@ -2447,12 +2444,12 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
                 if (CurSt != null && CurSt.HasUserRigth(user))
                 {
-                    if ( Prc.RollStageByUser( Tarr.IdStageCurrent.Value,user).Where(R=> R.id == NewCr.id ).Count() != 0)
+                    if ( Prc.RollStageByUser( BPs.IdStageCurrent.Value,user).Where(R=> R.id == NewCr.id ).Count() != 0)
                     {
-                        if (Tarr.Mrid.HasValue) MaketRemove = Tarr.Mrid.Value;
+                        if (BPs.Mrid.HasValue) MaketRemove = BPs.Mrid.Value;
                         OperateType = EventType.BPStationMessageRoll;
                     }
-                    else if (Prc.GetNextStagesByUser(Tarr.IdStageCurrent.Value, user).Where(R => R.id == NewCr.id).Count() != 0)
+                    else if (Prc.GetNextStagesByUser(BPs.IdStageCurrent.Value, user).Where(R => R.id == NewCr.id).Count() != 0)
                     {
                         OperateType = EventType.BPStationMessageLock;
                     }
@@ -2488,7 +2485,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
             IdBP = -10;
             BPStationState BPs = null;
              List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows = null;
-             if (!(ProcessInstances.TryGetValue(getProcesKey(idInner,dt), out PRows) && PRows.Count > 0 && (object)PRows[0] !=null && !PRows[0].IsidPSNull()))
+             if (!(ProcessInstances.TryGetValue(getProcesKey(idInner,dt), out PRows) && PRows.Count > 0 && PRows[0] !=null && !PRows[0].IsidPSNull()))
              {
                   Logger.LogWrite(ELevel.Error, ETaskType.BPProces, "Ошибка при попытке завершения БП. Не найден завершаемый процесс");
                   return;
@@ -2541,14 +2538,14 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 throw new Exception("UpdateBPStationStage: Время должно быть в формате Utc и указывать на начало Московских суток:" + dt.ToString());
             }
             
-            List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_;
+            List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows;
             DataSets.BusinessProcessesDataSet.ProcessRow PRow =null;
 
-            if (!(GetCurrentProcess(idInner, dt, out PRow_, out PRow) && (object)PRow !=null)) return;
+            if (!(GetCurrentProcess(idInner, dt, out PRows, out PRow) && PRow !=null)) return;
 
 
-            UsStRh Rigth = null;
-            Dictionary<int, UsStRh> UStRigs = null;
+            UserStationRights Rigth = null;
+            Dictionary<int, UserStationRights> UStRigs = null;
             if (!UserStationProcesses.TryGetValue(user, out UStRigs) || !UStRigs.TryGetValue(idInner, out Rigth) ||    !Rigth.BPWrite.Contains(GetCurrentModelId(PRow, dt, idInner, user)))
             { 
                 return;
@@ -2576,15 +2573,15 @@ namespace Modes.BusinessLogic.BusinesProcesses
             if (Forced)
             {
 
-                List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_;
+                List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows;
                 DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
 
-                if (!(GetCurrentProcess(inner, dt, out PRow_, out PRow) && (object)PRow !=null)) throw new Exception(string.Format("На {0} бизнес-процесс по станции {1} не запущен.", TimeConverter.SystemToLocalHqEx(dt).ToShortDateString(), UtilityEquipments53500.GetEquipmentDescriptionByInner(inner,dt)));
+                if (!(GetCurrentProcess(inner, dt, out PRows, out PRow) && PRow !=null)) throw new Exception(string.Format("На {0} бизнес-процесс по станции {1} не запущен.", TimeConverter.SystemToLocalHqEx(dt).ToShortDateString(), UtilityEquipments53500.GetEquipmentDescriptionByInner(inner,dt)));
 
 
-                BpSDescription Tarr = null;
+                BPStationDescription Path = null;
                 ResultOperation r = null;
-                if (!(r =HasUserRigth(PRow, inner , dt, user, out Tarr)).Completed) 
+                if (!(r =HasUserRigth(PRow, inner , dt, user, out Path)).Completed) 
                     throw new Exception(r.CompletedMessage);
 
                 BusinessProcess Model = null;
@@ -2603,7 +2600,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     if (Model.HasFullRigth(user))
                     {
                         BlockedProcessByUser.Remove(Key);
-                        RefRes = new RefreshBP(EventType.BPStationMessageInfo,  inner, dt, -12, -10, Tarr.GetMessage("Отмена блокировки."), null);
+                        RefRes = new RefreshBP(EventType.BPStationMessageInfo,  inner, dt, -12, -10, Path.GetMessage("Отмена блокировки."), null);
                     }
                     else
                     {
@@ -2730,13 +2727,13 @@ namespace Modes.BusinessLogic.BusinesProcesses
         private RefreshBP blockProcessBySession(int inner, DateTime dt, string Session, string user, ModesTaskType? idTask)
         {
 
-            BpSDescription Tarr = null;
+            BPStationDescription Path = null;
 
-            List<DataSets.BusinessProcessesDataSet.ProcessRow> PRow_;
+            List<DataSets.BusinessProcessesDataSet.ProcessRow> PRows;
             DataSets.BusinessProcessesDataSet.ProcessRow PRow = null;
-            GetCurrentProcess(inner, dt, out PRow_, out PRow, idTask);
+            GetCurrentProcess(inner, dt, out PRows, out PRow, idTask);
             ResultOperation ResOp = null;
-            if (!(ResOp= HasUserRigth(PRow, inner, dt, user, out Tarr, idTask)).Completed)
+            if (!(ResOp= HasUserRigth(PRow, inner, dt, user, out Path, idTask)).Completed)
                 throw new Exception( ResOp.CompletedMessage);
 
             string Key = getProcesKey(inner, dt);
@@ -2746,7 +2743,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
             if (BlockedProcessByMaket.ContainsKey(Key)) throw new Exception("Ранее заблокировано отправляющимся макетом");
 
             if (!BlockedProcessByUser.ContainsKey(Key)) BlockedProcessByUser.Add(Key, Session);
-            return new RefreshBP (EventType.BPStationMessageInfo, inner, dt, null, null, Tarr.GetMessage ("Бизнес-процесс заблокирован."), true);
+            return new RefreshBP (EventType.BPStationMessageInfo, inner, dt, null, null, Path.GetMessage ("Бизнес-процесс заблокирован."), true);
         }
 
         private SendedMaket[] GetSendedMakets(List<DataSets.BusinessProcessesDataSet.ProcessRow> items)
@@ -2773,34 +2770,34 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
             if (ProcessInstances.TryGetValue( getProcesKey(inner, dt), out Instances))
             {
-                for(int i = 0; i < Instances.Count; ) if((object)Instances[i] == null) Instances.RemoveAt(i); else i++;
+                for(int i = 0; i < Instances.Count; ) if(Instances[i] == null) Instances.RemoveAt(i); else i++;
 
                 if (Instances.Count > 0) PRow = Instances[0];
             }
-            if ((object)PRow != null && PRow.IsidPSNull() && !PRow.IsidPHNull())
+            if (PRow != null && PRow.IsidPSNull() && !PRow.IsidPHNull())
             {
-                StInPrcs sprcs = null;
+                StationProcesses sprcs = null;
                 if (!StaionInProcess.TryGetValue(inner, out sprcs)) throw new Exception(string.Format("Станция {0} не найдена", inner));
 
                 BusinessProcess bp = null;
                 if (!Model.TryGetValue(PRow.idPH, out bp)) bp = null;
 
-                ModesTaskType? taretTask_;taretTask_ = null;
+                ModesTaskType? task = null;
                 ModesLayer LR;
-                if (targetTask.HasValue) taretTask_ = targetTask;
+                if (targetTask.HasValue) task = targetTask;
                 else
                 {
                     LR = CurrentLayerUtil.GetCurrentLayer(dt, Layers[sprcs.idArea], 0);
-                    if (LR != null) taretTask_ = (ModesTaskType)LR.IdTask;
+                    if (LR != null) task = (ModesTaskType)LR.IdTask;
                 }
 
-                bool Res = (bp != null && taretTask_.HasValue && taretTask_.Value == bp.Task);
+                bool Res = (bp != null && task.HasValue && task.Value == bp.Task);
 
                 if (!Res) PRow = null;
                 return Res;
             }
 
-            return (object)PRow != null;
+            return PRow != null;
 
         }
 
