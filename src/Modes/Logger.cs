@@ -67,7 +67,7 @@ namespace Modes
         BPProces = 17,
         ClientTask = 18,
         TT_SERGO = 19,
-        order_1_4_2_SQLManager = 20
+        ConnectionPool = 20
     }
 
     /// <summary>

@@ -49,7 +49,7 @@ namespace Modes.BusinessLogic.SOInteraction
             public override ResultTaskOperate ExecuteOperation()
             {
                 ResultTaskOperate res = new ResultTaskOperate() { IsComplete = true, MaxWait = 100000 };
-                Logger.LogWrite(ELevel.levInfo, ETaskType.order_1_4_2_SQLManager, 
+                Logger.LogWrite(ELevel.levInfo, ETaskType.ConnectionPool, 
                     string.Format("{0}Плановая переинициализация", LogPrefix));
                 System.Threading.ThreadPool.QueueUserWorkItem(o =>
                 {
@@ -196,7 +196,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         if (Current.IsOutOfTime(CurrentTime))
                         {
                             Lst.Remove(Current);
-                            Logger.LogWrite(ELevel.levTrace, ETaskType.order_1_4_2_SQLManager, "Задача прострочена: " + Current.ToString());
+                            Logger.LogWrite(ELevel.levTrace, ETaskType.ConnectionPool, "Задача прострочена: " + Current.ToString());
                             if (Current.SetComplete(true))
                                 Insert(Current);
                         }
@@ -378,7 +378,7 @@ namespace Modes.BusinessLogic.SOInteraction
             /// <param name="Message"></param>
             private void ToLog(ELevel ELev, string Message)
             {
-                Logger.LogWrite(ELev, ETaskType.order_1_4_2_SQLManager, string.Format("Поток {0}: {1}", Number, Message));
+                Logger.LogWrite(ELev, ETaskType.ConnectionPool, string.Format("Поток {0}: {1}", Number, Message));
             }
             #endregion
             #region  void Stop()
@@ -505,21 +505,21 @@ namespace Modes.BusinessLogic.SOInteraction
                     if (ClearCache)
                     {
                         this.ClearCache = false;
-                        Logger.LogWrite(ELevel.levWarning, ETaskType.order_1_4_2_SQLManager, "Очистка кэша леса для AGW");
+                        Logger.LogWrite(ELevel.levWarning, ETaskType.ConnectionPool, "Очистка кэша леса для AGW");
                         foreach (MTSDsc dsc in Lxx)
                             dsc.MTS = null;
                         Lxx.Clear();
                     }
                     else if (GetCount > 20)
                     {
-                        Logger.LogWrite(ELevel.levWarning, ETaskType.order_1_4_2_SQLManager, "20 операций с макетами AGW");
+                        Logger.LogWrite(ELevel.levWarning, ETaskType.ConnectionPool, "20 операций с макетами AGW");
                         GetCount = 0;
                         GC.Collect();
                         SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, -1, -1);
                     }
                     else if (Environment.WorkingSet > 512*1024*1024)
                     {
-                        Logger.LogWrite(ELevel.levWarning, ETaskType.order_1_4_2_SQLManager, "Выделено под System.Environment.WorkingSet более 512 MB");
+                        Logger.LogWrite(ELevel.levWarning, ETaskType.ConnectionPool, "Выделено под System.Environment.WorkingSet более 512 MB");
                         GetCount = 0;
                         GC.Collect();
                         SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, -1, -1);
@@ -582,7 +582,7 @@ namespace Modes.BusinessLogic.SOInteraction
                             {
 
                                 // Копия леса свободна или занята дольше допустимого -- заменяем ее новой копией
-                                Logger.LogWrite(ELevel.levWarning, ETaskType.order_1_4_2_SQLManager, "Исключаем подвисшее древо");
+                                Logger.LogWrite(ELevel.levWarning, ETaskType.ConnectionPool, "Исключаем подвисшее древо");
                                 MTSDsc temp = new MTSDsc { MTS = GetMApi().GetGenObjectsForDay(dtTarget, idArea, false), StartUse = DateTime.UtcNow };
                                 temp.dtFrom = temp.MTS.DtFrom ?? DateTime.MinValue;
                                 temp.dtTo = temp.MTS.DtTo ?? DateTime.MaxValue;
@@ -868,7 +868,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     if (string.IsNullOrWhiteSpace(currentProcess.URL))
                         throw new Exception(string.Format("Не задан адрес {0} шлюза", KindOfUrl));
 
-                    Logger.LogWrite(ELevel.levTrace, ETaskType.order_1_4_2_SQLManager, string.Format("{0}({1}): обращение к шлюзу со по ({2}ому) адресу {3}, proxy {4}",
+                    Logger.LogWrite(ELevel.levTrace, ETaskType.ConnectionPool, string.Format("{0}({1}): обращение к шлюзу со по ({2}ому) адресу {3}, proxy {4}",
                         logPrefix,
                         logSuffix,
                         KindOfUrl,
@@ -884,7 +884,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     // Ожидание ответа шлюза не более 5 минут
                     if (!MRE.WaitOne(300000))
                     {
-                        Logger.LogWrite(ELevel.levError, ETaskType.order_1_4_2_SQLManager,
+                        Logger.LogWrite(ELevel.levError, ETaskType.ConnectionPool,
                                         string.Format("{0}({1}): TimeOut при взаимодествии с {4}ым шлюзом {2}. Текущее состояние {3}", logPrefix, logSuffix, currentProcess.URL,
                                                       ms.State, KindOfUrl));
                         gateError =
@@ -932,7 +932,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
                 __error:
 
-                Logger.LogWrite(ELevel.levError, ETaskType.order_1_4_2_SQLManager, string.Format("{0}({1}): {2}", logPrefix, logSuffix, gateError));
+                Logger.LogWrite(ELevel.levError, ETaskType.ConnectionPool, string.Format("{0}({1}): {2}", logPrefix, logSuffix, gateError));
 
                 // Ошибка в первом шлюзе, обращаемся по другому адресу
                 if (forRestart != null && !string.IsNullOrWhiteSpace(forRestart.URL))
