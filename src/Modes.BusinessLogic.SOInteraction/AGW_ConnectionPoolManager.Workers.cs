@@ -478,7 +478,7 @@ namespace Modes.BusinessLogic.SOInteraction
             private int GetCount = 0;
 
             #endregion
-            private List<MTSDsc> Lxx = new List<MTSDsc>();
+            private List<MTSDsc> slices = new List<MTSDsc>();
             public bool ClearCache = false;
 
             private object locker = new object();
@@ -506,9 +506,9 @@ namespace Modes.BusinessLogic.SOInteraction
                     {
                         this.ClearCache = false;
                         Logger.LogWrite(ELevel.levWarning, ETaskType.ConnectionPool, "Очистка кэша леса для AGW");
-                        foreach (MTSDsc dsc in Lxx)
+                        foreach (MTSDsc dsc in slices)
                             dsc.MTS = null;
-                        Lxx.Clear();
+                        slices.Clear();
                     }
                     else if (GetCount > 20)
                     {
@@ -541,16 +541,16 @@ namespace Modes.BusinessLogic.SOInteraction
                         int ITarget = -1;
                         int oldestItem = -1;
 
-                        for (int i = 0; i < Lxx.Count; i++)
+                        for (int i = 0; i < slices.Count; i++)
                         {
-                            if (!Lxx[i].StartUse.HasValue &&
-                                Lxx[i].MTS.DtFrom <= dtTarget &&
-                                Lxx[i].MTS.DtTo > dtTarget)
+                            if (!slices[i].StartUse.HasValue &&
+                                slices[i].MTS.DtFrom <= dtTarget &&
+                                slices[i].MTS.DtTo > dtTarget)
                             {
                                 ITarget = i;
                             }
 
-                            if (oldestItem == -1 || (Lxx[i].StartUse ?? DateTime.MinValue) < (Lxx[oldestItem].StartUse ?? DateTime.MinValue))
+                            if (oldestItem == -1 || (slices[i].StartUse ?? DateTime.MinValue) < (slices[oldestItem].StartUse ?? DateTime.MinValue))
                             {
                                 oldestItem = i;
                             }
@@ -560,22 +560,22 @@ namespace Modes.BusinessLogic.SOInteraction
                         #endregion
                         if (ITarget != -1)
                         {
-                            return GetFromCash(clientId, Lxx[ITarget], out ITarget);
+                            return GetFromCash(clientId, slices[ITarget], out ITarget);
                         }
 
-                        if (Lxx.Count < 5)
+                        if (slices.Count < 5)
                         {
 
                             MTSDsc temp = new MTSDsc { MTS = GetMApi().GetGenObjectsForDay(dtTarget, idArea, false), StartUse = DateTime.UtcNow };
                             temp.dtFrom = temp.MTS.DtFrom ?? DateTime.MinValue;
                             temp.dtTo = temp.MTS.DtTo ?? DateTime.MaxValue;
-                            Lxx.Add(temp);
+                            slices.Add(temp);
 
                             return GetFromCash(clientId, temp, out ITarget);
                         }
                         if (oldestItem != -1)
                         {
-                            MTSDsc mtsTarget = Lxx[oldestItem];
+                            MTSDsc mtsTarget = slices[oldestItem];
 
                             if ((DateTime.UtcNow - (mtsTarget.StartUse ?? DateTime.MinValue)).TotalSeconds > 30)
                             {
@@ -590,8 +590,8 @@ namespace Modes.BusinessLogic.SOInteraction
                                 mtsTarget.Clients.Clear();
                                 mtsTarget.Clients = null;
 
-                                Lxx.RemoveAt(oldestItem);
-                                Lxx.Add(temp);
+                                slices.RemoveAt(oldestItem);
+                                slices.Add(temp);
 
 
                                 return GetFromCash(clientId, temp, out ITarget);
@@ -633,7 +633,7 @@ namespace Modes.BusinessLogic.SOInteraction
             {
                 lock (locker)
                 {
-                    foreach (MTSDsc dsc in Lxx)
+                    foreach (MTSDsc dsc in slices)
                     {
                         if (dsc.MTS == TargetTS)
                         {

@@ -159,7 +159,7 @@ namespace Modes.BusinessLogic.SOInteraction
         static object LockerManager = new object();
         static TreeSource[] ObjectsSource = { new TreeSource(0), new TreeSource(1) };
         static AGW_Model ModelManager;
-        static SortedList<DateTime, GCPCover> Lxx = new SortedList<DateTime,GCPCover>();
+        static SortedList<DateTime, GCPCover> CPCache = new SortedList<DateTime,GCPCover>();
         static object lockerModelCP = new object();
         static bool ClearCPCache = false;
         static bool ClearParamCache = false;
@@ -628,14 +628,14 @@ namespace Modes.BusinessLogic.SOInteraction
                         ClearCPCache = false;
                         Logger.LogWrite(ELevel.INFO, ETaskType.SYSTEM, "Очистка кэша CPs для AGW");
 
-                        Lxx.Clear();
+                        CPCache.Clear();
                     }
 
                     DateTime? rs = null;
 
                     DateTime MinLastUse = DateTime.MinValue;
                     DateTime MaxLastUse = DateTime.MaxValue;
-                    foreach (KeyValuePair<DateTime, GCPCover> kv in Lxx)
+                    foreach (KeyValuePair<DateTime, GCPCover> kv in CPCache)
                     {
                         if (dtTarget >= kv.Key & dtTarget < kv.Value.dtTo)
                             rs = kv.Key;
@@ -647,7 +647,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     }
                     if (rs != null)
                     {
-                        GCPCover gcp = Lxx[(DateTime)rs];
+                        GCPCover gcp = CPCache[(DateTime)rs];
                         gcp.LastUse = DateTime.UtcNow;
                         GCP = gcp.GetCopy(UserLogin, ClientId, CopySubObjects, Gate);
                     }
@@ -663,20 +663,20 @@ namespace Modes.BusinessLogic.SOInteraction
                             dtFrom = MinDt != null ? (DateTime)MinDt : DateTime.MinValue,
                             dtTo = MaxDt != null ? (DateTime)MaxDt : DateTime.MaxValue
                         };
-                        if (Lxx.Count < 5)
+                        if (CPCache.Count < 5)
                         {
-                            if (!Lxx.ContainsKey(ngcp.dtFrom))
-                                Lxx.Add(ngcp.dtFrom, ngcp);
+                            if (!CPCache.ContainsKey(ngcp.dtFrom))
+                                CPCache.Add(ngcp.dtFrom, ngcp);
                             GCP = ngcp.GetCopy(UserLogin, ClientId, CopySubObjects, Gate);
                         }
                         else
                         {
-                            if (Lxx.ContainsKey(MinLastUse))
+                            if (CPCache.ContainsKey(MinLastUse))
                             {
                                 //очистка данных
                                 List<DateTime> ClearList = new List<DateTime>();
                                 ClearList.Add(MinLastUse);
-                                foreach (KeyValuePair<DateTime, GCPCover> kv in Lxx)
+                                foreach (KeyValuePair<DateTime, GCPCover> kv in CPCache)
                                 {
                                     if (ngcp.dtFrom >= kv.Value.dtFrom & ngcp.dtFrom < kv.Value.dtTo |
                                         ngcp.dtTo > kv.Value.dtFrom & ngcp.dtTo <= kv.Value.dtTo)
@@ -686,14 +686,14 @@ namespace Modes.BusinessLogic.SOInteraction
                                 }
                                 foreach (DateTime dt in ClearList)
                                 {
-                                    if (Lxx.ContainsKey(dt))
+                                    if (CPCache.ContainsKey(dt))
                                     {
-                                        Lxx[dt].CPs = null;
-                                        Lxx.Remove(dt);
+                                        CPCache[dt].CPs = null;
+                                        CPCache.Remove(dt);
                                     }
                                 }
-                                if (!Lxx.ContainsKey(ngcp.dtFrom))
-                                    Lxx.Add(ngcp.dtFrom, ngcp);
+                                if (!CPCache.ContainsKey(ngcp.dtFrom))
+                                    CPCache.Add(ngcp.dtFrom, ngcp);
                                 GCP = ngcp.GetCopy(UserLogin, ClientId, CopySubObjects, Gate);
                             }
                             else
