@@ -88,8 +88,7 @@ namespace Modes
     }
 
     /// <summary>
-    /// Тип модели (набор таблиц и правила работы с ней); DiagramUpravlenie - та же офлайновая модель, что OffLine,
-    /// RastrUpravlenie - та же оперативная модель 53500, что Model53500
+    /// Тип модели (набор таблиц и правила работы с ней)
     /// </summary>
     public enum ModelType
     {
@@ -99,9 +98,7 @@ namespace Modes
         INTER = 3,
         Model53101 = 4,
         Model53500 = 5,
-        OffLine = 6,
-        DiagramUpravlenie = OffLine,
-        RastrUpravlenie = Model53500
+        OffLine = 6
     }
 
     /// <summary>
