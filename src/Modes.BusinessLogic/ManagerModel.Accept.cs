@@ -415,7 +415,7 @@ namespace Modes.BusinessLogic
             ValueSource? valueSource = null;
             if (maketRow.isStationMaket)
             {
-                valueSource = ValueSource.StationMaket;
+                valueSource = ValueSource.Modes;
             }
             ApplyMaketDs(maketDataSet, actualData, idlayer, idUser, objInnersDic, valueSource, acceptedObjects);
 

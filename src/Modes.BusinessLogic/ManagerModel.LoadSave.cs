@@ -504,7 +504,7 @@ namespace Modes.BusinessLogic
                             dt, metadataDataSet, equipmentDataset, dataValues, optionsDataset),
                         n => GenObjectsExtentions.GetFlatList(n)), n => n.IdInner);
             bool isStation;
-            if (valueSource == ValueSource.Station)
+            if (valueSource == ValueSource.Modes)
             {
                 isStation = true;
             }
@@ -518,13 +518,13 @@ namespace Modes.BusinessLogic
                 if (dict1.TryGetValue(genObj.IdInner, out srcGenObj))
                 {
                     bool HasVal;
-                    if (valueSource == ValueSource.Station)
+                    if (valueSource == ValueSource.Modes)
                     {
                         HasVal = true;
                     }
                     else
                     {
-                        HasVal = genObj.HasData(layerRow.localOffSet, ValueSource.Station);
+                        HasVal = genObj.HasData(layerRow.localOffSet, ValueSource.Modes);
                     }
                     if (HasVal && !mlRow.hasStationData)
                     {

@@ -189,7 +189,7 @@ namespace Modes.BusinessLogic
             else
                 idMaketTask = tasks[2].id;
 
-            var resultMaketDataSet = CreateMaket(idMaketTask, areaId, dtTarget, sender, null, "Макет участника ОРЭ", rootObjects, false, false, -1, ValueSource.Station, false);
+            var resultMaketDataSet = CreateMaket(idMaketTask, areaId, dtTarget, sender, null, "Макет участника ОРЭ", rootObjects, false, false, -1, ValueSource.Modes, false);
             resultMaketDataSet.MODES_Makets[0].state = (int)MaketState.Creating;
             Logger.LogWrite(ELevel.Debug, ETaskType.Make, "Создание макета завершено.");
             return resultMaketDataSet;

@@ -65,7 +65,7 @@ namespace Modes.DataAccess
             /// <summary>
             /// Помечает удалёнными (DataRow.Delete) значения объектов objInners в слое idLayer.
             /// layerKind - вид данных слоя, (int)Layers:
-            /// 0 (Layers.Station) - станционные данные: строки с idSource = ValueSource.Station (он же Modes) или ValueSource.StationMaket;
+            /// 0 (Layers.Station) - станционные данные: строки с idSource = ValueSource.Modes;
             /// 1 (Layers.Operational) - оперативные данные: строки с любым другим idSource (ImportFile, Maket, ...).
             /// Уже удалённые строки пропускаются; добавленные (Added) строки при Delete() отсоединяются.
             /// </summary>
@@ -87,7 +87,7 @@ namespace Modes.DataAccess
                     }
 
                     Modes.ValueSource source = (Modes.ValueSource)row.idSource;
-                    bool isStationData = source == Modes.ValueSource.Station || source == Modes.ValueSource.StationMaket;
+                    bool isStationData = source == Modes.ValueSource.Modes;
                     if (isStationData == station)
                     {
                         toDelete.Add(row);

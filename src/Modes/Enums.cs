@@ -3,14 +3,12 @@ using System;
 namespace Modes
 {
     /// <summary>
-    /// Источник значения (код idSource в базе данных). В слое два ряда значений: Modes (он же Station, StationMaket) и ImportFile
+    /// Источник значения (код idSource в базе данных). В слое два ряда значений: Modes (станционные данные) и ImportFile
     /// </summary>
     public enum ValueSource
     {
         NotDefined = 0,
         Modes = 1,
-        Station = Modes,
-        StationMaket = Modes,
         ImportFile = 2,
         Both = 3,
         Client = 4,
