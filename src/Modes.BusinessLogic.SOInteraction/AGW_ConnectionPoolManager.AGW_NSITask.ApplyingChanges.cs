@@ -27,7 +27,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     {
                         if (!meta.CP.Gate.idArea.HasValue) continue;
                         if (GatsToSave.ContainsKey(meta.CP.Gate.idURI))continue;
-                        meta.CP.Gate.State = DBObjectState.Modified;
+                        meta.CP.Gate.State = DBObjectState.modify;
                         GatsToSave.Add(meta.CP.Gate.idURI,meta.CP.Gate);
                     }
                     ModelManager.SetAllGates(GatsToSave.Values.ToArray());

@@ -8,7 +8,6 @@ namespace Modes.DataAccess
         none = 0,
         New = 1,
         modify = 2,
-        Modified = modify,
         delete = 3
     }
 
