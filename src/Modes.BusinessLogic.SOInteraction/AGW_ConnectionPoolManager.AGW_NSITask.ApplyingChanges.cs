@@ -185,10 +185,10 @@ namespace Modes.BusinessLogic.SOInteraction
                                     mngrModules.SetNewVersion(MVers.Check.Version, ModesModule.Check);
                                     break;
                                 case "calc":
-                                    mngrModules.SetNewVersion(MVers.Calc.Version, ModesModule.Calc);
+                                    mngrModules.SetNewVersion(MVers.Calc.Version, ModesModule.Calculator);
                                     break;
                                 case "autofill":
-                                    mngrModules.SetNewVersion(MVers.Autofill.Version, ModesModule.Autofill);
+                                    mngrModules.SetNewVersion(MVers.Autofill.Version, ModesModule.AutoFill);
                                     break;
                             }
                         }

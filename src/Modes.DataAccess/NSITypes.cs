@@ -12,14 +12,12 @@ namespace Modes.DataAccess
     }
 
     /// <summary>
-    /// Внешний модуль (MODES_Modules.name: autofill, calc, check); имена одного модуля - одно значение
+    /// Внешний модуль (MODES_Modules.name: autofill, calc, check)
     /// </summary>
     public enum ModesModule
     {
         AutoFill = 0,
-        Autofill = AutoFill,
         Calculator = 1,
-        Calc = Calculator,
         Check = 2
     }
 
