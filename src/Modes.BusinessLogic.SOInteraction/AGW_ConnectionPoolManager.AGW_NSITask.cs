@@ -172,7 +172,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         plan.Delete();
                 }
                 foreach (var plan in plans)
-                    if(plan.Value .State !=  Modes.Common.State.INDB)
+                    if(plan.Value .State !=  Modes.Common.State.Fine)
                         _planToUpload .Add(plan.Value );
                 
             }

@@ -6,7 +6,6 @@ namespace Modes.Common
     public enum State
     {
         Fine,
-        INDB = Fine,
         Add,
         Delete
     }

@@ -46,7 +46,7 @@ namespace Modes.DataAccess.GraphInitialization
             }
             foreach (PowerPlanMod plan in plans.Values)
             {
-                plan.State = State.INDB;
+                plan.State = State.Fine;
             }
             return plans.Values.ToList();
         }
@@ -65,7 +65,7 @@ namespace Modes.DataAccess.GraphInitialization
                     connection.Open();
                     using (DbTransaction transaction = connection.BeginTransaction())
                     {
-                        foreach (PowerPlanMod plan in plans.Where(n => n.State != State.INDB))
+                        foreach (PowerPlanMod plan in plans.Where(n => n.State != State.Fine))
                         {
                             if (plan.id > 0)
                             {
@@ -119,7 +119,7 @@ namespace Modes.DataAccess.GraphInitialization
                 foreach (PowerPlanMod plan in plans.Where(n => n.State == State.Add))
                 {
                     plan.id = ids[plan];
-                    plan.State = State.INDB;
+                    plan.State = State.Fine;
                 }
                 return new ResultOperation { Completed = true };
             }

@@ -68,7 +68,7 @@ namespace Modes.DataAccess.GraphInitialization
 
         internal void Change(bool changed)
         {
-            if (changed && State == State.INDB)
+            if (changed && State == State.Fine)
             {
                 State = State.Add;
             }
