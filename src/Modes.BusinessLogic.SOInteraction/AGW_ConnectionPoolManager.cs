@@ -430,7 +430,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 switch ((NSIType)TType)
                 {
                     case NSIType.НСИOID:
-                    case NSIType.GateWay:
+                    case NSIType.GateWays:
                         try
                         {
                             foreach (TreeSource ts in ObjectsSource)

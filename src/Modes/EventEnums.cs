@@ -5,8 +5,7 @@ namespace Modes
     /// </summary>
     public enum NSIType
     {
-        GateWay = 0,
-        GateWays = GateWay,
+        GateWays = 0,
         GateConnect = 1,
         IEC = 2,
         /// <summary>
