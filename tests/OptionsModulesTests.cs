@@ -208,7 +208,7 @@ INSERT INTO modes_gatewaylayer VALUES (2,0,15), (3,1,300)");
 
             List<ScheduleItem> stored = schedule.GetSchedule();
             Assert.Equal(new[] { "pg_1", "rsv" }, stored.Select(n => n.QueryUid));
-            Assert.Equal(ScheduleType.SOShedule, stored[0].Type);
+            Assert.Equal(ScheduleType.PG, stored[0].Type);
             Assert.Equal(new TimeSpan(23, 15, 0), stored[1].QueryTime);
             Assert.Equal(DayOfWeek.Tuesday, stored[1].QueryDay);
             Assert.Equal(-1, stored[1].DayTargetOffset);
@@ -218,7 +218,7 @@ INSERT INTO modes_gatewaylayer VALUES (2,0,15), (3,1,300)");
             schedule.SetSchedule(new List<ScheduleItem> { back });
             ScheduleItem only = schedule.GetSchedule().Single();
             Assert.Equal("ou", only.QueryUid);
-            Assert.Equal(ScheduleType.BACK, only.Type);
+            Assert.Equal(ScheduleType.Backup, only.Type);
 
             // запись в базу не удалась: ошибка - вызывающему, расписание прежнее
             pg.Description = "ПГ\0";

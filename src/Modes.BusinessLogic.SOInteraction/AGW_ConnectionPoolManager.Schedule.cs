@@ -144,7 +144,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     }
                     if (keyval.Value.IsPG)
                     {
-                        key = TaskRepresenter.GetKey(keyval.Value.idArea, (int)ScheduleType.SOShedule);
+                        key = TaskRepresenter.GetKey(keyval.Value.idArea, (int)ScheduleType.PG);
                         if (!CPGTasks.TryGetValue(key, out list))
                         {
                             CPGTasks.Add(key, list = new List<CPRepresenter>());
@@ -230,7 +230,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
                                     AGW_TaskItem task = null;
                                     int TaskType = 0;
-                                    if (rep.Type == ScheduleType.SOShedule)
+                                    if (rep.Type == ScheduleType.PG)
                                     {
                                         if (!int.TryParse(rep.SubType.Substring(3), out TaskType))
                                             TaskType = 0;

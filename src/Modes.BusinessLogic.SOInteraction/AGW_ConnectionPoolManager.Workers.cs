@@ -772,7 +772,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 return !CanParentExecuteTask(TargetTask) &&
                     // Одна и та же задача не может быть одновременно на КП и на его предке
                         (
-                            (TargetTask == Modes.ScheduleType.BACK && IsBack) || // КП от АГВ к истинным значениям
+                            (TargetTask == Modes.ScheduleType.Backup && IsBack) || // КП от АГВ к истинным значениям
                             (TargetTask == Modes.ScheduleType.PG && IsPG) // КП с ПИИ
                         ) &&
                         (IsInfr || children.Count > 0); // Только КП с инфорнарушимыми объектами или с дочерними КП
@@ -780,7 +780,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
             private bool CanParentExecuteTask(Modes.ScheduleType TargetTask)
             {
-                return parent != null && ((TargetTask == Modes.ScheduleType.BACK && parent.IsBack) || // КП от АГВ к истинным значениям
+                return parent != null && ((TargetTask == Modes.ScheduleType.Backup && parent.IsBack) || // КП от АГВ к истинным значениям
                         (TargetTask == Modes.ScheduleType.PG && parent.IsPG) || // КП с ПИИ
                         parent.CanParentExecuteTask(TargetTask));
             }

@@ -3,14 +3,12 @@ using System;
 namespace Modes
 {
     /// <summary>
-    /// Тип запроса расписания шлюза (код type в MODES_Schedule). Один тип под двумя именами - одно значение
+    /// Тип запроса расписания шлюза (код type в MODES_Schedule): плановые графики (ПГ) или обратный ход
     /// </summary>
     public enum ScheduleType
     {
-        SOShedule = 0,
-        PG = SOShedule,
-        Backup = 1,
-        BACK = Backup
+        PG = 0,
+        Backup = 1
     }
 
     /// <summary>
