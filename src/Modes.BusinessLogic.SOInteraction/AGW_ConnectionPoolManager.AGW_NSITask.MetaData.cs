@@ -113,10 +113,10 @@ namespace Modes.BusinessLogic.SOInteraction
                     throw new Exception("Не удалось опеделить синхронную зону");
                 DateTime dtl1 = XmlConvert.ToDateTime(xDocOt.Attributes["dtlive1"].Value, XmlDateTimeSerializationMode.Unspecified);
                 int syncZone = -1;
-                if (TimeConverter.SystemToLocalHqEx(dtl1, SyncZone.Urals).TimeOfDay.TotalMinutes == 0)
-                    syncZone = (int)SyncZone.Urals;
-                else if (TimeConverter.SystemToLocalHqEx(dtl1, SyncZone.Moscow).TimeOfDay.TotalMinutes == 0)
-                    syncZone = (int)SyncZone.Moscow;
+                if (TimeConverter.SystemToLocalHqEx(dtl1, SyncZone.Second).TimeOfDay.TotalMinutes == 0)
+                    syncZone = (int)SyncZone.Second;
+                else if (TimeConverter.SystemToLocalHqEx(dtl1, SyncZone.First).TimeOfDay.TotalMinutes == 0)
+                    syncZone = (int)SyncZone.First;
                 else
                     throw new Exception("Не удалось опеделить синхронную зону");
 

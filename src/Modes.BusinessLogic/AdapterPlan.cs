@@ -115,10 +115,10 @@ namespace Modes.BusinessLogic
             {
                 switch ((SyncZone)areaId)
                 {
-                    case SyncZone.HE:
+                    case SyncZone.First:
                         step = 3600;
                         break;
-                    case SyncZone.HH:
+                    case SyncZone.Second:
                         step = 1800;
                         break;
                     default:
@@ -179,10 +179,10 @@ namespace Modes.BusinessLogic
 
             switch ((SyncZone)genObject.IdArea)
             {
-                case SyncZone.HE:
+                case SyncZone.First:
                     step = 3600;
                     break;
-                case SyncZone.HH:
+                case SyncZone.Second:
                     step = 1800;
                     break;
                 default:

@@ -673,7 +673,7 @@ namespace Modes.BusinessLogic
                         var node = doc.CreateElement(genObj.GenObjType.XmlTag);
                         node.SetAttribute("id", genObj.Name);
                         node.SetAttribute("dt", XmlConvert.ToString(
-                            SyncZone == SyncZone.Local
+                            SyncZone == SyncZone.First
                                 ? baseTime.AddSeconds(minStep*Pi).UtcNowHqToSystem()
                                 : baseTime.AddSeconds(minStep*Pi).UtcNowSystemHq1ToSystemHq2(),
                             XmlDateTimeSerializationMode.Unspecified));

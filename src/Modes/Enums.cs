@@ -174,12 +174,7 @@ namespace Modes
     public enum SyncZone
     {
         First = 0,
-        Moscow = First,
-        Local = First,
-        HE = First,
-        Second = 1,
-        Urals = Second,
-        HH = Second
+        Second = 1
     }
 
     /// <summary>
