@@ -41,14 +41,14 @@ namespace Modes.BusinessLogic.SOInteraction
 							}
 							else
 							{
-								Logger.LogWrite(ELevel.Debug, ETaskType.AGW_Task,
+								Logger.LogWrite(ELevel.Debug, ETaskType.AGW,
 									string.Format("Со шлюза {0} был получен модуль {1}, тип которого не поддерживается.",
 									CP.Gate.gateName, moduleName));
 							}
 						}
 						catch (Exception ex)
 						{
-							Logger.LogWrite(ELevel.Error, ETaskType.AGW_Task,
+							Logger.LogWrite(ELevel.Error, ETaskType.AGW,
 								string.Format("Ошибка проверки модуля {0} со шлюза {1}: {2}", moduleName, CP.Gate.gateName, ex.Message));
 						}
 						finally
