@@ -216,13 +216,13 @@ namespace Modes.BusinessLogic.SO.DataParser
 
                             try
                             {
-                                if (vp.ValueType == ModesValueType.integer || vp.ValueType == ModesValueType.status || vp.ValueType == ModesValueType.hideShow)
+                                if (vp.ValueType == ModesValueType.Int || vp.ValueType == ModesValueType.status || vp.ValueType == ModesValueType.hideShow)
                                     ValueObj = XmlConvert.ToInt32(Value);
-                                else if (vp.ValueType == ModesValueType.boolean)
+                                else if (vp.ValueType == ModesValueType.Bool)
                                     ValueObj = XmlConvert.ToBoolean(Value);
-                                else if (vp.ValueType == ModesValueType.DTG)
+                                else if (vp.ValueType == ModesValueType.DateTime)
                                     ValueObj = Value;
-                                else if (vp.ValueType == ModesValueType.real)
+                                else if (vp.ValueType == ModesValueType.Double)
                                     ValueObj = XmlConvert.ToDouble(Value);
                             }
                             catch

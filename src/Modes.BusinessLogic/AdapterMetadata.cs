@@ -419,14 +419,14 @@ namespace Modes.BusinessLogic
         {
             //в словаре DicValueTypeLVarID нет значений для type > 99 поэтому if
             if (idValueType > 99)
-                return ModesValueType.EnumValueType;
+                return ModesValueType.Enum;
 
             switch (idValueType)
             {
-                case 1: return ModesValueType.DoubleValueType;
-                case 2: return ModesValueType.IntValueType;
-                case 3: return ModesValueType.BooleanValueType;
-                case 4: return ModesValueType.StringValueType;
+                case 1: return ModesValueType.Double;
+                case 2: return ModesValueType.Int;
+                case 3: return ModesValueType.Bool;
+                case 4: return ModesValueType.String;
                 case 5: return ModesValueType.DateTime;
                 default: return ModesValueType.UnknownValueType;
             }

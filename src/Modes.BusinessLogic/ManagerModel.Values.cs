@@ -101,7 +101,7 @@ namespace Modes.BusinessLogic
                                 }
                                 break;
 
-                            case ModesValueType.Float:
+                            case ModesValueType.Double:
 
 
                                 if (double.TryParse(modesConstValue.value, NumberStyles.Float,CultureInfo.InvariantCulture,out tempFloat))
@@ -550,7 +550,7 @@ namespace Modes.BusinessLogic
                     SetRowValue(foundRow, null, idUser);
                 }
             }
-            else if (varParam.ValueType == ModesValueType.Float)
+            else if (varParam.ValueType == ModesValueType.Double)
             {
                 var nullableTemp = (double?) varValue;
                 if (nullableTemp.HasValue)
