@@ -127,7 +127,7 @@ INSERT INTO modes_processstageuser (login, idps) VALUES ('operator', 1), ('chief
         public void SetModelSavesNewProcessWithStageFlagsAndRejectsOverlap()
         {
             Start();
-            BusinessProcess bp = new BusinessProcess { Task = ModesTaskType.PlanTDM, ShortName = "РСВ", Description = "План РСВ", Enabled = true };
+            BusinessProcess bp = new BusinessProcess { Task = ModesTaskType.Rsv, ShortName = "РСВ", Description = "План РСВ", Enabled = true };
             bp.Stations.Add(new StationDescriber(10, 0, "ГЭС-1"));
             foreach (BusinessStage stage in new[] { new BusinessStage { ShortName = "Согл", IsAgreement = true, TimeLimit = 30 },
                 new BusinessStage { ShortName = "Ввод", IsEdit = true }, new BusinessStage { ShortName = "Отпр", IsSend = true } })
@@ -143,7 +143,7 @@ INSERT INTO modes_processstageuser (login, idps) VALUES ('operator', 1), ('chief
                 saved.Stages.Items.Select(n => (n.IsAgreement, n.IsEdit, n.IsSend)));
             Assert.Equal(0, Sql("SELECT idarea FROM modes_processstation WHERE idph = " + saved.id));
 
-            BusinessProcess second = new BusinessProcess { Task = ModesTaskType.PlanPPD, ShortName = "Второй", Enabled = true };
+            BusinessProcess second = new BusinessProcess { Task = ModesTaskType.Vsvgo, ShortName = "Второй", Enabled = true };
             second.Stations.Add(new StationDescriber(10, 0, "ГЭС-1"));
             second.Stages.Add(new BusinessStage { ShortName = "Отпр" });
             Exception ex = Assert.Throws<Exception>(() => _bp.SetModel(new List<BusinessProcess> { second }, User("admin")));
@@ -294,7 +294,7 @@ INSERT INTO modes_processstageuser (login, idps) VALUES ('operator', 1), ('chief
             Move("chief", "s2", 2);
             Assert.False(_bp.StartIfUserHasRigthToEdit(10, Day, "chief", notify).Completed);
             List<RefreshBP> refresh = null;
-            Assert.Equal(BPBlockType.LockUser, _bp.GetSendAbleProcesses(Day, Day, ModesTaskType.PlanPPD, "s1", "chief", ref refresh)[0].BlockType);
+            Assert.Equal(BPBlockType.LockUser, _bp.GetSendAbleProcesses(Day, Day, ModesTaskType.Vsvgo, "s1", "chief", ref refresh)[0].BlockType);
         }
 
         [Fact]
@@ -319,13 +319,13 @@ INSERT INTO modes_processstageuser (login, idps) VALUES ('operator', 1), ('chief
             SeedProcessAndMaket(3);
             Start();
             List<RefreshBP> refresh = null;
-            BPStationState sendable = Assert.Single(_bp.GetSendAbleProcesses(Day, Day, ModesTaskType.PlanPPD, "s1", "chief", ref refresh));
+            BPStationState sendable = Assert.Single(_bp.GetSendAbleProcesses(Day, Day, ModesTaskType.Vsvgo, "s1", "chief", ref refresh));
             Assert.Equal(BPBlockType.NoLock, sendable.BlockType);
             Assert.True(Lock("s1").ThisSession);
 
             _bp.SetBPStationStage("chief", "s1", 10, 3, Day, "Макет", Mrid, 1);
-            Assert.False(_bp.MaketOperationRights(true, Mrid, ModesTaskType.PlanPPD, Day, "admin", "s1", BPBlockType.LockByMaket, ref refresh).Completed);
-            Assert.True(_bp.MaketOperationRights(true, Mrid, ModesTaskType.PlanPPD, Day, "chief", "s1", BPBlockType.LockByMaket, ref refresh).Completed);
+            Assert.False(_bp.MaketOperationRights(true, Mrid, ModesTaskType.Vsvgo, Day, "admin", "s1", BPBlockType.LockByMaket, ref refresh).Completed);
+            Assert.True(_bp.MaketOperationRights(true, Mrid, ModesTaskType.Vsvgo, Day, "chief", "s1", BPBlockType.LockByMaket, ref refresh).Completed);
             Assert.Equal(BPBlockType.LockByMaket, Lock("s1").Type);
 
             _bp.RemoveBPMaketLink(Mrid, ref refresh);

@@ -352,7 +352,7 @@ INSERT INTO aspnet_usersinroles SELECT '00000000-0000-0000-0000-000000000001', r
 
         private static Pool.AGW_BackTask BackTask(bool getData, bool allForced = false)
         {
-            return new Pool.AGW_BackTask(getData, allForced, Day, ModesTaskType.VSVGO, 1, null, Priority.Forced, 0, 0, -1, -1, "operator");
+            return new Pool.AGW_BackTask(getData, allForced, Day, ModesTaskType.Vsvgo, 1, null, Priority.Forced, 0, 0, -1, -1, "operator");
         }
 
         private static Pool.AGW_TaskItem Task(Priority priority, long start, long end)

@@ -136,7 +136,7 @@ INSERT INTO modes_interlevelobjects VALUES (1,10), (2,20)");
             Assert.True(result.Completed, result.CompletedMessage);
             Assert.Equal(new[] { "ГЭС-1" }, result.Statinos);
             Assert.Contains("ГА-7", result.Warning);
-            Assert.Equal(ModesTaskType.VSVGO, task);
+            Assert.Equal(ModesTaskType.Vsvgo, task);
             Assert.Equal(2, layer);
 
             MaketListDataSet maket = _db.MaketList.GetMakets(new[] { mrid }, true);

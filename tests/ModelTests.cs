@@ -137,7 +137,7 @@ namespace Modes.Tests
             ((VarParamCollection)type.VarParams).AddVarParam(VarDef(2, "Pплан", ModesValueType.Double, vsvgo: false, rsv: true));
             var obj = NewObject(type);
 
-            obj.SetVarParametersToTask(ModesTaskType.Plan);
+            obj.SetVarParametersToTask(ModesTaskType.Rsv);
             Assert.Equal(new[] { "Pплан" }, obj.VarParams.Select(n => n.Name));
             obj.SetVarParametersToTask(ModesTaskType.Vsvgo);
             Assert.Equal(new[] { "P" }, obj.VarParams.Select(n => n.Name));

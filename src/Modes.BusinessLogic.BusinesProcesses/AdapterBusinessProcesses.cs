@@ -69,9 +69,9 @@ namespace Modes.BusinessLogic.BusinesProcesses
             public List<int> BPWrite = new List<int>();
             public UserStationRights(ModesUserInfo UI, int StInner)
             {
-                if (UI.IsRoles(StInner,AuthRoles.PlanControlPS)) Task.Add(ModesTaskType.ControlPS);
-                if (UI.IsRoles(StInner,AuthRoles.PlanTDM)) Task.Add(ModesTaskType.PlanTDM);
-                if (UI.IsRoles(StInner, AuthRoles.PlanPPD)) Task.Add(ModesTaskType.PlanPPD);
+                if (UI.IsRoles(StInner,AuthRoles.PlanControlPS)) Task.Add(ModesTaskType.Ou);
+                if (UI.IsRoles(StInner,AuthRoles.PlanTDM)) Task.Add(ModesTaskType.Rsv);
+                if (UI.IsRoles(StInner, AuthRoles.PlanPPD)) Task.Add(ModesTaskType.Vsvgo);
 
                 IsInfoUser = UI.IsRoles(AuthRoles.NetworkUser);
             }
@@ -2203,14 +2203,14 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 if (LR != null && URgt.Task.Contains((ModesTaskType)LR.IdTask))
                 { foreach (BusinessProcess b in sprcs.Prcs) if ((int)b.Task == LR.IdTask) { bpIsolated = b; break; } }
                 
-                if (bpIsolated == null && LR != null && LR.IdTask == (int)ModesTaskType.PlanPPD && URgt.Task.Contains(ModesTaskType.PlanTDM))
-                { foreach (BusinessProcess b in sprcs.Prcs) if (b.Task == ModesTaskType.PlanTDM) { bpIsolated = b; break; } }
+                if (bpIsolated == null && LR != null && LR.IdTask == (int)ModesTaskType.Vsvgo && URgt.Task.Contains(ModesTaskType.Rsv))
+                { foreach (BusinessProcess b in sprcs.Prcs) if (b.Task == ModesTaskType.Rsv) { bpIsolated = b; break; } }
 
-                if (bpIsolated == null && LR != null && LR.IdTask == (int)ModesTaskType.PlanTDM && URgt.Task.Contains(ModesTaskType.ControlPS))
-                { foreach (BusinessProcess b in sprcs.Prcs) if (b.Task == ModesTaskType.ControlPS) { bpIsolated = b; break; } }
+                if (bpIsolated == null && LR != null && LR.IdTask == (int)ModesTaskType.Rsv && URgt.Task.Contains(ModesTaskType.Ou))
+                { foreach (BusinessProcess b in sprcs.Prcs) if (b.Task == ModesTaskType.Ou) { bpIsolated = b; break; } }
                 
-                if (bpIsolated == null && LR != null && LR.IdTask == (int)ModesTaskType.PlanPPD && URgt.Task.Contains(ModesTaskType.ControlPS))
-                { foreach (BusinessProcess b in sprcs.Prcs) if (b.Task == ModesTaskType.ControlPS) { bpIsolated = b; break; } }
+                if (bpIsolated == null && LR != null && LR.IdTask == (int)ModesTaskType.Vsvgo && URgt.Task.Contains(ModesTaskType.Ou))
+                { foreach (BusinessProcess b in sprcs.Prcs) if (b.Task == ModesTaskType.Ou) { bpIsolated = b; break; } }
 
             }
             

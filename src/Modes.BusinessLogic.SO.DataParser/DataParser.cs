@@ -113,7 +113,7 @@ namespace Modes.BusinessLogic.SO.DataParser
 
             string clientID = xml.DocumentElement.Attributes["clientid"].Value;
 
-            task = xml.DocumentElement.Attributes["type"].Value.Equals("rsv") ? ModesTaskType.RSV : (xml.DocumentElement.Attributes["type"].Value.Equals("vsvgo") ? ModesTaskType.VSVGO : ModesTaskType.VSVGP);
+            task = xml.DocumentElement.Attributes["type"].Value.Equals("rsv") ? ModesTaskType.Rsv : (xml.DocumentElement.Attributes["type"].Value.Equals("vsvgo") ? ModesTaskType.Vsvgo : ModesTaskType.VSVGP);
             OptionsDataSet.MODES_LayersRow layerRecord = null;
             foreach (var item in mngrOptions.GetLayersByArea(targetArea).MODES_Layers)
                 if (item.idTask == (int)task)

@@ -249,16 +249,16 @@ namespace Modes.BusinessLogic.SOInteraction
                                         switch (rep.SubType)
                                         {
                                             case "vsvgo":
-                                                TaskType = (int)Modes.ModesTaskType.vsvgo;
+                                                TaskType = (int)Modes.ModesTaskType.Vsvgo;
                                                 break;
                                             case "rsv":
-                                                TaskType = (int)Modes.ModesTaskType.rsv;
+                                                TaskType = (int)Modes.ModesTaskType.Rsv;
                                                 break;
                                             case "ou":
-                                                TaskType = (int)Modes.ModesTaskType.ou;
+                                                TaskType = (int)Modes.ModesTaskType.Ou;
                                                 break;
                                             default:
-                                                TaskType = (int)Modes.ModesTaskType.vsvgo;
+                                                TaskType = (int)Modes.ModesTaskType.Vsvgo;
                                                 break;
                                         }
 

@@ -125,7 +125,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
                                                 string FileName = string.Format("{0}RefuseMaket\\{1}\\{2}_{3}_{4}_{5}.xml", Logger.LogFolder, CPM.Key.Gate.gateName, CPM.Key.clientId,
                                                     XmlConvert.ToString(TimeConverter.SystemToLocalHqEx(header.DtTarget), XmlDateTimeSerializationMode.Unspecified).Substring(0, 10),
-                                                    (header.Id_Task == (int)ModesTaskType.OU ? "OU" : header.Id_Task == (int)ModesTaskType.RSV ? "RSV" : "VSVGO").ToUpper(),
+                                                    (header.Id_Task == (int)ModesTaskType.Ou ? "OU" : header.Id_Task == (int)ModesTaskType.Rsv ? "RSV" : "VSVGO").ToUpper(),
                                                     DateTime.UtcNow.ToString("yyMMdd_HHmmssfff")
                                                     );
                                                 mkt.Save(FileName);
@@ -143,7 +143,7 @@ namespace Modes.BusinessLogic.SOInteraction
                                     throw new Exception();
                                 }
                                 string ext = string.Empty;
-                                Originals.Add(new Tuple<OriginalStorageType, int, XmlDocument, XmlDocument, string>(header.Id_Task == (int)ModesTaskType.OU ? OriginalStorageType.SO_SendDiszpetcerMaket : (header.Id_Task == (int)ModesTaskType.RSV ? OriginalStorageType.SO_SendRezerv : OriginalStorageType.SO_SendVsvgo), CPM.Key.Gate.idGate, mkt, result.Result, null));
+                                Originals.Add(new Tuple<OriginalStorageType, int, XmlDocument, XmlDocument, string>(header.Id_Task == (int)ModesTaskType.Ou ? OriginalStorageType.SO_SendDiszpetcerMaket : (header.Id_Task == (int)ModesTaskType.Rsv ? OriginalStorageType.SO_SendRezerv : OriginalStorageType.SO_SendVsvgo), CPM.Key.Gate.idGate, mkt, result.Result, null));
                                 if (result.Result.DocumentElement.HasAttribute("text"))
                                 {
                                     rez.Comment = rez.Comment + string.Format("{0}Шлюз '{1}':", string.IsNullOrWhiteSpace(rez.Comment) ? null : "\n", CPM.Key.Gate.gateName);
@@ -161,7 +161,7 @@ namespace Modes.BusinessLogic.SOInteraction
                                 IsChech = false;
                                 if (ErrorText != null) throw new Exception(ErrorText);
                                 ExternError = "Отправлено по почте";
-                                Originals.Add(new Tuple<OriginalStorageType, int, XmlDocument, XmlDocument, string>(header.Id_Task == (int)ModesTaskType.OU ? OriginalStorageType.SendOutMail : (header.Id_Task == (int)ModesTaskType.RSV ? OriginalStorageType.SendReserveMail : OriginalStorageType.SendVsvgoMail), CPM.Key.Gate.idGate, mkt, null, null));
+                                Originals.Add(new Tuple<OriginalStorageType, int, XmlDocument, XmlDocument, string>(header.Id_Task == (int)ModesTaskType.Ou ? OriginalStorageType.SendOutMail : (header.Id_Task == (int)ModesTaskType.Rsv ? OriginalStorageType.SendReserveMail : OriginalStorageType.SendVsvgoMail), CPM.Key.Gate.idGate, mkt, null, null));
 
                             }
 
@@ -180,9 +180,9 @@ namespace Modes.BusinessLogic.SOInteraction
             {
                 switch (MT)
                 {
-                    case ModesTaskType.OU: return GateTasks.OU;
-                    case ModesTaskType.RSV: return GateTasks.RSV;
-                    case ModesTaskType.VSVGO: return GateTasks.VSVGO;
+                    case ModesTaskType.Ou: return GateTasks.OU;
+                    case ModesTaskType.Rsv: return GateTasks.RSV;
+                    case ModesTaskType.Vsvgo: return GateTasks.VSVGO;
                 }
                 return GateTasks.OV_Inf;
             }

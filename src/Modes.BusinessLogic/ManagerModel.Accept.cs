@@ -147,11 +147,11 @@ namespace Modes.BusinessLogic
             {                
                 if (maketRow.idTask == 1)
                 {
-                    genObject.SetVarParametersToTask(ModesTaskType.THourly);
+                    genObject.SetVarParametersToTask(ModesTaskType.Rsv);
                 }
                 else if (maketRow.idTask == 2)
                 {                    
-                    genObject.SetVarParametersToTask(ModesTaskType.TDaily);
+                    genObject.SetVarParametersToTask(ModesTaskType.Ou);
                 }
             }
 

@@ -53,14 +53,14 @@ namespace Modes.BusinessLogic
             XmlDocument doc = new XmlDocument();
 
             doc.LoadXml(@"<?xml version=""1.0"" encoding=""UTF-8"" standalone=""yes""?><m53500 xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xsi:noNamespaceSchemaLocation=""m53500_maket.xsd"" />"
-                .Replace(@"type=""{0}""", @"type=""" + (modesTaskType == ModesTaskType.Actual ? "ou" : modesTaskType == ModesTaskType.Plan ? "rsv" : "vsvgo") + @""""));
+                .Replace(@"type=""{0}""", @"type=""" + (modesTaskType == ModesTaskType.Ou ? "ou" : modesTaskType == ModesTaskType.Rsv ? "rsv" : "vsvgo") + @""""));
 
             //<!--пользовательские настройки-->
 
             doc.DocumentElement.SetAttribute("reportdt", XmlConvert.ToString(TimeConverter.SystemToLocalHqEx(dtTarget), XmlDateTimeSerializationMode.Unspecified));
             doc.DocumentElement.SetAttribute("clientid", IGO.Name);
 
-            doc.DocumentElement.SetAttribute("type", modesTaskType == ModesTaskType.Actual ? "ou" : modesTaskType == ModesTaskType.Plan ? "rsv" : "vsvgo");
+            doc.DocumentElement.SetAttribute("type", modesTaskType == ModesTaskType.Ou ? "ou" : modesTaskType == ModesTaskType.Rsv ? "rsv" : "vsvgo");
 
             int fillStep = IGO.GetFlatList().SelectMany(R => R.VarParams).Select(E => E.Step).DefaultIfEmpty().Min();
 
@@ -184,7 +184,7 @@ namespace Modes.BusinessLogic
             int idMaketTask;
             if (modesTaskType == ModesTaskType.Vsvgo)
                 idMaketTask = tasks[0].id;
-            else if (modesTaskType == ModesTaskType.Plan)
+            else if (modesTaskType == ModesTaskType.Rsv)
                 idMaketTask = tasks[1].id;
             else
                 idMaketTask = tasks[2].id;

@@ -251,8 +251,8 @@ namespace Modes.DataAccess
             User_Task_Certificates certs = TCerts.FirstOrDefault(n => n.User == userLogin);
             if (certs == null || task == null)
                 return false;
-            TC cert = certs.GetCertificate(task == ModesTaskType.OU ? GateTasks.OU : task == ModesTaskType.RSV ? GateTasks.RSV : GateTasks.VSVGO);
-            return task <= ModesTaskType.OU && !(string.IsNullOrWhiteSpace(cert.Subject) && string.IsNullOrWhiteSpace(cert.Serial));
+            TC cert = certs.GetCertificate(task == ModesTaskType.Ou ? GateTasks.OU : task == ModesTaskType.Rsv ? GateTasks.RSV : GateTasks.VSVGO);
+            return task <= ModesTaskType.Ou && !(string.IsNullOrWhiteSpace(cert.Subject) && string.IsNullOrWhiteSpace(cert.Serial));
         }
 
         /// <summary>

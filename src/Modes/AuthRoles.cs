@@ -8,15 +8,15 @@ namespace Modes
         admin,
         adminsys,
         /// <summary>
-        /// Планирование станции на этапе ModesTaskType.ControlPS
+        /// Планирование станции на этапе ModesTaskType.Ou
         /// </summary>
         PlanControlPS,
         /// <summary>
-        /// Планирование станции на этапе ModesTaskType.PlanTDM
+        /// Планирование станции на этапе ModesTaskType.Rsv
         /// </summary>
         PlanTDM,
         /// <summary>
-        /// Планирование станции на этапе ModesTaskType.PlanPPD
+        /// Планирование станции на этапе ModesTaskType.Vsvgo
         /// </summary>
         PlanPPD,
         /// <summary>

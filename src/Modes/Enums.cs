@@ -25,31 +25,14 @@ namespace Modes
     }
 
     /// <summary>
-    /// Задача планирования. Одна задача под несколькими именами - одно значение:
-    /// 0 - ВСВГО (расчёт), 1 - РСВ (команда, план), 2 - ОУ (печать, факт).
-    /// Этапы бизнес-процессов (PlanPPD, PlanTDM, ControlPS) - те же задачи 0..2: код задачи слоя и макета
+    /// Задача планирования: 0 - ВСВГО (расчёт), 1 - РСВ (команда, план), 2 - ОУ (печать, факт).
+    /// Этапы бизнес-процессов (роли PlanPPD, PlanTDM, PlanControlPS) - те же задачи 0..2: код задачи слоя и макета
     /// </summary>
     public enum ModesTaskType
     {
         Vsvgo = 0,
-        VSVGO = Vsvgo,
-        vsvgo = Vsvgo,
-        Electro = Vsvgo,
         Rsv = 1,
-        RSV = Rsv,
-        rsv = Rsv,
-        Plan = Rsv,
-        Gas = Rsv,
-        THourly = Rsv,
         Ou = 2,
-        OU = Ou,
-        ou = Ou,
-        Actual = Ou,
-        Heat = Ou,
-        TDaily = Ou,
-        PlanPPD = Vsvgo,
-        PlanTDM = Rsv,
-        ControlPS = Ou,
         VSVGP = 3,
         Back = 4,
         Salo = 5,
