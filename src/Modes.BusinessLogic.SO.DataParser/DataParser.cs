@@ -172,7 +172,7 @@ namespace Modes.BusinessLogic.SO.DataParser
                         catchAction = null;
                         string warnMessage = string.Format("Отсутствует объект ид = '{0}', тип = '{1}'", node.Attributes["id"].Value, node.Name);
                         Warning += warnMessage + "\n";
-                        Logger.LogWrite(ELevel.LogError, ETaskType.TT_SERGO, "Ошибка анализа макета: " + warnMessage);
+                        Logger.LogWrite(ELevel.Error, ETaskType.TT_SERGO, "Ошибка анализа макета: " + warnMessage);
                         continue;
                     }
 
@@ -201,7 +201,7 @@ namespace Modes.BusinessLogic.SO.DataParser
                                 catchAction = null;
                                 string warnMessage = string.Format("У объекта Имя='{0}' тип='{1}' нет параметра '{2}'", node.Attributes["id"].Value, node.Name, attr.Name);
                                 Warning += warnMessage + "\n";
-                                Logger.LogWrite(ELevel.LogError, ETaskType.TT_SERGO, "Ошибка анализа макета: " + warnMessage);
+                                Logger.LogWrite(ELevel.Error, ETaskType.TT_SERGO, "Ошибка анализа макета: " + warnMessage);
                                 continue;
                             }
 
@@ -230,7 +230,7 @@ namespace Modes.BusinessLogic.SO.DataParser
                                 catchAction = null;
                                 string warnMessage = string.Format("Значение '{0}' не сответствует ожидаемому типу '{1}'", Value, vp.ValueType.ToString());
                                 Warning += warnMessage + "\n";
-                                Logger.LogWrite(ELevel.LogError, ETaskType.TT_SERGO, "Ошибка анализа макета: " + warnMessage);
+                                Logger.LogWrite(ELevel.Error, ETaskType.TT_SERGO, "Ошибка анализа макета: " + warnMessage);
                                 continue;
                             }
 

@@ -94,14 +94,14 @@ namespace Modes.BusinessLogic.SO
                 if (ClearCache)
                 {
                     ClearCache = false;
-                    Logger.LogWrite(ELevel.LogInfo, ETaskType.TT_SERGO, "Очистка кэша леса для взаимодействия с СО");
+                    Logger.LogWrite(ELevel.Info, ETaskType.TT_SERGO, "Очистка кэша леса для взаимодействия с СО");
                     foreach (var item in slices)
                         item.MTS = null;
                     slices.Clear();
                 }
                 else if (Environment.WorkingSet > 1024 * 1024 * 1024)
                 {
-                    Logger.LogWrite(ELevel.LogInfo, ETaskType.TT_SERGO, "Выделено под System.Environment.WorkingSet более 1024 MB");
+                    Logger.LogWrite(ELevel.Info, ETaskType.TT_SERGO, "Выделено под System.Environment.WorkingSet более 1024 MB");
                     GC.Collect();
                     SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, -1, -1);
                 }
@@ -159,7 +159,7 @@ namespace Modes.BusinessLogic.SO
                         //Если с начала захвата ТС прошло более 30 секунд, то снести ТС
                         if (leaderTS.StartUse == null || (DateTime.UtcNow - leaderTS.StartUse.Value).TotalSeconds > 30)
                         {
-                            Logger.LogWrite(ELevel.LogInfo, ETaskType.TT_SERGO, "Исключаем подвисшее древо");
+                            Logger.LogWrite(ELevel.Info, ETaskType.TT_SERGO, "Исключаем подвисшее древо");
                             IModesTimeSlice mts = GetMTS(dtTarget);
                             var newTs = new MTSDsc() { MTS = mts, dtFrom = mts.DtFrom ?? DateTime.MinValue, dtTo = mts.DtTo == null ? DateTime.MaxValue : mts.DtTo.Value, StartUse = DateTime.UtcNow };
 

@@ -24,7 +24,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
             private ResultTaskOperate Data()
             {
-                Logger.LogWrite(ELevel.Medium, ETaskType.SoapDB, String.Format("{0}Получение {1} {2} обратного хода{3}: тип {4}; дата {5}",
+                Logger.LogWrite(ELevel.Warning, ETaskType.SoapDB, String.Format("{0}Получение {1} {2} обратного хода{3}: тип {4}; дата {5}",
                     LogPrefix, GetPriority(), AllForced ? "всего" : "неактуального",
                     String.IsNullOrWhiteSpace(ClientId) ? null : String.Format(" участником {0} ({1})", ClientId, Gate),
                     TargetTask, TimeConverter.SystemToLocalHqEx(dtTarget).ToShortDateString()));
@@ -151,7 +151,7 @@ namespace Modes.BusinessLogic.SOInteraction
                             }
                             catch (Exception ex)
                             {
-                                Logger.LogWrite(ELevel.Heavy, ETaskType.SoapDB, String.Format(
+                                Logger.LogWrite(ELevel.Error, ETaskType.SoapDB, String.Format(
                                     "{0}Ошибка отправки квитанции от клиента {1}: {2}", LogPrefix, TaskVersion.clientId, ex.Message));
                             }
                         }
@@ -193,7 +193,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         Message = String.Format("При получении со шлюза '{0}' уведомления СО на этап {1} за {2} возникла ошибка: \r\n{3}",
                             gName, TargetTask, TimeConverter.SystemToLocalHqEx(dtTarget).ToShortDateString(), ex.Message)
                     });
-                    Logger.LogWrite(ELevel.Heavy, ETaskType.SoapDB, String.Format("{0}Ошибка получения {1} данных обратного хода: {2}",
+                    Logger.LogWrite(ELevel.Error, ETaskType.SoapDB, String.Format("{0}Ошибка получения {1} данных обратного хода: {2}",
                         LogPrefix, GetPriority(), ex.Message));
                 }
 

@@ -109,7 +109,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     tskResult.IsComplete = false;
                 }
                 #endregion
-                Logger.LogWrite(ELevel.Medium, ETaskType.SoapDB, this.LogPrefix + "Запрос отправки макета выполнен");
+                Logger.LogWrite(ELevel.Warning, ETaskType.SoapDB, this.LogPrefix + "Запрос отправки макета выполнен");
                 return tskResult;
             }
         }

@@ -38,7 +38,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 // 1.1 Обновление Расписания получения ПГ 
                 if (MVers.ScheduleChange && !LocalParam.UseLocalParam)
                 {
-                    Logger.LogWrite(ELevel.llInfo, ETaskType.NSIUpdater, LogPrefix + "Обновление Расписания получения ПГ..");
+                    Logger.LogWrite(ELevel.Info, ETaskType.NSIUpdater, LogPrefix + "Обновление Расписания получения ПГ..");
                     lock (AGW_ConnectionPoolManager.LockerManager)
                     {
                         mngrOptions.SetSchedule(DSScheduleAbonents);
@@ -55,11 +55,11 @@ namespace Modes.BusinessLogic.SOInteraction
                     }
                     MEventNSIInfo GWevt3 = new MEventNSIInfo { Message = "Обновлена информация по расписанию получения ПГ", Type = NSIType.Schedule, DTTarget = TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(DateTime.UtcNow).Date), Tables = new[] { SqlTables.MODES_Schedule } };
                     lstNsiInfo.Add(GWevt3);
-                    Logger.LogWrite(ELevel.llInfo, ETaskType.NSIUpdater, LogPrefix + "Обновление Расписания получения ПГ завершено успешно");
+                    Logger.LogWrite(ELevel.Info, ETaskType.NSIUpdater, LogPrefix + "Обновление Расписания получения ПГ завершено успешно");
                 }
                 else
                 {
-                    Logger.LogWrite(ELevel.llInfo, ETaskType.NSIUpdater, LogPrefix + "Расписания получения ПГ актуально.");
+                    Logger.LogWrite(ELevel.Info, ETaskType.NSIUpdater, LogPrefix + "Расписания получения ПГ актуально.");
                 }
                 if (MVers.ScheduleZ1.CP != null)
                 {
@@ -85,7 +85,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 //2.1 Обновление метаданных
                 if(MVers.IsMetaDataChanged)
                 {
-                    Logger.LogWrite(ELevel.llInfo, ETaskType.NSIUpdater, LogPrefix + "Обновление метаданных...");
+                    Logger.LogWrite(ELevel.Info, ETaskType.NSIUpdater, LogPrefix + "Обновление метаданных...");
                     lock (AGW_ConnectionPoolManager.LockerManager)
                     {
                         mngrMetaData.UpdateMetadata(MetaActual, true);
@@ -102,7 +102,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         mngrOptions.SetAbonents(DSScheduleAbonents);
                     }
                     isModelChanged = true;
-                    Logger.LogWrite(ELevel.llInfo, ETaskType.NSIUpdater, LogPrefix + "Обновление метаданных выполнено");
+                    Logger.LogWrite(ELevel.Info, ETaskType.NSIUpdater, LogPrefix + "Обновление метаданных выполнено");
                     lstTbl.AddRange(new[]
                     {
                         SqlTables.MODES_ValueTypes,
@@ -120,15 +120,15 @@ namespace Modes.BusinessLogic.SOInteraction
                 }
 
                 //2.2 Обновление Реестра оборудования 
-                Logger.LogWrite(ELevel.llInfo, ETaskType.NSIUpdater, LogPrefix + "Обновление Реестра Оборудования...");
+                Logger.LogWrite(ELevel.Info, ETaskType.NSIUpdater, LogPrefix + "Обновление Реестра Оборудования...");
                 lock (AGW_ConnectionPoolManager.LockerManager)
                 {
                     mngrEquipments.UpdateEquipments(EQDS, true);
                 }
-                Logger.LogWrite(ELevel.llInfo, ETaskType.NSIUpdater, LogPrefix + "Обновление Реестра Оборудования выполнено");
+                Logger.LogWrite(ELevel.Info, ETaskType.NSIUpdater, LogPrefix + "Обновление Реестра Оборудования выполнено");
                 if (MVers.lstChangedEquipment.Count > 0)
                 {
-                    Logger.LogWrite(ELevel.llInfo, ETaskType.NSIUpdater, string.Format(LogPrefix + "Обновление информации о версии Реестра Оборудования ({0} Станций)...", MVers.lstChangedEquipment.Count));
+                    Logger.LogWrite(ELevel.Info, ETaskType.NSIUpdater, string.Format(LogPrefix + "Обновление информации о версии Реестра Оборудования ({0} Станций)...", MVers.lstChangedEquipment.Count));
                     for (int i = 0; i < MVers.lstChangedEquipment.Count; i++)
                     {
                         var st = MVers.lstChangedEquipment[i];
@@ -143,7 +143,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         };
                         lstNsiInfo.Add(evt);
                     }
-                    Logger.LogWrite(ELevel.llInfo, ETaskType.NSIUpdater, LogPrefix + "Обновление информации о версии Реестра Оборудования выполнено");
+                    Logger.LogWrite(ELevel.Info, ETaskType.NSIUpdater, LogPrefix + "Обновление информации о версии Реестра Оборудования выполнено");
                     MEventNSIInfo GWevt1 = new MEventNSIInfo { Message = "Обновлена информация по Реестру Оборудования", DTTarget = MVers.ChangeData, Type = NSIType.Equipments, Tables = new[] { SqlTables.MODES_ConstVal, SqlTables.MODES_Objects } };
                     lstNsiInfo.Add(GWevt1); // событие - получено или подтверждено обновление
 
@@ -164,12 +164,12 @@ namespace Modes.BusinessLogic.SOInteraction
                     };
                     lstNsiInfo.Add(evt);
                 }
-                Logger.LogWrite(ELevel.llInfo, ETaskType.NSIUpdater, LogPrefix + "Реестр Оборудования актуален");
+                Logger.LogWrite(ELevel.Info, ETaskType.NSIUpdater, LogPrefix + "Реестр Оборудования актуален");
 
                 //3.2 Обновление информации о программных модулях
                 if (MVers.NeedModulesUpdate)
                 {
-                    Logger.LogWrite(ELevel.llInfo, ETaskType.NSIUpdater, LogPrefix + "Обновление информации о программных модулях...");
+                    Logger.LogWrite(ELevel.Info, ETaskType.NSIUpdater, LogPrefix + "Обновление информации о программных модулях...");
                     lock (AGW_ConnectionPoolManager.LockerManager)
                     {
                         mngrModules.UpdateModule(ModuleActual, true);
@@ -197,7 +197,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     lstNsiInfo.Add(GWevt1); // получена версия программных модулей
 
                     isModelChanged = true;
-                    Logger.LogWrite(ELevel.llInfo, ETaskType.NSIUpdater, LogPrefix + "Обновление информации о программных модулях выполнено");
+                    Logger.LogWrite(ELevel.Info, ETaskType.NSIUpdater, LogPrefix + "Обновление информации о программных модулях выполнено");
                     lstTbl.Add(SqlTables.MODES_Modules);
                 }
                 {
@@ -228,7 +228,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 //3.3 Обновление информации о версии Метаданных
                 if (isModelChanged)
                 {
-                    Logger.LogWrite(ELevel.llInfo, ETaskType.NSIUpdater, LogPrefix + "Обновление информации о версии Метаданных...");
+                    Logger.LogWrite(ELevel.Info, ETaskType.NSIUpdater, LogPrefix + "Обновление информации о версии Метаданных...");
                     lock (AGW_ConnectionPoolManager.LockerManager)
                     {
                         if (MVers.ModelSZ1 != null) mngrMetaData.SetNewVersion(MVers.ModelVersionArea0, 0);
@@ -239,7 +239,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 }
                 else
                 {
-                    Logger.LogWrite(ELevel.llInfo, ETaskType.NSIUpdater, LogPrefix + "Метаданные и Модули актуалены");
+                    Logger.LogWrite(ELevel.Info, ETaskType.NSIUpdater, LogPrefix + "Метаданные и Модули актуалены");
                 }
                 if (MVers.ModelSZ1 != null)
                 {
@@ -265,19 +265,19 @@ namespace Modes.BusinessLogic.SOInteraction
 
                 if(_planToUpload!=null && _planToUpload.Count>0)
                 {
-                    Logger.LogWrite(ELevel.llInfo, ETaskType.NSIUpdater, string.Format("{0}Обновление графиков разворота({1})...", LogPrefix, _planToUpload.Count));
+                    Logger.LogWrite(ELevel.Info, ETaskType.NSIUpdater, string.Format("{0}Обновление графиков разворота({1})...", LogPrefix, _planToUpload.Count));
                     var rs = _mngrGI.SetData(_planToUpload);
                     if(!rs.Completed)
                     {
-                        Logger.LogWrite(ELevel.llError, ETaskType.NSIUpdater, string.Format("{0}Ошибка обновление графиков разворота: {1}", LogPrefix, rs.CompletedMessage));
+                        Logger.LogWrite(ELevel.Error, ETaskType.NSIUpdater, string.Format("{0}Ошибка обновление графиков разворота: {1}", LogPrefix, rs.CompletedMessage));
                         MVers.lstChangedEquipmentGI.Clear();
                     }
                     else
-                        Logger.LogWrite(ELevel.llInfo, ETaskType.NSIUpdater, string.Format("{0}Обновление графиков разворота выполнено", LogPrefix));
+                        Logger.LogWrite(ELevel.Info, ETaskType.NSIUpdater, string.Format("{0}Обновление графиков разворота выполнено", LogPrefix));
                 }
                 if (MVers.lstChangedEquipmentGI.Count > 0)
                 {
-                    Logger.LogWrite(ELevel.llInfo, ETaskType.NSIUpdater, string.Format(LogPrefix + "Обновление информации о версии графиков разворота ({0} Станций)...", MVers.lstChangedEquipmentGI.Count));
+                    Logger.LogWrite(ELevel.Info, ETaskType.NSIUpdater, string.Format(LogPrefix + "Обновление информации о версии графиков разворота ({0} Станций)...", MVers.lstChangedEquipmentGI.Count));
                     for (int i = 0; i < MVers.lstChangedEquipmentGI.Count; i++)
                     {
                         var st = MVers.lstChangedEquipmentGI[i];
@@ -370,7 +370,7 @@ namespace Modes.BusinessLogic.SOInteraction
                                 {
                                     lstWharingEQ.Add(o.inner);
                                     eqListWhariguns += o.description + ";";
-                                    Logger.LogWrite(ELevel.llError, ETaskType.NSIUpdater, string.Format("{0}Несанкционированное оборудование: {1}({2})", LogPrefix, o.description, o.name));
+                                    Logger.LogWrite(ELevel.Error, ETaskType.NSIUpdater, string.Format("{0}Несанкционированное оборудование: {1}({2})", LogPrefix, o.description, o.name));
                                 }
                                 foreach (EquipmentsDataSet.MODES_ConstValRow cv in o.GetMODES_ConstValRows()) cv.Delete();
                                 o.Delete();

@@ -15,7 +15,7 @@ namespace Modes.BusinessLogic.SOInteraction
         {
             private ResultTaskOperate Data()
             {
-                Logger.LogWrite(ELevel.trace, ETaskType.NSIAcquisition, string.Format("{0}Запрос {1} метаданных и оборудования", LogPrefix, AllForced ? "всех" : "не актуальных"));
+                Logger.LogWrite(ELevel.Trace, ETaskType.NSIAcquisition, string.Format("{0}Запрос {1} метаданных и оборудования", LogPrefix, AllForced ? "всех" : "не актуальных"));
         
                 //Получить НСИ из БД MODES
                 lock (LockerManager)
@@ -395,11 +395,11 @@ namespace Modes.BusinessLogic.SOInteraction
                     string Errors = RelatedOD.CheckModel(dtTarget, true, out StoneErrors);
                     RelatedOD.Apply();
                     if (!string.IsNullOrWhiteSpace(StoneErrors))
-                        Logger.LogWrite(ELevel.warning, ETaskType.NSIAcquisition, string.Format("{0}Были обнаружены некритические ошибки целостности модели (вероятная причина - ошибка последовательности отбновления НСИ): {1}\n", LogPrefix, StoneErrors));
+                        Logger.LogWrite(ELevel.Warning, ETaskType.NSIAcquisition, string.Format("{0}Были обнаружены некритические ошибки целостности модели (вероятная причина - ошибка последовательности отбновления НСИ): {1}\n", LogPrefix, StoneErrors));
 
                     if (!string.IsNullOrWhiteSpace(Errors))
                     {
-                        Logger.LogWrite(ELevel.warning, ETaskType.NSIAcquisition, string.Format("{0}Были обнаружены ошибки целостности модели (вероятная причина - ошибка последовательности отбновления НСИ): {1}\n", LogPrefix, Errors));
+                        Logger.LogWrite(ELevel.Warning, ETaskType.NSIAcquisition, string.Format("{0}Были обнаружены ошибки целостности модели (вероятная причина - ошибка последовательности отбновления НСИ): {1}\n", LogPrefix, Errors));
                         result.ResultMessages.Add(new MEventNSIInfoGW(EEventID.UnknownGWNSIRequestEventID)
                             {
                                 SubSystem="Model_sz0",
@@ -413,7 +413,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 }
                 catch (Exception exc)
                 {
-                    Logger.LogWrite(ELevel.warning, ETaskType.NSIAcquisition, LogPrefix + exc.Message);
+                    Logger.LogWrite(ELevel.Warning, ETaskType.NSIAcquisition, LogPrefix + exc.Message);
                     throw new Exception(exc.Message);
                 }
 
@@ -425,7 +425,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 }
                 catch (Exception exc)
                 {
-                    Logger.LogWrite(ELevel.warning, ETaskType.NSIAcquisition, LogPrefix + "Ошибка на стадии заненсения обновлений в БД: " + exc.Message);
+                    Logger.LogWrite(ELevel.Warning, ETaskType.NSIAcquisition, LogPrefix + "Ошибка на стадии заненсения обновлений в БД: " + exc.Message);
                     throw new Exception("Полученная НСИ некорректна.");
                 }
                 //РР - клэрнуть кэш для всего НСИ
@@ -450,7 +450,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         Version = DateTime.MinValue,
                     });
                 
-                Logger.LogWrite(ELevel.trace, ETaskType.NSIAcquisition, LogPrefix + "Запрос метаданных и оборудования выполнен" + (result.ResultMessages[0].Id == 757 ? " c ошибкой" : null));
+                Logger.LogWrite(ELevel.Trace, ETaskType.NSIAcquisition, LogPrefix + "Запрос метаданных и оборудования выполнен" + (result.ResultMessages[0].Id == 757 ? " c ошибкой" : null));
                 return result;
             }
         }

@@ -37,7 +37,7 @@ namespace Modes.BusinessLogic.SOInteraction {
             public override ResultTaskOperate ExecuteOperation() {
                 ResultTaskOperate result = null;
 
-                Logger.LogWrite(ELevel.Нормальный, Modes.ETaskType.ttSOInteract, string.Format("{0}Плановые графики (данные {1})", LogPrefix, GetData));
+                Logger.LogWrite(ELevel.Info, Modes.ETaskType.ttSOInteract, string.Format("{0}Плановые графики (данные {1})", LogPrefix, GetData));
 
                 if (GetData) {
                     result = Data();
@@ -63,7 +63,7 @@ namespace Modes.BusinessLogic.SOInteraction {
                 PrAdd = 100;
                 CyrPr = 0;
 
-                Logger.LogWrite(ELevel.Информация, ETaskType.ttSOInteract, LogPrefix + "Получение версий ПГ  на " + TimeConverter.SystemToLocalHqEx(dtTarget).ToShortDateString());
+                Logger.LogWrite(ELevel.Info, ETaskType.ttSOInteract, LogPrefix + "Получение версий ПГ  на " + TimeConverter.SystemToLocalHqEx(dtTarget).ToShortDateString());
 
                 var ret = new ResultTaskOperate { IsComplete = true, ResultMessages = new List<MEvent>() };
 
@@ -103,10 +103,10 @@ namespace Modes.BusinessLogic.SOInteraction {
                     ret.Comment = message.Message = $"При получении версий плановых графиков возникла ошибка: \r\n{ex.Message}";
                     ret.ResultMessages.Add(message);
 
-                    Logger.LogWrite(ELevel.Ошибка, ETaskType.ttSOInteract, LogPrefix + "Попытка получения версий ПГ: " + ex.Message);
+                    Logger.LogWrite(ELevel.Error, ETaskType.ttSOInteract, LogPrefix + "Попытка получения версий ПГ: " + ex.Message);
                 }
 
-                Logger.LogWrite(ELevel.Информация, ETaskType.ttSOInteract, LogPrefix + "Завершено получение версии ПГ.");
+                Logger.LogWrite(ELevel.Info, ETaskType.ttSOInteract, LogPrefix + "Завершено получение версии ПГ.");
 
                 return ret;
             }

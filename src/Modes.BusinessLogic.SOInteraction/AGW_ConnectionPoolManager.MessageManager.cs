@@ -428,10 +428,10 @@ namespace Modes.BusinessLogic.SOInteraction {
                             RC2033 += 1;
                             timer1.Change(0, -1);
                             if (string.IsNullOrWhiteSpace(LogSuffix))
-                                Logger.LogWrite(Modes.ELevel.Информация, Modes.ETaskType.ttSOInteract,
+                                Logger.LogWrite(Modes.ELevel.Info, Modes.ETaskType.ttSOInteract,
                                                 String.Format("{0}ClId: '{1}', шлюз: '{2}', попытка: '{3}'", LogPrefix, CP.clientId, CP.Gate.gateName, RC2033));
                             else
-                                Logger.LogWrite(Modes.ELevel.Информация, Modes.ETaskType.ttSOInteract,
+                                Logger.LogWrite(Modes.ELevel.Info, Modes.ETaskType.ttSOInteract,
                                                 String.Format("{0}ClId: '{1}', шлюз: '{2}', попытка: '{3}' ({4})", LogPrefix, CP.clientId,
                                                     CP.Gate.gateName, RC2033, LogSuffix));
                         } else {

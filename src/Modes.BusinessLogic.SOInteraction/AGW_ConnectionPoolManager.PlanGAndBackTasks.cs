@@ -29,7 +29,7 @@ namespace Modes.BusinessLogic.SOInteraction
 			private ResultTaskOperate Data()
 			{
 				PL = new List<PlanValueItem>();
-				Logger.LogWrite(ELevel.levDebug5, ETaskType.ttSOInteract, string.Format("{0}Получение {1} {2} ПГ{3}: тип {4}; дата {5}", LogPrefix,
+				Logger.LogWrite(ELevel.Debug, ETaskType.ttSOInteract, string.Format("{0}Получение {1} {2} ПГ{3}: тип {4}; дата {5}", LogPrefix,
 					GetPriority(), AllForced ? "всех" : "неактуальных",
 					string.IsNullOrWhiteSpace(ClientId) ? null : string.Format(" участником {0} ({1})", ClientId, Gate),
 					TargetPlan, TimeConverter.SystemToLocalHqEx(dtTarget).ToShortDateString()));
@@ -378,7 +378,7 @@ namespace Modes.BusinessLogic.SOInteraction
 			public override ResultTaskOperate ExecuteOperation()
 			{
 				ResultTaskOperate operateResult = null;
-				Logger.LogWrite(ELevel.levInfo, ETaskType.ttSOInteract, string.Format("{0}Плановые графики (данные {1})", LogPrefix, GetData));
+				Logger.LogWrite(ELevel.Info, ETaskType.ttSOInteract, string.Format("{0}Плановые графики (данные {1})", LogPrefix, GetData));
 				if (GetData)
 				{
 					operateResult = Data();
@@ -441,7 +441,7 @@ namespace Modes.BusinessLogic.SOInteraction
 					msg.Message = string.Format("При получении версий обратного хода  возникла ошибка:\r\n {0}", e.Message);
 					operateResult.ResultMessages.Add(msg);
 				}
-				Logger.LogWrite(ELevel.levDebug5, ETaskType.ttSOInteract, LogPrefix + "Завершено получение версий обратного хода.");
+				Logger.LogWrite(ELevel.Debug, ETaskType.ttSOInteract, LogPrefix + "Завершено получение версий обратного хода.");
 				return operateResult;
 			}
 		}

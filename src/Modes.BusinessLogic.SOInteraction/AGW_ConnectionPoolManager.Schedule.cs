@@ -14,7 +14,7 @@ namespace Modes.BusinessLogic.SOInteraction
             if (BuildingShedule)
                 return;
             BuildingShedule = true;
-            Logger.LogWrite(ELevel.Log1, ETaskType.SOShedule, "Запущено перестроение расписания");
+            Logger.LogWrite(ELevel.Info, ETaskType.SOShedule, "Запущено перестроение расписания");
 
             try
             {
@@ -332,13 +332,13 @@ namespace Modes.BusinessLogic.SOInteraction
                                     qeuryNews: qeuryNews,
                                     userLogin: UserLogin));
                 ExecuteAsync(ListCyrcledTasks);
-                Logger.LogWrite(ELevel.Log1, ETaskType.SOShedule, "Расписания перестроено");
+                Logger.LogWrite(ELevel.Info, ETaskType.SOShedule, "Расписания перестроено");
 
                 #endregion
             }
             catch (System.Exception ex)
             {
-                Logger.LogWrite(ELevel.Err, ETaskType.SOShedule, "При построение расписания возникла ошибка: " + ex.Message);
+                Logger.LogWrite(ELevel.Error, ETaskType.SOShedule, "При построение расписания возникла ошибка: " + ex.Message);
                 //перестроение повторяется через период обновления НСИ: без него в очереди нет задач по расписанию
                 ExecuteAsync(new AGW_ReInit(timeStart: GetCurretTimeOffset(DateTime.UtcNow) + Math.Max(QeueryNSI, 120), qeueryNSI: QeueryNSI, qeuryNews: qeuryNews, userLogin: UserLogin));
             }
@@ -543,7 +543,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 if (!IsComplete)
                 {
                     LogPrefix += " Задача не выполнена и будет перезапущена.";
-                    Logger.LogWrite(ELevel.Log1, ETaskType.SOShedule, ToString());
+                    Logger.LogWrite(ELevel.Info, ETaskType.SOShedule, ToString());
                 }
                 return true;
             }

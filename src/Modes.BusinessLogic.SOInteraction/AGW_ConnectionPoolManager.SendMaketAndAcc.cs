@@ -129,7 +129,7 @@ namespace Modes.BusinessLogic.SOInteraction
                                                     DateTime.UtcNow.ToString("yyMMdd_HHmmssfff")
                                                     );
                                                 mkt.Save(FileName);
-                                                Logger.LogWrite(ELevel.Verbouse, ETaskType.SO, LogPrefix + "Сохранён отклонённый макет: " + FileName);
+                                                Logger.LogWrite(ELevel.Trace, ETaskType.SO, LogPrefix + "Сохранён отклонённый макет: " + FileName);
                                             }
                                         }
                                         catch { }
@@ -286,7 +286,7 @@ namespace Modes.BusinessLogic.SOInteraction
             {
                 ResultTaskOperate rez = null;
 
-                Logger.LogWrite(ELevel.Verbouse, ETaskType.SO, string.Format("{0}Отправка квитанции (задача: {1}, clientId: {2})", LogPrefix, GateTsk, ClientId));
+                Logger.LogWrite(ELevel.Trace, ETaskType.SO, string.Format("{0}Отправка квитанции (задача: {1}, clientId: {2})", LogPrefix, GateTsk, ClientId));
                 List<GateConnectionParam> alows = this.GetAvalibleConections(GateTasks.OTU, ClientId, dtTarget, false, Gate);
                 try
                 {
@@ -312,7 +312,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 }
                 catch (Exception er)
                 {
-                    Logger.LogWrite(ELevel.Verbouse, ETaskType.SO, string.Format("{0}Ошибка отправки квитанции (задача: {1}, clientId: {3}): {2}", LogPrefix, GateTsk, er.Message, ClientId));
+                    Logger.LogWrite(ELevel.Trace, ETaskType.SO, string.Format("{0}Ошибка отправки квитанции (задача: {1}, clientId: {3}): {2}", LogPrefix, GateTsk, er.Message, ClientId));
                     rez = new ResultTaskOperate() { IsComplete = false, Comment = er.Message };
                 }
                 return rez;

@@ -49,7 +49,7 @@ namespace Modes.BusinessLogic.SOInteraction
             public override ResultTaskOperate ExecuteOperation()
             {
                 ResultTaskOperate res = new ResultTaskOperate() { IsComplete = true, MaxWait = 100000 };
-                Logger.LogWrite(ELevel.levInfo, ETaskType.ConnectionPool, 
+                Logger.LogWrite(ELevel.Info, ETaskType.ConnectionPool, 
                     string.Format("{0}Плановая переинициализация", LogPrefix));
                 System.Threading.ThreadPool.QueueUserWorkItem(o =>
                 {
@@ -196,7 +196,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         if (Current.IsOutOfTime(CurrentTime))
                         {
                             Lst.Remove(Current);
-                            Logger.LogWrite(ELevel.levTrace, ETaskType.ConnectionPool, "Задача прострочена: " + Current.ToString());
+                            Logger.LogWrite(ELevel.Trace, ETaskType.ConnectionPool, "Задача прострочена: " + Current.ToString());
                             if (Current.SetComplete(true))
                                 Insert(Current);
                         }
@@ -291,7 +291,7 @@ namespace Modes.BusinessLogic.SOInteraction
             public AGW_WorkThread(int Number)
             {
                 this.Number = Number;
-                ToLog(ELevel.levInfo, Number.ToString("Созан поток _0"));
+                ToLog(ELevel.Info, Number.ToString("Созан поток _0"));
                 th = new Thread(main);
                 th.IsBackground = true;
                 th.Name = Number.ToString("Поток 0");
@@ -317,7 +317,7 @@ namespace Modes.BusinessLogic.SOInteraction
                                 lock (locker)
                                     IsIdle = false;
                                 IsScheduleTask = Current.Priority == Priority.Schedule;
-                                ToLog(ELevel.levInfo, "запуск. Задача: " + Current.ToString());
+                                ToLog(ELevel.Info, "запуск. Задача: " + Current.ToString());
                                 Current.LogPrefix = Number.ToString("Поток 0: ");
                                 Current.ExecThread = this;
                                 CompleteTask(this, Current, Current.ExecuteOperation());
@@ -327,7 +327,7 @@ namespace Modes.BusinessLogic.SOInteraction
                             }
                             catch (ThreadAbortException)
                             {
-                                ToLog(ELevel.levError, "отмена выполнения");
+                                ToLog(ELevel.Error, "отмена выполнения");
                                 CompleteTask(this, Current,
                                              new ResultTaskOperate
                                                  {
@@ -340,12 +340,12 @@ namespace Modes.BusinessLogic.SOInteraction
                             }
                             catch (Exception e)
                             {
-                                ToLog(ELevel.levError, e.Message);
+                                ToLog(ELevel.Error, e.Message);
                                 CompleteTask(this, Current, new ResultTaskOperate { IsComplete = false, Comment = e.Message, ResultMessages = null});
                                 Current.ExecThread = null;
                             }
                             IsIdle = true;
-                            ToLog(ELevel.levInfo, "завершен. Задача: " + Current.ToString());
+                            ToLog(ELevel.Info, "завершен. Задача: " + Current.ToString());
                             lock (ThreadLocker)
                                 IdleWorkThread++;
                         }
@@ -362,12 +362,12 @@ namespace Modes.BusinessLogic.SOInteraction
                 }
                 catch (Exception e)
                 {
-                    ToLog(ELevel.levError, "Завершение: " + e.Message);
+                    ToLog(ELevel.Error, "Завершение: " + e.Message);
                 }
 
                 IsStoped = true;
                 th = null;
-                ToLog(ELevel.levError, "Завершён.");
+                ToLog(ELevel.Error, "Завершён.");
             }
             #endregion
             #region  void ToLog(ELevel ELev, string Message)
@@ -505,21 +505,21 @@ namespace Modes.BusinessLogic.SOInteraction
                     if (ClearCache)
                     {
                         this.ClearCache = false;
-                        Logger.LogWrite(ELevel.levWarning, ETaskType.ConnectionPool, "Очистка кэша леса для AGW");
+                        Logger.LogWrite(ELevel.Warning, ETaskType.ConnectionPool, "Очистка кэша леса для AGW");
                         foreach (MTSDsc dsc in slices)
                             dsc.MTS = null;
                         slices.Clear();
                     }
                     else if (GetCount > 20)
                     {
-                        Logger.LogWrite(ELevel.levWarning, ETaskType.ConnectionPool, "20 операций с макетами AGW");
+                        Logger.LogWrite(ELevel.Warning, ETaskType.ConnectionPool, "20 операций с макетами AGW");
                         GetCount = 0;
                         GC.Collect();
                         SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, -1, -1);
                     }
                     else if (Environment.WorkingSet > 512*1024*1024)
                     {
-                        Logger.LogWrite(ELevel.levWarning, ETaskType.ConnectionPool, "Выделено под System.Environment.WorkingSet более 512 MB");
+                        Logger.LogWrite(ELevel.Warning, ETaskType.ConnectionPool, "Выделено под System.Environment.WorkingSet более 512 MB");
                         GetCount = 0;
                         GC.Collect();
                         SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, -1, -1);
@@ -581,7 +581,7 @@ namespace Modes.BusinessLogic.SOInteraction
                             {
 
                                 // Копия леса свободна или занята дольше допустимого -- заменяем ее новой копией
-                                Logger.LogWrite(ELevel.levWarning, ETaskType.ConnectionPool, "Исключаем подвисшее древо");
+                                Logger.LogWrite(ELevel.Warning, ETaskType.ConnectionPool, "Исключаем подвисшее древо");
                                 MTSDsc temp = new MTSDsc { MTS = GetMApi().GetGenObjectsForDay(dtTarget, idArea, false), StartUse = DateTime.UtcNow };
                                 temp.dtFrom = temp.MTS.DtFrom ?? DateTime.MinValue;
                                 temp.dtTo = temp.MTS.DtTo ?? DateTime.MaxValue;
@@ -866,7 +866,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     if (string.IsNullOrWhiteSpace(currentProcess.URL))
                         throw new Exception(string.Format("Не задан адрес {0} шлюза", KindOfUrl));
 
-                    Logger.LogWrite(ELevel.levTrace, ETaskType.ConnectionPool, string.Format("{0}({1}): обращение к шлюзу со по ({2}ому) адресу {3}, proxy {4}",
+                    Logger.LogWrite(ELevel.Trace, ETaskType.ConnectionPool, string.Format("{0}({1}): обращение к шлюзу со по ({2}ому) адресу {3}, proxy {4}",
                         logPrefix,
                         logSuffix,
                         KindOfUrl,
@@ -882,7 +882,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     // Ожидание ответа шлюза не более 5 минут
                     if (!MRE.WaitOne(300000))
                     {
-                        Logger.LogWrite(ELevel.levError, ETaskType.ConnectionPool,
+                        Logger.LogWrite(ELevel.Error, ETaskType.ConnectionPool,
                                         string.Format("{0}({1}): TimeOut при взаимодествии с {4}ым шлюзом {2}. Текущее состояние {3}", logPrefix, logSuffix, currentProcess.URL,
                                                       ms.State, KindOfUrl));
                         gateError =
@@ -930,7 +930,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
                 __error:
 
-                Logger.LogWrite(ELevel.levError, ETaskType.ConnectionPool, string.Format("{0}({1}): {2}", logPrefix, logSuffix, gateError));
+                Logger.LogWrite(ELevel.Error, ETaskType.ConnectionPool, string.Format("{0}({1}): {2}", logPrefix, logSuffix, gateError));
 
                 // Ошибка в первом шлюзе, обращаемся по другому адресу
                 if (forRestart != null && !string.IsNullOrWhiteSpace(forRestart.URL))

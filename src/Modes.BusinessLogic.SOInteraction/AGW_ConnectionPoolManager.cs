@@ -85,11 +85,11 @@ namespace Modes.BusinessLogic.SOInteraction
                     {
                         if (gt.GateTask == GateTasks.GetAccОХ | gt.GateTask == GateTasks.GetComОХ)
                         {
-                            Logger.LogWrite(ELevel.DEBUG, ETaskType.SYSTEM, string.Format("Отправляем 'просроченную' квитанцию {0}_{1} от '{2}' на {3}", "ОХ", gt.xTask, gt.clientId, TimeConverter.SystemToLocalHqEx(gt.DtTarget).ToShortDateString()));
+                            Logger.LogWrite(ELevel.Debug, ETaskType.SYSTEM, string.Format("Отправляем 'просроченную' квитанцию {0}_{1} от '{2}' на {3}", "ОХ", gt.xTask, gt.clientId, TimeConverter.SystemToLocalHqEx(gt.DtTarget).ToShortDateString()));
                             ResultTaskOperate operation = new AGW_SendAccTask(gt.DtTarget, gt.xTask, gt.GateTask, gt.clientId, curUser, gt.idGate) { LogPrefix = "Отправка пропущенных квитанций" }.ExecuteOperation();
 
                             if (!operation.IsComplete)
-                                Logger.LogWrite(ELevel.DEBUG, ETaskType.SYSTEM, string.Format("Ошибка отправки квитанции на {0}: {1}", TimeConverter.SystemToLocalHqEx(gt.DtTarget).ToShortDateString(), operation.Comment));
+                                Logger.LogWrite(ELevel.Debug, ETaskType.SYSTEM, string.Format("Ошибка отправки квитанции на {0}: {1}", TimeConverter.SystemToLocalHqEx(gt.DtTarget).ToShortDateString(), operation.Comment));
                             else
                                 GetMApi.Invoke().SetAccComplete(new GateTaskVersion[] { gt });
                         }
@@ -99,11 +99,11 @@ namespace Modes.BusinessLogic.SOInteraction
                     {
                         if (gt.GateTask == GateTasks.GetComПГ | gt.GateTask == GateTasks.GetAccПГ)
                         {
-                            Logger.LogWrite(ELevel.DEBUG, ETaskType.SYSTEM, string.Format("Отправляем 'просроченную' квитанцию {0}_{1} от '{2}' на {3}", "ПГ", gt.xTask, gt.clientId, TimeConverter.SystemToLocalHqEx(gt.DtTarget).ToShortDateString()));
+                            Logger.LogWrite(ELevel.Debug, ETaskType.SYSTEM, string.Format("Отправляем 'просроченную' квитанцию {0}_{1} от '{2}' на {3}", "ПГ", gt.xTask, gt.clientId, TimeConverter.SystemToLocalHqEx(gt.DtTarget).ToShortDateString()));
                             ResultTaskOperate operation = new AGW_SendAccTask(gt.DtTarget, gt.xTask, gt.GateTask, gt.clientId, curUser, gt.idGate) { LogPrefix = "Отправка пропущенных квитанций" }.ExecuteOperation();
 
                             if (!operation.IsComplete)
-                                Logger.LogWrite(ELevel.DEBUG, ETaskType.SYSTEM, string.Format("Ошибка отправки квитанции на {0}: {1}", TimeConverter.SystemToLocalHqEx(gt.DtTarget).ToShortDateString(), operation.Comment));
+                                Logger.LogWrite(ELevel.Debug, ETaskType.SYSTEM, string.Format("Ошибка отправки квитанции на {0}: {1}", TimeConverter.SystemToLocalHqEx(gt.DtTarget).ToShortDateString(), operation.Comment));
                             else
                                 GetMApi.Invoke().SetAccComplete(new GateTaskVersion[] { gt });
                         }
@@ -111,7 +111,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 }
                 catch (Exception ex) when (!(ex is ThreadAbortException))
                 {
-                    Logger.LogWrite(ELevel.ERROR, ETaskType.SYSTEM, "Ошибка отправки пропущенных квитанций: " + ex.Message);
+                    Logger.LogWrite(ELevel.Error, ETaskType.SYSTEM, "Ошибка отправки пропущенных квитанций: " + ex.Message);
                 }
             }
         }
@@ -314,7 +314,7 @@ namespace Modes.BusinessLogic.SOInteraction
             }
             catch (Exception exep)
             {
-                Logger.LogWrite(ELevel.ERROR, ETaskType.SYSTEM, "Ошибка вложения задачи в очередь: " + exep.Message);
+                Logger.LogWrite(ELevel.Error, ETaskType.SYSTEM, "Ошибка вложения задачи в очередь: " + exep.Message);
             }
         }
 
@@ -342,10 +342,10 @@ namespace Modes.BusinessLogic.SOInteraction
                     if (ReadyTask != null)
                     {
                         ReadyTask.LogPrefix = null;
-                        Logger.LogWrite(ELevel.DEBUG, ETaskType.SYSTEM, string.Format("Поток {0} остановлен на {1}(мин). Следующая задача {2}", ThreadNumb, WaitTime, ReadyTask.ToString()));
+                        Logger.LogWrite(ELevel.Debug, ETaskType.SYSTEM, string.Format("Поток {0} остановлен на {1}(мин). Следующая задача {2}", ThreadNumb, WaitTime, ReadyTask.ToString()));
                     }
                     else
-                        Logger.LogWrite(ELevel.DEBUG, ETaskType.SYSTEM, string.Format("Поток {0} остановлен. Ожидающих задач нет.", ThreadNumb));
+                        Logger.LogWrite(ELevel.Debug, ETaskType.SYSTEM, string.Format("Поток {0} остановлен. Ожидающих задач нет.", ThreadNumb));
                     ReadyTask = null;
                 }
             }
@@ -406,7 +406,7 @@ namespace Modes.BusinessLogic.SOInteraction
             }
             catch (Exception exp)
             {
-                Logger.LogWrite(ELevel.ERROR, ETaskType.SYSTEM, "Не удалось уведомить систему. " + exp.Message);
+                Logger.LogWrite(ELevel.Error, ETaskType.SYSTEM, "Не удалось уведомить систему. " + exp.Message);
             }
         }
 #endregion
@@ -626,7 +626,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     if (ClearCPCache)
                     {
                         ClearCPCache = false;
-                        Logger.LogWrite(ELevel.INFO, ETaskType.SYSTEM, "Очистка кэша CPs для AGW");
+                        Logger.LogWrite(ELevel.Info, ETaskType.SYSTEM, "Очистка кэша CPs для AGW");
 
                         CPCache.Clear();
                     }

@@ -256,7 +256,7 @@ namespace Modes.BusinessLogic
             CCI.CCType = ControlCenterTypes.None;
             CCI.Certificate = null;
             CCI.IsMCLE = false;
-            Logger.LogWrite(ELevel.Operative, ETaskType.Adaptor, "GetLocalCCInfo : end");
+            Logger.LogWrite(ELevel.Info, ETaskType.Adaptor, "GetLocalCCInfo : end");
             return CCI;
         }
 	}

@@ -206,18 +206,18 @@ namespace Modes.BusinessLogic
 			
 			IList<ZVK> lst = new List<ZVK>();
 
-			Logger.LogWrite(ELevel.SimpleMessage, ETaskType.BusinessLogic, "GetZVKByFilter. Получение заявок из БД.");
+			Logger.LogWrite(ELevel.Info, ETaskType.BusinessLogic, "GetZVKByFilter. Получение заявок из БД.");
 
 			var dataset = _zvkManager.GetZVKByRange(dtBegin, dtEnd, modelType);
 
 			var lstEquip53500= new List<int>();
 			var lstEquip53101 = new List<int>();
 
-			Logger.LogWrite(ELevel.SimpleMessage, ETaskType.BusinessLogic, "GetZVKByFilter. Обработка полученных данных.");
+			Logger.LogWrite(ELevel.Info, ETaskType.BusinessLogic, "GetZVKByFilter. Обработка полученных данных.");
 
 			foreach (ZVKDataSet.MODES_zvkBodyRow row in dataset.MODES_zvkBody.Rows)
 			{
-				Logger.LogWrite(ELevel.SimpleMessage, ETaskType.BusinessLogic, string.Format("GetZVKByFilter. Обработка заявки с id={0}.", row.ID));
+				Logger.LogWrite(ELevel.Info, ETaskType.BusinessLogic, string.Format("GetZVKByFilter. Обработка заявки с id={0}.", row.ID));
 
 				if ((lstIdInnerEquipment != null) && !lstIdInnerEquipment.Contains(row.idInnerEquipment))
 					continue;
@@ -287,7 +287,7 @@ namespace Modes.BusinessLogic
 				lst.Add(zvk);
 			}
 
-			Logger.LogWrite(ELevel.SimpleMessage, ETaskType.BusinessLogic, "GetZVKByFilter. Обработка полученных данных завершена.");
+			Logger.LogWrite(ELevel.Info, ETaskType.BusinessLogic, "GetZVKByFilter. Обработка полученных данных завершена.");
 
 			return lst;
 		}
@@ -704,18 +704,18 @@ namespace Modes.BusinessLogic
 
 			IList<ZVKHeader> res = new List<ZVKHeader>();
 
-			Logger.LogWrite(ELevel.SimpleMessage, ETaskType.BusinessLogic, "GetZVKHeader. Получение заявок из БД.");
+			Logger.LogWrite(ELevel.Info, ETaskType.BusinessLogic, "GetZVKHeader. Получение заявок из БД.");
 
 			var dataset = _zvkManager.GetZVKByRange(dtBegin, dtEnd, subsystem);
 
 			IList<int> lstEquip53500 = new List<int>();
 			IList<int> lstEquip53101 = new List<int>();
 
-			Logger.LogWrite(ELevel.SimpleMessage, ETaskType.BusinessLogic, "GetZVKHeader. Обработка полученных данных.");
+			Logger.LogWrite(ELevel.Info, ETaskType.BusinessLogic, "GetZVKHeader. Обработка полученных данных.");
 
 			foreach (ZVKDataSet.MODES_zvkBodyRow row in dataset.MODES_zvkBody.Rows)
 			{
-				Logger.LogWrite(ELevel.SimpleMessage, ETaskType.BusinessLogic, string.Format("GetZVKHeader. Обрабатывается заявка с id={0}.", row.ID));
+				Logger.LogWrite(ELevel.Info, ETaskType.BusinessLogic, string.Format("GetZVKHeader. Обрабатывается заявка с id={0}.", row.ID));
 
 				ZVKHeader zvkHeader = new ZVKHeader();
 
@@ -893,7 +893,7 @@ namespace Modes.BusinessLogic
 				res.Add(zvkHeader);
 			}
 
-			Logger.LogWrite(ELevel.SimpleMessage, ETaskType.BusinessLogic, "GetZVKHeader. Обработка данных завершена.");
+			Logger.LogWrite(ELevel.Info, ETaskType.BusinessLogic, "GetZVKHeader. Обработка данных завершена.");
 
 			return res;
 		}

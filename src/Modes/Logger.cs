@@ -4,39 +4,15 @@ using System.IO;
 namespace Modes
 {
     /// <summary>
-    /// Уровень сообщения журнала. Один уровень под несколькими именами - одно значение
+    /// Уровень сообщения журнала
     /// </summary>
     public enum ELevel
     {
         Trace = 0,
-        trace = Trace,
-        levTrace = Trace,
-        Verbouse = Trace,
         Debug = 1,
-        DEBUG = Debug,
-        levDebug5 = Debug,
         Info = 2,
-        INFO = Info,
-        llInfo = Info,
-        levInfo = Info,
-        LogInfo = Info,
-        Log1 = Info,
-        SimpleMessage = Info,
-        Operative = Info,
-        Информация = Info,
-        Нормальный = Info,
         Warning = 3,
-        warning = Warning,
-        levWarning = Warning,
-        Medium = Warning,
         Error = 4,
-        ERROR = Error,
-        Err = Error,
-        llError = Error,
-        levError = Error,
-        LogError = Error,
-        Heavy = Error,
-        Ошибка = Error,
         levAlarm = 5
     }
 
