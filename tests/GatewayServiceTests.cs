@@ -268,7 +268,7 @@ INSERT INTO aspnet_usersinroles SELECT '00000000-0000-0000-0000-000000000001', r
         [Fact]
         public void ReceiptIsSentAndPendingOnesByTheLoopThatAFailedPlanTaskWakes()
         {
-            Pool.ExecuteAsync(new Pool.AGW_SendAccTask(Day, 0, GateTasks.OT, "ГЭС-1", "operator", 1));
+            Pool.ExecuteAsync(new Pool.AGW_SendAccTask(Day, 0, GateTasks.Backup, "ГЭС-1", "operator", 1));
             WaitFor(() => Count("SELECT count(*) FROM modes_originals WHERE type = 200") == 1);
             Assert.Equal("0", Received("acknowledge_back").Single().DocumentElement.GetAttribute("subdatatype"));
 

@@ -60,7 +60,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 String gName = Gate.ToString();
                 try
                 {
-                    List<GateConnectionParam> Connections = GetAvalibleConections(GateTasks.Market53500, ClientId,
+                    List<GateConnectionParam> Connections = GetAvalibleConections(GateTasks.Backup, ClientId,
                         dtTarget, true, Gate);
                     if (Connections.Count == 0)
                         throw new Exception(String.Format("У пользователя '{0}' нет прав на получение уведомлений СО",
@@ -132,13 +132,13 @@ namespace Modes.BusinessLogic.SOInteraction
                         {
                             try
                             {
-                                Connections = GetAvalibleConections(GateTasks.Market53500, TaskVersion.clientId,
+                                Connections = GetAvalibleConections(GateTasks.Backup, TaskVersion.clientId,
                                     dtTarget, true, Gate);
                                 if (Connections.Count > 0)
                                 {
                                     MessageManager.SendBackAcknowledge(Connections[0], TimeConverter.SystemToLocalHqEx(dtTarget),
                                         (Int32)TargetTask, this.LogPrefix, true, true);
-                                    ResultVersion.Add(new GateTaskVersion(GateTasks.Market53500)
+                                    ResultVersion.Add(new GateTaskVersion(GateTasks.Backup)
                                     {
                                         AccLevel = 0,
                                         clientId = TaskVersion.clientId,
@@ -266,7 +266,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         if (svReslt.Statinos.Contains(SS.name))
                         {
                             ResultVersion.Add(
-                                new GateTaskVersion(GateTasks.Market53500)
+                                new GateTaskVersion(GateTasks.Backup)
                                 {
                                     AccLevel = null,
                                     clientId = SS.name,
@@ -300,7 +300,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     try
                     {
                         MessageManager.SendBackAcknowledge(CP, Day, (Int32)(TargetTask), LogPrefix, true, true);
-                        ResultVersion.Add(new GateTaskVersion(GateTasks.Market53500)
+                        ResultVersion.Add(new GateTaskVersion(GateTasks.Backup)
                         {
                             clientId = CP.clientId,
                             DtTarget = this.dtTarget,
@@ -377,7 +377,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 Dictionary<Int32, List<BackInfo>> ResultIDGate = new Dictionary<int, List<BackInfo>>(20);
                 Dictionary<Int32, GateWay> id2Gate = new Dictionary<int, GateWay>(4);
                 //Подключения для получения версий обратного хода
-                List<GateConnectionParam> GetInfoConnection = GetAvalibleConections(GateTasks.Market53500, ClientId, dtTarget, false, null);
+                List<GateConnectionParam> GetInfoConnection = GetAvalibleConections(GateTasks.Backup, ClientId, dtTarget, false, null);
                 if (GetInfoConnection.Count == 0)
                     throw new Exception(String.Format("У пользователя '{0}' нет прав на получение уведомлений СО ни с одного шлюза",
                         UserDescription(base.UserLogin)));

@@ -388,7 +388,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
                 try
                 {
-                    lstGenCP = GetAvalibleConections(GateTasks.News, null, TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(DateTime.UtcNow).Date), GetData);
+                    lstGenCP = GetAvalibleConections(GateTasks.None, null, TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(DateTime.UtcNow).Date), GetData);
                     InstandetGen = new List<GateConnectionParam>(5);
                     foreach (GateConnectionParam cp in lstGenCP)
                         if (cp.CanGroupOperate == true && cp.Gate.idArea != null) InstandetGen.Add(cp);

@@ -33,7 +33,7 @@ namespace Modes.BusinessLogic.SOInteraction {
             public static ResultSOSend GetModuleData(string name, GateConnectionParam CP,
                 DateTime? dtTarget, string LogPrefix, string LogSuffix) {
 
-                CP.CurrrentTask = GateTasks.getNSIModValue;
+                CP.CurrrentTask = GateTasks.None;
 
                 var messageModuleData = new XmlDocument();
                 messageModuleData.LoadXml(String.Format(@"<?xml version=""1.0"" encoding=""utf-8"" standalone=""yes""?>
@@ -158,7 +158,7 @@ namespace Modes.BusinessLogic.SOInteraction {
             /// <param name="CP">Подключение</param>
             public static ResultSOSend GetPGInfo(GateConnectionParam CP, DateTime dt, string LogPrefix) {
 
-                CP.CurrrentTask = GateTasks.getPGData;
+                CP.CurrrentTask = GateTasks.PG;
 
                 return QueryInfo("pg_info", LogPrefix, CP, dt, AGW_ConnectionPoolManager.GetReservURI(CP));
             }
@@ -172,7 +172,7 @@ namespace Modes.BusinessLogic.SOInteraction {
             /// <param name="LogPrefix">Префикс логирования</param>
             public static ResultSOSend GetPGData(GateConnectionParam CP, DateTime dt, int PGLayer, string LogPrefix) {
 
-                CP.CurrrentTask = GateTasks.getPGData;
+                CP.CurrrentTask = GateTasks.PG;
 
                 return QueryData("pg_data", 50, LogPrefix, CP, dt, PGLayer, AGW_ConnectionPoolManager.GetReservURI(CP));
             }
@@ -203,7 +203,7 @@ namespace Modes.BusinessLogic.SOInteraction {
             /// <param name="CP">Подключение</param>
             public static ResultSOSend GetBackInfo(GateConnectionParam CP, DateTime dt, string LogPrefix) {
 
-                CP.CurrrentTask = GateTasks.getMISData;
+                CP.CurrrentTask = GateTasks.Backup;
                 return QueryInfo("back_info", LogPrefix, CP, dt, AGW_ConnectionPoolManager.GetReservURI(CP));
             }
 
@@ -212,7 +212,7 @@ namespace Modes.BusinessLogic.SOInteraction {
             /// </summary>
             public static ResultSOSend GetBackData(GateConnectionParam CP, DateTime dt, int Task, string LogPrefix) {
 
-                CP.CurrrentTask = GateTasks.getMISData;
+                CP.CurrrentTask = GateTasks.Backup;
 
                 return QueryData("back_data", 300, LogPrefix, CP, dt, Task, AGW_ConnectionPoolManager.GetReservURI(CP));
             }

@@ -57,7 +57,7 @@ namespace Modes.BusinessLogic.SOInteraction
 				var rez = new ResultTaskOperate { IsComplete = true };
 				try
 				{
-					var conl = GetAvalibleConections(GateTasks.ttPG, ClientId, dtTarget, true, Gate);
+					var conl = GetAvalibleConections(GateTasks.PG, ClientId, dtTarget, true, Gate);
 					if (conl.Count == 0)
 						throw new Exception(string.Format("У пользователя '{0}' нет прав на получение ПГ", UserDescription(UserLogin)));
 					
@@ -108,7 +108,7 @@ namespace Modes.BusinessLogic.SOInteraction
 										if (gtv.clientId == SS.name)
 										{ found = false; break; }
 									if (found)
-										manRes.Add(new GateTaskVersion(GateTasks.ttPG)
+										manRes.Add(new GateTaskVersion(GateTasks.PG)
 										{
 											AccLevel = null,
 											clientId = SS.name,
@@ -138,7 +138,7 @@ namespace Modes.BusinessLogic.SOInteraction
 							{
 								try
 								{
-									var cspv = GetAvalibleConections(GateTasks.ttPGP, gtvf.clientId, dtTarget, true, Gate);
+									var cspv = GetAvalibleConections(GateTasks.PG, gtvf.clientId, dtTarget, true, Gate);
 									if (cspv.Count > 0)
 									{
 										MessageManager.SendPGAcknowledge(cspv[0], TimeConverter.SystemToLocalHqEx(dtTarget), (int)TargetPlan, LogPrefix, true, true);
@@ -199,7 +199,7 @@ namespace Modes.BusinessLogic.SOInteraction
 					try
 					{
 						MessageManager.SendPGAcknowledge(CP, TimeConverter.SystemToLocalHqEx(dtTarget), (int)TargetPlan, LogPrefix, true, true);
-						RezVersion.Add(new GateTaskVersion(GateTasks.ttPG) { AccLevel = 0, clientId = CP.clientId, DtTarget = this.dtTarget, xTask = (int)TargetPlan, Version = rez_ver, idGate = CP.Gate.idGate });
+						RezVersion.Add(new GateTaskVersion(GateTasks.PG) { AccLevel = 0, clientId = CP.clientId, DtTarget = this.dtTarget, xTask = (int)TargetPlan, Version = rez_ver, idGate = CP.Gate.idGate });
 					}
 					catch
 					{
@@ -270,7 +270,7 @@ namespace Modes.BusinessLogic.SOInteraction
 				Dictionary<int, PlansInfo> Gate_PlansInfo = new Dictionary<int, PlansInfo>(4);
 				Dictionary<int, GateWay> LastGate = new Dictionary<int, GateWay>(4);
 				//Сначала получаем список подстанций для получения
-				var conl = GetAvalibleConections(GateTasks.ttPG, ClientId, dtTarget, false);
+				var conl = GetAvalibleConections(GateTasks.PG, ClientId, dtTarget, false);
 				if (conl.Count == 0)
 					throw new Exception(string.Format("У пользователя '{0}' нет прав на получение ПГ ни с одного шлюза", UserDescription(UserLogin)));
 				int nPrAdd = PrAdd / conl.Count;

@@ -57,7 +57,7 @@ namespace Modes.BusinessLogic.SOInteraction
                             {
                                 if (r.Task == (int)Modes.DataAccess.GateTasks.Backup)
                                     rp.IsBack = true;
-                                else if (r.Task == (int)Modes.DataAccess.GateTasks.PowerGrid)
+                                else if (r.Task == (int)Modes.DataAccess.GateTasks.PG)
                                     rp.IsPG = true;
                             }
                             break;
@@ -74,7 +74,7 @@ namespace Modes.BusinessLogic.SOInteraction
                             IsInfr = r.idObjectType == 1,
                             Higher = r.IshigherNull() ? (int?)null : r.higher,
                             IsBack = r.IsTaskNull() ? false : r.Task == (int)Modes.DataAccess.GateTasks.Backup,
-                            IsPG = r.IsTaskNull() ? false : r.Task == (int)Modes.DataAccess.GateTasks.PowerGrid
+                            IsPG = r.IsTaskNull() ? false : r.Task == (int)Modes.DataAccess.GateTasks.PG
                         };
                         CPGT.Add(crp);
                         if ((crp.idCP != null) &&

@@ -184,7 +184,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     case ModesTaskType.Rsv: return GateTasks.RSV;
                     case ModesTaskType.Vsvgo: return GateTasks.VSVGO;
                 }
-                return GateTasks.OV_Inf;
+                return GateTasks.None;
             }
 
             private string SendMaketMail(XmlDocument maket, GateConnectionParam CP)
@@ -287,7 +287,7 @@ namespace Modes.BusinessLogic.SOInteraction
                 ResultTaskOperate rez = null;
 
                 Logger.LogWrite(ELevel.Trace, ETaskType.SO, string.Format("{0}Отправка квитанции (задача: {1}, clientId: {2})", LogPrefix, GateTsk, ClientId));
-                List<GateConnectionParam> alows = this.GetAvalibleConections(GateTasks.OTU, ClientId, dtTarget, false, Gate);
+                List<GateConnectionParam> alows = this.GetAvalibleConections(GateTasks.Backup, ClientId, dtTarget, false, Gate);
                 try
                 {
 
@@ -295,14 +295,14 @@ namespace Modes.BusinessLogic.SOInteraction
                     if (alows.Count == 0)
                         rez = new ResultTaskOperate() { IsComplete = false, Comment = "Подключение станции не описано." };
                     else
-                        if ((GateTsk == GateTasks.PGTU) || (GateTsk == GateTasks.PG))
+                        if ((GateTsk == GateTasks.PG) || (GateTsk == GateTasks.PG))
                         {
                             MessageManager.ResultSOSend res = MessageManager.SendPGAcknowledge(alows.First(), TimeConverter.SystemToLocalHqEx(dtTarget), xTask, LogPrefix);
 
                             rez = new ResultTaskOperate() { IsComplete = !res.IsSOError, Comment = res.SOError };
                         }
                         else
-                            if ((GateTsk == GateTasks.OTU) || (GateTsk == GateTasks.OT))
+                            if ((GateTsk == GateTasks.Backup) || (GateTsk == GateTasks.Backup))
                             {
                                 MessageManager.ResultSOSend res = MessageManager.SendBackAcknowledge(alows.First(), TimeConverter.SystemToLocalHqEx(dtTarget), xTask, LogPrefix);
                                 rez = new ResultTaskOperate() { IsComplete = !res.IsSOError, Comment = res.SOError };

@@ -59,8 +59,8 @@ namespace Modes.BusinessLogic.SOInteraction
                     {
                         if (GCP.IsUseable == true || GCP.IsUseable == null)
                         {
-                            if (!string.IsNullOrWhiteSpace(GCP.TCerts[0].GetCertificate(GateTasks.GetAccОХ).Subject)
-                                || !string.IsNullOrWhiteSpace(GCP.TCerts[0].GetCertificate(GateTasks.GetAccОХ).Serial))
+                            if (!string.IsNullOrWhiteSpace(GCP.TCerts[0].GetCertificate(GateTasks.Backup).Subject)
+                                || !string.IsNullOrWhiteSpace(GCP.TCerts[0].GetCertificate(GateTasks.Backup).Serial))
                             {
                                 if (!lsttgtAcc.Contains(GCP.clientId))
                                 {
@@ -69,8 +69,8 @@ namespace Modes.BusinessLogic.SOInteraction
                                 }
                             }
 
-                            if (!string.IsNullOrWhiteSpace(GCP.TCerts[0].GetCertificate(GateTasks.GetAccПГ).Subject)
-                                || !string.IsNullOrWhiteSpace(GCP.TCerts[0].GetCertificate(GateTasks.GetAccПГ).Serial))
+                            if (!string.IsNullOrWhiteSpace(GCP.TCerts[0].GetCertificate(GateTasks.PG).Subject)
+                                || !string.IsNullOrWhiteSpace(GCP.TCerts[0].GetCertificate(GateTasks.PG).Serial))
                             {
                                 if (!lsttgtAccPG.Contains(GCP.clientId))
                                 {
@@ -83,7 +83,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
                     foreach (GateTaskVersion gt in GetMApi.Invoke().GetTargetAcc(targetAcc.ToString()))
                     {
-                        if (gt.GateTask == GateTasks.GetAccОХ | gt.GateTask == GateTasks.GetComОХ)
+                        if (gt.GateTask == GateTasks.Backup | gt.GateTask == GateTasks.Backup)
                         {
                             Logger.LogWrite(ELevel.Debug, ETaskType.SYSTEM, string.Format("Отправляем 'просроченную' квитанцию {0}_{1} от '{2}' на {3}", "ОХ", gt.xTask, gt.clientId, TimeConverter.SystemToLocalHqEx(gt.DtTarget).ToShortDateString()));
                             ResultTaskOperate operation = new AGW_SendAccTask(gt.DtTarget, gt.xTask, gt.GateTask, gt.clientId, curUser, gt.idGate) { LogPrefix = "Отправка пропущенных квитанций" }.ExecuteOperation();
@@ -97,7 +97,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
                     foreach (GateTaskVersion gt in GetMApi.Invoke().GetTargetAcc(targetAccPG.ToString()))
                     {
-                        if (gt.GateTask == GateTasks.GetComПГ | gt.GateTask == GateTasks.GetAccПГ)
+                        if (gt.GateTask == GateTasks.PG | gt.GateTask == GateTasks.PG)
                         {
                             Logger.LogWrite(ELevel.Debug, ETaskType.SYSTEM, string.Format("Отправляем 'просроченную' квитанцию {0}_{1} от '{2}' на {3}", "ПГ", gt.xTask, gt.clientId, TimeConverter.SystemToLocalHqEx(gt.DtTarget).ToShortDateString()));
                             ResultTaskOperate operation = new AGW_SendAccTask(gt.DtTarget, gt.xTask, gt.GateTask, gt.clientId, curUser, gt.idGate) { LogPrefix = "Отправка пропущенных квитанций" }.ExecuteOperation();

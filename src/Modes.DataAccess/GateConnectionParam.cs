@@ -127,7 +127,7 @@ namespace Modes.DataAccess
         /// </summary>
         public TC GetCertificate(GateTasks task)
         {
-            int kind = task == GateTasks.setMIConfirm ? (int)GateTasks.Backup : (int)task >= certs.Length ? (int)GateTasks.PowerGrid : (int)task;
+            int kind = task == GateTasks.setMIConfirm ? (int)GateTasks.Backup : (int)task >= certs.Length ? (int)GateTasks.PG : (int)task;
             return certs[kind] ?? TC.Empty(task);
         }
 

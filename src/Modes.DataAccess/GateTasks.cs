@@ -2,31 +2,16 @@ namespace Modes.DataAccess
 {
     /// <summary>
     /// Задача подключения к шлюзу СО. Значения 0..5 - виды сертификатов подключения (MODES_GWObjectUserСertificate.Task):
-    /// НСИ (и новости), плановые графики (ПГ), обратный ход (ОХ) и отправка макетов ОУ, РСВ, ВСВГО; имена одной задачи - одно значение.
+    /// НСИ и новости (None; при подборе подключений - без отбора по сертификату), плановые графики (ПГ), обратный ход (ОХ)
+    /// и отправка макетов ОУ, РСВ, ВСВГО.
     /// Значения от 6 - виды сообщений, которые шлюз адресует иначе (квитанции - абоненту квитанций, применение ПГ -
     /// абоненту макетов); они подписываются сертификатом своей задачи (User_Task_Certificates.GetCertificate)
     /// </summary>
     public enum GateTasks
     {
         None = 0,
-        getNSIModValue = None,
-        OV_Inf = None,
-        News = None,
-        PowerGrid = 1,
-        ttPG = PowerGrid,
-        ttPGP = PowerGrid,
-        getPGData = PowerGrid,
-        PG = PowerGrid,
-        PGTU = PowerGrid,
-        GetAccПГ = PowerGrid,
-        GetComПГ = PowerGrid,
+        PG = 1,
         Backup = 2,
-        Market53500 = Backup,
-        getMISData = Backup,
-        OT = Backup,
-        OTU = Backup,
-        GetAccОХ = Backup,
-        GetComОХ = Backup,
         OU = 3,
         RSV = 4,
         VSVGO = 5,
