@@ -224,7 +224,7 @@ INSERT INTO aspnet_usersinroles SELECT '00000000-0000-0000-0000-000000000001', r
 
             WaitFor(() => Count("SELECT count(*) FROM modes_originals") == 1);
             MaketListDataSet.MODES_MaketsRow maket = Maket(mrid);
-            Assert.Equal(StatePosted.Send, ManagerMaketList.ConvertMaketStateToStatePosted(maket.state));
+            Assert.Equal(StatePosted.sent, ManagerMaketList.ConvertMaketStateToStatePosted(maket.state));
             Assert.Equal("Макет принят", maket.MPPMReply);
             Assert.Equal((int)OriginalStorageType.SO_SendVsvgo, Column<int>("SELECT type FROM modes_originals").Single());
             XmlDocument sent = Received("m53500").Single();
@@ -237,7 +237,7 @@ INSERT INTO aspnet_usersinroles SELECT '00000000-0000-0000-0000-000000000001', r
             SendMaket(mrid, SendType.SO);
             WaitFor(() => Count("SELECT count(*) FROM modes_originals") == 2);
             maket = Maket(mrid);
-            Assert.Equal(StatePosted.Error, ManagerMaketList.ConvertMaketStateToStatePosted(maket.state));
+            Assert.Equal(StatePosted.needAdjust, ManagerMaketList.ConvertMaketStateToStatePosted(maket.state));
             Assert.Contains("Макет отклонён", maket.MPPMReply);
             Assert.Contains("объект 'ГА-1'(pId=) за", maket.MPPMReply);
             Assert.Contains((int)OriginalStorageType.SO_RefusedSent, Column<int>("SELECT type FROM modes_originals"));
@@ -259,7 +259,7 @@ INSERT INTO aspnet_usersinroles SELECT '00000000-0000-0000-0000-000000000001', r
                 Assert.Contains("RCPT TO:<maket@so.test>", mail);
                 Assert.Contains("Reply-To: copy@so.test", mail);
                 Assert.Contains("content-disposition: attachment", mail, StringComparison.OrdinalIgnoreCase);
-                Assert.Equal(StatePosted.Send, ManagerMaketList.ConvertMaketStateToStatePosted(Maket(mrid).state));
+                Assert.Equal(StatePosted.sent, ManagerMaketList.ConvertMaketStateToStatePosted(Maket(mrid).state));
                 Assert.Equal("Отправлено по почте", Maket(mrid).MPPMReply);
                 Assert.Equal((int)OriginalStorageType.SendVsvgoMail, Column<int>("SELECT type FROM modes_originals").Single());
             }

@@ -184,7 +184,7 @@ namespace Modes.Api
             MaketListDataSet ds = makets.GetMakets(new[] { mrid }, false);
             MaketListDataSet.MODES_MaketsRow row = ds.MODES_Makets[0];
             row.state = ManagerMaketList.ConvertMaketStateToInt(state, ManagerMaketList.ConvertMaketStateToStateProceed(row.state));
-            if (state == StatePosted.Send)
+            if (state == StatePosted.sent)
                 row.dtSent = DateTime.UtcNow;
             row.comment = comment;
             makets.UpdateMakets(ds);

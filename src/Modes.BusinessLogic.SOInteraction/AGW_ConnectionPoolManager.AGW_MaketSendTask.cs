@@ -89,11 +89,11 @@ namespace Modes.BusinessLogic.SOInteraction
 
                     if (tskResult.IsComplete)
                     {
-                        GetMApi().ChangeMaketStatePosted53500(Mrid, StatePosted.Send, "Макет отправлен пользователем " + this.UserLogin);
+                        GetMApi().ChangeMaketStatePosted53500(Mrid, StatePosted.sent, "Макет отправлен пользователем " + this.UserLogin);
                         mInfos = GetMApi().GetMaketHeaders(new Guid[] { this.Mrid });
                     }
                     else if (GenerateSysMessage)
-                        GetMApi().ChangeMaketStatePosted53500(Mrid, StatePosted.Error, tskResult.Comment);
+                        GetMApi().ChangeMaketStatePosted53500(Mrid, StatePosted.needAdjust, tskResult.Comment);
 
                     if (ToSaveOrig != null)
                     {

@@ -253,7 +253,7 @@ namespace Modes.BusinessLogic.SOInteraction
             /// <param name="ErrorText">Ошибка, который была выявленная.</param>
             internal override List<MEvent> GetExternalError(string ErrorText)
             {
-                GetMApi().ChangeMaketStatePosted53500(Mrid, StatePosted.Error, ErrorText);
+                GetMApi().ChangeMaketStatePosted53500(Mrid, StatePosted.needAdjust, ErrorText);
                 return null;
             }
             public override string ToString()

@@ -94,7 +94,7 @@ namespace Modes.BusinessLogic
             {
                 state |= (int)StatePosted.sent;
             }
-            else if (statePosted == StatePosted.stationSent)
+            else if (statePosted == StatePosted.sent)
             {
                 state |= (int)StatePosted.sent;
             }

@@ -175,21 +175,21 @@ namespace Modes.BusinessLogic
                 }
                 StatePosted statePosted = StatePosted.None;
                 StateProceed stateState = StateProceed.Start;
-                if ((row.state & (int)StatePosted.Ready) != 0)
+                if ((row.state & (int)StatePosted.received) != 0)
                 {
-                    statePosted = StatePosted.Ready;
+                    statePosted = StatePosted.received;
                 }
-                if ((row.state & (int)StatePosted.Posted) != 0)
+                if ((row.state & (int)StatePosted.posted) != 0)
                 {
-                    statePosted = StatePosted.Posted;
+                    statePosted = StatePosted.posted;
                 }
-                if ((row.state & (int)StatePosted.Gated) != 0)
+                if ((row.state & (int)StatePosted.sent) != 0)
                 {
-                    statePosted = StatePosted.Gated;
+                    statePosted = StatePosted.sent;
                 }
-                if ((row.state & (int)StatePosted.NotGated) != 0)
+                if ((row.state & (int)StatePosted.needAdjust) != 0)
                 {
-                    statePosted = StatePosted.NotGated;
+                    statePosted = StatePosted.needAdjust;
                 }
                 if ((row.state & (int)StateProceed.Approved) != 0)
                 {
@@ -267,21 +267,21 @@ namespace Modes.BusinessLogic
                 }
                 StatePosted statePosted = StatePosted.None;
                 StateProceed stateState = StateProceed.Start;
-                if ((row.state & (int)StatePosted.Ready) != 0)
+                if ((row.state & (int)StatePosted.received) != 0)
                 {
-                    statePosted = StatePosted.Ready;
+                    statePosted = StatePosted.received;
                 }
-                if ((row.state & (int)StatePosted.Posted) != 0)
+                if ((row.state & (int)StatePosted.posted) != 0)
                 {
-                    statePosted = StatePosted.Posted;
+                    statePosted = StatePosted.posted;
                 }
-                if ((row.state & (int)StatePosted.Gated) != 0)
+                if ((row.state & (int)StatePosted.sent) != 0)
                 {
-                    statePosted = StatePosted.Gated;
+                    statePosted = StatePosted.sent;
                 }
-                if ((row.state & (int)StatePosted.NotGated) != 0)
+                if ((row.state & (int)StatePosted.needAdjust) != 0)
                 {
-                    statePosted = StatePosted.NotGated;
+                    statePosted = StatePosted.needAdjust;
                 }
                 if ((row.state & (int)StateProceed.Approved) != 0)
                 {

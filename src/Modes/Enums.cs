@@ -95,23 +95,16 @@ namespace Modes
     }
 
     /// <summary>
-    /// Состояние отправки макета: младшие биты поля state (одно состояние под несколькими именами - одно значение)
+    /// Состояние отправки макета: младшие биты поля state
     /// </summary>
     [Flags]
     public enum StatePosted
     {
         None = 0,
         received = 1,
-        Ready = received,
         posted = 2,
-        Posted = posted,
         sent = 4,
-        stationSent = sent,
-        Send = sent,
-        Gated = sent,
-        needAdjust = 8,
-        NotGated = needAdjust,
-        Error = needAdjust
+        needAdjust = 8
     }
 
     /// <summary>
