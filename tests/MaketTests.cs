@@ -90,7 +90,7 @@ namespace Modes.Tests
             building.AcceptMaket53500(b, new[] { 11, 12 }, Day, 3, out affected, 7, true);
             building.AcceptMaket53500(c, new[] { 10, 11, 12 }, Day, 3, out affected, 7, true);
             Func<Guid, StateProceed> proceed = mrid => ManagerMaketList.ConvertMaketStateToStateProceed(_db.MaketList.GetMakets(new[] { mrid }, false).MODES_Makets[0].state);
-            Assert.Equal(StateProceed.Accepting, proceed(a));
+            Assert.Equal(StateProceed.PartiallyAccepted, proceed(a));
             Assert.Equal(StateProceed.PrSuperseded, proceed(b));
         }
 

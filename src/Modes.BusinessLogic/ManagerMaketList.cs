@@ -53,21 +53,21 @@ namespace Modes.BusinessLogic
             {
                 stateProceed = StateProceed.normal;
             }
-            else if ((state & (int)StateProceed.notIspolnen) > 0)
+            else if ((state & (int)StateProceed.Rejected) > 0)
             {
-                stateProceed = StateProceed.notIspolnen;
+                stateProceed = StateProceed.Rejected;
             }
-            else if ((state & (int)StateProceed.remarkOutOfDate) > 0)
+            else if ((state & (int)StateProceed.Accepted) > 0)
             {
-                stateProceed = StateProceed.remarkOutOfDate;
+                stateProceed = StateProceed.Accepted;
             }
-            else if ((state & (int)StateProceed.terminated) > 0)
+            else if ((state & (int)StateProceed.PartiallyAccepted) > 0)
             {
-                stateProceed = StateProceed.terminated;
+                stateProceed = StateProceed.PartiallyAccepted;
             }
-            else if ((state & (int)StateProceed.timeChanged) > 0)
+            else if ((state & (int)StateProceed.PrSuperseded) > 0)
             {
-                stateProceed = StateProceed.timeChanged;
+                stateProceed = StateProceed.PrSuperseded;
             }
 
             else
@@ -114,21 +114,21 @@ namespace Modes.BusinessLogic
             {
                 state |= (int)StateProceed.normal;
             }
-            else if (stateProceed == StateProceed.notIspolnen)
+            else if (stateProceed == StateProceed.Rejected)
             {
-                state |= (int)StateProceed.notIspolnen;
+                state |= (int)StateProceed.Rejected;
             }
-            else if (stateProceed == StateProceed.remarkOutOfDate)
+            else if (stateProceed == StateProceed.Accepted)
             {
-                state |= (int)StateProceed.remarkOutOfDate;
+                state |= (int)StateProceed.Accepted;
             }
-            else if (stateProceed == StateProceed.terminated)
+            else if (stateProceed == StateProceed.PartiallyAccepted)
             {
-                state |= (int)StateProceed.terminated;
+                state |= (int)StateProceed.PartiallyAccepted;
             }
-            else if (stateProceed == StateProceed.timeChanged)
+            else if (stateProceed == StateProceed.PrSuperseded)
             {
-                state |= (int)StateProceed.timeChanged;
+                state |= (int)StateProceed.PrSuperseded;
             }
 
             else
@@ -667,8 +667,8 @@ namespace Modes.BusinessLogic
 
             List<MaketListDataSet.MODES_MaketsRow> deleted_rows_mak = maketSet.MODES_Makets.Where(n =>
                 (ConvertMaketStateToStateProceed(n.state) == StateProceed.normal ||
-                 ConvertMaketStateToStateProceed(n.state) == StateProceed.notIspolnen ||
-                 ConvertMaketStateToStateProceed(n.state) == StateProceed.timeChanged) ||
+                 ConvertMaketStateToStateProceed(n.state) == StateProceed.Rejected ||
+                 ConvertMaketStateToStateProceed(n.state) == StateProceed.PrSuperseded) ||
                 ConvertMaketStateToStatePosted(n.state) == StatePosted.posted).ToList();
 
             foreach (MaketListDataSet.MODES_MaketsRow tr in deleted_rows_mak)
@@ -757,8 +757,8 @@ namespace Modes.BusinessLogic
 
             List<MaketListDataSet.MODES_MaketsRow> deleted_rows_mak = maketSet.MODES_Makets.Where(n =>
                 (ConvertMaketStateToStateProceed(n.state) == StateProceed.normal ||
-                 ConvertMaketStateToStateProceed(n.state) == StateProceed.notIspolnen ||
-                 ConvertMaketStateToStateProceed(n.state) == StateProceed.timeChanged) ||
+                 ConvertMaketStateToStateProceed(n.state) == StateProceed.Rejected ||
+                 ConvertMaketStateToStateProceed(n.state) == StateProceed.PrSuperseded) ||
                 ConvertMaketStateToStatePosted(n.state) == StatePosted.posted ||
                 n.IsinnerCCNull()
                 || n.innerCC != idInnerControlCenter || n.idLayerAccepted != idlayer).ToList();

@@ -180,7 +180,7 @@ namespace Modes.BusinessLogic
             {
                 throw new Exception("Макет уже акцептован");
             }
-            if (!autoAck && state == StateProceed.Received)
+            if (!autoAck && state == StateProceed.normal)
             {
                 throw new Exception("Перед акцептом макет должен быть открыт");
             }
@@ -362,7 +362,7 @@ namespace Modes.BusinessLogic
             {
                 throw new Exception("Макет уже акцептован");
             }
-            if (!autoAck && state == StateProceed.Received)
+            if (!autoAck && state == StateProceed.normal)
             {
                 throw new Exception("Перед акцептом макет должен быть открыт");
             }

@@ -63,7 +63,7 @@ namespace Modes.BusinessLogic
                 }
                 else
                 {
-                    m.state = ManagerMaketList.ConvertMaketStateToInt(prevState, StateProceed.Accepting);
+                    m.state = ManagerMaketList.ConvertMaketStateToInt(prevState, StateProceed.PartiallyAccepted);
                 }
             }
 
@@ -97,10 +97,10 @@ namespace Modes.BusinessLogic
             var maketRow = maketDataSet.MODES_Makets[0];
             var lastAcceptedlayer = maketRow.idLayerAccepted;
             var proceed = ManagerMaketList.ConvertMaketStateToStateProceed(maketRow.state);
-            if ((proceed == StateProceed.PrAccepted) || (proceed == StateProceed.Accepting))
+            if ((proceed == StateProceed.Accepted) || (proceed == StateProceed.PartiallyAccepted))
             {
                 var postState = ManagerMaketList.ConvertMaketStateToStatePosted(maketRow.state);
-                maketRow.state = ManagerMaketList.ConvertMaketStateToInt(postState, StateProceed.PrDeleting);
+                maketRow.state = ManagerMaketList.ConvertMaketStateToInt(postState, StateProceed.Rejected);
 
                 var dtHere = new DateTime(maketRow.dtTarget.Ticks, DateTimeKind.Utc);
                 // Отклонить состояние объекта, соответствующее макету
@@ -152,10 +152,10 @@ namespace Modes.BusinessLogic
             var maketRow = mds.MODES_Makets[0];
             var lastAcceptedlayer = maketRow.idLayerAccepted;
             var proceed = ManagerMaketList.ConvertMaketStateToStateProceed(maketRow.state);
-            if ((proceed == StateProceed.PrAccepted) || (proceed == StateProceed.Accepting))
+            if ((proceed == StateProceed.Accepted) || (proceed == StateProceed.PartiallyAccepted))
             {
                 var postState = ManagerMaketList.ConvertMaketStateToStatePosted(maketRow.state);
-                maketRow.state = ManagerMaketList.ConvertMaketStateToInt(postState, StateProceed.PrDeleting);
+                maketRow.state = ManagerMaketList.ConvertMaketStateToInt(postState, StateProceed.Rejected);
 
                 var objToDelList = new List<int>();
                 // Отклонить состояние объекта, соответствующее макету

@@ -191,13 +191,13 @@ namespace Modes.BusinessLogic
                 {
                     statePosted = StatePosted.needAdjust;
                 }
-                if ((row.state & (int)StateProceed.Approved) != 0)
+                if ((row.state & (int)StateProceed.normal) != 0)
                 {
-                    stateState = StateProceed.Approved;
+                    stateState = StateProceed.normal;
                 }
-                if ((row.state & (int)StateProceed.AcceptedOUT) != 0)
+                if ((row.state & (int)StateProceed.PartiallyAccepted) != 0)
                 {
-                    stateState = StateProceed.AcceptedOUT;
+                    stateState = StateProceed.PartiallyAccepted;
                 }
                 if ((row.state & (int)StateProceed.Accepted) != 0)
                 {
@@ -283,13 +283,13 @@ namespace Modes.BusinessLogic
                 {
                     statePosted = StatePosted.needAdjust;
                 }
-                if ((row.state & (int)StateProceed.Approved) != 0)
+                if ((row.state & (int)StateProceed.normal) != 0)
                 {
-                    stateState = StateProceed.Approved;
+                    stateState = StateProceed.normal;
                 }
-                if ((row.state & (int)StateProceed.AcceptedOUT) != 0)
+                if ((row.state & (int)StateProceed.PartiallyAccepted) != 0)
                 {
-                    stateState = StateProceed.AcceptedOUT;
+                    stateState = StateProceed.PartiallyAccepted;
                 }
                 if ((row.state & (int)StateProceed.Accepted) != 0)
                 {

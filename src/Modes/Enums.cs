@@ -116,20 +116,10 @@ namespace Modes
     {
         Start = 0,
         normal = 16,
-        Received = normal,
-        Approved = normal,
-        notIspolnen = 32,
-        Rejected = notIspolnen,
-        PrDeleting = notIspolnen,
-        remarkOutOfDate = 64,
-        Accepted = remarkOutOfDate,
-        PrAccepted = remarkOutOfDate,
-        terminated = 128,
-        PartiallyAccepted = terminated,
-        Accepting = terminated,
-        AcceptedOUT = terminated,
-        timeChanged = 256,
-        PrSuperseded = timeChanged,
+        Rejected = 32,
+        Accepted = 64,
+        PartiallyAccepted = 128,
+        PrSuperseded = 256,
         AcceptedIgnoreOUT = 512
     }
 
