@@ -295,14 +295,14 @@ namespace Modes.BusinessLogic.SOInteraction
                     if (alows.Count == 0)
                         rez = new ResultTaskOperate() { IsComplete = false, Comment = "Подключение станции не описано." };
                     else
-                        if ((GateTsk == GateTasks.PG) || (GateTsk == GateTasks.PG))
+                        if (GateTsk == GateTasks.PG)
                         {
                             MessageManager.ResultSOSend res = MessageManager.SendPGAcknowledge(alows.First(), TimeConverter.SystemToLocalHqEx(dtTarget), xTask, LogPrefix);
 
                             rez = new ResultTaskOperate() { IsComplete = !res.IsSOError, Comment = res.SOError };
                         }
                         else
-                            if ((GateTsk == GateTasks.Backup) || (GateTsk == GateTasks.Backup))
+                            if (GateTsk == GateTasks.Backup)
                             {
                                 MessageManager.ResultSOSend res = MessageManager.SendBackAcknowledge(alows.First(), TimeConverter.SystemToLocalHqEx(dtTarget), xTask, LogPrefix);
                                 rez = new ResultTaskOperate() { IsComplete = !res.IsSOError, Comment = res.SOError };

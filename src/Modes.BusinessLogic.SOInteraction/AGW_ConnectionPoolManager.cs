@@ -83,7 +83,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
                     foreach (GateTaskVersion gt in GetMApi.Invoke().GetTargetAcc(targetAcc.ToString()))
                     {
-                        if (gt.GateTask == GateTasks.Backup | gt.GateTask == GateTasks.Backup)
+                        if (gt.GateTask == GateTasks.Backup)
                         {
                             Logger.LogWrite(ELevel.Debug, ETaskType.SYSTEM, string.Format("Отправляем 'просроченную' квитанцию {0}_{1} от '{2}' на {3}", "ОХ", gt.xTask, gt.clientId, TimeConverter.SystemToLocalHqEx(gt.DtTarget).ToShortDateString()));
                             ResultTaskOperate operation = new AGW_SendAccTask(gt.DtTarget, gt.xTask, gt.GateTask, gt.clientId, curUser, gt.idGate) { LogPrefix = "Отправка пропущенных квитанций" }.ExecuteOperation();
@@ -97,7 +97,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
                     foreach (GateTaskVersion gt in GetMApi.Invoke().GetTargetAcc(targetAccPG.ToString()))
                     {
-                        if (gt.GateTask == GateTasks.PG | gt.GateTask == GateTasks.PG)
+                        if (gt.GateTask == GateTasks.PG)
                         {
                             Logger.LogWrite(ELevel.Debug, ETaskType.SYSTEM, string.Format("Отправляем 'просроченную' квитанцию {0}_{1} от '{2}' на {3}", "ПГ", gt.xTask, gt.clientId, TimeConverter.SystemToLocalHqEx(gt.DtTarget).ToShortDateString()));
                             ResultTaskOperate operation = new AGW_SendAccTask(gt.DtTarget, gt.xTask, gt.GateTask, gt.clientId, curUser, gt.idGate) { LogPrefix = "Отправка пропущенных квитанций" }.ExecuteOperation();
