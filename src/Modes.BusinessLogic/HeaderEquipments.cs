@@ -15,7 +15,7 @@ namespace Modes.BusinessLogic
             Order = order;
             Inner = inner;
             Name = name;
-            IdObjectType = idObjectType;
+            IdTypeEquipment = idObjectType;
             Description = description;
             IsSection = isSection;
             HigherInner = higherInner;
@@ -29,15 +29,11 @@ namespace Modes.BusinessLogic
         public int Order { get; private set; }
         public int Inner { get; private set; }
         public string Name { get; private set; }
-        public int IdObjectType { get; private set; }
 
         /// <summary>
-        /// Тип объекта (как в плановых графиках СО) - тот же, что IdObjectType
+        /// Тип объекта (как в плановых графиках СО)
         /// </summary>
-        public int IdTypeEquipment
-        {
-            get { return IdObjectType; }
-        }
+        public int IdTypeEquipment { get; private set; }
 
         /// <summary>
         /// Внутренний код объекта - тот же, что Inner
