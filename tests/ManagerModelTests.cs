@@ -107,7 +107,7 @@ namespace Modes.Tests
         public void HeadersListStationsAndSectionsAndTreeForDay()
         {
             IList<HeaderEquipments> headers = _db.Model.GetHederEquipments(0, dtTarget: Day);
-            Assert.Equal(new[] { "ГЭС-1", "Секция 1" }, headers.OrderBy(n => n.Inner).Select(n => n.Name));
+            Assert.Equal(new[] { "ГЭС-1", "Секция 1" }, headers.OrderBy(n => n.IdInner).Select(n => n.Name));
             Assert.Single(_db.Model.GetHederEquipments(0, idType: 1));
 
             DateTime from;

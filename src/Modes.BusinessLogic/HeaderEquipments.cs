@@ -13,7 +13,7 @@ namespace Modes.BusinessLogic
         {
             Id = id;
             Order = order;
-            Inner = inner;
+            IdInner = inner;
             Name = name;
             IdTypeEquipment = idObjectType;
             Description = description;
@@ -27,7 +27,6 @@ namespace Modes.BusinessLogic
 
         public int Id { get; private set; }
         public int Order { get; private set; }
-        public int Inner { get; private set; }
         public string Name { get; private set; }
 
         /// <summary>
@@ -36,12 +35,9 @@ namespace Modes.BusinessLogic
         public int IdTypeEquipment { get; private set; }
 
         /// <summary>
-        /// Внутренний код объекта - тот же, что Inner
+        /// Внутренний код объекта
         /// </summary>
-        public int IdInner
-        {
-            get { return Inner; }
-        }
+        public int IdInner { get; private set; }
 
         public string Description { get; private set; }
         public bool IsSection { get; private set; }
