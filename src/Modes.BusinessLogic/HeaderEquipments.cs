@@ -117,13 +117,4 @@ namespace Modes.BusinessLogic
         Station = 0,
         Operational = 1
     }
-
-    /// <summary>
-    /// Источник значения по умолчанию (поле defSource), то же, что DefaultValueSource
-    /// </summary>
-    public static class ConstantItem
-    {
-        public const int ValConst = DefaultValueSource.Value;
-        public const int ConstParam = DefaultValueSource.ConstParam;
-    }
 }

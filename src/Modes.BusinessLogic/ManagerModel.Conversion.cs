@@ -276,7 +276,7 @@ namespace Modes.BusinessLogic
                     Double? doubleDefValue = null;
                     if (!paramLinkRow.IsdefSourceNull())
                     {
-                        if (paramLinkRow.defSource == ConstantItem.ConstParam)
+                        if (paramLinkRow.defSource == DefaultValueSource.ConstParam)
                         {
                             int idParamDef;
                             if (int.TryParse(paramLinkRow.defVal, out idParamDef))
@@ -312,7 +312,7 @@ namespace Modes.BusinessLogic
                             }
 
                         }
-                        else if (paramLinkRow.defSource == ConstantItem.ValConst)
+                        else if (paramLinkRow.defSource == DefaultValueSource.Value)
                         {
                             double tmp;
                             if (double.TryParse(paramLinkRow.defVal, System.Globalization.NumberStyles.Float,
@@ -354,7 +354,7 @@ namespace Modes.BusinessLogic
                     Nullable<int> intDefValue = null;
                     if (!paramLinkRow.IsdefSourceNull())
                     {
-                        if (paramLinkRow.defSource == ConstantItem.ConstParam)
+                        if (paramLinkRow.defSource == DefaultValueSource.ConstParam)
                         {
                             int idParamDef;
                             if (int.TryParse(paramLinkRow.defVal, out idParamDef))
@@ -390,7 +390,7 @@ namespace Modes.BusinessLogic
                             }
 
                         }
-                        else if (paramLinkRow.defSource == ConstantItem.ValConst)
+                        else if (paramLinkRow.defSource == DefaultValueSource.Value)
                         {
                             int tmp;
                             if (int.TryParse(paramLinkRow.defVal, System.Globalization.NumberStyles.Any,
@@ -434,7 +434,7 @@ namespace Modes.BusinessLogic
                     Nullable<bool> boolDefValue = null;
                     if (!paramLinkRow.IsdefSourceNull())
                     {
-                        if (paramLinkRow.defSource == ConstantItem.ConstParam)
+                        if (paramLinkRow.defSource == DefaultValueSource.ConstParam)
                         {
                             int idParamDef;
                             if (int.TryParse(paramLinkRow.defVal, out idParamDef))
@@ -469,7 +469,7 @@ namespace Modes.BusinessLogic
                             }
 
                         }
-                        else if (paramLinkRow.defSource == ConstantItem.ValConst)
+                        else if (paramLinkRow.defSource == DefaultValueSource.Value)
                         {
                             bool tmp;
                             if (bool.TryParse(paramLinkRow.defVal, out tmp))
@@ -502,7 +502,7 @@ namespace Modes.BusinessLogic
                     string strDefValue = null;
                     if (!paramLinkRow.IsdefSourceNull())
                     {
-                        if (paramLinkRow.defSource == ConstantItem.ConstParam)
+                        if (paramLinkRow.defSource == DefaultValueSource.ConstParam)
                         {
                             int idParamDef;
                             if (int.TryParse(paramLinkRow.defVal, out idParamDef))
@@ -537,7 +537,7 @@ namespace Modes.BusinessLogic
                             }
 
                         }
-                        else if (paramLinkRow.defSource == ConstantItem.ValConst)
+                        else if (paramLinkRow.defSource == DefaultValueSource.Value)
                         {
                             strDefValue = paramLinkRow.defVal;
                         }
@@ -552,7 +552,7 @@ namespace Modes.BusinessLogic
                     Nullable<int> intDefValueEnum = null;
                     if (!paramLinkRow.IsdefSourceNull())
                     {
-                        if (paramLinkRow.defSource == ConstantItem.ConstParam)
+                        if (paramLinkRow.defSource == DefaultValueSource.ConstParam)
                         {
                             int idParamDef;
                             if (int.TryParse(paramLinkRow.defVal, out idParamDef))
@@ -587,7 +587,7 @@ namespace Modes.BusinessLogic
                             }
 
                         }
-                        else if (paramLinkRow.defSource == ConstantItem.ValConst)
+                        else if (paramLinkRow.defSource == DefaultValueSource.Value)
                         {
                             intDefValueEnum = Int32.Parse(paramLinkRow.defVal, System.Globalization.NumberStyles.Any,
                                     System.Globalization.CultureInfo.InvariantCulture);
