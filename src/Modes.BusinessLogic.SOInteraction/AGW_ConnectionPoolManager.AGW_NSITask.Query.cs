@@ -30,7 +30,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     {
                         DSScheduleAbonents = mngrOptions.GetSchedule();
                         DSScheduleAbonents.MODES_MaketAbonents.Merge(mngrOptions.GetAbonents().MODES_MaketAbonents);
-                        PlanActulal = mngrPaln.GetAllPlanFactors();
+                        PlanActulal = mngrPaln.GetPlanFactors();
 
                     }
                 else

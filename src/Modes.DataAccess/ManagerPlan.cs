@@ -72,14 +72,6 @@ namespace Modes.DataAccess
         }
 
         /// <summary>
-        /// Все факторы плана (для задачи НСИ)
-        /// </summary>
-        public PlanDataSet GetAllPlanFactors()
-        {
-            return GetPlanFactors();
-        }
-
-        /// <summary>
         /// Записывает изменения факторов плана одной транзакцией
         /// </summary>
         public void SetPlanFactors(PlanDataSet factors)
