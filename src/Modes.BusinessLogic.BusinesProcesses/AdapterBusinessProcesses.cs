@@ -2044,7 +2044,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
         /// <returns></returns>
         private ResultOperation HasUserRigth(DataSets.BusinessProcessesDataSet.ProcessRow PRow, int inner, DateTime dt, string user, out BPStationDescription Path, ModesTaskType? idTask = null)
         {
-            string mess = "У пользователя нет прав на использование бизнес-процесса" + (idTask.HasValue ? " этапа " + ModesUtils.ModesTaskToShortString(idTask.Value) : null);
+            string mess = "У пользователя нет прав на использование бизнес-процесса" + (idTask.HasValue ? " этапа " + ModesUtils.ModesTaskToString(idTask.Value) : null);
             if (PRow != null) //Если бизнапроцесс есть и работа идёт в нём
             {
                 BusinessProcess Proc = null;

@@ -19,11 +19,6 @@ namespace Modes
                     return task.ToString();
             }
         }
-
-        public static string ModesTaskToShortString(ModesTaskType task)
-        {
-            return ModesTaskToString(task);
-        }
     }
 
     /// <summary>
