@@ -315,7 +315,7 @@ namespace Modes.BusinessLogic {
 
             foreach (IMaketHeader mh in listMaketHeader) {
                 // Если заявка отправлена на КП или Одобрена
-                if ((mh.State & ((int)MaketStates.SendedToKP | (int)MaketStates.Accepted)) != 0) {
+                if ((mh.State & ((int)StatePosted.sent | (int)StateProceed.Accepted)) != 0) {
                     // Если в заявке есть эта станция
                     if (dictMaketEquipInfo[mh.Mrid].Contains(idStation))
                         if(!lstValidMakets.ContainsKey(mh.Mrid))

@@ -1,5 +1,3 @@
-using System;
-
 namespace Modes
 {
     /// <summary>
@@ -18,16 +16,6 @@ namespace Modes
     public enum ModelLayerType
     {
         SO_PLAN = 0
-    }
-
-    /// <summary>
-    /// Состояние макета для аналитики (биты поля state): отправлен (StatePosted.sent), принят (StateProceed.Accepted)
-    /// </summary>
-    [Flags]
-    public enum MaketStates
-    {
-        SendedToKP = (int)StatePosted.sent,
-        Accepted = (int)StateProceed.Accepted
     }
 
     /// <summary>
