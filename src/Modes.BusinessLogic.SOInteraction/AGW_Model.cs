@@ -80,7 +80,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     CP.Add(GateInfo.id, item);
                 }
                 
-                foreach (GateWayDataSet.MODES_GWObjectUserСertificateRow CCU in gda.MODES_GWObjectUserСertificate.Rows)
+                foreach (GateWayDataSet.MODES_GWObjectUserCertificateRow CCU in gda.MODES_GWObjectUserCertificate.Rows)
                     if (!CCU.IsCertificateNull() && CP.ContainsKey(CCU.GateWayCP))
                         CP[CCU.GateWayCP].SetCertificateByUser(CCU.User, GetCertById(gda.MODES_Certificates, CCU.Certificate, (GateTasks)CCU.Task));
 
@@ -219,20 +219,20 @@ namespace Modes.BusinessLogic.SOInteraction
                     if (!Certs.ContainsKey(key)) Certs.Add(key, item.id);
             }
 
-            Dictionary<int, Dictionary<string, GateWayDataSet.MODES_GWObjectUserСertificateRow[]>> Sc = new Dictionary<int, Dictionary<string, GateWayDataSet.MODES_GWObjectUserСertificateRow[]>>(gda.MODES_GWObjectUserСertificate.Rows.Count);
+            Dictionary<int, Dictionary<string, GateWayDataSet.MODES_GWObjectUserCertificateRow[]>> Sc = new Dictionary<int, Dictionary<string, GateWayDataSet.MODES_GWObjectUserCertificateRow[]>>(gda.MODES_GWObjectUserCertificate.Rows.Count);
 
             foreach (GateWayDataSet.MODES_GateWayConnectRow item in gda.MODES_GateWayConnect)
                 if (UpdatedCP.Contains(item.id) && !Sc.ContainsKey(item.id))
-                    Sc.Add(item.id, new Dictionary<string, GateWayDataSet.MODES_GWObjectUserСertificateRow[]>(5));
+                    Sc.Add(item.id, new Dictionary<string, GateWayDataSet.MODES_GWObjectUserCertificateRow[]>(5));
 
-            foreach (GateWayDataSet.MODES_GWObjectUserСertificateRow item in gda.MODES_GWObjectUserСertificate.Rows)
+            foreach (GateWayDataSet.MODES_GWObjectUserCertificateRow item in gda.MODES_GWObjectUserCertificate.Rows)
             {
-                Dictionary<string, GateWayDataSet.MODES_GWObjectUserСertificateRow[]> val = null;                
-                GateWayDataSet.MODES_GWObjectUserСertificateRow[] Usert = null;
+                Dictionary<string, GateWayDataSet.MODES_GWObjectUserCertificateRow[]> val = null;                
+                GateWayDataSet.MODES_GWObjectUserCertificateRow[] Usert = null;
                 if (Sc.TryGetValue(item.GateWayCP, out val))
                 {
                     if (!val.TryGetValue(item.User, out Usert))
-                        val.Add(item.User, Usert = new GateWayDataSet.MODES_GWObjectUserСertificateRow[6]);
+                        val.Add(item.User, Usert = new GateWayDataSet.MODES_GWObjectUserCertificateRow[6]);
 
                     Usert[item.Task] = item;
                 }                
@@ -261,7 +261,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     item.id = CPRow.id;
                 }
 
-                Dictionary<string, GateWayDataSet.MODES_GWObjectUserСertificateRow[]> CC = null;
+                Dictionary<string, GateWayDataSet.MODES_GWObjectUserCertificateRow[]> CC = null;
                 if (!Sc.TryGetValue(CPRow.id, out CC)) CC = null;
 
                 string certCommonKey = GetCertKey(item.CertNSI.Subject, item.CertNSI.Serial);
@@ -324,17 +324,17 @@ namespace Modes.BusinessLogic.SOInteraction
                 
                 foreach (User_Task_Certificates UC in item.TCerts)
                 {
-                    GateWayDataSet.MODES_GWObjectUserСertificateRow[] User_Dt = null;
+                    GateWayDataSet.MODES_GWObjectUserCertificateRow[] User_Dt = null;
                     if (CC == null || !CC.TryGetValue(UC.User, out User_Dt))
                     {
-                        User_Dt = new GateWayDataSet.MODES_GWObjectUserСertificateRow[6];
-                        for (int j = 0; j != 6; j++) User_Dt[j] = gda.MODES_GWObjectUserСertificate.NewMODES_GWObjectUserСertificateRow();
+                        User_Dt = new GateWayDataSet.MODES_GWObjectUserCertificateRow[6];
+                        for (int j = 0; j != 6; j++) User_Dt[j] = gda.MODES_GWObjectUserCertificate.NewMODES_GWObjectUserCertificateRow();
                     }
                     else
                     {
                         CC.Remove(UC.User);
                         for (int j = 0; j != 6; j++)
-                            if (User_Dt[j] == null) User_Dt[j] = gda.MODES_GWObjectUserСertificate.NewMODES_GWObjectUserСertificateRow();
+                            if (User_Dt[j] == null) User_Dt[j] = gda.MODES_GWObjectUserCertificate.NewMODES_GWObjectUserCertificateRow();
                     }
 
                     foreach (TC cc in UC.GetAllCerts())
@@ -359,16 +359,16 @@ namespace Modes.BusinessLogic.SOInteraction
                         User_Dt[(int)cc.Task].User = UC.User;
                         User_Dt[(int)cc.Task].Task = (int)cc.Task;
                         if (User_Dt[(int)cc.Task].RowState == DataRowState.Detached)
-                            gda.MODES_GWObjectUserСertificate.AddMODES_GWObjectUserСertificateRow(User_Dt[(int)cc.Task]);
+                            gda.MODES_GWObjectUserCertificate.AddMODES_GWObjectUserCertificateRow(User_Dt[(int)cc.Task]);
                     }
                 }
             }
 
-            foreach (KeyValuePair<int, Dictionary<string, GateWayDataSet.MODES_GWObjectUserСertificateRow[]>> item in Sc)
+            foreach (KeyValuePair<int, Dictionary<string, GateWayDataSet.MODES_GWObjectUserCertificateRow[]>> item in Sc)
             {
-                foreach (KeyValuePair<string, GateWayDataSet.MODES_GWObjectUserСertificateRow[]> item2 in item.Value)
+                foreach (KeyValuePair<string, GateWayDataSet.MODES_GWObjectUserCertificateRow[]> item2 in item.Value)
                 {
-                    foreach (GateWayDataSet.MODES_GWObjectUserСertificateRow item3 in item2.Value)
+                    foreach (GateWayDataSet.MODES_GWObjectUserCertificateRow item3 in item2.Value)
                         if (item3 != null) item3.Delete();
                 }
             }
@@ -400,20 +400,20 @@ namespace Modes.BusinessLogic.SOInteraction
                     if (!Certs.ContainsKey(key)) Certs.Add(key, item.id);
             }
 
-            Dictionary<int, Dictionary<string, GateWayDataSet.MODES_GWObjectUserСertificateRow[]>> Sc = new Dictionary<int, Dictionary<string, GateWayDataSet.MODES_GWObjectUserСertificateRow[]>>(gda.MODES_GWObjectUserСertificate.Rows.Count);
+            Dictionary<int, Dictionary<string, GateWayDataSet.MODES_GWObjectUserCertificateRow[]>> Sc = new Dictionary<int, Dictionary<string, GateWayDataSet.MODES_GWObjectUserCertificateRow[]>>(gda.MODES_GWObjectUserCertificate.Rows.Count);
 
             foreach (GateWayDataSet.MODES_GateWayConnectRow item in gda.MODES_GateWayConnect)
                 if (PCId.Contains(item.id) && !Sc.ContainsKey(item.id))
-                    Sc.Add(item.id, new Dictionary<string, GateWayDataSet.MODES_GWObjectUserСertificateRow[]>(5));
+                    Sc.Add(item.id, new Dictionary<string, GateWayDataSet.MODES_GWObjectUserCertificateRow[]>(5));
 
-            foreach (GateWayDataSet.MODES_GWObjectUserСertificateRow item in gda.MODES_GWObjectUserСertificate.Rows)
+            foreach (GateWayDataSet.MODES_GWObjectUserCertificateRow item in gda.MODES_GWObjectUserCertificate.Rows)
             {
-                Dictionary<string, GateWayDataSet.MODES_GWObjectUserСertificateRow[]> val = null;
-                GateWayDataSet.MODES_GWObjectUserСertificateRow[] Usert = null;
+                Dictionary<string, GateWayDataSet.MODES_GWObjectUserCertificateRow[]> val = null;
+                GateWayDataSet.MODES_GWObjectUserCertificateRow[] Usert = null;
                 if (Sc.TryGetValue(item.GateWayCP, out val))
                 {
                     if (!val.TryGetValue(item.User, out Usert))
-                        val.Add(item.User, Usert = new GateWayDataSet.MODES_GWObjectUserСertificateRow[6]);
+                        val.Add(item.User, Usert = new GateWayDataSet.MODES_GWObjectUserCertificateRow[6]);
 
                     Usert[item.Task] = item;
                 }
@@ -421,16 +421,16 @@ namespace Modes.BusinessLogic.SOInteraction
 
             foreach (GateUserUpdater UU in Urgt)
             {
-                Dictionary<string, GateWayDataSet.MODES_GWObjectUserСertificateRow[]> val = null;
+                Dictionary<string, GateWayDataSet.MODES_GWObjectUserCertificateRow[]> val = null;
                 if (!Sc.TryGetValue(UU.Id, out val)) throw new Exception("На найдено изменяемое подключение");
 
                 foreach (User_Task_Certificates item in UU.UsersSertificate)
                 {
-                    GateWayDataSet.MODES_GWObjectUserСertificateRow[] User_Dt = null;
-                    if (!val.TryGetValue(item.User, out User_Dt)) User_Dt = new GateWayDataSet.MODES_GWObjectUserСertificateRow[6];
+                    GateWayDataSet.MODES_GWObjectUserCertificateRow[] User_Dt = null;
+                    if (!val.TryGetValue(item.User, out User_Dt)) User_Dt = new GateWayDataSet.MODES_GWObjectUserCertificateRow[6];
 
                     for (int j = 0; j != 6; j++)
-                        if (User_Dt[j] == null) User_Dt[j] = gda.MODES_GWObjectUserСertificate.NewMODES_GWObjectUserСertificateRow();
+                        if (User_Dt[j] == null) User_Dt[j] = gda.MODES_GWObjectUserCertificate.NewMODES_GWObjectUserCertificateRow();
 
                     val.Remove(item.User);
                     foreach (TC cc in item.GetAllCerts())
@@ -456,16 +456,16 @@ namespace Modes.BusinessLogic.SOInteraction
                         User_Dt[(int)cc.Task].User = item.User;
                         User_Dt[(int)cc.Task].Task = (int)cc.Task;
                         if (User_Dt[(int)cc.Task].RowState == DataRowState.Detached)
-                            gda.MODES_GWObjectUserСertificate.AddMODES_GWObjectUserСertificateRow(User_Dt[(int)cc.Task]);
+                            gda.MODES_GWObjectUserCertificate.AddMODES_GWObjectUserCertificateRow(User_Dt[(int)cc.Task]);
                     }
                 }
             }
 
-            foreach (KeyValuePair<int, Dictionary<string, GateWayDataSet.MODES_GWObjectUserСertificateRow[]>> item in Sc)
+            foreach (KeyValuePair<int, Dictionary<string, GateWayDataSet.MODES_GWObjectUserCertificateRow[]>> item in Sc)
             {
-                foreach (KeyValuePair<string, GateWayDataSet.MODES_GWObjectUserСertificateRow[]> item2 in item.Value)
+                foreach (KeyValuePair<string, GateWayDataSet.MODES_GWObjectUserCertificateRow[]> item2 in item.Value)
                 {
-                    foreach (GateWayDataSet.MODES_GWObjectUserСertificateRow item3 in item2.Value)
+                    foreach (GateWayDataSet.MODES_GWObjectUserCertificateRow item3 in item2.Value)
                         if (item3 != null) item3.Delete();
                 }
             }

@@ -18,22 +18,22 @@ namespace Modes.DataAccess.DataSets
             Tables.Add(new MODES_GateWayDataTable());
             Tables.Add(new MODES_GateWayConnectDataTable());
             Tables.Add(new MODES_CertificatesDataTable());
-            Tables.Add(new MODES_GWObjectUserСertificateDataTable());
+            Tables.Add(new MODES_GWObjectUserCertificateDataTable());
             Tables.Add(new MODES_MaketAbonentsDataTable());
             Tables.Add(new SubObjectListDataTable());
             Tables.Add(new GateConnectByTaskDataTable());
             Tables.Add(new GateTaskVersionDataTable());
             Tables.Add(new MODES_GateInfrMemberDataTable());
-            MODES_GWObjectUserСertificate.PrimaryKey = new[] { MODES_GWObjectUserСertificate.Columns["GateWayCP"],
-                MODES_GWObjectUserСertificate.Columns["User"], MODES_GWObjectUserСertificate.Columns["Task"] };
+            MODES_GWObjectUserCertificate.PrimaryKey = new[] { MODES_GWObjectUserCertificate.Columns["GateWayCP"],
+                MODES_GWObjectUserCertificate.Columns["User"], MODES_GWObjectUserCertificate.Columns["Task"] };
             // Связи без ограничений (для id новых строк, которые задаёт база): сертификаты подключений и пользователей,
             // адреса шлюзов подключений, подключения сертификатов пользователей
             Relations.Add(new DataRelation("FK_Connect_Certificates", MODES_Certificates.Columns["id"], MODES_GateWayConnect.Columns["CertNSI"], false));
             Relations.Add(new DataRelation("FK_UserCertificate_Certificates", MODES_Certificates.Columns["id"],
-                MODES_GWObjectUserСertificate.Columns["Certificate"], false));
+                MODES_GWObjectUserCertificate.Columns["Certificate"], false));
             Relations.Add(new DataRelation("FK_Connect_GateWay", MODES_GateWay.Columns["id"], MODES_GateWayConnect.Columns["idGateURI"], false));
             Relations.Add(new DataRelation("FK_UserCertificate_Connect", MODES_GateWayConnect.Columns["id"],
-                MODES_GWObjectUserСertificate.Columns["GateWayCP"], false));
+                MODES_GWObjectUserCertificate.Columns["GateWayCP"], false));
         }
 
         /// <summary>
@@ -47,7 +47,7 @@ namespace Modes.DataAccess.DataSets
         public MODES_GateWayDataTable MODES_GateWay { get { return (MODES_GateWayDataTable)Tables["MODES_GateWay"]; } }
         public MODES_GateWayConnectDataTable MODES_GateWayConnect { get { return (MODES_GateWayConnectDataTable)Tables["MODES_GateWayConnect"]; } }
         public MODES_CertificatesDataTable MODES_Certificates { get { return (MODES_CertificatesDataTable)Tables["MODES_Certificates"]; } }
-        public MODES_GWObjectUserСertificateDataTable MODES_GWObjectUserСertificate { get { return (MODES_GWObjectUserСertificateDataTable)Tables["MODES_GWObjectUserСertificate"]; } }
+        public MODES_GWObjectUserCertificateDataTable MODES_GWObjectUserCertificate { get { return (MODES_GWObjectUserCertificateDataTable)Tables["MODES_GWObjectUserCertificate"]; } }
         public MODES_MaketAbonentsDataTable MODES_MaketAbonents { get { return (MODES_MaketAbonentsDataTable)Tables["MODES_MaketAbonents"]; } }
         public SubObjectListDataTable SubObjectList { get { return (SubObjectListDataTable)Tables["SubObjectList"]; } }
         public GateConnectByTaskDataTable GateConnectByTask { get { return (GateConnectByTaskDataTable)Tables["GateConnectByTask"]; } }
@@ -187,23 +187,23 @@ namespace Modes.DataAccess.DataSets
             public bool IsdescriptionNull() { return IsNull("description"); }
         }
 
-        public class MODES_GWObjectUserСertificateDataTable : GateTable<MODES_GWObjectUserСertificateRow>
+        public class MODES_GWObjectUserCertificateDataTable : GateTable<MODES_GWObjectUserCertificateRow>
         {
-            public MODES_GWObjectUserСertificateDataTable() : base("MODES_GWObjectUserСertificate", "GateWayCP", typeof(int),
+            public MODES_GWObjectUserCertificateDataTable() : base("MODES_GWObjectUserCertificate", "GateWayCP", typeof(int),
                 "User", typeof(string), "Task", typeof(int), "Certificate", typeof(int))
             {
             }
 
-            public MODES_GWObjectUserСertificateRow NewMODES_GWObjectUserСertificateRow() { return (MODES_GWObjectUserСertificateRow)NewRow(); }
+            public MODES_GWObjectUserCertificateRow NewMODES_GWObjectUserCertificateRow() { return (MODES_GWObjectUserCertificateRow)NewRow(); }
 
-            public void AddMODES_GWObjectUserСertificateRow(MODES_GWObjectUserСertificateRow row) { Rows.Add(row); }
+            public void AddMODES_GWObjectUserCertificateRow(MODES_GWObjectUserCertificateRow row) { Rows.Add(row); }
 
-            protected override DataRow NewRowFromBuilder(DataRowBuilder builder) { return new MODES_GWObjectUserСertificateRow(builder); }
+            protected override DataRow NewRowFromBuilder(DataRowBuilder builder) { return new MODES_GWObjectUserCertificateRow(builder); }
         }
 
-        public class MODES_GWObjectUserСertificateRow : DataRow
+        public class MODES_GWObjectUserCertificateRow : DataRow
         {
-            internal MODES_GWObjectUserСertificateRow(DataRowBuilder builder) : base(builder) { }
+            internal MODES_GWObjectUserCertificateRow(DataRowBuilder builder) : base(builder) { }
 
             public int GateWayCP { get { return (int)this["GateWayCP"]; } set { this["GateWayCP"] = value; } }
             public string User { get { return (string)this["User"]; } set { this["User"] = value; } }

@@ -143,7 +143,7 @@ namespace Modes.DataAccess
             return cmd;
         }
 
-        // имя таблицы базы: латинская "с" вместо кириллической (MODES_GWObjectUserСertificate)
+        // имя таблицы базы: латинская "с" вместо кириллической (MODES_GWObjectUserCertificate)
         private static string TableName(DataTable table)
         {
             return table.TableName.ToLowerInvariant().Replace('\u0441', 'c');

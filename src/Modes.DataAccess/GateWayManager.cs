@@ -11,7 +11,7 @@ namespace Modes.DataAccess
 {
     /// <summary>
     /// Шлюзы СО в базе данных: адреса шлюзов (MODES_GateWay), подключения участников (MODES_GateWayConnect), сертификаты
-    /// (MODES_Certificates) и сертификаты пользователей по задачам (MODES_GWObjectUserСertificate), абоненты макетов,
+    /// (MODES_Certificates) и сертификаты пользователей по задачам (MODES_GWObjectUserCertificate), абоненты макетов,
     /// объекты подключений, параметры обмена (MODES_AutoUpdateGW). gateUrl (настройка сервера) заменяет адреса шлюзов из базы
     /// </summary>
     public class GateWayManager
@@ -60,7 +60,7 @@ namespace Modes.DataAccess
                 SELECT gateWayCP AS GateWayCP, ""user"" AS User, task AS Task, certificate AS Certificate FROM MODES_GWObjectUserCertificate;
                 SELECT idGate, date, name FROM MODES_MaketAbonents");
             GateWayDataSet result = new GateWayDataSet();
-            _db.LoadDataSet(cmd, result, new[] { "MODES_GateWay", "MODES_GateWayConnect", "MODES_Certificates", "MODES_GWObjectUserСertificate", "MODES_MaketAbonents" });
+            _db.LoadDataSet(cmd, result, new[] { "MODES_GateWay", "MODES_GateWayConnect", "MODES_Certificates", "MODES_GWObjectUserCertificate", "MODES_MaketAbonents" });
             if (clientIds != null && clientIds.Any(n => !string.IsNullOrEmpty(n)))
                 foreach (GateWayDataSet.MODES_GateWayConnectRow row in result.MODES_GateWayConnect.ToArray())
                     if (!clientIds.Contains(row.clientId))
@@ -139,7 +139,7 @@ namespace Modes.DataAccess
         /// </summary>
         public ResultOperation SaveGateWayData(GateWayDataSet changes)
         {
-            return Save(changes, changes.MODES_Certificates, changes.MODES_GateWay, changes.MODES_GateWayConnect, changes.MODES_GWObjectUserСertificate);
+            return Save(changes, changes.MODES_Certificates, changes.MODES_GateWay, changes.MODES_GateWayConnect, changes.MODES_GWObjectUserCertificate);
         }
 
         /// <summary>
