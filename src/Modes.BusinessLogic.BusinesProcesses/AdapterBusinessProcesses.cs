@@ -222,8 +222,8 @@ namespace Modes.BusinessLogic.BusinesProcesses
             this.adapterOptions = adapterOptions;
             this.managerMaket = managerMaket;
             List<ModesLayer> ls = adapterOptions.GetLayers();
-            Layers[0] = ls.Where(RRR => RRR.Area == 0);
-            Layers[1] = ls.Where(RRR => RRR.Area == 1);
+            Layers[0] = ls.Where(layer => layer.Area == 0);
+            Layers[1] = ls.Where(layer => layer.Area == 1);
 
             FillUserRoles();
             FillDBCash();
@@ -340,7 +340,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                     foreach (BPRefine BP in RefineBPs)
                         if (Model.TryGetValue(BP.Id, out Original))
                         {
-                            List<int> Fase = Original.Stations.Items.Select(RRR => RRR.IdInner).ToList();
+                            List<int> Fase = Original.Stations.Items.Select(station => station.IdInner).ToList();
                             foreach (int I in BP.Stations)
                                 if (Fase.Contains(I)) Fase.Remove(I);
                                 else if (!UI.ControlledStations.Contains(I)) throw new Exception(string.Format("Не на все добавленные станции есть права({0})", I));
@@ -358,7 +358,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                                     if (RStage.Id == Stage.id)
                                     {
                                         CanAdd = true;
-                                        List<string> Users = Stage.Users.Items.Select(RRR => RRR.Login).ToList();
+                                        List<string> Users = Stage.Users.Items.Select(user => user.Login).ToList();
                                         foreach (string U in RStage.Users)
                                             if (Users.Contains(U))
                                                 Users.Remove(U);
@@ -485,8 +485,8 @@ namespace Modes.BusinessLogic.BusinesProcesses
                                 lock (locker)
                                 {
                                     List<ModesLayer> ls = adapterOptions.GetLayers();
-                                    Layers[0] = ls.Where(RRR => RRR.Area == 0);
-                                    Layers[1] = ls.Where(RRR => RRR.Area == 1);
+                                    Layers[0] = ls.Where(layer => layer.Area == 0);
+                                    Layers[1] = ls.Where(layer => layer.Area == 1);
                                 }
                             }
                             return null;
@@ -1363,7 +1363,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
         private void FillDBCash()
         {
             BPDataSet = BPM.GetBusinessProcessesData(TimeConverter.LocalHqToSystemEx(TimeConverter.SystemToLocalHqEx(DateTime.UtcNow).Date.AddDays(-14)));
-            Model = getModel().ToDictionary(RRR => RRR.id);
+            Model = getModel().ToDictionary(process => process.id);
 
             ///Описание возможных процессов по станциям
             /// 
@@ -1861,7 +1861,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 DataSets.BusinessProcessesDataSet.ProcessHeadRow RPh = BPDataSet.ProcessHead.Rows.Find(BP.Id) as DataSets.BusinessProcessesDataSet.ProcessHeadRow;
                 if (RPh != null)
                 {
-                    Dictionary<int, DataSets.BusinessProcessesDataSet.ProcessStationRow> RSts = BPDataSet.ProcessStation.Select(" idPH =  " + BP.Id).Cast<DataSets.BusinessProcessesDataSet.ProcessStationRow>().ToDictionary(RRR => RRR.innerStation);
+                    Dictionary<int, DataSets.BusinessProcessesDataSet.ProcessStationRow> RSts = BPDataSet.ProcessStation.Select(" idPH =  " + BP.Id).Cast<DataSets.BusinessProcessesDataSet.ProcessStationRow>().ToDictionary(row => row.innerStation);
                     foreach (int Ix in BP.Stations)
                         if (!RSts.ContainsKey(Ix))
                         {
@@ -1890,7 +1890,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                          
                     foreach (BPStageRefine Bps in BP.StagesUser)
                     {
-                        Dictionary<string, DataSets.BusinessProcessesDataSet.ProcessStageUserRow> RSUs = BPDataSet.ProcessStageUser.Select(" idPS =  " + Bps.Id).Cast<DataSets.BusinessProcessesDataSet.ProcessStageUserRow>().ToDictionary(RRR => RRR.login);
+                        Dictionary<string, DataSets.BusinessProcessesDataSet.ProcessStageUserRow> RSUs = BPDataSet.ProcessStageUser.Select(" idPS =  " + Bps.Id).Cast<DataSets.BusinessProcessesDataSet.ProcessStageUserRow>().ToDictionary(row => row.login);
                         foreach (string Ix in Bps.Users)
                             if (!RSUs.ContainsKey(Ix))
                             {
@@ -1957,7 +1957,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
                 UserStationProcesses.Clear();
                 UserDescription.Clear();
 
-                foreach (ModesUserInfo UI in (adapterSec.GetAllUsers() ?? new Common.CardUser[0]).Select(TTT => new ModesUserInfo(TTT) ))
+                foreach (ModesUserInfo UI in (adapterSec.GetAllUsers() ?? new Common.CardUser[0]).Select(card => new ModesUserInfo(card) ))
                 {
                     if (!UserDescription.ContainsKey(UI.Login)) UserDescription.Add(UI.Login, string.IsNullOrWhiteSpace(UI.Description) ? UI.Login : UI.Description);
                     if (UI.ControlledStations == null || UI.ControlledStations.Count == 0) continue;
@@ -2247,7 +2247,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
 
             if (autoEnd.Count == 0) { if (autoEndTimer != null) autoEndTimer.Stop(); return; }
 
-            DateTime newDtTime = autoEnd.Min(RRR => RRR.Value);
+            DateTime newDtTime = autoEnd.Min(item => item.Value);
 
             if (autoEndTimer == null)
             {
@@ -2353,7 +2353,7 @@ namespace Modes.BusinessLogic.BusinesProcesses
             {
                 BPs.IdStageCurrent = PRow.IsidPSNull() ? (int?)null : PRow.idPS;
 
-                if (!BPs.IdStageCurrent.HasValue && !(PRows != null && PRows.Any(RRR => !RRR.IsmridNull() && RRR.SendTask == (int)Prc.Task)))
+                if (!BPs.IdStageCurrent.HasValue && !(PRows != null && PRows.Any(row => !row.IsmridNull() && row.SendTask == (int)Prc.Task)))
                     BPs.IdStageCurrent = -1;
                 BPs.IdStageLast = PRow.IsidPSPreviewNull() ? (int?)null : PRow.idPSPreview;
                 BPs.Mrid = PRow.IsmridNull() ? (Guid?)null : PRow.mrid;

@@ -82,7 +82,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         List<BackInfo> VersionInfo = GetBackVersionInfo(Connections[0], result);
                         if (VersionInfo != null)
                         {
-                            BackInfo[] TaskVersionInfo = VersionInfo.Where(XXX => XXX.Type == TargetTask).ToArray();
+                            BackInfo[] TaskVersionInfo = VersionInfo.Where(info => info.Type == TargetTask).ToArray();
                             if (TaskVersionInfo.Length > 0)
                                 LastVer = TaskVersionInfo[0].version;
                         }
@@ -159,9 +159,9 @@ namespace Modes.BusinessLogic.SOInteraction
                     #endregion
 
                     //Те у кого нет НЕДОСТАВЛЕННОГО подтверждения
-                    IEnumerable<GateTaskVersion> NoAck = ResultVersion.Where(RRRR => !RRRR.AccLevel.HasValue);
+                    IEnumerable<GateTaskVersion> NoAck = ResultVersion.Where(version => !version.AccLevel.HasValue);
                     //Те у кого ЕСТЬ подтверждение о ДОСТАВКЕ квитанции
-                    IEnumerable<GateTaskVersion> Yes = ResultVersion.Where(RRRR => RRRR.AccLevel.HasValue);
+                    IEnumerable<GateTaskVersion> Yes = ResultVersion.Where(version => version.AccLevel.HasValue);
 
                     #region Сохранение локальной информации и передача результатов
                     if (mngrBackVersion == null)

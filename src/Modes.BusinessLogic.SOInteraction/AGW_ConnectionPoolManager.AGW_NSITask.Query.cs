@@ -150,7 +150,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     MVers.PrAdd = 45 / MVers.GenToStation.Count;
 
                     //Если был обнаружен хотя бы один действительно целевой шлюз
-                    if (AllForced || MVers.GenToStation.Where(RRR => (RRR.Value.isAct == false)).Count() > 0)
+                    if (AllForced || MVers.GenToStation.Where(pair => (pair.Value.isAct == false)).Count() > 0)
                     {
                         Objects = new Dictionary<string, Objects_>(1000);
                         //В - парамеры для получения списка разрешенных значений
@@ -184,14 +184,14 @@ namespace Modes.BusinessLogic.SOInteraction
                         //Ж - ключи станций
                         HashSet<string> StationKeys = new HashSet<string>();
                         foreach (KeyValuePair<Modes.DataAccess.GateConnectionParam, AGW_ConnectionPoolManager.AGW_NSITask.NSIStation
-                            > RRR in MVers.GenToStation)
+                            > pair in MVers.GenToStation)
                         {
-                            foreach (var InRRR in RRR.Key.SubObjectSyntId)
-                                if (StationKeys.Contains(InRRR.Key) == false)
-                                    StationKeys.Add(InRRR.Key);
-                            foreach (var InRRR in RRR.Key.FutureLink)
-                                if (StationKeys.Contains(InRRR) == false)
-                                    StationKeys.Add(InRRR);
+                            foreach (var sub in pair.Key.SubObjectSyntId)
+                                if (StationKeys.Contains(sub.Key) == false)
+                                    StationKeys.Add(sub.Key);
+                            foreach (var link in pair.Key.FutureLink)
+                                if (StationKeys.Contains(link) == false)
+                                    StationKeys.Add(link);
                         }
                         //З - ключи для отределения принадлежности обн. СО модесу
                         var GateToModesKeys = new Dictionary<int, string>(500);
@@ -232,8 +232,8 @@ namespace Modes.BusinessLogic.SOInteraction
 
                         //М - Выгрузка НСИ со станции
                         foreach (KeyValuePair<Modes.DataAccess.GateConnectionParam, AGW_ConnectionPoolManager.AGW_NSITask.NSIStation
-                            > RRR in MVers.GenToStation)
-                            GetStationNSI(RRR.Key, RRR.Value.Version,RRR.Value.VersionGI, OTT);
+                            > pair in MVers.GenToStation)
+                            GetStationNSI(pair.Key, pair.Value.Version,pair.Value.VersionGI, OTT);
 
                         //II - Увязать объекты и поментить в них лишние ссылки на существующие объекты (чтобы они игнорировались особым образом)
 
@@ -335,7 +335,7 @@ namespace Modes.BusinessLogic.SOInteraction
                             {
                                 //Объекты
                                 Objects_ UpTarget = null;
-                                foreach (Recycled R in from RRR in Pair.Value orderby ((Objects_)RRR).dtLive1 select RRR)
+                                foreach (Recycled R in from item in Pair.Value orderby ((Objects_)item).dtLive1 select item)
                                     //A - признак актуальности того что предыдущий обработанный и предыдущий скинутый объекты
                                     if (R.state == TOState.derived)
                                         UpTarget = (Objects_)R;
@@ -360,7 +360,7 @@ namespace Modes.BusinessLogic.SOInteraction
                             {
                                 //Константы - перезагружаются КАЖДЫЙ раз целиком, и они всегда идут после ТУ, константы могут быть только удаленными 
                                 TimeOrdered UpTarget = null;
-                                foreach (Recycled R in from RRR in Pair.Value orderby ((TimeOrdered)RRR).dtLive1 select RRR)
+                                foreach (Recycled R in from item in Pair.Value orderby ((TimeOrdered)item).dtLive1 select item)
                                     //A - признак актуальности того что предыдущий обработанный и предыдущий скинутый объекты
                                     if (R.state == TOState.derived)
                                         UpTarget = (TimeOrdered)R;
@@ -408,7 +408,7 @@ namespace Modes.BusinessLogic.SOInteraction
                             });
                     }
                     //VI - загрузка ГИ
-                    if(AllForced || MVers.GenToStation.Where(RRR => (RRR.Value.IsActGI == false)).Count() > 0)
+                    if(AllForced || MVers.GenToStation.Where(pair => (pair.Value.IsActGI == false)).Count() > 0)
                         LoadGI(EQDS);
                 }
                 catch (Exception exc)

@@ -64,7 +64,7 @@ namespace Modes.BusinessLogic.SOInteraction
                             {
                                 Dictionary<string, DateTime[]> SubEqTypesVers;
                                 lock (LockerManager)
-                                    SubEqTypesVers = mngrEquipments.GetEquipmentsVersion(CP.SubInfr.Select(RRR => RRR.name));
+                                    SubEqTypesVers = mngrEquipments.GetEquipmentsVersion(CP.SubInfr.Select(station => station.name));
                                 foreach (var X in CP.SubInfr) //Для каждой подстанции проверить версию списков и действительность шлюза
                                 {
                                    

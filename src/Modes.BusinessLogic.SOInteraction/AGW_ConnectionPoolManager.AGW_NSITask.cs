@@ -61,7 +61,7 @@ namespace Modes.BusinessLogic.SOInteraction
             private void LoadGI(EquipmentsDataSet eqds)
             {
                 var planToDel = new HashSet<int>(); 
-                var plans = _mngrGI.GetData().ToDictionary(RRR=>RRR.id,KKK=>KKK);
+                var plans = _mngrGI.GetData().ToDictionary(item=>item.id,item=>item);
                 _planToUpload = new List<Modes.DataAccess.GraphInitialization.PowerPlanMod>();
                 var processing = new Dictionary<int, List<int>>();
                 foreach(var plan in plans)
@@ -244,7 +244,7 @@ namespace Modes.BusinessLogic.SOInteraction
                     plan.AnalyzeParamValues = pc.ParamVal;
                 }
                 planToDel.Remove(idPlan);
-                var objectsInPlanFromFile = plan.Objects.ToDictionary(RRR => RRR.IdInner, KKK => KKK);
+                var objectsInPlanFromFile = plan.Objects.ToDictionary(obj => obj.IdInner, obj => obj);
                 List<Modes.DataAccess.GraphInitialization.PowerPlanObjParamValueMod> paramToClean = new List<Modes.DataAccess.GraphInitialization.PowerPlanObjParamValueMod>();
                 foreach (XmlElement co in pc.plan.ChildNodes)
                 {

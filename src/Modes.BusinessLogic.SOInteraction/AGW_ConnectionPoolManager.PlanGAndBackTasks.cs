@@ -153,7 +153,7 @@ namespace Modes.BusinessLogic.SOInteraction
 						}
 						if (SysGateParams().SaveForcedBackPGMPPMReply)
 							Logger.LogWrite(ELevel.levAlarm, ETaskType.ttSOInteract, string.Format("{0}Сохраняем {1} значений", LogPrefix, PL.Count));
-						GetMApi().SetAccComplete( manRes.Where(RRR=>RRR.AccLevel != null).ToArray() );
+						GetMApi().SetAccComplete( manRes.Where(res=>res.AccLevel != null).ToArray() );
 					}
 				}
 				catch (Exception ex)

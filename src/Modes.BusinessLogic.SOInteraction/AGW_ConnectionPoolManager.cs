@@ -615,9 +615,9 @@ namespace Modes.BusinessLogic.SOInteraction
             if (ModelManager == null)
             {
                 if (Gate != null)
-                    GCP = GetMApi.Invoke().GetGateWayConnect(false, dtTarget, new string[] { ClientId }).SelectMany(RRR => RRR.Gates).Where(k => k.Gate.idGate == Gate);
+                    GCP = GetMApi.Invoke().GetGateWayConnect(false, dtTarget, new string[] { ClientId }).SelectMany(connect => connect.Gates).Where(k => k.Gate.idGate == Gate);
                 else
-                    GCP = GetMApi.Invoke().GetGateWayConnect(false, dtTarget, new string[] { ClientId }).SelectMany(RRR => RRR.Gates);
+                    GCP = GetMApi.Invoke().GetGateWayConnect(false, dtTarget, new string[] { ClientId }).SelectMany(connect => connect.Gates);
             }
             else
             {
@@ -658,7 +658,7 @@ namespace Modes.BusinessLogic.SOInteraction
                         GateConnection[] gw = ModelManager.GetGateWayConnect(LocalParam.UI.Login, null, true, out MinDt, out MaxDt, dtTarget);
                         GCPCover ngcp = new GCPCover()
                         {
-                            CPs = gw.SelectMany(RRR => RRR.Gates),
+                            CPs = gw.SelectMany(connect => connect.Gates),
                             LastUse = DateTime.UtcNow,
                             dtFrom = MinDt != null ? (DateTime)MinDt : DateTime.MinValue,
                             dtTo = MaxDt != null ? (DateTime)MaxDt : DateTime.MaxValue

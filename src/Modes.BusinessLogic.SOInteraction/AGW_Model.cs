@@ -208,7 +208,7 @@ namespace Modes.BusinessLogic.SOInteraction
             gda.MODES_GateWay.PrimaryKey = new DataColumn[] { gda.MODES_GateWay.idColumn };
             gda.MODES_GateWayConnect.PrimaryKey = new DataColumn[] { gda.MODES_GateWayConnect.idColumn };
 
-            List<int> UpdatedCP = (from RRR in ODS select RRR.id).ToList();
+            List<int> UpdatedCP = (from row in ODS select row.id).ToList();
 
             // Сертификаты по ключу {Subject^serial или Subject}
             Dictionary<string, int> Certs = new Dictionary<string, int>(gda.MODES_Certificates.Rows.Count + 10);
@@ -389,7 +389,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
             gda.MODES_GateWayConnect.PrimaryKey = new DataColumn[] { gda.MODES_GateWayConnect.idColumn };
 
-            List<int> PCId = (from RRR in Urgt select RRR.Id).ToList();
+            List<int> PCId = (from item in Urgt select item.Id).ToList();
 
             // Сертификаты по ключу {Subject^serial или Subject}
             Dictionary<string, int> Certs = new Dictionary<string, int>(gda.MODES_Certificates.Rows.Count + 10);
@@ -502,7 +502,7 @@ namespace Modes.BusinessLogic.SOInteraction
 
             gda.MODES_GateWay.PrimaryKey = new DataColumn[] { gda.MODES_GateWay.idColumn };
 
-            foreach (GateWay item in Gates.Union(Gates.SelectMany((RRR)=>RRR.SubUri)))
+            foreach (GateWay item in Gates.Union(Gates.SelectMany((gate)=>gate.SubUri)))
             {
                 if (item.State == DBObjectState.New)
                 {
@@ -586,7 +586,7 @@ namespace Modes.BusinessLogic.SOInteraction
             GateWayDataSet gda = mngrGW.GetCertificates();
 
             List<SertificatePM> Certs = new List<SertificatePM>(List);
-            Dictionary<string, SertificatePM> Cc = List.Where((RRR) => !(String.IsNullOrWhiteSpace(RRR.Subject) & String.IsNullOrWhiteSpace(RRR.Serial))).ToDictionary((RRR) => GetCertKey(RRR.Subject, RRR.Serial));
+            Dictionary<string, SertificatePM> Cc = List.Where((cert) => !(String.IsNullOrWhiteSpace(cert.Subject) & String.IsNullOrWhiteSpace(cert.Serial))).ToDictionary((cert) => GetCertKey(cert.Subject, cert.Serial));
 
             foreach (GateWayDataSet.MODES_CertificatesRow item in gda.MODES_Certificates.Rows)
             {
